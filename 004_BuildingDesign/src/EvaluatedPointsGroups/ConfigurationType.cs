@@ -1,0 +1,12 @@
+namespace BuildingDesign.EvaluatedPointsGroups
+{
+    /// <summary>
+    /// How the grid of points is laid out.
+    /// </summary>
+    public enum ConfigurationType: int
+    {
+        ByNorm,
+        ByPadding,
+        ByStep
+    }
+}

@@ -1,0 +1,25 @@
+using System.Linq;
+using LorsaRa.Math.LinearAlgebra;
+using LorsaRa.Modelling.Scene.D3.Factories;
+using LorsaRa.Modelling.Scene.Factories;
+using LorsaRa.Modelling.Scene.Nodes;
+using BuildingDesign.Project;
+
+namespace BuildingDesign.EvaluatedPointsGroups.Factories
+{
+	public class InteractivePolygonFactory : InteractiveFactory
+	{
+		public InteractivePolygonFactory() : base(BuildingDesign.Properties.Resources.PolygonGroupFactoryName, BuildingDesign.Properties.Resources.InteractiveFactories)
+		{
+		}
+
+		public override string Id => "EvaluatedPointsGroups_InteractivePolygonFactory";
+
+		protected override ISceneNodeFactory<Vector3> SelectGeometryFactory(ProjectViewModel projectViewModel)
+		{
+			// Uses the editor's polygon factory; if none is registered, DoActivate will fail when
+			// it reads the result.
+			return projectViewModel.SceneEditor.Factories.FirstOrDefault(f => f is PolygonNodeFactory);
+		}
+	}
+}

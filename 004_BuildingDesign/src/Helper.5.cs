@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace BuildingDesign
+{
+    public static partial class Helper
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using System.Threading.Tasks;
+
+namespace BuildingDesign.ModelImport
+{
+    /// <summary>
+    /// Reads and writes the model catalog; the bool results report success.
+    /// </summary>
+    public interface IModelCatalogDataSource
+    {
+        Task<ModelCatalogItem[]> LoadItems();
+        Task<bool> UploadItems(ModelCatalogItem[] items);
+        Task<bool> UploadModel(string file);
+        Task<bool> RemoveModel(string file);
+        Task<bool> DownloadModel(string file);
+    }
+}

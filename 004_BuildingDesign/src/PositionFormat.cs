@@ -1,0 +1,13 @@
+namespace BuildingDesign
+{
+    /// <summary>
+    /// How a position is labelled; None means no label.
+    /// </summary>
+    public enum PositionFormat
+    {
+        None,
+        Letter,
+        SingleDigit,
+        DoubleDigit
+    }
+}

@@ -1,0 +1,12 @@
+namespace BuildingDesign.Report
+{
+    /// <summary>
+    /// How a report view fits its content.
+    /// </summary>
+    public enum ViewModes
+    {
+        AutoZoom,
+        UseRatio,
+        Auto
+    }
+}

@@ -1,0 +1,28 @@
+using LorsaRa.Common;
+using LorsaRa.Common.MVVM;
+using LorsaRa.UI.WPF;
+using BuildingDesign.Computations.GlazingGuide;
+using BuildingDesign.Computations.StructuralAnalysis;
+using BuildingDesign.Computations.Summary;
+using BuildingDesign.LuminaireSchedule;
+using BuildingDesign.ProductViewer;
+using BuildingDesign.Project;
+using BuildingDesign.Project.Tree;
+using BuildingDesign.Properties;
+using BuildingDesign.Reporting;
+using BuildingDesign.SceneEditor;
+using System.Windows;
+
+namespace BuildingDesign.Tutorials
+{
+	/// <summary>
+	/// The result screen shown after a tutorial ends; closing it returns to the previous screen.
+	/// </summary>
+	public class TutorialDoneViewModel : WindowViewModelBase<Tutorial>
+	{
+		private void OnClose()
+		{
+			NavigateBack();
+		}
+	}
+}

@@ -1,0 +1,5 @@
+namespace BuildingDesign.CAD;
+
+public abstract partial class CADInteropBase : ICADInterop
+{
+}
