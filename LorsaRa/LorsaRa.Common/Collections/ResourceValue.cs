@@ -1,0 +1,17 @@
+namespace LorsaRa.Common.Collections
+{
+	/// <summary>
+	/// A resource value looked up in the resource sets that the program registers.
+	/// </summary>
+	public class ResourceValue<T> : ResourceValueBase<T>
+	{
+		public ResourceValue(string name) : base(name)
+		{
+		}
+
+		/// <summary>
+		/// The value of <paramref name="name"/> in the current UI culture.
+		/// </summary>
+		public static T GetValue(string name) => new ResourceValue<T>(name).Current;
+	}
+}
