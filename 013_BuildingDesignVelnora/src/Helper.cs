@@ -700,7 +700,7 @@ public static partial class Helper
                                                                                                 Positions = new[]
                                                                                                             {
                                                                                                                 Vector3.Zero,
-                                                                                                                Vector3.UnitZ
+                                                                                                                Vector3.E3
                                                                                                             },
                                                                                                 Mode = PrimitiveSpacing.Point,
                                                                                                 Step = 1.0

@@ -25,7 +25,8 @@ namespace LorsaRa.Math.LinearAlgebra
 		/// <summary>
 		/// The angle between the two vectors in radians, 0 to π.
 		/// </summary>
-		public static double Angle(Vector3 a, Vector3 b)
+		public static double Angle<V>(V a, V b)
+			where V : struct, IVector<V, double>
 		{
 			return a.Angle(b);
 		}
@@ -43,7 +44,7 @@ namespace LorsaRa.Math.LinearAlgebra
 			return MathF.Acos(System.Math.Clamp(a.DotProduct(b), -1f, 1f));
 		}
 
-		public static Vector3 Average(IEnumerable<Vector3> points)
+		public static Vector3 Average(this IEnumerable<Vector3> points)
 		{
 			var sum = Vector3.Zero;
 			int count = 0;
@@ -55,7 +56,7 @@ namespace LorsaRa.Math.LinearAlgebra
 			return count == 0 ? Vector3.NaN : sum / count;
 		}
 
-		public static Vector2 Average(IEnumerable<Vector2> points)
+		public static Vector2 Average(this IEnumerable<Vector2> points)
 		{
 			var sum = Vector2.Zero;
 			int count = 0;
@@ -70,7 +71,7 @@ namespace LorsaRa.Math.LinearAlgebra
 		/// <summary>
 		/// The centroid of the points.
 		/// </summary>
-		public static Vector3 GeometricCenter(IEnumerable<Vector3> points)
+		public static Vector3 GeometricCenter(this IEnumerable<Vector3> points)
 		{
 			return Average(points);
 		}
@@ -78,7 +79,7 @@ namespace LorsaRa.Math.LinearAlgebra
 		/// <summary>
 		/// The smallest and the largest coordinates of the points, each taken on its own.
 		/// </summary>
-		public static void MinMaxCoordinates(IEnumerable<Vector3> points, out Vector3 min, out Vector3 max)
+		public static void MinMaxCoordinates(this IEnumerable<Vector3> points, out Vector3 min, out Vector3 max)
 		{
 			min = new Vector3(double.MaxValue);
 			max = new Vector3(double.MinValue);
@@ -111,9 +112,24 @@ namespace LorsaRa.Math.LinearAlgebra
 		/// <summary>
 		/// The point nearest to <paramref name="point"/>.
 		/// </summary>
-		public static Vector3 ClosestTo(IList<Vector3> points, Vector3 point)
+		public static Vector3 ClosestTo(this IList<Vector3> points, Vector3 point)
 		{
 			return points[IndexOfClosest(points, point)];
+		}
+
+		/// <summary>
+		/// True when one of the points equals <paramref name="point"/> within <paramref name="tolerance"/>.
+		/// </summary>
+		public static bool Contains(this IEnumerable<Vector3> points, Vector3 point, double tolerance)
+		{
+			foreach (var p in points)
+			{
+				if (p.VectorEqual(point, tolerance))
+				{
+					return true;
+				}
+			}
+			return false;
 		}
 
 		/// <summary>

@@ -14,5 +14,10 @@ namespace LorsaRa.Math.LinearAlgebra
 		/// True when every component differs from the other's by at most <paramref name="tolerance"/>.
 		/// </summary>
 		bool VectorEqual(V other, double tolerance);
+
+		/// <summary>
+		/// The angle to <paramref name="other"/> in radians, 0 to π.
+		/// </summary>
+		double Angle(V other);
 	}
 }

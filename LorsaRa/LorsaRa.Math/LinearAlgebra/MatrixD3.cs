@@ -20,6 +20,8 @@ namespace LorsaRa.Math.LinearAlgebra
 		public double M31, M32, M33, M34;
 		public double M41, M42, M43, M44;
 
+		public static readonly MatrixD3 Zero = new MatrixD3();
+
 		public static readonly MatrixD3 Identity = new MatrixD3(
 			1, 0, 0, 0,
 			0, 1, 0, 0,
@@ -170,6 +172,11 @@ namespace LorsaRa.Math.LinearAlgebra
 					(-M41 * s3 + M42 * s1 - M43 * s0) * d,
 					(M31 * s3 - M32 * s1 + M33 * s0) * d);
 			}
+		}
+
+		public void Invert()
+		{
+			this = Inverse;
 		}
 
 		ITransformation<Vector3, double> ITransformation<Vector3, double>.Inverse

@@ -13,6 +13,7 @@ namespace LorsaRa.Math.LinearAlgebra
 		public double X2;
 
 		public static readonly Vector2 Zero = new Vector2(0.0, 0.0);
+		public static readonly Vector2 MaxValue = new Vector2(double.MaxValue, double.MaxValue);
 		public static readonly Vector2 E1 = new Vector2(1.0, 0.0);
 		public static readonly Vector2 E2 = new Vector2(0.0, 1.0);
 

@@ -220,6 +220,22 @@ namespace LorsaRa.Math.LinearAlgebra
 			X3 *= factor;
 		}
 
+		/// <summary>
+		/// Sets each component of <paramref name="target"/> to the smaller of it and the one of <paramref name="other"/>.
+		/// </summary>
+		public static void Min(ref Vector3 target, Vector3 other)
+		{
+			target = new Vector3(System.Math.Min(target.X1, other.X1), System.Math.Min(target.X2, other.X2), System.Math.Min(target.X3, other.X3));
+		}
+
+		/// <summary>
+		/// Sets each component of <paramref name="target"/> to the larger of it and the one of <paramref name="other"/>.
+		/// </summary>
+		public static void Max(ref Vector3 target, Vector3 other)
+		{
+			target = new Vector3(System.Math.Max(target.X1, other.X1), System.Math.Max(target.X2, other.X2), System.Math.Max(target.X3, other.X3));
+		}
+
 		public double SumComponent()
 		{
 			return X1 + X2 + X3;
@@ -319,7 +335,7 @@ namespace LorsaRa.Math.LinearAlgebra
 			return !a.Equals(b);
 		}
 
-		public static explicit operator Vector3(Vector3F v)
+		public static implicit operator Vector3(Vector3F v)
 		{
 			return new Vector3(v.X1, v.X2, v.X3);
 		}

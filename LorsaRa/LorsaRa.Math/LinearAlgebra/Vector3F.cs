@@ -15,9 +15,11 @@ namespace LorsaRa.Math.LinearAlgebra
 		public float X3;
 
 		public static readonly Vector3F Zero = new Vector3F(0f, 0f, 0f);
+		public static readonly Vector3F One = new Vector3F(1f, 1f, 1f);
 		public static readonly Vector3F E1 = new Vector3F(1f, 0f, 0f);
 		public static readonly Vector3F E2 = new Vector3F(0f, 1f, 0f);
 		public static readonly Vector3F E3 = new Vector3F(0f, 0f, 1f);
+		public static readonly Vector3F E2Negated = new Vector3F(0f, -1f, 0f);
 
 		public Vector3F(float x1, float x2, float x3)
 		{
@@ -64,6 +66,25 @@ namespace LorsaRa.Math.LinearAlgebra
 		public Vector3F Negated
 		{
 			get { return new Vector3F(-X1, -X2, -X3); }
+		}
+
+		public float this[int index]
+		{
+			get
+			{
+				switch (index)
+				{
+					case 0: return X1;
+					case 1: return X2;
+					case 2: return X3;
+					default: throw new ArgumentOutOfRangeException(nameof(index));
+				}
+			}
+		}
+
+		public double Angle(Vector3F other)
+		{
+			return ((Vector3)this).Angle(other);
 		}
 
 		#endregion
@@ -134,6 +155,57 @@ namespace LorsaRa.Math.LinearAlgebra
 			X1 *= factor;
 			X2 *= factor;
 			X3 *= factor;
+		}
+
+		/// <summary>
+		/// Adds the component-wise product of <paramref name="a"/> and <paramref name="b"/> to <paramref name="target"/>.
+		/// </summary>
+		public static void AddProduct(ref Vector3F target, Vector3F a, Vector3F b)
+		{
+			target.X1 += a.X1 * b.X1;
+			target.X2 += a.X2 * b.X2;
+			target.X3 += a.X3 * b.X3;
+		}
+
+		/// <summary>
+		/// Adds the component-wise product of <paramref name="a"/> and <paramref name="b"/>, times
+		/// <paramref name="factor"/>, to <paramref name="target"/>.
+		/// </summary>
+		public static void AddProduct(ref Vector3F target, Vector3F a, Vector3F b, float factor)
+		{
+			target.X1 += a.X1 * b.X1 * factor;
+			target.X2 += a.X2 * b.X2 * factor;
+			target.X3 += a.X3 * b.X3 * factor;
+		}
+
+		/// <summary>
+		/// Adds <paramref name="a"/> times <paramref name="factor"/> to <paramref name="target"/>.
+		/// </summary>
+		public static void AddProduct(ref Vector3F target, Vector3F a, float factor)
+		{
+			target.X1 += a.X1 * factor;
+			target.X2 += a.X2 * factor;
+			target.X3 += a.X3 * factor;
+		}
+
+		/// <summary>
+		/// Adds <paramref name="value"/> to each component.
+		/// </summary>
+		public void Plus(float value)
+		{
+			X1 += value;
+			X2 += value;
+			X3 += value;
+		}
+
+		/// <summary>
+		/// Multiplies each component by the one of <paramref name="factors"/>.
+		/// </summary>
+		public void Product(Vector3F factors)
+		{
+			X1 *= factors.X1;
+			X2 *= factors.X2;
+			X3 *= factors.X3;
 		}
 
 		public void DivideBy(float divisor)

@@ -55,6 +55,17 @@ namespace LorsaRa.Math.LinearAlgebra
 			}
 		}
 
+		public double DotProduct(Vector4 other)
+		{
+			return X1 * other.X1 + X2 * other.X2 + X3 * other.X3 + X4 * other.X4;
+		}
+
+		public double Angle(Vector4 other)
+		{
+			double n = Norm * other.Norm;
+			return n == 0.0 ? 0.0 : Vector3.AngleFromCosine(DotProduct(other) / n);
+		}
+
 		public bool IsNaN()
 		{
 			return double.IsNaN(X1) || double.IsNaN(X2) || double.IsNaN(X3) || double.IsNaN(X4);
