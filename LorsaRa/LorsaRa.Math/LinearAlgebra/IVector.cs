@@ -3,7 +3,7 @@ namespace LorsaRa.Math.LinearAlgebra
 	/// <summary>
 	/// A vector of a fixed dimension with components of type <typeparamref name="T"/>.
 	/// </summary>
-	public interface IVector<V, T> : System.IEquatable<V>
+	public interface IVector<V, T> : System.IEquatable<V>, System.Numerics.ISubtractionOperators<V, V, V>
 		where V : struct, IVector<V, T>
 	{
 		bool IsZero { get; }

@@ -66,6 +66,11 @@ namespace LorsaRa.Math.LinearAlgebra
 			return n == 0.0 ? 0.0 : Vector3.AngleFromCosine(DotProduct(other) / n);
 		}
 
+		public static Vector4 operator -(Vector4 a, Vector4 b)
+		{
+			return new Vector4(a.X1 - b.X1, a.X2 - b.X2, a.X3 - b.X3, a.X4 - b.X4);
+		}
+
 		public bool IsNaN()
 		{
 			return double.IsNaN(X1) || double.IsNaN(X2) || double.IsNaN(X3) || double.IsNaN(X4);
