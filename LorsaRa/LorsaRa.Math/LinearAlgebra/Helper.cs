@@ -90,6 +90,17 @@ namespace LorsaRa.Math.LinearAlgebra
 			}
 		}
 
+		public static void MinMaxCoordinates(this IEnumerable<Vector2> points, out Vector2 min, out Vector2 max)
+		{
+			min = new Vector2(double.MaxValue, double.MaxValue);
+			max = new Vector2(double.MinValue, double.MinValue);
+			foreach (var p in points)
+			{
+				min = new Vector2(System.Math.Min(min.X1, p.X1), System.Math.Min(min.X2, p.X2));
+				max = new Vector2(System.Math.Max(max.X1, p.X1), System.Math.Max(max.X2, p.X2));
+			}
+		}
+
 		/// <summary>
 		/// The index of the point nearest to <paramref name="point"/>; -1 for no points.
 		/// </summary>

@@ -10,6 +10,7 @@ namespace LorsaRa.Math.LinearAlgebra
 	public struct Size2 : IEquatable<Size2>
 	{
 		public static readonly Size2 Zero = new Size2(0.0, 0.0);
+		public static readonly Size2 NaN = new Size2(double.NaN, double.NaN);
 
 		public Size2(double width, double height)
 		{
@@ -68,6 +69,11 @@ namespace LorsaRa.Math.LinearAlgebra
 		public override string ToString()
 		{
 			return string.Format(CultureInfo.InvariantCulture, "{0} x {1}", Width, Height);
+		}
+
+		public static Size2 operator /(Size2 a, double divisor)
+		{
+			return new Size2(a.Width / divisor, a.Height / divisor);
 		}
 
 		public static bool operator ==(Size2 a, Size2 b)

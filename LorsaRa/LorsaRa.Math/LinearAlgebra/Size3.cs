@@ -9,6 +9,8 @@ namespace LorsaRa.Math.LinearAlgebra
 	[Serializable]
 	public struct Size3 : IEquatable<Size3>
 	{
+		public static readonly Size3 Zero = new Size3(0.0, 0.0, 0.0);
+
 		public Size3(double width, double height, double depth)
 		{
 			Width = width;
