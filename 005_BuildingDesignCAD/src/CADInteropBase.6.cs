@@ -9,7 +9,6 @@ using LorsaRa.UI.WPF.Dialogs;
 using WW.Cad.Drawing;
 using WW.Cad.Model;
 using WW.Cad.Model.Entities;
-using WW.Drawing;
 using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 using MatrixD3 = LorsaRa.Math.LinearAlgebra.MatrixD3;
 

@@ -11,13 +11,9 @@ using System;
 
 namespace BuildingDesign.CAD
 {
-    using WW.Cad.Base;
     using WW.Cad.Model;
     using WW.Cad.Model.Entities;
     using WW.Cad.Model.Tables;
-    using WW.CodeGen;
-    using WW.Collections;
-    using WW.Drawing;
     using WW.Math;
 
     public abstract partial class CADInteropBase : ICADInterop

@@ -43,7 +43,6 @@ using BuildingDesign.CAD;
 using BuildingDesign.Server;
 using BuildingDesign.Velnora.Calculations;
 using BuildingDesign.Velnora.LuminaireModelFactories;
-using WW.Cad.Extensions;
 using Brush3D = LorsaRa.Modelling.Brush3D;
 
 namespace BuildingDesign.Velnora;

@@ -65,7 +65,7 @@ namespace LorsaRa.Lighting.Radiosity
 
         // Atributy pro ray-tracing knihovnu Embree.NET
         private Device _device;
-        private Scene _scene;
+        private Embree.Scene _scene;
         private List<SceneNode> _sceneNodes;
         private int _maxSurfaceElementsInOneIlluminatedGeometry;
         private float[] _skyValues;
@@ -1338,7 +1338,7 @@ namespace LorsaRa.Lighting.Radiosity
             ClearEmbreeData();
 
             _device = new Device(false);
-            _scene = new Scene(_device, _embreeSceneFlags, _embreeTraversalFlags);
+            _scene = new Embree.Scene(_device, _embreeSceneFlags, _embreeTraversalFlags);
             
             foreach (var geometry in OccludingGeometries)
             {

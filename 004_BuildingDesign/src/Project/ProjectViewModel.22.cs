@@ -99,9 +99,7 @@ namespace BuildingDesign.Project
     using WW.Cad.IO;
     using WW.Cad.Model;
     using WW.Cad.Model.Entities;
-    using WW.Cad.Model.Objects;
     using WW.Cad.Model.Tables;
-    using WW.Collections;
     using WW.Math;
 
     public partial class ProjectViewModel : SimpleViewModelBase<Project>, System.Windows.IWeakEventListener

@@ -22,7 +22,6 @@ using Microsoft.Xaml.Behaviors;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Xceed.Wpf.Toolkit.PropertyGrid;
 using BuildingDesign.AutoGenerals;
 using BuildingDesign.AutoGenerals_Setting;
 using BuildingDesign.Computations.ComputeColors;
@@ -96,7 +95,6 @@ using BuildingDesign.Services.Software.WikiHelp;
 using BuildingDesign.ViewModels;
 using System.Linq.Expressions;
 using System.Net.Http.Headers;
-using WW.Drawing.Printing;
 using MessageBox = System.Windows.MessageBox;
 using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 

@@ -7,7 +7,6 @@ using LorsaRa.Common.MVVM;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Math.LinearAlgebra;
-using WW.Cad.Drawing.Text.Fonts;
 using LorsaRa.Common.Collections;
 using BuildingDesign.Project;
 using CommunityToolkit.Mvvm.Messaging;
