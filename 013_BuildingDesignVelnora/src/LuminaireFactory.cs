@@ -16,7 +16,6 @@ using BuildingDesign.Plugin;
 using LorsaRa.Common.PropertyDefinitions;
 using static BuildingDesign.Velnora.LuminairesDataSourceFilter;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Data;
 using LorsaRa.Common.Conditions;
 

@@ -3,7 +3,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Conditions;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Data;
 using BuildingDesign.Data.PropertyStorage;

@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 
 using LorsaRa.Common.Conditions;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Validation;
 using LorsaRa.Data;

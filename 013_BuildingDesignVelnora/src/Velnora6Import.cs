@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Colors;
 using LorsaRa.Common.Factories;
 using LorsaRa.Common.Formulas;
-using LorsaRa.Common.Helper;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Data;
 using LorsaRa.Lighting.Materials;

@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.Metadata;
-using LorsaRa.Common.Metadata.Units;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Qualities.SI.Base;
 using LorsaRa.Common.XML;

@@ -6,7 +6,6 @@ using BuildingDesign.EvaluatedPoints.ObservedValues;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Resources;
 using LorsaRa.Common.XML;

@@ -6,7 +6,6 @@ using BuildingDesign.Project;
 
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.Properties;
 using LorsaRa.Math.LinearAlgebra;

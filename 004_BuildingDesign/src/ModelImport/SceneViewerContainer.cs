@@ -41,14 +41,6 @@ global using VD4 = LorsaRa.Math.LinearAlgebra.Vector4;
 global using LorsaRa.Math;
 global using LorsaRa.Common;
 
-global using XBC = LorsaRa.Common.XML.BasicActivator;
-global using XAC = LorsaRa.Common.XML.ArrayActivator;
-global using XOAC = LorsaRa.Common.XML.BasicOArrayActivator;
-
-global using XTP = LorsaRa.Common.XML.TupleParser;
-global using XUP = LorsaRa.Common.XML.UserTypeActivator;
-global using XVP = LorsaRa.Common.XML.ValueParser;
-
 global using LorsaRa.UI.WPF;
 
 global using ModelViewer;

@@ -50,7 +50,6 @@ using LorsaRa.Modelling.Geometry.D3.Solids;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Common.Comparers;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Services;

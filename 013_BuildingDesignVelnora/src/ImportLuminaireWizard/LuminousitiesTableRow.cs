@@ -4,7 +4,6 @@ namespace BuildingDesign.Velnora.ImportLuminaireWizard
     using LorsaRa.Common.Aspects;
     using LorsaRa.Common.Collections;
     using LorsaRa.Common.Events;
-    using LorsaRa.Common.Metadata;
     using LorsaRa.Common.PropertyDefinitions;
     using LorsaRa.Common.PropertyDefinitions.Extensions;
     using LorsaRa.Common.Qualities.SI.Derived;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Collections.DynamicProperties;
 using LorsaRa.Common.XML;
 using LorsaRa.Data;
 

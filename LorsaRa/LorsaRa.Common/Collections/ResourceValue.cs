@@ -13,5 +13,13 @@ namespace LorsaRa.Common.Collections
 		/// The value of <paramref name="name"/> in the current UI culture.
 		/// </summary>
 		public static T GetValue(string name) => new ResourceValue<T>(name).Current;
+
+		/// <summary>
+		/// Builds resource values from their saved name.
+		/// </summary>
+		public new class Activator : ResourceValueBase<T>.Activator
+		{
+			protected override ResourceValueBase<T> DoCreateObject(string name) => new ResourceValue<T>(name);
+		}
 	}
 }

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Resources;
+using LorsaRa.Common.XML;
 
 namespace LorsaRa.Common.Collections
 {
@@ -8,7 +10,7 @@ namespace LorsaRa.Common.Collections
 	/// A value named by a resource key; its text is looked up in the resource sets that the program
 	/// registers, in the culture asked for.
 	/// </summary>
-	public abstract class ResourceValueBase<T>
+	public abstract class ResourceValueBase<T> : IMultiCulture<T>, ISerializable
 	{
 		static readonly List<ResourceManager> _resourceSets = new List<ResourceManager>();
 
@@ -23,6 +25,20 @@ namespace LorsaRa.Common.Collections
 		/// The value in the current UI culture.
 		/// </summary>
 		public T Current => this[CultureInfo.CurrentUICulture, Name];
+
+		/// <summary>
+		/// The value in the invariant culture.
+		/// </summary>
+		public T Invariant => this[CultureInfo.InvariantCulture, Name];
+
+		/// <summary>
+		/// Not known for resources.
+		/// </summary>
+		public CultureInfo[] Cultures => null;
+
+		public T this[CultureInfo culture] => this[culture, Name];
+
+		public bool Contains(CultureInfo culture) => this[culture, Name] != null;
 
 		/// <summary>
 		/// The manager asked first; the registered sets follow.
@@ -69,6 +85,35 @@ namespace LorsaRa.Common.Collections
 			}
 		}
 
+		public object Clone() => MemberwiseClone();
+
+		public override bool Equals(object obj) => obj is ResourceValueBase<T> other && other.GetType() == GetType() && other.Name == Name;
+
+		public override int GetHashCode() => Name?.GetHashCode() ?? 0;
+
 		public override string ToString() => Current?.ToString() ?? Name;
+
+		public static string operator +(ResourceValueBase<T> value, string text) => value?.ToString() + text;
+
+		public void Serialize(ISerializationData data)
+		{
+			data.Add(Name, nameof(Name));
+		}
+
+		/// <summary>
+		/// Builds resource values from their saved name.
+		/// </summary>
+		public abstract class Activator : IObjectActivator
+		{
+			public bool CanFillProperties => false;
+
+			public object CreateObject(IDeserializationData data) => DoCreateObject(data.GetPropertyValue<string>(nameof(Name)));
+
+			public void FillProperties(IDeserializationData data, object item)
+			{
+			}
+
+			protected abstract ResourceValueBase<T> DoCreateObject(string name);
+		}
 	}
 }

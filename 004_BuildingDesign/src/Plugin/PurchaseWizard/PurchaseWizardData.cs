@@ -15,7 +15,6 @@ using LorsaRa.Common.PropertyDefinitions;
 using System.Collections.Generic;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.ServerTools;
-using LorsaRa.Common.Metadata;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.MetadataNs;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Serialization;
 using LorsaRa.Common.UndoRedoAction;

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using LorsaRa.Common.Collections;
+
+namespace LorsaRa.Common.PropertyDefinitions
+{
+	/// <summary>
+	/// Making properties and reading their metadata.
+	/// </summary>
+	public static class Helper
+	{
+		#region Making
+
+		/// <summary>
+		/// The property <paramref name="name"/> of T.
+		/// </summary>
+		/// <param name="isWritable">False makes the property read only.</param>
+		/// <param name="isAnimatable">Whether the value may be animated.</param>
+		/// <param name="resource">The display name: a text, a resource value or a multi culture text.</param>
+		/// <param name="metadata">The metadata; null gives new metadata.</param>
+		public static IProperty PropertyOf<T>(string name, bool isWritable = true, bool isAnimatable = false, object resource = null, MetadataCollection metadata = null)
+		{
+			var property = new ReflectionProperty(typeof(T), name, isWritable, metadata);
+			if (resource != null)
+			{
+				Metadata.Name[property.Metadata] = resource;
+			}
+			return property;
+		}
+
+		/// <summary>
+		/// The property of T that <paramref name="expression"/> reads.
+		/// </summary>
+		public static IProperty PropertyOf<T>(Expression<Func<T, object>> expression)
+		{
+			ValidationHelper.ValidateNonNullArgument(expression, nameof(expression));
+			Expression body = expression.Body;
+			if (body is UnaryExpression unary)
+			{
+				body = unary.Operand;
+			}
+			if (!(body is MemberExpression member))
+			{
+				throw new ArgumentException("The expression must read a property.", nameof(expression));
+			}
+			return PropertyOf<T>(member.Member.Name);
+		}
+
+		/// <summary>
+		/// The read only property <paramref name="name"/> of T.
+		/// </summary>
+		public static IProperty PropertyOfReadOnly<T>(string name, object resource = null, MetadataCollection metadata = null)
+		{
+			return PropertyOf<T>(name, false, false, resource, metadata);
+		}
+
+		/// <summary>
+		/// The property <paramref name="child"/> of the value of <paramref name="parent"/>.
+		/// </summary>
+		public static SubProperty SubProperty(this IProperty parent, IProperty child, MetadataCollection metadata = null)
+		{
+			return new SubProperty(parent, child, metadata);
+		}
+
+		/// <summary>
+		/// The sub properties of the available properties of <paramref name="value"/>, the value of
+		/// <paramref name="parent"/>, grouped under the name of the parent.
+		/// </summary>
+		public static IEnumerable<IProperty> SubPropertiesToGroup(this IProperty parent, IHaveAvailableProperties value)
+		{
+			if (value?.AvailableProperties == null)
+			{
+				return Enumerable.Empty<IProperty>();
+			}
+			object group = Metadata.Name.GetValue(parent.Metadata) ?? parent.Name;
+			return value.AvailableProperties.Select(p =>
+			{
+				var sub = new SubProperty(parent, p);
+				Metadata.Group[sub.Metadata] = group;
+				return (IProperty)sub;
+			}).ToList();
+		}
+
+		/// <summary>
+		/// A copy of <paramref name="property"/> with metadata of its own.
+		/// </summary>
+		public static IProperty CloneWithForcedMetadata(this IProperty property)
+		{
+			ValidationHelper.ValidateNonNullArgument(property, nameof(property));
+			return property.CloneWithForcedMetadata();
+		}
+
+		/// <summary>
+		/// Sets a metadata value of <paramref name="property"/> and returns the property.
+		/// </summary>
+		public static IProperty Meta<TValue>(this IProperty property, IMetadataKey<string, TValue> key, TValue value)
+		{
+			key.SetValue(property.Metadata, value);
+			return property;
+		}
+
+		#endregion
+
+		#region Reading
+
+		public static bool TryGetValue(this IProperty property, object owner, out object value)
+		{
+			ValidationHelper.ValidateNonNullArgument(property, nameof(property));
+			return property.TryGetValue(owner, out value);
+		}
+
+		/// <summary>
+		/// The value type of <paramref name="property"/>, null when it cannot be told without an owner.
+		/// </summary>
+		public static Type ValueTypeSafe(this IProperty property)
+		{
+			try
+			{
+				return property.ValueType(null);
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+
+		/// <summary>
+		/// The properties of which <paramref name="property"/> is made: the parents and children of
+		/// sub properties, outermost first; <paramref name="includeSelf"/> lists a property that is
+		/// not a sub property itself.
+		/// </summary>
+		public static IEnumerable<IProperty> UnwrapAll(IProperty property, bool includeSelf = true)
+		{
+			if (property is SubProperty sub)
+			{
+				foreach (var p in UnwrapAll(sub.Parent, true))
+				{
+					yield return p;
+				}
+				foreach (var p in UnwrapAll(sub.Child, true))
+				{
+					yield return p;
+				}
+			}
+			else if (includeSelf && property != null)
+			{
+				yield return property;
+			}
+		}
+
+		/// <summary>
+		/// The object that owns the innermost property of <paramref name="property"/> read from
+		/// <paramref name="item"/>: the item itself for a property that is not a sub property.
+		/// </summary>
+		public static object GetSubPropertyParentValue(object item, IProperty property)
+		{
+			while (property is SubProperty sub && item != null)
+			{
+				if (!sub.Parent.TryGetValue(item, out item))
+				{
+					return null;
+				}
+				property = sub.Child;
+			}
+			return item;
+		}
+
+		/// <summary>
+		/// The display name of <paramref name="property"/>, its name when it has none.
+		/// </summary>
+		public static string NameWithMetadata(this IProperty property, object owner = null, string context = null)
+		{
+			ValidationHelper.ValidateNonNullArgument(property, nameof(property));
+			return Metadata.Text(Metadata.Name.GetValue(property.Metadata, owner, context)) ?? property.Name;
+		}
+
+		/// <summary>
+		/// The text of the group of <paramref name="property"/>.
+		/// </summary>
+		public static string GetGroupText(this IProperty property, object owner = null, string context = null)
+		{
+			return Metadata.GetGroupText(property, owner, context);
+		}
+
+		#endregion
+	}
+}
