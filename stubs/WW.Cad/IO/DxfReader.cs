@@ -129,7 +129,7 @@ namespace WW.Cad.IO
 					break;
 				if (!int.TryParse(code, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value))
 					throw new InvalidDataException($"Line {i + 1} of the DXF file holds no group code: '{code}'.");
-				pairs.Add(new KeyValuePair<int, string>(value, lines[i + 1].TrimEnd('\r')));
+				pairs.Add(new KeyValuePair<int, string>(value, Decode(lines[i + 1].TrimEnd('\r'))));
 			}
 			return pairs;
 		}
@@ -267,7 +267,8 @@ namespace WW.Cad.IO
 						entity = ReadInsert(groups);
 						break;
 				}
-				if (entity == null)
+				// Paper space entities (group 67 = 1) are no part of the model.
+				if (entity == null || Int(groups, 67, 0) == 1)
 					continue;
 				ReadCommon(entity, groups);
 				entities.Add(entity);
@@ -343,7 +344,7 @@ namespace WW.Cad.IO
 
 		private static DxfText ReadText(DxfText text, List<KeyValuePair<int, string>> groups)
 		{
-			text.Text = Decode(Str(groups, 1) ?? string.Empty);
+			text.Text = Str(groups, 1) ?? string.Empty;
 			text.Position = Point(groups, 10);
 			text.Height = Double(groups, 40, 0);
 			text.Rotation = Double(groups, 50, 0) * System.Math.PI / 180;
@@ -359,7 +360,7 @@ namespace WW.Cad.IO
 					builder.Append(group.Value);
 			}
 			builder.Append(Str(groups, 1));
-			return new DxfMText(Decode(builder.ToString()).Replace("\\P", "\n"), Point(groups, 10), Double(groups, 40, 0))
+			return new DxfMText(builder.ToString().Replace("\\P", "\n"), Point(groups, 10), Double(groups, 40, 0))
 			{
 				ReferenceRectangleWidth = Double(groups, 41, 0),
 				Rotation = Double(groups, 50, 0),
@@ -412,6 +413,8 @@ namespace WW.Cad.IO
 		/// <summary>Undoes the \U+XXXX escapes of characters outside the file's code page.</summary>
 		private static string Decode(string value)
 		{
+			if (!value.Contains("\\U+"))
+				return value;
 			return Regex.Replace(value, @"\\U\+([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
 		}
 

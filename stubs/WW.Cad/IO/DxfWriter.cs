@@ -107,8 +107,18 @@ namespace WW.Cad.IO
 			}
 			Pair(0, "ENDTAB");
 
-			table = BeginTable("LAYER", _model.Layers.Count);
-			foreach (DxfLayer layer in _model.Layers)
+			// Layers that entities name but the drawing does not hold are written too.
+			var layers = new List<DxfLayer>(_model.Layers);
+			var entities = new List<DxfEntity>(_model.Entities);
+			foreach (DxfBlock block in _model.Blocks)
+				entities.AddRange(block.Entities);
+			foreach (DxfEntity entity in entities)
+			{
+				if (entity.Layer != null && !_model.Layers.Contains(entity.Layer.Name) && !layers.Exists(l => string.Equals(l.Name, entity.Layer.Name, StringComparison.OrdinalIgnoreCase)))
+					layers.Add(entity.Layer);
+			}
+			table = BeginTable("LAYER", layers.Count);
+			foreach (DxfLayer layer in layers)
 			{
 				BeginRecord("LAYER", table, "AcDbLayerTableRecord");
 				Pair(2, Encode(layer.Name));
