@@ -24,7 +24,6 @@ using BuildingDesign.Opening;
 using BuildingDesign.Plugin;
 using BuildingDesign.Project;
 using BuildingDesign.Room;
-using MathF = LorsaRa.Math.MathF;
 using Metadata = LorsaRa.Common.Metadata;
 
 namespace BuildingDesign.EN17037

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using C = LorsaRa.Math.Geometry.Constants;
 using SharpDX.Mathematics.Interop;
 using SharpDX.Direct3D9;
 using System.Windows;

@@ -27,7 +27,6 @@ using System.Windows.Media;
 using Environment = System.Environment;
 using Point = LorsaRa.Math.LinearAlgebra.Geometry.D2.Point;
 using Polyline = LorsaRa.Math.LinearAlgebra.Geometry.D3.Polyline;
-using Size = LorsaRa.Math.LinearAlgebra.Size;
 
 namespace BuildingDesign.Viewers.D3D9
 {
