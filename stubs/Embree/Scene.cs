@@ -374,20 +374,48 @@ namespace Embree
 			float best = far;
 			int bestTriangle = -1;
 
+			// Nodes wait on the stack with the distance at which the ray enters them; the nearer child
+			// is taken first, and a node entered beyond the nearest hit so far is passed over.
 			Span<int> stack = stackalloc int[MaxDepth + 8];
+			Span<float> entries = stackalloc float[MaxDepth + 8];
 			int top = 0;
-			stack[top++] = 0;
+			float rootEntry = EntryDistance(0, ox, oy, oz, ix, iy, iz, near, best);
+			if (!float.IsNaN(rootEntry))
+			{
+				stack[top] = 0;
+				entries[top++] = rootEntry;
+			}
 			while (top > 0)
 			{
-				int node = stack[--top];
-				if (!HitsBox(node, ox, oy, oz, ix, iy, iz, near, best))
+				top--;
+				int node = stack[top];
+				if (entries[top] > best)
 					continue;
 
 				int count = _counts[node];
 				if (count == 0)
 				{
-					stack[top++] = _firstOrLeft[node];
-					stack[top++] = _firstOrLeft[node] + 1;
+					int left = _firstOrLeft[node];
+					float leftEntry = EntryDistance(left, ox, oy, oz, ix, iy, iz, near, best);
+					float rightEntry = EntryDistance(left + 1, ox, oy, oz, ix, iy, iz, near, best);
+					if (float.IsNaN(leftEntry))
+					{
+						Push(stack, entries, ref top, left + 1, rightEntry);
+					}
+					else if (float.IsNaN(rightEntry))
+					{
+						Push(stack, entries, ref top, left, leftEntry);
+					}
+					else if (leftEntry <= rightEntry)
+					{
+						Push(stack, entries, ref top, left + 1, rightEntry);
+						Push(stack, entries, ref top, left, leftEntry);
+					}
+					else
+					{
+						Push(stack, entries, ref top, left, leftEntry);
+						Push(stack, entries, ref top, left + 1, rightEntry);
+					}
 					continue;
 				}
 
@@ -426,10 +454,19 @@ namespace Embree
 			return value;
 		}
 
-		private bool HitsBox(int node, float ox, float oy, float oz, float ix, float iy, float iz, float near, float far)
+		private static void Push(Span<int> stack, Span<float> entries, ref int top, int node, float entry)
+		{
+			if (float.IsNaN(entry))
+				return;
+			stack[top] = node;
+			entries[top++] = entry;
+		}
+
+		/// <summary>Where the ray enters the box of the node within near to far, or NaN when it misses it.</summary>
+		private float EntryDistance(int node, float ox, float oy, float oz, float ix, float iy, float iz, float near, float far)
 		{
 			if (_counts[node] < 0)
-				return false;
+				return float.NaN;
 			int o = node * 6;
 			float t1 = (_bounds[o] - ox) * ix, t2 = (_bounds[o + 3] - ox) * ix;
 			float tmin = MathF.Min(t1, t2), tmax = MathF.Max(t1, t2);
@@ -439,7 +476,9 @@ namespace Embree
 			tmin = MathF.Max(tmin, MathF.Min(t1, t2)); tmax = MathF.Min(tmax, MathF.Max(t1, t2));
 			// A little slack, so that flat boxes (a planar mesh) are not missed by rounding.
 			float slack = 1e-5f * (MathF.Abs(tmax) + 1);
-			return tmax + slack >= tmin && tmax + slack >= near && tmin - slack <= far;
+			if (tmax + slack >= tmin && tmax + slack >= near && tmin - slack <= far)
+				return tmin - slack;
+			return float.NaN;
 		}
 
 		/// <summary>The distance to triangle t along the ray, or NaN when the ray misses it.</summary>
