@@ -95,10 +95,7 @@ namespace Embree
 	{
 		public Device(bool verbose)
 		{
-			Verbose = verbose;
 		}
-
-		public bool Verbose { get; private set; }
 
 		/// <summary>
 		/// Throws the error that the last call left pending. Every call of this kernel reports its
@@ -133,9 +130,9 @@ namespace Embree
 			Positions = positions;
 		}
 
-		public int[] Indices { get; private set; }
+		internal int[] Indices { get; private set; }
 
-		public float[] Positions { get; private set; }
+		internal float[] Positions { get; private set; }
 
 		public void Dispose()
 		{
@@ -153,7 +150,7 @@ namespace Embree
 
 		public TriangleMesh Geometry { get; private set; }
 
-		public Matrix Transformation { get; private set; }
+		internal Matrix Transformation { get; private set; }
 	}
 }
 

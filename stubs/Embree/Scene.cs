@@ -35,18 +35,10 @@ namespace Embree
 		private int[] _counts;
 		private int _nodeCount;
 
+		/// <summary>The flags are hints that this kernel has no use for: it builds one kind of hierarchy and answers every packet width.</summary>
 		public Scene(Device device, SceneFlags sceneFlags, TraversalFlags traversalFlags)
 		{
-			Device = device;
-			SceneFlags = sceneFlags;
-			TraversalFlags = traversalFlags;
 		}
-
-		public Device Device { get; private set; }
-
-		public SceneFlags SceneFlags { get; private set; }
-
-		public TraversalFlags TraversalFlags { get; private set; }
 
 		/// <summary>Adds an instance and returns its id, the instID that hits on it report (0, 1, 2, ...).</summary>
 		public uint Add(SceneNode node)

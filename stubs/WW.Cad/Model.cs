@@ -194,16 +194,10 @@ namespace WW.Cad.Model
 
 		public CloneContext(DxfModel sourceModel, DxfModel targetModel, ReferenceResolutionType referenceResolution)
 		{
-			SourceModel = sourceModel;
 			TargetModel = targetModel;
-			ReferenceResolution = referenceResolution;
 		}
 
-		public DxfModel SourceModel { get; private set; }
-
-		public DxfModel TargetModel { get; private set; }
-
-		public ReferenceResolutionType ReferenceResolution { get; private set; }
+		internal DxfModel TargetModel { get; private set; }
 
 		/// <summary>Adds the layers and blocks that the clones refer to and the target lacked.</summary>
 		public void ResolveReferences()
