@@ -86,6 +86,7 @@ namespace BuildingDesign.Tests.Math
 			Assert.Equal(System.Math.PI, Vector3.E1.AngleNormalized(Vector3.E1Negated), 12);
 			Assert.Equal(5.0, new Vector3(3, 0, 4).Norm, 12);
 			Assert.Equal(0.0, new Vector3(1, -2, 0.5).Perpendicular.DotProduct(new Vector3(1, -2, 0.5)), 12);
+			Near(new Vector3(-1, 2, 0), new PointTuple<Vector3>(new Vector3(1, 0, 3), new Vector3(0, 2, 3)).Direction);
 		}
 	}
 }

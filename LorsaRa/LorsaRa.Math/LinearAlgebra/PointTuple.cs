@@ -1,4 +1,5 @@
 using System;
+using System.Linq.Expressions;
 
 namespace LorsaRa.Math.LinearAlgebra
 {
@@ -7,8 +8,15 @@ namespace LorsaRa.Math.LinearAlgebra
 	/// </summary>
 	[Serializable]
 	public struct PointTuple<V>
-		where V : struct, IVector<V, double>
 	{
+		// The difference of two points through the vector type's own subtraction operator.
+		private static readonly Lazy<Func<V, V, V>> _subtract = new Lazy<Func<V, V, V>>(() =>
+		{
+			var a = Expression.Parameter(typeof(V));
+			var b = Expression.Parameter(typeof(V));
+			return Expression.Lambda<Func<V, V, V>>(Expression.Subtract(a, b), a, b).Compile();
+		});
+
 		public PointTuple(V point1, V point2)
 		{
 			Point1 = point1;
@@ -24,7 +32,7 @@ namespace LorsaRa.Math.LinearAlgebra
 		/// </summary>
 		public V Direction
 		{
-			get { return Point2 - Point1; }
+			get { return _subtract.Value(Point2, Point1); }
 		}
 
 		public override string ToString()
