@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using LorsaRa.Common.XML;
+using LorsaRa.Math.LinearAlgebra;
+using LorsaRa.Math.LinearAlgebra.Geometry;
+using LorsaRa.Modelling.Scene.Materials;
+
+namespace LorsaRa.Modelling.Scene.Nodes.D3
+{
+	/// <summary>
+	/// A node of the space that shows a geometry.
+	/// </summary>
+	public interface IGeometryNode : IGeometryNode<Vector3>
+	{
+	}
+
+	/// <summary>
+	/// A node of the space that shows a geometry of type <typeparamref name="G"/>.
+	/// </summary>
+	public class GeometryNode<G> : GeometryNode<G, Vector3>, IGeometryNode
+		where G : class, IGeometry<Vector3>
+	{
+		public GeometryNode()
+		{
+		}
+
+		public GeometryNode(G geometry)
+			: base(geometry)
+		{
+		}
+
+		public GeometryNode(G geometry, IMaterial<Vector3> material)
+			: base(geometry, material)
+		{
+		}
+
+		public new class Activator : GeometryNode<G, Vector3>.Activator
+		{
+			public override object CreateObject(IDeserializationData data) => new GeometryNode<G>();
+		}
+	}
+
+	/// <summary>
+	/// A node of the space that only groups its children.
+	/// </summary>
+	public class GroupNode : SceneNode<Vector3>
+	{
+		public GroupNode()
+		{
+		}
+
+		public GroupNode(IEnumerable<ISceneNode<Vector3>> children)
+			: base(children)
+		{
+		}
+
+		public override string DefaultName => LorsaRa.Modelling.Properties.Resources.Group;
+
+		public new class Activator : SceneNode<Vector3>.Activator
+		{
+			public override object CreateObject(IDeserializationData data) => new GroupNode();
+		}
+	}
+
+	/// <summary>
+	/// A text in the space.
+	/// </summary>
+	public class TextNode : TextNode<Vector3>
+	{
+		TextNode()
+		{
+		}
+
+		public TextNode(string value, TextMaterial<Vector3> material)
+			: base(value, material)
+		{
+		}
+
+		public new class Activator : TextNode<Vector3>.Activator
+		{
+			public override object CreateObject(IDeserializationData data) => new TextNode();
+		}
+	}
+}

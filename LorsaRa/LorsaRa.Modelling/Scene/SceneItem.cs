@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using LorsaRa.Common.Collections;
+using LorsaRa.Common.PropertyDefinitions;
+using LorsaRa.Common.XML;
+
+namespace LorsaRa.Modelling.Scene
+{
+	/// <summary>
+	/// An item of a scene with a name.
+	/// </summary>
+	public interface ISceneItem
+	{
+		string Name { get; }
+	}
+
+	/// <summary>
+	/// An item of a scene: dynamic properties with a name and a description.
+	/// </summary>
+	public abstract class SceneItem : DynamicProperties, ISceneItem
+	{
+		public static readonly IProperty NameProperty;
+		public static readonly IProperty DescriptionProperty;
+
+		string _name;
+		string _description;
+
+		static SceneItem()
+		{
+			NameProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SceneItem>(nameof(Name), true, false, new ResourceValue<string>("Name"));
+			DescriptionProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SceneItem>(nameof(Description), true, false, new ResourceValue<string>("Description"));
+		}
+
+		public string Name
+		{
+			get => _name;
+			set => SetValue(nameof(Name), value != _name, value, ref _name);
+		}
+
+		public string Description
+		{
+			get => _description;
+			set => SetValue(nameof(Description), value != _description, value, ref _description);
+		}
+
+		public override IEnumerable<IProperty> AvailableProperties
+		{
+			get
+			{
+				yield return NameProperty;
+				yield return DescriptionProperty;
+				foreach (var property in base.AvailableProperties)
+				{
+					yield return property;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Sets the name without notifying the change.
+		/// </summary>
+		protected void SetNameFast(string name)
+		{
+			_name = name;
+		}
+
+		public override void Serialize(ISerializationData data)
+		{
+			base.Serialize(data);
+			if (_name != null)
+			{
+				data.Add(_name, nameof(Name));
+			}
+			if (_description != null)
+			{
+				data.Add(_description, nameof(Description));
+			}
+		}
+
+		public new abstract class Activator : DynamicProperties.Activator
+		{
+			public override void FillProperties(IDeserializationData data, object item)
+			{
+				base.FillProperties(data, item);
+				var sceneItem = (SceneItem)item;
+				sceneItem._name = data.GetPropertyValue<string>(nameof(Name));
+				sceneItem._description = data.GetPropertyValue<string>(nameof(Description));
+			}
+		}
+	}
+}
