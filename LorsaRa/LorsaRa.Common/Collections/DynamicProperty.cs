@@ -324,7 +324,7 @@ namespace LorsaRa.Common.Collections
 		/// <summary>
 		/// Registers a property of values of type T for <paramref name="ownerType"/>.
 		/// </summary>
-		public static DynamicProperty Register<T>(string name, Type ownerType, T defaultValue = default, bool isInheritable = false, CoerceWriteValueDelegate coerceWriteValueCallback = null,
+		public static DynamicProperty Register<T>(string name, Type ownerType, T defaultValue, bool isInheritable = false, CoerceWriteValueDelegate coerceWriteValueCallback = null,
 			bool jobTransferable = false, bool appHasToBeRestartedAfterSettingChange = false, bool register = true, bool isMutallyInclusive = false,
 			bool cacheMetadata = false, bool needsLayout = false, bool writable = true)
 		{

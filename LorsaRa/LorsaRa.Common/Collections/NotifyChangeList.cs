@@ -354,6 +354,7 @@ namespace LorsaRa.Common.Collections
 			if (ChangeNotificationsSuppressed)
 			{
 				_collectionChangedWhileSuppressed = true;
+				DoOnPropertyChanged(propertyArgs);
 				return;
 			}
 			DoOnCollectionChanged(collectionArgs);

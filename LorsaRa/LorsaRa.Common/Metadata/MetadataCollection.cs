@@ -38,7 +38,7 @@ namespace LorsaRa.Common
 		/// Sets the value of <paramref name="key"/> for owners of <paramref name="ownerType"/> (all
 		/// owners when null) in <paramref name="context"/> (all contexts when null).
 		/// </summary>
-		public void SetValue(object key, object value, Type ownerType, object context)
+		internal void SetEntry(object key, object value, Type ownerType, object context)
 		{
 			lock (_entries)
 			{
@@ -63,7 +63,7 @@ namespace LorsaRa.Common
 		/// Removes the value of <paramref name="key"/> set for <paramref name="ownerType"/> and
 		/// <paramref name="context"/>.
 		/// </summary>
-		public bool ClearValue(object key, Type ownerType, object context)
+		internal bool ClearEntry(object key, Type ownerType, object context)
 		{
 			lock (_entries)
 			{
@@ -78,7 +78,7 @@ namespace LorsaRa.Common
 		/// for the owner's type, then for the context, then for all. Among owner types the nearest
 		/// base of the owner's type counts.
 		/// </summary>
-		public bool TryGetValue(object key, object owner, object context, out object value)
+		internal bool TryGetEntry(object key, object owner, object context, out object value)
 		{
 			lock (_entries)
 			{
@@ -131,7 +131,7 @@ namespace LorsaRa.Common
 			}
 			if (Parent != null)
 			{
-				return Parent.TryGetValue(key, owner, context, out value);
+				return Parent.TryGetEntry(key, owner, context, out value);
 			}
 			value = null;
 			return false;
@@ -164,7 +164,7 @@ namespace LorsaRa.Common
 				{
 					foreach (var entry in pair.Value)
 					{
-						result.SetValue(pair.Key, entry.Value, entry.OwnerType, entry.Context);
+						result.SetEntry(pair.Key, entry.Value, entry.OwnerType, entry.Context);
 					}
 				}
 			}

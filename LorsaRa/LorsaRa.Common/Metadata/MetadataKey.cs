@@ -54,7 +54,7 @@ namespace LorsaRa.Common
 		public void SetValue(MetadataCollection metadata, TValue value, Type ownerType = null, TContext context = default)
 		{
 			ValidationHelper.ValidateNonNullArgument(metadata, nameof(metadata));
-			metadata.SetValue(this, value, ownerType, context);
+			metadata.SetEntry(this, value, ownerType, context);
 		}
 
 		public TValue GetValue(MetadataCollection metadata, object owner = null, TContext context = default)
@@ -64,7 +64,7 @@ namespace LorsaRa.Common
 
 		public bool TryGetValue(MetadataCollection metadata, object owner, TContext context, out TValue value)
 		{
-			if (metadata != null && metadata.TryGetValue(this, owner, context, out object stored) && stored is TValue typed)
+			if (metadata != null && metadata.TryGetEntry(this, owner, context, out object stored) && stored is TValue typed)
 			{
 				value = typed;
 				return true;
@@ -75,7 +75,7 @@ namespace LorsaRa.Common
 
 		public void ClearValue(MetadataCollection metadata, Type ownerType = null, TContext context = default)
 		{
-			metadata?.ClearValue(this, ownerType, context);
+			metadata?.ClearEntry(this, ownerType, context);
 		}
 
 		public override string ToString() => Name;

@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LorsaRa.Common;
+using LorsaRa.Common.Collections;
+using LorsaRa.Common.XML;
+using Xunit;
+
+namespace BuildingDesign.Tests.Common
+{
+	public class SerializationTests
+	{
+		/// <summary>
+		/// An object as the project's own classes write themselves: ISerializable, with an activator
+		/// that creates it first and fills it afterwards.
+		/// </summary>
+		class Part : DynamicProperties, IDeserializable
+		{
+			public string Title { get; set; }
+			public Part Owner { get; set; }
+			public NotifyChangeList<Part> Parts { get; set; } = new NotifyChangeList<Part>(true);
+			public int ActivatedVersion { get; private set; } = -1;
+
+			public override void Serialize(ISerializationData data)
+			{
+				data.Add(Title, nameof(Title));
+				data.AddReferenceType(Owner, nameof(Owner));
+				data.AddArray(Parts, nameof(Parts));
+				base.Serialize(data);
+			}
+
+			public void OnActivated(IReader reader) => ActivatedVersion = reader.Version;
+
+			public new class Activator : DynamicProperties.Activator
+			{
+				public override object CreateObject(IDeserializationData data) => new Part();
+
+				public override void FillProperties(IDeserializationData data, object item)
+				{
+					var part = (Part)item;
+					part.Title = data.GetPropertyValue<string>(nameof(Title));
+					part.Owner = data.GetPropertyValue<Part>(nameof(Owner), null);
+					part.Parts = data.GetPropertyValue<NotifyChangeList<Part>>(nameof(Parts));
+					base.FillProperties(data, item);
+				}
+			}
+		}
+
+		static readonly DynamicProperty Weight = DynamicProperty.Register("Tests.Serialization.Weight", 0.0);
+		static readonly DynamicProperty Names = DynamicProperty.Register<NotifyChangeList<string>>("Tests.Serialization.Names", null);
+		static readonly DynamicProperty Caption = DynamicProperty.Register<IMultiCulture<string>>("Tests.Serialization.Caption", null);
+		static readonly DynamicProperty Hidden = DynamicProperty.Register("Tests.Serialization.Hidden", 0);
+
+		static Reader CreateReader()
+		{
+			var reader = new Reader();
+			reader.Initializators.Add(r =>
+			{
+				LorsaRa.Common.Helper.AddXMLBasicTypeDeserializators(r.Version, r.Activators, r.XmlParsers);
+				LorsaRa.Common.Helper.AddXMLActivators(r.Version, r.Activators, r.XmlParsers);
+				r.Activators[typeof(Part).ToString()] = new Part.Activator();
+				r.Activators.AddNotifyChangeListActivator<Part>();
+				r.Activators.AddNotifyChangeListActivator<string>();
+			});
+			return reader;
+		}
+
+		static object RoundTrip(object item, Reader reader)
+		{
+			var writer = new Writer();
+			writer.Initializators.Add(w =>
+			{
+				LorsaRa.Common.Helper.AddXMLBasicTypeSerializators(w);
+				LorsaRa.Common.Helper.AddXMLSerializators(w);
+			});
+			using var stream = new MemoryStream();
+			writer.Write(item, stream);
+			stream.Position = 0;
+			reader.Read(stream);
+			return reader.Deserialize();
+		}
+
+		[Fact]
+		public void WritesAndReadsBackAnObjectGraph()
+		{
+			Hidden.SerializeValue = false;
+			var root = new Part { Title = "root" };
+			var child = new Part { Title = "child", Owner = root };
+			root.Parts.Add(child);
+			root.Parts.Add(child);
+			root.SetValue(Weight, 12.5);
+			root.SetValue(Hidden, 3);
+			child.SetValue(Names, new NotifyChangeList<string>(new[] { "a", "b" }));
+			child.SetValue(Caption, "caption".Invariant());
+
+			var reader = CreateReader();
+			var read = (Part)RoundTrip(root, reader);
+
+			Assert.Empty(reader.Exceptions);
+			Assert.Equal("root", read.Title);
+			Assert.Equal(12.5, read.Value<double>(Weight));
+			Assert.False(read.Contains(Hidden));
+			Assert.Equal(2, read.Parts.Count);
+			Assert.Same(read.Parts[0], read.Parts[1]);
+			Assert.True(read.Parts.NotifyItemChanges);
+			var readChild = read.Parts[0];
+			Assert.Same(read, readChild.Owner);
+			Assert.Equal(new[] { "a", "b" }, readChild.Value<NotifyChangeList<string>>(Names));
+			Assert.Equal("caption", readChild.Value<IMultiCulture<string>>(Caption).Invariant);
+			Assert.Equal(Writer.CurrentVersion, read.ActivatedVersion);
+		}
+
+		[Fact]
+		public void KeepsValuesOfUnknownPropertiesAsExceptions()
+		{
+			var unknown = DynamicProperty.Register("Tests.Serialization.Unknown", 0, register: false);
+			var root = new Part { Title = "root" };
+			root.SetValue(unknown, 5);
+
+			var reader = CreateReader();
+			var read = (Part)RoundTrip(root, reader);
+
+			var exception = Assert.IsType<Reader.DynamicPropertydeserializationException>(reader.Exceptions.Single());
+			Assert.Equal("Tests.Serialization.Unknown", exception.PropertyName);
+			Assert.Same(read, exception.Owner);
+			Assert.Equal(5, exception.Value);
+		}
+
+		[Fact]
+		public void RefusesDocumentsOlderThanTheMinimalVersion()
+		{
+			var writer = new Writer { Version = 3 };
+			using var stream = new MemoryStream();
+			writer.Write("text", stream);
+			stream.Position = 0;
+			var reader = new Reader();
+			reader.Initializators.Add(r => r.MinimalSupportedVersion = 6);
+
+			Assert.Throws<Reader.DeserializationException>(() => reader.Read(stream));
+		}
+
+		[Fact]
+		public void ReadsBinaryListsWrittenByBinarySerializators()
+		{
+			var writer = new Writer();
+			writer.AddBinaryListSerializator<double>((value, buffer, offset) => FastBitConverter.GetBytes(value, buffer, offset), 8);
+			using var stream = new MemoryStream();
+			writer.Write(new List<double> { 1.5, -2.0 }, stream);
+			stream.Position = 0;
+			var reader = new Reader();
+			reader.Activators.AddBinaryListActivator((bytes, offset) => BitConverter.ToDouble(bytes, offset), 8);
+
+			reader.Read(stream);
+
+			Assert.Equal(new[] { 1.5, -2.0 }, (List<double>)reader.Deserialize());
+		}
+	}
+}
