@@ -34,6 +34,7 @@ using BuildingDesign.Tutorials;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;

@@ -7,6 +7,7 @@ using LorsaRa.Products.Electrical;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using System;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 namespace BuildingDesign.Velnora
 {

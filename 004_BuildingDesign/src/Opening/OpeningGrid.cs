@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Windows;
 using System.Windows.Controls;
 using LorsaRa.Common.Events;

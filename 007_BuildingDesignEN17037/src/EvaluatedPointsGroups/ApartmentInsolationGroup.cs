@@ -18,6 +18,7 @@ using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Project;
 using System.Collections.Generic;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Linq;
 using BuildingDesign.EstimatedDBIndexValues;
 using ModellingProps = LorsaRa.Modelling.Properties.Resources;

@@ -17,6 +17,7 @@ using BuildingDesign.Mimetra.Properties;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Linq;
 
 namespace BuildingDesign.Mimetra.EvaluatedPointsGroups

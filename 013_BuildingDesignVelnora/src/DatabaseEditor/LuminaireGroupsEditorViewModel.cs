@@ -6,6 +6,7 @@ using LorsaRa.Modelling;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Events;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using LorsaRa.Common;
 using LorsaRa.Common.Documents;
 using LorsaRa.Common.Data;

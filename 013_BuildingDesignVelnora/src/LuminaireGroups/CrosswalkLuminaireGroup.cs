@@ -22,6 +22,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
+    using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
     using System.Linq;
     using static LorsaRa.Common.Qualities.SI.Base;
     using static LorsaRa.Common.Qualities.SI.Derived;

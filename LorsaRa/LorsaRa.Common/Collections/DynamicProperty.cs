@@ -103,7 +103,7 @@ namespace LorsaRa.Common.Collections
 		/// <summary>
 		/// The value read where none is set; <see cref="UnsetValue"/> for properties registered unset.
 		/// </summary>
-		public object DefaultValue { get; }
+		public object DefaultValue { get; private set; }
 
 		/// <summary>
 		/// True for properties registered without a default value.
@@ -187,6 +187,14 @@ namespace LorsaRa.Common.Collections
 		#region Methods
 
 		public static bool IsUnsetValue(object value) => ReferenceEquals(value, _unsetValue);
+
+		/// <summary>
+		/// Replaces the value read where none is set.
+		/// </summary>
+		public void SetDefaultValue(object value)
+		{
+			DefaultValue = value;
+		}
 
 		/// <summary>
 		/// The copy of this property for <paramref name="context"/>, such as a computation mode: it
@@ -472,7 +480,7 @@ namespace LorsaRa.Common.Collections
 			CoerceWriteValueCallback = coerceWriteValueCallback;
 		}
 
-		public object DefaultValue { get; }
+		public object DefaultValue { get; private set; }
 
 		public DynamicProperty.CoerceReadValueDelegate CoerceReadValueCallback { get; }
 

@@ -101,6 +101,36 @@ namespace LorsaRa.Common.PropertyDefinitions
 			return property;
 		}
 
+		/// <summary>
+		/// Names <paramref name="property"/> by the resource <paramref name="resourceName"/> and
+		/// returns the property.
+		/// </summary>
+		public static IProperty SetName(this IProperty property, string resourceName)
+		{
+			Metadata.Name[property.Metadata] = new ResourceValue<string>(resourceName);
+			return property;
+		}
+
+		/// <summary>
+		/// Puts <paramref name="property"/> into <paramref name="group"/> (a text, a resource value
+		/// or a multi culture text) and returns the property.
+		/// </summary>
+		public static IProperty SetGroup(this IProperty property, object group)
+		{
+			Metadata.Group[property.Metadata] = group;
+			return property;
+		}
+
+		/// <summary>
+		/// Runs <paramref name="action"/> on the metadata of <paramref name="property"/> and returns
+		/// the property.
+		/// </summary>
+		public static IProperty Do(this IProperty property, Action<MetadataCollection> action)
+		{
+			action(property.Metadata);
+			return property;
+		}
+
 		#endregion
 
 		#region Reading

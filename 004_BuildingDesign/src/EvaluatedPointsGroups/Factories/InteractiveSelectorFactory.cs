@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Linq;
 using System.Windows;
 using LorsaRa.Common.Events;

@@ -7,6 +7,7 @@ using LorsaRa.Common.ViewModel;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Math.LinearAlgebra;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.BaseTypes;
 using CommunityToolkit.Mvvm.ComponentModel;

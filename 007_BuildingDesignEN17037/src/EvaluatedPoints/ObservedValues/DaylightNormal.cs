@@ -20,6 +20,7 @@ using BuildingDesign.Report;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues;
 
