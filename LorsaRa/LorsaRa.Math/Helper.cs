@@ -121,9 +121,7 @@ namespace LorsaRa.Math
 
 		private static void WriteVector3(Vector3 v, byte[] buffer, int offset)
 		{
-			FastBitConverter.GetBytes(v.X1, buffer, offset);
-			FastBitConverter.GetBytes(v.X2, buffer, offset + 8);
-			FastBitConverter.GetBytes(v.X3, buffer, offset + 16);
+			v.GetBytes(buffer, offset);
 		}
 
 		private static Vector2 ReadVector2(byte[] buffer, int offset)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 
@@ -8,7 +9,6 @@ namespace LorsaRa.Common.Containments
 	/// A range of values from <see cref="FromValue"/> to <see cref="ToValue"/>, each end included or not.
 	/// </summary>
 	public interface IInterval<T>
-		where T : IComparable<T>
 	{
 		T FromValue { get; }
 
@@ -25,7 +25,6 @@ namespace LorsaRa.Common.Containments
 	/// An interval whose ends can be changed.
 	/// </summary>
 	public interface IIntervalWritable<T> : IInterval<T>, INotifyPropertyChanged
-		where T : IComparable<T>
 	{
 		new T FromValue { get; set; }
 
@@ -34,7 +33,6 @@ namespace LorsaRa.Common.Containments
 
 	[Serializable]
 	public class Interval<T> : IIntervalWritable<T>
-		where T : IComparable<T>
 	{
 		private T _fromValue;
 		private T _toValue;
@@ -101,8 +99,8 @@ namespace LorsaRa.Common.Containments
 
 		public bool Contains(T value)
 		{
-			int from = value.CompareTo(_fromValue);
-			int to = value.CompareTo(_toValue);
+			int from = Comparer<T>.Default.Compare(value, _fromValue);
+			int to = Comparer<T>.Default.Compare(value, _toValue);
 			return (from > 0 || from == 0 && _fromIncluded) && (to < 0 || to == 0 && _toIncluded);
 		}
 

@@ -1,4 +1,6 @@
 using System;
+using System.Buffers.Binary;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace LorsaRa.Math.LinearAlgebra
@@ -269,6 +271,27 @@ namespace LorsaRa.Math.LinearAlgebra
 			BitConverter.TryWriteBytes(new Span<byte>(buffer, offset, sizeof(float)), (float)X1);
 			BitConverter.TryWriteBytes(new Span<byte>(buffer, offset + sizeof(float), sizeof(float)), (float)X2);
 			BitConverter.TryWriteBytes(new Span<byte>(buffer, offset + 2 * sizeof(float), sizeof(float)), (float)X3);
+		}
+
+		/// <summary>
+		/// Writes the three components as 64-bit floats, little endian, into <paramref name="buffer"/>
+		/// from the byte <paramref name="offset"/> (24 bytes).
+		/// </summary>
+		public void GetBytes(byte[] buffer, int offset)
+		{
+			BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(offset), X1);
+			BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(offset + 8), X2);
+			BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(offset + 16), X3);
+		}
+
+		/// <summary>
+		/// Appends the 24 bytes of <see cref="GetBytes"/> to <paramref name="bytes"/>.
+		/// </summary>
+		public void AddBytes(List<byte> bytes)
+		{
+			var buffer = new byte[24];
+			GetBytes(buffer, 0);
+			bytes.AddRange(buffer);
 		}
 
 		public bool Equals(Vector3 other)
