@@ -9,7 +9,6 @@ using System.Linq;
 using System.Windows.Input;
 
 using PathItem = LorsaRa.UI.WPF.ListEditorViewModel.Item;
-using LorsaRa.Math.LinearAlgebra.Extensions;
 using BuildingDesign.Project;
 using BuildingDesign.CAD;
 using System.Threading.Tasks;

@@ -11,7 +11,6 @@ using System;
 using BuildingDesign.Evtatec.Easat;
 using LorsaRa.Common.IO.XML;
 using LorsaRa.Modelling.Post;
-using LorsaRa.Math.IO.XML;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.IO.XML;
 using LorsaRa.Products;

@@ -18,7 +18,6 @@ using LorsaRa.Lighting;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Lighting.Sharpdx;
 using LorsaRa.Lighting.Sharpdx.Baking;
-using LorsaRa.Math.Float.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Sharpdx;

@@ -9,7 +9,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.Properties;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.Numeric;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Properties;

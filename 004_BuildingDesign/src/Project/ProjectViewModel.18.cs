@@ -16,8 +16,6 @@ using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Math.Transformation;
-using LorsaRa.Math.Transformation.D3;
 using LorsaRa.Modelling;
 using LorsaRa.Modelling.Editors.D3.Wpf;
 using LorsaRa.Modelling.Factories.D3;

@@ -104,7 +104,6 @@ using WW.Math;
 using Point = System.Windows.Point;
 using Vector = LorsaRa.Math.LinearAlgebra.Vector3;
 using Math = LorsaRa.Math;
-using LorsaRa.Math.Trigonometry;
 using LorsaRa.Products.Electrical.Base;
 using DimensionSettings = LorsaRa.Products.Electrical.Base.DimensionSettings;
 using System.Collections.Immutable;

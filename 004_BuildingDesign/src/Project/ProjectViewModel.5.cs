@@ -21,10 +21,7 @@ using LorsaRa.Modelling.Scene.Sensor;
 
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.LinearAlgebra.Curves;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Math.Numerics;
-using LorsaRa.Math.Polygons2;
 
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.Application;

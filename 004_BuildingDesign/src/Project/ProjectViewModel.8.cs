@@ -6,7 +6,6 @@ using LorsaRa.Common.MVVM;
 using LorsaRa.Common.MVVM.Commands;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.Rbfn;
 using LorsaRa.Modelling.Geometry;
 using LorsaRa.Modelling.Geometry.D3;
 using LorsaRa.Modelling.Scene;

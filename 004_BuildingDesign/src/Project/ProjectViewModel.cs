@@ -6,7 +6,6 @@ using LorsaRa.Common.MVVM;
 using LorsaRa.Common.WPF;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Math.LinearAlgebra.Units;
 using LorsaRa.Modelling.ModelData;
 using LorsaRa.Modelling.ModelData.Serialization;
 using LorsaRa.Modelling.Scene;

@@ -4,7 +4,6 @@ using LorsaRa.Common.Command;
 using LorsaRa.Common.Performance;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.LinearAlgebra.D3;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling;
 using LorsaRa.Modelling.Scene.Nodes;

@@ -8,7 +8,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry.GraphicalTree;
-using LorsaRa.Math.LinearAlgebra.NativeTypes;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Common.XML;

@@ -1,7 +1,6 @@
 using LorsaRa.Common.Interfaces;
 using LorsaRa.Common.Struct;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.LinearAlgebra.Collections;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign.EvaluatedPoints.ObservedValues;

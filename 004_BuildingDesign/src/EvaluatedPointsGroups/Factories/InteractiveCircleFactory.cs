@@ -9,7 +9,6 @@ using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Struct;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.LinearAlgebra.Collections;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3.Factories;

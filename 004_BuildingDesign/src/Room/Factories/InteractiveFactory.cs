@@ -11,7 +11,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Math.LinearAlgebra.Geometry.D3.Transformation;
 using LorsaRa.Modelling.Scene.D3.Transformation;
 using LorsaRa.Modelling.Scene.Factories.Transformation;
 using BuildingDesign.Geometries;

@@ -20,7 +20,6 @@ using BuildingDesign.View;
 using BuildingDesign.Views.D3;
 using BuildingDesign.Viewers.D3D9;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Math.Simulation;
 
 namespace BuildingDesign.Views.D3D9
 {

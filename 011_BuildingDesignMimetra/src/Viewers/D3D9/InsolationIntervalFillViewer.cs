@@ -6,7 +6,6 @@ using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
-using LorsaRa.Math.Analytic;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;

@@ -7,7 +7,6 @@ using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
-using LorsaRa.Math.Analytic;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Math.LinearAlgebra;
