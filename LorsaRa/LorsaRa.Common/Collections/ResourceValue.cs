@@ -15,6 +15,11 @@ namespace LorsaRa.Common.Collections
 		public static T GetValue(string name) => new ResourceValue<T>(name).Current;
 
 		/// <summary>
+		/// The library's own texts are asked first.
+		/// </summary>
+		protected override System.Resources.ResourceManager ResourceManager => LorsaRa.Common.Properties.Resources.ResourceManager;
+
+		/// <summary>
 		/// Builds resource values from their saved name.
 		/// </summary>
 		public new class Activator : ResourceValueBase<T>.Activator
