@@ -35,7 +35,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 	/// A scene node that shows a geometry of type <typeparamref name="G"/> with a material.
 	/// </summary>
 	public class GeometryNode<G, V> : SceneNode<V>, IGeometryNode<V>
-		where G : class, IGeometry<V>
+		where G : class
 		where V : struct
 	{
 		public static readonly IProperty GeometryProperty;
@@ -81,9 +81,11 @@ namespace LorsaRa.Modelling.Scene.Nodes
 
 		IGeometry<V> IGeometryNode<V>.Geometry
 		{
-			get => _geometry;
+			get => _geometry as IGeometry<V>;
 			set => Geometry = (G)value;
 		}
+
+		IGeometry<V> SpaceGeometry => _geometry as IGeometry<V>;
 
 		public IMaterial<V> Material
 		{
@@ -91,7 +93,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 			set => SetValue(nameof(Material), !ReferenceEquals(value, _material), value, ref _material, true);
 		}
 
-		public override string DefaultName => _geometry?.Name ?? base.DefaultName;
+		public override string DefaultName => SpaceGeometry?.Name ?? base.DefaultName;
 
 		public override IEnumerable<IProperty> AvailableProperties
 		{
@@ -129,7 +131,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 
 		IIntersectable<V> CreateIntersectable(ITransformation<V, double> transformation)
 		{
-			return _geometry?.CreateIntersectable(transformation);
+			return SpaceGeometry?.CreateIntersectable(transformation);
 		}
 
 		protected override void OnSubChanged(object sender, EventArgs e, object data)
@@ -147,12 +149,12 @@ namespace LorsaRa.Modelling.Scene.Nodes
 
 		public override void GrowBoundingBoxByThisNode(ref V minCorner, ref V maxCorner, ITransformation<V, double> transformation)
 		{
-			_geometry?.GrowBoundingBox(ref minCorner, ref maxCorner, transformation);
+			SpaceGeometry?.GrowBoundingBox(ref minCorner, ref maxCorner, transformation);
 		}
 
 		public override OrientedBoundingBox<V> CreateOrientedBoundingBoxOfThisNode(ITransformation<V, double> transformation)
 		{
-			return _geometry?.CreateOrientedBoundingBox(transformation);
+			return SpaceGeometry?.CreateOrientedBoundingBox(transformation);
 		}
 
 		#endregion

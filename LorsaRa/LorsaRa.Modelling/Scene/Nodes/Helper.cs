@@ -25,7 +25,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		/// A node of the space showing <paramref name="geometry"/>.
 		/// </summary>
 		public static D3.GeometryNode<G> Node3D<G>(this G geometry, IMaterial<Vector3> material = null)
-			where G : class, IGeometry<Vector3>
+			where G : class, LorsaRa.Math.LinearAlgebra.Geometry.D3.IGeometry
 		{
 			return new D3.GeometryNode<G>(geometry, material);
 		}
@@ -34,7 +34,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		/// A node of the plane showing <paramref name="geometry"/>.
 		/// </summary>
 		public static GeometryNode<G, Vector2> Node2D<G>(this G geometry, IMaterial<Vector2> material = null)
-			where G : class, IGeometry<Vector2>
+			where G : class, LorsaRa.Math.LinearAlgebra.Geometry.D3.IGeometry
 		{
 			return new GeometryNode<G, Vector2>(geometry, material);
 		}
@@ -43,7 +43,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		/// A node showing <paramref name="geometry"/>, of the space of the material.
 		/// </summary>
 		public static GeometryNode<G, V> Node<G, V>(G geometry, IMaterial<V> material)
-			where G : class, IGeometry<V>
+			where G : class, LorsaRa.Math.LinearAlgebra.Geometry.D3.IGeometry
 			where V : struct
 		{
 			if (typeof(V) == typeof(Vector3))
@@ -92,6 +92,54 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		#endregion
 
 		#region Tree
+
+		/// <summary>
+		/// The node and all its descendants, depth first.
+		/// </summary>
+		public static IEnumerable<ISceneNode<V>> ThisAndAllChildren<V>(this ISceneNode<V> node)
+		{
+			return LorsaRa.Common.Collections.Helper.ThisAndAllChildren(node);
+		}
+
+		/// <summary>
+		/// All descendants of the node, depth first.
+		/// </summary>
+		public static IEnumerable<ISceneNode<V>> AllChildren<V>(this ISceneNode<V> node)
+		{
+			return LorsaRa.Common.Collections.Helper.AllChildren(node);
+		}
+
+		/// <summary>
+		/// The descendants of the node for which <paramref name="predicate"/> holds, depth first.
+		/// </summary>
+		public static IEnumerable<ISceneNode<V>> AllChildren<V>(this ISceneNode<V> node, Predicate<ISceneNode<V>> predicate)
+		{
+			return AllChildren(node).Where(n => predicate(n));
+		}
+
+		/// <summary>
+		/// The node and its parents up to the root.
+		/// </summary>
+		public static IEnumerable<ISceneNode<V>> WithParents<V>(this ISceneNode<V> node)
+		{
+			for (var current = node; current != null; current = current.Parent)
+			{
+				yield return current;
+			}
+		}
+
+		/// <summary>
+		/// The topmost parent of the node, the node itself when it has none.
+		/// </summary>
+		public static ISceneNode<V> Root<V>(this ISceneNode<V> node)
+		{
+			var current = node;
+			while (current?.Parent != null)
+			{
+				current = current.Parent;
+			}
+			return current;
+		}
 
 		public static void RemoveFromParent<V>(this ISceneNode<V> node)
 		{

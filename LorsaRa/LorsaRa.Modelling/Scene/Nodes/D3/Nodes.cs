@@ -17,7 +17,7 @@ namespace LorsaRa.Modelling.Scene.Nodes.D3
 	/// A node of the space that shows a geometry of type <typeparamref name="G"/>.
 	/// </summary>
 	public class GeometryNode<G> : GeometryNode<G, Vector3>, IGeometryNode
-		where G : class, IGeometry<Vector3>
+		where G : class
 	{
 		public GeometryNode()
 		{
