@@ -65,6 +65,11 @@ namespace LorsaRa.Modelling.Properties
 			get { return ResourceManager.GetString("Description", Culture); }
 		}
 
+		public static string Fill
+		{
+			get { return ResourceManager.GetString("Fill", Culture); }
+		}
+
 		public static string Geometry
 		{
 			get { return ResourceManager.GetString("Geometry", Culture); }
@@ -150,6 +155,11 @@ namespace LorsaRa.Modelling.Properties
 			get { return ResourceManager.GetString("SceneNodeFactory_ConfirmThirdPoint", Culture); }
 		}
 
+		public static string SurfaceMode
+		{
+			get { return ResourceManager.GetString("SurfaceMode", Culture); }
+		}
+
 		public static string Text
 		{
 			get { return ResourceManager.GetString("Text", Culture); }
@@ -158,6 +168,11 @@ namespace LorsaRa.Modelling.Properties
 		public static string Transformation
 		{
 			get { return ResourceManager.GetString("Transformation", Culture); }
+		}
+
+		public static string Wire
+		{
+			get { return ResourceManager.GetString("Wire", Culture); }
 		}
 	}
 }

@@ -8,7 +8,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 	/// <summary>
 	/// The material of curves: their thickness, brush and dash pattern.
 	/// </summary>
-	public class CurveMaterial<V> : Material<V>
+	public class CurveMaterial<V> : Material, IMaterial<V>
 	{
 		double _thickness;
 		IBrush _brush;
@@ -36,7 +36,9 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public CurveDashStyle DashStyle => _dashStyle;
 
-		public override ICurveMeshParameters<V> MeshParameters => _meshParameters;
+		IMeshParameters<V> IMaterial<V>.MeshParameters => MeshParameters;
+
+		public ICurveMeshParameters<V> MeshParameters => _meshParameters;
 
 		public CurveMaterial<V> CloneWithChange(double thickness) => CloneWith<CurveMaterial<V>>(m => m._thickness = thickness);
 
@@ -63,7 +65,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 			data.Add(_meshParameters, nameof(MeshParameters));
 		}
 
-		public new class Activator : Material<V>.Activator
+		public new class Activator : Material.Activator
 		{
 			public override object CreateObject(IDeserializationData data) => new CurveMaterial<V>();
 

@@ -21,10 +21,8 @@ namespace LorsaRa.Modelling.Scene.Materials
 	/// The base of the materials. A material is changed by making a changed copy of it, so that
 	/// the nodes sharing it are not changed with it.
 	/// </summary>
-	public abstract class Material<V> : NotifyPropertyChange, IMaterial<V>
+	public abstract class Material : NotifyPropertyChange, ISerializable, IHaveAvailableProperties
 	{
-		public abstract IMeshParameters<V> MeshParameters { get; }
-
 		public virtual IEnumerable<IProperty> AvailableProperties => Enumerable.Empty<IProperty>();
 
 		public abstract void Serialize(ISerializationData data);
@@ -36,7 +34,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public override bool Equals(object obj)
 		{
-			return ReferenceEquals(this, obj) || (obj is Material<V> other && other.GetType() == GetType() && Components.SequenceEqual(other.Components));
+			return ReferenceEquals(this, obj) || (obj is Material other && other.GetType() == GetType() && Components.SequenceEqual(other.Components));
 		}
 
 		public override int GetHashCode()
@@ -48,7 +46,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 		/// A copy of the material of the same type, changed by <paramref name="change"/>.
 		/// </summary>
 		protected T CloneWith<T>(Action<T> change)
-			where T : Material<V>
+			where T : Material
 		{
 			var clone = (T)Clone();
 			change(clone);

@@ -8,7 +8,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 	/// <summary>
 	/// The material of points: the size and shape of their mark and its brush.
 	/// </summary>
-	public class PointMaterial<V> : Material<V>
+	public class PointMaterial<V> : Material, IMaterial<V>
 	{
 		/// <summary>
 		/// The shapes of the point marks.
@@ -44,7 +44,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public IBrush Fill => _fill;
 
-		public override IMeshParameters<V> MeshParameters => null;
+		IMeshParameters<V> IMaterial<V>.MeshParameters => null;
 
 		public PointMaterial<V> CloneWithChange(double size) => CloneWith<PointMaterial<V>>(m => m._size = size);
 
@@ -55,7 +55,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 			data.Add(_fill, nameof(Fill));
 		}
 
-		public new class Activator : Material<V>.Activator
+		public new class Activator : Material.Activator
 		{
 			public override object CreateObject(IDeserializationData data) => new PointMaterial<V>();
 

@@ -1,3 +1,7 @@
+using System.Linq;
+using LorsaRa.Common.Collections;
+using LorsaRa.Common.PropertyDefinitions;
+using LorsaRa.Math.LinearAlgebra;
 using System.Collections.Generic;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra.Geometry;
@@ -6,10 +10,22 @@ using LorsaRa.Modelling.Materials;
 namespace LorsaRa.Modelling.Scene.Materials
 {
 	/// <summary>
+	/// The property definitions of the surface materials of all spaces.
+	/// </summary>
+	public abstract class SurfaceMaterial : Material
+	{
+		public static readonly IProperty ModeProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SurfaceMaterial<Vector3>>("Mode", false, false, new ResourceValue<string>("SurfaceMode"));
+		public static readonly IProperty FillProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SurfaceMaterial<Vector3>>("Fill", false, false, new ResourceValue<string>("Fill"));
+		public static readonly IProperty WireProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SurfaceMaterial<Vector3>>("Wire", false, false, new ResourceValue<string>("Wire"));
+
+		public override IEnumerable<IProperty> AvailableProperties => base.AvailableProperties.Concat(new[] { ModeProperty, FillProperty, WireProperty });
+	}
+
+	/// <summary>
 	/// The material of surfaces: what of them is drawn, the brush of their faces and the material
 	/// of their wire.
 	/// </summary>
-	public class SurfaceMaterial<V> : Material<V>
+	public class SurfaceMaterial<V> : SurfaceMaterial, IMaterial<V>
 	{
 		SurfaceModes _mode;
 		IBrush _fill;
@@ -34,7 +50,9 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public IBrush Fill => _fill;
 
-		public override ISurfaceMeshParameters<V> MeshParameters => _meshParameters;
+		IMeshParameters<V> IMaterial<V>.MeshParameters => MeshParameters;
+
+		public ISurfaceMeshParameters<V> MeshParameters => _meshParameters;
 
 		public CurveMaterial<V> Wire => _wire;
 
@@ -63,7 +81,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 			data.Add(_wire, nameof(Wire));
 		}
 
-		public new class Activator : Material<V>.Activator
+		public new class Activator : Material.Activator
 		{
 			public override object CreateObject(IDeserializationData data) => new SurfaceMaterial<V>();
 

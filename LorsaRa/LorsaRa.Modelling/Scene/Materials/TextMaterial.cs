@@ -101,7 +101,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 	/// <summary>
 	/// The material of texts: the font, its size and colour, and the box the text is laid out in.
 	/// </summary>
-	public class TextMaterial<V> : Material<V>
+	public class TextMaterial<V> : Material, IMaterial<V>
 	{
 		string _family;
 		double _size;
@@ -152,7 +152,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public ContentBox<V> Box => _box;
 
-		public override IMeshParameters<V> MeshParameters => null;
+		IMeshParameters<V> IMaterial<V>.MeshParameters => null;
 
 		public TextMaterial<V> CloneWithChange(double size) => CloneWith<TextMaterial<V>>(m => m._size = size);
 
@@ -175,7 +175,7 @@ namespace LorsaRa.Modelling.Scene.Materials
 			data.Add(_box, nameof(Box));
 		}
 
-		public new class Activator : Material<V>.Activator
+		public new class Activator : Material.Activator
 		{
 			public override object CreateObject(IDeserializationData data) => new TextMaterial<V>();
 
