@@ -63,7 +63,7 @@ namespace BuildingDesign
       LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[LorsaRa.Products.Helper.ProducerProperty.Metadata] = new DelegateConverter(pv => (pv as Producer)?.Name, null);
       // Contact persons are shown as first and last name with their localized labels; any other
       // value passes through unchanged.
-      LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[LorsaRa.Data.Company.ContactPersonProperty.Metadata] = new DelegateConverter(pv => pv is ContactPerson p ? $"{LorsaRa.Data.Properties.Resources.FirstName}: {p.FirstName}, {LorsaRa.Data.Properties.Resources.LastName}: {p.LastName}" : pv, null);
+      LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[LorsaRa.Data.Company.ContactPersonProperty.Metadata] = new DelegateConverter(pv => pv is Person p ? $"{LorsaRa.Data.Properties.Resources.FirstName}: {p.GivenName}, {LorsaRa.Data.Properties.Resources.LastName}: {p.FamilyName}" : pv, null);
 
       // Transformations in reports use the general viewer, while grid point groups in a room or on
       // a surface override it with the rotation viewer, registered per owner type.
