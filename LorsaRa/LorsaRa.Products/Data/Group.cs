@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.XML;
@@ -69,7 +70,7 @@ namespace LorsaRa.Data
 		{
 			base.Serialize(data);
 			data.AddReferenceType(_parent, nameof(Parent));
-			data.AddArray(_children, nameof(Children));
+			data.AddArray(_children.ToArray(), nameof(Children));
 		}
 
 		/// <summary>
