@@ -3,7 +3,6 @@ namespace LorsaRa.Products.Electrical.Components.Actuator
     using Common;
     using Common.Collections;
     using Common.Connections;
-    using Common.Contexts;
     using System;
     using System.Collections.Generic;
     using Products.Specifications;
