@@ -52,6 +52,10 @@ namespace LorsaRa.Common
 			activators.AddListActivator<string>();
 			activators.AddArrayActivator<string>();
 			activators.AddArrayActivator<double>();
+			activators.AddArrayActivator<object>();
+			activators[typeof(ApplicationVersion).ToString()] = new ApplicationVersion.Activator();
+			activators[typeof(ProxySettings).ToString()] = new ProxySettings.Activator();
+			parsers.AddEnumParser<ProxySettings.ProxyMode>();
 			parsers[typeof(DynamicProperty).ToString()] = new DelegateXmlParser((reader, xmlReader) =>
 				DynamicProperty.FromName(xmlReader.ReadElementContentAsString(), null, false));
 			parsers.AddEnumParser<ComparisonOperators>();
@@ -65,6 +69,7 @@ namespace LorsaRa.Common
 		{
 			writer.XmlWriters[typeof(DynamicProperty)] = new DelegateXmlWriter<DynamicProperty>((property, w, xmlWriter) => xmlWriter.WriteString(property.Name));
 			writer.AddEnumXmlWriter<ComparisonOperators>();
+			writer.AddEnumXmlWriter<ProxySettings.ProxyMode>();
 			AddXMLSerializatorsOfServices(writer);
 		}
 

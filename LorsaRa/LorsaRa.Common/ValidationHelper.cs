@@ -111,7 +111,7 @@ namespace LorsaRa.Common
 		/// </summary>
 		public const double MoreRelaxedTolerance = 1e-6;
 
-		public static bool Equal(double a, double b, double tolerance = Tolerance)
+		public static bool Equal(this double a, double b, double tolerance = Tolerance)
 		{
 			if (a == b)
 			{
@@ -124,7 +124,7 @@ namespace LorsaRa.Common
 			return System.Math.Abs(a - b) <= tolerance;
 		}
 
-		public static bool Equal0(double a, double tolerance = Tolerance)
+		public static bool Equal0(this double a, double tolerance = Tolerance)
 		{
 			return Equal(a, 0.0, tolerance);
 		}

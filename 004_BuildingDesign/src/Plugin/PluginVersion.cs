@@ -53,7 +53,7 @@ namespace BuildingDesign.Plugin
                     data.GetPropertyValue<string>(nameof(PluginId)),
                     data.GetPropertyValue<Version>(nameof(Version)),
                     data.GetPropertyValue<IEnumerable<IMultiCulture<string>>>(nameof(Changes)),
-                    data.GetPropertyValue<DateTime>(nameof(DateTime)),
+                    data.GetPropertyValue<DateTime>(nameof(DateOfPublication)),
                     data.GetPropertyValue<bool>(nameof(IsDifferential)), 
                     data.GetPropertyValue<int>(nameof(BuildingDesignVersion)));
 
