@@ -55,7 +55,7 @@ namespace LorsaRa.Products.Electrical.Components
         {
             // Registered as not owning and needing layout, so a shape change triggers a relayout.
             // The resource key spelling must match the resource file entry as written.
-            ShapeDescriptionProperty = Common.PropertyDefinitions.Helper.PropertyOf<Data>(nameof(ShapeDescription), owning: false, needsLayout: true, new ResourceValue<string>("ShapeDescrtiption"));
+            ShapeDescriptionProperty = Common.PropertyDefinitions.Helper.PropertyOf<Data>(nameof(ShapeDescription), false, true, new ResourceValue<string>("ShapeDescrtiption"));
         }
 
         #endregion //Constructor

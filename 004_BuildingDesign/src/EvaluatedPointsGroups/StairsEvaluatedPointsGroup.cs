@@ -41,13 +41,13 @@ public class StairsEvaluatedPointsGroup : SceneNodeFactory<Vector3>, IEvaluatedP
 
    static StairsEvaluatedPointsGroup()
    {
-      WidthProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<StairsEvaluatedPointsGroup>(nameof(Width), pValueType: new ResourceValue<String>(nameof(Width)));
+      WidthProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<StairsEvaluatedPointsGroup>(nameof(Width), resource: new ResourceValue<String>(nameof(Width)));
       Metadata.Group[WidthProperty.Metadata] = Properties.Resources.Group_Design;
       Metadata.Quality[WidthProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
       LorsaRa.Common.WPF.Metadata.ValidationRule[WidthProperty.Metadata] = global::BuildingDesign.Helper.GreaterThanZeroValidationRule;
       Metadata.StepChange[WidthProperty.Metadata] = .1;
 
-      HeightProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<StairsEvaluatedPointsGroup>(nameof(Height), pValueType: new ResourceValue<String>(nameof(Height)));
+      HeightProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<StairsEvaluatedPointsGroup>(nameof(Height), resource: new ResourceValue<String>(nameof(Height)));
       Metadata.Group[HeightProperty.Metadata] = Properties.Resources.Group_Design;
       Metadata.Quality[HeightProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
       // Height accepts zero, so points may lie directly on the step surface; width and count must
@@ -55,7 +55,7 @@ public class StairsEvaluatedPointsGroup : SceneNodeFactory<Vector3>, IEvaluatedP
       LorsaRa.Common.WPF.Metadata.ValidationRule[HeightProperty.Metadata] = global::BuildingDesign.Helper.GreaterThanOrZeroValidationRule;
       Metadata.StepChange[HeightProperty.Metadata] = .1;
 
-      CountProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<StairsEvaluatedPointsGroup>(nameof(Count), pValueType: new ResourceValue<String>(nameof(Count)));
+      CountProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<StairsEvaluatedPointsGroup>(nameof(Count), resource: new ResourceValue<String>(nameof(Count)));
       Metadata.Group[CountProperty.Metadata] = Properties.Resources.Group_Design;
       Metadata.StepChange[CountProperty.Metadata] = 1;
       LorsaRa.Common.WPF.Metadata.ValidationRule[CountProperty.Metadata] = global::BuildingDesign.Helper.GreaterThanZeroIntValidationRule;

@@ -87,7 +87,7 @@ namespace BuildingDesign.Geolocation
             Metadata.StepChange.SetValue(LongitudeProperty.Metadata, 0.001);
             Metadata.Quality.SetValue(LongitudeProperty.Metadata, Units.ArcDegree, null);
 
-            RangeOfAreaProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<MapNodeViewModel>(nameof(RangeOfArea), name: new ResourceValue<string>("AreaRange"));
+            RangeOfAreaProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<MapNodeViewModel>(nameof(RangeOfArea), resource: new ResourceValue<string>("AreaRange"));
             Metadata.Quality[RangeOfAreaProperty.Metadata] = Meter.Instance;
             Metadata.DisplayQuality[RangeOfAreaProperty.Metadata] = Meter.Instance;
             Metadata.StepChange[RangeOfAreaProperty.Metadata] = 10.0;

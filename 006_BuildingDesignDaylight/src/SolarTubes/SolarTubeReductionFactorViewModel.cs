@@ -68,7 +68,7 @@ namespace BuildingDesign.Daylight.SolarTubes
 		/// </summary>
 		static SolarTubeReductionFactorViewModel()
 			{
-			TubeLengthProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SolarTubeReductionFactorViewModel>( nameof( TubeLength ), isReadOnly: false,
+			TubeLengthProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SolarTubeReductionFactorViewModel>( nameof( TubeLength ), isWritable: true,
 				resource: new ResourceValue<string>( nameof( TubeLength ) ) );
 			// Values are stored in metres but shown in millimetres.
 			LorsaRa.Common.Metadata.Quality[TubeLengthProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
@@ -76,14 +76,14 @@ namespace BuildingDesign.Daylight.SolarTubes
 			LorsaRa.Common.WPF.Metadata.ValidationRule[TubeLengthProperty.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 			LorsaRa.Common.Metadata.NumberFormat[TubeLengthProperty.Metadata] = "F2";
 
-			TubeDiameterProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SolarTubeReductionFactorViewModel>( nameof( TubeDiameter ), isReadOnly: false,
+			TubeDiameterProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SolarTubeReductionFactorViewModel>( nameof( TubeDiameter ), isWritable: true,
 				resource: new ResourceValue<string>( nameof( TubeDiameter ) ) );
 			LorsaRa.Common.Metadata.Quality[TubeDiameterProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
 			LorsaRa.Common.Metadata.DisplayQuality[TubeDiameterProperty.Metadata] = LorsaRa.Common.Qualities.Units.MilliMeter;
 			LorsaRa.Common.WPF.Metadata.ValidationRule[TubeDiameterProperty.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 			LorsaRa.Common.Metadata.NumberFormat[TubeDiameterProperty.Metadata] = "F2";
 
-			TubeReflectanceProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SolarTubeReductionFactorViewModel>( nameof( TubeReflectance ), isReadOnly: false, 
+			TubeReflectanceProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SolarTubeReductionFactorViewModel>( nameof( TubeReflectance ), isWritable: true, 
 				resource: new ResourceValue<string>( nameof( TubeReflectance ) ) );
 			// Reflectance must be above zero and at most one, matching the guard in the
 			// calculation.

@@ -20,9 +20,9 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// <param name="isAnimatable">Whether the value may be animated.</param>
 		/// <param name="resource">The display name: a text, a resource value or a multi culture text.</param>
 		/// <param name="metadata">The metadata; null gives new metadata.</param>
-		public static IProperty PropertyOf<T>(string name, bool isWritable = true, bool isAnimatable = false, object resource = null, MetadataCollection metadata = null)
+		public static PropertyWithDescriptor PropertyOf<T>(string name, bool isWritable = true, bool isAnimatable = false, object resource = null, MetadataCollection metadata = null)
 		{
-			var property = new ReflectionProperty(typeof(T), name, isWritable, metadata);
+			var property = new PropertyWithDescriptor(typeof(T), name, isWritable, metadata);
 			if (resource != null)
 			{
 				Metadata.Name[property.Metadata] = resource;
@@ -33,7 +33,7 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// <summary>
 		/// The property of T that <paramref name="expression"/> reads.
 		/// </summary>
-		public static IProperty PropertyOf<T>(Expression<Func<T, object>> expression)
+		public static PropertyWithDescriptor PropertyOf<T>(Expression<Func<T, object>> expression)
 		{
 			ValidationHelper.ValidateNonNullArgument(expression, nameof(expression));
 			Expression body = expression.Body;
@@ -51,7 +51,7 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// <summary>
 		/// The read only property <paramref name="name"/> of T.
 		/// </summary>
-		public static IProperty PropertyOfReadOnly<T>(string name, object resource = null, MetadataCollection metadata = null)
+		public static PropertyWithDescriptor PropertyOfReadOnly<T>(string name, object resource = null, MetadataCollection metadata = null)
 		{
 			return PropertyOf<T>(name, false, false, resource, metadata);
 		}

@@ -7,12 +7,12 @@ namespace LorsaRa.Common.PropertyDefinitions
 	/// <summary>
 	/// A property of a .NET property of the owner type, read and written by reflection.
 	/// </summary>
-	public class ReflectionProperty : Property
+	public class PropertyWithDescriptor : Property
 	{
 		readonly bool _isWritable;
 		PropertyInfo _propertyInfo;
 
-		public ReflectionProperty(Type ownerType, string name, bool isWritable, MetadataCollection metadata = null)
+		public PropertyWithDescriptor(Type ownerType, string name, bool isWritable, MetadataCollection metadata = null)
 			: base(name, null, ownerType, metadata)
 		{
 			ValidationHelper.ValidateNonNullArgument(ownerType, nameof(ownerType));
@@ -50,7 +50,7 @@ namespace LorsaRa.Common.PropertyDefinitions
 		protected override bool GetIsReadOnly(object owner)
 		{
 			var info = InfoFor(owner);
-			return !_isWritable || info == null || info.SetMethod == null;
+			return !_isWritable || info == null || info.GetSetMethod() == null;
 		}
 
 		protected override bool GetValue(object owner, out object value, bool throwExceptionIfNotFound)
@@ -74,7 +74,7 @@ namespace LorsaRa.Common.PropertyDefinitions
 		protected override void SetValue(object owner, object value)
 		{
 			var info = InfoFor(owner);
-			if (info == null || info.SetMethod == null)
+			if (info == null || info.GetSetMethod() == null)
 			{
 				throw new InvalidOperationException($"The property {Name} of {owner?.GetType()} cannot be written.");
 			}
