@@ -43,7 +43,6 @@ using BuildingDesign.CAD;
 using BuildingDesign.Server;
 using BuildingDesign.Velnora.Calculations;
 using BuildingDesign.Velnora.LuminaireModelFactories;
-using WW.Cad.Extensions;
 using Brush3D = LorsaRa.Modelling.Brush3D;
 
 namespace BuildingDesign.Velnora;
@@ -700,7 +699,7 @@ public static partial class Helper
                                                                                                 Positions = new[]
                                                                                                             {
                                                                                                                 Vector3.Zero,
-                                                                                                                Vector3.UnitZ
+                                                                                                                Vector3.E3
                                                                                                             },
                                                                                                 Mode = PrimitiveSpacing.Point,
                                                                                                 Step = 1.0

@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.MetadataNs;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Serialization;
 using LorsaRa.Common.UndoRedoAction;
@@ -21,6 +20,7 @@ using BuildingDesign.Report;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues;
 
