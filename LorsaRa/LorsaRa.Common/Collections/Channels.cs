@@ -23,18 +23,20 @@ namespace LorsaRa.Common.Collections
 		void AddDefault();
 
 		/// <summary>
-		/// Adds a copy of the value at <paramref name="index"/> at the end.
+		/// Adds at the end the value at <paramref name="index"/> of <paramref name="source"/> (a
+		/// channel of the same type).
 		/// </summary>
-		void AddCopyOf(int index);
+		void AddFrom(IChannel<K> source, int index);
 
 		void RemoveAt(int index);
 
 		void Clear();
 
 		/// <summary>
-		/// A channel with the same id and type and copies of the values.
+		/// A channel with the same id and type holding the values at <paramref name="indexes"/>, in
+		/// their order.
 		/// </summary>
-		IChannel<K> Clone();
+		IChannel<K> Select(IEnumerable<int> indexes);
 	}
 
 	/// <summary>
@@ -58,13 +60,13 @@ namespace LorsaRa.Common.Collections
 
 		public void AddDefault() => Data.Add(default);
 
-		public void AddCopyOf(int index) => Data.Add(Data[index]);
+		public void AddFrom(IChannel<K> source, int index) => Data.Add(((Channel<K, T>)source).Data[index]);
 
 		public void RemoveAt(int index) => Data.RemoveAt(index);
 
 		public void Clear() => Data.Clear();
 
-		public IChannel<K> Clone() => new Channel<K, T>(Id, new List<T>(Data));
+		public IChannel<K> Select(IEnumerable<int> indexes) => new Channel<K, T>(Id, indexes.Select(i => Data[i]).ToList());
 
 		public override string ToString() => Id + " (" + Data.Count + ")";
 	}
@@ -157,7 +159,7 @@ namespace LorsaRa.Common.Collections
 			_items.Add(_items[index]);
 			foreach (IChannel<K> channel in Channels)
 			{
-				channel.AddCopyOf(index);
+				channel.AddFrom(channel, index);
 			}
 			return _items.Count - 1;
 		}

@@ -134,7 +134,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 			{
 				boundary = BoundaryIndexes.Select(i => _p[i]).ToList();
 			}
-			bool reverse = orientation != 0 && Math.Sign(normal[axis]) * orientation < 0;
+			bool reverse = orientation != 0 && System.Math.Sign(normal[axis]) * orientation < 0;
 			foreach (Tri t in _tris)
 			{
 				if (t.A >= n || t.B >= n || t.C >= n)
