@@ -20,9 +20,9 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// <param name="isAnimatable">Whether the value may be animated.</param>
 		/// <param name="resource">The display name: a text, a resource value or a multi culture text.</param>
 		/// <param name="metadata">The metadata; null gives new metadata.</param>
-		public static IProperty PropertyOf<T>(string name, bool isWritable = true, bool isAnimatable = false, object resource = null, MetadataCollection metadata = null)
+		public static PropertyWithDescriptor PropertyOf<T>(string name, bool isWritable = true, bool isAnimatable = false, object resource = null, MetadataCollection metadata = null)
 		{
-			var property = new ReflectionProperty(typeof(T), name, isWritable, metadata);
+			var property = new PropertyWithDescriptor(typeof(T), name, isWritable, metadata);
 			if (resource != null)
 			{
 				Metadata.Name[property.Metadata] = resource;
@@ -33,7 +33,7 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// <summary>
 		/// The property of T that <paramref name="expression"/> reads.
 		/// </summary>
-		public static IProperty PropertyOf<T>(Expression<Func<T, object>> expression)
+		public static PropertyWithDescriptor PropertyOf<T>(Expression<Func<T, object>> expression)
 		{
 			ValidationHelper.ValidateNonNullArgument(expression, nameof(expression));
 			Expression body = expression.Body;
@@ -51,7 +51,7 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// <summary>
 		/// The read only property <paramref name="name"/> of T.
 		/// </summary>
-		public static IProperty PropertyOfReadOnly<T>(string name, object resource = null, MetadataCollection metadata = null)
+		public static PropertyWithDescriptor PropertyOfReadOnly<T>(string name, object resource = null, MetadataCollection metadata = null)
 		{
 			return PropertyOf<T>(name, false, false, resource, metadata);
 		}
@@ -98,6 +98,36 @@ namespace LorsaRa.Common.PropertyDefinitions
 		public static IProperty Meta<TValue>(this IProperty property, IMetadataKey<string, TValue> key, TValue value)
 		{
 			key.SetValue(property.Metadata, value);
+			return property;
+		}
+
+		/// <summary>
+		/// Names <paramref name="property"/> by the resource <paramref name="resourceName"/> and
+		/// returns the property.
+		/// </summary>
+		public static IProperty SetName(this IProperty property, string resourceName)
+		{
+			Metadata.Name[property.Metadata] = new ResourceValue<string>(resourceName);
+			return property;
+		}
+
+		/// <summary>
+		/// Puts <paramref name="property"/> into <paramref name="group"/> (a text, a resource value
+		/// or a multi culture text) and returns the property.
+		/// </summary>
+		public static IProperty SetGroup(this IProperty property, object group)
+		{
+			Metadata.Group[property.Metadata] = group;
+			return property;
+		}
+
+		/// <summary>
+		/// Runs <paramref name="action"/> on the metadata of <paramref name="property"/> and returns
+		/// the property.
+		/// </summary>
+		public static IProperty Do(this IProperty property, Action<MetadataCollection> action)
+		{
+			action(property.Metadata);
 			return property;
 		}
 
