@@ -96,8 +96,8 @@ namespace BuildingDesign.ModelFactories
         "StairsWidth",
         0.0
       );
-      property.Metadata.Name = LorsaRa.Common.Properties.Resources.Width;
-      property.Metadata.Group = LorsaRa.Math.Properties.Resources.Geometry;
+      LorsaRa.Common.Metadata.Name[property.Metadata] = LorsaRa.Common.Properties.Resources.Width;
+      LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
       Helper.InitDimensionPropertyMetadata(property);
 
       StairsHeightProperty = property = DynamicProperty.Register<double>
@@ -105,8 +105,8 @@ namespace BuildingDesign.ModelFactories
         "StairsHeight",
         0.0
       );
-      property.Metadata.Name = LorsaRa.Common.Properties.Resources.Height;
-      property.Metadata.Group = LorsaRa.Math.Properties.Resources.Geometry;
+      LorsaRa.Common.Metadata.Name[property.Metadata] = LorsaRa.Common.Properties.Resources.Height;
+      LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
       Helper.InitDimensionPropertyMetadata(property);
 
       StairsDepthProperty = property = DynamicProperty.Register<double>
@@ -114,8 +114,8 @@ namespace BuildingDesign.ModelFactories
         "StairsDepth",
         0.0
       );
-      property.Metadata.Name = LorsaRa.Common.Properties.Resources.Depth;
-      property.Metadata.Group = LorsaRa.Math.Properties.Resources.Geometry;
+      LorsaRa.Common.Metadata.Name[property.Metadata] = LorsaRa.Common.Properties.Resources.Depth;
+      LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
       Helper.InitDimensionPropertyMetadata(property);
 
       StairHeightProperty = property = DynamicProperty.Register<double>
@@ -123,8 +123,8 @@ namespace BuildingDesign.ModelFactories
         "StairHeight",
         0.0
       );
-      property.Metadata.Name = Properties.Resources.StairHeight;
-      property.Metadata.Group = LorsaRa.Math.Properties.Resources.Geometry;
+      LorsaRa.Common.Metadata.Name[property.Metadata] = Properties.Resources.StairHeight;
+      LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
       Helper.InitDimensionPropertyMetadata(property);
 
       StairDepthProperty = property = DynamicProperty.Register<double>
@@ -132,8 +132,8 @@ namespace BuildingDesign.ModelFactories
           "StairDepth",
           0.0
       );
-      property.Metadata.Name = Properties.Resources.StairDepth;
-      property.Metadata.Group = LorsaRa.Math.Properties.Resources.Geometry;
+      LorsaRa.Common.Metadata.Name[property.Metadata] = Properties.Resources.StairDepth;
+      LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
       Helper.InitDimensionPropertyMetadata(property);
 
       NumberOfStairsProperty = property = DynamicProperty.Register<int>
@@ -141,18 +141,18 @@ namespace BuildingDesign.ModelFactories
         "NumberOfStairs",
         0
       );
-      property.Metadata.Name = Properties.Resources.NumberOfStairs;
-      property.Metadata.Group = LorsaRa.Math.Properties.Resources.Geometry;
-      property.Metadata.ValidationRule = Helper.GreaterThanZeroIntValidationRule;
-      property.Metadata.StepChange = 1;
+      LorsaRa.Common.Metadata.Name[property.Metadata] = Properties.Resources.NumberOfStairs;
+      LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
+      LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = Helper.GreaterThanZeroIntValidationRule;
+      LorsaRa.Common.Metadata.StepChange[property.Metadata] = 1;
 
       StairsTypeProperty = property = DynamicProperty.Register<StairsType>
       (
           "StairsType",
           StairsType.Second
       );
-      property.Metadata.Name = LorsaRa.Products.Properties.Resources.Type;
-      property.Metadata.Group = LorsaRa.Math.Properties.Resources.Geometry;
+      LorsaRa.Common.Metadata.Name[property.Metadata] = LorsaRa.Products.Properties.Resources.Type;
+      LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
 
       // --
 

@@ -22,10 +22,10 @@ namespace BuildingDesign.Opening
         public GlassMeshAreaProperty() : base("GlassMeshArea", null, typeof(DynamicProperties), new MetadataCollection())
         {
 
-            Metadata.Name.SetValue(Metadata, new ResourceValue<string>("OpeningGlassArea"));
-            Metadata.Group[Metadata] = new ResourceValue<string>("Geometry");
-            Metadata.Quality[Metadata] = SquareMeter;
-            Metadata.IsReadOnly[Metadata] = true;
+            LorsaRa.Common.Metadata.Name.SetValue(Metadata, new ResourceValue<string>("OpeningGlassArea"));
+            LorsaRa.Common.Metadata.Group[Metadata] = new ResourceValue<string>("Geometry");
+            LorsaRa.Common.Metadata.Quality[Metadata] = SquareMeter;
+            LorsaRa.Common.Metadata.IsReadOnly[Metadata] = true;
         }
 
         /// <summary>

@@ -20,12 +20,12 @@ namespace BuildingDesign.Openings
 
         public OpeningExtrusionProperty() : base("OpeningExtrusion", null, typeof(ISceneNode<Vector3>), new MetadataCollection())
         {
-            Metadata.Name.SetValue(Metadata, new ResourceValue<string>("LiningThickness"));
+            LorsaRa.Common.Metadata.Name.SetValue(Metadata, new ResourceValue<string>("LiningThickness"));
             // Quality and display quality are copied from the height property, so the lining depth
             // is shown in the same units as the height.
-            Metadata.Quality[Metadata] = Metadata.Quality[ExtrudedGeometryVector.HeightProperty.Metadata];
-            Metadata.DisplayQuality[Metadata] = Metadata.DisplayQuality[ExtrudedGeometryVector.HeightProperty.Metadata];
-            Metadata.NumberFormat[Metadata] = "F1";
+            LorsaRa.Common.Metadata.Quality[Metadata] = LorsaRa.Common.Metadata.Quality[ExtrudedGeometryVector.HeightProperty.Metadata];
+            LorsaRa.Common.Metadata.DisplayQuality[Metadata] = LorsaRa.Common.Metadata.DisplayQuality[ExtrudedGeometryVector.HeightProperty.Metadata];
+            LorsaRa.Common.Metadata.NumberFormat[Metadata] = "F1";
             // Path through the node's Geometry to the extrusion height; every read and write below
             // goes through it.
             _property = LorsaRa.Common.PropertyDefinitions.Helper.SubProperty(GeometryNode<ExtrudedGeometryVector, Vector3>.GeometryProperty, ExtrudedGeometryVector.HeightProperty);

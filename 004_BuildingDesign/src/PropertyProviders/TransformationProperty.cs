@@ -96,14 +96,14 @@ namespace BuildingDesign.PropertyProviders
 		{
 			MultiCulture<string> name=LorsaRa.Common.Collections.Helper.MultiCultureFormat("{0} {1}", new ResourceValue<string>("Rotation"), new InvariantValue<string>(namePart));
 
-			Metadata.Name.SetValue(Metadata, name);
-			Metadata.Group.SetValue(Metadata, new ResourceValue<string>("Group_General"));
-			Metadata.RowGroup.SetValue(Metadata, "Rotation");
-			Metadata.IsEnabled.SetValue(Metadata, false, null, "Report");
+			LorsaRa.Common.Metadata.Name.SetValue(Metadata, name);
+			LorsaRa.Common.Metadata.Group.SetValue(Metadata, new ResourceValue<string>("Group_General"));
+			LorsaRa.Common.Metadata.RowGroup.SetValue(Metadata, "Rotation");
+			LorsaRa.Common.Metadata.IsEnabled.SetValue(Metadata, false, null, "Report");
 
-			Metadata.Quality[Metadata] =SI.Derived.Radian;
+			LorsaRa.Common.Metadata.Quality[Metadata] =SI.Derived.Radian;
 			// The editor steps by five degrees, stored in radians: 5 * pi / 180 is about 0.0873.
-			Metadata.StepChange[Metadata] =AngleHelper.DegreeToRadian(5);
+			LorsaRa.Common.Metadata.StepChange[Metadata] =AngleHelper.DegreeToRadian(5);
 
 			_index=index;
 		}

@@ -65,13 +65,13 @@ namespace BuildingDesign.Wdls.EvaluatedPointsGroups
 		static DaylightRatioOnOpeningsGroup()
 		{
 			TemplateProperty.Metadata.IsEnabled(false, typeof(GridEvaluatedPointsGroupInRoom));
-			TransformationProperty.Metadata.Name(BuildingDesign.Properties.Resources.NodeFactoryRotation, typeof(GridEvaluatedPointsGroupInRoom));
+			LorsaRa.Common.Metadata.Name.SetValue(TransformationProperty.Metadata, BuildingDesign.Properties.Resources.NodeFactoryRotation, typeof(GridEvaluatedPointsGroupInRoom));
 			((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group).SetValue(TransformationProperty.Metadata,
 				LorsaRa.Modelling.Properties.Resources.Group_GridNodeFactoryProperties, typeof(GridEvaluatedPointsGroupInRoom), null);
 
 			AutoRegenerateProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<DaylightRatioOnOpeningsGroup>("AutoRegenerate", true);
-			AutoRegenerateProperty.Metadata.Name(new ResourceValue<string>(nameof(AutoRegenerate)));
-			AutoRegenerateProperty.Metadata.Group = new ResourceValue<string>("Group_Design");
+			LorsaRa.Common.Metadata.Name[AutoRegenerateProperty.Metadata] = new ResourceValue<string>(nameof(AutoRegenerate));
+			LorsaRa.Common.Metadata.Group[AutoRegenerateProperty.Metadata] = new ResourceValue<string>("Group_Design");
 		}
 
 		private DaylightRatioOnOpeningsGroup()

@@ -153,6 +153,35 @@ namespace LorsaRa.Common
 		}
 
 		/// <summary>
+		/// Removes all values of <paramref name="key"/>, for all owners and contexts.
+		/// </summary>
+		public void RemoveItemsForKey(object key)
+		{
+			lock (_entries)
+			{
+				_entries.Remove(key);
+			}
+		}
+
+		/// <summary>
+		/// Copies the values of this collection (not of its parent) into <paramref name="target"/>.
+		/// </summary>
+		public void CopyTo(MetadataCollection target)
+		{
+			ValidationHelper.ValidateNonNullArgument(target, nameof(target));
+			lock (_entries)
+			{
+				foreach (var pair in _entries)
+				{
+					foreach (var entry in pair.Value)
+					{
+						target.SetEntry(pair.Key, entry.Value, entry.OwnerType, entry.Context);
+					}
+				}
+			}
+		}
+
+		/// <summary>
 		/// A copy holding the values of this collection and of its parents.
 		/// </summary>
 		public MetadataCollection Flatten()

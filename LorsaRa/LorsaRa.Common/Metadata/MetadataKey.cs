@@ -10,6 +10,11 @@ namespace LorsaRa.Common
 	{
 		string Name { get; }
 
+		/// <summary>
+		/// The key under which the values are held in a <see cref="MetadataCollection"/>.
+		/// </summary>
+		object Key { get; }
+
 		TValue DefaultValue { get; }
 
 		/// <summary>
@@ -42,6 +47,8 @@ namespace LorsaRa.Common
 		}
 
 		public string Name { get; }
+
+		public object Key => this;
 
 		public TValue DefaultValue { get; }
 

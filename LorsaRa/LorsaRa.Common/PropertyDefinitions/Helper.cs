@@ -207,6 +207,17 @@ namespace LorsaRa.Common.PropertyDefinitions
 		}
 
 		/// <summary>
+		/// The display name of <paramref name="property"/> followed by the unit it is shown in,
+		/// such as "Height [m]".
+		/// </summary>
+		public static string NameWithQualityFromMetadata(this IProperty property, object owner = null, string context = null)
+		{
+			string name = NameWithMetadata(property, owner, context);
+			property.Metadata.GetQualityAndDisplayQuality(owner, context, out _, out var displayQuality);
+			return string.IsNullOrEmpty(displayQuality?.Shortcut) ? name : $"{name} [{displayQuality.Shortcut}]";
+		}
+
+		/// <summary>
 		/// The text of the group of <paramref name="property"/>.
 		/// </summary>
 		public static string GetGroupText(this IProperty property, object owner = null, string context = null)

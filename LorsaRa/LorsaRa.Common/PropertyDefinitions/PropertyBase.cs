@@ -50,6 +50,16 @@ namespace LorsaRa.Common.PropertyDefinitions
 
 		public bool TryGetValue(object owner, out object value) => GetValue(owner, out value, false);
 
+		/// <summary>
+		/// True when the change <paramref name="e"/> of an owner may change the value of the
+		/// property: a change of its property name or of all properties.
+		/// </summary>
+		public virtual bool ShouldUpdateItemPropertyValue(EventArgs e)
+		{
+			string name = Events.Helper.PropertyName(e);
+			return string.IsNullOrEmpty(name) || name == PropertyName || name.StartsWith(PropertyName + ".", StringComparison.Ordinal);
+		}
+
 		public virtual IProperty CloneWithForcedMetadata()
 		{
 			var clone = (PropertyBase)MemberwiseClone();
