@@ -59,6 +59,14 @@ namespace LorsaRa.Common
 		}
 
 		/// <summary>
+		/// A clone of <paramref name="item"/>, or <paramref name="defaultValue"/> for null.
+		/// </summary>
+		public static T CloneOrDefault<T>(this T item, T defaultValue)
+		{
+			return item == null ? defaultValue : CloneOrDefault(item);
+		}
+
+		/// <summary>
 		/// True for null and for objects that tell they stand for null.
 		/// </summary>
 		public static bool IsNull(this object item) => TypeHelper.IsNull(item);
@@ -70,6 +78,63 @@ namespace LorsaRa.Common
 			T c = a;
 			a = b;
 			b = c;
+		}
+
+		/// <summary>
+		/// Disposes <paramref name="item"/> and sets it to null.
+		/// </summary>
+		public static void DisposeAndClear<T>(ref T item)
+			where T : class, IDisposable
+		{
+			var disposable = item;
+			item = null;
+			disposable?.Dispose();
+		}
+
+		/// <summary>
+		/// The topmost parent of <paramref name="item"/>, the item itself when it has none.
+		/// </summary>
+		public static T Root<T>(this T item)
+			where T : class, Collections.IParent<T>
+		{
+			while (item?.Parent != null)
+			{
+				item = item.Parent;
+			}
+			return item;
+		}
+
+		/// <summary>
+		/// The meters of one WPF point (1/96 inch).
+		/// </summary>
+		public const double WPFPointToMeter = 0.0254 / 96.0;
+
+		/// <summary>
+		/// The WPF points (1/96 inch) of one meter.
+		/// </summary>
+		public const double MeterToWPFPoint = 96.0 / 0.0254;
+
+		/// <summary>
+		/// <paramref name="value"/> rounded to the nearest multiple of <paramref name="multiple"/>.
+		/// </summary>
+		public static double RoundToMultiple(double value, double multiple)
+		{
+			return multiple == 0 ? value : System.Math.Round(value / multiple) * multiple;
+		}
+
+		/// <summary>
+		/// <paramref name="value"/> as text in <paramref name="format"/>, rounded first so that a
+		/// value that rounds to zero shows no minus sign.
+		/// </summary>
+		public static string FormatWithRounding(double value, string format, IFormatProvider provider)
+		{
+			provider ??= System.Globalization.CultureInfo.CurrentCulture;
+			string text = value.ToString(format, provider);
+			if (text.StartsWith("-", StringComparison.Ordinal) && double.TryParse(text, System.Globalization.NumberStyles.Float, provider, out double rounded) && rounded == 0)
+			{
+				text = text.Substring(1);
+			}
+			return text;
 		}
 
 		public static T Clamp<T>(T value, T min, T max)
