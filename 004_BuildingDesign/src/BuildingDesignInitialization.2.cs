@@ -212,7 +212,7 @@ public partial class BuildingDesignInitialization : AppInitialization<BuildingDe
         Metadata.IsEnabled[Products.Helper.MemoProperty.Metadata] = false;
 
         Metadata.IsEnabled[ItemWithNameDescription.DescriptionProperty.Metadata] = false;
-        Metadata.IsEnabled[Item.IdProperty.Metadata] = false;
+        Metadata.IsEnabled[LorsaRa.Data.Item.IdProperty.Metadata] = false;
 
         Metadata.IsEnabled[LorsaRa.Lighting.Scene.Nodes.Helper.IlluminatedMeshProperty.Metadata] = false;
         Metadata.IsEnabled.SetValue(Project.Helper.SceneProperty.Metadata, false);
