@@ -53,6 +53,9 @@ namespace LorsaRa.Common
 			activators.AddArrayActivator<string>();
 			activators.AddArrayActivator<double>();
 			activators.AddArrayActivator<object>();
+			activators.AddListActivator<IChannel<string>>();
+			activators[typeof(Channel<string, double>).ToString()] = new Channel<string, double>.Activator();
+			activators[typeof(Channel<string, int>).ToString()] = new Channel<string, int>.Activator();
 			activators[typeof(ApplicationVersion).ToString()] = new ApplicationVersion.Activator();
 			activators[typeof(ProxySettings).ToString()] = new ProxySettings.Activator();
 			parsers.AddEnumParser<ProxySettings.ProxyMode>();

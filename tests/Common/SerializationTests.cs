@@ -155,5 +155,28 @@ namespace BuildingDesign.Tests.Common
 
 			Assert.Equal(new[] { 1.5, -2.0 }, (List<double>)reader.Deserialize());
 		}
+
+		[Fact]
+		public void ChannelListsKeepTheirChannels()
+		{
+			var points = new ChannelList<double, string>(new[] { 1.0, 2.0 });
+			points.Channels.Add(new Channel<string, int>("Tag", new List<int> { 7, 8 }));
+			var writer = new Writer();
+			writer.AddBinnaryChannelListSerializator<double, string>((value, buffer, offset) => FastBitConverter.GetBytes(value, buffer, offset), 8);
+			using var stream = new MemoryStream();
+			writer.Write(points, stream);
+			stream.Position = 0;
+			var reader = new Reader();
+			reader.Activators.AddBinnaryChannelListActivator<double, string>((bytes, offset) => BitConverter.ToDouble(bytes, offset), 8);
+			LorsaRa.Common.Helper.AddXMLActivators(reader.Version, reader.Activators, reader.XmlParsers);
+			reader.Activators.AddListActivator<int>();
+
+			reader.Read(stream);
+			var read = (ChannelList<double, string>)reader.Deserialize();
+
+			Assert.Equal(new[] { 1.0, 2.0 }, read);
+			var tags = Assert.IsType<Channel<string, int>>(read.Channels.Channel("Tag"));
+			Assert.Equal(new[] { 7, 8 }, tags.Data);
+		}
 	}
 }

@@ -42,7 +42,7 @@ namespace LorsaRa.Common.Collections
 	/// <summary>
 	/// A channel of values of type <typeparamref name="T"/> with the id <typeparamref name="K"/>.
 	/// </summary>
-	public class Channel<K, T> : IChannel<K>
+	public class Channel<K, T> : IChannel<K>, XML.ISerializable
 	{
 		public Channel(K id, List<T> data)
 		{
@@ -69,6 +69,30 @@ namespace LorsaRa.Common.Collections
 		public IChannel<K> Select(IEnumerable<int> indexes) => new Channel<K, T>(Id, indexes.Select(i => Data[i]).ToList());
 
 		public override string ToString() => Id + " (" + Data.Count + ")";
+
+		public void Serialize(XML.ISerializationData data)
+		{
+			data.Add(Id, nameof(Id));
+			data.Add(Data, nameof(Data));
+		}
+
+		/// <summary>
+		/// Builds channels of this type.
+		/// </summary>
+		public class Activator : XML.IObjectActivator
+		{
+			public bool CanFillProperties => false;
+
+			public object CreateObject(XML.IDeserializationData data)
+			{
+				var values = data.GetPropertyValue(nameof(Data)) as IEnumerable;
+				return new Channel<K, T>(data.GetPropertyValue<K>(nameof(Id)), values?.Cast<object>().Select(v => XML.Helper.Convert<T>(v, data.Reader)).ToList());
+			}
+
+			public void FillProperties(XML.IDeserializationData data, object item)
+			{
+			}
+		}
 	}
 
 	/// <summary>
@@ -89,7 +113,7 @@ namespace LorsaRa.Common.Collections
 	/// A list of items with channels of further values, one value for each item in every channel.
 	/// Adding or removing items adds (default values) or removes the values of the channels too.
 	/// </summary>
-	public class ChannelList<T, K> : IList<T>, IList
+	public class ChannelList<T, K> : IList<T>, IList, XML.ISerializable
 	{
 		readonly List<T> _items;
 
@@ -221,5 +245,14 @@ namespace LorsaRa.Common.Collections
 		public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 
 		IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+
+		/// <summary>
+		/// Writes the items and the channels.
+		/// </summary>
+		public void Serialize(XML.ISerializationData data)
+		{
+			((XML.SerializationData)data).AddItems(_items);
+			data.Add(Channels.ToList(), nameof(Channels));
+		}
 	}
 }

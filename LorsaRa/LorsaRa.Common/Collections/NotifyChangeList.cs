@@ -489,9 +489,14 @@ namespace LorsaRa.Common.Collections
 	public class NotifyChangeListActivator<T> : NotifyChangeList<T>.Activator
 	{
 		/// <summary>
-		/// The list of the items read by <see cref="BinaryUnalignedArrayActivator{T}"/>.
+		/// The list of the items held in bytes written by
+		/// <see cref="BinaryUnalignedArraySerializator{T}"/>; each item is made by its constructor
+		/// that takes an int array.
 		/// </summary>
-		public static object ParseWithoutAlignment(List<T> items) => new NotifyChangeList<T>(items, false);
+		public static object ParseWithoutAlignment(byte[] bytes, Func<byte[], int, int> readInt)
+		{
+			return new NotifyChangeList<T>(UnalignedBytes.Read(bytes, readInt).Select(UnalignedBytes.Create<T>), false);
+		}
 	}
 
 	/// <summary>

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using LorsaRa.Common.Collections;
 
 namespace LorsaRa.Common.XML
 {
@@ -179,29 +180,34 @@ namespace LorsaRa.Common.XML
 		}
 
 		/// <summary>
-		/// The list of the items read by <see cref="BinaryUnalignedArrayActivator{T}"/>.
+		/// The list of the items held in bytes written by
+		/// <see cref="BinaryUnalignedArraySerializator{T}"/>; each item is made by its constructor
+		/// that takes an int array.
 		/// </summary>
-		public static object ParseWithoutAlignment(List<T> items) => items;
+		public static object ParseWithoutAlignment(byte[] bytes, Func<byte[], int, int> readInt)
+		{
+			return UnalignedBytes.Read(bytes, readInt).Select(UnalignedBytes.Create<T>).ToList();
+		}
 	}
 
 	/// <summary>
-	/// Builds collections whose items are lists of ints of different lengths, stored as binary
-	/// content: each item is its count followed by its values.
+	/// Builds collections whose items are lists of ints of different lengths (such as index
+	/// polygons), stored as binary content by <see cref="BinaryUnalignedArraySerializator{T}"/>.
 	/// </summary>
 	public class BinaryUnalignedArrayActivator<T> : IObjectActivator
-		where T : ICollection<int>, new()
 	{
-		readonly Func<byte[], int, int> _readValue;
-		readonly Func<List<T>, object> _create;
+		readonly Func<byte[], int, int> _readInt;
+		readonly Func<byte[], Func<byte[], int, int>, object> _parse;
 
-		/// <param name="readValue">Reads one int at an offset.</param>
-		/// <param name="create">Makes the collection of the items read.</param>
-		public BinaryUnalignedArrayActivator(Func<byte[], int, int> readValue, Func<List<T>, object> create)
+		/// <param name="readInt">Reads one int at an offset.</param>
+		/// <param name="parse">Makes the collection of the binary content, such as
+		/// <see cref="BinaryArrayActivator{T}.ParseWithoutAlignment"/>.</param>
+		public BinaryUnalignedArrayActivator(Func<byte[], int, int> readInt, Func<byte[], Func<byte[], int, int>, object> parse)
 		{
-			ValidationHelper.ValidateNonNullArgument(readValue, nameof(readValue));
-			ValidationHelper.ValidateNonNullArgument(create, nameof(create));
-			_readValue = readValue;
-			_create = create;
+			ValidationHelper.ValidateNonNullArgument(readInt, nameof(readInt));
+			ValidationHelper.ValidateNonNullArgument(parse, nameof(parse));
+			_readInt = readInt;
+			_parse = parse;
 		}
 
 		public bool CanFillProperties => false;
@@ -209,36 +215,52 @@ namespace LorsaRa.Common.XML
 		public object CreateObject(IDeserializationData data)
 		{
 			var content = (DeserializationData)data;
-			var items = new List<T>();
 			if (!content.BinaryContent)
 			{
-				foreach (object value in content.Items)
+				var collection = _parse(Array.Empty<byte>(), _readInt);
+				foreach (object item in content.Items)
 				{
-					items.Add(Helper.Convert<T>(value, data.Reader));
+					((IList)collection).Add(Helper.Convert<T>(item, data.Reader));
 				}
-				return _create(items);
+				return collection;
 			}
-			byte[] bytes = content.Binary;
-			int offset = 0;
-			int count = content.ItemsCount;
-			for (int i = 0; i < count; i++)
-			{
-				int length = _readValue(bytes, offset);
-				offset += 4;
-				var item = new T();
-				for (int j = 0; j < length; j++)
-				{
-					item.Add(_readValue(bytes, offset));
-					offset += 4;
-				}
-				items.Add(item);
-			}
-			return _create(items);
+			return _parse(content.Binary, _readInt);
 		}
 
 		public void FillProperties(IDeserializationData data, object item)
 		{
 		}
+	}
+
+	/// <summary>
+	/// Lists of ints of different lengths as bytes: each list is its count followed by its values.
+	/// </summary>
+	public static class UnalignedBytes
+	{
+		/// <summary>
+		/// The lists of ints held in <paramref name="bytes"/>.
+		/// </summary>
+		public static IEnumerable<int[]> Read(byte[] bytes, Func<byte[], int, int> readInt)
+		{
+			int offset = 0;
+			while (offset + 4 <= bytes.Length)
+			{
+				int count = readInt(bytes, offset);
+				offset += 4;
+				var values = new int[count];
+				for (int i = 0; i < count; i++)
+				{
+					values[i] = readInt(bytes, offset);
+					offset += 4;
+				}
+				yield return values;
+			}
+		}
+
+		/// <summary>
+		/// An item made from its ints by its constructor that takes an int array.
+		/// </summary>
+		internal static T Create<T>(int[] values) => (T)System.Activator.CreateInstance(typeof(T), new object[] { values });
 	}
 
 	/// <summary>
@@ -412,6 +434,97 @@ namespace LorsaRa.Common.XML
 		public void Serialize(object item, ISerializationData data)
 		{
 			((SerializationData)data).AddItems((IEnumerable)item);
+		}
+	}
+
+	/// <summary>
+	/// Writes <see cref="ChannelList{T, K}"/> objects with their items as binary content of fixed
+	/// size items, and their channels.
+	/// </summary>
+	public class BinaryChannelListSerializator<T, K> : ISerializator
+	{
+		readonly BinaryArraySerializator<T> _items;
+
+		public BinaryChannelListSerializator(Action<T, byte[], int> write, int size)
+		{
+			_items = new BinaryArraySerializator<T>(write, size);
+		}
+
+		public void Serialize(object item, ISerializationData data)
+		{
+			var list = (ChannelList<T, K>)item;
+			_items.Serialize(list.GetItems(), data);
+			data.Add(list.Channels.ToList(), nameof(list.Channels));
+		}
+	}
+
+	/// <summary>
+	/// Builds <see cref="ChannelList{T, K}"/> objects: their items stored one by one, as binary
+	/// content of fixed size items, or as lists of ints of different lengths; and their channels.
+	/// </summary>
+	public class ChannelListActivator<T, K> : IObjectActivator
+	{
+		readonly Func<byte[], int, T> _parse;
+		readonly int _stride;
+		readonly Func<byte[], int, int, T> _createUnaligned;
+
+		public ChannelListActivator()
+		{
+		}
+
+		/// <param name="parse">Reads one item at an offset of binary content.</param>
+		/// <param name="stride">The number of bytes of one item.</param>
+		public ChannelListActivator(Func<byte[], int, T> parse, int stride)
+		{
+			_parse = parse;
+			_stride = stride;
+		}
+
+		/// <param name="createUnaligned">Makes an item of the given number of ints at an offset of
+		/// binary content, in which each item is its count of ints followed by its ints.</param>
+		public ChannelListActivator(Func<byte[], int, int, T> createUnaligned)
+		{
+			_createUnaligned = createUnaligned;
+		}
+
+		public bool CanFillProperties => true;
+
+		public object CreateObject(IDeserializationData data) => new ChannelList<T, K>();
+
+		public void FillProperties(IDeserializationData data, object item)
+		{
+			var list = (ChannelList<T, K>)item;
+			var content = (DeserializationData)data;
+			if (content.BinaryContent && _parse != null)
+			{
+				byte[] bytes = content.Binary;
+				for (int i = 0; i < content.ItemsCount; i++)
+				{
+					list.GetItems().Add(_parse(bytes, i * _stride));
+				}
+			}
+			else if (content.BinaryContent && _createUnaligned != null)
+			{
+				byte[] bytes = content.Binary;
+				int offset = 0;
+				while (offset + 4 <= bytes.Length)
+				{
+					int count = ByteConversionHelper.ToInt(bytes, offset);
+					list.GetItems().Add(_createUnaligned(bytes, offset + 4, count));
+					offset += 4 + count * 4;
+				}
+			}
+			else
+			{
+				foreach (object value in content.Items)
+				{
+					list.GetItems().Add(Helper.Convert<T>(value, data.Reader));
+				}
+			}
+			if (data.GetPropertyValue(nameof(list.Channels)) is IEnumerable channels)
+			{
+				list.Channels.AddRange(channels.OfType<IChannel<K>>());
+			}
 		}
 	}
 }

@@ -198,6 +198,29 @@ namespace LorsaRa.Common.XML
 			activators[typeof(T[]).ToString()] = new BinaryArrayActivator<T>(parse, stride);
 		}
 
+		public static void AddChannelListActivator<T, K>(this IDictionary<string, IObjectActivator> activators)
+		{
+			activators[typeof(ChannelList<T, K>).ToString()] = new ChannelListActivator<T, K>();
+		}
+
+		/// <summary>
+		/// Reads channel lists whose items are stored as binary content of <paramref name="stride"/>
+		/// bytes an item.
+		/// </summary>
+		public static void AddBinnaryChannelListActivator<T, K>(this IDictionary<string, IObjectActivator> activators, Func<byte[], int, T> parse, int stride)
+		{
+			activators[typeof(ChannelList<T, K>).ToString()] = new ChannelListActivator<T, K>(parse, stride);
+		}
+
+		/// <summary>
+		/// Reads channel lists whose items are lists of ints of different lengths stored as binary
+		/// content; <paramref name="create"/> makes an item of the given number of ints at an offset.
+		/// </summary>
+		public static void AddBinnaryUnalignedChannelListActivator<T, K>(this IDictionary<string, IObjectActivator> activators, Func<byte[], int, int, T> create)
+		{
+			activators[typeof(ChannelList<T, K>).ToString()] = new ChannelListActivator<T, K>(create);
+		}
+
 		public static void AddBinaryIntListActivator(this IDictionary<string, IObjectActivator> activators)
 		{
 			activators.AddBinaryListActivator(ByteConversionHelper.ToInt, 4);
@@ -256,6 +279,15 @@ namespace LorsaRa.Common.XML
 		public static void AddBinaryArraySerializator<T>(this IWriter writer, Action<T, byte[], int> write, int size)
 		{
 			writer.Serializators[typeof(T[])] = new BinaryArraySerializator<T>(write, size);
+		}
+
+		/// <summary>
+		/// Writes channel lists with their items as binary content of <paramref name="size"/> bytes
+		/// an item.
+		/// </summary>
+		public static void AddBinnaryChannelListSerializator<T, K>(this IWriter writer, Action<T, byte[], int> write, int size)
+		{
+			writer.Serializators[typeof(ChannelList<T, K>)] = new BinaryChannelListSerializator<T, K>(write, size);
 		}
 
 		public static void AddBinaryIntListSerializator(this IWriter writer)
