@@ -1,0 +1,127 @@
+// Stand-in for the licence, registration and purchase server: it is not rebuilt. Every request is
+// refused here, on this machine: no user role is recognized (the plugins stay unregistered), no
+// licence is reset, no user is deleted and no price is offered (nothing can be bought). Free
+// plugins still get their locally generated key from the caller.
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace LorsaRa.Common.ServerTools
+{
+	public enum RoleVerificationResult
+	{
+		Unknown,
+		Recognized,
+		NotRecognized,
+		AllLicensesUsed,
+		AllLicensesUsedLimitExceeded,
+	}
+
+	public enum LicenseResetResult
+	{
+		Successful,
+		LimitExceeded,
+	}
+
+	/// <summary>
+	/// The roles (plugins with their versions) a user asks to have verified.
+	/// </summary>
+	public class UserRoleData
+	{
+		public UserRoleData(string userName, string[] roles, string[] certificationKeys, string applicationName, string language)
+		{
+			UserName = userName;
+			Roles = roles ?? new string[0];
+			CertificationKeys = certificationKeys;
+			ApplicationName = applicationName;
+			Language = language;
+		}
+
+		public string UserName { get; }
+
+		public string[] Roles { get; }
+
+		public string[] CertificationKeys { get; }
+
+		public string ApplicationName { get; }
+
+		public string Language { get; }
+	}
+
+	public class RoleVerificationResultData
+	{
+		public RoleVerificationResultData(RoleVerificationResult result, string serialId)
+		{
+			Result = result;
+			SerialId = serialId;
+		}
+
+		public RoleVerificationResult Result { get; }
+
+		/// <summary>
+		/// The certification key of a recognized role; null otherwise.
+		/// </summary>
+		public string SerialId { get; }
+	}
+
+	public class LicenseResetData
+	{
+		public LicenseResetData(LicenseResetResult result)
+		{
+			Result = result;
+		}
+
+		public LicenseResetResult Result { get; }
+	}
+
+	public class RolePrice
+	{
+		public RolePrice(double roundedFinalPrice, string currency)
+		{
+			RoundedFinalPrice = roundedFinalPrice;
+			Currency = currency;
+		}
+
+		public double RoundedFinalPrice { get; }
+
+		public string Currency { get; }
+	}
+
+	public static partial class Helper
+	{
+		/// <summary>
+		/// Verifies the roles of the user: one result for each role, in their order. None is recognized.
+		/// </summary>
+		public static Task<RoleVerificationResultData[]> CheckUserRole(UserRoleData roleData, IWebProxy proxy)
+		{
+			ValidationHelper.ValidateNonNullArgument(roleData, nameof(roleData));
+			return Task.FromResult(roleData.Roles.Select(r => new RoleVerificationResultData(RoleVerificationResult.NotRecognized, null)).ToArray());
+		}
+
+		/// <summary>
+		/// Asks to free the licences of the roles <paramref name="roles"/>; no licence is reset, so no
+		/// result is given.
+		/// </summary>
+		public static LicenseResetData[] ResetLicenses(WebClientEx webClient, string userName, string roles)
+		{
+			return new LicenseResetData[0];
+		}
+
+		/// <summary>
+		/// Asks to delete the user; nothing is deleted.
+		/// </summary>
+		/// <returns>Whether the user was deleted.</returns>
+		public static bool DeleteUser(WebClientEx webClient, string userName, string credentials)
+		{
+			return false;
+		}
+
+		/// <summary>
+		/// The price of <paramref name="count"/> licences of the role; null, as no price is offered.
+		/// </summary>
+		public static RolePrice GetRolePrice(string userName, string roleName, string currency, int count, IWebProxy proxy)
+		{
+			return null;
+		}
+	}
+}
