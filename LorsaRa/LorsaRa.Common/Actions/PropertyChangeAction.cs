@@ -103,7 +103,7 @@ namespace LorsaRa.Common.Actions
 			}
 			catch (Exception ex) when (ex is TargetInvocationException || ex is ArgumentException || ex is InvalidOperationException)
 			{
-				Trace.TraceWarning("{0} could not be set back: {1}", _propertyName, ex.Message);
+				ApplicationLog.Instance.AddException(ex);
 				return false;
 			}
 		}
@@ -117,7 +117,7 @@ namespace LorsaRa.Common.Actions
 			}
 			catch (Exception ex) when (ex is TargetInvocationException || ex is ArgumentException || ex is InvalidOperationException)
 			{
-				Trace.TraceWarning("{0} could not be set back: {1}", _propertyName, ex.Message);
+				ApplicationLog.Instance.AddException(ex);
 				return false;
 			}
 		}
