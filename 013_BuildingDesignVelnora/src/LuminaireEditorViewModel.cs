@@ -2,12 +2,12 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.Factories;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Common.Validation;
 using LorsaRa.Products.Electrical;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using System;
 using System.ComponentModel;
+using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 namespace BuildingDesign.Velnora
 {

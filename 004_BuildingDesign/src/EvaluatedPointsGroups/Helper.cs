@@ -6,11 +6,9 @@ using BuildingDesign.Project;
 
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Metadata;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.Properties;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.Numeric;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Properties;

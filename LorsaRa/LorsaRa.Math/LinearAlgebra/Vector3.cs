@@ -1,4 +1,6 @@
 using System;
+using System.Buffers.Binary;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace LorsaRa.Math.LinearAlgebra
@@ -220,6 +222,22 @@ namespace LorsaRa.Math.LinearAlgebra
 			X3 *= factor;
 		}
 
+		/// <summary>
+		/// Sets each component of <paramref name="target"/> to the smaller of it and the one of <paramref name="other"/>.
+		/// </summary>
+		public static void Min(ref Vector3 target, Vector3 other)
+		{
+			target = new Vector3(System.Math.Min(target.X1, other.X1), System.Math.Min(target.X2, other.X2), System.Math.Min(target.X3, other.X3));
+		}
+
+		/// <summary>
+		/// Sets each component of <paramref name="target"/> to the larger of it and the one of <paramref name="other"/>.
+		/// </summary>
+		public static void Max(ref Vector3 target, Vector3 other)
+		{
+			target = new Vector3(System.Math.Max(target.X1, other.X1), System.Math.Max(target.X2, other.X2), System.Math.Max(target.X3, other.X3));
+		}
+
 		public double SumComponent()
 		{
 			return X1 + X2 + X3;
@@ -253,6 +271,27 @@ namespace LorsaRa.Math.LinearAlgebra
 			BitConverter.TryWriteBytes(new Span<byte>(buffer, offset, sizeof(float)), (float)X1);
 			BitConverter.TryWriteBytes(new Span<byte>(buffer, offset + sizeof(float), sizeof(float)), (float)X2);
 			BitConverter.TryWriteBytes(new Span<byte>(buffer, offset + 2 * sizeof(float), sizeof(float)), (float)X3);
+		}
+
+		/// <summary>
+		/// Writes the three components as 64-bit floats, little endian, into <paramref name="buffer"/>
+		/// from the byte <paramref name="offset"/> (24 bytes).
+		/// </summary>
+		public void GetBytes(byte[] buffer, int offset)
+		{
+			BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(offset), X1);
+			BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(offset + 8), X2);
+			BinaryPrimitives.WriteDoubleLittleEndian(buffer.AsSpan(offset + 16), X3);
+		}
+
+		/// <summary>
+		/// Appends the 24 bytes of <see cref="GetBytes"/> to <paramref name="bytes"/>.
+		/// </summary>
+		public void AddBytes(List<byte> bytes)
+		{
+			var buffer = new byte[24];
+			GetBytes(buffer, 0);
+			bytes.AddRange(buffer);
 		}
 
 		public bool Equals(Vector3 other)
@@ -319,7 +358,7 @@ namespace LorsaRa.Math.LinearAlgebra
 			return !a.Equals(b);
 		}
 
-		public static explicit operator Vector3(Vector3F v)
+		public static implicit operator Vector3(Vector3F v)
 		{
 			return new Vector3(v.X1, v.X2, v.X3);
 		}
