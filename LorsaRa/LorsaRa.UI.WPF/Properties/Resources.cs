@@ -1,0 +1,61 @@
+using System.Globalization;
+using System.Resources;
+
+namespace LorsaRa.UI.WPF.Properties
+{
+	/// <summary>
+	/// The texts of the library, one resource a key.
+	/// </summary>
+	public class Resources
+	{
+		static ResourceManager _resourceManager;
+
+		internal Resources()
+		{
+		}
+
+		public static ResourceManager ResourceManager => _resourceManager ??= new ResourceManager("LorsaRa.UI.WPF.Properties.Resources", typeof(Resources).Assembly);
+
+		public static CultureInfo Culture { get; set; }
+
+		public static string Clear => ResourceManager.GetString(nameof(Clear), Culture);
+
+		public static string CommandHelper_HelpCommand => ResourceManager.GetString(nameof(CommandHelper_HelpCommand), Culture);
+
+		public static string Confirm => ResourceManager.GetString(nameof(Confirm), Culture);
+
+		public static string Copy => ResourceManager.GetString(nameof(Copy), Culture);
+
+		public static string Cut => ResourceManager.GetString(nameof(Cut), Culture);
+
+		public static string File => ResourceManager.GetString(nameof(File), Culture);
+
+		public static string FindAndReplace => ResourceManager.GetString(nameof(FindAndReplace), Culture);
+
+		public static string Finish => ResourceManager.GetString(nameof(Finish), Culture);
+
+		public static string ItemCount => ResourceManager.GetString(nameof(ItemCount), Culture);
+
+		public static string LastChanged => ResourceManager.GetString(nameof(LastChanged), Culture);
+
+		public static string LoadingData => ResourceManager.GetString(nameof(LoadingData), Culture);
+
+		public static string OK => ResourceManager.GetString(nameof(OK), Culture);
+
+		public static string Paste => ResourceManager.GetString(nameof(Paste), Culture);
+
+		public static string Redo => ResourceManager.GetString(nameof(Redo), Culture);
+
+		public static string Refresh => ResourceManager.GetString(nameof(Refresh), Culture);
+
+		public static string ReportExportCommand => ResourceManager.GetString(nameof(ReportExportCommand), Culture);
+
+		public static string ReportPrint_PrintCommand => ResourceManager.GetString(nameof(ReportPrint_PrintCommand), Culture);
+
+		public static string Search => ResourceManager.GetString(nameof(Search), Culture);
+
+		public static string Undo => ResourceManager.GetString(nameof(Undo), Culture);
+
+		public static string View => ResourceManager.GetString(nameof(View), Culture);
+	}
+}
