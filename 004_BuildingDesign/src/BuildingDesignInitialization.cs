@@ -233,7 +233,7 @@ namespace BuildingDesign
                     serverDataState = ServerDataState.UpdatesAvailable;
                     // The user is only asked when the update requests it and no debugger is
                     // attached. Answering Yes runs the welcome page's "Update" command.
-                    if (WelcomePage.ApplicationUpdate.AskUserToUpdate && !System.Diagnostics.Debugger.IsAttached && LorsaRa.Common.MVVM.Helper.ShowMessageBox(LorsaRa.Common.MVVM.NavigationService.Current, global::BuildingDesign.Properties.Resources.ShouldUpdate, ApplicationInfo.Instance.Name, LorsaRa.Common.MVVM.AstraMessageBoxButton.YesNo, LorsaRa.Common.MVVM.AstraMessageBoxImage.Question, LorsaRa.Common.MVVM.AstraMessageBoxResult.None) == LorsaRa.Common.MVVM.AstraMessageBoxResult.Yes)
+                    if (WelcomePage.ApplicationUpdate.AskUserToUpdate && !System.Diagnostics.Debugger.IsAttached && LorsaRa.Common.MVVM.Helper.ShowMessageBox(LorsaRa.Common.MVVM.NavigationService.Current, global::BuildingDesign.Properties.Resources.ShouldUpdate, ApplicationInfo.Instance.Name, LorsaRa.Common.MVVM.BradazaMessageBoxButton.YesNo, LorsaRa.Common.MVVM.BradazaMessageBoxImage.Question, LorsaRa.Common.MVVM.BradazaMessageBoxResult.None) == LorsaRa.Common.MVVM.BradazaMessageBoxResult.Yes)
                     {
                         AppInitialization<BuildingDesignInitialization>.Instance.WelcomePage.ExecuteCommand("Update", null);
                     }

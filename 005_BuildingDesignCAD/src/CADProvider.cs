@@ -154,7 +154,7 @@ public class CADProvider
         // empty AvailableInterops list.
         if (showMessage)
         {
-            NavigationService.Current.ShowMessageBox(Resources.CADisNotOpen, ApplicationInfo.Instance.Name, AstraMessageBoxButton.OK, AstraMessageBoxImage.Error, AstraMessageBoxResult.None);
+            NavigationService.Current.ShowMessageBox(Resources.CADisNotOpen, ApplicationInfo.Instance.Name, BradazaMessageBoxButton.OK, BradazaMessageBoxImage.Error, BradazaMessageBoxResult.None);
         }
 
         MessageFilter.Revoke();

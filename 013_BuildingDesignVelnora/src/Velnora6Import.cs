@@ -66,7 +66,7 @@ public class Velnora6Import
             ImportProject(project);
             if (_notFoundLuminairesCount != 0)
             {
-                LorsaRa.Common.MVVM.Helper.ShowMessageBox(LorsaRa.Common.MVVM.NavigationService.Current, string.Format(Properties.Resources.NotFoundImportLuminaires, _notFoundLuminairesCount), ApplicationInfo.Instance.Name, AstraMessageBoxButton.OK, AstraMessageBoxImage.Warning, AstraMessageBoxResult.None);
+                LorsaRa.Common.MVVM.Helper.ShowMessageBox(LorsaRa.Common.MVVM.NavigationService.Current, string.Format(Properties.Resources.NotFoundImportLuminaires, _notFoundLuminairesCount), ApplicationInfo.Instance.Name, BradazaMessageBoxButton.OK, BradazaMessageBoxImage.Warning, BradazaMessageBoxResult.None);
             }
 
             PerspectiveCameraNode perspectiveCameraNode = BuildingDesign.Project.Helper.Camera(project) as PerspectiveCameraNode;

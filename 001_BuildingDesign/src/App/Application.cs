@@ -60,7 +60,7 @@ namespace BuildingDesign.App
 
 		protected override void OnCultureChanged(System.Globalization.CultureInfo oldCulture, System.Globalization.CultureInfo newCulture)
 		{
-			Helper.RestartCurrentProcessWithQuestion(ApplicationInfo.Instance.Name, null, "\"" + ApplicationInfo.Instance.Path + "\"");
+			LorsaRa.UI.WPF.Helper.RestartCurrentProcessWithQuestion(ApplicationInfo.Instance.Name, null, "\"" + ApplicationInfo.Instance.Path + "\"");
 		}
 
 		protected override void Init()

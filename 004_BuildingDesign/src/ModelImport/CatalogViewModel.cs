@@ -158,16 +158,16 @@ public class CatalogViewModel : WindowViewModelBase<NotifyChangeList<ModelCatalo
     {
         if (this.HasChanges)
         {
-            AstraMessageBoxResult r = NavigationService.Current.ShowMessageBox(
-                new MessageBoxData(Properties.Resources.SaveDatabaseChangesQuestion, ApplicationInfo.Instance.Name, AstraMessageBoxButton.YesNoCancel, AstraMessageBoxImage.Question, AstraMessageBoxResult.Cancel));
+            BradazaMessageBoxResult r = NavigationService.Current.ShowMessageBox(
+                new MessageBoxData(Properties.Resources.SaveDatabaseChangesQuestion, ApplicationInfo.Instance.Name, BradazaMessageBoxButton.YesNoCancel, BradazaMessageBoxImage.Question, BradazaMessageBoxResult.Cancel));
 
             // Choosing No falls through and closes without saving.
-            if (r == AstraMessageBoxResult.Cancel)
+            if (r == BradazaMessageBoxResult.Cancel)
             {
                 args.Cancel = true;
                 return;
             }
-            else if (r == AstraMessageBoxResult.Yes)
+            else if (r == BradazaMessageBoxResult.Yes)
             {
                 // The window is closed only after saving ends, via the IsLoading change; this
                 // close is cancelled so it does not happen while the save runs.

@@ -193,8 +193,8 @@ namespace BuildingDesign.Project
       if (LorsaRa.Common.MVVM.Helper.ShowMessageBox(NavigationService.Current, 
                                 BuildingDesign.Properties.Resources.PluginAddQuestion, 
                                 ApplicationInfo.Instance.Name, 
-                                AstraMessageBoxButton.YesNo, 
-                                AstraMessageBoxImage.Question) == AstraMessageBoxResult.No)
+                                BradazaMessageBoxButton.YesNo, 
+                                BradazaMessageBoxImage.Question) == BradazaMessageBoxResult.No)
       {
         return;
       }

@@ -132,7 +132,7 @@ public static class DaylightComputationTutorial
         {
             // The confirmation message box is pre-answered Yes so the removal runs without user
             // input.
-            NavigationService.Current.SetShowMessageBoxImplementationResult(AstraMessageBoxResult.Yes);
+            NavigationService.Current.SetShowMessageBoxImplementationResult(BradazaMessageBoxResult.Yes);
         });
 
         chapter.AddCommandStepWithMove<ProjectViewModel>("Remove");

@@ -744,9 +744,9 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
             if (NavigationService.Current.ShowMessageBox(stringBuilder.ToString()
                                                        , caption
-                                                       , AstraMessageBoxButton.YesNo
-                                                       , AstraMessageBoxImage.Question
-                                                       , AstraMessageBoxResult.None) == AstraMessageBoxResult.Yes)
+                                                       , BradazaMessageBoxButton.YesNo
+                                                       , BradazaMessageBoxImage.Question
+                                                       , BradazaMessageBoxResult.None) == BradazaMessageBoxResult.Yes)
             {
               await DataSource.UnlockDatabaseByForce(lockPath);
               errorMessage = await DataSource.LockDatabase(lockPath, UserName);
@@ -987,9 +987,9 @@ namespace BuildingDesign.Velnora.DatabaseEditor
       {
         NavigationService.Current.ShowMessageBox(Resources.SomeItemsAreNotInValidState,
                                                  null,
-                                                 AstraMessageBoxButton.OK,
-                                                 AstraMessageBoxImage.Warning,
-                                                 AstraMessageBoxResult.None);
+                                                 BradazaMessageBoxButton.OK,
+                                                 BradazaMessageBoxImage.Warning,
+                                                 BradazaMessageBoxResult.None);
       }
       
       ChangesViewModel vm = new ChangesViewModel(false)
@@ -1028,9 +1028,9 @@ namespace BuildingDesign.Velnora.DatabaseEditor
       {
         if (NavigationService.Current.ShowMessageBox(Resources.RefreshWillDiscardChangesQuestion,
                                                      DeploymentManager.Instance.ApplicationName,
-                                                     AstraMessageBoxButton.YesNo,
-                                                     AstraMessageBoxImage.Question,
-                                                     AstraMessageBoxResult.None) == AstraMessageBoxResult.No)
+                                                     BradazaMessageBoxButton.YesNo,
+                                                     BradazaMessageBoxImage.Question,
+                                                     BradazaMessageBoxResult.None) == BradazaMessageBoxResult.No)
         {
           return;
         }
@@ -1146,9 +1146,9 @@ namespace BuildingDesign.Velnora.DatabaseEditor
           {
             NavigationService.Current.ShowMessageBox(Resources.SomeItemsAreNotInValidState,
                                                      null,
-                                                     AstraMessageBoxButton.OK,
-                                                     AstraMessageBoxImage.Warning,
-                                                     AstraMessageBoxResult.None);
+                                                     BradazaMessageBoxButton.OK,
+                                                     BradazaMessageBoxImage.Warning,
+                                                     BradazaMessageBoxResult.None);
           }
 
           ChangesViewModel vm = new ChangesViewModel(true) { NewLuminaires = newLuminaires, ChangedLuminaires = changedLuminaires, RemovedLuminaires = removedLuminaires };

@@ -52,6 +52,8 @@ namespace LorsaRa.UI.WPF.Properties
 
 		public static string ReportPrint_PrintCommand => ResourceManager.GetString(nameof(ReportPrint_PrintCommand), Culture);
 
+		public static string RestartQuestion => ResourceManager.GetString(nameof(RestartQuestion), Culture);
+
 		public static string Search => ResourceManager.GetString(nameof(Search), Culture);
 
 		public static string Undo => ResourceManager.GetString(nameof(Undo), Culture);

@@ -287,7 +287,7 @@ namespace BuildingDesign.Computations.Summary.Results
 			catch (Exception ex)
 			{
 				ApplicationLog.Instance.AddException(ex);
-				NavigationService.Current.ShowMessageBox(Properties.Resources.ExportFailed, ApplicationInfo.Instance.Name, AstraMessageBoxButton.Ok, AstraMessageBoxImage.Error);
+				NavigationService.Current.ShowMessageBox(Properties.Resources.ExportFailed, ApplicationInfo.Instance.Name, BradazaMessageBoxButton.Ok, BradazaMessageBoxImage.Error);
 			}
 		}
 
@@ -464,7 +464,7 @@ namespace BuildingDesign.Computations.Summary.Results
 
 				if (!result)
 				{
-					NavigationService.Current.ShowMessageBox(Properties.Resources.ExportFailed, ApplicationInfo.Instance.Name, AstraMessageBoxButton.Ok, AstraMessageBoxImage.Error);
+					NavigationService.Current.ShowMessageBox(Properties.Resources.ExportFailed, ApplicationInfo.Instance.Name, BradazaMessageBoxButton.Ok, BradazaMessageBoxImage.Error);
 				}
 			}
 		}
