@@ -162,6 +162,14 @@ namespace LorsaRa.Common.Collections
 			{
 			}
 		}
+
+		/// <summary>
+		/// Builds <see cref="MultiCulture{T}"/> values from the documents of former versions, which
+		/// hold the same culture values.
+		/// </summary>
+		public class OldBDActivator : Activator
+		{
+		}
 	}
 
 	/// <summary>

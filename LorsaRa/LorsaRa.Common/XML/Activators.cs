@@ -527,4 +527,32 @@ namespace LorsaRa.Common.XML
 			}
 		}
 	}
+
+	/// <summary>
+	/// Parses the values of an enum type given by its <see cref="Type"/>.
+	/// </summary>
+	public class EnumXMLParser : IXmlParser
+	{
+		readonly Type _enumType;
+
+		public EnumXMLParser(Type enumType)
+		{
+			ValidationHelper.ValidateNonNullArgument(enumType, nameof(enumType));
+			_enumType = enumType;
+		}
+
+		public object Parse(IReader reader, XmlReader xmlReader) => Enum.Parse(_enumType, xmlReader.ReadElementContentAsString());
+	}
+
+	/// <summary>
+	/// Writes byte arrays as base64 text.
+	/// </summary>
+	public class ByteArrayWriter : IXmlWriter
+	{
+		public void Write(object item, IWriter writer, XmlWriter xmlWriter)
+		{
+			var bytes = (byte[])item;
+			xmlWriter.WriteBase64(bytes, 0, bytes.Length);
+		}
+	}
 }
