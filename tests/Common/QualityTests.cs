@@ -1,0 +1,47 @@
+using System;
+using LorsaRa.Common.Qualities;
+using LorsaRa.Common.Qualities.SI;
+using Xunit;
+
+namespace BuildingDesign.Tests.Common
+{
+	public class QualityTests
+	{
+		[Fact]
+		public void ConvertsBetweenUnitsOfOneQuantity()
+		{
+			Assert.Equal(1500.0, Helper.Convert(1.5, Base.Meter, Units.MilliMeter), 9);
+			Assert.Equal(System.Math.PI, Helper.Convert(180.0, Units.ArcDegree, Derived.Radian), 9);
+			Assert.Equal(2.0, Helper.Convert(7200.0, Base.Second, Units.Hour), 9);
+		}
+
+		[Fact]
+		public void KeepsTheValueWithoutBothQualities()
+		{
+			Assert.Equal(3.0, Helper.Convert<double>(3.0, Base.Meter, null));
+		}
+
+		[Fact]
+		public void RefusesToConvertBetweenQuantities()
+		{
+			Assert.Throws<ArgumentException>(() => Helper.Convert(1.0, Base.Meter, Base.Second));
+		}
+
+		[Fact]
+		public void PrefixedUnitsConvertAndAreFoundByName()
+		{
+			var qualities = Helper.Multiply(Base.Gram, new[] { Prefixes.Kilo });
+
+			Assert.Equal(new[] { "g", "kg" }, Array.ConvertAll(qualities, q => q.Shortcut));
+			Assert.Equal(2.0, Helper.Convert(2.0, qualities[1], Base.Kilogram), 9);
+			Assert.Same(Base.Kilogram, Quality<double>.Find(Quantities.Mass.Id, "kg"));
+			Assert.Equal(0.25, Helper.Convert(250.0, Helper.Multiply(Base.Meter, Prefixes.Milli), Base.Meter), 9);
+		}
+
+		[Fact]
+		public void ShortcutShowsPowersRaised()
+		{
+			Assert.Equal("cd/m²", Derived.CandelaPerSquareMeter.Shortcut.FormatQualityShortcut());
+		}
+	}
+}
