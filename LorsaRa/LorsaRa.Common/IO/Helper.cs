@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.IO.Packaging;
+
+namespace LorsaRa.Common.IO
+{
+	public static class Helper
+	{
+		/// <summary>
+		/// Adds to <paramref name="package"/> the part <paramref name="name"/> holding the content of
+		/// <paramref name="content"/> from its current position; an existing part of that name is replaced.
+		/// </summary>
+		public static void AddPart(Package package, string name, string contentType, Stream content, CompressionOption compression)
+		{
+			ValidationHelper.ValidateNonNullArgument(package, nameof(package));
+			ValidationHelper.ValidateNonNullArgument(content, nameof(content));
+
+			Uri uri = PartUri(name);
+			if (package.PartExists(uri))
+			{
+				package.DeletePart(uri);
+			}
+			var part = package.CreatePart(uri, contentType, compression);
+			using (var stream = part.GetStream(FileMode.Create, FileAccess.Write))
+			{
+				content.CopyTo(stream);
+			}
+		}
+
+		/// <summary>
+		/// The content of the part <paramref name="name"/> of <paramref name="package"/>.
+		/// </summary>
+		/// <exception cref="InvalidOperationException">The package has no such part.</exception>
+		public static Stream GetPart(Package package, string name)
+		{
+			ValidationHelper.ValidateNonNullArgument(package, nameof(package));
+			return package.GetPart(PartUri(name)).GetStream(FileMode.Open, FileAccess.Read);
+		}
+
+		static Uri PartUri(string name) => PackUriHelper.CreatePartUri(new Uri(name, UriKind.Relative));
+	}
+}
