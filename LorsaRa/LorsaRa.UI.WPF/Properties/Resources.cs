@@ -40,6 +40,8 @@ namespace LorsaRa.UI.WPF.Properties
 
 		public static string LoadingData => ResourceManager.GetString(nameof(LoadingData), Culture);
 
+		public static string No => ResourceManager.GetString(nameof(No), Culture);
+
 		public static string OK => ResourceManager.GetString(nameof(OK), Culture);
 
 		public static string Paste => ResourceManager.GetString(nameof(Paste), Culture);
@@ -56,8 +58,12 @@ namespace LorsaRa.UI.WPF.Properties
 
 		public static string Search => ResourceManager.GetString(nameof(Search), Culture);
 
+		public static string Select => ResourceManager.GetString(nameof(Select), Culture);
+
 		public static string Undo => ResourceManager.GetString(nameof(Undo), Culture);
 
 		public static string View => ResourceManager.GetString(nameof(View), Culture);
+
+		public static string Yes => ResourceManager.GetString(nameof(Yes), Culture);
 	}
 }

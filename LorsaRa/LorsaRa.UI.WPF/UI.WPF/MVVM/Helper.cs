@@ -95,6 +95,17 @@ namespace LorsaRa.UI.WPF.MVVM
 			EnsureShortcutsWork(window);
 			var navigation = new Navigation { Window = window };
 			_navigations[viewModel] = navigation;
+			if (viewModel is IViewModelWithWindowClosingCommand closing)
+			{
+				window.Closing += (s, e) =>
+				{
+					RelayCommand<System.ComponentModel.CancelEventArgs> command = closing.WindowClosingCommand;
+					if (!navigation.Closed && _navigations.ContainsKey(viewModel) && command != null && command.CanExecute(e))
+					{
+						command.Execute(e);
+					}
+				};
+			}
 			window.Closed += (s, e) =>
 			{
 				navigation.Closed = true;

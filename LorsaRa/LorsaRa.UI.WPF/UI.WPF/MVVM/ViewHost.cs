@@ -13,6 +13,14 @@ namespace LorsaRa.UI.WPF.MVVM
 	/// shortcuts are bound as input bindings, and the drops of views of
 	/// <see cref="IDragDropTarget"/> view models go to their drag commands.
 	/// </summary>
+	/// <summary>
+	/// A view model told which view host shows it.
+	/// </summary>
+	internal interface IViewHostAware
+	{
+		ViewHost ViewHost { set; }
+	}
+
 	public class ViewHost : ContentControl
 	{
 		public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(nameof(ViewModel), typeof(IViewModel), typeof(ViewHost),
@@ -49,10 +57,20 @@ namespace LorsaRa.UI.WPF.MVVM
 		static void OnViewModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			var host = (ViewHost)d;
+			SetViewHost(e.OldValue, null);
+			SetViewHost(e.NewValue, host);
 			host.DataContext = e.NewValue;
 			host.Content = e.NewValue;
 			host.AllowDrop = e.NewValue is IDragDropTarget;
 			host.ResetInputBindings();
+		}
+
+		static void SetViewHost(object viewModel, ViewHost host)
+		{
+			if (viewModel is IViewHostAware aware)
+			{
+				aware.ViewHost = host;
+			}
 		}
 
 		/// <summary>
