@@ -1722,7 +1722,7 @@ namespace BuildingDesign.Report
 					semantics.RemoveAt(index);
 				}
 			}
-			areaItem.SetValueFast(property, new NotifyChangeList<string>(semantics, freezed: false));
+			areaItem.SetValueFast(property, new NotifyChangeList<string>(semantics, false));
 		}
 
 		/// <summary>

@@ -156,6 +156,31 @@ namespace LorsaRa.Common.Collections
 			return true;
 		}
 
+		/// <summary>
+		/// Adds <paramref name="item"/> unless the collection holds an item that
+		/// <paramref name="comparer"/> finds equal; true when it was added.
+		/// </summary>
+		public static bool AddNotContained<T>(this ICollection<T> items, T item, IEqualityComparer<T> comparer)
+		{
+			if (Enumerable.Contains(items, item, comparer ?? EqualityComparer<T>.Default))
+			{
+				return false;
+			}
+			items.Add(item);
+			return true;
+		}
+
+		/// <summary>
+		/// Adds each of <paramref name="added"/> that the collection does not hold.
+		/// </summary>
+		public static void AddNotContained<T>(this ICollection<T> items, IEnumerable<T> added)
+		{
+			foreach (var item in added.ToList())
+			{
+				AddNotContained(items, item);
+			}
+		}
+
 		public static void Add<T>(this ICollection<T> items, IEnumerable<T> added)
 		{
 			foreach (var item in added.ToList())
@@ -227,9 +252,10 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
-		/// True when both hold the same items; with <paramref name="sameOrder"/> also in the same order.
+		/// True when both hold the same items (compared by <paramref name="equals"/>, or by their
+		/// equality when null); with <paramref name="sameOrder"/> also in the same order.
 		/// </summary>
-		public static bool AreEqual<T>(IEnumerable<T> first, IEnumerable<T> second, IEqualityComparer<T> comparer, bool sameOrder)
+		public static bool AreEqual<T>(this IEnumerable<T> first, IEnumerable<T> second, EqualityComparison<T> equals, bool sameOrder)
 		{
 			if (ReferenceEquals(first, second))
 			{
@@ -239,15 +265,16 @@ namespace LorsaRa.Common.Collections
 			{
 				return false;
 			}
-			comparer ??= EqualityComparer<T>.Default;
+			equals ??= EqualityComparer<T>.Default.Equals;
+			var rest = second.ToList();
 			if (sameOrder)
 			{
-				return first.SequenceEqual(second, comparer);
+				var items = first.ToList();
+				return items.Count == rest.Count && items.Zip(rest, (a, b) => equals(a, b)).All(e => e);
 			}
-			var rest = second.ToList();
 			foreach (var item in first)
 			{
-				int index = rest.FindIndex(i => comparer.Equals(i, item));
+				int index = rest.FindIndex(i => equals(i, item));
 				if (index < 0)
 				{
 					return false;
@@ -255,6 +282,157 @@ namespace LorsaRa.Common.Collections
 				rest.RemoveAt(index);
 			}
 			return rest.Count == 0;
+		}
+
+		/// <summary>
+		/// True when all items are equal to each other, as <paramref name="equals"/> tells.
+		/// </summary>
+		public static bool AreEqual<T>(this IEnumerable<T> items, EqualityComparison<T> equals)
+		{
+			using (var enumerator = items.GetEnumerator())
+			{
+				if (!enumerator.MoveNext())
+				{
+					return true;
+				}
+				T first = enumerator.Current;
+				while (enumerator.MoveNext())
+				{
+					if (!equals(first, enumerator.Current))
+					{
+						return false;
+					}
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// The items that are not null.
+		/// </summary>
+		public static IEnumerable<T> NonNull<T>(this IEnumerable<T> items)
+		{
+			return items.Where(i => i != null);
+		}
+
+		/// <summary>
+		/// The texts of the items joined by <paramref name="separator"/>; the items' own texts when
+		/// <paramref name="toText"/> is null.
+		/// </summary>
+		public static string ToText<T>(this IEnumerable<T> items, Func<T, string> toText, string separator)
+		{
+			return string.Join(separator, items.Select(i => toText != null ? toText(i) : i?.ToString()));
+		}
+
+		/// <summary>
+		/// Adds <paramref name="item"/> unless it is null; true when it was added.
+		/// </summary>
+		public static bool AddNotNull<T>(this ICollection<T> items, T item)
+		{
+			if (item == null)
+			{
+				return false;
+			}
+			items.Add(item);
+			return true;
+		}
+
+		/// <summary>
+		/// Adds <paramref name="item"/> and returns its index.
+		/// </summary>
+		public static int AddAndFindIndex<T>(this IList<T> items, T item)
+		{
+			items.Add(item);
+			return items.Count - 1;
+		}
+
+		/// <summary>
+		/// Adds <paramref name="added"/> unless it is null.
+		/// </summary>
+		public static void TryAddRange<T>(this ICollection<T> items, IEnumerable<T> added)
+		{
+			if (added != null)
+			{
+				Add(items, added);
+			}
+		}
+
+		/// <summary>
+		/// The item with the least <paramref name="key"/>; the default of T when there is none.
+		/// </summary>
+		public static T MinItem<T>(this IEnumerable<T> items, Func<T, double> key)
+		{
+			T result = default;
+			double min = double.PositiveInfinity;
+			bool any = false;
+			foreach (var item in items)
+			{
+				double value = key(item);
+				if (!any || value < min)
+				{
+					min = value;
+					result = item;
+					any = true;
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The index of the last item that matches <paramref name="match"/>; -1 when none does.
+		/// </summary>
+		public static int IndexOfLast<T>(this IEnumerable<T> items, Func<T, bool> match)
+		{
+			int result = -1;
+			int index = 0;
+			foreach (var item in items)
+			{
+				if (match(item))
+				{
+					result = index;
+				}
+				index++;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Removes the items from <paramref name="index"/> to the end.
+		/// </summary>
+		public static void RemoveToEnd<T>(this IList<T> items, int index)
+		{
+			if (items is NotifyChangeList<T> list)
+			{
+				list.RemoveToEnd(index);
+				return;
+			}
+			if (items is List<T> plain)
+			{
+				if (index < plain.Count)
+				{
+					plain.RemoveRange(index, plain.Count - index);
+				}
+				return;
+			}
+			for (int i = items.Count - 1; i >= index; i--)
+			{
+				items.RemoveAt(i);
+			}
+		}
+
+		/// <summary>
+		/// Exchanges the items at <paramref name="index1"/> and <paramref name="index2"/>.
+		/// </summary>
+		public static void Swap<T>(this IList<T> items, int index1, int index2)
+		{
+			if (items is NotifyChangeList<T> list)
+			{
+				list.Swap(index1, index2);
+				return;
+			}
+			T item = items[index1];
+			items[index1] = items[index2];
+			items[index2] = item;
 		}
 
 		/// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using LorsaRa.Common.Collections;
+using LorsaRa.Common.Conditions;
 using LorsaRa.Common.PropertyDefinitions;
 
 namespace LorsaRa.Common
@@ -127,6 +128,6 @@ namespace LorsaRa.Common
 		/// <summary>
 		/// The condition that filters items by the property.
 		/// </summary>
-		public static readonly IMetadataKey<string, object> Condition = new StringMetadataKey<object>(nameof(Condition));
+		public static readonly IMetadataKey<string, ICondition<T>> Condition = new StringMetadataKey<ICondition<T>>(nameof(Condition));
 	}
 }
