@@ -23,6 +23,46 @@ namespace LorsaRa.Modelling
 			throw new NotSupportedException($"Scenes of {typeof(V)} are not supported.");
 		}
 
+		/// <summary>
+		/// Lets a geometry grow a box that may be empty: NaN corners (the empty box of the scene)
+		/// become the corners of an inverted box, which any point grows.
+		/// </summary>
+		public static bool BeginGrow<V>(ref V minCorner, ref V maxCorner)
+		{
+			if (!IsNaN(minCorner))
+			{
+				return false;
+			}
+			if (typeof(V) == typeof(Vector3))
+			{
+				minCorner = (V)(object)new Vector3(double.MaxValue, double.MaxValue, double.MaxValue);
+				maxCorner = (V)(object)new Vector3(double.MinValue, double.MinValue, double.MinValue);
+			}
+			else
+			{
+				minCorner = (V)(object)new Vector2(double.MaxValue, double.MaxValue);
+				maxCorner = (V)(object)new Vector2(double.MinValue, double.MinValue);
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Turns an inverted box that nothing grew back into NaN corners.
+		/// </summary>
+		public static void EndGrow<V>(ref V minCorner, ref V maxCorner, bool begun)
+		{
+			if (!begun)
+			{
+				return;
+			}
+			bool empty = minCorner is Vector3 min3 ? min3.X1 > ((Vector3)(object)maxCorner).X1 : ((Vector2)(object)minCorner).X1 > ((Vector2)(object)maxCorner).X1;
+			if (empty)
+			{
+				minCorner = NaN<V>();
+				maxCorner = minCorner;
+			}
+		}
+
 		public static bool IsNaN<V>(V vector)
 		{
 			switch (vector)

@@ -331,6 +331,11 @@ namespace LorsaRa.Modelling.IO.WWCAD
 							break;
 						case DxfInsert insert when _input.ImportBlocks && insert.Block != null:
 							nodes.Add(Insert(insert, layer));
+							// The attributes stand in the drawing's axes, beside the block.
+							foreach (var attribute in insert.Attributes)
+							{
+								nodes.Add(Text(attribute.Text, attribute.Position, attribute.Height, attribute.Rotation, ColorOf(attribute, layer), sceneLayer));
+							}
 							break;
 					}
 				}
@@ -368,13 +373,14 @@ namespace LorsaRa.Modelling.IO.WWCAD
 				shared.Add(points, closed);
 			}
 
+			/// <param name="rotation">The angle of the baseline from the first axis, in radians.</param>
 			ISceneNode<Vector3> Text(string value, Point3D position, double height, double rotation, IColor color, ISceneNodeLayer layer)
 			{
 				var material = new TextMaterial<Vector3>("Arial", height * _scale, color: color, renderCallback: new ContentBox<Vector3>(Size2.Zero, RelativePositions.LeftBottom, Alignment.Begin, Alignment.Begin));
 				var node = new TextNode(value, material)
 				{
 					Layer = layer,
-					Transformation = MatrixD3.Rotation(Vector3.E3, rotation * System.Math.PI / 180.0) * MatrixD3.Translation(Point(position)),
+					Transformation = MatrixD3.Rotation(Vector3.E3, rotation) * MatrixD3.Translation(Point(position)),
 				};
 				return node;
 			}
@@ -384,14 +390,10 @@ namespace LorsaRa.Modelling.IO.WWCAD
 				var block = insert.Block;
 				var node = new GroupNode { Name = block.Name, Layer = layer != null ? Layer(layer) : null };
 				node.Children.AddRange(ConvertEntities(block.Entities, layer));
-				foreach (var attribute in insert.Attributes)
-				{
-					node.Children.Add(Text(attribute.Text, attribute.Position, attribute.Height, attribute.Rotation, ColorOf(attribute, layer), node.Layer));
-				}
 				var scale = insert.ScaleFactor;
 				node.Transformation = MatrixD3.Translation(-Point(block.BasePoint))
 					* MatrixD3.Scaling(new Vector3(scale.X, scale.Y, scale.Z))
-					* MatrixD3.Rotation(Vector3.E3, insert.Rotation * System.Math.PI / 180.0)
+					* MatrixD3.Rotation(Vector3.E3, insert.Rotation)
 					* MatrixD3.Translation(Point(insert.InsertionPoint));
 				return node;
 			}

@@ -149,7 +149,14 @@ namespace LorsaRa.Modelling.Scene.Nodes
 
 		public override void GrowBoundingBoxByThisNode(ref V minCorner, ref V maxCorner, ITransformation<V, double> transformation)
 		{
-			SpaceGeometry?.GrowBoundingBox(ref minCorner, ref maxCorner, transformation);
+			var geometry = SpaceGeometry;
+			if (geometry == null)
+			{
+				return;
+			}
+			bool begun = Spaces.BeginGrow(ref minCorner, ref maxCorner);
+			geometry.GrowBoundingBox(ref minCorner, ref maxCorner, transformation);
+			Spaces.EndGrow(ref minCorner, ref maxCorner, begun);
 		}
 
 		public override OrientedBoundingBox<V> CreateOrientedBoundingBoxOfThisNode(ITransformation<V, double> transformation)
