@@ -120,6 +120,14 @@ namespace LorsaRa.Modelling.Scene.Nodes
 			return DoClone(context ?? new SceneNodeCloningContext());
 		}
 
+		protected override object DoClone(object context)
+		{
+			var clone = (SceneNode)base.DoClone(context);
+			// The clone shares the layer and hears of its changes too.
+			clone.RegisterSubChange(true, clone._layer, nameof(Layer));
+			return clone;
+		}
+
 		protected override void OnSubChanged(object sender, EventArgs e, object data)
 		{
 			base.OnSubChanged(sender, e, data);
