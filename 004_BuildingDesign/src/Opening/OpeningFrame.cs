@@ -12,6 +12,7 @@ using BuildingDesign.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Polygon = LorsaRa.Math.LinearAlgebra.Geometry.D2.Polygon;
 
 namespace BuildingDesign.Opening
 {

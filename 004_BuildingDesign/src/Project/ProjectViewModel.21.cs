@@ -115,6 +115,8 @@ using Map = LorsaRa.Common.Collections.Map;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Duct = LorsaRa.Products.Foundation.Duct;
+using PolygonMesh = LorsaRa.Math.LinearAlgebra.Geometry.D3.PolygonMesh;
+using SimpleMesher = LorsaRa.Math.LinearAlgebra.Geometry.D3.SimpleMesher;
 
 namespace BuildingDesign.Project
 {

@@ -14,6 +14,7 @@ using BuildingDesign.Project;
 using BuildingDesign.Velnora.LuminaireGroups;
 using BuildingDesign.Velnora.Views;
 using SharpDX.Direct3D9;
+using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 
 namespace BuildingDesign.Velnora.Viewers
 {

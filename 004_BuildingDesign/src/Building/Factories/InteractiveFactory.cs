@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using LorsaRa.Math.LinearAlgebra.Geometry;
 
 namespace BuildingDesign.Building.Factories
 {

@@ -14,7 +14,6 @@ using System.Linq;
 using LorsaRa.Common;
 using BuildingDesign.Project;
 using WWCad = WW.Cad;
-using LorsaRa.Math.LinearAlgebra.Geometry.WW;
 
 namespace BuildingDesign.Room.Factories
 {

@@ -4,8 +4,8 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene;
 using WWCad = WW.Cad;
 using LorsaRa.Modelling.Scene.Factories;
-using LorsaRa.Math.LinearAlgebra.Geometry.WW;
 using BuildingDesign.CAD;
+using LorsaRa.Math.LinearAlgebra.Geometry;
 
 namespace BuildingDesign.Room.Factories
 {

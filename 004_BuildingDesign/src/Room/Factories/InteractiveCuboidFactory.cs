@@ -13,7 +13,6 @@ using BuildingDesign;
 using BuildingDesign.Project;
 using WW;
 using WWCad = WW.Cad;
-using LorsaRa.Math.LinearAlgebra.Geometry.WW;
 
 namespace BuildingDesign.Room.Factories
 {

@@ -24,6 +24,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using PrimitiveType = SharpDX.Direct3D9.PrimitiveType;
 using VertexDeclaration = LorsaRa.Modelling.Scene.Viewers.VertexDeclaration;
+using IGeometry = LorsaRa.Math.LinearAlgebra.Geometry.D3.IGeometry;
 
 namespace BuildingDesign.Viewers.D3D9;
 

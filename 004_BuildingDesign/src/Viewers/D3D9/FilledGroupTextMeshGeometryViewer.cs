@@ -18,6 +18,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using IGeometry = LorsaRa.Math.LinearAlgebra.Geometry.D3.IGeometry;
 
 namespace BuildingDesign.Viewers.D3D9
 {

@@ -15,6 +15,7 @@ using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Modelling.WPF;
 using SharpDX.Direct3D9;
 using VertexDeclaration = LorsaRa.Modelling.Scene.Viewers.VertexDeclaration;
+using IGeometry = LorsaRa.Math.LinearAlgebra.Geometry.D3.IGeometry;
 
 namespace BuildingDesign.Viewers.D3D9
 {
