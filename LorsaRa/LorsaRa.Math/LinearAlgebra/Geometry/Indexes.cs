@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LorsaRa.Common;
+using LorsaRa.Common.XML;
 
 namespace LorsaRa.Math.LinearAlgebra.Geometry
 {
@@ -22,7 +24,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 	/// <summary>
 	/// A part with any number of indexes (a polygon or a polyline).
 	/// </summary>
-	public abstract class Indexes : IIndexes, IEquatable<Indexes>
+	public abstract class Indexes : IIndexes, IEquatable<Indexes>, ISerializable
 	{
 		protected Indexes(IEnumerable<int> indexes)
 		{
@@ -49,6 +51,41 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		}
 
 		public int[] ToArray() => Data.ToArray();
+
+		/// <summary>
+		/// Writes the indexes (4 bytes each) at <paramref name="offset"/> of <paramref name="buffer"/>.
+		/// </summary>
+		public void AddBytes(byte[] buffer, int offset)
+		{
+			for (int i = 0; i < Data.Count; i++)
+			{
+				FastBitConverter.GetBytes(Data[i], buffer, offset + 4 * i);
+			}
+		}
+
+		public void Serialize(ISerializationData data)
+		{
+			data.AddArray(Data, nameof(Data));
+		}
+
+		/// <summary>
+		/// Reads the indexes written by <see cref="Serialize"/>.
+		/// </summary>
+		public abstract class IndexesActivator : IObjectActivator
+		{
+			public bool CanFillProperties => false;
+
+			public object CreateObject(IDeserializationData data)
+			{
+				return Create(data.GetPropertyValue<IEnumerable<int>>(nameof(Data), null) ?? Enumerable.Empty<int>());
+			}
+
+			protected abstract Indexes Create(IEnumerable<int> indexes);
+
+			public void FillProperties(IDeserializationData data, object item)
+			{
+			}
+		}
 
 		public bool Equals(Indexes other)
 		{
@@ -85,6 +122,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 			: base(indexes)
 		{
 		}
+
+		public class Activator : IndexesActivator
+		{
+			protected override Indexes Create(IEnumerable<int> indexes) => new IndexPolygon(indexes);
+		}
 	}
 
 	/// <summary>
@@ -100,6 +142,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		public IndexPolyline(IEnumerable<int> indexes)
 			: base(indexes)
 		{
+		}
+
+		public class Activator : IndexesActivator
+		{
+			protected override Indexes Create(IEnumerable<int> indexes) => new IndexPolyline(indexes);
 		}
 	}
 

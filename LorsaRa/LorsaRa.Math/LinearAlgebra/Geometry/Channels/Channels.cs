@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common.Collections;
+using LorsaRa.Common.Colors;
 
 
 namespace LorsaRa.Math.LinearAlgebra.Geometry.Channels
@@ -152,7 +153,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.Channels
 		/// </summary>
 		public static readonly ChannelDeclaration<Vector3, Vector3> PolygonNormal = new ChannelDeclaration<Vector3, Vector3>("PolygonNormals", ChannelBind.PerIndex, null);
 
-		//COLOR
+		public static readonly ChannelDeclaration<ColorScRGB, Vector3> Color = new ChannelDeclaration<ColorScRGB, Vector3>("Colors", ChannelBind.Position, null);
 
 		/// <summary>
 		/// The value of each isoline.
