@@ -19,6 +19,13 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		/// </summary>
 		public static readonly DynamicProperty ManipulationPointMoveConstraintProperty = DynamicProperty.Register<Vector3>("ManipulationPointMoveConstraint", typeof(SceneNode), Vector3.Zero);
 
+		/// <summary>
+		/// The mesh parameters of the surfaces of the nodes made without parameters of their own:
+		/// curves and surfaces in 75 parts at most, of 0.1 at least.
+		/// </summary>
+		public static readonly SurfaceMeshParameters<Vector3> DefaultMeshParameters = new SurfaceMeshParameters<Vector3>(
+			LorsaRa.Math.LinearAlgebra.Geometry.D3.SimpleMesher.FixedCount(75, 0.1), LorsaRa.Math.LinearAlgebra.Geometry.D3.SimpleMesher.FixedCount(75, 0.1), 100.0);
+
 		#region Making nodes
 
 		/// <summary>
