@@ -43,7 +43,18 @@ namespace LorsaRa.Common.Collections
 
 		public bool IsReadOnly => false;
 
-		public T this[int index] => Items[index];
+		/// <summary>
+		/// The item at <paramref name="index"/>; an item set there is moved to its place in the order.
+		/// </summary>
+		public T this[int index]
+		{
+			get => Items[index];
+			set
+			{
+				Items.RemoveAt(index);
+				Add(value);
+			}
+		}
 
 		/// <summary>
 		/// Adds <paramref name="item"/> at its place; false when an equal item is held and
@@ -99,6 +110,8 @@ namespace LorsaRa.Common.Collections
 			Items.RemoveAt(index);
 			return true;
 		}
+
+		public void RemoveAt(int index) => Items.RemoveAt(index);
 
 		public void Clear() => Items.Clear();
 

@@ -133,6 +133,31 @@ namespace LorsaRa.Common.Collections
 			return items == null || !items.Any();
 		}
 
+		/// <summary>
+		/// True for null and for a value with no text (or no value) in any culture.
+		/// </summary>
+		public static bool IsNullOrEmpty<T>(this IMultiCulture<T> value)
+		{
+			return value == null || IsEmpty(value.CurrentOrDefault());
+		}
+
+		/// <summary>
+		/// The index of the first item (with <paramref name="fromStart"/>, else the last) that matches
+		/// <paramref name="match"/>; -1 when none does.
+		/// </summary>
+		public static int IndexOf<T>(this IList<T> items, Func<T, bool> match, bool fromStart)
+		{
+			for (int i = 0; i < items.Count; i++)
+			{
+				int index = fromStart ? i : items.Count - 1 - i;
+				if (match(items[index]))
+				{
+					return index;
+				}
+			}
+			return -1;
+		}
+
 		public static bool IsNullOrEmpty(this IEnumerable items)
 		{
 			if (items == null)
@@ -224,6 +249,15 @@ namespace LorsaRa.Common.Collections
 		public static bool Contains<T>(this IEnumerable<T> items, T item, IEqualityComparer<T> comparer)
 		{
 			return Enumerable.Contains(items, item, comparer ?? EqualityComparer<T>.Default);
+		}
+
+		/// <summary>
+		/// True when both hold items that <paramref name="equal"/> finds equal; with <paramref name="sameOrder"/>
+		/// also in the same order.
+		/// </summary>
+		public static bool AreEqual<T>(this IEnumerable<T> first, IEnumerable<T> second, EqualityComparison<T> equal, bool sameOrder)
+		{
+			return AreEqual(first, second, ComparisonHelper.ToEqualityComparer(equal), sameOrder);
 		}
 
 		/// <summary>

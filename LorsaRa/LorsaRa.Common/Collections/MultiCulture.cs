@@ -32,6 +32,19 @@ namespace LorsaRa.Common.Collections
 		/// </summary>
 		T this[CultureInfo culture] { get; }
 
+		/// <summary>
+		/// The value in <paramref name="culture"/> or its nearest parent culture; <paramref name="defaultValue"/>
+		/// when there is none.
+		/// </summary>
+		T this[CultureInfo culture, T defaultValue]
+		{
+			get
+			{
+				T value = this[culture];
+				return value == null ? defaultValue : value;
+			}
+		}
+
 		bool Contains(CultureInfo culture);
 	}
 

@@ -82,6 +82,14 @@ namespace LorsaRa.Common.Collections
 		{
 		}
 
+		/// <summary>
+		/// A list of <paramref name="item"/> followed by <paramref name="items"/>.
+		/// </summary>
+		public NotifyChangeList(T item, T[] items)
+			: this(Enumerable.Repeat(item, 1).Concat(items))
+		{
+		}
+
 		public NotifyChangeList(IEnumerable<T> items, bool notifyItemChanges)
 		{
 			_items = items == null ? new List<T>() : new List<T>(items);

@@ -6,9 +6,17 @@ using System.Globalization;
 namespace LorsaRa.Common.Containments
 {
 	/// <summary>
+	/// A set of values that can tell whether it holds a value.
+	/// </summary>
+	public interface IContainment<T>
+	{
+		bool Contains(T value);
+	}
+
+	/// <summary>
 	/// A range of values from <see cref="FromValue"/> to <see cref="ToValue"/>, each end included or not.
 	/// </summary>
-	public interface IInterval<T>
+	public interface IInterval<T> : IContainment<T>
 	{
 		T FromValue { get; }
 
@@ -17,8 +25,6 @@ namespace LorsaRa.Common.Containments
 		bool FromIncluded { get; }
 
 		bool ToIncluded { get; }
-
-		bool Contains(T value);
 	}
 
 	/// <summary>
