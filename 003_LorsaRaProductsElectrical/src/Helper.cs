@@ -8,6 +8,7 @@ namespace LorsaRa.Products.Electrical
 	using LorsaRa.Common.Colors;
 	using LorsaRa.Common.IO;
 	using LorsaRa.Common.Qualities;
+	using SI = LorsaRa.Common.Qualities.SI;
 	using LorsaRa.Common.XML;
 	using LorsaRa.Data;
 	using LorsaRa.Math;
@@ -598,7 +599,7 @@ namespace LorsaRa.Products.Electrical
 			return builder.ToString();
 		}
 
-		public static AlwaysSortedList<Double> GetGamaAngles(LuminousCharacteristic luminousCharacteristic)
+		public static AlwaysSortedList<Double> GetGamaAngles(this LuminousCharacteristic luminousCharacteristic)
 		{
 			ValidationHelper.ValidateNonNullArgument(luminousCharacteristic, "luminousCharacteristic");
 

@@ -3,13 +3,13 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Containments;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.XML;
-using LorsaRa.Products.Electrical.Plot;
 using LorsaRa.Math;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using LorsaRa.Common.Qualities;
+using SI = LorsaRa.Common.Qualities.SI;
 using LorsaRa.Data;
 
 namespace LorsaRa.Products.Electrical

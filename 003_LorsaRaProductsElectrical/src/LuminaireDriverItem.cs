@@ -21,23 +21,23 @@ namespace LorsaRa.Products.Electrical
 		{
 			ResourceValue<string> group_Technical = new ResourceValue<string>("Group_Technical");
 
-			PropertyWithDescriptor nameProperty = Helper.PropertyOfReadOnly<LuminaireDriverItem>("Name", new ResourceValue<string>("Name"), null);
+			PropertyWithDescriptor nameProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOfReadOnly<LuminaireDriverItem>("Name", new ResourceValue<string>("Name"), null);
 			NameProperty = nameProperty;
 			((IMetadataKey<string, object>)Metadata.Group).SetValue(nameProperty.Metadata, group_Technical, null, null);
 
-			PropertyWithDescriptor powerProperty = Helper.PropertyOfReadOnly<LuminaireDriverItem>("Power", new ResourceValue<string>("InputPower"), null);
+			PropertyWithDescriptor powerProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOfReadOnly<LuminaireDriverItem>("Power", new ResourceValue<string>("InputPower"), null);
 			PowerProperty = powerProperty;
 			((IMetadataKey<string, object>)Metadata.Group).SetValue(powerProperty.Metadata, group_Technical, null, null);
 			Metadata.Quality[powerProperty.Metadata] = LorsaRa.Common.Qualities.SI.Derived.Watt;
 			// Power is displayed with two decimals.
 			Metadata.NumberFormat[powerProperty.Metadata] = "F2";
 
-			PropertyWithDescriptor luminousFluxProperty = Helper.PropertyOfReadOnly<LuminaireDriverItem>("LuminousFlux", new ResourceValue<string>("LuminousFlux_Name"), null);
+			PropertyWithDescriptor luminousFluxProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOfReadOnly<LuminaireDriverItem>("LuminousFlux", new ResourceValue<string>("LuminousFlux_Name"), null);
 			LuminousFluxProperty = luminousFluxProperty;
 			Metadata.Quality[luminousFluxProperty.Metadata] = LorsaRa.Common.Qualities.SI.Derived.Lumen;
 			((IMetadataKey<string, object>)Metadata.Group).SetValue(luminousFluxProperty.Metadata, group_Technical, null, null);
 
-			PropertyWithDescriptor colorTemperatureProperty = Helper.PropertyOfReadOnly<LuminaireDriverItem>("ColorTemperature", new ResourceValue<string>("ColorTemperature"), null);
+			PropertyWithDescriptor colorTemperatureProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOfReadOnly<LuminaireDriverItem>("ColorTemperature", new ResourceValue<string>("ColorTemperature"), null);
 			ColorTemperatureProperty = colorTemperatureProperty;
 			Metadata.Quality[colorTemperatureProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Kelvin;
 			// Colour temperature is shown in kelvin as stored.
