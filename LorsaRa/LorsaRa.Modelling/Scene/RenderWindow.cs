@@ -1,0 +1,40 @@
+using System.ComponentModel;
+using LorsaRa.Math.LinearAlgebra;
+using LorsaRa.Modelling.Scene.Viewers;
+
+namespace LorsaRa.Modelling.Scene
+{
+	/// <summary>
+	/// The surface a scene is drawn on (a control of the user interface).
+	/// </summary>
+	public interface IRenderWindowHost : INotifyPropertyChanged
+	{
+		/// <summary>
+		/// Asks for the surface to be drawn again.
+		/// </summary>
+		bool NeedsRedraw { get; set; }
+	}
+
+	/// <summary>
+	/// A surface with the viewer of the scene and the viewer of the 2D overlay drawn over it.
+	/// </summary>
+	public class RenderWindow<V>
+		where V : struct
+	{
+		public RenderWindow(IRenderWindowHost host, ISceneViewer<V> sceneViewer, ISceneViewer<Vector2> sceneViewer2D)
+		{
+			Host = host;
+			SceneViewer = sceneViewer;
+			SceneViewer2D = sceneViewer2D;
+		}
+
+		public IRenderWindowHost Host { get; }
+
+		public ISceneViewer<V> SceneViewer { get; }
+
+		/// <summary>
+		/// The viewer of the overlay (dimensions, labels) in the coordinates of the viewport.
+		/// </summary>
+		public ISceneViewer<Vector2> SceneViewer2D { get; }
+	}
+}
