@@ -3,7 +3,7 @@ namespace LorsaRa.Modelling.Properties
 	/// <summary>
 	/// The strings of LorsaRa.Modelling, looked up in Resources.resx.
 	/// </summary>
-	public class Resources
+	public partial class Resources
 	{
 		private static global::System.Resources.ResourceManager resourceMan;
 

@@ -84,6 +84,11 @@ namespace LorsaRa.Modelling.Scene
 		protected virtual string GetMessage(string state) => null;
 
 		/// <summary>
+		/// The states the tool walks through from its enabling.
+		/// </summary>
+		protected virtual string[] StatesOnEnable() => CreateStates();
+
+		/// <summary>
 		/// Called after each change of state.
 		/// </summary>
 		protected virtual void OnStateChanged(string oldState, string newState)
@@ -281,7 +286,7 @@ namespace LorsaRa.Modelling.Scene
 				if (IsEnabled)
 				{
 					_editorData.Reset();
-					StateMachine.Reset();
+					StateMachine.SetStates(StatesOnEnable());
 					Message = GetMessage(StateMachine.State);
 				}
 				else
