@@ -261,10 +261,26 @@ namespace LorsaRa.Modelling.Scene.Nodes.Factories
 namespace LorsaRa.Modelling.Scene.Nodes.Factories.D3
 {
 	/// <summary>
+	/// A node of the space made of copies of a template.
+	/// </summary>
+	public class SceneNodeFactory : SceneNodeFactory<Vector3>
+	{
+		public new class Activator : SceneNodeFactory<Vector3>.Activator
+		{
+			public override object CreateObject(IDeserializationData data) => new SceneNodeFactory();
+		}
+	}
+
+	/// <summary>
 	/// A grid of copies of a node of the space.
 	/// </summary>
 	public class GridNodeFactory : GridNodeFactory<Vector3>
 	{
+		/// <summary>
+		/// The key of the command that makes a grid of copies of a node (and of its icon).
+		/// </summary>
+		public const string CreateGridNodeObject = nameof(CreateGridNodeObject);
+
 		protected GridNodeFactory()
 			: base(Vector3.E1, Vector3.E3Negated)
 		{
