@@ -4,7 +4,6 @@ using LorsaRa.Common.Containments;
 using LorsaRa.Common.IO;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Reflection;
 using LorsaRa.Common.Services;
 using LorsaRa.Common.Text;
 using LorsaRa.Data;

@@ -2,7 +2,7 @@ using System;
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.Qualities;
-using LorsaRa.Common.Qualities.SI.Derived;
+using static LorsaRa.Common.Qualities.SI.Derived;
 using LorsaRa.Math;
 using BuildingDesign.CalculationSettings;
 using BuildingDesign.Project.Report.WorkPlanes;
@@ -146,11 +146,11 @@ namespace BuildingDesign
 
             if (viewMode.ShowLuminanceValues)
             {
-                return CandelaPerSquareMetter.cdm2.Shortcut.FormatQualityShortcut();
+                return CandelaPerSquareMeter.Shortcut.FormatQualityShortcut();
             }
             else
             {
-                return Lux.lx.Shortcut;
+                return Lux.Shortcut;
             }
         }
 

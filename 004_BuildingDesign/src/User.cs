@@ -5,7 +5,6 @@ using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Dimensions;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Units;
 using LorsaRa.Common.Collections;
 using Metadata=LorsaRa.Common.Metadata;
 using LorsaRa.Common.XML;

@@ -200,7 +200,7 @@ namespace BuildingDesign.Evtatec
             // The point size is read from application settings each time a material is created.
             // Since the material is built only when the shared viewer is first created, later
             // changes to the setting do not reach that viewer.
-            return new PointMaterial<Vector3>(ApplicationSettings.Instance.GetValue<double>(Helper.EvtatecPointSizeProperty), 1, new ColorBrush(Colors.Colors.Green));
+            return new PointMaterial<Vector3>(ApplicationSettings.Instance.GetValue<double>(Helper.EvtatecPointSizeProperty), 1, new ColorBrush(LorsaRa.Common.Colors.Colors.Green));
         }
 
         /// <summary>

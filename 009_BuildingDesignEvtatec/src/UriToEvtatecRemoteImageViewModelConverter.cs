@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Windows.Data;
-
-using LorsaRa.Common.Extensions;
-
 namespace BuildingDesign.Evtatec;
 
 /// <summary>

@@ -2,7 +2,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.Factories;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Validation;
 using LorsaRa.Products.Electrical;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using System;

@@ -3,7 +3,6 @@ using LorsaRa.Common.Collections;
 
 using LorsaRa.Common.Conditions;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Validation;
 using LorsaRa.Data;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;

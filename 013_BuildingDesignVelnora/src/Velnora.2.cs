@@ -14,7 +14,6 @@ using LorsaRa.Common.MVVM;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.WPF.Converters;
 using LorsaRa.Common.Conditions;
-using LorsaRa.Common.Serialization;
 using LorsaRa.Data;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;

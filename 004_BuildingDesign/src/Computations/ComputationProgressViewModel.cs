@@ -11,7 +11,6 @@ using LorsaRa.Common.Qualities.SI;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Math;
 using LorsaRa.Common.Math.Float;
-using LorsaRa.Common.Reflection;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.WPF.MVVM.Controls;
 using LorsaRa.Lighting;

@@ -5,7 +5,7 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Qualities.SI.Base;
+using static LorsaRa.Common.Qualities.SI.Base;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.D3.Topology;

@@ -6,7 +6,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.Factories;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Qualities.SI.Time;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;

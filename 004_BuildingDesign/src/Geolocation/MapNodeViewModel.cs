@@ -3,7 +3,7 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Qualities;
-using LorsaRa.Common.Qualities.SI.Base;
+using static LorsaRa.Common.Qualities.SI.Base;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;

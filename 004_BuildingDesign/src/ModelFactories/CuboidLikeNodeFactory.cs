@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using LorsaRa.Common;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.Extensions;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.StateMachine;
 using LorsaRa.Lighting.Materials;

@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Collections.LinqLike;
-using LorsaRa.Common.Mathematics;
 using LorsaRa.Common.Qualities.SI;
 using LorsaRa.Common.WPF;
 using LorsaRa.Data;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using LorsaRa.Common;
 using LorsaRa.Common.Actions;
-using LorsaRa.Common.Actions.ActionStack;
+using static LorsaRa.Common.Actions.ActionStack;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.Scripting;

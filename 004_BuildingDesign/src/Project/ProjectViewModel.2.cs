@@ -1,5 +1,5 @@
 using LorsaRa.Common;
-using LorsaRa.Common.Actions.ActionStack;
+using static LorsaRa.Common.Actions.ActionStack;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Documents;
 using LorsaRa.Common.Events;

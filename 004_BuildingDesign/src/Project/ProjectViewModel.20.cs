@@ -1,8 +1,7 @@
 using LorsaRa.Common;
-using LorsaRa.Common.Actions.ActionStack;
+using static LorsaRa.Common.Actions.ActionStack;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.Helpers;
 using LorsaRa.Common.Linq;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Math.LinearAlgebra;

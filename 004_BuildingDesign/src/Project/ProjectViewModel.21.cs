@@ -7,7 +7,6 @@ using LorsaRa.Astral.Building;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.Helpers;
 using LorsaRa.Common.IO;
 using LorsaRa.Common.IO.Serialization;
 using LorsaRa.Common.MVVM;

@@ -9,7 +9,6 @@ namespace BuildingDesign.Project
     using LorsaRa.Common.MVVM.Windows;
     using LorsaRa.Common.Operations;
     using LorsaRa.Common.Parameters;
-    using LorsaRa.Common.Threading;
     using LorsaRa.Common.Views.Collections;
     using LorsaRa.Common.Views.Styles;
     using LorsaRa.Common.Views.Userinterface;

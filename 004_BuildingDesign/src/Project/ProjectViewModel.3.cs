@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Actions;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.Extensions;
 using LorsaRa.Common.MessageManager;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Data.Help;

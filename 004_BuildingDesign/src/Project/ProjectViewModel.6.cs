@@ -84,7 +84,6 @@ using System.Windows.Media;
 
 
 using NAudio.CoreAudioApi;
-using LorsaRa.Common.Mathematics;
 using LorsaRa.Common.MVVM.Commands;
 using BuildingDesign.CeilingCommands;
 using BuildingDesign.Furnishing;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 
 using LorsaRa.Common;
-using LorsaRa.Common.Actions.ActionStack;
+using static LorsaRa.Common.Actions.ActionStack;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Math.LinearAlgebra;

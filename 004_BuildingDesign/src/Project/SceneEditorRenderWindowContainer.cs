@@ -1,5 +1,4 @@
 using LorsaRa.Common;
-using LorsaRa.Common.UI;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;

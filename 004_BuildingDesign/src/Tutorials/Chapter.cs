@@ -1,5 +1,4 @@
 using LorsaRa.Common;
-using LorsaRa.Common.Logging;
 using LorsaRa.Common.WPF.ViewModels;
 using LorsaRa.Data;
 using LorsaRa.Math.LinearAlgebra;

@@ -966,7 +966,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
       foreach (T item in SelectedItems)
       {
         item.SetValue(Helper.ItemStateProperty, State.Removed);
-        ActionStack.Add(new FooAction(LorsaRa.Common.Properties.Resources.Remove, item));
+        ActionStack.Add(new EmptyAction(LorsaRa.Common.Properties.Resources.Remove, item));
       }
     }
 

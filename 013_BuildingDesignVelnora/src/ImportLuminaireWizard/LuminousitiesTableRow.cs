@@ -6,8 +6,8 @@ namespace BuildingDesign.Velnora.ImportLuminaireWizard
     using LorsaRa.Common.Events;
     using LorsaRa.Common.PropertyDefinitions;
     using LorsaRa.Common.PropertyDefinitions.Extensions;
-    using LorsaRa.Common.Qualities.SI.Derived;
-    using LorsaRa.Common.Qualities.Units;
+    using static LorsaRa.Common.Qualities.SI.Derived;
+    using static LorsaRa.Common.Qualities.Units;
     using LorsaRa.Products.Electrical;
 
     /// <summary>
@@ -20,8 +20,8 @@ namespace BuildingDesign.Velnora.ImportLuminaireWizard
         /// </summary>
         public static readonly IProperty GamaProperty = Helper.PropertyOf<LuminousitiesTableRow>(nameof(Gama), true, true,resource: nameof(Gama).Invariant()).RegisterMetadata(
             new Name(nameof(Gama)),
-            new Quality(Radian.Quality),
-            new DisplayQuality(ArcDegree.Quality),
+            new Quality(Radian),
+            new DisplayQuality(ArcDegree),
             new NumberFormat(NumberFormat.Fractional(3)));
 
         /// <summary>

@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Validation;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;

@@ -21,7 +21,6 @@ using SharpDX;
 using SharpDX.Direct3D9;
 using Color = SharpDX.Mathematics.Interop.RawColorBGRA;
 using LorsaRa.Lighting.Radiosity.Geometry;
-using LorsaRa.Common.Threading;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.UI.WPF.PropertyDefinitions;
 using BuildingDesign.LevelNPlane;

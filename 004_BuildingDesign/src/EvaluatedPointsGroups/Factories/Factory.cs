@@ -1,8 +1,5 @@
 // ReSharper disable StandardHeader
 using LorsaRa.Common;
-using LorsaRa.Common.Extensions;
-using LorsaRa.Common.Interfaces;
-using LorsaRa.Common.Struct;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;

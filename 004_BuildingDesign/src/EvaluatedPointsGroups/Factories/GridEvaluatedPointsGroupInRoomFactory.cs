@@ -1,5 +1,3 @@
-using LorsaRa.Common.Interfaces;
-using LorsaRa.Common.Struct;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;

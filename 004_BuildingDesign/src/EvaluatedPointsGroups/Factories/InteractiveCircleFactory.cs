@@ -2,11 +2,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common;
-using LorsaRa.Common.Configuration;
-using LorsaRa.Common.Interfaces;
 using LorsaRa.Common.Languages;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Struct;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;

@@ -3,7 +3,6 @@ using BuildingDesign.Project.Events;
 using BuildingDesign.Node.Factories;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.UserSettings;
-using LorsaRa.Common.ViewModel;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Math.LinearAlgebra;
 using System.ComponentModel;

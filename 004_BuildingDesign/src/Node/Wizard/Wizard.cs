@@ -1,4 +1,3 @@
-using LorsaRa.Common.ViewModel;
 using LorsaRa.UI.WPF.UserSettings;
 using BuildingDesign.Data;
 using BuildingDesign.Project;

@@ -4,7 +4,6 @@ using LorsaRa.UI.WPF.Converters;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Serialization;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;

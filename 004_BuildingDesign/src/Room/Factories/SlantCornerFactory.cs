@@ -1,6 +1,5 @@
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Serialization;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;

@@ -38,7 +38,6 @@ using Geometry = LorsaRa.Math.LinearAlgebra.Geometry;
 using Point = LorsaRa.Math.LinearAlgebra.Geometry.D2.Point;
 using Polyline = LorsaRa.Math.LinearAlgebra.Geometry.D3.Polyline;
 using SharpDX.Direct3D9;
-using LorsaRa.Common.ViewModel;
 using Environment = System.Environment;
 
 namespace BuildingDesign.Viewers.D3D9

@@ -10,7 +10,6 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 	using LorsaRa.Common.Events;
 	using LorsaRa.Common.PropertyDefinitions;
 	using LorsaRa.Common.Qualities;
-	using LorsaRa.Common.Resources;
 	using LorsaRa.Common.WPF.Converters;
 	using LorsaRa.Common.XML;
 	using LorsaRa.Lighting.Radiosity;

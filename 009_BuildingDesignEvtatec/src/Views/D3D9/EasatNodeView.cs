@@ -2,7 +2,6 @@ using System.ComponentModel;
 
 using LorsaRa.Common;
 using LorsaRa.Common.Colors;
-using LorsaRa.Common.Extensions;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Materials;

@@ -6,9 +6,9 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Computations;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Qualities.SI.Base;
-using LorsaRa.Common.Qualities.SI.Derived;
-using LorsaRa.Common.Qualities.Units;
+using static LorsaRa.Common.Qualities.SI.Base;
+using static LorsaRa.Common.Qualities.SI.Derived;
+using static LorsaRa.Common.Qualities.Units;
 using LorsaRa.Common.Scope;
 using LorsaRa.Common.WPF.Converters;
 using LorsaRa.Common.XML;
@@ -100,8 +100,8 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
       Metadata.Name[InsolationBalanceProperty.Metadata] = Properties.Resources.InsolationBalance;
       Metadata.Group[InsolationBalanceProperty.Metadata] = BuildingDesign.Properties.Resources.Computation;
       // The value is stored in seconds and displayed in hours.
-      Metadata.Quality[InsolationBalanceProperty.Metadata] = Second.Self;
-      Metadata.DisplayQuality[InsolationBalanceProperty.Metadata] = Hour.Self;
+      Metadata.Quality[InsolationBalanceProperty.Metadata] = Second;
+      Metadata.DisplayQuality[InsolationBalanceProperty.Metadata] = Hour;
       Metadata.NumberFormat[InsolationBalanceProperty.Metadata] = "F1";
       Metadata.IsReadOnly[InsolationBalanceProperty.Metadata] = true;
       LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[InsolationBalanceProperty.Metadata] = new DelegateConverter(
@@ -131,12 +131,12 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
         DesiredInsolationBalanceProperty.Metadata, new ResourceValue<string>("Computation"), null, null);
       Metadata.Quality.SetValue(
         DesiredInsolationBalanceProperty.Metadata, 
-        Second.Self, 
+        Second, 
         null, 
         null);
       Metadata.DisplayQuality.SetValue(
         DesiredInsolationBalanceProperty.Metadata, 
-        Minute.Self, 
+        Minute, 
         null, 
         null);
       // 600 seconds is a 10 minute step, shown in minutes by the display quality below.
@@ -153,7 +153,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
 
       Metadata.Name[InsolationBalancePercentageProperty.Metadata] = BuildingDesign.Insolation.Properties.Resources.Insolation;
       Metadata.Group[InsolationBalancePercentageProperty.Metadata] = BuildingDesign.Properties.Resources.Computation;
-      Metadata.Quality[InsolationBalancePercentageProperty.Metadata] = Effectivity.Self;
+      Metadata.Quality[InsolationBalancePercentageProperty.Metadata] = Effectivity;
       Metadata.NumberFormat[InsolationBalancePercentageProperty.Metadata] = "F1";
       Metadata.IsReadOnly[InsolationBalancePercentageProperty.Metadata] = true;
 
@@ -165,8 +165,8 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
       Metadata.Name.SetValue(
         InsolationBalanceMinProperty.Metadata, new ResourceValue<string>("MinValue"), null, null);
       Metadata.Group[InsolationBalanceMinProperty.Metadata] = BuildingDesign.Properties.Resources.Computation;
-      Metadata.Quality[InsolationBalanceMinProperty.Metadata] = Second.Self;
-      Metadata.DisplayQuality[InsolationBalanceMinProperty.Metadata] = Hour.Self;
+      Metadata.Quality[InsolationBalanceMinProperty.Metadata] = Second;
+      Metadata.DisplayQuality[InsolationBalanceMinProperty.Metadata] = Hour;
       Metadata.IsReadOnly[InsolationBalanceMinProperty.Metadata] = true;
       Metadata.NumberFormat[InsolationBalanceMinProperty.Metadata] = "F1";
 
@@ -176,8 +176,8 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
         true);
 
       Metadata.Group[InsolationBalanceMidProperty.Metadata] = BuildingDesign.Properties.Resources.Computation;
-      Metadata.Quality[InsolationBalanceMidProperty.Metadata] = Second.Self;
-      Metadata.DisplayQuality[InsolationBalanceMidProperty.Metadata] = Hour.Self;
+      Metadata.Quality[InsolationBalanceMidProperty.Metadata] = Second;
+      Metadata.DisplayQuality[InsolationBalanceMidProperty.Metadata] = Hour;
       Metadata.Name.SetValue(
         InsolationBalanceMidProperty.Metadata, new ResourceValue<string>("MedValue"), null, null);
       Metadata.IsReadOnly[InsolationBalanceMidProperty.Metadata] = true;
@@ -189,8 +189,8 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
         true);
 
       Metadata.Group[InsolationBalanceMaxProperty.Metadata] = BuildingDesign.Properties.Resources.Computation;
-      Metadata.Quality[InsolationBalanceMaxProperty.Metadata] = Second.Self;
-      Metadata.DisplayQuality[InsolationBalanceMaxProperty.Metadata] = Hour.Self;
+      Metadata.Quality[InsolationBalanceMaxProperty.Metadata] = Second;
+      Metadata.DisplayQuality[InsolationBalanceMaxProperty.Metadata] = Hour;
       Metadata.Name.SetValue(
         InsolationBalanceMaxProperty.Metadata, new ResourceValue<string>("MaxValue"), null, null);
       Metadata.IsReadOnly[InsolationBalanceMaxProperty.Metadata] = true;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common;
-using LorsaRa.Common.Log;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Modelling.Scene.Nodes;

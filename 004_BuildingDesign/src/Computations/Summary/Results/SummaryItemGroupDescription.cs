@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text;
 using System.ComponentModel;
 using LorsaRa.Common;
-using LorsaRa.Common.Reflection;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
