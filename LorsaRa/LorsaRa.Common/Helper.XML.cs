@@ -30,7 +30,7 @@ namespace LorsaRa.Common
 		/// <summary>
 		/// Registers the value writers of the basic value types.
 		/// </summary>
-		public static void AddXMLBasicTypeSerializators(IWriter writer)
+		public static void AddXMLBasicTypeSerializators(this IWriter writer)
 		{
 			var basicWriter = new DelegateXmlWriter<object>((item, w, xmlWriter) => xmlWriter.WriteString(BasicTypes.ToText(item)));
 			foreach (var type in BasicTypes.Types)

@@ -140,15 +140,17 @@ namespace BuildingDesign.Tests.Common
 			Assert.Throws<Reader.DeserializationException>(() => reader.Read(stream));
 		}
 
-		[Fact]
-		public void ReadsBinaryListsWrittenByBinarySerializators()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ReadsBinaryListsWrittenByBinarySerializators(bool separateBinaryData)
 		{
-			var writer = new Writer();
+			var writer = new Writer { BinaryDataStream = separateBinaryData ? new MemoryStream() : null };
 			writer.AddBinaryListSerializator<double>((value, buffer, offset) => FastBitConverter.GetBytes(value, buffer, offset), 8);
 			using var stream = new MemoryStream();
 			writer.Write(new List<double> { 1.5, -2.0 }, stream);
 			stream.Position = 0;
-			var reader = new Reader();
+			var reader = new Reader { BinaryDataStream = writer.BinaryDataStream };
 			reader.Activators.AddBinaryListActivator((bytes, offset) => BitConverter.ToDouble(bytes, offset), 8);
 
 			reader.Read(stream);

@@ -271,7 +271,7 @@ namespace LorsaRa.Common.Collections
 			return items.Where(i => !comparer.Equals(i, item));
 		}
 
-		public static bool Contains<T>(this IEnumerable<T> items, T item, IEqualityComparer<T> comparer)
+		public static bool Contains<T>(IEnumerable<T> items, T item, IEqualityComparer<T> comparer)
 		{
 			return Enumerable.Contains(items, item, comparer ?? EqualityComparer<T>.Default);
 		}
@@ -446,6 +446,57 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// The index of the first item that matches <paramref name="match"/>; -1 when none does.
+		/// </summary>
+		public static int IndexOfFirst<T>(this IEnumerable<T> items, Func<T, bool> match)
+		{
+			int index = 0;
+			foreach (var item in items)
+			{
+				if (match(item))
+				{
+					return index;
+				}
+				index++;
+			}
+			return -1;
+		}
+
+		/// <summary>
+		/// True when the collection holds <paramref name="item"/> itself.
+		/// </summary>
+		public static bool ContainsReference<T>(this IEnumerable<T> items, T item)
+		{
+			return items.Any(i => ReferenceEquals(i, item));
+		}
+
+		/// <summary>
+		/// Removes the items one after the other from the last, so that each removal is notified.
+		/// </summary>
+		public static void ClearOneByOne<T>(this IList<T> items)
+		{
+			for (int i = items.Count - 1; i >= 0; i--)
+			{
+				items.RemoveAt(i);
+			}
+		}
+
+		/// <summary>
+		/// Removes each item equal to the item before it.
+		/// </summary>
+		public static void RemoveSucceedingDuplicates<T>(this IList<T> items)
+		{
+			var comparer = EqualityComparer<T>.Default;
+			for (int i = items.Count - 1; i > 0; i--)
+			{
+				if (comparer.Equals(items[i], items[i - 1]))
+				{
+					items.RemoveAt(i);
+				}
+			}
+		}
+
+		/// <summary>
 		/// Exchanges the items at <paramref name="index1"/> and <paramref name="index2"/>.
 		/// </summary>
 		public static void Swap<T>(this IList<T> items, int index1, int index2)
@@ -471,9 +522,17 @@ namespace LorsaRa.Common.Collections
 		/// <summary>
 		/// Reverses the order of the items in place.
 		/// </summary>
+		public static void Reverse<T>(this INotifyChangeList<T> items)
+		{
+			Reverse((IList<T>)items);
+		}
+
+		/// <summary>
+		/// Reverses the order of the items in place.
+		/// </summary>
 		public static void Reverse<T>(IList<T> items)
 		{
-			var reversed = items.Reverse().ToList();
+			var reversed = Enumerable.Reverse(items).ToList();
 			if (items is NotifyChangeList<T> list)
 			{
 				list.SetFrom(reversed);

@@ -546,7 +546,23 @@ namespace LorsaRa.Common.Collections
 		public T Current
 		{
 			get => _current;
-			set => SetValue(nameof(Current), !EqualityComparer<T>.Default.Equals(_current, value), value, ref _current);
+			set
+			{
+				int oldIndex = CurrentIndex;
+				if (SetValue(nameof(Current), !EqualityComparer<T>.Default.Equals(_current, value), value, ref _current))
+				{
+					OnPropertyChanged(nameof(CurrentIndex), CurrentIndex, oldIndex);
+				}
+			}
+		}
+
+		/// <summary>
+		/// The index of the current item; -1 when there is none.
+		/// </summary>
+		public int CurrentIndex
+		{
+			get => _current == null ? -1 : IndexOf(_current);
+			set => Current = value >= 0 && value < Count ? this[value] : default;
 		}
 
 		public override void Serialize(ISerializationData data)

@@ -116,7 +116,22 @@ namespace LorsaRa.Common.XML
 		/// <summary>
 		/// The binary content of a collection.
 		/// </summary>
-		public byte[] Binary => Convert.FromBase64String(Element.Nodes().OfType<XText>().Select(t => t.Value).FirstOrDefault() ?? string.Empty);
+		public byte[] Binary
+		{
+			get
+			{
+				var offset = (long?)Element.Attribute(Names.Offset);
+				if (offset.HasValue)
+				{
+					var stream = _reader.BinaryDataStream ?? throw new Reader.DeserializationException("The document refers to binary data that the reader was not given.");
+					var bytes = new byte[(int?)Element.Attribute(Names.Length) ?? 0];
+					stream.Position = offset.Value;
+					stream.ReadExactly(bytes, 0, bytes.Length);
+					return bytes;
+				}
+				return Convert.FromBase64String(Element.Nodes().OfType<XText>().Select(t => t.Value).FirstOrDefault() ?? string.Empty);
+			}
+		}
 
 		/// <summary>
 		/// The text of the object's element.

@@ -21,5 +21,7 @@ namespace LorsaRa.Common.XML
 		public const string Null = "_null";
 		public const string Binary = "_bin";
 		public const string Count = "_c";
+		public const string Offset = "_off";
+		public const string Length = "_len";
 	}
 }

@@ -44,6 +44,11 @@ namespace LorsaRa.Common.XML
 		public IList<Exception> Exceptions { get; }
 
 		/// <summary>
+		/// The binary data written into <see cref="Writer.BinaryDataStream"/> with the document.
+		/// </summary>
+		public Stream BinaryDataStream { get; set; }
+
+		/// <summary>
 		/// Run when a document is read, once its version is known, to register activators and
 		/// parsers.
 		/// </summary>

@@ -90,6 +90,14 @@ namespace LorsaRa.Common.XML
 		{
 			Element.SetAttributeValue(Names.Binary, "1");
 			Element.SetAttributeValue(Names.Count, count);
+			var stream = _writer.BinaryDataStream;
+			if (stream != null)
+			{
+				Element.SetAttributeValue(Names.Offset, stream.Position);
+				Element.SetAttributeValue(Names.Length, bytes.Length);
+				stream.Write(bytes, 0, bytes.Length);
+				return;
+			}
 			Element.Add(new XText(Convert.ToBase64String(bytes)));
 		}
 	}

@@ -21,6 +21,7 @@ namespace LorsaRa.Common.XML
 		public const int CurrentVersion = 68;
 
 		readonly Dictionary<object, int> _ids = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
+		readonly Dictionary<Type, List<KeyValuePair<object, int>>> _equalObjects = new Dictionary<Type, List<KeyValuePair<object, int>>>();
 		int _nextId;
 		bool _initialized;
 
@@ -30,6 +31,7 @@ namespace LorsaRa.Common.XML
 			Culture = CultureInfo.InvariantCulture;
 			Serializators = new Dictionary<Type, ISerializator>();
 			XmlWriters = new Dictionary<Type, IXmlWriter>();
+			EqualityComparers = new Dictionary<Type, Func<object, object, bool>>();
 			Initializators = new List<Action<IWriter>>();
 		}
 
@@ -40,6 +42,18 @@ namespace LorsaRa.Common.XML
 		public Dictionary<Type, ISerializator> Serializators { get; }
 
 		public Dictionary<Type, IXmlWriter> XmlWriters { get; }
+
+		/// <summary>
+		/// For the types given, an object equal by the comparison to one written before is written
+		/// as a reference to that one.
+		/// </summary>
+		public Dictionary<Type, Func<object, object, bool>> EqualityComparers { get; }
+
+		/// <summary>
+		/// When set, binary content is written into this stream and the document refers to it;
+		/// <see cref="Reader.BinaryDataStream"/> must then hold the same data when reading.
+		/// </summary>
+		public Stream BinaryDataStream { get; set; }
 
 		/// <summary>
 		/// Run once before the first object is written, to register serializators and value writers.
@@ -53,7 +67,9 @@ namespace LorsaRa.Common.XML
 		{
 			Initialize();
 			_ids.Clear();
+			_equalObjects.Clear();
 			_nextId = 0;
+			BinaryDataStream?.SetLength(0);
 			var root = new XElement(Names.Root, new XAttribute(Names.Version, Version));
 			var element = new XElement(Names.Item);
 			WriteValue(element, item);
@@ -118,6 +134,23 @@ namespace LorsaRa.Common.XML
 				{
 					element.SetAttributeValue(Names.Ref, id);
 					return;
+				}
+				if (EqualityComparers.TryGetValue(type, out var equals))
+				{
+					if (!_equalObjects.TryGetValue(type, out var written))
+					{
+						written = new List<KeyValuePair<object, int>>();
+						_equalObjects.Add(type, written);
+					}
+					foreach (var pair in written)
+					{
+						if (equals(pair.Key, value))
+						{
+							element.SetAttributeValue(Names.Ref, pair.Value);
+							return;
+						}
+					}
+					written.Add(new KeyValuePair<object, int>(value, _nextId + 1));
 				}
 				id = ++_nextId;
 				_ids.Add(value, id);
