@@ -19,6 +19,7 @@ using LorsaRa.Products.Electrical;
 using LorsaRa.Modelling.Graphics.Shading.D3D9;
 using SharpDX;
 using SharpDX.Direct3D9;
+using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 using BuildingDesign.Evtatec.Properties;
 using LorsaRa.Modelling.Scene.Viewers.Legends;
 using LorsaRa.Modelling.Scene.Materials.Legends;

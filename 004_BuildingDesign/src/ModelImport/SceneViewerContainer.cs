@@ -34,7 +34,6 @@ global using BVD3 = LorsaRa.Modelling.Scene.Viewers.D3;
 
 global using W2D = LorsaRa.Math.LinearAlgebra.Vector2;
 global using W3D = LorsaRa.Math.LinearAlgebra.Vector3;
-global using VD1 = LorsaRa.Math.LinearAlgebra.Vector1;
 global using VD2 = LorsaRa.Math.LinearAlgebra.Vector2;
 global using VD3 = LorsaRa.Math.LinearAlgebra.Vector3;
 global using VD4 = LorsaRa.Math.LinearAlgebra.Vector4;

@@ -144,6 +144,23 @@ namespace LorsaRa.Math.LinearAlgebra
 		}
 
 		/// <summary>
+		/// The index of the point equal to <paramref name="point"/> within <paramref name="tolerance"/>;
+		/// when there is none, the point is added and its new index returned.
+		/// </summary>
+		public static int AddNotContainedAndFindIndex(this IList<Vector3> points, Vector3 point, double tolerance)
+		{
+			for (int i = 0; i < points.Count; i++)
+			{
+				if (points[i].VectorEqual(point, tolerance))
+				{
+					return i;
+				}
+			}
+			points.Add(point);
+			return points.Count - 1;
+		}
+
+		/// <summary>
 		/// True when both lists have the same length and their points are equal one by one.
 		/// </summary>
 		public static bool ListEquals(IList<Vector3> a, IList<Vector3> b, double tolerance)
