@@ -109,6 +109,29 @@ namespace LorsaRa.Math.LinearAlgebra
 			get { return System.Math.Max(System.Math.Abs(X1), System.Math.Max(System.Math.Abs(X2), System.Math.Abs(X3))); }
 		}
 
+		/// <summary>
+		/// The index of the component with the least absolute value that is not zero; -1 for the
+		/// zero vector.
+		/// </summary>
+		public int AbsMinNonZeroComponentIndex
+		{
+			get
+			{
+				int index = -1;
+				double min = double.MaxValue;
+				for (int i = 0; i < 3; i++)
+				{
+					double a = System.Math.Abs(this[i]);
+					if (a != 0.0 && a < min)
+					{
+						min = a;
+						index = i;
+					}
+				}
+				return index;
+			}
+		}
+
 		public double this[int index]
 		{
 			get
@@ -236,6 +259,13 @@ namespace LorsaRa.Math.LinearAlgebra
 		public static void Max(ref Vector3 target, Vector3 other)
 		{
 			target = new Vector3(System.Math.Max(target.X1, other.X1), System.Math.Max(target.X2, other.X2), System.Math.Max(target.X3, other.X3));
+		}
+
+		public void DivideBy(double divisor)
+		{
+			X1 /= divisor;
+			X2 /= divisor;
+			X3 /= divisor;
 		}
 
 		public double SumComponent()
