@@ -630,7 +630,7 @@ namespace LorsaRa.Products.Electrical
 			return result;
 		}
 
-		public static void ExportToEulumdatFile(Luminaire luminaire, string filePath,
+		public static void ExportToEulumdatFile(this Luminaire luminaire, string filePath,
 			Encoding encoding = null, CultureInfo culture = null)
 		{
 			if (encoding == null)
@@ -671,7 +671,7 @@ namespace LorsaRa.Products.Electrical
 				memo = new MultiCulture<string>(line);
 
 			// 2. CO
-			reader.ReadLine();
+			string ityp = reader.ReadLine();
 
 			// 3. Type of lumimnare
 			LuminousCharacteristic.Symetries type = (LuminousCharacteristic.Symetries)int.Parse(line = reader.ReadLine());
@@ -719,7 +719,7 @@ namespace LorsaRa.Products.Electrical
 			// 5., 17. Data part
 			// Type
 			LDTLuminaireType ldtType;
-			if (Enum.TryParse(line, out ldtType))
+			if (Enum.TryParse(ityp, out ldtType))
 				luminaire.SetValueFast(LDTLTypeProperty, ldtType);		
 			
 			// LMT - Length / Diameter in mm
@@ -1492,7 +1492,7 @@ namespace LorsaRa.Products.Electrical
 			return builder.ToString();
 		}
 
-		public static void ExportToIESFile(Luminaire luminaire, string filePath,
+		public static void ExportToIESFile(this Luminaire luminaire, string filePath,
 			Encoding encoding = null, CultureInfo culture = null)
 		{
 			if (encoding == null)
@@ -1594,6 +1594,8 @@ namespace LorsaRa.Products.Electrical
 			activators[typeof(LuminousCharacteristic).ToString()] = new LuminousCharacteristic.Activator();
 			activators[typeof(LuminousCharacteristic.CPlane).ToString()] = new LuminousCharacteristic.CPlane.Activator();
 			activators[typeof(LuminousCharacteristic.CPlanesList).ToString()] = new LuminousCharacteristic.CPlanesList.Activator();
+			activators[typeof(LuminaireDriverItem).ToString()] = new LuminaireDriverItem.Activator();
+			XMLHelper.AddNotifyChangeListActivator<LuminaireDriverItem>(activators);
 			XMLHelper.AddDictionaryActivator<Lamp, int>(activators);
 			XMLHelper.AddEnumParser<LuminousCharacteristic.Symetries>(parsers);
 

@@ -150,7 +150,7 @@ namespace BuildingDesign.Velnora
         return;
       try
       {
-        LorsaRa.Products.Electrical.Helper.ExportEulumdat(luminaire, saveFileDialog.FileName);
+        LorsaRa.Products.Electrical.Helper.ExportToEulumdatFile(luminaire, saveFileDialog.FileName);
       }
       catch
       {

@@ -49,21 +49,15 @@ namespace LorsaRa.Products
 		/// </summary>
 		public static double Width(this Product product) => product.Value<double>(WidthProperty);
 
-		public static void SetWidth(this Product product, double width) => product.SetValue(WidthProperty, width);
-
 		/// <summary>
 		/// The height of the product, in m.
 		/// </summary>
 		public static double Height(this Product product) => product.Value<double>(HeightProperty);
 
-		public static void SetHeight(this Product product, double height) => product.SetValue(HeightProperty, height);
-
 		/// <summary>
 		/// The depth of the product, in m.
 		/// </summary>
 		public static double Depth(this Product product) => product.Value<double>(DepthProperty);
-
-		public static void SetDepth(this Product product, double depth) => product.SetValue(DepthProperty, depth);
 
 		/// <summary>
 		/// The efficiency of the product, in %.
