@@ -27,6 +27,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Data;
+using SceneNodeTransformationAnimation = LorsaRa.Modelling.Scene.Animations.D2.SceneNodeTransformationAnimation;
+using TextNode = LorsaRa.Modelling.Scene.Nodes.D2.TextNode;
 
 namespace BuildingDesign.Insolation
 {

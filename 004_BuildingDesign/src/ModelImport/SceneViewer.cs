@@ -1,3 +1,5 @@
+using LorsaRa.Modelling.Scene;
+using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 
@@ -76,17 +78,17 @@ public class SceneViewer : SceneViewerHost
 		if (RenderWindows.Length == 0)
 		{
 			cameraNode = new OrthographicCameraNode(Vector3.Zero, new Vector3(-0.55, 0.4, -1), Vector3.E2, 0.5, 0.125, 1000);
-			Project.Helper.SetCameraView(cameraNode, CameraView.FRONT);
+			Project.Helper.SetCameraView(cameraNode, CameraView.Front);
 		}
 		else if (RenderWindows.Length == 1)
 		{
 			cameraNode = new OrthographicCameraNode(Vector3.Zero, new Vector3(-0.55, 0.4, -1), Vector3.E2, 0.5, 0.125, 1000);
-			Project.Helper.SetCameraView(cameraNode, CameraView.LEFT);
+			Project.Helper.SetCameraView(cameraNode, CameraView.Left);
 		}
 		else if (RenderWindows.Length == 2)
 		{
 			cameraNode = new OrthographicCameraNode(Vector3.Zero, new Vector3(-0.55, 0.4, -1), Vector3.E2, 0.5, 0.125, 1000);
-			Project.Helper.SetCameraView(cameraNode, CameraView.BOTTOM);
+			Project.Helper.SetCameraView(cameraNode, CameraView.Bottom);
 		}
 		else
 		{

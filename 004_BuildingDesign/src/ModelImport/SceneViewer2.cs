@@ -1,3 +1,5 @@
+using LorsaRa.Modelling.Scene;
+using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 

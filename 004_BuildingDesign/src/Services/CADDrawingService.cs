@@ -8,7 +8,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling;
 using LorsaRa.Modelling.IO;
 using LorsaRa.Modelling.IO.WWCAD;
-using LorsaRa.Modelling.IO.WWCAD.Dwg;
 using LorsaRa.Modelling.Properties;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
