@@ -15,6 +15,11 @@ namespace LorsaRa.Common.Documents
 		object Data { get; }
 
 		/// <summary>
+		/// The name shown for the document: its file name, or the name of its data while it is new.
+		/// </summary>
+		string Name { get; }
+
+		/// <summary>
 		/// Where the document is stored; null for a new document.
 		/// </summary>
 		Uri Uri { get; set; }
@@ -132,7 +137,9 @@ namespace LorsaRa.Common.Documents
 			base.DoOnPropertyChanged(e);
 		}
 
-		public override string ToString() => _uri != null ? System.IO.Path.GetFileNameWithoutExtension(_uri.LocalPath) : _data.ToString();
+		public string Name => _uri != null ? System.IO.Path.GetFileNameWithoutExtension(_uri.LocalPath) : (_data as INameDescription)?.Name ?? _data.ToString();
+
+		public override string ToString() => Name;
 
 		public void Serialize(ISerializationData data)
 		{
@@ -164,11 +171,71 @@ namespace LorsaRa.Common.Documents
 
 		public bool IsEmpty => Count == 0;
 
+		/// <summary>
+		/// The number of documents kept in <see cref="Recent"/>.
+		/// </summary>
+		public int RecentMaxCount { get; set; } = 10;
+
 		public NotifyChangeList<IDocumentFactory> Factories { get; } = new NotifyChangeList<IDocumentFactory>();
 
 		/// <summary>
 		/// Where the documents opened lately are stored, the last first.
 		/// </summary>
 		public NotifyChangeList<Uri> Recent { get; } = new NotifyChangeList<Uri>();
+
+		/// <summary>
+		/// Opens the documents stored at <paramref name="uris"/> by the factories of their file
+		/// extensions; the last opened becomes the current one. A document opened read only keeps no
+		/// place to be saved to.
+		/// </summary>
+		/// <exception cref="NotSupportedException">No factory opens files of such an extension.</exception>
+		public void Open(bool readOnly, IEnumerable<Uri> uris)
+		{
+			ValidationHelper.ValidateNonNullArgument(uris, nameof(uris));
+			foreach (var uri in uris)
+			{
+				string extension = System.IO.Path.GetExtension(uri.LocalPath);
+				IDocumentFactory factory = null;
+				foreach (var f in Factories)
+				{
+					if (string.Equals(f.DocumentType.Extension, extension, StringComparison.OrdinalIgnoreCase) ||
+						System.Linq.Enumerable.Any(f.ImportTypes, t => string.Equals(t.Extension, extension, StringComparison.OrdinalIgnoreCase)))
+					{
+						factory = f;
+						break;
+					}
+				}
+				if (factory == null)
+				{
+					throw new NotSupportedException($"No document factory opens files of the type '{extension}'.");
+				}
+
+				var document = factory.Open(uri);
+				if (document == null)
+				{
+					continue;
+				}
+				if (readOnly)
+				{
+					document.Uri = null;
+				}
+				Add(document);
+				Current = document;
+				AddRecent(uri);
+			}
+		}
+
+		/// <summary>
+		/// Puts <paramref name="uri"/> first in <see cref="Recent"/>, keeping at most <see cref="RecentMaxCount"/>.
+		/// </summary>
+		public void AddRecent(Uri uri)
+		{
+			Recent.Remove(uri);
+			Recent.Insert(0, uri);
+			while (Recent.Count > RecentMaxCount)
+			{
+				Recent.RemoveAt(Recent.Count - 1);
+			}
+		}
 	}
 }

@@ -125,3 +125,30 @@ namespace LorsaRa.Common.ServerTools
 		}
 	}
 }
+
+namespace LorsaRa.Common.ServerTools
+{
+	/// <summary>
+	/// What the sign-in server tells of the user who signed in.
+	/// </summary>
+	public class UserLoginResult
+	{
+		public string UserName { get; set; }
+
+		public string Name { get; set; }
+
+		public string Street { get; set; }
+
+		public string City { get; set; }
+
+		public string ZipCode { get; set; }
+
+		public string PhoneNumber { get; set; }
+
+		public string Email { get; set; }
+
+		public string VATRegistrationNumber { get; set; }
+
+		public string CompanyRegistrationNumber { get; set; }
+	}
+}
