@@ -18,6 +18,7 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Containments;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
+using D3 = LorsaRa.Math.LinearAlgebra.Geometry.D3;
 
 namespace BuildingDesign.Evtatec
 {

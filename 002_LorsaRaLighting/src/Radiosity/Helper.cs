@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using Geometry = LorsaRa.Math.LinearAlgebra.Geometry;
 
 namespace LorsaRa.Lighting.Radiosity {
     /// <summary>

@@ -7,7 +7,6 @@ using LorsaRa.Modelling.Lighting;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Math.LinearAlgebra.Geometry.NURBS;
 using GeometryHelper = LorsaRa.Math.LinearAlgebra.Geometry.D3.Helper;
 
 namespace LorsaRa.Lighting.Radiosity

@@ -26,6 +26,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using D3 = LorsaRa.Math.LinearAlgebra.Geometry.D3;
+using Geometry = LorsaRa.Math.LinearAlgebra.Geometry;
 
 namespace BuildingDesign.Computations
 {

@@ -445,7 +445,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 				double w = _size.Width, h = _size.Height;
 				double a = System.Math.Min(_cut.Width, w), b = System.Math.Min(_cut.Height, h);
 				Vector3[] box = { new Vector3(0, 0, 0), new Vector3(w, 0, 0), new Vector3(w, h, 0), new Vector3(0, h, 0) };
-				int cut = _corner == Corner.BottomLeft ? 0 : _corner == Corner.BottomRight ? 1 : _corner == Corner.TopRight ? 2 : 3;
+				int cut = _corner == Corner.BottomLeft ? 0 : _corner == Corner.BottomRight ? 1 : _corner == Corner.TopRight ? 2 : 3; // TopLeft and LeftTop
 				var points = new List<Vector3>();
 				for (int i = 0; i < 4; i++)
 				{

@@ -105,12 +105,18 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 	{
 		/// <summary>The middle.</summary>
 		Center,
+		/// <summary>The middle, as <see cref="Center"/>.</summary>
+		CuboidCentre,
 		/// <summary>The middle of the bottom face (the smallest X2).</summary>
 		Bottom,
+		/// <summary>The middle of the bottom face, as <see cref="Bottom"/>.</summary>
+		BottomCenter,
+		/// <summary>The middle of the bottom face, as <see cref="Bottom"/>.</summary>
+		OnBottomCenter,
 		/// <summary>The corner of the smallest coordinates.</summary>
 		Corner,
-		/// <summary>The same as <see cref="Corner"/>.</summary>
-		Coner = Corner,
+		/// <summary>The corner of the smallest coordinates, as <see cref="Corner"/>.</summary>
+		Coner,
 	}
 
 	/// <summary>

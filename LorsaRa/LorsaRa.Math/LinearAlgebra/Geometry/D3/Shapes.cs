@@ -236,7 +236,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3.CornerShape
 		TopRight,
 		BottomRight,
 		BottomLeft,
-		/// <summary>The same as <see cref="TopLeft"/>.</summary>
-		LeftTop = TopLeft,
+		/// <summary>The top left corner, as <see cref="TopLeft"/>.</summary>
+		LeftTop,
 	}
 }

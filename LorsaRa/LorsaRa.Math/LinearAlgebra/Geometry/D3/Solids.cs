@@ -200,8 +200,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 				switch (_originLocation)
 				{
 					case OriginLocation3D.Bottom:
+					case OriginLocation3D.BottomCenter:
+					case OriginLocation3D.OnBottomCenter:
 						return new Vector3(0, _halfSize.Height, 0);
 					case OriginLocation3D.Corner:
+					case OriginLocation3D.Coner:
 						return new Vector3(_halfSize.Width, _halfSize.Height, _halfSize.Depth);
 					default:
 						return Vector3.Zero;
