@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Packaging;
+using System.Net;
 
 namespace LorsaRa.Common.IO
 {
@@ -38,5 +39,19 @@ namespace LorsaRa.Common.IO
 		}
 
 		static Uri PartUri(string name) => PackUriHelper.CreatePartUri(new Uri(name, UriKind.Relative));
+
+		/// <summary>
+		/// Opens the resource at <paramref name="uri"/>: a local file as a file stream with the given access, any
+		/// other address through a web client (read: the downloaded content, write: the upload).
+		/// </summary>
+		public static Stream GetWebStream(this Uri uri, FileAccess access)
+		{
+			if (uri.IsFile)
+				return new FileStream(uri.LocalPath, access == FileAccess.Read ? FileMode.Open : FileMode.OpenOrCreate, access);
+#pragma warning disable SYSLIB0014
+			var client = new WebClient();
+#pragma warning restore SYSLIB0014
+			return access == FileAccess.Read ? client.OpenRead(uri) : client.OpenWrite(uri);
+		}
 	}
 }
