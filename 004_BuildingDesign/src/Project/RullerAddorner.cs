@@ -39,6 +39,7 @@ using BuildingDesign.FrameElements;
 using BuildingDesign;
 using LorsaRa.UI.WPF;
 using System.Globalization;
+using Point = System.Windows.Point;
 
 namespace BuildingDesign.Project
 {

@@ -47,6 +47,7 @@ using BuildingDesign.Report;
 using BuildingDesign.Room.Factories;
 using BuildingDesign.Room.Wizard;
 using Color = System.Windows.Media.Color;
+using Point = System.Windows.Point;
 
 namespace BuildingDesign.Tutorials
 {

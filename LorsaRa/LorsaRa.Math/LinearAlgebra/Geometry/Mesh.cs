@@ -497,6 +497,15 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		#region Transformation
 
 		/// <summary>
+		/// Tells that the points or parts were changed from outside.
+		/// </summary>
+		public void NotifyMeshChanged()
+		{
+			InvalidateCachedValues();
+			OnMeshChanged();
+		}
+
+		/// <summary>
 		/// Moves the points (and turns the normal channels) without telling anyone.
 		/// </summary>
 		public void TransformAndApplyWithoutNotification(ITransformation<V, double> transformation)

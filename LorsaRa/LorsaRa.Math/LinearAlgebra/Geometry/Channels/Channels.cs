@@ -105,14 +105,21 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.Channels
 	/// </summary>
 	public class ChannelSetDeclaration<V>
 	{
+		readonly List<IChannelDeclaration<V>> _channels;
+
 		public ChannelSetDeclaration(params IChannelDeclaration<V>[] channels)
 		{
-			Channels = channels.Where(c => c != null).ToArray();
+			_channels = channels.Where(c => c != null).ToList();
 		}
 
-		public IReadOnlyList<IChannelDeclaration<V>> Channels { get; }
+		public IReadOnlyList<IChannelDeclaration<V>> Channels => _channels;
 
-		public bool Contains(string name) => Channels.Any(c => c.Name == name);
+		public bool Contains(string name) => _channels.Any(c => c.Name == name);
+
+		/// <summary>
+		/// Leaves out the channel <paramref name="name"/>; true when there was one.
+		/// </summary>
+		public bool Remove(string name) => _channels.RemoveAll(c => c.Name == name) > 0;
 
 		/// <summary>
 		/// The channels bound to <paramref name="bind"/> other than the position.

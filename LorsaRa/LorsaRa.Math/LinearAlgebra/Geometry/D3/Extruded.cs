@@ -514,6 +514,8 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 
 		public Plane Plane => new Plane(Middle, PlaneNormal);
 
+		public double Area => System.Math.Abs(Helper.PolygonArea(BorderCorners, PlaneNormal));
+
 		public bool IsValidSurface => _size.Width > 0 && _size.Height > 0;
 
 		public IEnumerable<ICurve<Vector3>> Border => FlatShapes.Border(BorderCorners);

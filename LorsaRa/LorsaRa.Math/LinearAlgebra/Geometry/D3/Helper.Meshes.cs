@@ -79,7 +79,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 		/// True for a surface whose outline turns only one way: a convex polygon, a rectangle or
 		/// an ellipse.
 		/// </summary>
-		public static bool IsConvex(this ISurface<Vector3> surface)
+		public static bool IsConvex(this IGeometry<Vector3> surface)
 		{
 			switch (surface)
 			{

@@ -65,6 +65,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 		/// The middle of the surface (transformed).
 		/// </summary>
 		Vector3 Middle { get; }
+
+		/// <summary>
+		/// The area of the surface.
+		/// </summary>
+		double Area { get; }
 	}
 
 	/// <summary>

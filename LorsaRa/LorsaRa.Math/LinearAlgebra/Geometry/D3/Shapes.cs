@@ -90,6 +90,8 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 
 		public Plane Plane => new Plane(Middle, PlaneNormal);
 
+		public double Area => System.Math.Abs(Helper.PolygonArea(TransformedCorners, PlaneNormal));
+
 		public bool IsValidSurface => HasArea;
 
 		public IEnumerable<ICurve<Vector3>> Border => FlatShapes.Border(TransformedCorners);
@@ -163,6 +165,18 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 		public double PlaneD => Plane.DistanceFromOrigin(Middle, PlaneNormal);
 
 		public Plane Plane => new Plane(Middle, PlaneNormal);
+
+		/// <summary>
+		/// The area of the ellipse (π a b), scaled by the transformation.
+		/// </summary>
+		public double Area
+		{
+			get
+			{
+				double scale = Transformation == null ? 1 : Transformation.TransformVector(Vector3.E1).CrossProduct(Transformation.TransformVector(Vector3.E2)).Norm;
+				return System.Math.PI * HalfSize.Width * HalfSize.Height * scale;
+			}
+		}
 
 		public bool IsValidSurface => HasArea;
 

@@ -340,6 +340,15 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 			set => SetValue(nameof(HalfBaseSize), value, ref _halfBaseSize);
 		}
 
+		/// <summary>
+		/// The width (X1) and depth (X3) of the base.
+		/// </summary>
+		public Size2 BaseSize
+		{
+			get => new Size2(_halfBaseSize.Width * 2, _halfBaseSize.Height * 2);
+			set => HalfBaseSize = value / 2.0;
+		}
+
 		public double Height
 		{
 			get => _height;
