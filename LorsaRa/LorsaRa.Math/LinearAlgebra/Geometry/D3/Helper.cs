@@ -93,7 +93,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 		/// True when no corner of the polygon turns against its normal (collinear corners are
 		/// allowed).
 		/// </summary>
-		public static bool IsPolygonConvex(IList<Vector3> points)
+		public static bool IsPolygonConvex(this IList<Vector3> points)
 		{
 			Vector3 normal = NewellsNormal(points);
 			if (normal.IsNaN())
