@@ -217,6 +217,34 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		}
 
 		/// <summary>
+		/// Gives every channel a value for each point and part: points added to the list of
+		/// items itself get default values.
+		/// </summary>
+		protected internal void SyncChannels()
+		{
+			if (_points is ChannelList<V, string> points)
+			{
+				foreach (IChannel<string> channel in points.Channels)
+				{
+					while (channel.Count < points.Count)
+					{
+						channel.AddDefault();
+					}
+				}
+			}
+			if (_children is ChannelList<I, string> children)
+			{
+				foreach (IChannel<string> channel in children.Channels)
+				{
+					while (channel.Count < children.Count)
+					{
+						channel.AddDefault();
+					}
+				}
+			}
+		}
+
+		/// <summary>
 		/// Makes the channels of <paramref name="channels"/> that the mesh does not have yet.
 		/// </summary>
 		public void EnsureChannels(ChannelSetDeclaration<V> channels)
@@ -311,6 +339,8 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 			{
 				transformation = transformation.AppendIfNotNull(InverseTransformation);
 			}
+			SyncChannels();
+			mesh.SyncChannels();
 			var ownChannels = PointsChannels;
 			var otherChannels = mesh.PointsChannels;
 			var indexes = new List<int>();
@@ -421,6 +451,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		/// </summary>
 		protected internal int CopyPoint(int index)
 		{
+			SyncChannels();
 			if (_points is ChannelList<V, string> list)
 			{
 				return list.AddCopyOf(index);
@@ -457,6 +488,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		/// </summary>
 		protected internal void RebuildPoints(IList<int> indexes, int[] map)
 		{
+			SyncChannels();
 			if (_points is ChannelList<V, string> list)
 			{
 				var rebuilt = new ChannelList<V, string>(indexes.Select(i => list[i]).ToList());

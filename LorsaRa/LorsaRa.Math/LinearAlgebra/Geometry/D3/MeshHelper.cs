@@ -29,6 +29,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 				return;
 			}
 			mesh.EnsureChannels(channels);
+			mesh.SyncChannels();
 			Vector3 faceNormal = Helper.NewellsNormal(points);
 			List<Vector3> normalData = mesh.PointsChannel<Vector3>(NormalsName)?.Data;
 			var indexes = new int[points.Count];
@@ -159,6 +160,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 			where I : IIndexes
 		{
 			mesh.EnsureChannels(new ChannelSetDeclaration<Vector3>(CommonChannelsD3.Normal));
+			mesh.SyncChannels();
 			List<Vector3> normals = mesh.PointsChannel<Vector3>(NormalsName).Data;
 			var sums = new Vector3[mesh.Points.Count];
 			var corners = new List<Vector3>();

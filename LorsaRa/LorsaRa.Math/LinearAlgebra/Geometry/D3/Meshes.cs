@@ -147,18 +147,20 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 
 		public override IIntersectable<Vector3> CreateIntersectable(ITransformation<Vector3, double> transformation = null)
 		{
-			return new PolygonsIntersectable(ChildrenIndexes.Select(p => (IList<Vector3>)p.GetValues(Points).ToArray()), Total(transformation), IsClosedSurface());
+			return new PolygonsIntersectable(ChildrenIndexes.Select(p => (IList<Vector3>)p.GetValues(Points).ToArray()), Total(transformation), true);
 		}
 
 		/// <summary>
-		/// True when every edge is used by two polygons in opposite directions.
+		/// True when every edge is used by two polygons in opposite directions (points at the
+		/// same place counting as one).
 		/// </summary>
 		bool IsClosedSurface()
 		{
+			int[] same = MergeMap(1e-9);
 			var edges = new Dictionary<IndexLine, int>();
 			foreach (IndexPolygon polygon in ChildrenIndexes)
 			{
-				foreach (IndexLine edge in IndexLine.Segments(polygon.Data, true))
+				foreach (IndexLine edge in IndexLine.Segments(polygon.Data.Select(i => same[i]).ToList(), true))
 				{
 					if (edges.TryGetValue(edge.Reversed, out int count) && count > 0)
 					{
