@@ -7,6 +7,8 @@ using LorsaRa.Modelling.Materials;
 using LorsaRa.Modelling.Scene.Materials;
 using System.Windows.Data;
 using static BuildingDesign.TextMaterialViewModel;
+using FontStyles = LorsaRa.Modelling.Materials.FontStyles;
+using FontWeights = LorsaRa.Modelling.Materials.FontWeights;
 
 namespace BuildingDesign
 {

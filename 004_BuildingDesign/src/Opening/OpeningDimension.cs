@@ -11,6 +11,7 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D2;
 
 using BuildingDesign.Project;
+using TextNode = LorsaRa.Modelling.Scene.Nodes.D2.TextNode;
 
 namespace BuildingDesign.Opening
 {

@@ -10,6 +10,10 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using Matrix = LorsaRa.Math.LinearAlgebra.MatrixD3;
 using IMaterial = LorsaRa.Modelling.Scene.Materials.IMaterial<LorsaRa.Math.LinearAlgebra.Vector3>;
+using FontStretches = LorsaRa.Modelling.Materials.FontStretches;
+using FontStyles = LorsaRa.Modelling.Materials.FontStyles;
+using FontWeights = LorsaRa.Modelling.Materials.FontWeights;
+using TextDecorations = LorsaRa.Modelling.Materials.TextDecorations;
 
 namespace BuildingDesign.Project;
 

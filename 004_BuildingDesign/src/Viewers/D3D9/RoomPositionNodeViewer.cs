@@ -19,6 +19,8 @@ using BuildingDesign.Room;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FontStyles = LorsaRa.Modelling.Materials.FontStyles;
+using FontWeights = LorsaRa.Modelling.Materials.FontWeights;
 
 namespace BuildingDesign.Viewers.D3D9;
 
