@@ -159,6 +159,39 @@ namespace BuildingDesign.Tests.Common
 		}
 
 		[Fact]
+		public void SavesAndOpensADocumentPackageWithItsBinaryData()
+		{
+			var factory = new LorsaRa.Common.Documents.XMLOpcDocumentFactory(() => null, new LorsaRa.Common.Documents.DocumentType("Test", ".test"), null, null);
+			LorsaRa.Common.Helper.AddXMLSerializators(factory.Writer);
+			factory.Writer.AddBinaryListSerializator<double>((value, buffer, offset) => FastBitConverter.GetBytes(value, buffer, offset), 8);
+			factory.Writer.BinaryDataStream = new MemoryStream();
+			factory.Reader.Initializators.Add(r =>
+			{
+				LorsaRa.Common.Helper.AddXMLActivators(r.Version, r.Activators, r.XmlParsers);
+				r.Activators[typeof(LorsaRa.Common.Documents.Document<Part>).ToString()] = new LorsaRa.Common.Documents.Document<Part>.Activator();
+				r.Activators[typeof(Part).ToString()] = new Part.Activator();
+				r.Activators.AddNotifyChangeListActivator<Part>();
+				r.Activators.AddBinaryListActivator((bytes, offset) => BitConverter.ToDouble(bytes, offset), 8);
+			});
+			var values = DynamicProperty.Register<List<double>>("Tests.Serialization.Values", null);
+			var part = new Part { Title = "saved" };
+			part.SetValue(values, new List<double> { 0.5, 4.0 });
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".test");
+			try
+			{
+				factory.Save(new LorsaRa.Common.Documents.Document<Part>(part), new Uri(path));
+				var opened = (LorsaRa.Common.Documents.Document<Part>)factory.Open(new Uri(path));
+
+				Assert.Equal("saved", opened.Data.Title);
+				Assert.Equal(new[] { 0.5, 4.0 }, opened.Data.Value<List<double>>(values));
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		[Fact]
 		public void ChannelListsKeepTheirChannels()
 		{
 			var points = new ChannelList<double, string>(new[] { 1.0, 2.0 });

@@ -13,6 +13,7 @@ namespace LorsaRa.Common.Documents
 	public class XMLOpcDocumentFactory : IDocumentFactory
 	{
 		const string DocumentPartName = "Document.xml";
+		const string BinaryDataPartName = "Document.bin";
 
 		readonly Func<IDocument> _createNew;
 
@@ -83,6 +84,18 @@ namespace LorsaRa.Common.Documents
 					return null;
 				}
 				IDocument document;
+				// Binary content written apart from the document (Writer.BinaryDataStream) is read
+				// from its own part.
+				Reader.BinaryDataStream = null;
+				if (package.PartExists(PackUriHelper.CreatePartUri(new Uri(BinaryDataPartName, UriKind.Relative))))
+				{
+					var binaryData = new MemoryStream();
+					using (var part = IO.Helper.GetPart(package, BinaryDataPartName))
+					{
+						part.CopyTo(binaryData);
+					}
+					Reader.BinaryDataStream = binaryData;
+				}
 				using (var part = IO.Helper.GetPart(package, DocumentPartName))
 				{
 					Reader.Read(part);
@@ -117,6 +130,11 @@ namespace LorsaRa.Common.Documents
 					Writer.Write(document, content);
 					content.Position = 0;
 					IO.Helper.AddPart(package, DocumentPartName, "text/xml", content, Compression);
+				}
+				if (Writer.BinaryDataStream != null && Writer.BinaryDataStream.Length > 0)
+				{
+					Writer.BinaryDataStream.Position = 0;
+					IO.Helper.AddPart(package, BinaryDataPartName, "application/octet-stream", Writer.BinaryDataStream, Compression);
 				}
 				OnSaveEnd(package, document);
 			}
