@@ -257,6 +257,25 @@ namespace LorsaRa.Math.LinearAlgebra
 		}
 
 		/// <summary>
+		/// The offset of the transformation, component by component.
+		/// </summary>
+		public static (double, double, double) Offsets(this ITransformation<Vector3, double> transformation)
+		{
+			var offset = ToMatrixD3(transformation).Offset;
+			return (offset.X1, offset.X2, offset.X3);
+		}
+
+		/// <summary>
+		/// The rotation angles of the transformation (radians), AngleX1, AngleX2 and AngleX3 of
+		/// <see cref="ToTransformationD3"/>.
+		/// </summary>
+		public static (double, double, double) Rotations(this ITransformation<Vector3, double> transformation)
+		{
+			var parts = ToTransformationD3(transformation);
+			return (parts.AngleX1, parts.AngleX2, parts.AngleX3);
+		}
+
+		/// <summary>
 		/// Splits the transformation into scale, rotation angles and offset; null gives the identity.
 		/// </summary>
 		public static TransformationD3 ToTransformationD3(this ITransformation<Vector3, double> transformation)

@@ -261,6 +261,16 @@ namespace LorsaRa.Math.LinearAlgebra
 			target = new Vector3(System.Math.Max(target.X1, other.X1), System.Math.Max(target.X2, other.X2), System.Math.Max(target.X3, other.X3));
 		}
 
+		/// <summary>
+		/// Multiplies each component by the one of <paramref name="factors"/>.
+		/// </summary>
+		public void Product(Vector3 factors)
+		{
+			X1 *= factors.X1;
+			X2 *= factors.X2;
+			X3 *= factors.X3;
+		}
+
 		public void DivideBy(double divisor)
 		{
 			X1 /= divisor;
