@@ -200,8 +200,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 				switch (_originLocation)
 				{
 					case OriginLocation3D.Bottom:
+					case OriginLocation3D.BottomCenter:
+					case OriginLocation3D.OnBottomCenter:
 						return new Vector3(0, _halfSize.Height, 0);
 					case OriginLocation3D.Corner:
+					case OriginLocation3D.Coner:
 						return new Vector3(_halfSize.Width, _halfSize.Height, _halfSize.Depth);
 					default:
 						return Vector3.Zero;
@@ -335,6 +338,15 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 		{
 			get => _halfBaseSize;
 			set => SetValue(nameof(HalfBaseSize), value, ref _halfBaseSize);
+		}
+
+		/// <summary>
+		/// The width (X1) and depth (X3) of the base.
+		/// </summary>
+		public Size2 BaseSize
+		{
+			get => new Size2(_halfBaseSize.Width * 2, _halfBaseSize.Height * 2);
+			set => HalfBaseSize = value / 2.0;
 		}
 
 		public double Height
