@@ -68,6 +68,34 @@ namespace LorsaRa.Common.UserSettings
 	public static partial class Helper
 	{
 		/// <summary>
+		/// The settings kept between runs, by the id of the object they belong to; the application
+		/// reads them at its start and writes them at its end.
+		/// </summary>
+		public static Dictionary<string, IEnumerable<IUserSettings>> Settings { get; } = new Dictionary<string, IEnumerable<IUserSettings>>();
+
+		/// <summary>
+		/// Keeps the settings of <paramref name="owner"/> under its id, in place of those kept before.
+		/// </summary>
+		public static void StoreSettings(IHaveUserSettings owner)
+		{
+			ValidationHelper.ValidateNonNullArgument(owner, nameof(owner));
+			var userSettings = new List<IUserSettings>();
+			owner.GetUserSettings(userSettings);
+			Settings[owner.Id] = userSettings;
+		}
+
+		/// <summary>
+		/// Hands <paramref name="owner"/> the settings kept under its id, if there are any.
+		/// </summary>
+		public static void LoadUserSettings(IHaveUserSettings owner)
+		{
+			if (owner != null && Settings.TryGetValue(owner.Id, out IEnumerable<IUserSettings> userSettings))
+			{
+				owner.ProcessUserSettings(userSettings);
+			}
+		}
+
+		/// <summary>
 		/// The setting of type T named <paramref name="name"/>, <paramref name="defaultValue"/> when
 		/// there is none.
 		/// </summary>
