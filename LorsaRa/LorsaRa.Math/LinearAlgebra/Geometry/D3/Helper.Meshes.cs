@@ -95,6 +95,49 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 		}
 
 		/// <summary>
+		/// The rectangle facing <paramref name="normal"/> whose corners are the points of the
+		/// polygon (corners on a straight edge left out), each within <paramref name="tolerance"/>;
+		/// null when the polygon is not such a rectangle.
+		/// </summary>
+		public static Rectangle PolygonPointsToRectangle(IList<Vector3> points, Vector3 normal, GeometryWithBorderModes mode = GeometryWithBorderModes.Solid, double tolerance = 1e-6)
+		{
+			if (points == null || normal.IsNaN() || normal.IsZero)
+			{
+				return null;
+			}
+			List<Vector3> corners = RemoveColinearPoints(points, true, tolerance);
+			if (corners.Count != 4)
+			{
+				return null;
+			}
+			normal = normal.Normalized;
+			Vector3 p0 = corners[0];
+			Vector3 e0 = corners[1] - p0;
+			double width = e0.Norm;
+			if (width <= tolerance)
+			{
+				return null;
+			}
+			Vector3 u = e0 / width;
+			Vector3 v = normal.CrossProduct(u);
+			double height = (corners[3] - p0).DotProduct(v);
+			Vector3 side = v * height;
+			Vector3[] expected = { p0, p0 + e0, p0 + e0 + side, p0 + side };
+			for (int i = 0; i < 4; i++)
+			{
+				if (corners[i].Distance(expected[i]) > tolerance)
+				{
+					return null;
+				}
+			}
+			Vector3 center = p0 + e0 / 2 + side / 2;
+			return new Rectangle(new Size2(width, System.Math.Abs(height)), OriginLocation.Center, mode)
+			{
+				Transformation = new MatrixD3(u.X1, u.X2, u.X3, 0, v.X1, v.X2, v.X3, 0, normal.X1, normal.X2, normal.X3, 0, center.X1, center.X2, center.X3, 1),
+			};
+		}
+
+		/// <summary>
 		/// The normal channel of the points of <paramref name="mesh"/> from its polygons.
 		/// </summary>
 		public static void ComputeNormals(PolygonMesh mesh)
