@@ -15,7 +15,6 @@ using BuildingDesign.Project;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using LorsaRa.Lighting.Properties;
 using LorsaRa.Math.LinearAlgebra;
 

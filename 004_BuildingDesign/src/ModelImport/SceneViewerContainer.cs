@@ -16,6 +16,7 @@ global using LorsaRa.Math.LinearAlgebra.Geometry;
 global using LorsaRa.Common;
 global using LorsaRa.Common.Colors;
 global using LorsaRa.Common.Events;
+global using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 global using LorsaRa.Common.WPF.Microsoft;
 

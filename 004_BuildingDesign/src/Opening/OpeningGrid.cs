@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Windows;
 using System.Windows.Controls;
 using LorsaRa.Common.Events;

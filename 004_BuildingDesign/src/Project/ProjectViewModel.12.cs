@@ -20,7 +20,6 @@ using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
 using BuildingDesign.Properties;
 
 using Plane = LorsaRa.Modelling.WorkingPlane.D3.Plane;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 namespace BuildingDesign.Project
 {

@@ -70,7 +70,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;

@@ -23,7 +23,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Linq;
 using System.Windows;
 using D3 = LorsaRa.Modelling.Scene.D3;

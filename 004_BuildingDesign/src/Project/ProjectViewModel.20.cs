@@ -49,7 +49,6 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using ViewModeItem = BuildingDesign.Project.ViewMode.ViewModeItem<LorsaRa.Math.LinearAlgebra.Vector3>;
 
 namespace BuildingDesign.Project

@@ -88,7 +88,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;

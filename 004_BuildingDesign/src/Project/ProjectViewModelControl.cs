@@ -28,11 +28,12 @@ using WpfHelper = LorsaRa.UI.WPF.Helper;
 using MenuItem = System.Windows.Controls.MenuItem;
 using TreeViewItem = System.Windows.Controls.TreeViewItem;
 using UserControl = System.Windows.Controls.UserControl;
-using PropertyChangedEventArgs = LorsaRa.Common.Events.PropertyChangedEventArgs;
 using Resources = BuildingDesign.Properties.Resources;
 
 namespace BuildingDesign.Project
 {
+    using PropertyChangedEventArgs = LorsaRa.Common.Events.PropertyChangedEventArgs;
+
     /// <summary>
     /// Control that shows project properties
     /// </summary>

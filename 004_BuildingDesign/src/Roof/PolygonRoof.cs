@@ -12,7 +12,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Linq;
 
 namespace BuildingDesign.Roof

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using LorsaRa.Common;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.PropertyDefinitions;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using System.Linq;
 using System.Windows;
 using LorsaRa.Common;

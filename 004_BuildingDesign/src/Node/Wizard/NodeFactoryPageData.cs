@@ -6,7 +6,6 @@ using LorsaRa.Common.UserSettings;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Math.LinearAlgebra;
 using System.ComponentModel;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.BaseTypes;
 using CommunityToolkit.Mvvm.ComponentModel;

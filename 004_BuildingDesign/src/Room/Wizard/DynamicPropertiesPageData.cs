@@ -12,10 +12,11 @@ using BuildingDesign.Properties;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using PropertyChangedEventArgs = LorsaRa.Common.Events.PropertyChangedEventArgs;
 
 namespace BuildingDesign.Room.Wizard
 {
+    using PropertyChangedEventArgs = LorsaRa.Common.Events.PropertyChangedEventArgs;
+
     /// <summary>
     /// Provides data page that is used to configure dynamic properties of the node
     /// </summary>
