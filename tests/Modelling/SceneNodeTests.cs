@@ -64,6 +64,7 @@ namespace BuildingDesign.Tests.Modelling
 			Assert.True(wall.IsGenerated() && !room.IsGenerated());
 			Assert.Equal(new ISceneNode<Vector3>[] { wall, room, area }, wall.WithParents());
 			Assert.Equal(new ISceneNode<Vector3>[] { wall }, area.AllChildren(n => n.IsGenerated()));
+			Assert.Equal(new ISceneNode<Vector3>[] { area, room, wall }, ((ISceneNode<Vector3>)area).ThisAndAllChildren());
 
 			area.IsEnabled = false;
 			Assert.False(wall.IsEnabledInStructure);
