@@ -85,7 +85,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 			set => SetValue(nameof(Tag), !Equals(value, _tag), value, ref _tag);
 		}
 
-		public virtual string DefaultName => GetType().Name;
+		public virtual string DefaultName => LorsaRa.Modelling.Properties.Resources.Node;
 
 		public abstract bool HasChildren { get; }
 
