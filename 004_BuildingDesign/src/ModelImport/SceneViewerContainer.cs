@@ -16,6 +16,7 @@ global using LorsaRa.Math.LinearAlgebra.Geometry;
 global using LorsaRa.Common;
 global using LorsaRa.Common.Colors;
 global using LorsaRa.Common.Events;
+global using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 global using LorsaRa.Common.WPF.Microsoft;
 
@@ -34,7 +35,6 @@ global using BVD3 = LorsaRa.Modelling.Scene.Viewers.D3;
 
 global using W2D = LorsaRa.Math.LinearAlgebra.Vector2;
 global using W3D = LorsaRa.Math.LinearAlgebra.Vector3;
-global using VD1 = LorsaRa.Math.LinearAlgebra.Vector1;
 global using VD2 = LorsaRa.Math.LinearAlgebra.Vector2;
 global using VD3 = LorsaRa.Math.LinearAlgebra.Vector3;
 global using VD4 = LorsaRa.Math.LinearAlgebra.Vector4;

@@ -1,8 +1,7 @@
 using LorsaRa.Common;
-using LorsaRa.Common.Actions.ActionStack;
+using static LorsaRa.Common.Actions.ActionStack;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.Helpers;
 using LorsaRa.Common.Linq;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Math.LinearAlgebra;
@@ -50,7 +49,6 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 using ViewModeItem = BuildingDesign.Project.ViewMode.ViewModeItem<LorsaRa.Math.LinearAlgebra.Vector3>;
 
 namespace BuildingDesign.Project

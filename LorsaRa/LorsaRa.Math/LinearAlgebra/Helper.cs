@@ -144,6 +144,23 @@ namespace LorsaRa.Math.LinearAlgebra
 		}
 
 		/// <summary>
+		/// The index of the point equal to <paramref name="point"/> within <paramref name="tolerance"/>;
+		/// when there is none, the point is added and its new index returned.
+		/// </summary>
+		public static int AddNotContainedAndFindIndex(this IList<Vector3> points, Vector3 point, double tolerance)
+		{
+			for (int i = 0; i < points.Count; i++)
+			{
+				if (points[i].VectorEqual(point, tolerance))
+				{
+					return i;
+				}
+			}
+			points.Add(point);
+			return points.Count - 1;
+		}
+
+		/// <summary>
 		/// True when both lists have the same length and their points are equal one by one.
 		/// </summary>
 		public static bool ListEquals(IList<Vector3> a, IList<Vector3> b, double tolerance)
@@ -237,6 +254,25 @@ namespace LorsaRa.Math.LinearAlgebra
 					var e2 = transformation.TransformVector(Vector2.E2);
 					return new MatrixD2(e1.X1, e1.X2, 0.0, e2.X1, e2.X2, 0.0, origin.X1, origin.X2, 1.0);
 			}
+		}
+
+		/// <summary>
+		/// The offset of the transformation, component by component.
+		/// </summary>
+		public static (double, double, double) Offsets(this ITransformation<Vector3, double> transformation)
+		{
+			var offset = ToMatrixD3(transformation).Offset;
+			return (offset.X1, offset.X2, offset.X3);
+		}
+
+		/// <summary>
+		/// The rotation angles of the transformation (radians), AngleX1, AngleX2 and AngleX3 of
+		/// <see cref="ToTransformationD3"/>.
+		/// </summary>
+		public static (double, double, double) Rotations(this ITransformation<Vector3, double> transformation)
+		{
+			var parts = ToTransformationD3(transformation);
+			return (parts.AngleX1, parts.AngleX2, parts.AngleX3);
 		}
 
 		/// <summary>
