@@ -51,5 +51,45 @@ namespace LorsaRa.Modelling.Properties
 		{
 			get { return ResourceManager.GetString("FactoryMode_CenterAndCorner", Culture); }
 		}
+
+		public static string Snapper
+		{
+			get { return ResourceManager.GetString("Snapper", Culture); }
+		}
+
+		public static string Translator
+		{
+			get { return ResourceManager.GetString("Translator", Culture); }
+		}
+
+		public static string Rotator
+		{
+			get { return ResourceManager.GetString("Rotator", Culture); }
+		}
+
+		public static string CenterTranslator
+		{
+			get { return ResourceManager.GetString("CenterTranslator", Culture); }
+		}
+
+		public static string AlignTranslator
+		{
+			get { return ResourceManager.GetString("AlignTranslator", Culture); }
+		}
+
+		public static string GridNodeItemsRotator
+		{
+			get { return ResourceManager.GetString("GridNodeItemsRotator", Culture); }
+		}
+
+		public static string GuideLines
+		{
+			get { return ResourceManager.GetString("GuideLines", Culture); }
+		}
+
+		public static string DistanceMeasurement
+		{
+			get { return ResourceManager.GetString("DistanceMeasurement", Culture); }
+		}
 	}
 }
