@@ -34,6 +34,7 @@ namespace LorsaRa.Modelling
 			activators[typeof(ColorBrush).ToString()] = new ColorBrush.Activator();
 			activators[typeof(CurveDashStyle).ToString()] = new CurveDashStyle.Activator();
 			activators.AddNotifyChangeListActivator<ISceneNodeLayer>();
+			AddFactoriesActivators(activators);
 
 			// A geometry node is written under the type of the geometry it was made for: one
 			// activator is registered for each geometry type of the mathematics.

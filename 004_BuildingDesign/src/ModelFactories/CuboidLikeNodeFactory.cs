@@ -22,6 +22,7 @@ using LorsaRa.Modelling.WorkingPlane.D3;
 using BuildingDesign.Common;
 using BuildingDesign.Project;
 using Helper = LorsaRa.Modelling.Scene.Helper;
+using Plane = LorsaRa.Math.LinearAlgebra.Geometry.D3.Plane;
 
 namespace BuildingDesign.ModelFactories
 {

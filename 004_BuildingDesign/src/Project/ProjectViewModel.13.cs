@@ -409,7 +409,7 @@ namespace BuildingDesign.Project
 				_sceneEditor.ModellingHelper.PushValue("HitTestSceneNodes", _snapper.Settings.HitTestSceneNodes);
 				_snapper.Settings.HitTestSceneNodes = false;
 
-				var line = new Line(manipulationPoint.GlobalTransformation.ToMatrixD3().Offset, constraint, LineTypes.Trunk);
+				var line = new LorsaRa.Modelling.WorkingPlane.D3.Line(manipulationPoint.GlobalTransformation.ToMatrixD3().Offset, constraint, LineTypes.Trunk);
 				var wp   = new WorkingPlane(line) { Material = Helper.CreateLineWorkingPlaneMaterial() };
 
 				ModifyWorkingPlane(() => _sceneEditor.WorkingPlane = wp);

@@ -62,7 +62,7 @@ namespace BuildingDesign.Project
     using BuildingDesign.Opening;
     using BuildingDesign.Opening.Commands;
     using BuildingDesign.Opening.Generator;
-    using BuildingDesign.Opening.OpeningDimension;
+    using static BuildingDesign.Opening.OpeningDimension;
     using BuildingDesign.Presentation;
     using BuildingDesign.Presentation.Render;
     using BuildingDesign.Price.Commands;

@@ -26,7 +26,7 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.UI.WPF;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Opening.OpeningDimension;
+using static BuildingDesign.Opening.OpeningDimension;
 using BuildingDesign.Project;
 using BuildingDesign.Roof;
 using BuildingDesign.Room;

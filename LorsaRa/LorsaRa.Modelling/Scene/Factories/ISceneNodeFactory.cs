@@ -36,8 +36,6 @@ namespace LorsaRa.Modelling.Scene.Factories
 		/// </summary>
 		ISceneNode<V> EdgeMidPointTemplate { get; set; }
 
-		ISceneNode<V> CreateObject();
-
 		bool Subscribe(ISceneViewerHost<V> observable);
 
 		bool UnSubscribe(ISceneViewerHost<V> observable);
