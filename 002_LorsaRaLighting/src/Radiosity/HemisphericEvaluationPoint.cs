@@ -1,4 +1,3 @@
-using LorsaRa.Lighting.Textures;
 using LorsaRa.Math.LinearAlgebra;
 
 namespace LorsaRa.Lighting.Radiosity {

@@ -1,5 +1,6 @@
 namespace LorsaRa.Lighting.Radiosity;
 
+using System;
 using LorsaRa.Math;
 using LorsaRa.Math.Functions;
 using LorsaRa.Math.LinearAlgebra;

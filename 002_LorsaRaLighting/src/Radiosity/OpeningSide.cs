@@ -1,5 +1,7 @@
 namespace LorsaRa.Lighting.Radiosity;
 
+using System;
+using System.Collections.Generic;
 using LorsaRa.Math;
 using LorsaRa.Math.Functions;
 using LorsaRa.Math.LinearAlgebra;

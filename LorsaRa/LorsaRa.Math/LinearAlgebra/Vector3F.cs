@@ -96,6 +96,11 @@ namespace LorsaRa.Math.LinearAlgebra
 			return X1 * other.X1 + X2 * other.X2 + X3 * other.X3;
 		}
 
+		public float DotProduct(ref Vector3F other)
+		{
+			return X1 * other.X1 + X2 * other.X2 + X3 * other.X3;
+		}
+
 		public Vector3F CrossProduct(Vector3F other)
 		{
 			return new Vector3F(
