@@ -59,22 +59,13 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
-		/// The properties of this object: those with a value set and those registered for its type.
+		/// The properties of this object: those with a value set on it (context copies left out).
 		/// </summary>
 		public virtual IEnumerable<IProperty> AvailableProperties
 		{
 			get
 			{
-				var type = GetType();
-				var properties = Properties.Where(p => p.DefaultContextProperty == p).ToList();
-				foreach (var property in DynamicProperty.RegisteredProperties)
-				{
-					if (property.OwnerType != typeof(DynamicProperties) && property.OwnerType.IsAssignableFrom(type) && !properties.Contains(property))
-					{
-						properties.Add(property);
-					}
-				}
-				return properties.Select(p => p.Property);
+				return Properties.Where(p => p.DefaultContextProperty == p).Select(p => p.Property).ToList();
 			}
 		}
 
