@@ -194,12 +194,12 @@ namespace BuildingDesign.Evtatec
 			// match in any culture.
 			var p1 = LorsaRa.Common.PropertyDefinitions.Helper.CloneWithForcedMetadata(LorsaRa.Common.PropertyDefinitions.Helper.SubProperty(SpecificationData.ProductProperty, Product.TypeProperty));
 			LorsaRa.Common.Metadata<object>.Condition[p1.Metadata] = new PropertyCondition<object, IMultiCulture<string>>(p1,
-			  new MultiCultureValueCondition<string>(new TextCondition() { TextType = FindTextTypes.Contained, MatchPart = true }));
+			  new MultiCultureValueCondition<string>(new TextCondition() { TextType = FindTextTypes.Contains, MatchPart = true }));
 			_specificationDataProperties.Add(p1);
 
 			var p0 = LorsaRa.Common.PropertyDefinitions.Helper.CloneWithForcedMetadata(LorsaRa.Common.PropertyDefinitions.Helper.SubProperty(SpecificationData.ProductProperty, global::LorsaRa.Data.ItemWithNameDescription.NameProperty));
 			LorsaRa.Common.Metadata<object>.Condition[p0.Metadata] = new PropertyCondition<object, IMultiCulture<string>>(p0,
-				 new MultiCultureValueCondition<string>(new TextCondition() { TextType = FindTextTypes.Contained, MatchPart = true }));
+				 new MultiCultureValueCondition<string>(new TextCondition() { TextType = FindTextTypes.Contains, MatchPart = true }));
 			_specificationDataProperties.Add(p0);
 
 			_specificationDataProperties.Add(SpecificationData.QuantityProperty);

@@ -88,8 +88,8 @@ namespace BuildingDesign.Geolocation
             Metadata.Quality.SetValue(LongitudeProperty.Metadata, Units.ArcDegree, null);
 
             RangeOfAreaProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<MapNodeViewModel>(nameof(RangeOfArea), resource: new ResourceValue<string>("AreaRange"));
-            Metadata.Quality[RangeOfAreaProperty.Metadata] = Meter.Instance;
-            Metadata.DisplayQuality[RangeOfAreaProperty.Metadata] = Meter.Instance;
+            Metadata.Quality[RangeOfAreaProperty.Metadata] = Meter;
+            Metadata.DisplayQuality[RangeOfAreaProperty.Metadata] = Meter;
             Metadata.StepChange[RangeOfAreaProperty.Metadata] = 10.0;
         }
         #endregion Properties

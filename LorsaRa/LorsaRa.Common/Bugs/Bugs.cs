@@ -35,10 +35,13 @@ namespace LorsaRa.Common.Bugs
 	/// </summary>
 	public class AppInfo : IBugInfo
 	{
-		public string Version { get; } = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? string.Empty;
+		public string Name { get; } = ApplicationInfo.Instance.Name;
+
+		public string Version { get; } = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version?.ToString() ?? string.Empty;
 
 		public virtual void WriteToText(TextReportBuilder builder)
 		{
+			builder.AddEntry("Application", Name);
 			builder.AddEntry("Version", Version);
 		}
 	}
@@ -117,7 +120,9 @@ namespace LorsaRa.Common.Bugs
 	{
 		public AppInfo AppInfo { get; set; } = new AppInfo();
 
-		public SystemInfo SystemInfo => new SystemInfo();
+		SystemInfo _systemInfo;
+
+		public SystemInfo SystemInfo => _systemInfo ??= new SystemInfo();
 
 		public abstract void ReportIssue(Issue issue);
 

@@ -8,6 +8,15 @@ namespace LorsaRa.Common.Colors
 		public static ColorScRGB ToScRGB(IColor color) => color?.ToScRGB() ?? default;
 
 		/// <summary>
+		/// Black on a light colour, white on a dark one, by the relative luminance of <paramref name="color"/>.
+		/// </summary>
+		public static ColorScRGB GetContrastColor(ColorScRGB color)
+		{
+			double luminance = 0.2126 * color.R + 0.7152 * color.G + 0.0722 * color.B;
+			return luminance > 0.5 ? new ColorScRGB(0, 0, 0) : new ColorScRGB(1, 1, 1);
+		}
+
+		/// <summary>
 		/// Splits <paramref name="color"/> into its opacity (0 to 1) and its scRGB colour.
 		/// </summary>
 		public static void ToAScRGB(IColor color, out double alpha, out ColorScRGB scRGB)

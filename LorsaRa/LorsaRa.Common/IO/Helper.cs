@@ -38,6 +38,26 @@ namespace LorsaRa.Common.IO
 			return package.GetPart(PartUri(name)).GetStream(FileMode.Open, FileAccess.Read);
 		}
 
+		/// <summary>
+		/// <paramref name="fileName"/> with each character that a file name cannot hold replaced by
+		/// <paramref name="replacement"/>.
+		/// </summary>
+		public static string ReplaceInvalidFileNameChars(string fileName, char replacement)
+		{
+			ValidationHelper.ValidateNonNullArgument(fileName, nameof(fileName));
+			var invalid = Path.GetInvalidFileNameChars();
+			var chars = fileName.ToCharArray();
+			for (int i = 0; i < chars.Length; i++)
+			{
+				// Characters that Windows refuses in file names are replaced on every system.
+				if (Array.IndexOf(invalid, chars[i]) >= 0 || "<>:\"/\\|?*".IndexOf(chars[i]) >= 0 || chars[i] < ' ')
+				{
+					chars[i] = replacement;
+				}
+			}
+			return new string(chars);
+		}
+
 		static Uri PartUri(string name) => PackUriHelper.CreatePartUri(new Uri(name, UriKind.Relative));
 
 		/// <summary>

@@ -15,11 +15,15 @@ namespace LorsaRa.Common.Reports
 		public static readonly IProperty PageMarginProperty = PropertyDefinitions.Helper.PropertyOf<ReportSettingsData>(nameof(PageMargin));
 		public static readonly IProperty PageOrientationProperty = PropertyDefinitions.Helper.PropertyOf<ReportSettingsData>(nameof(PageOrientation));
 		public static readonly IProperty ReportCultureProperty = PropertyDefinitions.Helper.PropertyOf<ReportSettingsData>(nameof(ReportCulture));
+		public static readonly IProperty PrinterProperty = PropertyDefinitions.Helper.PropertyOf<ReportSettingsData>(nameof(Printer));
+		public static readonly IProperty PrintRangeProperty = PropertyDefinitions.Helper.PropertyOf<ReportSettingsData>(nameof(PrintRange));
 
 		PageSize _pageSize = PageSize.Default;
 		Margin _pageMargin = Margin.Default;
 		PageOrientation _pageOrientation;
 		CultureInfo _reportCulture = CultureInfo.CurrentUICulture;
+		string _printer;
+		string _printRange;
 
 		/// <summary>
 		/// The paper sizes the user can choose from.
@@ -51,6 +55,24 @@ namespace LorsaRa.Common.Reports
 		}
 
 		/// <summary>
+		/// The name of the printer the report is printed on; null for the default printer. Not saved.
+		/// </summary>
+		public string Printer
+		{
+			get => _printer;
+			set => SetValue(nameof(Printer), _printer != value, value, ref _printer);
+		}
+
+		/// <summary>
+		/// The pages printed, such as "1-3, 5"; null or empty for all. Not saved.
+		/// </summary>
+		public string PrintRange
+		{
+			get => _printRange;
+			set => SetValue(nameof(PrintRange), _printRange != value, value, ref _printRange);
+		}
+
+		/// <summary>
 		/// The page as it is printed: the paper size turned by the orientation.
 		/// </summary>
 		public PageSize ActualPageSize => PageOrientation == PageOrientation.Landscape ? new PageSize(PageSize.Height, PageSize.Width) : PageSize;
@@ -67,7 +89,7 @@ namespace LorsaRa.Common.Reports
 			}
 		}
 
-		public virtual IEnumerable<IProperty> AvailableProperties => new[] { PageSizeProperty, PageMarginProperty, PageOrientationProperty, ReportCultureProperty };
+		public virtual IEnumerable<IProperty> AvailableProperties => new[] { PrinterProperty, PageSizeProperty, PageMarginProperty, PageOrientationProperty, PrintRangeProperty, ReportCultureProperty };
 
 		public virtual void Serialize(ISerializationData data)
 		{
