@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using LorsaRa.Modelling.Data;
 using LorsaRa.Common;
 using LorsaRa.Modelling.Scene;
 

@@ -6,7 +6,6 @@ using LorsaRa.Common.Text;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Objects;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.UI.WPF.PropertyDefinitions;

@@ -1,8 +1,6 @@
 using LorsaRa.Common.Activation;
 using LorsaRa.Common.XML;
-using LorsaRa.Modelling.Config;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
-using LorsaRa.Modelling.Scene.Nodes.Primitive.D3.Plane;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 

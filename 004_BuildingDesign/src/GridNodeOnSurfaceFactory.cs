@@ -18,7 +18,6 @@ using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
-using LorsaRa.Modelling.Scene.Nodes.ParameterProviders;
 using BuildingDesign.Project;
 using Polygon = LorsaRa.Math.LinearAlgebra.Geometry.D3.Polygon;
 

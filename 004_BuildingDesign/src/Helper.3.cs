@@ -13,7 +13,6 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
-using LorsaRa.Modelling.Scene.Nodes.Helper;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.WPF.NavigationBar;
 using LorsaRa.Modelling.WPF.Viewers.Data;

@@ -7,7 +7,6 @@ using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.StateMachine;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.Modelling.Scene.Events;
 using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign.Project;
 

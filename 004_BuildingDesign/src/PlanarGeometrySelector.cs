@@ -11,7 +11,6 @@ using BuildingDesign.Opening;
 using LorsaRa.Common;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Materials;
-using LorsaRa.Modelling.Scene.Materials.Solid;
 using System.Collections.Generic;
 
 namespace BuildingDesign

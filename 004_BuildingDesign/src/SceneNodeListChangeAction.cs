@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign.Project;
-using LorsaRa.Modelling.Scene.Nodes.Report;
 using BuildingDesign.Project.DynamicProperties;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Common.XML;

@@ -4,7 +4,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling;
-using LorsaRa.Modelling.UI.WPF;
 using LorsaRa.Modelling.WorkingPlane;
 using BuildingDesign.Project;
 using LorsaRa.Common.PropertyDefinitions;

@@ -3,7 +3,6 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Selection;
 using BuildingDesign.ModelFactories;
 using System;
 using System.Linq;

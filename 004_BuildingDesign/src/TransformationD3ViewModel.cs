@@ -13,7 +13,6 @@ using System;
 using System.Linq;
 using System.Windows;
 
-using MoveNodesOperation = LorsaRa.Modelling.Scene.Operations.MoveNodesOperation<LorsaRa.Math.LinearAlgebra.Vector3>;
 
 namespace BuildingDesign
 {

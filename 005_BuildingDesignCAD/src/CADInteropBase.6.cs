@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using LorsaRa.Common;
 using LorsaRa.Modelling;
-using LorsaRa.Modelling.Types;
 using LorsaRa.UI.WPF.Dialogs;
 using WW.Cad.Drawing;
 using WW.Cad.Model;

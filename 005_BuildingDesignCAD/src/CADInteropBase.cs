@@ -1,6 +1,5 @@
 using LorsaRa.Common;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.Utilities;
 using System;
 using System.Linq;
 using System.Windows;

@@ -10,7 +10,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Materials;
 using LorsaRa.Modelling.Scene.Animations.D3;
-using LorsaRa.Modelling.Scene.Geometry.D3;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;

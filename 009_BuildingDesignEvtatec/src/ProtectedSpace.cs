@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using LorsaRa.Modelling.Scene.Visual;
-using LorsaRa.Modelling.Scene.Attributes;
-using LorsaRa.Modelling.Scene.Data;
-using LorsaRa.Modelling.Scene.Material;
 using LorsaRa.Modelling.SharpDX.Helpers;
 using LorsaRa.Modelling.SharpDX.Scene.Visual;
 

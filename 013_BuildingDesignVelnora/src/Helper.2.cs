@@ -26,7 +26,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Nodes.Specifiers;
 
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;

@@ -24,12 +24,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.WPF;
 using LorsaRa.Math.WPF.Views.Media;
 using LorsaRa.Modelling;
-using LorsaRa.Modelling.Procedural;
-using LorsaRa.Modelling.Procedural.Components;
-using LorsaRa.Modelling.Procedural.Components.Booleans.Polyhedral;
-using LorsaRa.Modelling.Serialization.State;
-using LorsaRa.Modelling.Views;
-using LorsaRa.Modelling.Views.Overlays;
 using LorsaRa.Physics;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
@@ -39,7 +33,6 @@ using BuildingDesign.CAD;
 using BuildingDesign.Server;
 using BuildingDesign.Velnora.Calculations;
 using BuildingDesign.Velnora.LuminaireModelFactories;
-using Brush3D = LorsaRa.Modelling.Brush3D;
 
 namespace BuildingDesign.Velnora;
 

@@ -39,13 +39,10 @@ using BuildingDesign.Velnora.Roads.IlluminationClasses;
 using BuildingDesign.Velnora.Utils;
 using LorsaRa.Math;
 using LorsaRa.UI.WPF.DataGridControl;
-using LorsaRa.Modelling.Structuring;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Math.LinearAlgebra;
 using BuildingDesign.Velnora.EvaluatedPoints;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
-using LorsaRa.Modelling.Algorithms.Grid;
-using LorsaRa.Modelling.Drawing;
 using LorsaRa.Physics;
 using static LorsaRa.UI.WPF.Reports.Metadata;
 

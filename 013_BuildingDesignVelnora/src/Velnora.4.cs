@@ -3,7 +3,6 @@ using LorsaRa.Common.WPF;
 using LorsaRa.Data;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Modelling.EventArguments;
 using LorsaRa.Modelling.WPF;
 using BuildingDesign.CAD;
 using BuildingDesign.LightingModeling;

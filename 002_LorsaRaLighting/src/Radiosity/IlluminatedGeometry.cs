@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Math;
-using LorsaRa.Modelling.Lighting;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;

@@ -6,7 +6,6 @@ using LorsaRa.ExecutionTime;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.Components.Directions;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign.Computations;

@@ -12,7 +12,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3.Factories;
-using LorsaRa.Modelling.Scene.D3.Nodes;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;

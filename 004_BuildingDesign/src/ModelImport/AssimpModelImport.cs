@@ -11,7 +11,6 @@ using LorsaRa.Modelling.Properties;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Surface;
 
 using System.Collections.Generic;
 using IO = System.IO;

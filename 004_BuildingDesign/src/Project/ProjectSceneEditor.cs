@@ -6,7 +6,6 @@ using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D2;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Scene.Nodes.Traversers;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Common.Actions;
 using LorsaRa.Common.Colors;

@@ -18,7 +18,7 @@ using System.Windows;
 
 namespace BuildingDesign.Project;
 
-public partial class ProjectViewModel : SimpleViewModelBase<LorsaRa.Modelling.Project>, IWeakEventListener
+public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEventListener
 {
         /// <summary>
         /// Adds the axis marker under the working plane once; the "WorkingPlaneAxis" semantic found

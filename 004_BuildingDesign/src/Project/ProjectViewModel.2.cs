@@ -10,8 +10,6 @@ using LorsaRa.Modelling.Properties;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Animations;
 using LorsaRa.Modelling.Scene.D3;
-using LorsaRa.Modelling.Scene.Design;
-using LorsaRa.Modelling.Scene.Groups;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using BuildingDesign.Computations;

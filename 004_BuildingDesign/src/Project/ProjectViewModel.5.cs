@@ -9,15 +9,7 @@ using LorsaRa.Common.Wpf;
 
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
-using LorsaRa.Modelling.Scene.D3.Nodes;
-using LorsaRa.Modelling.Scene.Geometry.Collections;
-using LorsaRa.Modelling.Scene.Geometry.Nodes;
-using LorsaRa.Modelling.Scene.Mesh.Collections;
-using LorsaRa.Modelling.Scene.MeshNodes;
-using LorsaRa.Modelling.Scene.MeshTypes;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Picking;
-using LorsaRa.Modelling.Scene.Sensor;
 
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
@@ -68,7 +60,6 @@ using Key = System.Windows.Input.Key;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using UserControl = System.Windows.Controls.UserControl;
-using Rectangle = LorsaRa.Modelling.Scene.MeshNodes.Rectangle;
 
 namespace BuildingDesign.Project
 {

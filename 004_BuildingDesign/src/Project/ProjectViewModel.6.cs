@@ -21,28 +21,14 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Debugging;
 using LorsaRa.Math;
 using LorsaRa.Modelling;
-using LorsaRa.Modelling.Assimp;
-using LorsaRa.Modelling.CameraAnchors;
-using LorsaRa.Modelling.Geometries.D3;
-using LorsaRa.Modelling.IO.Dae;
-using LorsaRa.Modelling.IO.Dxf;
-using LorsaRa.Modelling.IO.Dxf.Entities;
-using LorsaRa.Modelling.IO.Json;
-using LorsaRa.Modelling.IO.Obj;
-using LorsaRa.Modelling.IO.Ply;
-using LorsaRa.Modelling.IO.Stl;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Factories.Wall;
-using LorsaRa.Modelling.Scene.Layers;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
-using LorsaRa.Modelling.Scene.Nodes.IO.Obj;
-using LorsaRa.Modelling.Scene.Sketch;
 using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.D3;
-using LorsaRa.Modelling.System;
 using LorsaRa.Modelling.WPF;
 using LorsaRa.Modelling.WPF.D3;
 using LorsaRa.Physics;
@@ -64,19 +50,12 @@ using DocumentFormat.OpenXml.Packaging;
 using Property = BuildingDesign.Domain.Property;
 using Task = System.Threading.Tasks.Task;
 using AbstractNode = BuildingDesign.Domain.AbstractNode;
-using LorsaRa.Modelling.IO.Lxml;
 using B3d.Annotations;
-using Brush = LorsaRa.Modelling.Scene.Brushes.Brush;
-using Image = LorsaRa.Modelling.IO.Dxf.Entities.Image;
 using Vector = System.Windows.Vector;
 
-using LorsaRa.Modelling.Overlays;
 
 using System.IO;
 
-using LorsaRa.Modelling.Scene.Sceneloader;
-using LorsaRa.Modelling.Scene.Nodes.Decorators;
-using LorsaRa.Modelling.Scene.Helpers;
 using LorsaRa.Common.Cameras;
 
 using LorsaRa.Common.Diagnostics;
@@ -97,8 +76,6 @@ using BuildingDesign.Project;
 using BuildingDesign.EvaluatedPointsGroups;
 using Item = BuildingDesign.Project.Tree.Item;
 
-using LorsaRa.Modelling.Lighting;
-using LorsaRa.Modelling.Scene.Nodes.IO.Lxml;
 
 using BuildingDesign;
 using System.Media;

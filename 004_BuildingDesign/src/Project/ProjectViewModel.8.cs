@@ -9,7 +9,6 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Geometry;
 using LorsaRa.Modelling.Geometry.D3;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.Modelling.Scene.Application;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
@@ -100,7 +99,7 @@ using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 namespace BuildingDesign.Project
 {
     public partial class ProjectViewModel :
-        SimpleViewModelBase<LorsaRa.Modelling.Scene.Application.Project>, IWeakEventListener
+        SimpleViewModelBase<Project>, IWeakEventListener
     {
         /// <summary>
         /// Pastes the clipboard nodes into the current model. When canEnableTranslator is true and

@@ -15,8 +15,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Viewers;
-using LorsaRa.Modelling.Ifc;
-using LorsaRa.Modelling.FileDataProviders;
 using LorsaRa.Modelling.WorkingPlane;
 using LorsaRa.Modelling.WorkingPlane.Operations;
 using LorsaRa.UI.Utilities;

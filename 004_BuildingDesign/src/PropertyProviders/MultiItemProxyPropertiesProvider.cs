@@ -1,5 +1,4 @@
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Modelling.Scene.Nodes.Proxies;
 
 namespace BuildingDesign.PropertyProviders
 {

@@ -8,7 +8,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Scene.Nodes.D3.BoundBox;
 using BuildingDesign.Project;
 using BProp = BuildingDesign.PropertyProviders;
 using Base = LorsaRa.Common.PropertyDefinitions.Property;

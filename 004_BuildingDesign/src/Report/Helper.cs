@@ -18,7 +18,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Dimensions;
 using LorsaRa.Modelling.Dimensions.D3;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.Modelling.Scene.Cameras;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D2;

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.Models.WPF;
-using LorsaRa.Modelling.MVVM;
 using LorsaRa.Modelling.Scene.Nodes;
 
 namespace BuildingDesign.Report

@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Contexts;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.MVVM;
 using LorsaRa.Modelling.Scene;
 using BuildingDesign.Project.ViewMode;
 using BuildingDesign.UserSceneView;

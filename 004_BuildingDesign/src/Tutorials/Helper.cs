@@ -21,7 +21,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Animations;
 using LorsaRa.Modelling.Scene.D3.Factories;
-using LorsaRa.Modelling.Scene.D3.Nodes;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Sharpdx.Scene.Factories;

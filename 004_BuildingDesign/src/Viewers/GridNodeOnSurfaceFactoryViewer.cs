@@ -6,7 +6,6 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Materials;
 using LorsaRa.Modelling.Scene.Materials;
-using LorsaRa.Modelling.Scene.Models.Composite;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;

@@ -11,7 +11,6 @@ using BuildingDesign.Computations;
 using BuildingDesign.EN17037.Evaluation;
 using LorsaRa.Common;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Scene.Nodes.D3.Layout;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.Opening;
 using BuildingDesign.Opening.Nodes;

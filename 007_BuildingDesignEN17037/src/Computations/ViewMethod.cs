@@ -2,8 +2,6 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Scene.Nodes.D3.Layout;
-using LorsaRa.Modelling.Scene.Nodes.D3.Structure;
 using BuildingDesign.Computations;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPointsGroups;

@@ -11,7 +11,6 @@ using System.Linq;
 using BuildingDesign.Insolation;
 using BuildingDesign.Insolation.EvaluatedPointsGroups;
 using LorsaRa.Common;
-using LorsaRa.Modelling.Editing;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling;
 using Props = LorsaRa.Common.Properties.Resources;

@@ -16,8 +16,6 @@ using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
-using LorsaRa.Modelling.Scene.Nodes.Materials;
-using LorsaRa.Modelling.Scene.Nodes.Serializing;
 
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;

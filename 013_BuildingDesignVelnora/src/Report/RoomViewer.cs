@@ -22,7 +22,6 @@ using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Scene;
 using LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers;
 using LorsaRa.Modelling.Sharpdx.Views;
-using LorsaRa.Modelling.Stage;
 using LorsaRa.Modelling.WPF.Scene;
 using LorsaRa.Modelling.WPF.Scene.D3;
 using LorsaRa.UI.WPF.Reports;

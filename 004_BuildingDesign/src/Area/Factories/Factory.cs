@@ -5,7 +5,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Setting;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Project;
 using BuildingDesign.Properties;

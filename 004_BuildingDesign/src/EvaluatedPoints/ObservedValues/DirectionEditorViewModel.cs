@@ -3,7 +3,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Nodes.Extensions;
 using LorsaRa.UI.WPF.MVVM;
 using BuildingDesign.Properties;
 using System;

@@ -10,7 +10,6 @@ using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.Modelling.Scene.QualityGui;
 using BuildingDesign.Computations.Summary.Results;
 using BuildingDesign.CAD;
 using BuildingDesign.Computations;

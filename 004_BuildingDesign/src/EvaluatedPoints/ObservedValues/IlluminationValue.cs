@@ -6,8 +6,6 @@ using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.Scene.QualityGui;
-using LorsaRa.Modelling.Scene.XML;
 using BuildingDesign.CAD;
 using BuildingDesign.Computations;
 using BuildingDesign.EvaluatedPointsGroups;

@@ -11,7 +11,6 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3.Factories;
 using LorsaRa.Modelling.Scene.Factories;
-using LorsaRa.Modelling.Scene.Geometries;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.WPF;

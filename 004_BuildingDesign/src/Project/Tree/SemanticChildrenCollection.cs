@@ -1,6 +1,5 @@
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.Scene.Elements;
 using LorsaRa.Modelling.Scene.Nodes;
 using System;
 using System.Collections;

@@ -5,7 +5,6 @@ using LorsaRa.Common.Localization;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Materials;
-using LorsaRa.Modelling.Scene.SceneNodes;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Common;
 using LorsaRa.Common.Colors;

@@ -1,6 +1,5 @@
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.WPF.Converters;
-using LorsaRa.Modelling.Project;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Factories;
@@ -11,7 +10,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Modelling.Scene.D3.Transformation;
 using LorsaRa.Modelling.Scene.Factories.Transformation;
 using BuildingDesign.Geometries;
 using BuildingDesign.Room.Geometries;

@@ -9,7 +9,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3.CornerShape;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.Modelling.Scene.D3.Transformation;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Factories.Transformation;
 using BuildingDesign.Geometries;

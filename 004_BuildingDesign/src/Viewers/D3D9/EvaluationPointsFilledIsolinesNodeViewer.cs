@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.Scene.Models.Composite;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
 using LorsaRa.Modelling.Scene.Viewers;

@@ -7,7 +7,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.Channels;
 using LorsaRa.Modelling.Materials;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Synchronization;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx;

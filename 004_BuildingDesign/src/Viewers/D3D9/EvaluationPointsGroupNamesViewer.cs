@@ -18,8 +18,6 @@ using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
 using LorsaRa.Modelling.WPF;
 using PrimitiveType = SharpDX.Direct3D9.PrimitiveType;
-using LorsaRa.Modelling.Scene.Synchronization.Actions;
-using LorsaRa.Modelling.Scene.Synchronization;
 using System.Windows.Documents;
 using Bugsnag.Payload;
 using LorsaRa.Common;

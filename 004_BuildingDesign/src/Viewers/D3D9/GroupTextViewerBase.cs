@@ -4,8 +4,6 @@ using LorsaRa.Common.Material.Text;
 using LorsaRa.Common.Presenters;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Modelling.Scene.Computations.Evaluators;
-using LorsaRa.Modelling.Scene.Computations.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;

@@ -7,8 +7,6 @@ using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
-using LorsaRa.Modelling.SketchObjects2D;
-using LorsaRa.Modelling.SketchObjects3D;
 using LorsaRa.Modelling.WorkingPlane;
 using LorsaRa.UI.WPF.ViewModels;
 using BuildingDesign.Compass;

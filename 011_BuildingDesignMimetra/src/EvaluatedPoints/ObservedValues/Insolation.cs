@@ -7,7 +7,6 @@ using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
-using LorsaRa.Modelling.Scene.Nodes.Presenters.Factories;
 using BuildingDesign.Computations;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
