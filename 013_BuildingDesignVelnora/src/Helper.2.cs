@@ -294,7 +294,7 @@ public static partial class Helper
     public static readonly IReadOnlyDynamicProperty<string> CharacteristicTableProperty
         = Register<string>(
                     "CharacteristicTable",
-                    typeof(Luminaire))
+                    typeof(Luminaire), default)
                 .SetName(new ResourceValue<string>("CharacteristicTable"))
                 .SetIsReadOnly()
                 .SetIsEnabled(false);
@@ -317,7 +317,7 @@ public static partial class Helper
     public static readonly IReadOnlyProperty<string> GlareIndexClassProperty
         = Register<string>(
                     "GlareIndexClass",
-                    typeof(Luminaire))
+                    typeof(Luminaire), default)
                 .SetName(new ResourceValue<string>("GlareIndexClass"))
                 .SetDescription(new ResourceValue<string>("By") + " EN 13201-2/A")
                 .SetGroup(new ResourceValue<string>("Group_Technical"))
@@ -526,7 +526,7 @@ public static partial class Helper
     public static readonly IReadOnlyDynamicProperty<string> ElproCADBlockProperty
         = Register<string>(
                 "ElproCADBlock",
-                typeof(Luminaire))
+                typeof(Luminaire), default)
             .SetName(new ResourceValue<string>("ElproCADBlock"))
             .SetGroup(new ResourceValue<string>("Group_Technical"))
             .SetIsReadOnly(false);

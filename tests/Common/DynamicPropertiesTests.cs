@@ -128,6 +128,26 @@ namespace BuildingDesign.Tests.Common
 		}
 
 		[Fact]
+		public void TypedPropertiesReadTypedValuesAndTakeTheirMetadataFluently()
+		{
+			var changed = new List<object>();
+			IReadOnlyDynamicProperty<bool> flag = DynamicProperty.Register<bool>("Tests.Flag")
+				.SetName("Flag")
+				.SetIsEnabled(false)
+				.AttachPropertyChangedListener((sender, e) => changed.Add(sender));
+			var node = new Node();
+
+			node.SetValueFast(flag, true);
+			Assert.True(node.Value(flag));
+			Assert.Empty(changed);
+			node.SetValue((DynamicProperty)flag, false);
+			Assert.False(node.Value(flag));
+			Assert.Equal(new object[] { node }, changed);
+			Assert.False(LorsaRa.Common.Metadata.IsEnabled[flag.Metadata]);
+			Assert.Same(flag, flag.Property);
+		}
+
+		[Fact]
 		public void PropertyOfADynamicPropertyReadsAndWritesTheHolder()
 		{
 			var node = new Node();

@@ -210,6 +210,14 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// Sets the value of the typed <paramref name="property"/> without notifying the change.
+		/// </summary>
+		public void SetValueFast<T>(IReadOnlyDynamicProperty<T> property, T value)
+		{
+			SetValueFast((DynamicProperty)property, value);
+		}
+
+		/// <summary>
 		/// Removes the value of <paramref name="property"/> and notifies the change.
 		/// </summary>
 		public void ClearValue(DynamicProperty property)

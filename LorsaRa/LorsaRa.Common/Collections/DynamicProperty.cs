@@ -147,7 +147,7 @@ namespace LorsaRa.Common.Collections
 		/// <summary>
 		/// The property as a <see cref="IProperty"/> of the objects that hold its values.
 		/// </summary>
-		public IProperty Property => _property ??= new DynamicPropertyProperty(this);
+		public IProperty Property => _property ??= this as IProperty ?? new DynamicPropertyProperty(this);
 
 		/// <summary>
 		/// Marks a value that is not set.
@@ -321,37 +321,48 @@ namespace LorsaRa.Common.Collections
 		/// <param name="cacheMetadata">True when editors may keep the metadata.</param>
 		/// <param name="needsLayout">True when a change of the value changes the layout of its views.</param>
 		/// <param name="writable">False makes the property read only.</param>
-		public static DynamicProperty Register<T>(string name, T defaultValue = default, bool isInheritable = false, CoerceWriteValueDelegate coerceWriteValueCallback = null,
+		/// <param name="DefaultValueMainUnset">True registers the property without a default value.</param>
+		/// <param name="CoerceWriteValue">Checks or replaces the written values; it is given the owner,
+		/// the property, the new and the old value, and returns the value to store.</param>
+		public static DynamicProperty<T> Register<T>(string name, T defaultValue = default, bool isInheritable = false, CoerceWriteValueDelegate coerceWriteValueCallback = null,
 			bool jobTransferable = false, bool appHasToBeRestartedAfterSettingChange = false, bool register = true, bool isMutallyInclusive = false,
-			bool cacheMetadata = false, bool needsLayout = false, bool writable = true)
+			bool cacheMetadata = false, bool needsLayout = false, bool writable = true, bool DefaultValueMainUnset = false,
+			Func<object, DynamicProperty, object, object, object> CoerceWriteValue = null)
 		{
-			return Register<T>(name, typeof(DynamicProperties), defaultValue, isInheritable, coerceWriteValueCallback, jobTransferable, appHasToBeRestartedAfterSettingChange,
-				register, isMutallyInclusive, cacheMetadata, needsLayout, writable);
+			DynamicProperty<T> property = null;
+			if (CoerceWriteValue != null)
+			{
+				coerceWriteValueCallback = (owner, value) => CoerceWriteValue(owner, property, value, (owner as DynamicProperties)?.GetValueFast(property, false));
+			}
+			property = Register<T>(name, typeof(DynamicProperties), defaultValue, isInheritable, coerceWriteValueCallback, jobTransferable, appHasToBeRestartedAfterSettingChange,
+				register, isMutallyInclusive, cacheMetadata, needsLayout, writable, DefaultValueMainUnset: DefaultValueMainUnset);
+			return property;
 		}
 
 		/// <summary>
 		/// Registers a property of values of type T for <paramref name="ownerType"/>.
 		/// </summary>
-		public static DynamicProperty Register<T>(string name, Type ownerType, T defaultValue, bool isInheritable = false, CoerceWriteValueDelegate coerceWriteValueCallback = null,
+		public static DynamicProperty<T> Register<T>(string name, Type ownerType, T defaultValue, bool isInheritable = false, CoerceWriteValueDelegate coerceWriteValueCallback = null,
 			bool jobTransferable = false, bool appHasToBeRestartedAfterSettingChange = false, bool register = true, bool isMutallyInclusive = false,
-			bool cacheMetadata = false, bool needsLayout = false, bool writable = true)
+			bool cacheMetadata = false, bool needsLayout = false, bool writable = true, bool serializeValue = true, bool DefaultValueMainUnset = false)
 		{
-			return Add(new DynamicProperty(name, typeof(T), ownerType, defaultValue, false, isInheritable, null, coerceWriteValueCallback, !writable, null)
+			return Add(new DynamicProperty<T>(name, ownerType, defaultValue, DefaultValueMainUnset, isInheritable, null, coerceWriteValueCallback, !writable, null)
 			{
 				JobTransferable = jobTransferable,
 				AppHasToBeRestartedAfterSettingChange = appHasToBeRestartedAfterSettingChange,
 				IsMutallyInclusive = isMutallyInclusive,
 				NeedsLayout = needsLayout,
+				SerializeValue = serializeValue,
 			}, register);
 		}
 
 		/// <summary>
 		/// Registers a property of values of type T for <paramref name="ownerType"/>, with coercions.
 		/// </summary>
-		public static DynamicProperty Register<T>(string name, Type ownerType, T defaultValue, bool isReadOnly, bool isInheritable,
+		public static DynamicProperty<T> Register<T>(string name, Type ownerType, T defaultValue, bool isReadOnly, bool isInheritable,
 			CoerceReadValueDelegate coerceReadValueCallback, CoerceWriteValueDelegate coerceWriteValueCallback)
 		{
-			return Add(new DynamicProperty(name, typeof(T), ownerType, defaultValue, false, isInheritable, coerceReadValueCallback, coerceWriteValueCallback, isReadOnly, null), true);
+			return Add(new DynamicProperty<T>(name, ownerType, defaultValue, false, isInheritable, coerceReadValueCallback, coerceWriteValueCallback, isReadOnly, null), true);
 		}
 
 		/// <summary>
@@ -380,14 +391,18 @@ namespace LorsaRa.Common.Collections
 		/// <param name="isInheritable">True when an owner without a value reads its parent's value.</param>
 		/// <param name="exportable">False keeps the value out of exports.</param>
 		/// <param name="userEditable">False keeps the user from editing the value.</param>
-		public static DynamicProperty RegisterUnset<T>(string name, Type ownerType, bool displayed = true, bool isInheritable = false,
+		/// <param name="readOnly">True makes the property read only.</param>
+		/// <param name="serializeValue">False keeps the value out of the saved data.</param>
+		/// <param name="DefaultValueMainUnset">Kept for the callers that tell it; the property has no default anyway.</param>
+		public static DynamicProperty<T> RegisterUnset<T>(string name, Type ownerType = null, bool displayed = true, bool isInheritable = false,
 			CoerceWriteValueDelegate coerceWriteValueCallback = null, bool jobTransferable = false, bool appHasToBeRestartedAfterSettingChange = false,
-			bool exportable = true, bool userEditable = true)
+			bool exportable = true, bool userEditable = true, bool readOnly = false, bool serializeValue = true, bool DefaultValueMainUnset = true)
 		{
-			var property = Add(new DynamicProperty(name, typeof(T), ownerType, null, true, isInheritable, null, coerceWriteValueCallback, false, null)
+			var property = Add(new DynamicProperty<T>(name, ownerType, default, true, isInheritable, null, coerceWriteValueCallback, readOnly, null)
 			{
 				JobTransferable = jobTransferable,
 				AppHasToBeRestartedAfterSettingChange = appHasToBeRestartedAfterSettingChange,
+				SerializeValue = serializeValue,
 			}, true);
 			if (!displayed)
 			{
@@ -410,7 +425,7 @@ namespace LorsaRa.Common.Collections
 		/// <param name="group">The group: a text, a resource value or a multi culture text.</param>
 		/// <param name="quality">The quality of the value, null for none.</param>
 		/// <param name="numberFormat">The format of the value, null for the default.</param>
-		public static DynamicProperty RegisterInitilized<T>(string name, T defaultValue, bool isInheritable, object displayName, object group, object quality = null, string numberFormat = null)
+		public static DynamicProperty<T> RegisterInitilized<T>(string name, T defaultValue, bool isInheritable, object displayName, object group, object quality = null, string numberFormat = null)
 		{
 			var property = Register<T>(name, defaultValue, isInheritable);
 			LorsaRa.Common.Metadata.Name[property.Metadata] = displayName;
@@ -451,13 +466,13 @@ namespace LorsaRa.Common.Collections
 
 		#region Flags
 
-		public bool JobTransferable { get; private set; }
+		public bool JobTransferable { get; protected set; }
 
-		public bool AppHasToBeRestartedAfterSettingChange { get; private set; }
+		public bool AppHasToBeRestartedAfterSettingChange { get; protected set; }
 
-		public bool IsMutallyInclusive { get; private set; }
+		public bool IsMutallyInclusive { get; protected set; }
 
-		public bool NeedsLayout { get; private set; }
+		public bool NeedsLayout { get; protected set; }
 
 		#endregion
 
@@ -465,6 +480,53 @@ namespace LorsaRa.Common.Collections
 		{
 			public override string ToString() => "{Unset}";
 		}
+	}
+
+	/// <summary>
+	/// A dynamic property with values of type T that holders read typed.
+	/// </summary>
+	public interface IReadOnlyDynamicProperty<T> : IReadOnlyProperty<T>
+	{
+		/// <summary>
+		/// The property as a <see cref="IProperty"/> of the objects that hold its values.
+		/// </summary>
+		IProperty Property { get; }
+	}
+
+	/// <summary>
+	/// A dynamic property with values of type T; it is itself the <see cref="IProperty"/> of the
+	/// objects that hold its values.
+	/// </summary>
+	public class DynamicProperty<T> : DynamicProperty, IReadOnlyDynamicProperty<T>, IProperty<T>
+	{
+		readonly DynamicPropertyProperty _adapter;
+
+		protected internal DynamicProperty(string name, Type ownerType, T defaultValue, bool isUnset, bool isInheritable,
+			CoerceReadValueDelegate coerceReadValue, CoerceWriteValueDelegate coerceWriteValue, bool isReadOnly, MetadataCollection metadata)
+			: base(name, typeof(T), ownerType, defaultValue, isUnset, isInheritable, coerceReadValue, coerceWriteValue, isReadOnly, metadata)
+		{
+			_adapter = new DynamicPropertyProperty(this);
+		}
+
+		string IProperty.PropertyName => Name;
+
+		string IProperty.Path => Name;
+
+		object IProperty.this[object owner]
+		{
+			get => _adapter[owner];
+			set => _adapter[owner] = value;
+		}
+
+		Type IProperty.ValueType(object owner) => ValueType;
+
+		bool IProperty.IsReadOnly(object owner) => IsReadOnly;
+
+		object IProperty.DefaultValue(object owner) => _adapter.DefaultValue(owner);
+
+		bool IProperty.TryGetValue(object owner, out object value) => _adapter.TryGetValue(owner, out value);
+
+		IProperty IProperty.CloneWithForcedMetadata() => _adapter.CloneWithForcedMetadata();
 	}
 
 	/// <summary>

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using LorsaRa.Common.PropertyDefinitions;
 
 namespace LorsaRa.Common.Collections
 {
@@ -31,6 +32,57 @@ namespace LorsaRa.Common.Collections
 			object value = item.DP.GetValue(property, true);
 			return DynamicProperty.IsUnsetValue(value) ? null : value;
 		}
+
+		/// <summary>
+		/// The value of <paramref name="property"/> of <paramref name="item"/>.
+		/// </summary>
+		public static T Value<T>(this IHaveDynamicProperties item, IReadOnlyProperty<T> property)
+		{
+			ValidationHelper.ValidateNonNullArgument(item, nameof(item));
+			if (property is DynamicProperty dynamicProperty)
+			{
+				return item.DP.Value<T>(dynamicProperty);
+			}
+			return XML.Helper.TryConvert(property[item], out T value) ? value : default;
+		}
+
+		/// <summary>
+		/// The value of <paramref name="property"/> of <paramref name="item"/>.
+		/// </summary>
+		public static T Value<T>(this IHaveDynamicProperties item, DynamicProperty<T> property)
+		{
+			ValidationHelper.ValidateNonNullArgument(item, nameof(item));
+			return item.DP.Value<T>(property);
+		}
+
+		#region Typed dynamic properties
+
+		public static P ActivateCloneBehavior<P>(this P property, DynamicProperty.CloneBehaviorModes cloneBehavior)
+			where P : DynamicProperty
+		{
+			property.CloneBehavior = cloneBehavior;
+			return property;
+		}
+
+		public static P SetSerializeValue<P>(this P property, bool serializeValue)
+			where P : DynamicProperty
+		{
+			property.SerializeValue = serializeValue;
+			return property;
+		}
+
+		/// <summary>
+		/// Makes <paramref name="listener"/> hear the changes of the value on any owner and returns
+		/// the property.
+		/// </summary>
+		public static P AttachPropertyChangedListener<P>(this P property, EventHandler<System.ComponentModel.PropertyChangedEventArgs> listener)
+			where P : DynamicProperty
+		{
+			property.PropertyChanged += listener;
+			return property;
+		}
+
+		#endregion
 
 		public static void SetValue<T>(this IHaveDynamicProperties item, DynamicProperty property, T value)
 		{

@@ -102,22 +102,95 @@ namespace LorsaRa.Common.PropertyDefinitions
 		}
 
 		/// <summary>
-		/// Names <paramref name="property"/> by the resource <paramref name="resourceName"/> and
-		/// returns the property.
+		/// Sets the display name of <paramref name="property"/> (a resource value, a multi culture
+		/// text, or a text naming a resource) and returns the property.
 		/// </summary>
-		public static IProperty SetName(this IProperty property, string resourceName)
+		public static P SetName<P>(this P property, object name)
+			where P : IProperty
 		{
-			Metadata.Name[property.Metadata] = new ResourceValue<string>(resourceName);
+			Metadata.Name[property.Metadata] = name is string resourceName ? new ResourceValue<string>(resourceName) : name;
 			return property;
 		}
 
 		/// <summary>
 		/// Puts <paramref name="property"/> into <paramref name="group"/> (a text, a resource value
-		/// or a multi culture text) and returns the property.
+		/// or a multi culture text), in <paramref name="context"/> or in all contexts, and returns
+		/// the property.
 		/// </summary>
-		public static IProperty SetGroup(this IProperty property, object group)
+		public static P SetGroup<P>(this P property, object group, string context = null)
+			where P : IProperty
 		{
-			Metadata.Group[property.Metadata] = group;
+			Metadata.Group.SetValue(property.Metadata, group, null, context);
+			return property;
+		}
+
+		public static P SetDescription<P>(this P property, object description)
+			where P : IProperty
+		{
+			Metadata.Description[property.Metadata] = description;
+			return property;
+		}
+
+		public static P SetIsEnabled<P>(this P property, bool isEnabled = true)
+			where P : IProperty
+		{
+			Metadata.IsEnabled[property.Metadata] = isEnabled;
+			return property;
+		}
+
+		public static P SetIsReadOnly<P>(this P property, bool isReadOnly = true)
+			where P : IProperty
+		{
+			Metadata.IsReadOnly[property.Metadata] = isReadOnly;
+			return property;
+		}
+
+		/// <summary>
+		/// Lets the user replace the value but not edit the value itself (or, with false, both).
+		/// </summary>
+		public static P SetIsReadOnly_Value<P>(this P property, bool isReadOnlyValue = true)
+			where P : IProperty
+		{
+			Metadata.IsReadOnlyValue[property.Metadata] = isReadOnlyValue;
+			return property;
+		}
+
+		public static P SetQuality<P>(this P property, Qualities.IQuality quality)
+			where P : IProperty
+		{
+			Metadata.Quality[property.Metadata] = quality;
+			return property;
+		}
+
+		public static P SetDisplayQuality<P>(this P property, Qualities.IQuality quality)
+			where P : IProperty
+		{
+			Metadata.DisplayQuality[property.Metadata] = quality;
+			return property;
+		}
+
+		public static P SetStepChange<P>(this P property, double stepChange)
+			where P : IProperty
+		{
+			Metadata.StepChange[property.Metadata] = stepChange;
+			return property;
+		}
+
+		public static P SetNumberFormat<P>(this P property, string numberFormat)
+			where P : IProperty
+		{
+			Metadata.NumberFormat[property.Metadata] = numberFormat;
+			return property;
+		}
+
+		/// <summary>
+		/// Copies the metadata of <paramref name="metadata"/> (such as the metadata of a property
+		/// of the same meaning) to <paramref name="property"/> and returns the property.
+		/// </summary>
+		public static P UseMetadata<P>(this P property, MetadataCollection metadata)
+			where P : IProperty
+		{
+			metadata.Flatten().CopyTo(property.Metadata);
 			return property;
 		}
 
@@ -125,7 +198,8 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// Runs <paramref name="action"/> on the metadata of <paramref name="property"/> and returns
 		/// the property.
 		/// </summary>
-		public static IProperty Do(this IProperty property, Action<MetadataCollection> action)
+		public static P Do<P>(this P property, Action<MetadataCollection> action)
+			where P : IProperty
 		{
 			action(property.Metadata);
 			return property;

@@ -52,6 +52,20 @@ namespace LorsaRa.Common.PropertyDefinitions
 	}
 
 	/// <summary>
+	/// A property whose values are of type T.
+	/// </summary>
+	public interface IReadOnlyProperty<T> : IProperty
+	{
+	}
+
+	/// <summary>
+	/// A property whose values are of type T, meant to be written too.
+	/// </summary>
+	public interface IProperty<T> : IReadOnlyProperty<T>
+	{
+	}
+
+	/// <summary>
 	/// An object that tells which properties it has.
 	/// </summary>
 	public interface IHaveAvailableProperties
