@@ -23,6 +23,7 @@ namespace LorsaRa.Data
 			activators[typeof(VATRegistrationNumber).ToString()] = new ContactValue.Activator<VATRegistrationNumber>(v => new VATRegistrationNumber(v));
 			activators[typeof(CompanyRegistrationNumber).ToString()] = new ContactValue.Activator<CompanyRegistrationNumber>(v => new CompanyRegistrationNumber(v));
 			activators[typeof(ImageAppearance).ToString()] = new ImageAppearance.Activator();
+			activators[typeof(Project.Project).ToString()] = new Project.Project.Activator();
 			activators.AddArrayActivator<Group>();
 		}
 	}
