@@ -15,6 +15,11 @@ namespace LorsaRa.Common.Documents
 		object Data { get; }
 
 		/// <summary>
+		/// The name shown for the document: its file name, or the name of its data while it is not stored.
+		/// </summary>
+		string Name { get; }
+
+		/// <summary>
 		/// Where the document is stored; null for a new document.
 		/// </summary>
 		Uri Uri { get; set; }
@@ -108,7 +113,13 @@ namespace LorsaRa.Common.Documents
 		public Uri Uri
 		{
 			get => _uri;
-			set => SetValue(nameof(Uri), _uri != value, value, ref _uri);
+			set
+			{
+				if (SetValue(nameof(Uri), _uri != value, value, ref _uri))
+				{
+					OnPropertyChanged(nameof(Name));
+				}
+			}
 		}
 
 		public bool IsChanged
@@ -132,7 +143,9 @@ namespace LorsaRa.Common.Documents
 			base.DoOnPropertyChanged(e);
 		}
 
-		public override string ToString() => _uri != null ? System.IO.Path.GetFileNameWithoutExtension(_uri.LocalPath) : _data.ToString();
+		public string Name => _uri != null ? System.IO.Path.GetFileNameWithoutExtension(_uri.LocalPath) : _data.ToString();
+
+		public override string ToString() => Name;
 
 		public void Serialize(ISerializationData data)
 		{
@@ -155,7 +168,7 @@ namespace LorsaRa.Common.Documents
 	/// The open documents, the current one among them, the factories of the documents and the
 	/// documents opened lately.
 	/// </summary>
-	public class Documents : NotifyChangeListWithCurrent<IDocument>
+	public partial class Documents : NotifyChangeListWithCurrent<IDocument>
 	{
 		public Documents()
 			: base(true)

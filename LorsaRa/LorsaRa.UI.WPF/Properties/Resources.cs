@@ -28,6 +28,8 @@ namespace LorsaRa.UI.WPF.Properties
 
 		public static string Cut => ResourceManager.GetString(nameof(Cut), Culture);
 
+		public static string Documents_SaveChangesQuestion => ResourceManager.GetString(nameof(Documents_SaveChangesQuestion), Culture);
+
 		public static string File => ResourceManager.GetString(nameof(File), Culture);
 
 		public static string FindAndReplace => ResourceManager.GetString(nameof(FindAndReplace), Culture);
