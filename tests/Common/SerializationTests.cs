@@ -140,20 +140,55 @@ namespace BuildingDesign.Tests.Common
 			Assert.Throws<Reader.DeserializationException>(() => reader.Read(stream));
 		}
 
-		[Fact]
-		public void ReadsBinaryListsWrittenByBinarySerializators()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ReadsBinaryListsWrittenByBinarySerializators(bool separateBinaryData)
 		{
-			var writer = new Writer();
+			var writer = new Writer { BinaryDataStream = separateBinaryData ? new MemoryStream() : null };
 			writer.AddBinaryListSerializator<double>((value, buffer, offset) => FastBitConverter.GetBytes(value, buffer, offset), 8);
 			using var stream = new MemoryStream();
 			writer.Write(new List<double> { 1.5, -2.0 }, stream);
 			stream.Position = 0;
-			var reader = new Reader();
+			var reader = new Reader { BinaryDataStream = writer.BinaryDataStream };
 			reader.Activators.AddBinaryListActivator((bytes, offset) => BitConverter.ToDouble(bytes, offset), 8);
 
 			reader.Read(stream);
 
 			Assert.Equal(new[] { 1.5, -2.0 }, (List<double>)reader.Deserialize());
+		}
+
+		[Fact]
+		public void SavesAndOpensADocumentPackageWithItsBinaryData()
+		{
+			var factory = new LorsaRa.Common.Documents.XMLOpcDocumentFactory(() => null, new LorsaRa.Common.Documents.DocumentType("Test", ".test"), null, null);
+			LorsaRa.Common.Helper.AddXMLSerializators(factory.Writer);
+			factory.Writer.AddBinaryListSerializator<double>((value, buffer, offset) => FastBitConverter.GetBytes(value, buffer, offset), 8);
+			factory.Writer.BinaryDataStream = new MemoryStream();
+			factory.Reader.Initializators.Add(r =>
+			{
+				LorsaRa.Common.Helper.AddXMLActivators(r.Version, r.Activators, r.XmlParsers);
+				r.Activators[typeof(LorsaRa.Common.Documents.Document<Part>).ToString()] = new LorsaRa.Common.Documents.Document<Part>.Activator();
+				r.Activators[typeof(Part).ToString()] = new Part.Activator();
+				r.Activators.AddNotifyChangeListActivator<Part>();
+				r.Activators.AddBinaryListActivator((bytes, offset) => BitConverter.ToDouble(bytes, offset), 8);
+			});
+			var values = DynamicProperty.Register<List<double>>("Tests.Serialization.Values", null);
+			var part = new Part { Title = "saved" };
+			part.SetValue(values, new List<double> { 0.5, 4.0 });
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".test");
+			try
+			{
+				factory.Save(new LorsaRa.Common.Documents.Document<Part>(part), new Uri(path));
+				var opened = (LorsaRa.Common.Documents.Document<Part>)factory.Open(new Uri(path));
+
+				Assert.Equal("saved", opened.Data.Title);
+				Assert.Equal(new[] { 0.5, 4.0 }, opened.Data.Value<List<double>>(values));
+			}
+			finally
+			{
+				File.Delete(path);
+			}
 		}
 
 		[Fact]

@@ -10,17 +10,14 @@ using Newtonsoft.Json;
 using LorsaRa.UI.WPF.Dialogs;
 using LorsaRa.Common;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Common.Logging.Handlers;
 using LorsaRa.Common.Windows.Dialogs;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Ifc;
-using LorsaRa.Common.Logging;
 using LorsaRa.Modelling.FileDataProviders;
 using LorsaRa.Modelling.WorkingPlane;
-using LorsaRa.Common.UI;
 using LorsaRa.Modelling.WorkingPlane.Operations;
 using LorsaRa.UI.Utilities;
 using LorsaRa.Processes;
@@ -39,6 +36,7 @@ using BuildingDesign.FrameElements;
 using BuildingDesign;
 using LorsaRa.UI.WPF;
 using System.Globalization;
+using Point = System.Windows.Point;
 
 namespace BuildingDesign.Project
 {

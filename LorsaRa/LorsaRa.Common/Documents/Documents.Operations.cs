@@ -7,27 +7,10 @@ namespace LorsaRa.Common.Documents
 {
 	public partial class Documents
 	{
-		int _recentMaxCount = 10;
-
 		/// <summary>
 		/// The index of the current document; -1 when there is none.
 		/// </summary>
 		public int CurrentIndex => IndexOf(Current);
-
-		/// <summary>
-		/// How many documents <see cref="Recent"/> keeps.
-		/// </summary>
-		public int RecentMaxCount
-		{
-			get => _recentMaxCount;
-			set
-			{
-				if (SetValue(nameof(RecentMaxCount), _recentMaxCount != value, value, ref _recentMaxCount))
-				{
-					TrimRecent();
-				}
-			}
-		}
 
 		/// <summary>
 		/// Asked before a document is closed; false keeps it open. The user interface sets it, to
@@ -53,47 +36,6 @@ namespace LorsaRa.Common.Documents
 				Current = document;
 			}
 			return document;
-		}
-
-		/// <summary>
-		/// Opens the documents stored at <paramref name="uris"/>, each by the factory of its file
-		/// extension; a document already open is made current again. With <paramref name="readOnly"/>
-		/// the documents are opened as copies, not to be saved back where they were read from.
-		/// </summary>
-		/// <returns>The documents opened.</returns>
-		public IList<IDocument> Open(bool readOnly, IEnumerable<Uri> uris)
-		{
-			var opened = new List<IDocument>();
-			if (uris == null)
-			{
-				return opened;
-			}
-			foreach (var uri in uris)
-			{
-				var document = this.FirstOrDefault(d => d.Uri != null && d.Uri.Equals(uri));
-				if (document == null)
-				{
-					var factory = FindFactory(uri);
-					if (factory == null)
-					{
-						throw new NotSupportedException($"No document factory opens {Path.GetExtension(uri.LocalPath)} files.");
-					}
-					document = factory.Open(uri);
-					if (document == null)
-					{
-						continue;
-					}
-					if (readOnly)
-					{
-						document.Uri = null;
-					}
-					Add(document);
-					AddRecent(uri);
-				}
-				opened.Add(document);
-				Current = document;
-			}
-			return opened;
 		}
 
 		/// <summary>
@@ -162,31 +104,9 @@ namespace LorsaRa.Common.Documents
 		}
 
 		/// <summary>
-		/// Puts <paramref name="uri"/> first among the documents opened lately.
-		/// </summary>
-		public void AddRecent(Uri uri)
-		{
-			if (uri == null)
-			{
-				return;
-			}
-			Recent.Remove(uri);
-			Recent.Insert(0, uri);
-			TrimRecent();
-		}
-
-		void TrimRecent()
-		{
-			while (Recent.Count > System.Math.Max(0, _recentMaxCount))
-			{
-				Recent.RemoveAt(Recent.Count - 1);
-			}
-		}
-
-		/// <summary>
 		/// The factory of the documents or imports with the file extension of <paramref name="uri"/>.
 		/// </summary>
-		public IDocumentFactory FindFactory(Uri uri)
+		IDocumentFactory FindFactory(Uri uri)
 		{
 			string extension = Path.GetExtension(uri.LocalPath);
 			return Factories.FirstOrDefault(f => string.Equals(f.DocumentType.Extension, extension, StringComparison.OrdinalIgnoreCase))
