@@ -132,7 +132,7 @@ namespace BuildingDesign
             // border.
             border.MouseEnter -= OnMessageBorderMouseEnter;
 
-            BuildingDesignInitialization.Instance.WelcomePage.ExecuteCommand(nameof(Models.WelcomePage.SetMessagesDateTime));
+            BuildingDesignInitialization.Instance.WelcomePage.ExecuteCommand(nameof(WelcomePage.SetMessagesDateTime));
         }
 
         private void OnTutorialBorderMouseEnter(object sender, MouseEventArgs e)

@@ -71,7 +71,7 @@ public static partial class Helper
    /// Returns null both when the download yields nothing and when it fails. Failures are logged and
    /// never thrown to the caller.
    /// </summary>
-   public static async Task<WelcomePage.Message[]> LoadMessages(string remoteFolderPath, CultureInfo culture)
+   public static async Task<LorsaRa.Common.WelcomePage.Message[]> LoadMessages(string remoteFolderPath, CultureInfo culture)
    {
       ValidationHelper.ValidateNonNullOrEmptyArgument(remoteFolderPath, "remoteFolderPath");
       ValidationHelper.ValidateNonNullArgument(culture, "culture");
@@ -96,11 +96,11 @@ public static partial class Helper
       }
    }
 
-   public static Task<bool> UploadMessages(WelcomePage.Message[] messages, string remoteFolderName, CultureInfo culture)
+   public static Task<bool> UploadMessages(LorsaRa.Common.WelcomePage.Message[] messages, string remoteFolderName, CultureInfo culture)
    {
       // Runs on the background scheduler. Messages and culture are passed through as arguments
       // rather than captured.
-      return LorsaRa.Common.Helper.ProcessAsync<bool, WelcomePage.Message[], CultureInfo>(messages, (localMessages, localCulture) =>
+      return LorsaRa.Common.Helper.ProcessAsync<bool, LorsaRa.Common.WelcomePage.Message[], CultureInfo>(messages, (localMessages, localCulture) =>
       {
          // GetTempFileName creates an empty file. It is removed so the compressed data source
          // starts from a path that does not exist.

@@ -147,6 +147,14 @@ namespace LorsaRa.Common.MVVM
 			return ExecuteCommand(name, null);
 		}
 
+		/// <summary>
+		/// Whether the command named <paramref name="name"/> can run with <paramref name="parameter"/>.
+		/// </summary>
+		public bool CanExecuteCommand(string name, object parameter = null)
+		{
+			return Commands.FirstOrDefault(name)?.CanExecute(parameter) == true;
+		}
+
 		public void NavigateBack(bool? result = null)
 		{
 			NavigationService.Current.NavigateBack(this, result);
