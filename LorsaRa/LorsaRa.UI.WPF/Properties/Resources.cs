@@ -18,6 +18,8 @@ namespace LorsaRa.UI.WPF.Properties
 
 		public static CultureInfo Culture { get; set; }
 
+		public static string Back => ResourceManager.GetString(nameof(Back), Culture);
+
 		public static string Clear => ResourceManager.GetString(nameof(Clear), Culture);
 
 		public static string CommandHelper_HelpCommand => ResourceManager.GetString(nameof(CommandHelper_HelpCommand), Culture);
@@ -41,6 +43,8 @@ namespace LorsaRa.UI.WPF.Properties
 		public static string LastChanged => ResourceManager.GetString(nameof(LastChanged), Culture);
 
 		public static string LoadingData => ResourceManager.GetString(nameof(LoadingData), Culture);
+
+		public static string Next => ResourceManager.GetString(nameof(Next), Culture);
 
 		public static string No => ResourceManager.GetString(nameof(No), Culture);
 

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows.Input;
+using LorsaRa.Common.Collections;
+using LorsaRa.Common.Events;
+using LorsaRa.Common.PropertyDefinitions;
+using UIResources = LorsaRa.UI.WPF.Properties.Resources;
+using CommonResources = LorsaRa.Common.Properties.Resources;
+
+namespace LorsaRa.Common.MVVM
+{
+	/// <summary>
+	/// The data of a wizard: its pages, the one shown, and the commands "Back", "Next", "Finish"
+	/// and "Cancel". <see cref="Closed"/> tells the view that the wizard ended, finished or not.
+	/// </summary>
+	public interface IWizardData : IViewModel
+	{
+		WizardPageList Pages { get; }
+
+		object CurrentPage { get; }
+
+		event EventHandler<ValueEventArgs<bool>> Closed;
+	}
+
+	/// <summary>
+	/// The pages of a wizard and the one shown.
+	/// </summary>
+	public class WizardPageList : NotifyChangeListWithCurrent<object>
+	{
+		/// <summary>
+		/// The index of the page shown; -1 when none is.
+		/// </summary>
+		public int CurrentIndex
+		{
+			get => IndexOf(Current);
+			set => Current = value >= 0 && value < Count ? this[value] : null;
+		}
+	}
+
+	/// <summary>
+	/// The data of a wizard of several pages, shown one after another.
+	/// </summary>
+	public abstract class SimpleWizardDataBase : WindowViewModelBase<object>, IWizardData
+	{
+		readonly WizardPageList _pages = new WizardPageList();
+
+		protected SimpleWizardDataBase(object model)
+			: base(model)
+		{
+			_pages.PropertyChanged += OnPagesPropertyChanged;
+		}
+
+		public WizardPageList Pages => _pages;
+
+		public object CurrentPage => _pages.Current;
+
+		/// <summary>
+		/// The command named <paramref name="name"/>.
+		/// </summary>
+		public ICommand this[string name] => Commands.FirstOrDefault(name);
+
+		public event EventHandler<ValueEventArgs<bool>> Closed;
+
+		public virtual bool CanGoBack() => _pages.CurrentIndex > 0;
+
+		public virtual bool CanGoNext() => _pages.CurrentIndex >= 0 && _pages.CurrentIndex < _pages.Count - 1;
+
+		/// <summary>
+		/// Whether the wizard can finish: on its last page.
+		/// </summary>
+		public virtual bool CanFinish() => _pages.Count > 0 && _pages.CurrentIndex == _pages.Count - 1;
+
+		public virtual void GoBack()
+		{
+			if (CanGoBack())
+			{
+				_pages.CurrentIndex--;
+			}
+		}
+
+		public virtual void GoNext()
+		{
+			if (CanGoNext())
+			{
+				_pages.CurrentIndex++;
+			}
+		}
+
+		/// <summary>
+		/// Ends the wizard with its result.
+		/// </summary>
+		public virtual void Finish()
+		{
+			Close(true);
+		}
+
+		/// <summary>
+		/// Ends the wizard without its result.
+		/// </summary>
+		public virtual void Cancel()
+		{
+			Close(false);
+		}
+
+		void Close(bool result)
+		{
+			NavigateBack(result);
+			Closed?.Invoke(this, new ValueEventArgs<bool>(result));
+		}
+
+		protected override void InitCommands()
+		{
+			base.InitCommands();
+			Commands.Add(GoBack, CanGoBack, "Back", UIResources.Back);
+			Commands.Add(GoNext, CanGoNext, "Next", UIResources.Next);
+			Commands.Add(Finish, CanFinish, "Finish", UIResources.Finish);
+			Commands.Add(Cancel, null, "Cancel", CommonResources.Cancel);
+		}
+
+		protected override void DoOnPropertyChanged(string propertyName, object newValue = null, object oldValue = null)
+		{
+			base.DoOnPropertyChanged(propertyName, newValue, oldValue);
+			Commands.RaiseCanExecuteChanged();
+		}
+
+		void OnPagesPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			if (e.PropertyName == nameof(WizardPageList.Current))
+			{
+				OnPropertyChanged(nameof(CurrentPage));
+			}
+		}
+
+		public override void Clear()
+		{
+			_pages.Clear();
+			base.Clear();
+		}
+	}
+
+	/// <summary>
+	/// A page of a wizard whose data is <typeparamref name="T"/>: the properties edited on it.
+	/// </summary>
+	public abstract class SimpleWizardSubDataBase<T> : NotifyPropertyChange, IHaveAvailableProperties where T : class
+	{
+		public static readonly IProperty ParentDataProperty = PropertyDefinitions.Helper.PropertyOf<SimpleWizardSubDataBase<T>>(nameof(ParentData));
+
+		T _parentData;
+
+		protected SimpleWizardSubDataBase(T parentData)
+		{
+			_parentData = parentData;
+		}
+
+		/// <summary>
+		/// The data of the wizard.
+		/// </summary>
+		public T ParentData
+		{
+			get => _parentData;
+			set => SetValue(nameof(ParentData), _parentData != value, value, ref _parentData);
+		}
+
+		public virtual IEnumerable<IProperty> AvailableProperties => Array.Empty<IProperty>();
+
+		/// <summary>
+		/// Releases the data of the wizard.
+		/// </summary>
+		public virtual void Clear()
+		{
+			ParentData = null;
+		}
+	}
+}
