@@ -18,6 +18,8 @@ namespace LorsaRa.UI.WPF.Properties
 
 		public static CultureInfo Culture { get; set; }
 
+		public static string Back => ResourceManager.GetString(nameof(Back), Culture);
+
 		public static string Clear => ResourceManager.GetString(nameof(Clear), Culture);
 
 		public static string CommandHelper_HelpCommand => ResourceManager.GetString(nameof(CommandHelper_HelpCommand), Culture);
@@ -27,6 +29,8 @@ namespace LorsaRa.UI.WPF.Properties
 		public static string Copy => ResourceManager.GetString(nameof(Copy), Culture);
 
 		public static string Cut => ResourceManager.GetString(nameof(Cut), Culture);
+
+		public static string Documents_SaveChangesQuestion => ResourceManager.GetString(nameof(Documents_SaveChangesQuestion), Culture);
 
 		public static string File => ResourceManager.GetString(nameof(File), Culture);
 
@@ -39,6 +43,8 @@ namespace LorsaRa.UI.WPF.Properties
 		public static string LastChanged => ResourceManager.GetString(nameof(LastChanged), Culture);
 
 		public static string LoadingData => ResourceManager.GetString(nameof(LoadingData), Culture);
+
+		public static string Next => ResourceManager.GetString(nameof(Next), Culture);
 
 		public static string No => ResourceManager.GetString(nameof(No), Culture);
 
