@@ -6,7 +6,6 @@ using LorsaRa.Common.Text;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Objects;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.UI.WPF.PropertyDefinitions;
@@ -132,7 +131,7 @@ namespace BuildingDesign
             // border.
             border.MouseEnter -= OnMessageBorderMouseEnter;
 
-            BuildingDesignInitialization.Instance.WelcomePage.ExecuteCommand(nameof(Models.WelcomePage.SetMessagesDateTime));
+            BuildingDesignInitialization.Instance.WelcomePage.ExecuteCommand(nameof(WelcomePage.SetMessagesDateTime));
         }
 
         private void OnTutorialBorderMouseEnter(object sender, MouseEventArgs e)

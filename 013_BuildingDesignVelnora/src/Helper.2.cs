@@ -26,7 +26,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Nodes.Specifiers;
 
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
@@ -294,7 +293,7 @@ public static partial class Helper
     public static readonly IReadOnlyDynamicProperty<string> CharacteristicTableProperty
         = Register<string>(
                     "CharacteristicTable",
-                    typeof(Luminaire))
+                    typeof(Luminaire), default)
                 .SetName(new ResourceValue<string>("CharacteristicTable"))
                 .SetIsReadOnly()
                 .SetIsEnabled(false);
@@ -317,7 +316,7 @@ public static partial class Helper
     public static readonly IReadOnlyProperty<string> GlareIndexClassProperty
         = Register<string>(
                     "GlareIndexClass",
-                    typeof(Luminaire))
+                    typeof(Luminaire), default)
                 .SetName(new ResourceValue<string>("GlareIndexClass"))
                 .SetDescription(new ResourceValue<string>("By") + " EN 13201-2/A")
                 .SetGroup(new ResourceValue<string>("Group_Technical"))
@@ -526,7 +525,7 @@ public static partial class Helper
     public static readonly IReadOnlyDynamicProperty<string> ElproCADBlockProperty
         = Register<string>(
                 "ElproCADBlock",
-                typeof(Luminaire))
+                typeof(Luminaire), default)
             .SetName(new ResourceValue<string>("ElproCADBlock"))
             .SetGroup(new ResourceValue<string>("Group_Technical"))
             .SetIsReadOnly(false);
