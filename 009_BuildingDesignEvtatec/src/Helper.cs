@@ -9,7 +9,6 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Common.Collections;
 using System;
 using BuildingDesign.Evtatec.Easat;
-using LorsaRa.Common.IO.XML;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Products;
 using LorsaRa.Data;

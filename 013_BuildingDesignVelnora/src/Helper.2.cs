@@ -58,8 +58,6 @@ using BuildingDesign.Velnora.ImportLuminaireWizard;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using BuildingDesign.Velnora.Roads.TrafficLightingSituation.PoleSpacing;
-using LorsaRa.Common.Undo;
-
 namespace BuildingDesign.Velnora;
 
 public static partial class Helper

@@ -11,8 +11,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Comparers;
 using LorsaRa.Common.IncrementalIdGenerators;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Services.Licence;
-using LorsaRa.Common.Services.Undo;
 using LorsaRa.Common.Storage;
 using LorsaRa.Common.Strings;
 using LorsaRa.Common.WPF.Converters;

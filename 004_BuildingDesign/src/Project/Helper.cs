@@ -34,7 +34,6 @@ using LorsaRa.Math;
 using LorsaRa.Data.Project;
 using LorsaRa.Products.Electrical.Materials;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Common.Documents.ViewModels;
 using BuildingDesign.Scene.ViewModels.D3.Nodes;
 using BuildingDesign.Commands;
 using LorsaRa.Lighting.Materials.Tabular;

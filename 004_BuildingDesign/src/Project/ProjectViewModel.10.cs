@@ -30,7 +30,6 @@ using LorsaRa.Common.Documents;
 using LorsaRa.Common.Reports;
 using BuildingDesign.Report;
 using AmbShadowRenderingSW.WPF;
-using LorsaRa.Common.Documents.Macro.Properties;
 using LorsaRa.Data;
 using System.Windows.Controls;
 using BuildingDesign.Opening.CADWizard;

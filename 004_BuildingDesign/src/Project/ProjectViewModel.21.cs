@@ -8,7 +8,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.IO;
-using LorsaRa.Common.IO.Serialization;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.Thread;
 using LorsaRa.Computation.Lighting;

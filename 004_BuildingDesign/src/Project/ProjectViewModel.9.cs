@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.IO;
-using LorsaRa.Common.IO.Locations;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.Text;
 using LorsaRa.Common.Utilities;

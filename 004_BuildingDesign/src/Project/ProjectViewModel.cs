@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.IO.Misc;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.WPF;
 using LorsaRa.Math.LinearAlgebra;

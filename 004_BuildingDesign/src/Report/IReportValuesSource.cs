@@ -1,6 +1,4 @@
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Reporting.Pages;
-using LorsaRa.Common.Reporting.TextElements;
 using System.Collections.Generic;
 
 namespace BuildingDesign.Report

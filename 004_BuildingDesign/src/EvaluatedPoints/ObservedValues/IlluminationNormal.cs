@@ -4,7 +4,6 @@ using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Properties;
 using LorsaRa.Common.Qualities;
 using static LorsaRa.Common.Qualities.SI.Derived;
-using LorsaRa.Common.QualityGui;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math;

@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.UndoRedoAction;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math.LinearAlgebra;

@@ -4,7 +4,6 @@ using LorsaRa.Common.Computations;
 using LorsaRa.Common.Exceptions;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Qualities;
-using LorsaRa.Common.UoM;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.Geometry;
 using LorsaRa.Math.LinearAlgebra;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.UnitSystems;
 using LorsaRa.Common.Values;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
