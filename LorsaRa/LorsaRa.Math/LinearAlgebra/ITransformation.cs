@@ -7,10 +7,10 @@ namespace LorsaRa.Math.LinearAlgebra
 	/// <para>
 	/// <c>a.Append(b)</c> applies <c>a</c> first and then <c>b</c>; <c>a.Prepend(b)</c> applies <c>b</c> first.
 	/// A node's global transformation is its own transformation appended by its parent's. The methods
-	/// never change the instance they are called on.
+	/// never change the instance they are called on; <see cref="System.ICloneable.Clone"/> gives an equal copy.
 	/// </para>
 	/// </summary>
-	public interface ITransformation<V, T>
+	public interface ITransformation<V, T> : System.ICloneable
 	{
 		bool IsIdentity { get; }
 

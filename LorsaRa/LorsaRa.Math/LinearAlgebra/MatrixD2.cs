@@ -72,6 +72,11 @@ namespace LorsaRa.Math.LinearAlgebra
 			get { return Inverse; }
 		}
 
+		public object Clone()
+		{
+			return this;
+		}
+
 		public static MatrixD2 Translation(double x1, double x2)
 		{
 			return new MatrixD2(1, 0, 0, 0, 1, 0, x1, x2, 1);

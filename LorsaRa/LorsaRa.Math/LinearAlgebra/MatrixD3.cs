@@ -174,6 +174,11 @@ namespace LorsaRa.Math.LinearAlgebra
 			}
 		}
 
+		public object Clone()
+		{
+			return this;
+		}
+
 		public void Invert()
 		{
 			this = Inverse;

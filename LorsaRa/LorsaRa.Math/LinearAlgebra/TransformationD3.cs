@@ -68,6 +68,11 @@ namespace LorsaRa.Math.LinearAlgebra
 			get { return Matrix.Inverse; }
 		}
 
+		public object Clone()
+		{
+			return this;
+		}
+
 		public ITransformation<Vector3, double> Append(ITransformation<Vector3, double> transformation)
 		{
 			return Matrix * Helper.ToMatrixD3(transformation);

@@ -271,6 +271,16 @@ namespace LorsaRa.Math.LinearAlgebra
 			X3 *= factors.X3;
 		}
 
+		/// <summary>
+		/// Replaces each component by its absolute value.
+		/// </summary>
+		public void Abs()
+		{
+			X1 = System.Math.Abs(X1);
+			X2 = System.Math.Abs(X2);
+			X3 = System.Math.Abs(X3);
+		}
+
 		public void DivideBy(double divisor)
 		{
 			X1 /= divisor;
