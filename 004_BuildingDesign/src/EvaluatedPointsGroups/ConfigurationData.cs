@@ -10,8 +10,6 @@ using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
-using LorsaRa.Modelling.Scene.Nodes.Factories.D3.Evaluators;
-using LorsaRa.Modelling.Scene.Nodes.Factories.D3.Topology;
 using LorsaRa.Modelling.WPF;
 using BuildingDesign.Properties;
 using IO = System.IO;

@@ -92,7 +92,6 @@ using BuildingDesign.ViewModels.BuildingDesignBar;
 using LorsaRa.Physics;
 using LorsaRa.UI;
 using BuildingDesign.Services.CAD;
-using LorsaRa.Modelling.Scene.Nodes.Factories.D2;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewModels.FileMenu;
 using BuildingDesign.Project.ViewModels.TreeView.Filters;

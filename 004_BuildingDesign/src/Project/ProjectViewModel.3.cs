@@ -13,8 +13,6 @@ using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Animations;
 using LorsaRa.Modelling.Scene.Animations.D3;
 using LorsaRa.Modelling.Scene.Factories;
-using LorsaRa.Modelling.Scene.Factories._2D;
-using LorsaRa.Modelling.Scene.Factories.D3;
 using LorsaRa.Modelling.Scene.Factories.D3.Arrays;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;

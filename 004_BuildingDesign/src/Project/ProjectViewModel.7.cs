@@ -37,7 +37,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Model.Project.Projec
 		if (fmn == null || selectedNode == null)
 			return;
 
-		var factory = fmn.Value(SceneNodeFactory<Vector3>.SceneNodeFactoryProperty);
+		var factory = fmn.Value<SceneNodeFactory<Vector3>>(SceneNodeFactory<Vector3>.SceneNodeFactoryProperty);
 
 		if (factory == null)
 			return;

@@ -16,7 +16,6 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.WorkingPlane;
-using LorsaRa.Modelling.WorkingPlane.Operations;
 using LorsaRa.UI.Utilities;
 using LorsaRa.Processes;
 using LorsaRa.Modelling.WPF.Scene;

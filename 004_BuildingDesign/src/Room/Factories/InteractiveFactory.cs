@@ -10,7 +10,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Modelling.Scene.Factories.Transformation;
 using BuildingDesign.Geometries;
 using BuildingDesign.Room.Geometries;
 using System;

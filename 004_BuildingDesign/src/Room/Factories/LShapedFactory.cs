@@ -10,7 +10,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3.CornerShape;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Factories;
-using LorsaRa.Modelling.Scene.Factories.Transformation;
 using BuildingDesign.Geometries;
 using BuildingDesign.Room.Geometries;
 using LorsaRa.Common.Qualities;
