@@ -69,13 +69,13 @@ namespace BuildingDesign.Evtatec
 
             // Star widths are relative: with a 0.3 name column and six 0.2 columns, the name takes
             // 0.3/1.5 = 20% of the width.
-            Metadata.PropertiesTableColumnWidth[LorsaRa.Modelling.Scene.SceneItem.NameProperty.Metadata] = new GridLength(0.3, GridUnitType.Star);
-            Metadata.PropertiesTableColumnWidth[Helper.ProtectedRadiusProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
-            Metadata.PropertiesTableColumnWidth[Helper.RealRadiusProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
-            Metadata.PropertiesTableColumnWidth[Helper.OverlapProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
-            Metadata.PropertiesTableColumnWidth[Helper.OverHeightProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
-            Metadata.PropertiesTableColumnWidth[Helper.HeightProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
-            Metadata.PropertiesTableColumnWidth[Helper.IsProtectedProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
+            LorsaRa.UI.WPF.Reports.Metadata.PropertiesTableColumnWidth[LorsaRa.Modelling.Scene.SceneItem.NameProperty.Metadata] = new GridLength(0.3, GridUnitType.Star);
+            LorsaRa.UI.WPF.Reports.Metadata.PropertiesTableColumnWidth[Helper.ProtectedRadiusProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
+            LorsaRa.UI.WPF.Reports.Metadata.PropertiesTableColumnWidth[Helper.RealRadiusProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
+            LorsaRa.UI.WPF.Reports.Metadata.PropertiesTableColumnWidth[Helper.OverlapProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
+            LorsaRa.UI.WPF.Reports.Metadata.PropertiesTableColumnWidth[Helper.OverHeightProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
+            LorsaRa.UI.WPF.Reports.Metadata.PropertiesTableColumnWidth[Helper.HeightProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
+            LorsaRa.UI.WPF.Reports.Metadata.PropertiesTableColumnWidth[Helper.IsProtectedProperty.Metadata] = new GridLength(0.2, GridUnitType.Star);
         }
 
         public EvaluatedPointsTable(Project.Project project)

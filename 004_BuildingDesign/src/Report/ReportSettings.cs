@@ -90,9 +90,9 @@ namespace BuildingDesign.Report
         static ReportSettings()
         {
             ItemsProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<ReportSettings>(nameof(Items), true, false, null);
-            Metadata.Group[ItemsProperty.Metadata] = Properties.Resources.Group_ReportSettings;
-            Metadata.Name[ItemsProperty.Metadata] = Properties.Resources.Report_Items;
-            Metadata.IsEnabled[ItemsProperty.Metadata] = false;
+            LorsaRa.Common.Metadata.Group[ItemsProperty.Metadata] = Properties.Resources.Group_ReportSettings;
+            LorsaRa.Common.Metadata.Name[ItemsProperty.Metadata] = Properties.Resources.Report_Items;
+            LorsaRa.Common.Metadata.IsEnabled[ItemsProperty.Metadata] = false;
         }
 
         public override IEnumerable<LorsaRa.Common.PropertyDefinitions.IProperty> AvailableProperties => base.AvailableProperties.Concat([ItemsProperty]);
