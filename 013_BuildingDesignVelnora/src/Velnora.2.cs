@@ -485,11 +485,11 @@ namespace BuildingDesign.Velnora
             // Rotation is shown with the rotation template in reports only for these luminaire
             // group types. The transformation applies to grid groups, and the item rotation to
             // grid and linear groups.
-            ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
-            ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
-            ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
-            ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
-            ReportTemplate.SetValue(PolylineNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(LinearLuminaireGroup), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(PolylineNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(LinearLuminaireGroup), null);
          }
 
          // Sport field
