@@ -27,8 +27,6 @@ namespace LorsaRa.Common.StateMachine
 		/// </summary>
 		public event Action<string, string> StateChanged;
 
-		public string[] States => _states;
-
 		public string State => _states[_index];
 
 		public bool IsInFirstState => _index == 0;

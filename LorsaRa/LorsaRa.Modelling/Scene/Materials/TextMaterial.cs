@@ -152,9 +152,20 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public ContentBox<V> Box => _box;
 
+		/// <summary>
+		/// Where the text stands about its origin (the anchor of its box).
+		/// </summary>
+		public RelativePositions RelativePosition => _box.Anchor;
+
 		IMeshParameters<V> IMaterial<V>.MeshParameters => null;
 
 		public TextMaterial<V> CloneWithChange(double size) => CloneWith<TextMaterial<V>>(m => m._size = size);
+
+		public TextMaterial<V> CloneWithChange(double size, RelativePositions relativePosition) => CloneWith<TextMaterial<V>>(m =>
+		{
+			m._size = size;
+			m._box = new ContentBox<V>(_box.Size, relativePosition, _box.HorizontalAlignment, _box.VerticalAlignment, _box.Margin, _box.Background);
+		});
 
 		public TextMaterial<V> CloneWithChange(double size, IColor color) => CloneWith<TextMaterial<V>>(m =>
 		{

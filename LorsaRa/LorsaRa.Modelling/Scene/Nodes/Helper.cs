@@ -176,9 +176,12 @@ namespace LorsaRa.Modelling.Scene.Nodes
 
 		#region Bounding boxes
 
+		/// <summary>
+		/// The box of the node and its children in the node's own space.
+		/// </summary>
 		public static IBoundingBox<V> GetBoundingBox<V>(ISceneNode<V> node)
 		{
-			return node?.BoundingBox;
+			return GetBoundingBox(node, false, true, null);
 		}
 
 		/// <summary>

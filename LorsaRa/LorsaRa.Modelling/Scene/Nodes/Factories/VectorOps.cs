@@ -24,8 +24,6 @@ namespace LorsaRa.Modelling.Scene.Nodes.Factories
 			}
 		}
 
-		public static V Add<V>(V a, V b) => Combine(a, 1, b, 1);
-
 		public static double Distance<V>(V a, V b)
 		{
 			switch (a)
