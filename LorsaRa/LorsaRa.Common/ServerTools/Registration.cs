@@ -1,7 +1,7 @@
-// Stand-in for the licence, registration and purchase server: it is not rebuilt. Every request is
-// refused here, on this machine: no user role is recognized (the plugins stay unregistered), no
-// licence is reset, no user is deleted and no price is offered (nothing can be bought). Free
-// plugins still get their locally generated key from the caller.
+// Stand-in for the licence, registration, sign-in and purchase server: it is not rebuilt. Every
+// request is refused here, on this machine: no user role is recognized (the plugins stay
+// unregistered), no sign-in is accepted, no licence is reset, no user is deleted and no price is
+// offered (nothing can be bought). Free plugins still get their locally generated key from the caller.
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -117,6 +117,14 @@ namespace LorsaRa.Common.ServerTools
 		}
 
 		/// <summary>
+		/// Signs the user in; no sign-in is accepted, so there is no result.
+		/// </summary>
+		public static UserLoginResult Login(string userName, string password, IWebProxy proxy)
+		{
+			return null;
+		}
+
+		/// <summary>
 		/// The price of <paramref name="count"/> licences of the role; null, as no price is offered.
 		/// </summary>
 		public static RolePrice GetRolePrice(string userName, string roleName, string currency, int count, IWebProxy proxy)
@@ -128,6 +136,22 @@ namespace LorsaRa.Common.ServerTools
 
 namespace LorsaRa.Common.ServerTools
 {
+	/// <summary>
+	/// What the registration of a new user ended with: the user name, or the error that refused it.
+	/// </summary>
+	public class UserRegistrationResult
+	{
+		public UserRegistrationResult(string userName, string errorMessage)
+		{
+			UserName = userName;
+			ErrorMessage = errorMessage;
+		}
+
+		public string UserName { get; }
+
+		public string ErrorMessage { get; }
+	}
+
 	/// <summary>
 	/// What the sign-in server tells of the user who signed in.
 	/// </summary>
