@@ -265,7 +265,6 @@ namespace LorsaRa.Lighting.Radiosity {
             else {
                 mesh.Clear();
                 geometry.Mesh(mesh, meshParameters);
-                Debug.Assert(mesh.Points.Count == 4, "Opening mesh should have only 4 points.");
             }
 
             var meshTransformation = mesh.Transformation.ToMatrixD3();

@@ -218,8 +218,8 @@ namespace LorsaRa.Lighting.Radiosity
                             if (context.ViewFactorRatioBuffers.ViewFactors[i] > 0)
                             {
                                 var direction = illuminatedGeometry.GetPosition(i) - position;
-                                direction.Normalize();
                                 var direction3 = (Vector3)direction;
+                                direction.Normalize();
 
                                 if (openingSide.Intersectable.Intersects(
                                        pos, direction3, LineTypes.Segment, 1e-6))
@@ -266,8 +266,8 @@ namespace LorsaRa.Lighting.Radiosity
                         if (viewFactorarr[i] > 0 || greenviewFactorarr[i] > 0 || blueviewFactorarr[i] > 0)
                         {
                             var direction = illuminatedGeometry.GetPosition(i) - position;
-                            direction.Normalize();
                             var direction3 = (Vector3)direction;
+                            direction.Normalize();
                             {
                                 if (openingSide.Intersectable.Intersects(
                                        pos, direction3, LineTypes.Segment, 1e-6))
@@ -329,7 +329,7 @@ namespace LorsaRa.Lighting.Radiosity
                 // The node is compared only with the node of the last matching side. When several
                 // sides of one node come one after another in the list, only the first hit
                 // attenuates the ray, so the same opening is not counted twice.
-                if ((!ReferenceEquals(openingSide.Node, node)) && openingSide.Intersectable.Intersects(position, normalizedDirection, LineTypes.Segment, 1e-6))
+                if ((!ReferenceEquals(openingSide.Node, node)) && openingSide.Intersectable.Intersects(position, normalizedDirection, LineTypes.Ray, 1e-6))
                 {
                     node = openingSide.Node;
                     var normal = openingSide.Normal;
