@@ -9,6 +9,17 @@ using LorsaRa.Modelling.Scene.Nodes;
 namespace LorsaRa.Modelling.Scene
 {
 	/// <summary>
+	/// A tool turning the selected nodes.
+	/// </summary>
+	public abstract class Rotator<V> : ObservableWithStateMachine<V>
+		where V : struct
+	{
+	}
+}
+
+namespace LorsaRa.Modelling.Scene.D3
+{
+	/// <summary>
 	/// Moves nodes with the cursor: from the press of the left button (or from its enabling) each
 	/// move of the cursor moves the nodes by as much; the release ends the move. Without
 	/// <see cref="AutoReset"/> the translator is disabled then.
@@ -157,7 +168,7 @@ namespace LorsaRa.Modelling.Scene
 	/// Turns the selected nodes about the normal of the working plane: the first point is the
 	/// center, the second the direction the angle is measured from, the third the angle.
 	/// </summary>
-	public class Rotator : ObservableWithStateMachine<Vector3>
+	public class Rotator : Rotator<Vector3>
 	{
 		const string DirectionState = "Direction";
 		const string RotationState = "Rotation";
