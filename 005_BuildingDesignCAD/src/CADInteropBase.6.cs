@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using LorsaRa.Common;
 using LorsaRa.Modelling;
-using LorsaRa.UI.WPF.Dialogs;
 using WW.Cad.Drawing;
 using WW.Cad.Model;
 using WW.Cad.Model.Entities;
@@ -38,7 +37,7 @@ public abstract partial class CADInteropBase : ICADInterop
   private partial class ActiveLayerDisposable : IDisposable
   {
     private object _cachedLayer;
-    private object _tmpLayer;
+    private dynamic _tmpLayer;
     private CADInteropBase _interop;
   }
 

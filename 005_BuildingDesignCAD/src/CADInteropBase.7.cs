@@ -1,4 +1,3 @@
-using LorsaRa.Business.CAD.Domain;
 using LorsaRa.Common;
 using LorsaRa.Math.LinearAlgebra;
 using System.Diagnostics.CodeAnalysis;

@@ -32,7 +32,7 @@ public class DXFCADInterop : ICADInterop
     public double DimensionScale => _dimensionScale;
 
     /// <inheritdoc />
-    public object Document => _document;
+    public dynamic Document => _document;
 
     /// <inheritdoc />
     public double DwgScale => Helper.GetDwgScaleForRatio(this, _elproCADScale);

@@ -328,16 +328,17 @@ namespace WW.Cad.Model.Entities
 		}
 
 		/// <summary>
-		/// Moves the attributes from block coordinates to the drawing by the insertion point and the
-		/// rotation (not the scale): a definition at base point + d gets insertion point + d turned.
+		/// Places the attributes at the insertion point, turned with the insert (not scaled). Their
+		/// offsets in the block are left to the caller, who reads them from the attributes'
+		/// <see cref="DxfText.Transform"/> before and adds them scaled as it needs.
 		/// </summary>
 		public void ApplyBasicBlockInsertionTransformationToAttributes()
 		{
-			Transformation4D basic = Transformation4D.Translation(InsertionPoint - new Point3D())
-				* Transformation4D.RotateZ(Rotation)
-				* Transformation4D.Translation(new Point3D() - (Block?.BasePoint ?? new Point3D()));
 			foreach (DxfAttribute attribute in Attributes)
-				attribute.TransformMe(new TransformConfig(), basic);
+			{
+				attribute.Position = InsertionPoint;
+				attribute.Rotation += Rotation;
+			}
 		}
 
 		/// <summary>From block coordinates to the drawing: base point to insertion point, scaled, then turned.</summary>

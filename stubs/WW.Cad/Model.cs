@@ -146,6 +146,9 @@ namespace WW.Cad.Model
 
 		public DxfHeader Header { get; private set; }
 
+		/// <summary>The file the drawing was read from; null for a new drawing.</summary>
+		public string Filename { get; set; }
+
 		public DxfLayerCollection Layers { get; private set; }
 
 		public DxfBlockCollection Blocks { get; private set; }

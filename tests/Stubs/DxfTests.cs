@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using WW.Cad.Drawing;
 using WW.Cad.IO;
 using WW.Cad.Model;
 using WW.Cad.Model.Entities;
@@ -49,8 +50,12 @@ namespace BuildingDesign.Tests.Stubs
 			model.Entities.Add(new DxfText("Room 1 \u00e9", new Point3D(5, 6, 0), 2.5) { Rotation = System.Math.PI / 2 });
 			model.Entities.Add(new DxfMText("two\nlines", new Point3D(7, 8, 0), 3) { ReferenceRectangleWidth = 40 });
 			var insert = new DxfInsert(block) { InsertionPoint = new Point3D(100, 200, 0), Rotation = System.Math.PI / 2 };
-			insert.AddAttribute(block.GetAttributeDefinitions().Single(), "L1");
+			// As DXFCADInterop.InsertBlock places it: at the insertion point, then moved by its scaled offset in the block.
+			DxfAttribute added = insert.AddAttribute(block.GetAttributeDefinitions().Single(), "L1");
+			Vector3D offset = added.Transform.GetTranslation();
 			insert.ApplyBasicBlockInsertionTransformationToAttributes();
+			insert.ScaleFactor = new Vector3D(2, 2, 1);
+			added.TransformMe(new TransformConfig(), Transformation4D.Translation(Transformation4D.Scaling(insert.ScaleFactor).Transform(offset)));
 			model.Entities.Add(insert);
 			model.ZoomExtents();
 
@@ -81,9 +86,9 @@ namespace BuildingDesign.Tests.Stubs
 			Assert.Equal(2, readInsert.Block.Entities.Count);
 			var attribute = Assert.Single(readInsert.Attributes);
 			Assert.Equal(("TYPE", "L1"), (attribute.Tag, attribute.Text));
-			// The definition 2 above the base point, turned a quarter with the insert, lands 2 to the left of it.
-			Assert.Equal(98, attribute.Position.X, 9);
-			Assert.Equal(200, attribute.Position.Y, 9);
+			// The definition 2 above the base point, its offset counted once and scaled by 2, turned with the insert.
+			Assert.Equal((100, 204), (attribute.Position.X, attribute.Position.Y));
+			Assert.Equal(System.Math.PI / 2, attribute.Rotation, 9);
 		}
 
 		/// <summary>A DXF made by hand in the old form (no handles, POLYLINE with VERTEX, INSERT with ATTRIB) reads.</summary>

@@ -107,6 +107,15 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
+		/// All the elements inside <paramref name="element"/>, breadth first, or depth first when
+		/// <paramref name="breadthFirst"/> is false.
+		/// </summary>
+		public static IEnumerable<DependencyObject> AllChildren(this DependencyObject element, bool breadthFirst)
+		{
+			return breadthFirst ? AllChildren(element) : Children(element).SelectMany(c => new[] { c }.Concat(AllChildren(c, false)));
+		}
+
+		/// <summary>
 		/// All the elements inside <paramref name="element"/>, breadth first; the children of the
 		/// elements <paramref name="isLeaf"/> accepts are not searched.
 		/// </summary>

@@ -66,7 +66,7 @@ namespace WW.Cad.IO
 
 			_pairs = Parse(text);
 			_index = 0;
-			_model = new DxfModel();
+			_model = new DxfModel { Filename = _path };
 			_inserts = new List<KeyValuePair<DxfInsert, string>>();
 			var blockUnits = new Dictionary<string, DrawingUnits>(StringComparer.OrdinalIgnoreCase);
 

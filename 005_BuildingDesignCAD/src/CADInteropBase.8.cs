@@ -1,5 +1,0 @@
-namespace BuildingDesign.CAD;
-
-public abstract partial class CADInteropBase : ICADInterop
-{
-}
