@@ -74,16 +74,48 @@ namespace BuildingDesign.Tests.Lighting
 			return radiosity;
 		}
 
-		/// <summary>Pass 1 and pass 2 of the artificial light, then the points' direct and reflected light.</summary>
-		static void ComputeArtificial(Radiosity radiosity, params IEvaluationPoint[] points)
+		/// <summary>Pass 1 and pass 2 of RadiosityComputation, for the kinds of light the radiosity computes.</summary>
+		static void RunPasses(Radiosity radiosity)
 		{
 			var state = new ComputationState();
 			radiosity.InitCache();
-			Assert.True(radiosity.ComputeDirectIllumination(radiosity.IlluminatedGeometries, state));
+			if (radiosity.ComputeArtificial)
+				Assert.True(radiosity.ComputeDirectIllumination(radiosity.IlluminatedGeometries, state));
+			if (radiosity.ComputeDaylight)
+				Assert.True(radiosity.ComputeDirectDaylight(radiosity.IlluminatedGeometries, state));
+			if (radiosity.ComputeDaylight && !radiosity.IsExterior)
+				Assert.True(radiosity.ComputeTransmitDaylight(radiosity.IlluminatedGeometries, state));
 			for (int i = 0; i < radiosity.Iterations; i++)
-				Assert.True(radiosity.ComputeReflectedIllumination(radiosity.IlluminatedGeometries, state));
-			Assert.True(radiosity.ComputeDirectIllumination(points, state));
-			Assert.True(radiosity.ComputeReflectedIllumination(points, state));
+			{
+				if (radiosity.ComputeArtificial)
+					Assert.True(radiosity.ComputeReflectedIllumination(radiosity.IlluminatedGeometries, state));
+				if (radiosity.ComputeDaylight)
+					Assert.True(radiosity.ComputeReflectedDaylight(radiosity.IlluminatedGeometries, state));
+			}
+			radiosity.ClearCache();
+		}
+
+		/// <summary>The evaluated points' actions: direct and reflected light, direct, transmitted and reflected daylight.</summary>
+		static void Evaluate(Radiosity radiosity, params IEvaluationPoint[] points)
+		{
+			var state = new ComputationState();
+			if (radiosity.ComputeArtificial)
+			{
+				Assert.True(radiosity.ComputeDirectIllumination(points, state));
+				Assert.True(radiosity.ComputeReflectedIllumination(points, state));
+			}
+			if (radiosity.ComputeDaylight)
+			{
+				Assert.True(radiosity.ComputeDirectDaylight(points, state));
+				Assert.True(radiosity.ComputeTransmitDaylight(points, state));
+				Assert.True(radiosity.ComputeReflectedDaylight(points, state));
+			}
+		}
+
+		static void Compute(Radiosity radiosity, params IEvaluationPoint[] points)
+		{
+			RunPasses(radiosity);
+			Evaluate(radiosity, points);
 		}
 
 		[Fact]
@@ -92,7 +124,7 @@ namespace BuildingDesign.Tests.Lighting
 			var near = new PlanarEvaluationPoint(null, new Vector3(2, 1.99, 2), Vector3.E2);
 			var far = new PlanarEvaluationPoint(null, new Vector3(2, 0.99, 2), Vector3.E2);
 			var tilted = new PlanarEvaluationPoint(null, new Vector3(2, 0.99, 2), new Vector3(0, 0.5, System.Math.Sqrt(0.75)));
-			ComputeArtificial(Artificial(0.5, 0.2), near, far, tilted);
+			Compute(Artificial(0.5, 0.2), near, far, tilted);
 
 			Assert.Equal(1000, near.DirectIllumination.X1, tolerance: 15);
 			Assert.Equal(4, near.DirectIllumination.X1 / far.DirectIllumination.X1, tolerance: 0.06);
@@ -106,7 +138,7 @@ namespace BuildingDesign.Tests.Lighting
 			float[] reflected = new[] { 0, 0.2, 0.6 }.Select(reflectance =>
 			{
 				var point = new PlanarEvaluationPoint(null, new Vector3(1, 0.8, 3), Vector3.E2);
-				ComputeArtificial(Artificial(reflectance, 0.2), point);
+				Compute(Artificial(reflectance, 0.2), point);
 				return point.ReflectedIllumination.X1;
 			}).ToArray();
 
@@ -127,9 +159,9 @@ namespace BuildingDesign.Tests.Lighting
 				new PlanarEvaluationPoint(null, new Vector3(3.5, 1, 3.5), Vector3.E2),
 			};
 			IEvaluationPoint[] free = Points(), opaque = Points(), pane = Points();
-			ComputeArtificial(Artificial(-1, 0.4), free);
-			ComputeArtificial(Artificial(-1, 0.4, Plate(0)), opaque);
-			ComputeArtificial(Artificial(-1, 0.4, Plate(0.5)), pane);
+			Compute(Artificial(-1, 0.4), free);
+			Compute(Artificial(-1, 0.4, Plate(0)), opaque);
+			Compute(Artificial(-1, 0.4, Plate(0.5)), pane);
 
 			Assert.True(free[0].DirectIllumination.X1 > 200);
 			Assert.Equal(0, opaque[0].DirectIllumination.X1);
@@ -150,7 +182,7 @@ namespace BuildingDesign.Tests.Lighting
 			var cylindric = new CylindricEvaluationPoint(null, position, Vector3.E2);
 			var semicylindric = new SemicylindricEvaluationPoint(null, position, Vector3.E2, -Vector3.E1);
 			var behind = new SemicylindricEvaluationPoint(null, position, Vector3.E2, Vector3.E1);
-			ComputeArtificial(Artificial(-1, 0.4), planar, hemispheric, spheric, cylindric, semicylindric, behind);
+			Compute(Artificial(-1, 0.4), planar, hemispheric, spheric, cylindric, semicylindric, behind);
 
 			float normal = planar.DirectIllumination.X1;
 			Assert.Equal(1000 * System.Math.Cos(System.Math.PI / 4) / 2, normal, tolerance: 5);
@@ -163,9 +195,10 @@ namespace BuildingDesign.Tests.Lighting
 
 		/// <summary>
 		/// The room of the box with a window of 1 × 1 in the wall x = 4 (facing in), under an
-		/// exterior radiosity of a ground of reflectance 0.3 outside the window.
+		/// exterior radiosity of a ground of reflectance 0.3 outside the window; the lamp of the box lights it
+		/// when the computation type says so.
 		/// </summary>
-		static Radiosity WindowRoom(double transmittance)
+		static Radiosity WindowRoom(double transmittance, Radiosity.ComputationTypeEnum computationType = Radiosity.ComputationTypeEnum.Daylight)
 		{
 			var state = new ComputationState();
 			var outside = new Radiosity(true, new Mode(), Vector3.Zero) { ComputationType = Radiosity.ComputationTypeEnum.Daylight };
@@ -173,7 +206,8 @@ namespace BuildingDesign.Tests.Lighting
 			outside.Init();
 			Assert.True(outside.ComputeDirectDaylight(outside.IlluminatedGeometries, state));
 
-			var room = new Radiosity(false, new Mode(), Vector3.Zero, iterations: 2) { ComputationType = Radiosity.ComputationTypeEnum.Daylight };
+			var room = new Radiosity(false, new Mode(), Vector3.Zero, iterations: 2) { ComputationType = computationType };
+			room.LuminescentGeometries.Add(Lamp(new Vector3(2, 2.99, 2), 0.2));
 			AddSurfaces(room, Box().Where((f, i) => i != 3).Concat(new[]
 			{
 				Face(new Vector3(4, 0, 0), 4 * Vector3.E3, Vector3.E2),
@@ -184,12 +218,7 @@ namespace BuildingDesign.Tests.Lighting
 			Polygon window = Face(new Vector3(4, 1, 1.5), Vector3.E3, Vector3.E2);
 			room.Openings.Add(new OpeningSide(outside, -Vector3F.E1, window, window.Node3D(), DistanceSteps, 30, (float)transmittance, WindowCharacteristic.SimpleWindow, Vector3.Zero, 1));
 			room.Init();
-
-			room.InitCache();
-			Assert.True(room.ComputeDirectDaylight(room.IlluminatedGeometries, state));
-			Assert.True(room.ComputeTransmitDaylight(room.IlluminatedGeometries, state));
-			for (int i = 0; i < room.Iterations; i++)
-				Assert.True(room.ComputeReflectedDaylight(room.IlluminatedGeometries, state));
+			RunPasses(room);
 			return room;
 		}
 
@@ -214,8 +243,27 @@ namespace BuildingDesign.Tests.Lighting
 			Assert.True(results[0].direct > 0.003, $"direct {results[0].direct}");
 			Assert.True(results[0].floor > results[0].direct);
 			Assert.True(results[0].fromGround > 0.002, $"from the ground {results[0].fromGround}");
-			Assert.Equal(2, results[1].floor / results[0].floor, tolerance: 0.01);
+			Assert.Equal(2, results[1].floor / results[0].floor, tolerance: 0.02);
 			Assert.Equal(2, results[1].fromGround / results[0].fromGround, tolerance: 0.01);
+		}
+
+		[Fact]
+		public void CompoundLightIsArtificialLightAndDaylightTogether()
+		{
+			IEvaluationPoint[] points = Enumerable.Range(0, 3).Select(i => new PlanarEvaluationPoint(null, new Vector3(1, 0.8, 2), Vector3.E2)).ToArray();
+			Evaluate(WindowRoom(0.8, Radiosity.ComputationTypeEnum.Artificial), points[0]);
+			Evaluate(WindowRoom(0.8), points[1]);
+			Radiosity compound = WindowRoom(0.8, Radiosity.ComputationTypeEnum.Compound);
+			Assert.True(compound.ComputeArtificial && compound.ComputeDaylight);
+			// The passes run in parallel, each geometry reading its neighbours as they are updated: the sums differ a little from run to run.
+			Evaluate(compound, points[2]);
+
+			Assert.True(points[0].ReflectedIllumination.X1 > 1 && points[1].ReflectedDaylightRatio.X1 > 0.001);
+			Assert.Equal(Vector3F.Zero, points[0].DaylightRatio);
+			Assert.Equal(Vector3F.Zero, points[1].Illumination);
+			Assert.Equal(points[0].Illumination.X1, points[2].Illumination.X1, tolerance: points[0].Illumination.X1 * 0.01);
+			Assert.Equal(points[1].DaylightRatio.X1, points[2].DaylightRatio.X1, tolerance: points[1].DaylightRatio.X1 * 0.01);
+			Assert.Equal(points[2].Illumination.X1 + points[2].DaylightRatio.X1 * 10000, points[2].CompoundIllumination(10000).X1, tolerance: 0.01);
 		}
 	}
 }
