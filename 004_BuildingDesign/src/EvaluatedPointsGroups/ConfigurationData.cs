@@ -70,18 +70,18 @@ public class ConfigurationData : NotifyPropertyChange, ISerializable
     {
         // All these properties are shown in meters, and padding and step are checked as greater
         // than zero when entered through the property grid.
-        ConfigurationTypeProperty.Metadata[Meta.Quality] = Meter.Instance;
+        ConfigurationTypeProperty.Metadata[Meta.Quality] = Meter;
 
-        PaddingProperty.Metadata[Meta.Quality] = Meter.Instance;
+        PaddingProperty.Metadata[Meta.Quality] = Meter;
         PaddingProperty.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        Padding2Property.Metadata[Meta.Quality] = Meter.Instance;
+        Padding2Property.Metadata[Meta.Quality] = Meter;
         Padding2Property.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        StepProperty.Metadata[Meta.Quality] = Meter.Instance;
+        StepProperty.Metadata[Meta.Quality] = Meter;
         StepProperty.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        Step2Property.Metadata[Meta.Quality] = Meter.Instance;
+        Step2Property.Metadata[Meta.Quality] = Meter;
         Step2Property.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
     }
 

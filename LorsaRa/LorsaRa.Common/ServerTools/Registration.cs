@@ -74,13 +74,44 @@ namespace LorsaRa.Common.ServerTools
 		public LicenseResetResult Result { get; }
 	}
 
+	/// <summary>
+	/// A discount on a price: an amount of the currency, or a fraction of the price.
+	/// </summary>
+	public class Discount
+	{
+		public Discount(string description, double amount, bool isPercentageDiscount)
+		{
+			Description = description;
+			Amount = amount;
+			IsPercentageDiscount = isPercentageDiscount;
+		}
+
+		public string Description { get; }
+
+		/// <summary>
+		/// The amount of the currency, or with <see cref="IsPercentageDiscount"/> the fraction of the price (0.1 for 10 %).
+		/// </summary>
+		public double Amount { get; }
+
+		public bool IsPercentageDiscount { get; }
+	}
+
+	/// <summary>
+	/// The price of licences of a role: the price before and after the discounts.
+	/// </summary>
 	public class RolePrice
 	{
-		public RolePrice(double roundedFinalPrice, string currency)
+		public RolePrice(double originalPrice, Discount[] discounts, double roundedFinalPrice, string currency)
 		{
+			OriginalPrice = originalPrice;
+			Discounts = discounts ?? new Discount[0];
 			RoundedFinalPrice = roundedFinalPrice;
 			Currency = currency;
 		}
+
+		public double OriginalPrice { get; }
+
+		public Discount[] Discounts { get; }
 
 		public double RoundedFinalPrice { get; }
 
