@@ -1,4 +1,5 @@
 using System;
+using Helper = LorsaRa.Common.Qualities.Helper;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Common.Qualities.SI;
 using Xunit;
@@ -36,6 +37,28 @@ namespace BuildingDesign.Tests.Common
 			Assert.Equal(2.0, Helper.Convert(2.0, qualities[1], Base.Kilogram), 9);
 			Assert.Same(Base.Kilogram, Quality<double>.Find(Quantities.Mass.Id, "kg"));
 			Assert.Equal(0.25, Helper.Convert(250.0, Helper.Multiply(Base.Meter, Prefixes.Milli), Base.Meter), 9);
+		}
+
+		[Fact]
+		public void DisplayQualityFallsBackToTheQuantityThenToTheStoredQuality()
+		{
+			var metadata = new LorsaRa.Common.MetadataCollection();
+			LorsaRa.Common.Metadata.Quality[metadata] = Base.Meter;
+			try
+			{
+				Helper.ContextToDisplayQuality[Quantities.Length] = Units.MilliMeter;
+				LorsaRa.Common.Helper.GetQualityAndDisplayQuality(metadata, null, null, out IQuality quality, out IQuality display);
+				Assert.Same(Base.Meter, quality);
+				Assert.Same(Units.MilliMeter, display);
+
+				LorsaRa.Common.Metadata.DisplayQuality[metadata] = Base.Meter;
+				LorsaRa.Common.Helper.GetQualityAndDisplayQuality(metadata, null, null, out quality, out display);
+				Assert.Same(Base.Meter, display);
+			}
+			finally
+			{
+				Helper.ContextToDisplayQuality.Remove(Quantities.Length);
+			}
 		}
 
 		[Fact]

@@ -9,6 +9,17 @@ namespace LorsaRa.Common.Qualities
 	public static class Helper
 	{
 		/// <summary>
+		/// The quality the values of each quantity are shown in where a property sets none, such as
+		/// the length unit the user chose; the application fills it.
+		/// </summary>
+		public static Dictionary<MultiCultureContext<string>, IQuality> ContextToDisplayQuality { get; } = new Dictionary<MultiCultureContext<string>, IQuality>();
+
+		/// <summary>
+		/// The qualities offered to the user for each quantity; the application fills it.
+		/// </summary>
+		public static Dictionary<MultiCultureContext<string>, Quality<double>[]> ContextToQualities { get; } = new Dictionary<MultiCultureContext<string>, Quality<double>[]>();
+
+		/// <summary>
 		/// The quality whose values are <paramref name="factor"/> times the coherent unit plus
 		/// <paramref name="offset"/>.
 		/// </summary>

@@ -18,14 +18,19 @@ namespace LorsaRa.Common
 	public static partial class Helper
 	{
 		/// <summary>
-		/// The quality the values of a property are stored in and the quality they are shown in, which
-		/// is the stored quality where no display quality is set.
+		/// The quality the values of a property are stored in and the quality they are shown in: the
+		/// display quality of the property, else the one of its quantity in
+		/// <see cref="Qualities.Helper.ContextToDisplayQuality"/>, else the stored quality.
 		/// </summary>
 		public static void GetQualityAndDisplayQuality(this MetadataCollection metadata, object owner, string context, out IQuality quality, out IQuality displayQuality)
 		{
 			ValidationHelper.ValidateNonNullArgument(metadata, nameof(metadata));
 			quality = Metadata.Quality.GetValue(metadata, owner, context);
-			displayQuality = Metadata.DisplayQuality.GetValue(metadata, owner, context) ?? quality;
+			displayQuality = Metadata.DisplayQuality.GetValue(metadata, owner, context);
+			if (displayQuality == null && quality != null)
+			{
+				displayQuality = Qualities.Helper.ContextToDisplayQuality.TryGetValue(quality.Context, out IQuality contextQuality) ? contextQuality : quality;
+			}
 		}
 	}
 }
