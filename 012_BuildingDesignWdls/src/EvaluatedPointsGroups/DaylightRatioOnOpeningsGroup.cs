@@ -64,7 +64,7 @@ namespace BuildingDesign.Wdls.EvaluatedPointsGroups
 
 		static DaylightRatioOnOpeningsGroup()
 		{
-			TemplateProperty.Metadata.IsEnabled(false, typeof(GridEvaluatedPointsGroupInRoom));
+			LorsaRa.Common.Metadata.IsEnabled.SetValue(TemplateProperty.Metadata, false, typeof(GridEvaluatedPointsGroupInRoom));
 			LorsaRa.Common.Metadata.Name.SetValue(TransformationProperty.Metadata, BuildingDesign.Properties.Resources.NodeFactoryRotation, typeof(GridEvaluatedPointsGroupInRoom));
 			((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group).SetValue(TransformationProperty.Metadata,
 				LorsaRa.Modelling.Properties.Resources.Group_GridNodeFactoryProperties, typeof(GridEvaluatedPointsGroupInRoom), null);
