@@ -1,6 +1,5 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Collections.LinqLike;
 using LorsaRa.Common.Qualities.SI;
 using LorsaRa.Common.WPF;
 using LorsaRa.Data;

@@ -14,7 +14,6 @@ using LorsaRa.Modelling.Scene.ViewerGroup;
 using LorsaRa.Modelling.Scene.Nodes.Single;
 using BuildingDesign.Messages;
 using LorsaRa.Modelling.Scene.Dialogs;
-using LorsaRa.Common.Collections.Service;
 using LorsaRa.Common.SemanticProcessors;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Parameters;

@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.PropertyDefinitions.Collections;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.XML;
