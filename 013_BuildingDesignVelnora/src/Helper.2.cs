@@ -26,7 +26,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Nodes.Specifiers;
 
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
@@ -59,8 +58,6 @@ using BuildingDesign.Velnora.ImportLuminaireWizard;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using BuildingDesign.Velnora.Roads.TrafficLightingSituation.PoleSpacing;
-using LorsaRa.Common.Undo;
-
 namespace BuildingDesign.Velnora;
 
 public static partial class Helper

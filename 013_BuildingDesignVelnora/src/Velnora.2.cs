@@ -39,13 +39,10 @@ using BuildingDesign.Velnora.Roads.IlluminationClasses;
 using BuildingDesign.Velnora.Utils;
 using LorsaRa.Math;
 using LorsaRa.UI.WPF.DataGridControl;
-using LorsaRa.Modelling.Structuring;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Math.LinearAlgebra;
 using BuildingDesign.Velnora.EvaluatedPoints;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
-using LorsaRa.Modelling.Algorithms.Grid;
-using LorsaRa.Modelling.Drawing;
 using LorsaRa.Physics;
 using static LorsaRa.UI.WPF.Reports.Metadata;
 
@@ -485,11 +482,11 @@ namespace BuildingDesign.Velnora
             // Rotation is shown with the rotation template in reports only for these luminaire
             // group types. The transformation applies to grid groups, and the item rotation to
             // grid and linear groups.
-            ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
-            ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
-            ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
-            ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
-            ReportTemplate.SetValue(PolylineNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(LinearLuminaireGroup), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(SceneNode<Vector3>.TransformationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupInRoom), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(GridNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(GridLuminaireGroupOnSurface), null);
+            LorsaRa.UI.WPF.Reports.Metadata.ReportTemplate.SetValue(PolylineNodeFactory<Vector3>.ItemRotationProperty.Metadata, template, typeof(LinearLuminaireGroup), null);
          }
 
          // Sport field

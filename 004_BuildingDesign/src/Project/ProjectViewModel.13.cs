@@ -12,20 +12,15 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling;
-using LorsaRa.Modelling.Hit;
 using LorsaRa.Modelling.Materials;
-using LorsaRa.Modelling.Measurements.Asynchronous;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Animations;
 using LorsaRa.Modelling.Scene.Animations.D3;
-using LorsaRa.Modelling.Scene.Beacons.D3;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Scene.Objects;
-using LorsaRa.Modelling.Scene.Objects.D3;
 using LorsaRa.Modelling.WorkingPlane;
 using LorsaRa.Modelling.WorkingPlane.D3;
 using LorsaRa.Physics;
@@ -409,7 +404,7 @@ namespace BuildingDesign.Project
 				_sceneEditor.ModellingHelper.PushValue("HitTestSceneNodes", _snapper.Settings.HitTestSceneNodes);
 				_snapper.Settings.HitTestSceneNodes = false;
 
-				var line = new Line(manipulationPoint.GlobalTransformation.ToMatrixD3().Offset, constraint, LineTypes.Trunk);
+				var line = new LorsaRa.Modelling.WorkingPlane.D3.Line(manipulationPoint.GlobalTransformation.ToMatrixD3().Offset, constraint, LineTypes.Trunk);
 				var wp   = new WorkingPlane(line) { Material = Helper.CreateLineWorkingPlaneMaterial() };
 
 				ModifyWorkingPlane(() => _sceneEditor.WorkingPlane = wp);

@@ -1,13 +1,12 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
-using LorsaRa.Common.IO.Misc;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.WPF;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Modelling.ModelData;
-using LorsaRa.Modelling.ModelData.Serialization;
+using LorsaRa.Modelling.Materials;
+using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Nodes;
