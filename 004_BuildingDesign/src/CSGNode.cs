@@ -33,7 +33,7 @@ namespace BuildingDesign
                 // Visibility, placement, name and description changes on children do not alter the
                 // merged solid, so they skip the costly rebuild.
                 if (subPropertyName == nameof(ISceneNode.IsVisible) ||
-                    subPropertyName == nameof(ISceneNode.GlobalTransformation) ||
+                    subPropertyName == nameof(ISceneNode<Vector3>.GlobalTransformation) ||
                     subPropertyName == nameof(ISceneNode.IsVisibleInStructure) ||
                     subPropertyName == nameof(ISceneNode.Name) ||
                     subPropertyName == nameof(ISceneNode.Description))

@@ -9,6 +9,8 @@ using System.Windows.Data;
 using static BuildingDesign.TextMaterialViewModel;
 using FontStyles = LorsaRa.Modelling.Materials.FontStyles;
 using FontWeights = LorsaRa.Modelling.Materials.FontWeights;
+using FontStretches = LorsaRa.Modelling.Materials.FontStretches;
+using TextDecorations = LorsaRa.Modelling.Materials.TextDecorations;
 
 namespace BuildingDesign
 {

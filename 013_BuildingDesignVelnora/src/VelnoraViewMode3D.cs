@@ -44,7 +44,7 @@ namespace BuildingDesign.Velnora
             {
                 Size = 14,
                 Fill = new ColorBrush(Colors.Red),
-                Shape = PointShape.Cross
+                Shape = PointMaterial<Vector3>.Shapes.Cross
             };
 
         /// <summary>

@@ -73,6 +73,7 @@ namespace LorsaRa.Modelling
 		{
 			activators[typeof(SceneNode<V>).ToString()] = new SceneNode<V>.Activator();
 			activators[typeof(TextNode<V>).ToString()] = new TextNode<V>.Activator();
+			activators[typeof(GroupNode<V>).ToString()] = new GroupNode<V>.Activator();
 			activators[typeof(SurfaceMaterial<V>).ToString()] = new SurfaceMaterial<V>.Activator();
 			activators[typeof(CurveMaterial<V>).ToString()] = new CurveMaterial<V>.Activator();
 			activators[typeof(PointMaterial<V>).ToString()] = new PointMaterial<V>.Activator();

@@ -40,6 +40,16 @@ namespace BuildingDesign.Tests.Modelling
 		}
 
 		[Fact]
+		public void ViewMatrixTakesTheLookDirectionToTheDepthOfTheView()
+		{
+			// A view from above: looking down -Y with -Z up.
+			var view = ProjectionCameraNode.CreateViewMatrix(Vector3.E2Negated, Vector3.E3Negated);
+			Assert.True(view.TransformVector(Vector3.E2Negated).VectorEqual(Vector3.E3Negated, 1e-12));
+			Assert.True(view.TransformVector(Vector3.E3Negated).VectorEqual(Vector3.E2, 1e-12));
+			Assert.True(view.TransformVector(Vector3.E1).VectorEqual(Vector3.E1, 1e-12));
+		}
+
+		[Fact]
 		public void HierarchyFindsTheNodesOfARegionAndFollowsTheScene()
 		{
 			var material = new TextMaterial<Vector3>("Arial", 1.0, renderCallback: new ContentBox<Vector3>(new Size2(1, 1), RelativePositions.Center, Alignment.Center, Alignment.Center));

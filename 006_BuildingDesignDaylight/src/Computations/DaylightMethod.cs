@@ -334,7 +334,7 @@ namespace BuildingDesign.Daylight.Computations
             double buildingReductionFactor = openingNode.Value( Helper.BuildingReductionFactorProperty );
 
             Func<float, float> characteristic = GetGlassCharacteristic( glassType, glassCount );
-            ISurfaceMeshParameters<Vector3> meshParameters = openingNode.Material.MeshParameters<Vector3>() as ISurfaceMeshParameters<Vector3>;
+            ISurfaceMeshParameters<Vector3> meshParameters = openingNode.Material.MeshParameters as ISurfaceMeshParameters<Vector3>;
 
             PolygonMesh mesh = openingNode.Value<PolygonMesh>( OpeningHelper.OpeningGlassMeshProperty );
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
@@ -11,6 +12,11 @@ namespace LorsaRa.Modelling.Scene
 	public interface ISceneItem
 	{
 		string Name { get; }
+
+		/// <summary>
+		/// Data of the program attached to the item.
+		/// </summary>
+		object Tag { get; }
 	}
 
 	/// <summary>
@@ -23,6 +29,7 @@ namespace LorsaRa.Modelling.Scene
 
 		string _name;
 		string _description;
+		object _tag;
 
 		static SceneItem()
 		{
@@ -40,6 +47,12 @@ namespace LorsaRa.Modelling.Scene
 		{
 			get => _description;
 			set => SetValue(nameof(Description), value != _description, value, ref _description);
+		}
+
+		public object Tag
+		{
+			get => _tag;
+			set => SetValue(nameof(Tag), !Equals(value, _tag), value, ref _tag);
 		}
 
 		public override IEnumerable<IProperty> AvailableProperties
@@ -74,6 +87,11 @@ namespace LorsaRa.Modelling.Scene
 			{
 				data.Add(_description, nameof(Description));
 			}
+			// Only a tag that can be written is kept; a tag of the running program is not.
+			if (_tag is string || _tag is ISerializable || (_tag != null && (_tag.GetType().IsPrimitive || _tag.GetType().IsEnum || _tag is Guid)))
+			{
+				data.Add(_tag, nameof(Tag));
+			}
 		}
 
 		public new abstract class Activator : DynamicProperties.Activator
@@ -84,6 +102,7 @@ namespace LorsaRa.Modelling.Scene
 				var sceneItem = (SceneItem)item;
 				sceneItem._name = data.GetPropertyValue<string>(nameof(Name));
 				sceneItem._description = data.GetPropertyValue<string>(nameof(Description));
+				sceneItem._tag = data.GetPropertyValue<object>(nameof(Tag));
 			}
 		}
 	}

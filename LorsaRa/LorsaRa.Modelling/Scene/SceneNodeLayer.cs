@@ -9,7 +9,7 @@ namespace LorsaRa.Modelling.Scene
 	/// <summary>
 	/// A layer of scene nodes: the nodes of a hidden layer are not visible in the structure.
 	/// </summary>
-	public interface ISceneNodeLayer : IId<Guid>, INotifyPropertyChanged, ICloneable, ISerializable
+	public interface ISceneNodeLayer : IId<Guid>, INotifyPropertyChanged, ICloneable, ISerializable, ISuppressChangeNotifications
 	{
 		string Name { get; set; }
 

@@ -58,6 +58,16 @@ namespace LorsaRa.Modelling.Scene.Nodes.D3
 			return CreateTransformation(Vector3.Zero, lookDirection, upDirection);
 		}
 
+		/// <summary>
+		/// The view transformation (from the scene into the view) of a view at the origin looking
+		/// along <paramref name="lookDirection"/> with <paramref name="upDirection"/> up: the
+		/// inverse of <see cref="CreateTransformation(Vector3, Vector3)"/>.
+		/// </summary>
+		public static MatrixD3 CreateViewMatrix(Vector3 lookDirection, Vector3 upDirection)
+		{
+			return CreateTransformation(lookDirection, upDirection).Inverse;
+		}
+
 		public static MatrixD3 CreateTransformation(Vector3 position, Vector3 lookDirection, Vector3 upDirection)
 		{
 			var back = lookDirection.Negated.Normalized;

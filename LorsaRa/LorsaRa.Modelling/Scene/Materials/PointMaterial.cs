@@ -13,15 +13,16 @@ namespace LorsaRa.Modelling.Scene.Materials
 		/// <summary>
 		/// The shapes of the point marks.
 		/// </summary>
-		public static class Shapes
+		public enum Shapes
 		{
-			public const int Square = 0;
-			public const int Circle = 1;
-			public const int Boxed = 2;
+			Square = 0,
+			Circle = 1,
+			Boxed = 2,
+			Cross = 3,
 		}
 
 		double _size;
-		int _shape;
+		Shapes _shape;
 		IBrush _fill;
 
 		protected override IEnumerable<object> Components => new object[] { _size, _shape, _fill };
@@ -31,18 +32,37 @@ namespace LorsaRa.Modelling.Scene.Materials
 		{
 		}
 
+		/// <param name="shape">The number of a value of <see cref="Shapes"/>.</param>
 		public PointMaterial(double size, int shape, IBrush fill)
+			: this(size, (Shapes)shape, fill)
+		{
+		}
+
+		public PointMaterial(double size, Shapes shape, IBrush fill)
 		{
 			_size = size;
 			_shape = shape;
 			_fill = fill;
 		}
 
-		public double Size => _size;
+		// Set only where the material is made (object initializers): a material in use is not changed.
+		public double Size
+		{
+			get => _size;
+			init => _size = value;
+		}
 
-		public int Shape => _shape;
+		public Shapes Shape
+		{
+			get => _shape;
+			init => _shape = value;
+		}
 
-		public IBrush Fill => _fill;
+		public IBrush Fill
+		{
+			get => _fill;
+			init => _fill = value;
+		}
 
 		IMeshParameters<V> IMaterial<V>.MeshParameters => null;
 

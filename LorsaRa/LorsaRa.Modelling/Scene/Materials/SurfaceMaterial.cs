@@ -38,12 +38,12 @@ namespace LorsaRa.Modelling.Scene.Materials
 		{
 		}
 
-		public SurfaceMaterial(SurfaceModes mode, IBrush fill, ISurfaceMeshParameters<V> meshParameters = null, CurveMaterial<V> wire = null)
+		public SurfaceMaterial(SurfaceModes mode, IBrush fill, ISurfaceMeshParameters<V> surfaceMeshParameters = null, CurveMaterial<V> curveMaterial = null)
 		{
 			_mode = mode;
 			_fill = fill;
-			_meshParameters = meshParameters;
-			_wire = wire;
+			_meshParameters = surfaceMeshParameters;
+			_wire = curveMaterial;
 		}
 
 		public SurfaceModes Mode => _mode;

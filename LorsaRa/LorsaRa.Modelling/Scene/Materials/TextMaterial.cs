@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
+using LorsaRa.Common.Collections;
+using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Colors;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
@@ -99,9 +102,30 @@ namespace LorsaRa.Modelling.Scene.Materials
 	}
 
 	/// <summary>
+	/// The property definitions of the text materials of all spaces.
+	/// </summary>
+	public abstract class TextMaterial : Material
+	{
+		public static readonly IProperty FamilyProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Family", false, false, new ResourceValue<string>("FontFamily"));
+		public static readonly IProperty SizeProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Size", false, false, new ResourceValue<string>("FontSize"));
+		public static readonly IProperty StretchProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Stretch", false, false, new ResourceValue<string>("FontStretch"));
+		public static readonly IProperty StyleProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Style", false, false, new ResourceValue<string>("FontStyle"));
+		public static readonly IProperty WeightProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Weight", false, false, new ResourceValue<string>("FontWeight"));
+		public static readonly IProperty DecorationProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Decorations", false, false, new ResourceValue<string>("TextDecorations"));
+		public static readonly IProperty ColorProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Color", false, false, new ResourceValue<string>("Color"));
+		public static readonly IProperty BoxProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("Box", false, false, new ResourceValue<string>("TextBox"));
+		public static readonly IProperty AnchorProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<TextMaterial<Vector3>>("RelativePosition", false, false, new ResourceValue<string>("RelativePosition"));
+
+		public override IEnumerable<IProperty> AvailableProperties => base.AvailableProperties.Concat(new[]
+		{
+			FamilyProperty, SizeProperty, StretchProperty, StyleProperty, WeightProperty, DecorationProperty, ColorProperty, BoxProperty, AnchorProperty,
+		});
+	}
+
+	/// <summary>
 	/// The material of texts: the font, its size and colour, and the box the text is laid out in.
 	/// </summary>
-	public class TextMaterial<V> : Material, IMaterial<V>
+	public class TextMaterial<V> : TextMaterial, IMaterial<V>
 	{
 		string _family;
 		double _size;
@@ -152,6 +176,11 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public ContentBox<V> Box => _box;
 
+		/// <summary>
+		/// Where the text lies relative to its position: the anchor of its box.
+		/// </summary>
+		public RelativePositions RelativePosition => _box.Anchor;
+
 		IMeshParameters<V> IMaterial<V>.MeshParameters => null;
 
 		public TextMaterial<V> CloneWithChange(double size) => CloneWith<TextMaterial<V>>(m => m._size = size);
@@ -160,6 +189,12 @@ namespace LorsaRa.Modelling.Scene.Materials
 		{
 			m._size = size;
 			m._color = color;
+		});
+
+		public TextMaterial<V> CloneWithChange(double size, RelativePositions relativePosition) => CloneWith<TextMaterial<V>>(m =>
+		{
+			m._size = size;
+			m._box = new ContentBox<V>(_box.Size, relativePosition, _box.HorizontalAlignment, _box.VerticalAlignment, _box.Margin, _box.Background);
 		});
 
 		public override void Serialize(ISerializationData data)

@@ -25,7 +25,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		/// <summary>
 		/// Data of the program attached to the node.
 		/// </summary>
-		object Tag { get; set; }
+		new object Tag { get; set; }
 
 		bool IsVisible { get; set; }
 

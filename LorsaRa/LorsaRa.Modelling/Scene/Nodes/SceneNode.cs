@@ -30,7 +30,6 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		bool _isEnabled = true;
 		bool _isVisible = true;
 		ISceneNodeLayer _layer;
-		object _tag;
 
 		static SceneNode()
 		{
@@ -77,12 +76,6 @@ namespace LorsaRa.Modelling.Scene.Nodes
 		{
 			get => _layer;
 			set => SetValue(nameof(Layer), !ReferenceEquals(value, _layer), value, ref _layer, true);
-		}
-
-		public object Tag
-		{
-			get => _tag;
-			set => SetValue(nameof(Tag), !Equals(value, _tag), value, ref _tag);
 		}
 
 		public virtual string DefaultName => LorsaRa.Modelling.Properties.Resources.Node;
@@ -152,10 +145,6 @@ namespace LorsaRa.Modelling.Scene.Nodes
 			{
 				data.Add(_layer, nameof(Layer), SerializationType.Reference);
 			}
-			if (_tag is string || _tag is ISerializable || (_tag != null && (_tag.GetType().IsPrimitive || _tag.GetType().IsEnum || _tag is Guid)))
-			{
-				data.Add(_tag, nameof(Tag));
-			}
 		}
 
 		public new abstract class Activator : SceneItem.Activator
@@ -168,7 +157,6 @@ namespace LorsaRa.Modelling.Scene.Nodes
 				node._isVisible = data.GetPropertyValue(nameof(IsVisible), true);
 				node._layer = data.GetPropertyValue<ISceneNodeLayer>(nameof(Layer));
 				node.RegisterSubChange(true, node._layer, nameof(Layer));
-				node._tag = data.GetPropertyValue<object>(nameof(Tag));
 			}
 		}
 	}

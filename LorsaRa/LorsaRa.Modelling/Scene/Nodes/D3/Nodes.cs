@@ -42,7 +42,7 @@ namespace LorsaRa.Modelling.Scene.Nodes.D3
 	/// <summary>
 	/// A node of the space that only groups its children.
 	/// </summary>
-	public class GroupNode : SceneNode<Vector3>
+	public class GroupNode : GroupNode<Vector3>
 	{
 		public GroupNode()
 		{
@@ -53,9 +53,7 @@ namespace LorsaRa.Modelling.Scene.Nodes.D3
 		{
 		}
 
-		public override string DefaultName => LorsaRa.Modelling.Properties.Resources.Group;
-
-		public new class Activator : SceneNode<Vector3>.Activator
+		public new class Activator : GroupNode<Vector3>.Activator
 		{
 			public override object CreateObject(IDeserializationData data) => new GroupNode();
 		}
