@@ -9,7 +9,7 @@ namespace BuildingDesign.CAD
         /// Unlike the other members, a failure here is not caught or logged, so any exception from
         /// the late-bound call reaches the caller.
         /// </summary>
-        public object GetVariable(string variableName)
+        public dynamic GetVariable(string variableName)
         {
             return ((dynamic)Document).GetVariable(variableName);
         }
