@@ -547,7 +547,7 @@ namespace BuildingDesign.Project
 			// parts lists are only read here and must not be changed while this runs.
 			Parallel.ForEach(buildingGeometries, buildingGeometry =>
 			{
-                var material1D = buildingGeometry.Material.MeshParameters<Vector>() as ISurfaceMeshParameters<Vector>;
+                var material1D = buildingGeometry.Material.MeshParameters as ISurfaceMeshParameters<Vector>;
 				var meshAttributes2D = material1D;
                 PolygonMesh holeMesh = Opening.Helper.CutOpeningHoles(buildingGeometry, openings.Concat(fakeOpenings), material1D, meshAttributes2D);
 				if (holeMesh != null)

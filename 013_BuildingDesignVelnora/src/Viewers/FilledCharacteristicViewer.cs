@@ -1,6 +1,7 @@
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Materials;
+using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Sharpdx.Scene;
 using LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers;
 using LorsaRa.Modelling.Sharpdx.Views;

@@ -15,7 +15,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
 	/// What the scene nodes have whatever the space of their points: the enabled and visible
 	/// states, the layer and the tag, and the property definitions shared by all nodes.
 	/// </summary>
-	public abstract class SceneNode : SceneItem, ISceneNode
+	public abstract class SceneNode : SceneItem, ISceneNode, IDeserializable
 	{
 		public static readonly IProperty IsEnabledProperty;
 		public static readonly IProperty IsVisibleProperty;
@@ -145,6 +145,14 @@ namespace LorsaRa.Modelling.Scene.Nodes
 			{
 				data.Add(_layer, nameof(Layer), SerializationType.Reference);
 			}
+		}
+
+		/// <summary>
+		/// Called by the reader when the whole document is read, so that a node can use the items
+		/// it refers to. The node itself needs nothing then.
+		/// </summary>
+		public virtual void OnActivated(IReader reader)
+		{
 		}
 
 		public new abstract class Activator : SceneItem.Activator

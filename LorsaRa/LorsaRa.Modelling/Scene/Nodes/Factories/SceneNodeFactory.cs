@@ -15,7 +15,7 @@ namespace LorsaRa.Modelling.Scene.Nodes.Factories
 	/// template or the layout changes; what the user set on a child (enabled, visible, its own
 	/// properties) stays with the child at the same place of the layout.
 	/// </summary>
-	public class SceneNodeFactory<V> : SceneNode<V>, IDeserializable
+	public class SceneNodeFactory<V> : SceneNode<V>
 		where V : struct
 	{
 		public static readonly IProperty TemplateProperty;
@@ -223,10 +223,6 @@ namespace LorsaRa.Modelling.Scene.Nodes.Factories
 			{
 				data.Add(string.Join(",", _invalidIndexes), nameof(InvalidIndexes));
 			}
-		}
-
-		public virtual void OnActivated(IReader reader)
-		{
 		}
 
 		public new abstract class Activator : SceneNode<V>.Activator
