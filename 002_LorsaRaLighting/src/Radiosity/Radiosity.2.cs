@@ -20,6 +20,22 @@ namespace LorsaRa.Lighting.Radiosity
             Artificial = 1,
             Daylight = 16,
             Compound = 17,
+            // A radiosity that receives light from outside through openings: the daylight one.
+            LightReceiving = Daylight,
+            // The computation kinds that the plugins' observed values ask for (IsCompatible).
+            DirectPlusReflect = 32,
+            DirectPlusTransmitPlusReflect = 64,
+            Static = 128,
+            Dynamic = 256,
+            Floor = 512,
+            Window = 1024,
+            RT = 2048,
+            RG = 4096,
+            Iso = 8192,
+            Insolation = 16384,
+            RadiosityUsingDeviceCoords = 32768,
+            PhotonMapping = 65536,
+            PhotonMappingWithCaching = 131072,
         }
 
         /// <summary>
