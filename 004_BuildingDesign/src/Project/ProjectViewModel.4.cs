@@ -7,7 +7,6 @@ using LorsaRa.Modelling.Geometry.Meshes;
 using LorsaRa.Modelling.Scene.Factories;
 using static LorsaRa.Common.Actions.ActionStack;
 using BuildingDesign.Messages;
-using LorsaRa.Common.Collections.Service;
 using LorsaRa.Common.SemanticProcessors;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Common.Cameras;
