@@ -194,6 +194,7 @@ namespace LorsaRa.Modelling.Scene.D3
 		{
 			return node.IsEnabledInStructure && node.IsVisibleInStructure && !Settings.IgnoredNodes.Contains(node)
 				&& !node.IsFactoryManipulationNode() && node is not WorkingPlane<Vector3>
+				&& !node.WithParents().Any(LorsaRa.Modelling.Scene.Factories.SceneNodeFactory<Vector3>.IsBeingModelled)
 				&& (Settings.HitTestPredicate == null || Settings.HitTestPredicate(node));
 		}
 

@@ -26,6 +26,8 @@ namespace LorsaRa.Modelling.Scene.Factories
 		/// </summary>
 		public static readonly DynamicProperty SceneNodeFactoryProperty = DynamicProperty.Register<SceneNodeFactory<V>>("SceneNodeFactory", typeof(SceneNodeFactory<V>), null);
 
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ISceneNode<V>, object> _modelledNodes = new System.Runtime.CompilerServices.ConditionalWeakTable<ISceneNode<V>, object>();
+
 		readonly List<SceneNodeData> _sceneNodesData = new List<SceneNodeData>();
 		ISceneNode<V> _editedNode;
 		FactoryMode[] _factoryModes;
@@ -101,6 +103,27 @@ namespace LorsaRa.Modelling.Scene.Factories
 		protected virtual bool RemoveEditedNodeOnCancel() => true;
 
 		/// <summary>
+		/// True for a node a factory is making now (the cursor is not put onto it).
+		/// </summary>
+		internal static bool IsBeingModelled(ISceneNode<V> node) => _modelledNodes.TryGetValue(node, out _);
+
+		void SetModelled(bool modelled)
+		{
+			if (_editedNode == null)
+			{
+				return;
+			}
+			if (modelled)
+			{
+				_modelledNodes.AddOrUpdate(_editedNode, null);
+			}
+			else
+			{
+				_modelledNodes.Remove(_editedNode);
+			}
+		}
+
+		/// <summary>
 		/// Makes the node to be edited.
 		/// </summary>
 		protected virtual ISceneNode<V> CreateNode() => CreateObject();
@@ -130,6 +153,7 @@ namespace LorsaRa.Modelling.Scene.Factories
 					{
 						RemoveAllManipulationNodes();
 						EditedNode = CreateNode();
+						SetModelled(true);
 						if (EditedNode != null && Observable != null)
 						{
 							AddNodeToEditor?.Invoke(EditedNode, Observable.SceneManager);
@@ -152,6 +176,7 @@ namespace LorsaRa.Modelling.Scene.Factories
 		protected override void Cancel()
 		{
 			_isModelling = false;
+			SetModelled(false);
 			if (!_isAddingPoint && EditedNode != null && RemoveEditedNodeOnCancel() && Observable != null)
 			{
 				RemoveNodeFromEditor?.Invoke(EditedNode, Observable.SceneManager);
@@ -162,6 +187,7 @@ namespace LorsaRa.Modelling.Scene.Factories
 		protected override void OnModellingFinished()
 		{
 			_isModelling = false;
+			SetModelled(false);
 			if (!_isAddingPoint && !IsNodeValid(EditedNode))
 			{
 				if (EditedNode != null && Observable != null)
