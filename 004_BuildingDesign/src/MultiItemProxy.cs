@@ -187,7 +187,7 @@ namespace BuildingDesign
             {
                 // Reads from the first item only; the owner argument is ignored, so differing
                 // values across items are not shown.
-                return Helper.TryGetValue(_property, _objects[0], out value);
+                return LorsaRa.Common.PropertyDefinitions.Helper.TryGetValue(_property, _objects[0], out value);
             }
 
             protected override Type GetValueType(object owner)
@@ -258,7 +258,7 @@ namespace BuildingDesign
             public override object GetValue(object component)
             {
                 object value;
-                Helper.TryGetValue(_property, component, out value);
+                LorsaRa.Common.PropertyDefinitions.Helper.TryGetValue(_property, component, out value);
 
                 return value;
             }

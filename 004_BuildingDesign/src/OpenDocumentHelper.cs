@@ -360,7 +360,7 @@ namespace BuildingDesign
             // 0.2 is added before rounding to two places. A width of 70 after scaling works out as
             // (70/7*256 - 18.29)/256 + 0.2 ≈ 10.13.
             return (double)Math.Round(
-                (decimal)((_textMeasurement.Measure(text, null, 11, LorsaRa.Modelling.Materials.FontWeights.Bold, LorsaRa.Modelling.Materials.FontStyles.Normal, 0, 1).Width * Helper.MeterToWPFPoint / 7 * 256 - 18.285714285714285) / 256) + 0.2M, 2);
+                (decimal)((_textMeasurement.Measure(text, null, 11, LorsaRa.Modelling.Materials.FontWeights.Bold, LorsaRa.Modelling.Materials.FontStyles.Normal, 0, 1).Width * LorsaRa.Common.Helper.MeterToWPFPoint / 7 * 256 - 18.285714285714285) / 256) + 0.2M, 2);
         }
         #endregion Columns
         #endregion SpreadsheetDocument

@@ -8,7 +8,6 @@ using LorsaRa.Modelling.WorkingPlane;
 using BuildingDesign.Project;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Modelling.Scene;
-using Helper = LorsaRa.Common.PropertyDefinitions.Helper;
 
 namespace BuildingDesign
 {
@@ -48,19 +47,19 @@ namespace BuildingDesign
             {
                 // Sub-properties are built on these two wrapper properties so the grid resolves
                 // each value through this view model.
-                var snapperSettingsProperty = Helper.PropertyOf<SnapperSettingsViewModel>(nameof(SnapperSettings));
-                var workingPlaneProperty = Helper.PropertyOf<SnapperSettingsViewModel>(nameof(WorkingPlaneGeometry));
+                var snapperSettingsProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SnapperSettingsViewModel>(nameof(SnapperSettings));
+                var workingPlaneProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<SnapperSettingsViewModel>(nameof(WorkingPlaneGeometry));
 
                 // Snapper properties are yielded before working-plane properties; the grid sees
                 // them in this order.
                 foreach (var availableProperty in SnapperSettings.AvailableProperties)
                 {
-                    yield return Helper.SubProperty(snapperSettingsProperty, availableProperty);
+                    yield return LorsaRa.Common.PropertyDefinitions.Helper.SubProperty(snapperSettingsProperty, availableProperty);
                 }
 
                 foreach(var availableProperty in WorkingPlaneGeometry.AvailableProperties)
                 {
-                    yield return Helper.SubProperty(workingPlaneProperty, availableProperty);
+                    yield return LorsaRa.Common.PropertyDefinitions.Helper.SubProperty(workingPlaneProperty, availableProperty);
                 }
             }
         }

@@ -126,7 +126,7 @@ public class CADProvider
                     // first; with [A, B, C] and B attaching, the list becomes [B, A, C].
                     if (i != 0)
                     {
-                        Helper.Swap(AvailableInterops, i, 0);
+                        LorsaRa.Common.Collections.Helper.Swap(AvailableInterops, i, 0);
                     }
 
                     disposable = new Disposable(this);

@@ -74,7 +74,7 @@ namespace BuildingDesign.ModelImport
         {
             WebClientEx webClient = CreateWebClient();
             Input input = new Input(_ftpSettings, RemoteRootDirectoryName, webClient);
-            return Helper.ProcessAsync(input, DoLoadItems);
+            return LorsaRa.Common.Helper.ProcessAsync(input, DoLoadItems);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace BuildingDesign.ModelImport
 
             WebClientEx webClient = CreateWebClient();
             Input input = new Input(_ftpSettings, RemoteRootDirectoryName, webClient);
-            return Helper.ProcessAsync(input, DoDownloadModel, Path.GetFileName(fileName));
+            return LorsaRa.Common.Helper.ProcessAsync(input, DoDownloadModel, Path.GetFileName(fileName));
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace BuildingDesign.ModelImport
         {
             WebClientEx webClient = CreateWebClient();
             Input input = new Input(_ftpSettings, RemoteRootDirectoryName, webClient);
-            return Helper.ProcessAsync(items, DoUploadItems, input);
+            return LorsaRa.Common.Helper.ProcessAsync(items, DoUploadItems, input);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace BuildingDesign.ModelImport
 
             WebClientEx webClient = CreateWebClient();
             Input input = new Input(_ftpSettings, RemoteRootDirectoryName, webClient);
-            return Helper.ProcessAsync(file, DoUploadModel, input);
+            return LorsaRa.Common.Helper.ProcessAsync(file, DoUploadModel, input);
         }
 
         #endregion // public
@@ -217,7 +217,7 @@ namespace BuildingDesign.ModelImport
 
                 using (CompressedXmlBuffer xmlData = new CompressedXmlBuffer(null))
                 {
-                    Helper.AddXMLBasicTypeSerializators(xmlData.Writer);
+                    LorsaRa.Common.Helper.AddXMLBasicTypeSerializators(xmlData.Writer);
                     xmlData.Writer.XmlWriters[typeof(byte[])] = new ByteArrayWriter();
 
                     if (items != null)
@@ -326,7 +326,7 @@ namespace BuildingDesign.ModelImport
         private static void SetupModelsReader(IReader reader)
         {
             ValidationHelper.ValidateNonNullArgument(reader, nameof(reader));
-            Helper.AddXMLBasicTypeDeserializators(reader.Version, reader.Activators, reader.XmlParsers);
+            LorsaRa.Common.Helper.AddXMLBasicTypeDeserializators(reader.Version, reader.Activators, reader.XmlParsers);
             Helper.AddXMLActivators(reader.Version, reader.Activators, reader.XmlParsers);
         }
 
@@ -341,7 +341,7 @@ namespace BuildingDesign.ModelImport
 
             WebClientEx webClient = CreateWebClient();
             Input input = new Input(_ftpSettings, RemoteRootDirectoryName, webClient);
-            return Helper.ProcessAsync(file, DoRemoveModel, input);
+            return LorsaRa.Common.Helper.ProcessAsync(file, DoRemoveModel, input);
         }
 
         #endregion // private

@@ -7,7 +7,6 @@ using LorsaRa.Common.MVVM;
 using LorsaRa.Common.MVVM.Validation;
 using LorsaRa.Common.PropertyDefinitions;
 using BuildingDesign.Properties;
-using Helper = LorsaRa.Common.PropertyDefinitions.Helper;
 
 namespace BuildingDesign.Opening
 {
@@ -21,16 +20,16 @@ namespace BuildingDesign.Opening
         private bool _skipChange;
         private bool _canEditSelectedFrame;
 
-        public static IProperty RowsCountIProperty = Helper.PropertyOf<OpeningFrameEditorViewModel>
+        public static IProperty RowsCountIProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<OpeningFrameEditorViewModel>
             ("RowsCount", true, false, new ResourceValue<string>("FrameRowCount"));
 
-        public static IProperty ColumnCountIProperty = Helper.PropertyOf<OpeningFrameEditorViewModel>
+        public static IProperty ColumnCountIProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<OpeningFrameEditorViewModel>
             ("ColumnCount", true, false, new ResourceValue<string>("FrameColumnCount"));
 
-        public static IProperty NameIProperty = Helper.PropertyOf<OpeningFrameEditorViewModel>
+        public static IProperty NameIProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<OpeningFrameEditorViewModel>
             ("Name", true, false, new ResourceValue<string>("Name"));
 
-        public static IProperty FrameDepthIProperty = Helper.PropertyOf<OpeningFrameEditorViewModel>
+        public static IProperty FrameDepthIProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<OpeningFrameEditorViewModel>
             ("FrameDepth", true, false, new ResourceValue<string>("Depth"));
         private string _name;
         private int _rowsCount;

@@ -26,7 +26,7 @@ namespace BuildingDesign.Opening
 
         public bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)
         {
-            var propertyName = Helper.SinglePropertyName(e);
+            var propertyName = LorsaRa.Common.Events.Helper.SinglePropertyName(e);
             // Name, depth and thickness changes do not alter the grid shape, so only other
             // properties cause a rebuild at the next measure pass.
             if (propertyName != "Name" && propertyName != "FrameDepth" && propertyName != "FrameThickness")

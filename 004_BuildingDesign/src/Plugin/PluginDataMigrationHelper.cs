@@ -10,7 +10,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Helper = LorsaRa.Common.Collections.Helper;
 
 namespace BuildingDesign.Plugin
 {
@@ -267,12 +266,12 @@ namespace BuildingDesign.Plugin
 
                 // Checked in order and only the first match counts; "wilsdb" is tested before
                 // "velnora" so a VelnoraDB installer is not taken as Velnora.
-                if (installerPath.Contains("en17037")) Helper.AddNotContained(found, "EN17037");
-                else if (installerPath.Contains("evtatec")) Helper.AddNotContained(found, "Evtatec");
-                else if (installerPath.Contains("mimetra")) Helper.AddNotContained(found, "Mimetra");
-                else if (installerPath.Contains("wdls")) Helper.AddNotContained(found, "Wdls");
-                else if (installerPath.Contains("wilsdb")) Helper.AddNotContained(found, "VelnoraDB");
-                else if (installerPath.Contains("velnora") && !installerPath.Contains("wilsdb")) Helper.AddNotContained(found, "Velnora");
+                if (installerPath.Contains("en17037")) LorsaRa.Common.Collections.Helper.AddNotContained(found, "EN17037");
+                else if (installerPath.Contains("evtatec")) LorsaRa.Common.Collections.Helper.AddNotContained(found, "Evtatec");
+                else if (installerPath.Contains("mimetra")) LorsaRa.Common.Collections.Helper.AddNotContained(found, "Mimetra");
+                else if (installerPath.Contains("wdls")) LorsaRa.Common.Collections.Helper.AddNotContained(found, "Wdls");
+                else if (installerPath.Contains("wilsdb")) LorsaRa.Common.Collections.Helper.AddNotContained(found, "VelnoraDB");
+                else if (installerPath.Contains("velnora") && !installerPath.Contains("wilsdb")) LorsaRa.Common.Collections.Helper.AddNotContained(found, "Velnora");
             }
 
             return found.ToArray();

@@ -10,7 +10,6 @@ using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
-using Helper = LorsaRa.Common.Collections.Helper;
 
 
 namespace BuildingDesign.PropertyProviders
@@ -81,7 +80,7 @@ namespace BuildingDesign.PropertyProviders
 
             // Each template property is exposed as a sub-property of TemplateProperty, so edits
             // reach the template through the factory.
-            Helper.Add(properties, from p in templateProperties
+            LorsaRa.Common.Collections.Helper.Add(properties, from p in templateProperties
                                   select SceneNodeFactory<Vector3>.TemplateProperty.SubProperty(p, null));
         }
 

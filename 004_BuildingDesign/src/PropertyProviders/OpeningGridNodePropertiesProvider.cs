@@ -10,7 +10,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
 
-using Helper = LorsaRa.Common.Collections.Helper;
 
 namespace BuildingDesign.PropertyProviders
 {
@@ -51,7 +50,7 @@ namespace BuildingDesign.PropertyProviders
             // same Computation properties.
             if (f.Children.Count > 0)
             {
-                Helper.Add(properties,
+                LorsaRa.Common.Collections.Helper.Add(properties,
                     from p in f.Children[0].DP.Properties
                     where p.Property.GetGroupText(null, null) == Properties.Resources.Computation
                     select new OpeningChildrenProperty(p));
@@ -125,7 +124,7 @@ namespace BuildingDesign.PropertyProviders
                 {
                     foreach (var child in node.Children)
                     {
-                        Helper.SetValue(child, _property, value);
+                        LorsaRa.Common.Collections.Helper.SetValue(child, _property, value);
                     }
                 }
             }

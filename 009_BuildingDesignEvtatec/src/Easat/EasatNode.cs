@@ -52,7 +52,7 @@ namespace BuildingDesign.Evtatec.Easat
             IProperty property;
             // The second and third flags and the resource key are passed as given to the property
             // definition helper.
-            EasatProperty = property = Helper.PropertyOf<EasatNode>(nameof(Easat), true, false, new ResourceValue<string>("EarlyStreamerEmissionAirTerminal"));
+            EasatProperty = property = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<EasatNode>(nameof(Easat), true, false, new ResourceValue<string>("EarlyStreamerEmissionAirTerminal"));
             property.Meta(Metadata.Name, Properties.Resources.EarlyStreamerEmissionAirTerminal);
             property.Meta(Metadata.Group, LorsaRa.Common.Properties.Resources.Group_General);
             ((IMetadataKey<string, object>)Metadata.Group).SetValue(ExtrudedGeometryVector.HeightProperty.Metadata, LorsaRa.Math.Properties.Resources.Geometry, typeof(EasatNode));

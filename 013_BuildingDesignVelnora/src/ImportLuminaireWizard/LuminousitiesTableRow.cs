@@ -18,7 +18,7 @@ namespace BuildingDesign.Velnora.ImportLuminaireWizard
         /// <summary>
         /// The gama property definition
         /// </summary>
-        public static readonly IProperty GamaProperty = Helper.PropertyOf<LuminousitiesTableRow>(nameof(Gama), true, true,resource: nameof(Gama).Invariant()).RegisterMetadata(
+        public static readonly IProperty GamaProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<LuminousitiesTableRow>(nameof(Gama), true, true,resource: nameof(Gama).Invariant()).RegisterMetadata(
             new Name(nameof(Gama)),
             new Quality(Radian),
             new DisplayQuality(ArcDegree),
@@ -27,7 +27,7 @@ namespace BuildingDesign.Velnora.ImportLuminaireWizard
         /// <summary>
         /// The omega property definition
         /// </summary>
-        public static readonly IProperty OmegaProperty = Helper.PropertyOf<LuminousitiesTableRow>(nameof(Omega), true, true, resource: nameof(Omega).Invariant()).RegisterMetadata(
+        public static readonly IProperty OmegaProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<LuminousitiesTableRow>(nameof(Omega), true, true, resource: nameof(Omega).Invariant()).RegisterMetadata(
             new Name(nameof(Omega)),
             new NumberFormat(NumberFormat.Fractional(8)));
 

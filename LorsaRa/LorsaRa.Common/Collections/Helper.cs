@@ -210,6 +210,45 @@ namespace LorsaRa.Common.Collections
 			return -1;
 		}
 
+		/// <summary>
+		/// Moves the item at <paramref name="oldIndex"/> to <paramref name="newIndex"/>; an observable
+		/// collection or a <see cref="NotifyChangeList{T}"/> reports it as one move.
+		/// </summary>
+		public static void Move<T>(IList<T> items, int oldIndex, int newIndex)
+		{
+			ValidationHelper.ValidateNonNullArgument(items, nameof(items));
+			if (oldIndex == newIndex)
+			{
+				return;
+			}
+			switch (items)
+			{
+				case System.Collections.ObjectModel.ObservableCollection<T> observable:
+					observable.Move(oldIndex, newIndex);
+					break;
+				case NotifyChangeList<T> list:
+					list.Move(oldIndex, newIndex);
+					break;
+				default:
+					T item = items[oldIndex];
+					items.RemoveAt(oldIndex);
+					items.Insert(newIndex, item);
+					break;
+			}
+		}
+
+		/// <summary>
+		/// The indices from <paramref name="first"/> to <paramref name="last"/>, both included;
+		/// none when <paramref name="last"/> is below <paramref name="first"/>.
+		/// </summary>
+		public static IEnumerable<int> GenerateIndices(int first, int last)
+		{
+			for (int i = first; i <= last; i++)
+			{
+				yield return i;
+			}
+		}
+
 		public static bool IsNullOrEmpty(this IEnumerable items)
 		{
 			if (items == null)

@@ -77,19 +77,6 @@ namespace LorsaRa.Common
 		public static readonly IMetadataKey<string, object> SuggestionsServiceFactory = new StringMetadataKey<object>(nameof(SuggestionsServiceFactory));
 
 		/// <summary>
-		/// The semantic names of the scene nodes.
-		/// </summary>
-		public static class SemanticDeclaration
-		{
-			public const string BuildingGeometry = "BuildingGeometry";
-			public const string Object = "Object";
-			public const string Opening = "Opening";
-			public const string Wall = "Wall";
-			public const string Floor = "Floor";
-			public const string Ceiling = "Ceiling";
-		}
-
-		/// <summary>
 		/// The text of the group of <paramref name="property"/> for <paramref name="owner"/> in
 		/// <paramref name="context"/>.
 		/// </summary>
