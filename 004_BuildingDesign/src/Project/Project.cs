@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Actions;
 using LorsaRa.Common.Collections;
@@ -27,10 +30,7 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using BuildingDesign.Computations;
-using BuildingDesign.Computations.ViewModel;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Light;
-using BuildingDesign.Light.Factories;
 using BuildingDesign.Node;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Opening;
@@ -39,8 +39,6 @@ using BuildingDesign.Project.Tree;
 using BuildingDesign.Project.ViewMode;
 using BuildingDesign.Properties;
 using BuildingDesign.Report;
-using BuildingDesign.SolarTube;
-using Newtonsoft.Json;
 using BuildingDesign.Roof;
 
 namespace BuildingDesign.Project

@@ -18,7 +18,7 @@ public class ProjectPrivateMemoService : IProjectPrivateMemoService
 
     #region IProjectPrivateMemoService Members
 
-    public void LoadPrivateMemo(Data.Project.Project project)
+    public void LoadPrivateMemo(Project project)
     {
         ValidationHelper.ValidateNonNullArgument(project, nameof(project));
         // Cleared first so a missing or unreadable file leaves the memo null rather than a value
@@ -40,7 +40,7 @@ public class ProjectPrivateMemoService : IProjectPrivateMemoService
         }
     }
 
-    public void SavePrivateMemo(Data.Project.Project project)
+    public void SavePrivateMemo(Project project)
     {
         ValidationHelper.ValidateNonNullArgument(project, nameof(project));
         string fileName = Path.Combine(_rootFolder, project.Date.Ticks.ToString());

@@ -15,7 +15,6 @@ using LorsaRa.Modelling.Scene.Viewers;
 using BuildingDesign.Computations;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Plugin;
-using BuildingDesign.Project.EditScene;
 using BuildingDesign.Project.ViewMode;
 using System;
 using System.Collections.Generic;

@@ -1,38 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Geometry;
-using LorsaRa.Products.Electrical.Calculations;
-using LorsaRa.Modelling.Geometry.Meshes;
 using LorsaRa.Modelling.Scene.Factories;
 using static LorsaRa.Common.Actions.ActionStack;
-using BuildingDesign.Messages;
-using LorsaRa.Common.SemanticProcessors;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Common.Cameras;
-using LorsaRa.Common.DependencyInjection;
-using LorsaRa.Common.Components;
-using LorsaRa.Common.Services;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.UI.WPF.ViewModels;
 using LorsaRa.Common;
-using LorsaRa.Common.MVVM.Messages;
-using LorsaRa.Common.SemanticProcessors.Drawing;
-using LorsaRa.Physics.Helpers;
 using BuildingDesign.Services;
 using LorsaRa.Common.IO;
-using LorsaRa.Modelling.Geometry.D3.Solids;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Comparers;
 using LorsaRa.Modelling.Scene.Viewers;
 using System.Windows;
 using System.Collections.Concurrent;
-using LorsaRa.Common.Services.XmlSerialization;
 using LorsaRa.Common.MVVM;
 using BuildingDesign.PropertyProviders;
-using BuildingDesign.Serialization;
 
 namespace BuildingDesign.Project
 {

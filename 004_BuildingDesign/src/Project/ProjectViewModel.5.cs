@@ -1,11 +1,9 @@
-using LorsaRa.Algo;
 
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Documents;
 using LorsaRa.Common.IO;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Wpf;
 
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
@@ -16,34 +14,18 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 
 using LorsaRa.UI.WPF;
-using LorsaRa.UI.WPF.Application;
-using LorsaRa.UI.WPF.Move;
 using LorsaRa.UI.WPF.Properties;
 
-using LorsaRa.UI.Wpf.SdxD3.Move;
 
 using LorsaRa.Physics;
 
 using BuildingDesign.CAD;
-using BuildingDesign.CAD.Nodes;
 
-using BuildingDesign.CommandHistory;
 using BuildingDesign.Computations;
-using BuildingDesign.Computations.Summary.Slide.SelectInputObjects;
-using BuildingDesign.Data;
 using BuildingDesign.EvaluatedPoints;
-using BuildingDesign.EvaluatedPoints.Nodes;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.EvaluatedPointsGroups.Nodes;
-using BuildingDesign.EvaluatedPointsGroups.PointsFactories;
-using BuildingDesign.Export.Ib4;
-using BuildingDesign.Export.WWCad;
-using BuildingDesign.ManipulatorSettings;
 using BuildingDesign.Room;
 using BuildingDesign.Room.Factories;
-using BuildingDesign.Room.Nodes;
-using BuildingDesign.Textures;
-using BuildingDesign.Validation;
 
 using Microsoft.Win32;
 

@@ -7,18 +7,11 @@ using System.Windows;
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.MVVM.Commands;
-using BuildingDesign.Explorer;
 using LorsaRa.Math.LinearAlgebra;
 using BuildingDesign.CAD;
-using LorsaRa.Common.XmlSerialization;
 using LorsaRa.UI.WPF;
-using BuildingDesign.Domain;
-using BuildingDesign.Domain.Serialization;
-using BuildingDesign.Furnishing.Plants;
-using BuildingDesign.FurnishingCatalog2019;
 using BuildingDesign.Project.Tree;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Debugging;
 using LorsaRa.Math;
 using LorsaRa.Modelling;
 using LorsaRa.Modelling.Scene;
@@ -30,41 +23,22 @@ using LorsaRa.Modelling.Sharpdx.D3;
 using LorsaRa.Modelling.WPF;
 using LorsaRa.Modelling.WPF.D3;
 using LorsaRa.Physics;
-using LorsaRa.Products.Electrical.Items;
 using LorsaRa.UI.WPF.MVVM;
-using LorsaRa.UI.WPF.MVVM.ViewModels;
-using LorsaRa.UI.WPF.XmlSerialization;
-using BuildingDesign.Commands;
-using BuildingDesign.ElevationView;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Plan;
-using BuildingDesign.PlanView;
 using BuildingDesign.Room;
 using BuildingDesign.Services;
-using BuildingDesign.Structure.D3;
 using BuildingDesign.Views;
-using BuildingDesign.Views.Commands;
-using DocumentFormat.OpenXml.Packaging;
-using Property = BuildingDesign.Domain.Property;
 using Task = System.Threading.Tasks.Task;
-using AbstractNode = BuildingDesign.Domain.AbstractNode;
-using B3d.Annotations;
 using Vector = System.Windows.Vector;
 
 
 using System.IO;
 
-using LorsaRa.Common.Cameras;
 
-using LorsaRa.Common.Diagnostics;
 using System.Windows.Media;
 
 
-using NAudio.CoreAudioApi;
 using LorsaRa.Common.MVVM.Commands;
-using BuildingDesign.CeilingCommands;
-using BuildingDesign.Furnishing;
-using CommonHelper = LorsaRa.Common.Mathematics.Helper;
 using Helper = BuildingDesign.Helper;
 using BuildingDesign.Project.Tree;
 using BuildingDesign.Project;

@@ -15,13 +15,12 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using BuildingDesign.Properties;
 using BuildingDesign.Room;
 using BuildingDesign.Services;
-using BuildingDesign.Walls;
 
 using NotifyPropertyChangeSimple = LorsaRa.Common.Events.NotifyPropertyChangeSimple;
 
 namespace BuildingDesign.Project;
 
-public partial class ProjectViewModel : SimpleViewModelBase<Model.Project.Project>, System.Windows.IWeakEventListener
+public partial class ProjectViewModel : SimpleViewModelBase<Project>, System.Windows.IWeakEventListener
 {
 	void OnAddPoint(object parameter)
 	{

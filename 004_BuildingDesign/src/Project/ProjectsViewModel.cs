@@ -7,7 +7,6 @@ using LorsaRa.Data.Project;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
 using BuildingDesign.Services;
-using BuildingDesign.Services.Implementation;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;

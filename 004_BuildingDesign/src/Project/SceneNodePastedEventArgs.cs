@@ -1,6 +1,5 @@
 using LorsaRa.Common;
 using LorsaRa.Modelling.Scene.Nodes;
-using BuildingDesign.FrameElements;
 using System;
 using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Localization;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Materials;

@@ -26,14 +26,12 @@ using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
 using LorsaRa.Modelling.WorkingPlane.D3;
 using LorsaRa.Lighting.Scene.Nodes;
 using LorsaRa.Lighting.Sharpdx.Direct3D9.Viewers;
-using BuildingDesign.Module;
 using BuildingDesign.Opening;
 using BuildingDesign.Plugin;
 using BuildingDesign.Views.D3D9;
 using BuildingDesign.CAD;
 using BuildingDesign.Viewers;
 using BuildingDesign.Viewers.D3D9;
-using ActionHelper = BuildingDesign.Module.ActionHelper;
 using IPlugin = BuildingDesign.Plugin.IPlugin;
 
 namespace BuildingDesign.Project.ViewMode {

@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Localization;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.PropertyDefinitions.UI;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.UI.WPF.Wizard;
-using BuildingDesign.Availability;
 using BuildingDesign.PropertyProviders;
 using BuildingDesign.Plugin;
 
