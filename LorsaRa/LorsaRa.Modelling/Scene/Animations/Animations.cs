@@ -101,7 +101,14 @@ namespace LorsaRa.Modelling.Scene.Animations
 
 		public event EventHandler<AnimationDoneArgs> AnimationDone;
 
+		/// <summary>
+		/// Raised when an animation is started, so that the views draw again.
+		/// </summary>
+		public event EventHandler AnimationAdded;
+
 		public bool IsAnimating => _animations.Count > 0;
+
+		public bool HasAnimations() => IsAnimating;
 
 		/// <summary>
 		/// Starts <paramref name="animation"/>; an animation of the same object running already is
@@ -116,6 +123,7 @@ namespace LorsaRa.Modelling.Scene.Animations
 			_animations.Add((animation, Stopwatch.StartNew()));
 			_timer ??= new Timer(OnTimer, null, FrameMilliseconds, FrameMilliseconds);
 			OnPropertyChanged(nameof(IsAnimating));
+			AnimationAdded?.Invoke(this, EventArgs.Empty);
 		}
 
 		/// <summary>
