@@ -18,6 +18,11 @@ namespace LorsaRa.Common
 			BinaryPrimitives.WriteSingleLittleEndian(buffer.AsSpan(offset), value);
 		}
 
+		public static void GetBytes(short value, byte[] buffer, int offset)
+		{
+			BinaryPrimitives.WriteInt16LittleEndian(buffer.AsSpan(offset), value);
+		}
+
 		public static void GetBytes(int value, byte[] buffer, int offset)
 		{
 			BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(offset), value);

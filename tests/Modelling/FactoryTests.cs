@@ -28,11 +28,39 @@ namespace BuildingDesign.Tests.Modelling
 
 			public ISceneManager<Vector3> SceneManager => null;
 
-			public CameraNode<Vector3> Camera { get; set; }
+			public ICameraNode<Vector3> Camera { get; set; }
 
 			public ITransformation<Vector3, double> WorldToViewport => ToWorld.Inverse;
 
 			public ITransformation<Vector3, double> ViewportToWorld => ToWorld;
+
+			public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+
+			public ISceneViewMode<Vector3> SceneViewMode => null;
+
+			public IRenderWindowHost RenderWindowHost { get; set; }
+
+			public Vector3 Padding { get; set; }
+
+			public LorsaRa.Math.LinearAlgebra.Geometry.IBoundingBox<Vector3> SceneBoundingBox => null;
+
+			public Predicate<ISceneNode<Vector3>> VisibleNodePredicate { get; set; }
+
+			public Vector3 RenderingOffset => Vector3.Zero;
+
+			public void SetRenderingOffset(Vector3 offset) { }
+
+			public void Zoom(LorsaRa.Math.LinearAlgebra.Geometry.IBoundingBox<Vector3> boundingBox, LorsaRa.Common.SizeModes3D mode, double aspectRatio) { }
+
+			public void EnqueViewUpdate(ISceneNode<Vector3> node) { }
+
+			public void EnqueViewUpdate(LorsaRa.Modelling.Scene.Views.ISceneNodeView<Vector3> view) { }
+
+			public void EnqueViewRecreation(ISceneNode<Vector3> node) { }
+
+			public void ForceCompleteViewRecreation() { }
+
+			public void ForceRedraw() { }
 		}
 
 		/// <summary>
@@ -46,6 +74,8 @@ namespace BuildingDesign.Tests.Modelling
 			public ISceneManager<Vector3> SceneManager { get; } = new LorsaRa.Modelling.Scene.D3.SceneManager();
 
 			public RenderWindow<Vector3> CurrentRenderWindow { get; } = new RenderWindow<Vector3>(null, new TopViewer(), null);
+
+			public RenderWindow<Vector3>[] RenderWindows => new[] { CurrentRenderWindow };
 
 			public Vector3 CursorPositionInWorld
 			{

@@ -1,5 +1,3 @@
-using LorsaRa.Lighting.Sharpdx.Components;
-
 namespace BuildingDesign.Viewers
 {
     /// <summary>

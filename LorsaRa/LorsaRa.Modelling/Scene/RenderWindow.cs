@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Viewers;
@@ -13,6 +14,28 @@ namespace LorsaRa.Modelling.Scene
 		/// Asks for the surface to be drawn again.
 		/// </summary>
 		bool NeedsRedraw { get; set; }
+
+		/// <summary>
+		/// True when the surface can be drawn on: it is shown and has a size.
+		/// </summary>
+		bool IsReady { get; }
+
+		/// <summary>
+		/// The size of the surface in pixels; a change raises PropertyChanged.
+		/// </summary>
+		Size2 Size { get; }
+
+		/// <summary>
+		/// The width of the surface to its height.
+		/// </summary>
+		double AspectRatio { get; }
+
+		/// <summary>
+		/// Raised before the scene is drawn, when the viewers may still change what they draw.
+		/// </summary>
+		event EventHandler BeforeRendering;
+
+		event EventHandler AfterRendering;
 	}
 
 	/// <summary>
@@ -26,6 +49,15 @@ namespace LorsaRa.Modelling.Scene
 			Host = host;
 			SceneViewer = sceneViewer;
 			SceneViewer2D = sceneViewer2D;
+			// The viewers draw on the surface of the window.
+			if (sceneViewer != null)
+			{
+				sceneViewer.RenderWindowHost = host;
+			}
+			if (sceneViewer2D != null)
+			{
+				sceneViewer2D.RenderWindowHost = host;
+			}
 		}
 
 		public IRenderWindowHost Host { get; }

@@ -16,6 +16,11 @@ namespace LorsaRa.Modelling.Scene
 		ISceneManager<V> SceneManager { get; }
 
 		/// <summary>
+		/// The render windows showing the scene.
+		/// </summary>
+		RenderWindow<V>[] RenderWindows { get; }
+
+		/// <summary>
 		/// The render window the cursor is in, or the last one it was in.
 		/// </summary>
 		RenderWindow<V> CurrentRenderWindow { get; }
