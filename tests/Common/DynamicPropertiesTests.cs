@@ -16,6 +16,26 @@ namespace BuildingDesign.Tests.Common
 			protected override DynamicProperties InheritanceParent => Parent;
 		}
 
+		class Watcher : DynamicProperties
+		{
+			public readonly List<string> Dynamic = new List<string>();
+			public readonly List<string> All = new List<string>();
+
+			protected override void DoOnPropertyChanged(PropertyChangedEventArgs e)
+			{
+				Dynamic.Add(e.Property.Name);
+				base.DoOnPropertyChanged(e);
+			}
+
+			protected override void DoOnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
+			{
+				All.Add(e.PropertyName);
+				base.DoOnPropertyChanged(e);
+			}
+
+			public void ChangeOwn() => OnPropertyChanged("Own");
+		}
+
 		static readonly DynamicProperty Height = DynamicProperty.Register("Tests.Height", 2.5, true);
 		static readonly DynamicProperty Label = DynamicProperty.Register<string>("Tests.Label", "none");
 		static readonly DynamicProperty Count = DynamicProperty.RegisterUnset<int>("Tests.Count", typeof(DynamicProperties));
@@ -42,6 +62,21 @@ namespace BuildingDesign.Tests.Common
 
 			Assert.True(DynamicProperty.IsUnsetValue(child.GetValue(Count)));
 			Assert.Equal(0, child.Value<int>(Count));
+		}
+
+		[Fact]
+		public void DynamicChangesReachBothOverridesOwnOnesOnlyTheGeneralOne()
+		{
+			var node = new Watcher();
+			var raised = new List<string>();
+			node.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+			node.SetValue(Label, "a");
+			node.ChangeOwn();
+
+			Assert.Equal(new[] { "Tests.Label" }, node.Dynamic);
+			Assert.Equal(new[] { "Tests.Label", "Own" }, node.All);
+			Assert.Equal(new[] { "Tests.Label", "Own" }, raised);
 		}
 
 		[Fact]

@@ -299,6 +299,15 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// Called for each change of a dynamic property value; passes it on as any other change
+		/// (<see cref="NotifyPropertyChange.DoOnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs)"/>).
+		/// </summary>
+		protected virtual void DoOnPropertyChanged(PropertyChangedEventArgs e)
+		{
+			DoOnPropertyChanged((System.ComponentModel.PropertyChangedEventArgs)e);
+		}
+
+		/// <summary>
 		/// A change of a dynamic property value.
 		/// </summary>
 		public new class PropertyChangedEventArgs : LorsaRa.Common.Events.PropertyChangedEventArgs
