@@ -15,13 +15,12 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using BuildingDesign.Properties;
 using BuildingDesign.Room;
 using BuildingDesign.Services;
-using BuildingDesign.Walls;
 
 using NotifyPropertyChangeSimple = LorsaRa.Common.Events.NotifyPropertyChangeSimple;
 
 namespace BuildingDesign.Project;
 
-public partial class ProjectViewModel : SimpleViewModelBase<Model.Project.Project>, System.Windows.IWeakEventListener
+public partial class ProjectViewModel : SimpleViewModelBase<Project>, System.Windows.IWeakEventListener
 {
 	void OnAddPoint(object parameter)
 	{
@@ -37,7 +36,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Model.Project.Projec
 		if (fmn == null || selectedNode == null)
 			return;
 
-		var factory = fmn.Value(SceneNodeFactory<Vector3>.SceneNodeFactoryProperty);
+		var factory = fmn.Value<SceneNodeFactory<Vector3>>(SceneNodeFactory<Vector3>.SceneNodeFactoryProperty);
 
 		if (factory == null)
 			return;

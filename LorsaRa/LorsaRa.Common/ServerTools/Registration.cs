@@ -1,7 +1,7 @@
-// Stand-in for the licence, registration and purchase server: it is not rebuilt. Every request is
-// refused here, on this machine: no user role is recognized (the plugins stay unregistered), no
-// licence is reset, no user is deleted and no price is offered (nothing can be bought). Free
-// plugins still get their locally generated key from the caller.
+// Stand-in for the licence, registration, sign-in and purchase server: it is not rebuilt. Every
+// request is refused here, on this machine: no user role is recognized (the plugins stay
+// unregistered), no sign-in is accepted, no licence is reset, no user is deleted and no price is
+// offered (nothing can be bought). Free plugins still get their locally generated key from the caller.
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -74,13 +74,44 @@ namespace LorsaRa.Common.ServerTools
 		public LicenseResetResult Result { get; }
 	}
 
+	/// <summary>
+	/// A discount on a price: an amount of the currency, or a fraction of the price.
+	/// </summary>
+	public class Discount
+	{
+		public Discount(string description, double amount, bool isPercentageDiscount)
+		{
+			Description = description;
+			Amount = amount;
+			IsPercentageDiscount = isPercentageDiscount;
+		}
+
+		public string Description { get; }
+
+		/// <summary>
+		/// The amount of the currency, or with <see cref="IsPercentageDiscount"/> the fraction of the price (0.1 for 10 %).
+		/// </summary>
+		public double Amount { get; }
+
+		public bool IsPercentageDiscount { get; }
+	}
+
+	/// <summary>
+	/// The price of licences of a role: the price before and after the discounts.
+	/// </summary>
 	public class RolePrice
 	{
-		public RolePrice(double roundedFinalPrice, string currency)
+		public RolePrice(double originalPrice, Discount[] discounts, double roundedFinalPrice, string currency)
 		{
+			OriginalPrice = originalPrice;
+			Discounts = discounts ?? new Discount[0];
 			RoundedFinalPrice = roundedFinalPrice;
 			Currency = currency;
 		}
+
+		public double OriginalPrice { get; }
+
+		public Discount[] Discounts { get; }
 
 		public double RoundedFinalPrice { get; }
 
@@ -117,6 +148,14 @@ namespace LorsaRa.Common.ServerTools
 		}
 
 		/// <summary>
+		/// Signs the user in; no sign-in is accepted, so there is no result.
+		/// </summary>
+		public static UserLoginResult Login(string userName, string password, IWebProxy proxy)
+		{
+			return null;
+		}
+
+		/// <summary>
 		/// The price of <paramref name="count"/> licences of the role; null, as no price is offered.
 		/// </summary>
 		public static RolePrice GetRolePrice(string userName, string roleName, string currency, int count, IWebProxy proxy)
@@ -128,6 +167,22 @@ namespace LorsaRa.Common.ServerTools
 
 namespace LorsaRa.Common.ServerTools
 {
+	/// <summary>
+	/// What the registration of a new user ended with: the user name, or the error that refused it.
+	/// </summary>
+	public class UserRegistrationResult
+	{
+		public UserRegistrationResult(string userName, string errorMessage)
+		{
+			UserName = userName;
+			ErrorMessage = errorMessage;
+		}
+
+		public string UserName { get; }
+
+		public string ErrorMessage { get; }
+	}
+
 	/// <summary>
 	/// What the sign-in server tells of the user who signed in.
 	/// </summary>
