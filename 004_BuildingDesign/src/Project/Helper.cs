@@ -43,7 +43,6 @@ using LorsaRa.Modelling.Scene.Nodes.Factories;
 using System.Text.RegularExpressions;
 using LorsaRa.Common.Events;
 using System.ComponentModel;
-using LorsaRa.Physics;
 using LorsaRa.UI;
 using BuildingDesign.Project;
 using LorsaRa.Products.Electrical;

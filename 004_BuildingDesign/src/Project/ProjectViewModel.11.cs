@@ -1,5 +1,4 @@
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.MVVM.Commands;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;

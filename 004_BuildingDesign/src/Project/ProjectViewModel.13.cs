@@ -22,7 +22,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.WorkingPlane;
 using LorsaRa.Modelling.WorkingPlane.D3;
-using LorsaRa.Physics;
 using BuildingDesign.Building;
 using BuildingDesign.Building.Factories;
 using BuildingDesign.CAD;

@@ -17,7 +17,6 @@ using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.Properties;
 
 
-using LorsaRa.Physics;
 
 using BuildingDesign.CAD;
 

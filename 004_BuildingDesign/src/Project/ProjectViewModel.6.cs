@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.MVVM.Commands;
 using LorsaRa.Math.LinearAlgebra;
 using BuildingDesign.CAD;
 using LorsaRa.UI.WPF;
@@ -19,10 +18,7 @@ using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Sharpdx;
-using LorsaRa.Modelling.Sharpdx.D3;
 using LorsaRa.Modelling.WPF;
-using LorsaRa.Modelling.WPF.D3;
-using LorsaRa.Physics;
 using LorsaRa.UI.WPF.MVVM;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Room;
@@ -38,7 +34,6 @@ using System.IO;
 using System.Windows.Media;
 
 
-using LorsaRa.Common.MVVM.Commands;
 using Helper = BuildingDesign.Helper;
 using BuildingDesign.Project.Tree;
 using BuildingDesign.Project;

@@ -14,7 +14,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Physics;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.PropertyDefinitions;
 using BuildingDesign.CAD;
