@@ -69,7 +69,11 @@ namespace LorsaRa.Common
 		/// <summary>
 		/// True for null and for objects that tell they stand for null.
 		/// </summary>
-		public static bool IsNull(this object item) => TypeHelper.IsNull(item);
+		public static bool IsNull<T>(this T item) => TypeHelper.IsNull(item);
+
+		public static bool IsNotNull<T>(this T item) => !TypeHelper.IsNull(item);
+
+		public static bool NotNull<T>(this T item) => !TypeHelper.IsNull(item);
 
 		public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 

@@ -751,7 +751,7 @@ public static class Helper
 		return CreatePointMaterial(LorsaRa.Common.Colors.Colors.Green, value, PointMaterial<Vector3>.Shapes.Square);
 	}
 
-	public static PointMaterial<Vector3> CreatePointMaterial(IColor color, double size, PointMaterial<Vector3>.Shapes shape)
+	public static PointMaterial<Vector3> CreatePointMaterial(IColor color, double size, PointMaterial<Vector3>.Shapes shape = PointMaterial<Vector3>.Shapes.Square)
 	{
 		return new PointMaterial<Vector3>(size, shape, new ColorBrush(color));
 	}
@@ -1166,7 +1166,7 @@ public static class Helper
 		projectViewModel.OnNodeCreated(sceneNode2);
 	}
 
-	public static void SetCameraView(this ICameraNode<Vector3> camera, CameraView view)
+	public static void SetCameraView(this ICameraNode<Vector3> camera, CameraView view = CameraView.Front)
 	{
 		// Only projection cameras are repositioned; other camera kinds are left as they are.
 		if (!(camera is ProjectionCameraNode projectionCameraNode))

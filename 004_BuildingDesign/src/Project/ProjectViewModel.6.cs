@@ -1,3 +1,5 @@
+using LorsaRa.Math.LinearAlgebra.Geometry.D3;
+using LorsaRa.Modelling.IO.WWCAD;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -320,7 +322,7 @@ namespace BuildingDesign.Project
 
 
       var matrixD3 = scene3DNode.Transformation.ToMatrixD3();
-      matrixD3.Prepend(ImportMatrix.Inverse);
+      matrixD3.Prepend(Dxf.ImportMatrix.Inverse);
       return matrixD3.Inverse;
     }
 

@@ -1,3 +1,5 @@
+using BuildingDesign.EvaluatedPointsGroups;
+using BuildingDesign.Properties;
 using LorsaRa.Common;
 using LorsaRa.Common.Actions;
 using LorsaRa.Common.Collections;
@@ -247,6 +249,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     public event EventHandler<WizardEventArgs> WizardFinished;
     public event EventHandler<GeneratingDimensionsEventArgs> GeneratingDimensions;
     public event EventHandler ClipboardCopy;
+    public event EventHandler<ValueEventArgs<IEvaluatedPointsGroup>> EvaluatedPointsGroupExportedToCAD;
 
     #endregion
 
@@ -478,7 +481,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         AddNodeFactories();
         AddToggleViewModeItemsCommands();
 
-        TreeViewModel = new TreeViewModel(this);
+        TreeViewModel = new TreeViewModel(this) { Model = newValue };
 
         AddNodePropertyChangedHandler("Room", OnSceneNodePropertyChanged);
         AddNodePropertyChangedHandler("Apartment", OnSceneNodePropertyChanged);
@@ -600,6 +603,14 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     }
 
     /// <summary>
+    /// Tells that the points of <paramref name="evaluatedPointsGroup"/> were written into a CAD drawing.
+    /// </summary>
+    void OnExportEvaluationPointGrouptoCAD(IEvaluatedPointsGroup evaluatedPointsGroup)
+    {
+        EvaluatedPointsGroupExportedToCAD?.Invoke(this, new ValueEventArgs<IEvaluatedPointsGroup>(evaluatedPointsGroup));
+    }
+
+    /// <summary>
     /// Tells who waits for a wizard of the project that it is finished, with its result.
     /// </summary>
     public void OnWizardFinished(IWizardData wizard, bool result)
@@ -614,7 +625,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     {
         foreach (var observer in _observers.ToArray())
         {
-            if (observer is not (Trackball or Snapper or Selector) && observer.IsEnabled)
+            if (observer is not (Trackball or Snapper or LorsaRa.Modelling.Scene.D3.Selector) && observer.IsEnabled)
                 observer.IsEnabled = false;
         }
         IsManipulatingOn = false;
@@ -983,7 +994,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         {
             // The command is keyed by the observer's type name, so two observers of the same type
             // would get the same key.
-            RelayCommand<ObserverBase<Vector3>> manipulateCommand = Commands.Add<ObserverBase<Vector3>>(OnManipulatorCommand, canExecute, observer.GetType().Name, observer.Name);
+            RelayCommand<ObserverBase<Vector3>> manipulateCommand = Commands.Add<ObserverBase<Vector3>>(OnManipulatorCommand, new Func<ObserverBase<Vector3>, bool>(canExecute), observer.GetType().Name, observer.Name);
             commands.Add(new ToolBarCommands(manipulateCommand, observer));
         }
     }

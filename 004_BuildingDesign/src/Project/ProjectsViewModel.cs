@@ -122,7 +122,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
     public override IViewModel CreateProjectViewModel(IDocument document)
     {
         ProjectViewModel vm = AppInitialization<BuildingDesignInitialization>.Instance.ServiceProvider.GetService<ProjectViewModel>();
-        vm.Model = document.Data as Data.Project.Project;
+        vm.Model = document.Data as Project;
         return vm;
     }
 
@@ -212,7 +212,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
         {
             // Keeps the global undo stack pointing at the current project's stack, or null when no
             // project is current.
-            ActionStack.Current = (CurrentProjectViewModel?.Model as Data.Project.Project)?.ActionStack;
+            ActionStack.Current = (CurrentProjectViewModel?.ModelObject as Project)?.ActionStack;
         }
     }
 
@@ -243,7 +243,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
             {
                 if (doc.IsChanged)
                 {
-                    Data.Project.Project project = doc.Data as Data.Project.Project;
+                    LorsaRa.Data.Project.Project project = doc.Data as LorsaRa.Data.Project.Project;
                     ProjectViewModel vm = GetProjectViewModel(project) as ProjectViewModel;
                     if (vm != null)
                     {
@@ -268,7 +268,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
             return false;
         }
 
-        Data.Project.Project project = document.Data as Data.Project.Project;
+        LorsaRa.Data.Project.Project project = document.Data as LorsaRa.Data.Project.Project;
         if (project == null)
         {
             return false;

@@ -197,7 +197,7 @@ namespace LorsaRa.Common.Collections
 		/// The index of the first item (with <paramref name="fromStart"/>, else the last) that matches
 		/// <paramref name="match"/>; -1 when none does.
 		/// </summary>
-		public static int IndexOf<T>(this IList<T> items, Func<T, bool> match, bool fromStart)
+		public static int IndexOf<T>(this IList<T> items, Func<T, bool> match, bool fromStart = true)
 		{
 			for (int i = 0; i < items.Count; i++)
 			{
