@@ -16,7 +16,6 @@ using LorsaRa.Common.Reports;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.WPF.Converters;
 using LorsaRa.Data;
-using LorsaRa.Data.User;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.MVVM;
 using LorsaRa.Modelling.Scene;

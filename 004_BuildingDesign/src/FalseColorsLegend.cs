@@ -4,12 +4,8 @@ using LorsaRa.Common.MVVM;
 using LorsaRa.Common.Qualities;
 using static LorsaRa.Common.Qualities.SI.Derived;
 using LorsaRa.Math;
-using BuildingDesign.CalculationSettings;
-using BuildingDesign.Project.Report.WorkPlanes;
 using BuildingDesign.Project.ViewMode;
 using BuildingDesign.EvaluatedPoints;
-using BuildingDesign.Calculation;
-using LorsaRa.Common.Documentation;
 
 namespace BuildingDesign
 {

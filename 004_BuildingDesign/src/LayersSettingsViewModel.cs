@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Data;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Components;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.UI.WPF;

@@ -7,7 +7,6 @@ using LorsaRa.Modelling.Materials;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
-using LorsaRa.Products.Initialization;
 using LorsaRa.UI.WPF;
 using BuildingDesign.Project;
 using System;

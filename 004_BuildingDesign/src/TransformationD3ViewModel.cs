@@ -8,7 +8,6 @@ using LorsaRa.UI.WPF;
 using BuildingDesign.CAD;
 using BuildingDesign.Project.Tree;
 using BuildingDesign.Properties;
-using BuildingDesign.Saving;
 using System;
 using System.Linq;
 using System.Windows;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using LorsaRa.Common;
-using LorsaRa.Common.Dimensions;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Collections;
 using Metadata=LorsaRa.Common.Metadata;

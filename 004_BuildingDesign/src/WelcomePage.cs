@@ -23,7 +23,6 @@ using LorsaRa.Data;
 using LorsaRa.Data.FTP;
 using LorsaRa.Modelling.WPF;
 using LorsaRa.UI.WPF;
-using BuildingDesign.AppServices;
 using BuildingDesign.Plugin;
 using BuildingDesign.Plugin.PurchaseWizard;
 using BuildingDesign.Project;

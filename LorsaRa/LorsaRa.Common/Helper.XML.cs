@@ -58,6 +58,8 @@ namespace LorsaRa.Common
 			activators[typeof(Channel<string, int>).ToString()] = new Channel<string, int>.Activator();
 			activators[typeof(ApplicationVersion).ToString()] = new ApplicationVersion.Activator();
 			activators[typeof(ProxySettings).ToString()] = new ProxySettings.Activator();
+			activators[typeof(UriContainer).ToString()] = new UriContainer.Activator();
+			activators[typeof(NamedUri).ToString()] = new NamedUri.Activator();
 			parsers.AddEnumParser<ProxySettings.ProxyMode>();
 			parsers[typeof(DynamicProperty).ToString()] = new DelegateXmlParser((reader, xmlReader) =>
 				DynamicProperty.FromName(xmlReader.ReadElementContentAsString(), null, false));

@@ -71,7 +71,7 @@ namespace BuildingDesign.Bugs
         }
 
         #region Bugsnag
-        void BeforeNotifyBug(Report report)
+        void BeforeNotifyBug(Bugsnag.Payload.Report report)
         {
             Event ev = report.Event;
             string userName =

@@ -16,14 +16,19 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BuildingDesign.Plugin
 {
     /// <summary>
-    /// Licensing state of a plugin.
+    /// Licensing state of a plugin. A plugin declares its release (Enabled: free to everyone,
+    /// Beta: free while tested, Released and Comercial: sold, used once registered).
     /// </summary>
     public enum State
     {
         Available, 
         Installed, 
         Purchased,
-        Registered
+        Registered,
+        Enabled,
+        Beta,
+        Released,
+        Comercial
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ namespace BuildingDesign.Plugin
     /// <summary>
     /// Descriptive data of a plugin; equality is by id.
     /// </summary>
-    public interface IPluginDescription : INameDescription, IEquatable<IId<string>>
+    public interface IPluginDescription : INameDescription, IId<string>, IEquatable<IId<string>>
     {
         bool IsFree { get; }
         Version Version { get; }

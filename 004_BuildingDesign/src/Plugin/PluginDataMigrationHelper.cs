@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.IO;
-using LorsaRa.Common.Tasking;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

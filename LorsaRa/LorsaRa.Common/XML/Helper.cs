@@ -125,10 +125,15 @@ namespace LorsaRa.Common.XML
 			parsers[typeof(T).ToString()] = new DelegateXmlParser((reader, xmlReader) => Enum.Parse<T>(xmlReader.ReadElementContentAsString()));
 		}
 
+		/// <summary>
+		/// Writes the values of <typeparamref name="T"/> by name. The applications call it for the
+		/// types of their user settings; a type that is no enum (a contact, an address) writes
+		/// itself through its <see cref="ISerializable"/> and needs no value writer.
+		/// </summary>
 		public static void AddEnumXmlWriter<T>(this IWriter writer)
-			where T : struct, Enum
 		{
-			writer.XmlWriters[typeof(T)] = ToStringWriter;
+			if (typeof(T).IsEnum)
+				writer.XmlWriters[typeof(T)] = ToStringWriter;
 		}
 
 		#endregion
