@@ -1,5 +1,4 @@
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Native;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry.D2;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
@@ -7,8 +6,6 @@ using LorsaRa.Modelling.Properties;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.SceneEditing;
-using LorsaRa.SceneEditing.History;
 using BuildingDesign.Project;
 using System;
 using System.Collections.Generic;

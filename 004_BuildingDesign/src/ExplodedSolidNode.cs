@@ -4,7 +4,6 @@ using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.ValueProviders;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
@@ -16,8 +15,6 @@ using Polygon = LorsaRa.Math.LinearAlgebra.Geometry.D3.Polygon;
 using Rectangle = LorsaRa.Math.LinearAlgebra.Geometry.D3.Rectangle;
 using IGeometry = LorsaRa.Math.LinearAlgebra.Geometry.D3.IGeometry;
 using Helpers = LorsaRa.Modelling.Scene.Nodes.Helper;
-using BuildingDesign.Defaults;
-using BuildingDesign.Geometry;
 using BuildingDesign.Project;
 
 namespace BuildingDesign
@@ -354,6 +351,32 @@ namespace BuildingDesign
             // node is disabled in the structure.
             if (propertyName == "IsEnabled")
                 ExplodeToSurfaces();
+        }
+
+        /// <summary>
+        /// Adds the faces of the solid to <paramref name="buffer"/> with their semantics: the top as
+        /// the ceiling, then the sides as walls, then the bottom as the floor. The faces are new
+        /// surfaces made from the geometry, so <paramref name="clone"/> asks for nothing more here.
+        /// </summary>
+        protected virtual void GetExplodedGeometries(List<ISurface<Vector3>> buffer, List<string> semantics, bool clone, List<IGeometryNode<Vector3>> oldNodes)
+        {
+            if (Geometry is not ExtrudedGeometryVector extruded)
+                return;
+
+            // Border gives the bottom, the top and then the sides.
+            var faces = extruded.Border.ToList();
+            if (faces.Count < 2)
+                return;
+
+            buffer.Add(faces[1]);
+            semantics.Add("Ceiling");
+            for (var i = 2; i < faces.Count; i++)
+            {
+                buffer.Add(faces[i]);
+                semantics.Add("Wall");
+            }
+            buffer.Add(faces[0]);
+            semantics.Add("Floor");
         }
 
         protected virtual IGeometryNode<Vector3> CreateSurfaceNode(IList<ISurface<Vector3>> geometries, IList<ITransformation<Vector3, double>> transformations,

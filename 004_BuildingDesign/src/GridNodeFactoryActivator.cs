@@ -1,4 +1,3 @@
-using LorsaRa.Common.Activation;
 using LorsaRa.Common.XML;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
 using LorsaRa.Math;

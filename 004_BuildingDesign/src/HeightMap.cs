@@ -12,7 +12,6 @@ using LorsaRa.Math.Geometry;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Math.LinearAlgebra.Geometry.Vectorizing;
 using BuildingDesign.Properties;
 using CommonHelper = LorsaRa.Common.Helper;
 using CollectionsHelper = LorsaRa.Common.Collections.Helper;

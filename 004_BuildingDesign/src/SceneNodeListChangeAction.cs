@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign.Project;
-using BuildingDesign.Project.DynamicProperties;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Common.XML;
 using LorsaRa.Common;
@@ -190,6 +189,19 @@ namespace BuildingDesign
             }
 
             return false;
+        }
+        #endregion
+
+        #region public void Serialize(ISerializationData data)
+        /// <summary>
+        /// Writes the change: the nodes as references, the place and whether the node was added.
+        /// </summary>
+        public void Serialize(ISerializationData data)
+        {
+            data.Add(ParentSceneNode, nameof(ParentSceneNode), SerializationType.Reference);
+            data.Add(SceneNode, nameof(SceneNode), SerializationType.Reference);
+            data.AddValueType(NodeWasAdded, nameof(NodeWasAdded));
+            data.AddValueType(OriginalIndex, nameof(OriginalIndex));
         }
         #endregion
 

@@ -31,6 +31,14 @@ namespace LorsaRa.Common
 	}
 
 	/// <summary>
+	/// An object with a name.
+	/// </summary>
+	public interface IName
+	{
+		string Name { get; }
+	}
+
+	/// <summary>
 	/// An object with a name and a description.
 	/// </summary>
 	public interface INameDescription

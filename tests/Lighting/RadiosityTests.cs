@@ -23,6 +23,7 @@ namespace BuildingDesign.Tests.Lighting
 		class Mode : IContext<string>
 		{
 			public string Id => "Mode";
+			public string Name => Id;
 		}
 
 		static readonly double[] DistanceSteps = { 0.5, 1, 1.5, 2, 2.5, 3, 4, 5, 7.5 };

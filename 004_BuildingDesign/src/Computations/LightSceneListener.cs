@@ -5,7 +5,6 @@ using LorsaRa.Lighting;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Products.Electrical;
 using LorsaRa.UI.WPF;
-using BuildingDesign.Electrical;
 using BuildingDesign.Project;
 using System;
 using System.Collections.Generic;

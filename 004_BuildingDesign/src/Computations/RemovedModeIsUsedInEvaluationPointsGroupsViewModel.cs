@@ -4,7 +4,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Computations;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.MVVM.Behaviors;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;
 

@@ -92,7 +92,7 @@ public class CircularEvaluatedPointsGroup : CircularNodeFactory, IEvaluatedPoint
     }
 
     /// <inheritdoc />
-    protected override void DoOnPropertyChanged(PropertyChangedEventArgs e)
+    protected override void DoOnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
     {
         base.DoOnPropertyChanged(e);
         BuildingDesign.EvaluatedPoints.Helper.DoOnPropertyChanged(this, e);

@@ -14,7 +14,6 @@ using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.ModelFactories;
 using BuildingDesign.Project;
-using BuildingDesign.PropertyDefinitions;
 
 namespace BuildingDesign.EvaluatedPointsGroups;
 

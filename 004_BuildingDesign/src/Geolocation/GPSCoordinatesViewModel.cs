@@ -3,7 +3,6 @@ using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Modelling.Properties;
 using LorsaRa.UI.WPF;
-using BuildingDesign.Physics.Nodes;
 using BuildingDesign.Project;
 using System;
 using System.Collections.Generic;

@@ -18,7 +18,6 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.WPF.Nodes;
 using LorsaRa.Modelling.WorkingPlane;
 using LorsaRa.Modelling.WorkingPlane.D3;
-using BuildingDesign.Common;
 using BuildingDesign.Project;
 using Helper = LorsaRa.Modelling.Scene.Helper;
 using Plane = LorsaRa.Math.LinearAlgebra.Geometry.D3.Plane;

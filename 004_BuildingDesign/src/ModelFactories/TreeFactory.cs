@@ -1,7 +1,6 @@
 using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign.Project;
 using System;
-using BuildingDesign.Physics.Nodes;
 using System.ComponentModel;
 using System.Xml.XPath;
 using LorsaRa.Common;
@@ -15,7 +14,6 @@ using LorsaRa.Modelling;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.UI.WPF;
-using BuildingDesign.UI.WPF;
 using LorsaRa.Lighting.Materials;
 
 namespace BuildingDesign.ModelFactories

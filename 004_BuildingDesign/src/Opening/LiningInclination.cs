@@ -10,7 +10,6 @@ using LorsaRa.Common.XML;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 
-using BuildingDesign.Fills;
 using BuildingDesign.Properties;
 
 namespace BuildingDesign.Opening

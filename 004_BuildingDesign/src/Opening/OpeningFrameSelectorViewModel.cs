@@ -5,8 +5,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Modelling;
-using LorsaRa.UI.WPF.Templates;
-using BuildingDesign.DI;
 using BuildingDesign.Properties;
 
 namespace BuildingDesign.Opening

@@ -1114,7 +1114,8 @@ namespace BuildingDesign.Room
         protected override void GetExplodedGeometries(List<ISurface<Vector3>> buffer, List<string> semantics, bool clone, List<IGeometryNode<Vector3>> oldNodes)
         {
             List<ISurface<Vector3>> pureSurfaces = new List<ISurface<Vector3>>();
-            base.GetExplodedGeometries(pureSurfaces, semantics, clone, oldNodes);
+            // The room names its surfaces itself below, from the meshed parts.
+            base.GetExplodedGeometries(pureSurfaces, new List<string>(), clone, oldNodes);
 
             Tolerances tolerance = new Tolerances(1E-6, 1E-6, 0);
 

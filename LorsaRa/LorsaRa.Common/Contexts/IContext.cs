@@ -1,9 +1,10 @@
 namespace LorsaRa.Common.Contexts
 {
 	/// <summary>
-	/// A context that values are kept apart by, such as a computation mode, known by its id.
+	/// A context that values are kept apart by, such as a computation mode, known by its id and
+	/// shown by its name.
 	/// </summary>
-	public interface IContext<out T>
+	public interface IContext<out T> : IName
 	{
 		T Id { get; }
 	}

@@ -3,7 +3,6 @@ using LorsaRa.Common;
 using LorsaRa.Lighting.Radiosity;
 using System;
 using System.Windows.Threading;
-using LorsaRa.Lighting.Radiosity.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 
 namespace BuildingDesign.EvaluatedPoints.ObservedValues

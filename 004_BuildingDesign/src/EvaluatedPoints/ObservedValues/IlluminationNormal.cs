@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
@@ -13,7 +16,6 @@ using BuildingDesign.Computations.Summary.Results;
 using BuildingDesign.CAD;
 using BuildingDesign.Computations;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.EvaluatedPointsGroups.DependencyExplorer;
 using Metadata = LorsaRa.Common.Metadata;
 using PropertyDefinitions = LorsaRa.UI.WPF.PropertyDefinitions;
 using Point3D = LorsaRa.Math.LinearAlgebra.Vector3;
@@ -118,7 +120,7 @@ namespace BuildingDesign.EvaluatedPoints.ObservedValues
 
 
 		protected IlluminationNormal(string id, Func<IEvaluationPoint, Vector3> getValue,
-			Func<IEvaluationPoint, Vector3> getCleanValue)
+			Func<IEvaluationPoint, Vector3> getCleanValue = null)
 			: base(id, getValue, getCleanValue)
 		{
 			// The default facing direction is the E2 axis until a Normal is set or read back from

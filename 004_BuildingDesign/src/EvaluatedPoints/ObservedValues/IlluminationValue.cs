@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Computations;
@@ -9,19 +12,14 @@ using LorsaRa.Math.LinearAlgebra;
 using BuildingDesign.CAD;
 using BuildingDesign.Computations;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.EvaluatedPointsGroups.Computations;
-using BuildingDesign.Modelling;
 using BuildingDesign.Report;
 using BuildingDesign.Computations.Summary.Results;
 using System.Windows.Media;
-using BuildingDesign.EvaluatedPointsGroups.DependencyExplorer;
 using SharpDX;
 using SharpDX.Direct3D9;
 using Color = SharpDX.Mathematics.Interop.RawColorBGRA;
-using LorsaRa.Lighting.Radiosity.Geometry;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.UI.WPF.PropertyDefinitions;
-using BuildingDesign.LevelNPlane;
 using Point3D = LorsaRa.Math.LinearAlgebra.Vector3;
 using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 

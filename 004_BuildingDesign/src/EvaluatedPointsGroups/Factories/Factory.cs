@@ -11,7 +11,6 @@ using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Project;
-using BuildingDesign.Project.EvaluatedPoints;
 using BuildingDesign.Properties;
 // ReSharper restore StandardHeader
 

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common;
-using LorsaRa.Common.Languages;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
@@ -18,7 +17,6 @@ using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Project;
-using BuildingDesign.Project.EvaluatedPoints;
 
 using Helper = BuildingDesign.Helper; // ReSharper restore StandardHeader
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Languages;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
@@ -17,7 +16,6 @@ using LorsaRa.Modelling.WPF;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Project;
-using BuildingDesign.Project.EvaluatedPoints;
 
 using Helper = BuildingDesign.Helper;
 
@@ -31,7 +29,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 	{
 		private ISceneNode<Vector3>[] _selectedNodes;
 
-		protected abstract ISceneNodeFactory<Vector3> SelectGeometryFactory(ProjectViewModel projectViewModel);
+		protected virtual ISceneNodeFactory<Vector3> SelectGeometryFactory(ProjectViewModel projectViewModel) => null;
 		
 		protected InteractiveFactory(string name, string description = null) : base(name, description)
 		{

@@ -14,7 +14,6 @@ using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Properties;
 using BuildingDesign.Project;
-using BuildingDesign.UserDefaultPoints;
 using ComputationProgressViewModel = BuildingDesign.Computations.ComputationProgressViewModel;
 using Helper = BuildingDesign.Helper;
 

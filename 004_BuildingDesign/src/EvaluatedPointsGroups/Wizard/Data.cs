@@ -9,20 +9,13 @@ using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Math.LinearAlgebra.Geometry.Factories;
-using LorsaRa.Math.LinearAlgebra.Geometry.Intersections;
-using LorsaRa.Math.LinearAlgebra.Geometry.Intersections.Intersectors;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.UI.WPF.ApplicationFlow;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
-using BuildingDesign.Level;
-using BuildingDesign.Node.Designer.ViewModel;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Node.Wizard;
 using BuildingDesign.Project;
 using BuildingDesign.Properties;
-using BuildingDesign.Wall;
 
 namespace BuildingDesign.EvaluatedPointsGroups.Wizard;
 

@@ -89,6 +89,18 @@ namespace BuildingDesign.Node.Factories
 			DoActivate();
 		}
 
+		/// <summary>
+		/// Puts the node at <paramref name="index"/> among the parent's children, or after them
+		/// with a negative index.
+		/// </summary>
+		public virtual void AddNodeToParent( ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3> nodeParent, ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3> sceneNode, int index = -1)
+		{
+			if( index < 0 || index > nodeParent.Children.Count)
+				nodeParent.Children.Add( sceneNode);
+			else
+				nodeParent.Children.Insert( index, sceneNode);
+		}
+
 		public virtual void RemoveNodeFromParent( ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3> nodeParent, ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3> sceneNode)
 		{
 			nodeParent.Children.Remove( sceneNode);

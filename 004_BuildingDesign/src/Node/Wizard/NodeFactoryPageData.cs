@@ -1,5 +1,3 @@
-using BuildingDesign.Data;
-using BuildingDesign.Project.Events;
 using BuildingDesign.Node.Factories;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.UserSettings;
@@ -7,7 +5,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Math.LinearAlgebra;
 using System.ComponentModel;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.BaseTypes;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace BuildingDesign.Node.Wizard

@@ -1,15 +1,10 @@
 using LorsaRa.UI.WPF.UserSettings;
-using BuildingDesign.Data;
 using BuildingDesign.Project;
 using LorsaRa.UI.WPF.Wizard;
 using System.Windows;
-using LorsaRa.UI.WPF.Utility;
-using BuildingDesign.Finalization;
-using BuildingDesign.Widget;
 using LorsaRa.Common.Events;
 using LorsaRa.Common;
 using BuildingDesign.Node.Wizard;
-using BuildingDesign.ResourceManager;
 
 namespace BuildingDesign.Node.Wizard
 {

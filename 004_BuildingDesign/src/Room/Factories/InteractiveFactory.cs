@@ -10,8 +10,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using BuildingDesign.Geometries;
-using BuildingDesign.Room.Geometries;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -8,8 +8,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3.Factories;
 using LorsaRa.Modelling.Scene.Factories;
-using BuildingDesign.Geometries;
-using BuildingDesign.Room.Geometries;
 using static LorsaRa.Math.LinearAlgebra.Helper;
 using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 

@@ -1,6 +1,5 @@
 using LorsaRa.Common;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.UI.WPF.Converters;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using LorsaRa.Common.Collections;
@@ -10,8 +9,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3.CornerShape;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Factories;
-using BuildingDesign.Geometries;
-using BuildingDesign.Room.Geometries;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Common.WPF.Converters;
 using static LorsaRa.Math.LinearAlgebra.Helper;

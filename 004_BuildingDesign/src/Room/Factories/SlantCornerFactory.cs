@@ -6,8 +6,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3.CornerShape;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Factories;
-using BuildingDesign.Geometries;
-using BuildingDesign.Room.Geometries;
 using System.Windows.Controls;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Common.WPF;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using LorsaRa.Common;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.LinearAlgebra;

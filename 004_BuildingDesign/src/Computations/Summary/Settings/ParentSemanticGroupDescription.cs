@@ -1,3 +1,4 @@
+using System;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;

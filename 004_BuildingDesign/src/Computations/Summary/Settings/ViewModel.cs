@@ -7,19 +7,14 @@ using LorsaRa.Common.UserSettings;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;
-using BuildingDesign.UserSettings;
-using BuildingDesign.Geometry;
-using BuildingDesign.Modelling;
 using System.Collections.ObjectModel;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Factories;
-using LorsaRa.UI.WPF.Commands;
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
 using System.ComponentModel;
 using LorsaRa.Common.Properties;
 using BuildingDesign.Project;
-using BuildingDesign.Project.Virtual;
 
 namespace BuildingDesign.Computations.Summary.Settings
 {
