@@ -1,3 +1,4 @@
+using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.Common;
 using LorsaRa.Common.Actions;
 using LorsaRa.Common.Collections;
