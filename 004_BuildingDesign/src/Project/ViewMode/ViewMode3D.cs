@@ -827,11 +827,11 @@ namespace BuildingDesign.Project.ViewMode {
 		/// setup first and then the filled setup when enabled, so filled mode also draws wires.
 		/// </summary>
 		public static void AddDefaultViewModeItems(INotifyChangeList<ViewModeItem<Vector3>> viewModeItems) {
-			using (viewModeItems.SuppressChangeNotifications(null)) {
+			using (viewModeItems.SuppressChangeNotifications(false)) {
 				viewModeItems.Add(new ViewModeItem<Vector3>(WireGeometryItemId,
-					Properties.Resources.DisplayWireGeometry, AddViewWireGeometry));
+					BuildingDesign.Properties.Resources.DisplayWireGeometry, AddViewWireGeometry));
 				ViewModeItem<Vector3> viewModeItem = new ViewModeItem<Vector3>(FilledGeometryItemId,
-					Properties.Resources.DisplayFilledGeometry, AddViewWireGeometry);
+					BuildingDesign.Properties.Resources.DisplayFilledGeometry, AddViewWireGeometry);
 				viewModeItem.OnEnabled.Add(AddViewFilledGeometry);
 				viewModeItems.Add(viewModeItem);
 			}
@@ -845,7 +845,7 @@ namespace BuildingDesign.Project.ViewMode {
 		
 		public static void AddViewPositionsItem(NotifyChangeList<ViewModeItem<Vector3>> additionalViewModeItems) {
 			additionalViewModeItems.Add(new ViewModeItem<Vector3>(ViewPositionsItemId,
-				Properties.Resources.DisplayPositions, AddViewPositions));
+				BuildingDesign.Properties.Resources.DisplayPositions, AddViewPositions));
 		}
 		#endregion Static methods
 
@@ -905,7 +905,7 @@ namespace BuildingDesign.Project.ViewMode {
 				}
 			}
 			
-			using (ViewModeItems.SuppressChangeNotifications(null)) {
+			using (ViewModeItems.SuppressChangeNotifications(false)) {
 				foreach (ViewModeItem<Vector3> viewModeItem in ViewModeItems) {
 					viewModeItem.IsEnabled = false;
 				}
@@ -926,7 +926,7 @@ namespace BuildingDesign.Project.ViewMode {
 				return;
 			}
 
-			using (ViewModeItems.SuppressChangeNotifications(null)) {
+			using (ViewModeItems.SuppressChangeNotifications(false)) {
 				foreach (ViewModeItem<Vector3> viewModeItem in ViewModeItems) {
 					viewModeItem.IsEnabled = false;
 				}
@@ -1604,7 +1604,7 @@ namespace BuildingDesign.Project.ViewMode {
 			bool result = false;
 
 			if (!viewModeItems.Any(i => i.Id == IlluminationItemId)) {
-				ViewModeItem<Vector3> item = new ViewModeItem<Vector3>(IlluminationItemId, Properties.Resources.DisplayIllumination);
+				ViewModeItem<Vector3> item = new ViewModeItem<Vector3>(IlluminationItemId, BuildingDesign.Properties.Resources.DisplayIllumination);
 				item.OnEnabled.Add(AddViewWireGeometry);
 				item.OnEnabled.Add(AddViewFilledGeometry);
 				item.OnEnabled.Add(AddViewIllumination);
@@ -1613,7 +1613,7 @@ namespace BuildingDesign.Project.ViewMode {
 			}
 
 			if (!viewModeItems.Any(i => i.Id == IntensityItemId)) {
-				ViewModeItem<Vector3> item = new ViewModeItem<Vector3>(IntensityItemId, Properties.Resources.DisplayIntensity);
+				ViewModeItem<Vector3> item = new ViewModeItem<Vector3>(IntensityItemId, BuildingDesign.Properties.Resources.DisplayIntensity);
 				item.OnEnabled.Add(AddViewWireGeometry);
 				item.OnEnabled.Add(AddViewFilledGeometry);
 				item.OnEnabled.Add(AddViewIntensity);

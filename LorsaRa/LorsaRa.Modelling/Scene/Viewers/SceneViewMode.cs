@@ -11,7 +11,7 @@ namespace LorsaRa.Modelling.Scene.Viewers
 	/// The viewers a scene viewer makes its views with, and the materials: the default ones for
 	/// nodes without a material, and those of selected and highlighted nodes.
 	/// </summary>
-	public class SceneViewMode<V> : DynamicProperties, ISceneViewMode<V>
+	public class SceneViewMode<V> : DynamicProperties, ISceneViewMode<V>, IHaveDefaultMaterial<V>
 		where V : struct
 	{
 		IMaterial<V> _defaultMaterial;
