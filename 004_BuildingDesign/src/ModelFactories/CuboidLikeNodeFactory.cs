@@ -15,7 +15,6 @@ using LorsaRa.Modelling.Scene.D3.Factories;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.WPF.Nodes;
 using LorsaRa.Modelling.WorkingPlane;
 using LorsaRa.Modelling.WorkingPlane.D3;
 using BuildingDesign.Project;

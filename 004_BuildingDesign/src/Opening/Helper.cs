@@ -15,7 +15,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.WPF;
-using LorsaRa.Modelling.WPF.Trees;
 using BuildingDesign.Project;
 using System;
 using System.Collections.Generic;
