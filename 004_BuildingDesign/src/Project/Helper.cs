@@ -1,3 +1,4 @@
+using LorsaRa.Modelling.Scene.Viewers;
 using System;
 using System.Collections;
 using System.Linq;

@@ -194,7 +194,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     ISceneNode<Vector3> _currentRoomOrArea;
     object _propertiesControlSelectedItem;
     bool _propertiesControlReadOnly;
-    ComputationProgressViewModel _computationViewModel;
+    Computations.ComputationProgressViewModel _computationViewModel;
     bool _isDrawingWindow;
     TreeViewModel _treeViewModel;
 
@@ -408,7 +408,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     /// <summary>
     /// The progress of the running computation; null when none runs.
     /// </summary>
-    public ComputationProgressViewModel ComputationViewModel
+    public Computations.ComputationProgressViewModel ComputationViewModel
     {
         get { return _computationViewModel; }
         set { SetValue(nameof(ComputationViewModel), _computationViewModel != value, value, ref _computationViewModel); }
