@@ -65,5 +65,13 @@ namespace LorsaRa.UI.WPF.Properties
 		public static string View => ResourceManager.GetString(nameof(View), Culture);
 
 		public static string Yes => ResourceManager.GetString(nameof(Yes), Culture);
+
+		public static string ValueIsRequired => ResourceManager.GetString(nameof(ValueIsRequired), Culture);
+
+		public static string NotANumber => ResourceManager.GetString(nameof(NotANumber), Culture);
+
+		public static string NotAWholeNumber => ResourceManager.GetString(nameof(NotAWholeNumber), Culture);
+
+		public static string ClearFilters => ResourceManager.GetString(nameof(ClearFilters), Culture);
 	}
 }
