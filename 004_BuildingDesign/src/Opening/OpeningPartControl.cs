@@ -9,6 +9,7 @@ using System.Windows;
 using LorsaRa.Common;
 using System.Linq;
 using BuildingDesign.Properties;
+using Metadata = LorsaRa.Common.Metadata;
 
 namespace BuildingDesign.Opening
 {

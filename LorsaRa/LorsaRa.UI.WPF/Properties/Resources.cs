@@ -73,5 +73,13 @@ namespace LorsaRa.UI.WPF.Properties
 		public static string NotAWholeNumber => ResourceManager.GetString(nameof(NotAWholeNumber), Culture);
 
 		public static string ClearFilters => ResourceManager.GetString(nameof(ClearFilters), Culture);
+
+		public static string ValueOutOfRange => ResourceManager.GetString(nameof(ValueOutOfRange), Culture);
+
+		public static string InvalidEmail => ResourceManager.GetString(nameof(InvalidEmail), Culture);
+
+		public static string Save => ResourceManager.GetString(nameof(Save), Culture);
+
+		public static string DontSave => ResourceManager.GetString(nameof(DontSave), Culture);
 	}
 }

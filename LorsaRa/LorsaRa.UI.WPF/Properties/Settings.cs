@@ -60,5 +60,17 @@ namespace LorsaRa.UI.WPF.Properties
 			get => (int)this[nameof(SmtpPort)];
 			set => this[nameof(SmtpPort)] = value;
 		}
+
+		/// <summary>
+		/// The image search service asked for images of luminaires; empty: none. It answers
+		/// "?q=text" with a JSON list of images (title, url, width, height).
+		/// </summary>
+		[UserScopedSetting]
+		[DefaultSettingValue("")]
+		public string ImageSearchAddress
+		{
+			get => (string)this[nameof(ImageSearchAddress)];
+			set => this[nameof(ImageSearchAddress)] = value;
+		}
 	}
 }

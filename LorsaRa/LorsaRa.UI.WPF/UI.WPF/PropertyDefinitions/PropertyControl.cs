@@ -200,10 +200,12 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 			if (property != null)
 			{
 				binding.Converter = WpfMetadata.ValueConverter.GetValue(property.Metadata, Item, Context);
-				ValidationRule rule = WpfMetadata.ValidationRule.GetValue(property.Metadata, Item, Context);
-				if (rule != null)
+				foreach (ValidationRule rule in new[] { WpfMetadata.ValidationRule.GetValue(property.Metadata, Item, Context), CommonMetadata.ValueValidator.GetValue(property.Metadata, Item, Context) as ValidationRule })
 				{
-					binding.ValidationRules.Add(rule);
+					if (rule != null)
+					{
+						binding.ValidationRules.Add(new DisplayValueValidationRule(rule, property, Item, Context));
+					}
 				}
 			}
 			_valueControl.SetBinding(ValueControl.ValueProperty, binding);
@@ -342,6 +344,39 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Checks a value with a rule written for the values as the user enters them: a number is
+		/// handed over in the display quality of the property.
+		/// </summary>
+		sealed class DisplayValueValidationRule : ValidationRule
+		{
+			readonly ValidationRule _rule;
+			readonly IProperty _property;
+			readonly object _owner;
+			readonly string _context;
+
+			public DisplayValueValidationRule(ValidationRule rule, IProperty property, object owner, string context)
+			{
+				_rule = rule;
+				_property = property;
+				_owner = owner;
+				_context = context;
+			}
+
+			public override ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo)
+			{
+				if (value is double number)
+				{
+					Helper.GetQualities(_property.Metadata, _owner, _context, out var quality, out var displayQuality);
+					if (quality != null && displayQuality != null && !double.IsNaN(number))
+					{
+						value = LorsaRa.Common.Qualities.Helper.Convert(number, quality, displayQuality);
+					}
+				}
+				return _rule.Validate(value, cultureInfo);
+			}
+		}
 
 		#region Templates for the callers
 
