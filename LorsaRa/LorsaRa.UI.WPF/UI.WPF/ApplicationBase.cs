@@ -22,7 +22,13 @@ namespace LorsaRa.UI.WPF
 			DispatcherUnhandledException += OnDispatcherUnhandledException;
 			AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
 			TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+			CultureSelector.CultureChanged += OnCultureSelectorCultureChanged;
 		}
+
+		/// <summary>
+		/// The culture of the user interface.
+		/// </summary>
+		public CultureSelector CultureSelector => CultureSelector.Instance;
 
 		/// <summary>
 		/// The initialization of the application, made by <see cref="CreateInitializationClass"/>.
@@ -95,19 +101,23 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
-		/// Keeps <paramref name="culture"/> as the culture of the user interface from the next
-		/// start on.
+		/// Makes <paramref name="culture"/> the culture of the user interface, now and from the
+		/// next start on.
 		/// </summary>
 		public void ChangeCulture(CultureInfo culture)
 		{
-			CultureInfo oldCulture = CultureInfo.CurrentUICulture;
-			if (culture == null || culture.Equals(oldCulture))
+			if (culture != null)
 			{
-				return;
+				CultureSelector.Culture = culture;
 			}
+		}
+
+		void OnCultureSelectorCultureChanged(object sender, LorsaRa.Common.Events.ValueEventArgs<CultureInfo> e)
+		{
+			CultureInfo culture = CultureSelector.Culture;
 			Settings.Default.Culture = culture.Name;
 			Settings.Default.Save();
-			OnCultureChanged(oldCulture, culture);
+			OnCultureChanged(e.Value, culture);
 		}
 
 		protected override void OnExit(ExitEventArgs e)
