@@ -6,18 +6,16 @@ using LorsaRa.Common.Text;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Objects;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.UI.WPF.PropertyDefinitions;
 using BuildingDesign.CAD;
-using BuildingDesign.Plugin.PurchaseWizard.PurchaseWizardData;
+using static BuildingDesign.Plugin.PurchaseWizard.PurchaseWizardData;
 using BuildingDesign.Project;
 using BuildingDesign.Project.Tree;
 using BuildingDesign.Properties;
 using BuildingDesign.Report;
 using BuildingDesign.Tutorials;
-using BuildingDesign.UI.Live;
 using System;
 using System.Linq;
 using System.Windows;
@@ -132,7 +130,7 @@ namespace BuildingDesign
             // border.
             border.MouseEnter -= OnMessageBorderMouseEnter;
 
-            BuildingDesignInitialization.Instance.WelcomePage.ExecuteCommand(nameof(Models.WelcomePage.SetMessagesDateTime));
+            BuildingDesignInitialization.Instance.WelcomePage.ExecuteCommand(nameof(WelcomePage.SetMessagesDateTime));
         }
 
         private void OnTutorialBorderMouseEnter(object sender, MouseEventArgs e)

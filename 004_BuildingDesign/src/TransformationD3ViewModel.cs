@@ -8,12 +8,10 @@ using LorsaRa.UI.WPF;
 using BuildingDesign.CAD;
 using BuildingDesign.Project.Tree;
 using BuildingDesign.Properties;
-using BuildingDesign.Saving;
 using System;
 using System.Linq;
 using System.Windows;
 
-using MoveNodesOperation = LorsaRa.Modelling.Scene.Operations.MoveNodesOperation<LorsaRa.Math.LinearAlgebra.Vector3>;
 
 namespace BuildingDesign
 {

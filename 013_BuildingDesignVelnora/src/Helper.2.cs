@@ -26,7 +26,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Nodes.Specifiers;
 
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
@@ -59,8 +58,6 @@ using BuildingDesign.Velnora.ImportLuminaireWizard;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using BuildingDesign.Velnora.Roads.TrafficLightingSituation.PoleSpacing;
-using LorsaRa.Common.Undo;
-
 namespace BuildingDesign.Velnora;
 
 public static partial class Helper
@@ -294,7 +291,7 @@ public static partial class Helper
     public static readonly IReadOnlyDynamicProperty<string> CharacteristicTableProperty
         = Register<string>(
                     "CharacteristicTable",
-                    typeof(Luminaire))
+                    typeof(Luminaire), default)
                 .SetName(new ResourceValue<string>("CharacteristicTable"))
                 .SetIsReadOnly()
                 .SetIsEnabled(false);
@@ -317,7 +314,7 @@ public static partial class Helper
     public static readonly IReadOnlyProperty<string> GlareIndexClassProperty
         = Register<string>(
                     "GlareIndexClass",
-                    typeof(Luminaire))
+                    typeof(Luminaire), default)
                 .SetName(new ResourceValue<string>("GlareIndexClass"))
                 .SetDescription(new ResourceValue<string>("By") + " EN 13201-2/A")
                 .SetGroup(new ResourceValue<string>("Group_Technical"))
@@ -526,7 +523,7 @@ public static partial class Helper
     public static readonly IReadOnlyDynamicProperty<string> ElproCADBlockProperty
         = Register<string>(
                 "ElproCADBlock",
-                typeof(Luminaire))
+                typeof(Luminaire), default)
             .SetName(new ResourceValue<string>("ElproCADBlock"))
             .SetGroup(new ResourceValue<string>("Group_Technical"))
             .SetIsReadOnly(false);

@@ -34,6 +34,7 @@ namespace LorsaRa.Modelling
 			activators[typeof(ColorBrush).ToString()] = new ColorBrush.Activator();
 			activators[typeof(CurveDashStyle).ToString()] = new CurveDashStyle.Activator();
 			activators.AddNotifyChangeListActivator<ISceneNodeLayer>();
+			AddFactoriesActivators(activators);
 
 			// A geometry node is written under the type of the geometry it was made for: one
 			// activator is registered for each geometry type of the mathematics.
@@ -73,6 +74,7 @@ namespace LorsaRa.Modelling
 		{
 			activators[typeof(SceneNode<V>).ToString()] = new SceneNode<V>.Activator();
 			activators[typeof(TextNode<V>).ToString()] = new TextNode<V>.Activator();
+			activators[typeof(GroupNode<V>).ToString()] = new GroupNode<V>.Activator();
 			activators[typeof(SurfaceMaterial<V>).ToString()] = new SurfaceMaterial<V>.Activator();
 			activators[typeof(CurveMaterial<V>).ToString()] = new CurveMaterial<V>.Activator();
 			activators[typeof(PointMaterial<V>).ToString()] = new PointMaterial<V>.Activator();

@@ -16,6 +16,26 @@ namespace BuildingDesign.Tests.Common
 			protected override DynamicProperties InheritanceParent => Parent;
 		}
 
+		class Watcher : DynamicProperties
+		{
+			public readonly List<string> Dynamic = new List<string>();
+			public readonly List<string> All = new List<string>();
+
+			protected override void DoOnPropertyChanged(PropertyChangedEventArgs e)
+			{
+				Dynamic.Add(e.Property.Name);
+				base.DoOnPropertyChanged(e);
+			}
+
+			protected override void DoOnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
+			{
+				All.Add(e.PropertyName);
+				base.DoOnPropertyChanged(e);
+			}
+
+			public void ChangeOwn() => OnPropertyChanged("Own");
+		}
+
 		static readonly DynamicProperty Height = DynamicProperty.Register("Tests.Height", 2.5, true);
 		static readonly DynamicProperty Label = DynamicProperty.Register<string>("Tests.Label", "none");
 		static readonly DynamicProperty Count = DynamicProperty.RegisterUnset<int>("Tests.Count", typeof(DynamicProperties));
@@ -42,6 +62,21 @@ namespace BuildingDesign.Tests.Common
 
 			Assert.True(DynamicProperty.IsUnsetValue(child.GetValue(Count)));
 			Assert.Equal(0, child.Value<int>(Count));
+		}
+
+		[Fact]
+		public void DynamicChangesReachBothOverridesOwnOnesOnlyTheGeneralOne()
+		{
+			var node = new Watcher();
+			var raised = new List<string>();
+			node.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+			node.SetValue(Label, "a");
+			node.ChangeOwn();
+
+			Assert.Equal(new[] { "Tests.Label" }, node.Dynamic);
+			Assert.Equal(new[] { "Tests.Label", "Own" }, node.All);
+			Assert.Equal(new[] { "Tests.Label", "Own" }, raised);
 		}
 
 		[Fact]
@@ -125,6 +160,26 @@ namespace BuildingDesign.Tests.Common
 			Assert.Equal(7.0, node.Value<double>(mode1));
 			Assert.Equal(2.5, node.Value<double>(Height));
 			Assert.Same(mode1, DynamicProperty.FromName(mode1.Name, typeof(Node), true));
+		}
+
+		[Fact]
+		public void TypedPropertiesReadTypedValuesAndTakeTheirMetadataFluently()
+		{
+			var changed = new List<object>();
+			IReadOnlyDynamicProperty<bool> flag = DynamicProperty.Register<bool>("Tests.Flag")
+				.SetName("Flag")
+				.SetIsEnabled(false)
+				.AttachPropertyChangedListener((sender, e) => changed.Add(sender));
+			var node = new Node();
+
+			node.SetValueFast(flag, true);
+			Assert.True(node.Value(flag));
+			Assert.Empty(changed);
+			node.SetValue((DynamicProperty)flag, false);
+			Assert.False(node.Value(flag));
+			Assert.Equal(new object[] { node }, changed);
+			Assert.False(LorsaRa.Common.Metadata.IsEnabled[flag.Metadata]);
+			Assert.Same(flag, flag.Property);
 		}
 
 		[Fact]

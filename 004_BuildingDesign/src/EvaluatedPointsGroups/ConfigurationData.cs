@@ -8,15 +8,8 @@ using LorsaRa.Common.PropertyDefinitions;
 using static LorsaRa.Common.Qualities.SI.Base;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Modelling.Scene.D3.Topology;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Nodes.D3.Factories;
-using LorsaRa.Modelling.Scene.Nodes.D3.Factories.Evaluators;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
-using LorsaRa.Modelling.Scene.Nodes.Factories.D3.Evaluators;
-using LorsaRa.Modelling.Scene.Nodes.Factories.D3.Topology;
-using LorsaRa.Modelling.Scene.Nodes.Groups;
-using LorsaRa.Modelling.Scene.Topology;
 using LorsaRa.Modelling.WPF;
 using BuildingDesign.Properties;
 using IO = System.IO;
@@ -75,18 +68,18 @@ public class ConfigurationData : NotifyPropertyChange, ISerializable
     {
         // All these properties are shown in meters, and padding and step are checked as greater
         // than zero when entered through the property grid.
-        ConfigurationTypeProperty.Metadata[Meta.Quality] = Meter.Instance;
+        ConfigurationTypeProperty.Metadata[Meta.Quality] = Meter;
 
-        PaddingProperty.Metadata[Meta.Quality] = Meter.Instance;
+        PaddingProperty.Metadata[Meta.Quality] = Meter;
         PaddingProperty.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        Padding2Property.Metadata[Meta.Quality] = Meter.Instance;
+        Padding2Property.Metadata[Meta.Quality] = Meter;
         Padding2Property.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        StepProperty.Metadata[Meta.Quality] = Meter.Instance;
+        StepProperty.Metadata[Meta.Quality] = Meter;
         StepProperty.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        Step2Property.Metadata[Meta.Quality] = Meter.Instance;
+        Step2Property.Metadata[Meta.Quality] = Meter;
         Step2Property.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
     }
 

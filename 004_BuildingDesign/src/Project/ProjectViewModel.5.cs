@@ -1,57 +1,30 @@
-using LorsaRa.Algo;
 
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Documents;
 using LorsaRa.Common.IO;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Wpf;
 
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
-using LorsaRa.Modelling.Scene.D3.Nodes;
-using LorsaRa.Modelling.Scene.Geometry.Collections;
-using LorsaRa.Modelling.Scene.Geometry.Nodes;
-using LorsaRa.Modelling.Scene.Mesh.Collections;
-using LorsaRa.Modelling.Scene.MeshNodes;
-using LorsaRa.Modelling.Scene.MeshTypes;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Picking;
-using LorsaRa.Modelling.Scene.Sensor;
 
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 
 using LorsaRa.UI.WPF;
-using LorsaRa.UI.WPF.Application;
-using LorsaRa.UI.WPF.Move;
 using LorsaRa.UI.WPF.Properties;
 
-using LorsaRa.UI.Wpf.SdxD3.Move;
 
-using LorsaRa.Physics;
 
 using BuildingDesign.CAD;
-using BuildingDesign.CAD.Nodes;
 
-using BuildingDesign.CommandHistory;
 using BuildingDesign.Computations;
-using BuildingDesign.Computations.Summary.Slide.SelectInputObjects;
-using BuildingDesign.Data;
 using BuildingDesign.EvaluatedPoints;
-using BuildingDesign.EvaluatedPoints.Nodes;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.EvaluatedPointsGroups.Nodes;
-using BuildingDesign.EvaluatedPointsGroups.PointsFactories;
-using BuildingDesign.Export.Ib4;
-using BuildingDesign.Export.WWCad;
-using BuildingDesign.ManipulatorSettings;
 using BuildingDesign.Room;
 using BuildingDesign.Room.Factories;
-using BuildingDesign.Room.Nodes;
-using BuildingDesign.Textures;
-using BuildingDesign.Validation;
 
 using Microsoft.Win32;
 
@@ -68,7 +41,6 @@ using Key = System.Windows.Input.Key;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using UserControl = System.Windows.Controls.UserControl;
-using Rectangle = LorsaRa.Modelling.Scene.MeshNodes.Rectangle;
 
 namespace BuildingDesign.Project
 {

@@ -1,3 +1,5 @@
+using LorsaRa.Math.LinearAlgebra.Geometry.D3;
+using LorsaRa.Modelling.IO.WWCAD;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,88 +8,34 @@ using System.Threading.Tasks;
 using System.Windows;
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.MVVM.Commands;
-using BuildingDesign.Explorer;
 using LorsaRa.Math.LinearAlgebra;
 using BuildingDesign.CAD;
-using LorsaRa.Common.XmlSerialization;
 using LorsaRa.UI.WPF;
-using BuildingDesign.Domain;
-using BuildingDesign.Domain.Serialization;
-using BuildingDesign.Furnishing.Plants;
-using BuildingDesign.FurnishingCatalog2019;
 using BuildingDesign.Project.Tree;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Debugging;
 using LorsaRa.Math;
 using LorsaRa.Modelling;
-using LorsaRa.Modelling.Assimp;
-using LorsaRa.Modelling.CameraAnchors;
-using LorsaRa.Modelling.Geometries.D3;
-using LorsaRa.Modelling.IO.Dae;
-using LorsaRa.Modelling.IO.Dxf;
-using LorsaRa.Modelling.IO.Dxf.Entities;
-using LorsaRa.Modelling.IO.Json;
-using LorsaRa.Modelling.IO.Obj;
-using LorsaRa.Modelling.IO.Ply;
-using LorsaRa.Modelling.IO.Stl;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Factories;
-using LorsaRa.Modelling.Scene.Factories.Wall;
-using LorsaRa.Modelling.Scene.Layers;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Scene.Nodes.Factories;
-using LorsaRa.Modelling.Scene.Nodes.IO.Obj;
-using LorsaRa.Modelling.Scene.Sketch;
 using LorsaRa.Modelling.Sharpdx;
-using LorsaRa.Modelling.Sharpdx.D3;
-using LorsaRa.Modelling.System;
 using LorsaRa.Modelling.WPF;
-using LorsaRa.Modelling.WPF.D3;
-using LorsaRa.Physics;
-using LorsaRa.Products.Electrical.Items;
 using LorsaRa.UI.WPF.MVVM;
-using LorsaRa.UI.WPF.MVVM.ViewModels;
-using LorsaRa.UI.WPF.XmlSerialization;
-using BuildingDesign.Commands;
-using BuildingDesign.ElevationView;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Plan;
-using BuildingDesign.PlanView;
 using BuildingDesign.Room;
 using BuildingDesign.Services;
-using BuildingDesign.Structure.D3;
 using BuildingDesign.Views;
-using BuildingDesign.Views.Commands;
-using DocumentFormat.OpenXml.Packaging;
-using Property = BuildingDesign.Domain.Property;
 using Task = System.Threading.Tasks.Task;
-using AbstractNode = BuildingDesign.Domain.AbstractNode;
-using LorsaRa.Modelling.IO.Lxml;
-using B3d.Annotations;
-using Brush = LorsaRa.Modelling.Scene.Brushes.Brush;
-using Image = LorsaRa.Modelling.IO.Dxf.Entities.Image;
 using Vector = System.Windows.Vector;
 
-using LorsaRa.Modelling.Overlays;
 
 using System.IO;
 
-using LorsaRa.Modelling.Scene.Sceneloader;
-using LorsaRa.Modelling.Scene.Nodes.Decorators;
-using LorsaRa.Modelling.Scene.Helpers;
-using LorsaRa.Common.Cameras;
 
-using LorsaRa.Common.Diagnostics;
 using System.Windows.Media;
 
 
-using NAudio.CoreAudioApi;
-using LorsaRa.Common.MVVM.Commands;
-using BuildingDesign.CeilingCommands;
-using BuildingDesign.Furnishing;
-using CommonHelper = LorsaRa.Common.Mathematics.Helper;
 using Helper = BuildingDesign.Helper;
 using BuildingDesign.Project.Tree;
 using BuildingDesign.Project;
@@ -97,8 +45,6 @@ using BuildingDesign.Project;
 using BuildingDesign.EvaluatedPointsGroups;
 using Item = BuildingDesign.Project.Tree.Item;
 
-using LorsaRa.Modelling.Lighting;
-using LorsaRa.Modelling.Scene.Nodes.IO.Lxml;
 
 using BuildingDesign;
 using System.Media;
@@ -376,7 +322,7 @@ namespace BuildingDesign.Project
 
 
       var matrixD3 = scene3DNode.Transformation.ToMatrixD3();
-      matrixD3.Prepend(ImportMatrix.Inverse);
+      matrixD3.Prepend(Dxf.ImportMatrix.Inverse);
       return matrixD3.Inverse;
     }
 

@@ -1,16 +1,12 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.PropertyDefinitions.Collections;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Modelling.Documents;
-using LorsaRa.Modelling.Nodes;
-using LorsaRa.Modelling.Options;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using System;

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using LorsaRa.Common.PropertyDefinitions;
 
 namespace LorsaRa.Common.Collections
 {
@@ -31,6 +32,57 @@ namespace LorsaRa.Common.Collections
 			object value = item.DP.GetValue(property, true);
 			return DynamicProperty.IsUnsetValue(value) ? null : value;
 		}
+
+		/// <summary>
+		/// The value of <paramref name="property"/> of <paramref name="item"/>.
+		/// </summary>
+		public static T Value<T>(this IHaveDynamicProperties item, IReadOnlyProperty<T> property)
+		{
+			ValidationHelper.ValidateNonNullArgument(item, nameof(item));
+			if (property is DynamicProperty dynamicProperty)
+			{
+				return item.DP.Value<T>(dynamicProperty);
+			}
+			return XML.Helper.TryConvert(property[item], out T value) ? value : default;
+		}
+
+		/// <summary>
+		/// The value of <paramref name="property"/> of <paramref name="item"/>.
+		/// </summary>
+		public static T Value<T>(this IHaveDynamicProperties item, DynamicProperty<T> property)
+		{
+			ValidationHelper.ValidateNonNullArgument(item, nameof(item));
+			return item.DP.Value<T>(property);
+		}
+
+		#region Typed dynamic properties
+
+		public static P ActivateCloneBehavior<P>(this P property, DynamicProperty.CloneBehaviorModes cloneBehavior)
+			where P : DynamicProperty
+		{
+			property.CloneBehavior = cloneBehavior;
+			return property;
+		}
+
+		public static P SetSerializeValue<P>(this P property, bool serializeValue)
+			where P : DynamicProperty
+		{
+			property.SerializeValue = serializeValue;
+			return property;
+		}
+
+		/// <summary>
+		/// Makes <paramref name="listener"/> hear the changes of the value on any owner and returns
+		/// the property.
+		/// </summary>
+		public static P AttachPropertyChangedListener<P>(this P property, EventHandler<System.ComponentModel.PropertyChangedEventArgs> listener)
+			where P : DynamicProperty
+		{
+			property.PropertyChanged += listener;
+			return property;
+		}
+
+		#endregion
 
 		public static void SetValue<T>(this IHaveDynamicProperties item, DynamicProperty property, T value)
 		{
@@ -145,7 +197,7 @@ namespace LorsaRa.Common.Collections
 		/// The index of the first item (with <paramref name="fromStart"/>, else the last) that matches
 		/// <paramref name="match"/>; -1 when none does.
 		/// </summary>
-		public static int IndexOf<T>(this IList<T> items, Func<T, bool> match, bool fromStart)
+		public static int IndexOf<T>(this IList<T> items, Func<T, bool> match, bool fromStart = true)
 		{
 			for (int i = 0; i < items.Count; i++)
 			{
@@ -156,6 +208,45 @@ namespace LorsaRa.Common.Collections
 				}
 			}
 			return -1;
+		}
+
+		/// <summary>
+		/// Moves the item at <paramref name="oldIndex"/> to <paramref name="newIndex"/>; an observable
+		/// collection or a <see cref="NotifyChangeList{T}"/> reports it as one move.
+		/// </summary>
+		public static void Move<T>(IList<T> items, int oldIndex, int newIndex)
+		{
+			ValidationHelper.ValidateNonNullArgument(items, nameof(items));
+			if (oldIndex == newIndex)
+			{
+				return;
+			}
+			switch (items)
+			{
+				case System.Collections.ObjectModel.ObservableCollection<T> observable:
+					observable.Move(oldIndex, newIndex);
+					break;
+				case NotifyChangeList<T> list:
+					list.Move(oldIndex, newIndex);
+					break;
+				default:
+					T item = items[oldIndex];
+					items.RemoveAt(oldIndex);
+					items.Insert(newIndex, item);
+					break;
+			}
+		}
+
+		/// <summary>
+		/// The indices from <paramref name="first"/> to <paramref name="last"/>, both included;
+		/// none when <paramref name="last"/> is below <paramref name="first"/>.
+		/// </summary>
+		public static IEnumerable<int> GenerateIndices(int first, int last)
+		{
+			for (int i = first; i <= last; i++)
+			{
+				yield return i;
+			}
 		}
 
 		public static bool IsNullOrEmpty(this IEnumerable items)

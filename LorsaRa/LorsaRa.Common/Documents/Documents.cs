@@ -113,7 +113,13 @@ namespace LorsaRa.Common.Documents
 		public Uri Uri
 		{
 			get => _uri;
-			set => SetValue(nameof(Uri), _uri != value, value, ref _uri);
+			set
+			{
+				if (SetValue(nameof(Uri), _uri != value, value, ref _uri))
+				{
+					OnPropertyChanged(nameof(Name));
+				}
+			}
 		}
 
 		public bool IsChanged
@@ -162,7 +168,7 @@ namespace LorsaRa.Common.Documents
 	/// The open documents, the current one among them, the factories of the documents and the
 	/// documents opened lately.
 	/// </summary>
-	public class Documents : NotifyChangeListWithCurrent<IDocument>
+	public partial class Documents : NotifyChangeListWithCurrent<IDocument>
 	{
 		public Documents()
 			: base(true)

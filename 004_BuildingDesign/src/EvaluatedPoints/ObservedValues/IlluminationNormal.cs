@@ -1,21 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Properties;
 using LorsaRa.Common.Qualities;
 using static LorsaRa.Common.Qualities.SI.Derived;
-using LorsaRa.Common.QualityGui;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.Modelling.Scene.QualityGui;
 using BuildingDesign.Computations.Summary.Results;
 using BuildingDesign.CAD;
 using BuildingDesign.Computations;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.EvaluatedPointsGroups.DependencyExplorer;
 using Metadata = LorsaRa.Common.Metadata;
 using PropertyDefinitions = LorsaRa.UI.WPF.PropertyDefinitions;
 using Point3D = LorsaRa.Math.LinearAlgebra.Vector3;
@@ -120,7 +120,7 @@ namespace BuildingDesign.EvaluatedPoints.ObservedValues
 
 
 		protected IlluminationNormal(string id, Func<IEvaluationPoint, Vector3> getValue,
-			Func<IEvaluationPoint, Vector3> getCleanValue)
+			Func<IEvaluationPoint, Vector3> getCleanValue = null)
 			: base(id, getValue, getCleanValue)
 		{
 			// The default facing direction is the E2 axis until a Normal is set or read back from

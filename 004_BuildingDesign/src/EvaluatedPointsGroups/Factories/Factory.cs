@@ -4,7 +4,6 @@ using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3.Factories;
-using LorsaRa.Modelling.Scene.Geometries;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign;
@@ -12,7 +11,6 @@ using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Project;
-using BuildingDesign.Project.EvaluatedPoints;
 using BuildingDesign.Properties;
 // ReSharper restore StandardHeader
 

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Common;
-using LorsaRa.Common.Languages;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
@@ -10,7 +9,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3.Factories;
 using LorsaRa.Modelling.Scene.Factories;
-using LorsaRa.Modelling.Scene.Geometries;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Sharpdx;
@@ -19,7 +17,6 @@ using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Project;
-using BuildingDesign.Project.EvaluatedPoints;
 
 using Helper = BuildingDesign.Helper; // ReSharper restore StandardHeader
 

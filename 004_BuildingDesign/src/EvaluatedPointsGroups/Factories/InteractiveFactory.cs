@@ -5,20 +5,17 @@ using System.Linq;
 using System.Threading.Tasks;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Languages;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3.Factories;
 using LorsaRa.Modelling.Scene.Factories;
-using LorsaRa.Modelling.Scene.Geometries;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.WPF;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Node.Factories;
 using BuildingDesign.Project;
-using BuildingDesign.Project.EvaluatedPoints;
 
 using Helper = BuildingDesign.Helper;
 
@@ -32,7 +29,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 	{
 		private ISceneNode<Vector3>[] _selectedNodes;
 
-		protected abstract ISceneNodeFactory<Vector3> SelectGeometryFactory(ProjectViewModel projectViewModel);
+		protected virtual ISceneNodeFactory<Vector3> SelectGeometryFactory(ProjectViewModel projectViewModel) => null;
 		
 		protected InteractiveFactory(string name, string description = null) : base(name, description)
 		{

@@ -7,16 +7,13 @@ using LorsaRa.Common.Events;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
-using LorsaRa.Modelling.Scene.Builders;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Solid;
 using LorsaRa.UI.WPF;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Properties;
 using BuildingDesign.Project;
-using BuildingDesign.UserDefaultPoints;
 using ComputationProgressViewModel = BuildingDesign.Computations.ComputationProgressViewModel;
 using Helper = BuildingDesign.Helper;
 

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Localization;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Materials;
-using LorsaRa.Modelling.Scene.SceneNodes;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Common;
 using LorsaRa.Common.Colors;
