@@ -85,6 +85,8 @@ namespace LorsaRa.Common
 		protected virtual void InitializeUserSettingsReader()
 		{
 			UserSettingsReader = new Reader();
+			UserSettingsReader.Activators[typeof(LorsaRa.UI.WPF.UserSettings.GridSettings).ToString()] = new LorsaRa.UI.WPF.UserSettings.GridSettings.Activator();
+			UserSettingsReader.Activators[typeof(LorsaRa.UI.WPF.UserSettings.ToolBarTraySettings).ToString()] = new LorsaRa.UI.WPF.UserSettings.ToolBarTraySettings.Activator();
 		}
 
 		protected virtual void InitializeUserSettingsWriter()
