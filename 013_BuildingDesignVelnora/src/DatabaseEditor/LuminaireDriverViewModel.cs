@@ -5,7 +5,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.PropertyDefinitions.WPF;
 using LorsaRa.Data;
 using LorsaRa.Products.Electrical;
 using BuildingDesign.Velnora.Properties;
