@@ -1,4 +1,3 @@
-using LorsaRa.Common.Commands;
 using LorsaRa.Common.MVVM;
 
 namespace BuildingDesign.ModelImport

@@ -1,7 +1,6 @@
 global using System.Windows;
 global using System.Windows.Controls;
 global using System.Windows.Controls.Primitives;
-global using System.Windows.Media;
 
 global using LorsaRa.Modelling;
 global using LorsaRa.Modelling.Dimensions;
@@ -18,20 +17,13 @@ global using LorsaRa.Common.Colors;
 global using LorsaRa.Common.Events;
 global using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
-global using LorsaRa.Common.WPF.Microsoft;
-
 global using LorsaRa.Modelling.Sharpdx;
 
 global using BDSceneNodeD2 = LorsaRa.Modelling.Scene.Nodes.D2;
 global using BDSceneNodeD3 = LorsaRa.Modelling.Scene.Nodes.D3;
 
-global using BDViewerD2 = LorsaRa.Modelling.Scene.Viewers.D2;
-
 global using BVSharpDXD2 = LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D2;
 global using BVSharpDXD3 = LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
-
-global using BVD2 = LorsaRa.Modelling.Scene.Viewers.D2;
-global using BVD3 = LorsaRa.Modelling.Scene.Viewers.D3;
 
 global using W2D = LorsaRa.Math.LinearAlgebra.Vector2;
 global using W3D = LorsaRa.Math.LinearAlgebra.Vector3;
@@ -43,7 +35,7 @@ global using LorsaRa.Common;
 
 global using LorsaRa.UI.WPF;
 
-global using ModelViewer;
+using System.Windows.Media;
 using LorsaRa.Modelling.WPF.Scene;
 
 namespace BuildingDesign.ModelImport;

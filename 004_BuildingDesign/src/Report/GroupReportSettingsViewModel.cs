@@ -1,6 +1,5 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using BuildingDesign.Project.Settings;
 using System;
 
 namespace BuildingDesign.Report

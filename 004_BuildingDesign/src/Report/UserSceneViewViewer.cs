@@ -4,7 +4,7 @@ using LorsaRa.Common.Contexts;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using BuildingDesign.Project.ViewMode;
-using BuildingDesign.UserSceneView;
+using static BuildingDesign.UserSceneView;
 
 
 namespace BuildingDesign.Report {

@@ -1,10 +1,7 @@
 using LorsaRa.Common;
-using LorsaRa.Common.WPF.ViewModels;
 using LorsaRa.Data;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Factories;
-using BuildingDesign.Application;
-using BuildingDesign.Events;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -17,8 +17,6 @@ using LorsaRa.UI.WPF;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Project;
-using BuildingDesign.Walls;
-using BuildingDesign.Walls.Factories;
 
 namespace BuildingDesign.Tutorials
 {

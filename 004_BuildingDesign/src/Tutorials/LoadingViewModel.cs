@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Threading.Tasks;
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Resource;
 using BuildingDesign.Services;
 using Microsoft.Extensions.DependencyInjection;
 

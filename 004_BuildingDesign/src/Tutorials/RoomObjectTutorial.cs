@@ -4,16 +4,12 @@ using System.Globalization;
 using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Command;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling;
 using LorsaRa.Modelling.Scene.Nodes;
-using BuildingDesign.BuildingCommands;
-using BuildingDesign.Helpers;
 using BuildingDesign.Project;
-using BuildingDesign.UI;
 
 namespace BuildingDesign.Tutorials
 {

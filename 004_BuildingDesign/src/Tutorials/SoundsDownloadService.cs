@@ -1,5 +1,4 @@
 using LorsaRa.Common;
-using BuildingDesign.Helpers;
 using BuildingDesign.Services;
 using System;
 using System.Collections.Generic;

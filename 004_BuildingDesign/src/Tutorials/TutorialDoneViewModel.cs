@@ -1,16 +1,10 @@
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
 using LorsaRa.UI.WPF;
-using BuildingDesign.Computations.GlazingGuide;
-using BuildingDesign.Computations.StructuralAnalysis;
 using BuildingDesign.Computations.Summary;
-using BuildingDesign.LuminaireSchedule;
-using BuildingDesign.ProductViewer;
 using BuildingDesign.Project;
 using BuildingDesign.Project.Tree;
 using BuildingDesign.Properties;
-using BuildingDesign.Reporting;
-using BuildingDesign.SceneEditor;
 using System.Windows;
 
 namespace BuildingDesign.Tutorials

@@ -2,7 +2,6 @@ using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Modelling;
 using BuildingDesign.Project;
-using BuildingDesign.ProjectBase;
 using BuildingDesign.Services;
 using global::LorsaRa.Modelling.Scene.Animations;
 using global::LorsaRa.Modelling.Scene.Nodes;
