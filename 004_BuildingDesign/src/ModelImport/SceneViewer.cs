@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Nodes;

@@ -35,6 +35,7 @@ global using LorsaRa.Common;
 
 global using LorsaRa.UI.WPF;
 
+using System;
 using System.Windows.Media;
 using LorsaRa.Modelling.WPF.Scene;
 

@@ -9,7 +9,7 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using BuildingDesign.Project;
-using BProp = BuildingDesign.PropertyProviders;
+using BProp = BuildingDesign;
 using Base = LorsaRa.Common.PropertyDefinitions.Property;
 using static LorsaRa.Common.Metadata;
 

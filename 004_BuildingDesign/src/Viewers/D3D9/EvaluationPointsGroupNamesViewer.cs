@@ -24,8 +24,6 @@ using LorsaRa.Common;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPointsGroups;
 using LorsaRa.Modelling.Sharpdx;
-using BuildingDesign.Tasks;
-using LorsaRa.Common.ComponentModel;
 
 namespace BuildingDesign.Viewers.D3D9;
 

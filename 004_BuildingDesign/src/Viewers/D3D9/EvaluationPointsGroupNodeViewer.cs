@@ -1,13 +1,11 @@
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Extensions;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Math.Geometry;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.Channels;
-using LorsaRa.Math.LinearAlgebra.Geometry.Materials;
 using LorsaRa.Modelling.Materials;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;

@@ -1,4 +1,3 @@
-using BuildingDesign.CAD.Viewers.D3D9;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Views.D3D9;
@@ -8,11 +7,9 @@ using LorsaRa.Math.Geometry;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.Channels;
-using LorsaRa.Math.LinearAlgebra.Geometry.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
-using LorsaRa.Modelling.Sharpdx.DataSources;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;

@@ -1,7 +1,5 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Material.Text;
-using LorsaRa.Common.Presenters;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene.Materials;
@@ -13,7 +11,6 @@ using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 using LorsaRa.Modelling.WPF;
-using LorsaRa.Physics.Units;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPointsGroups;
 using System;

@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Colors;
-using LorsaRa.Common.Material;
 using LorsaRa.Lighting.Materials;
 using LorsaRa.Lighting.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Math.LinearAlgebra;

@@ -3,7 +3,6 @@ using SharpDX.Direct3D9;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene.Nodes;
-using Color = LorsaRa.Common.Colors.WorkingColors.Color;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 using LorsaRa.Modelling.Scene.Materials;

@@ -13,7 +13,6 @@ using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
-using BuildingDesign.ObjectInspector;
 using BuildingDesign.Project;
 using BuildingDesign.Room;
 using System;

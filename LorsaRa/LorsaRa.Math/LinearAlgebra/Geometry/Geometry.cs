@@ -141,6 +141,14 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 	}
 
 	/// <summary>
+	/// A solid sized by half its width, height and depth, such as a cuboid or an ellipsoid.
+	/// </summary>
+	public interface IGeometryWithHalfSize3
+	{
+		Size3 HalfSize { get; set; }
+	}
+
+	/// <summary>
 	/// A closed curve with a length.
 	/// </summary>
 	public interface ICircumference

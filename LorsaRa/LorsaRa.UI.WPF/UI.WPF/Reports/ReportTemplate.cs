@@ -96,8 +96,8 @@ namespace LorsaRa.UI.WPF.Reports
 
 		/// <summary>
 		/// Builds the pages of <paramref name="report"/>: lays the content out, lets the parts
-		/// registered meanwhile (<paramref name="takeControls"/>) complete themselves, lays it out
-		/// again and maps the pages to the data they show.
+		/// registered meanwhile (<paramref name="takeControls"/>) complete themselves and connects
+		/// them to their pages, lays it out again and maps the pages to the data they show.
 		/// </summary>
 		internal void Build(Report report, Func<IReportControl[]> takeControls)
 		{
@@ -120,9 +120,20 @@ namespace LorsaRa.UI.WPF.Reports
 			_paginator = (DynamicDocumentPaginator)((IDocumentPaginatorSource)_document).DocumentPaginator;
 			_paginator.PageSize = PageSize;
 			_paginator.ComputePageCount();
-			foreach (var control in takeControls())
+			// The parts made while others complete themselves register in turn; all are on the
+			// pages shown, so each is told its page is connected.
+			var controls = new List<IReportControl>();
+			for (IReportControl[] taken = takeControls(); taken.Length > 0; taken = takeControls())
 			{
-				control.OnFlowDocumentReady();
+				foreach (var control in taken)
+				{
+					control.OnFlowDocumentReady();
+				}
+				controls.AddRange(taken);
+			}
+			foreach (var control in controls)
+			{
+				control.OnPageConnected();
 			}
 			_paginator.ComputePageCount();
 			MapPagesToDataContexts(report);

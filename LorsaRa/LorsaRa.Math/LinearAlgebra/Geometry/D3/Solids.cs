@@ -137,7 +137,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 	/// <summary>
 	/// A box of a size, placed by its transformation.
 	/// </summary>
-	public class Cuboid : FacetedSolid, IGeometryWithBorderCorners<Vector3>
+	public class Cuboid : FacetedSolid, IGeometryWithBorderCorners<Vector3>, IGeometryWithHalfSize3
 	{
 		public static readonly IProperty SizeProperty = PropertyHelper.PropertyOf<Cuboid>(nameof(Size));
 
@@ -457,7 +457,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 	/// An ellipsoid of a size about the origin, placed by its transformation; meshed as a
 	/// parametric surface (u around E2, v from the top down).
 	/// </summary>
-	public class Ellipsoid : GeometryWithTransformation<Vector3>, ISolid, IParametricSurface<Vector3>
+	public class Ellipsoid : GeometryWithTransformation<Vector3>, ISolid, IParametricSurface<Vector3>, IGeometryWithHalfSize3
 	{
 		public static readonly IProperty SizeProperty = PropertyHelper.PropertyOf<Ellipsoid>(nameof(Size));
 
