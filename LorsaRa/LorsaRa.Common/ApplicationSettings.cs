@@ -221,7 +221,7 @@ namespace LorsaRa.Common
 		public override void Serialize(ISerializationData data)
 		{
 			var items = new List<Item>();
-			foreach (var property in Properties)
+			foreach (var property in this.Properties)
 			{
 				if (property.SerializeValue)
 				{

@@ -45,16 +45,15 @@ namespace LorsaRa.Common.Collections
 		public static ICollection<string> ObsoleteProperties => _obsoleteProperties;
 
 		/// <summary>
-		/// The properties with a value set on this object.
+		/// The properties with a value set on this object; read as the extension property
+		/// Properties (<see cref="Helper"/>), so that in the classes derived from this one the
+		/// name Properties still finds their Properties namespace.
 		/// </summary>
-		public IEnumerable<DynamicProperty> Properties
+		internal DynamicProperty[] GetProperties()
 		{
-			get
+			lock (_values)
 			{
-				lock (_values)
-				{
-					return _values.Keys.ToArray();
-				}
+				return _values.Keys.ToArray();
 			}
 		}
 
@@ -65,7 +64,7 @@ namespace LorsaRa.Common.Collections
 		{
 			get
 			{
-				return Properties.Where(p => p.DefaultContextProperty == p).Select(p => p.Property).ToList();
+				return GetProperties().Where(p => p.DefaultContextProperty == p).Select(p => p.Property).ToList();
 			}
 		}
 

@@ -12,6 +12,14 @@ namespace LorsaRa.Common.Collections
 	/// </summary>
 	public static class Helper
 	{
+		extension(DynamicProperties item)
+		{
+			/// <summary>
+			/// The properties with a value set on the object.
+			/// </summary>
+			public IEnumerable<DynamicProperty> Properties => item.GetProperties();
+		}
+
 		#region Dynamic properties
 
 		/// <summary>
