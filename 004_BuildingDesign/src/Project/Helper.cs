@@ -1,3 +1,4 @@
+using LorsaRa.Modelling.Scene.Viewers;
 using System;
 using System.Collections;
 using System.Linq;
@@ -43,7 +44,6 @@ using LorsaRa.Modelling.Scene.Nodes.Factories;
 using System.Text.RegularExpressions;
 using LorsaRa.Common.Events;
 using System.ComponentModel;
-using LorsaRa.Physics;
 using LorsaRa.UI;
 using BuildingDesign.Project;
 using LorsaRa.Products.Electrical;
@@ -752,7 +752,7 @@ public static class Helper
 		return CreatePointMaterial(LorsaRa.Common.Colors.Colors.Green, value, PointMaterial<Vector3>.Shapes.Square);
 	}
 
-	public static PointMaterial<Vector3> CreatePointMaterial(IColor color, double size, PointMaterial<Vector3>.Shapes shape)
+	public static PointMaterial<Vector3> CreatePointMaterial(IColor color, double size, PointMaterial<Vector3>.Shapes shape = PointMaterial<Vector3>.Shapes.Square)
 	{
 		return new PointMaterial<Vector3>(size, shape, new ColorBrush(color));
 	}
@@ -1167,7 +1167,7 @@ public static class Helper
 		projectViewModel.OnNodeCreated(sceneNode2);
 	}
 
-	public static void SetCameraView(this ICameraNode<Vector3> camera, CameraView view)
+	public static void SetCameraView(this ICameraNode<Vector3> camera, CameraView view = CameraView.Front)
 	{
 		// Only projection cameras are repositioned; other camera kinds are left as they are.
 		if (!(camera is ProjectionCameraNode projectionCameraNode))
