@@ -34,7 +34,7 @@ namespace LorsaRa.Common.Collections
 		/// <summary>
 		/// The value of <paramref name="property"/> of <paramref name="item"/>.
 		/// </summary>
-		public static object Value(this IHaveDynamicProperties item, DynamicProperty property)
+		public static dynamic Value(this IHaveDynamicProperties item, DynamicProperty property)
 		{
 			ValidationHelper.ValidateNonNullArgument(item, nameof(item));
 			object value = item.DP.GetValue(property, true);
