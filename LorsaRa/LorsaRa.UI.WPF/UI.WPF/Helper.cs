@@ -117,9 +117,11 @@ namespace LorsaRa.UI.WPF
 
 		/// <summary>
 		/// All the elements inside <paramref name="element"/>, breadth first; the children of the
-		/// elements <paramref name="isLeaf"/> accepts are not searched.
+		/// elements <paramref name="isLeaf"/> accepts are not searched. With
+		/// <paramref name="logicalTree"/> the logical tree is searched, else the visual tree; with
+		/// <paramref name="includeElement"/> the element itself comes first.
 		/// </summary>
-		public static IEnumerable<DependencyObject> AllChildrenWithLeafFilter(DependencyObject element, Func<DependencyObject, bool> isLeaf)
+		public static IEnumerable<DependencyObject> AllChildrenWithLeafFilter(this DependencyObject element, Func<DependencyObject, bool> isLeaf, bool logicalTree = false, bool includeElement = false)
 		{
 			if (element == null)
 			{
@@ -132,15 +134,15 @@ namespace LorsaRa.UI.WPF
 			while (queue.Count > 0)
 			{
 				DependencyObject current = queue.Dequeue();
-				if (current != element)
+				if (current != element || includeElement)
 				{
 					yield return current;
-					if (isLeaf != null && isLeaf(current))
+					if (current != element && isLeaf != null && isLeaf(current))
 					{
 						continue;
 					}
 				}
-				foreach (DependencyObject child in Children(current))
+				foreach (DependencyObject child in logicalTree ? LogicalTreeHelper.GetChildren(current).OfType<DependencyObject>() : Children(current))
 				{
 					if (seen.Add(child))
 					{
@@ -168,10 +170,37 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
+		/// The first element inside <paramref name="element"/> that <paramref name="predicate"/> accepts.
+		/// </summary>
+		public static DependencyObject FindChild(this DependencyObject element, Func<DependencyObject, bool> predicate)
+		{
+			return element.AllChildren().FirstOrDefault(predicate);
+		}
+
+		/// <summary>
+		/// The first <typeparamref name="T"/> inside <paramref name="element"/>, in its logical
+		/// tree with <paramref name="logicalTree"/>.
+		/// </summary>
+		public static T FindChild<T>(this DependencyObject element, bool logicalTree) where T : DependencyObject
+		{
+			return element.AllChildrenWithLeafFilter(null, logicalTree).OfType<T>().FirstOrDefault();
+		}
+
+		/// <summary>
+		/// The element named <paramref name="name"/> of type <paramref name="type"/> (any when null)
+		/// inside <paramref name="element"/>, in its logical tree with <paramref name="logicalTree"/>.
+		/// </summary>
+		public static DependencyObject FindChild(this DependencyObject element, string name, Type type, bool logicalTree)
+		{
+			return element.AllChildrenWithLeafFilter(null, logicalTree).OfType<FrameworkElement>()
+				.FirstOrDefault(e => e.Name == name && (type == null || type.IsInstanceOfType(e)));
+		}
+
+		/// <summary>
 		/// The element named <paramref name="name"/> inside <paramref name="element"/>; with
 		/// <paramref name="templateOnly"/>, only in the template of the element.
 		/// </summary>
-		public static DependencyObject FindChild(DependencyObject element, string name, bool templateOnly)
+		public static DependencyObject FindChild(this DependencyObject element, string name, bool templateOnly = false)
 		{
 			if (element is Control control && control.Template != null)
 			{
@@ -192,7 +221,7 @@ namespace LorsaRa.UI.WPF
 		/// Gives the keyboard focus to the element named <paramref name="name"/> inside
 		/// <paramref name="element"/>.
 		/// </summary>
-		public static bool FocusChild(DependencyObject element, string name)
+		public static bool FocusChild(this DependencyObject element, string name)
 		{
 			if (!(FindChild(element, name, false) is UIElement child))
 			{

@@ -452,7 +452,26 @@ namespace LorsaRa.UI.WPF.MVVM
 				{
 					return;
 				}
+				if (host.ViewModel != null)
+				{
+					host.ViewModel.PropertyChanged -= host.OnViewModelPropertyChanged;
+				}
 				host.ViewModel = host.CreateViewModel(host, host.Value);
+				if (host.ViewModel != null)
+				{
+					host.ViewModel.PropertyChanged += host.OnViewModelPropertyChanged;
+				}
+			}
+
+			/// <summary>
+			/// Writes the model the user changed in the view model back to the value.
+			/// </summary>
+			void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+			{
+				if (e.PropertyName == "Model" && sender is IViewModel viewModel && viewModel == ViewModel && !Equals(viewModel.ModelObject, Value))
+				{
+					WriteBack(viewModel.ModelObject);
+				}
 			}
 
 			public void WriteBack(object value)
