@@ -139,6 +139,8 @@ namespace BuildingDesign
             // fires again.
             BeforeServiceProviderBuild -= OnBeforeServiceProviderBuild;
 
+            AddServices(e);
+
             // If loading fails, the error is logged and startup continues with whatever plugins
             // the repository already holds, possibly none.
             try

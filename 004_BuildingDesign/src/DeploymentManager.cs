@@ -74,8 +74,8 @@ namespace BuildingDesign
             _remoteDataPathBeta = CreateRemoteDataPath("BuildingDesign-Beta");
             _remoteDataPathStable = CreateRemoteDataPath("BuildingDesign");
 
-            _installationsFTPPath = "ftp://installations.brightfield.example";
-            _imagesFTPPath = "ftp://images.brightfield.example";
+            _installationsFTPPath = Properties.Settings.Default.InstallationsFtpPath;
+            _imagesFTPPath = Properties.Settings.Default.ImagesFtpPath;
         }
 
         private System.Text.StringBuilder _stringBuilder = new System.Text.StringBuilder();
@@ -491,7 +491,7 @@ namespace BuildingDesign
 
         public static string CreateRemoteDataPath(string folderName)
         {
-            return "https://installations.brightfield.example/" + folderName + "/";
+            return Properties.Settings.Default.RemoteDataUrl.TrimEnd('/') + "/" + folderName + "/";
         }
 
         public static bool ShouldAskToUpdate(DateTime updateDateTime)

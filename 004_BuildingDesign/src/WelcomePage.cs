@@ -129,7 +129,7 @@ public class WelcomePage : LorsaRa.Common.WelcomePage.WelcomePage, IHaveUserSett
 
     public static IMessagesSource CreateMessagesSource()
     {
-        var ftpSettings = new FTPSettings("ftp://installations.example",
+        var ftpSettings = new FTPSettings(DeploymentManager.InstallationsFtpPath,
                                           "installations@company.example",
                                           "<FTP_PASSWORD>",
                                           false,
@@ -165,8 +165,12 @@ public class WelcomePage : LorsaRa.Common.WelcomePage.WelcomePage, IHaveUserSett
         Tutorials.Sort(Tutorial.Compare);
     }
 
+    public string Id => nameof(WelcomePage);
+
     public void GetUserSettings(List<IUserSettings> userSettings)
     {
+        // The user signed in is kept for the next run (read back by ReadUserLoginData).
+        LorsaRa.Common.UserSettings.Helper.Add(userSettings, nameof(IUserService.UserName), _userService.UserName);
         LorsaRa.Common.UserSettings.Helper.Add(userSettings, "MessagesDateTime", MessagesDateTime);
         LorsaRa.Common.UserSettings.Helper.Add(userSettings, "TutorialsDateTime", TutorialsDateTime);
     }

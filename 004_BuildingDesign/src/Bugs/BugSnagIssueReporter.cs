@@ -24,7 +24,7 @@ namespace BuildingDesign.Bugs
                 {
                     Init();
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     ApplicationLog.Instance.AddException(ex);
                 }
@@ -32,6 +32,10 @@ namespace BuildingDesign.Bugs
 
             if (_bugsnagClient == null)
                 return;
+
+            // The application's own information (user, plugins, CAD) as it is at the report.
+            if (AppInitialization<BuildingDesignInitialization>.Instance?.ServiceProvider != null)
+                AppInfo = new AppInfo();
 
             _issueMessage = issue.Description;
 
@@ -80,7 +84,7 @@ namespace BuildingDesign.Bugs
             if (string.IsNullOrEmpty(userName))
                 userName = "Unknown";
 
-            ev.User = new User { Name = userName };
+            ev.User = new Bugsnag.Payload.User { Name = userName };
             if (!string.IsNullOrEmpty(_issueMessage))
             {
                 ev.User["Message"] = _issueMessage;
@@ -107,6 +111,10 @@ namespace BuildingDesign.Bugs
             Configuration config = new Configuration("YOUR_BUGSNAG_API_KEY");
 
             config.Proxy = DeploymentManager.Instance.Proxy;
+            // Reports and sessions go to the address of the settings, not to the service's own.
+            var endpoint = new Uri(Properties.Settings.Default.BugReportEndpoint);
+            config.Endpoint = endpoint;
+            config.SessionEndpoint = endpoint;
 
             config.NotifyReleaseStages = new string[2] { "development", "production" };
 

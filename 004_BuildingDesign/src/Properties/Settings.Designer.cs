@@ -25,5 +25,53 @@ namespace BuildingDesign.Properties {
                 this["UseXMLRecentFileDataSource"] = value;
             }
         }
+        
+        /// <summary>
+        /// The FTP server of the installations, the updates and the welcome messages.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ftp://localhost")]
+        public string InstallationsFtpPath {
+            get {
+                return ((string)(this["InstallationsFtpPath"]));
+            }
+        }
+        
+        /// <summary>
+        /// The FTP server of the images.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ftp://localhost")]
+        public string ImagesFtpPath {
+            get {
+                return ((string)(this["ImagesFtpPath"]));
+            }
+        }
+        
+        /// <summary>
+        /// The web address under which the server data of the updates lie, one folder for each application.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/")]
+        public string RemoteDataUrl {
+            get {
+                return ((string)(this["RemoteDataUrl"]));
+            }
+        }
+        
+        /// <summary>
+        /// The address the bug reports and the sessions are sent to.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/")]
+        public string BugReportEndpoint {
+            get {
+                return ((string)(this["BugReportEndpoint"]));
+            }
+        }
     }
 }

@@ -362,6 +362,15 @@ namespace LorsaRa.Common.Collections
 			return items.Where(i => !comparer.Equals(i, item));
 		}
 
+		/// <summary>
+		/// The items that are none of <paramref name="removed"/>, in their order, repeats kept.
+		/// </summary>
+		public static IEnumerable<T> Except<T>(IEnumerable<T> items, IEnumerable<T> removed)
+		{
+			var set = new HashSet<T>(removed);
+			return items.Where(i => !set.Contains(i));
+		}
+
 		public static bool Contains<T>(IEnumerable<T> items, T item, IEqualityComparer<T> comparer)
 		{
 			return Enumerable.Contains(items, item, comparer ?? EqualityComparer<T>.Default);

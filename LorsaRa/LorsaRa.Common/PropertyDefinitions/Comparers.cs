@@ -17,6 +17,11 @@ namespace LorsaRa.Common.PropertyDefinitions
 	public class PropertiesNameComparer : IComparer<IProperty>
 	{
 		/// <summary>
+		/// The comparer of the property tables of the application.
+		/// </summary>
+		public static PropertiesNameComparer Instance { get; } = new PropertiesNameComparer();
+
+		/// <summary>
 		/// The ranks of properties by name; lower ranks come first.
 		/// </summary>
 		public Dictionary<string, int> PropertyMap { get; } = new Dictionary<string, int>();
