@@ -85,7 +85,7 @@ namespace BuildingDesign
 			}
 		}
 
-		private void OnObservablePropertyChanged( object sender, PropertyChangedEventArgs e )
+		private void OnObservablePropertyChanged( object sender, System.ComponentModel.PropertyChangedEventArgs e )
 		{
 			if ( e.PropertyName == "CursorPositionInWorld" )
 			{

@@ -105,7 +105,7 @@ namespace BuildingDesign
             observable.PropertyChanged -= OnObservablePropertyChanged;
         }
 
-        private void OnObservablePropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void OnObservablePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(Observable.CursorPositionInWorld))
             {
@@ -292,7 +292,7 @@ namespace BuildingDesign
             }
         }
 
-        private static void OnNodePropertiesChanged(object sender, PropertyChangedEventArgs e)
+        private static void OnNodePropertiesChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Any GlobalTransformation change after release means the orientation no longer comes
             // from the stored point. The value is cleared and the handler detaches itself, so this

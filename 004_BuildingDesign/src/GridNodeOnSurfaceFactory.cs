@@ -1072,7 +1072,7 @@ namespace BuildingDesign
             _usableRectangle = Size2.NaN;
         }
 
-        private void OnSurfaceNodePropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void OnSurfaceNodePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             switch (e.PropertyName)
             {

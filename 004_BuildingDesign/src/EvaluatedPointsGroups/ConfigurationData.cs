@@ -68,19 +68,19 @@ public class ConfigurationData : NotifyPropertyChange, ISerializable
     {
         // All these properties are shown in meters, and padding and step are checked as greater
         // than zero when entered through the property grid.
-        ConfigurationTypeProperty.Metadata[Meta.Quality] = Meter;
+        Metadata.Quality[ConfigurationTypeProperty.Metadata] = Meter;
 
-        PaddingProperty.Metadata[Meta.Quality] = Meter;
-        PaddingProperty.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
+        Metadata.Quality[PaddingProperty.Metadata] = Meter;
+        LorsaRa.Common.WPF.Metadata.ValidationRule[PaddingProperty.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        Padding2Property.Metadata[Meta.Quality] = Meter;
-        Padding2Property.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
+        Metadata.Quality[Padding2Property.Metadata] = Meter;
+        LorsaRa.Common.WPF.Metadata.ValidationRule[Padding2Property.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        StepProperty.Metadata[Meta.Quality] = Meter;
-        StepProperty.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
+        Metadata.Quality[StepProperty.Metadata] = Meter;
+        LorsaRa.Common.WPF.Metadata.ValidationRule[StepProperty.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
-        Step2Property.Metadata[Meta.Quality] = Meter;
-        Step2Property.Metadata[Meta.ValidationRule] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
+        Metadata.Quality[Step2Property.Metadata] = Meter;
+        LorsaRa.Common.WPF.Metadata.ValidationRule[Step2Property.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
     }
 
     #endregion

@@ -178,7 +178,7 @@ namespace BuildingDesign.Roof
 		/// <summary>
 		/// Updates the roof geometry if properties are changing.
 		/// </summary>
-		private void OnRoofPropertyChanged(object sender, PropertyChangedEventArgs e)
+		private void OnRoofPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
 			UpdateGeometry();
 		}

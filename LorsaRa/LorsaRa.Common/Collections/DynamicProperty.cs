@@ -171,11 +171,12 @@ namespace LorsaRa.Common.Collections
 		#endregion
 
 		/// <summary>
-		/// Raised when the value changes on any owner; the sender is the owner.
+		/// Raised when the value changes on any owner; the sender is the owner. Handlers may take
+		/// the change as any of the property changed event arguments it derives from.
 		/// </summary>
-		public event EventHandler<System.ComponentModel.PropertyChangedEventArgs> PropertyChanged;
+		public event EventHandler<DynamicProperties.PropertyChangedEventArgs> PropertyChanged;
 
-		internal void OnPropertyChanged(object owner, System.ComponentModel.PropertyChangedEventArgs e)
+		internal void OnPropertyChanged(object owner, DynamicProperties.PropertyChangedEventArgs e)
 		{
 			PropertyChanged?.Invoke(owner, e);
 			if (DefaultContextProperty != this)
