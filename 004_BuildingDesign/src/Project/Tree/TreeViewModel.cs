@@ -1,3 +1,4 @@
+using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.Common;
 using LorsaRa.Common.Actions;
 using LorsaRa.Common.Collections;
@@ -148,6 +149,11 @@ namespace BuildingDesign.Project.Tree
         public object WpfTreeSelectedItem => _treeView?.SelectedItems.FirstOrDefault();
 
         public Dictionary<string, Func<ISceneNode<Vector3>, Item, Item>> ConvertFunctions => _convertFunctions;
+
+        /// <summary>
+        /// The item of the project, root of the whole tree.
+        /// </summary>
+        public ProjectItem TreeRoot => Model?.TreeViewItem;
 
         public IEnumerable<Item> ItemsSource
         {
