@@ -56,6 +56,14 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 	}
 
 	/// <summary>
+	/// A geometry with an area.
+	/// </summary>
+	public interface IArea
+	{
+		double Area { get; }
+	}
+
+	/// <summary>
 	/// A surface: meshed into polygons or triangles, or (into a polyline mesh) into its outline.
 	/// </summary>
 	public interface ISurface<V> : IGeometry<V>, IMeshable<ISurfaceMeshParameters<V>, V>
