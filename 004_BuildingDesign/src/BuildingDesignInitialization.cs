@@ -21,7 +21,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
-using LorsaRa.Modelling.Sharpdx.Viewers;
 using LorsaRa.Modelling.WPF.Converters;
 using LorsaRa.Modelling.WPF.Scene;
 using LorsaRa.Products;

@@ -15,8 +15,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.WPF.NavigationBar;
-using LorsaRa.Modelling.WPF.Viewers.Data;
-using LorsaRa.Modelling.WPF.Viewers.Input;
 using LorsaRa.Products;
 using BuildingDesign.Computations;
 using BuildingDesign.Optimization.Building;

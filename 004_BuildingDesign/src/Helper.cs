@@ -17,7 +17,6 @@ using LorsaRa.Modelling.Properties;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Sharpdx.Scene.Nodes.D3;
 using LorsaRa.UI.WPF.XML;
 using BuildingDesign.Computations;
 using BuildingDesign.Computations.Summary.Results;

@@ -11,22 +11,14 @@ using BuildingDesign.Viewers.D3D9;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.Factories;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.ModelViewers.MeshNodeViewerFactories;
 using LorsaRa.Products.Electrical;
 using SharpDX;
 using SharpDX.Direct3D9;
 using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 using BuildingDesign.Evtatec.Properties;
-using LorsaRa.Modelling.Scene.Viewers.Legends;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.Pickers;
 using LorsaRa.UI;
 using LorsaRa.Modelling;
 using BuildingDesign.Evtatec.Viewers.D3D9;
-using LorsaRa.Modelling.Scene.Viewers.Modifiers;
-using LorsaRa.Modelling.Scene.Viewers.ModifyProviders;
-using LorsaRa.Modelling.Scene.Viewers.Nodes.InputProviders;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.ModelViewers;
 
 namespace BuildingDesign.Evtatec
 {    /// <summary>

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using LorsaRa.Common;
 using LorsaRa.Lighting;
 using LorsaRa.Lighting.Radiosity;
-using LorsaRa.Lighting.Sharpdx.Baking;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;
 

@@ -25,13 +25,10 @@ global using LorsaRa.Modelling.Sharpdx;
 global using BDSceneNodeD2 = LorsaRa.Modelling.Scene.Nodes.D2;
 global using BDSceneNodeD3 = LorsaRa.Modelling.Scene.Nodes.D3;
 
-global using BDViewerD2 = LorsaRa.Modelling.Scene.Viewers.D2;
 
 global using BVSharpDXD2 = LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D2;
 global using BVSharpDXD3 = LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 
-global using BVD2 = LorsaRa.Modelling.Scene.Viewers.D2;
-global using BVD3 = LorsaRa.Modelling.Scene.Viewers.D3;
 
 global using W2D = LorsaRa.Math.LinearAlgebra.Vector2;
 global using W3D = LorsaRa.Math.LinearAlgebra.Vector3;

@@ -18,12 +18,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx;
-using LorsaRa.Modelling.Sharpdx.SharpdxLighting;
-using LorsaRa.Modelling.Sharpdx.SharpdxLighting.IESLibrary.LDT;
-using LorsaRa.Modelling.Sharpdx.SharpdxLighting.IESLibrary.LDT.Photometric;
-using LorsaRa.Modelling.Sharpdx.SharpdxLighting.IESLibrary.Validation;
-using LorsaRa.Modelling.Sharpdx.SharpdxViewers.ResourceContexts;
-using LorsaRa.Modelling.Sharpdx.SharpdxViewers.Resources;
 using LorsaRa.Modelling.WPF.Resources;
 using LorsaRa.Physics;
 using BuildingDesign.ModelFactories;
@@ -51,7 +45,6 @@ using WW.Cad.Model;
 using WW.Cad.Model.Entities;
 using WW.Cad.Model.Tables;
 using WW.Math;
-using LorsaRa.Modelling.Sharpdx.SharpdxViewers;
 
 namespace BuildingDesign.Project
 {

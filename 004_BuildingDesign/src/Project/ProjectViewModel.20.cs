@@ -10,7 +10,6 @@ using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.Scene.Viewers.D3;
 using LorsaRa.Modelling.WPF;
 using LorsaRa.Modelling.WPF.ItemConfigEditor;
 using BuildingDesign.Computations;

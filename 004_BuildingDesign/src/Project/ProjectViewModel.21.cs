@@ -16,7 +16,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D2;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Viewers;
-using LorsaRa.Modelling.Sharpdx.Rendering;
 using LorsaRa.Modelling.WPF;
 using LorsaRa.UI.WPF;
 using BuildingDesign.CAD;

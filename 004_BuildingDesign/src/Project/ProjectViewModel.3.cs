@@ -12,8 +12,6 @@ using LorsaRa.Modelling.Scene.Animations.D3;
 using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
-using LorsaRa.Modelling.WPF.Scene.UI.OverlayElements;
-using LorsaRa.Modelling.WPF.Scene.UI.RenderWindow2D;
 using BuildingDesign.Area;
 using BuildingDesign.CAD;
 using BuildingDesign.Plugin;

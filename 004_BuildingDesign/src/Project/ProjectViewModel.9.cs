@@ -4,7 +4,6 @@ using LorsaRa.Common.Events;
 using LorsaRa.Common.IO;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.Text;
-using LorsaRa.Lighting.Sharpdx;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;

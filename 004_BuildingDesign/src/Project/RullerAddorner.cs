@@ -21,7 +21,6 @@ using Vector4 = LorsaRa.Math.LinearAlgebra.Vector4;
 using LineTypes = LorsaRa.Math.LinearAlgebra.Geometry.LineTypes;
 using static LorsaRa.Common.ApplicationSettings;
 using System.Windows.Media.Media3D;
-using LorsaRa.Modelling.WPF.Scene.Manipulators;
 using BuildingDesign;
 using LorsaRa.UI.WPF;
 using System.Globalization;

@@ -3,7 +3,6 @@ using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D2;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 using LorsaRa.Modelling.Scene;
 
 namespace BuildingDesign.Project
@@ -31,7 +30,7 @@ namespace BuildingDesign.Project
 			// shader rather than the color one.
 			viewMode2D.SetViewers(new ISceneNodeViewer<Vector2>[]
 				{
-					new GeometryNodeViewer<Vector2>(),
+					new LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.GeometryNodeViewer<Vector2>(),
 					new TextMeshNodeViewer<Vector2>(0.0075, false, "Calibri", 1.0, false, false),
 				},
 				new IGeometryViewer<Vector2>[]

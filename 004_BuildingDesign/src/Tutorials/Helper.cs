@@ -23,7 +23,6 @@ using LorsaRa.Modelling.Scene.Animations;
 using LorsaRa.Modelling.Scene.D3.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
-using LorsaRa.Modelling.Sharpdx.Scene.Factories;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.UI.WPF.MVVM.Controls;

@@ -9,7 +9,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Shaders;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
 using SharpDX.Direct3D9;
 

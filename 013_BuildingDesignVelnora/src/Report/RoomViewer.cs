@@ -23,7 +23,6 @@ using LorsaRa.Modelling.Sharpdx.Scene;
 using LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers;
 using LorsaRa.Modelling.Sharpdx.Views;
 using LorsaRa.Modelling.WPF.Scene;
-using LorsaRa.Modelling.WPF.Scene.D3;
 using LorsaRa.UI.WPF.Reports;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewMode;

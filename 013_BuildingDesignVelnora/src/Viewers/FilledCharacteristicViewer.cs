@@ -10,7 +10,6 @@ using BuildingDesign.CAD;
 using BuildingDesign.Velnora.LuminaireGroups;
 using SharpDX.Direct3D9;
 using LorsaRa.Products.Electrical;
-using LorsaRa.Modelling.Sharpdx.Scene.Extensions;
 using System.ComponentModel;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Viewers;

@@ -15,7 +15,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Scene.Viewers;
-using LorsaRa.Modelling.Scene.Viewers.D3;
 using LorsaRa.Modelling.Materials;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;

@@ -5,7 +5,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Shaders;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers.D3;
 using SharpDX.Direct3D9;
 

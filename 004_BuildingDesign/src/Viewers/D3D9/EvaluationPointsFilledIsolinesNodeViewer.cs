@@ -4,7 +4,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
-using LorsaRa.Modelling.Sharpdx.Direct3D9.Shaders;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPointsGroups;

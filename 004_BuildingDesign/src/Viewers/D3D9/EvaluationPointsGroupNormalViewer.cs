@@ -12,7 +12,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
-using LorsaRa.Modelling.Sharpdx.DataSources;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views;

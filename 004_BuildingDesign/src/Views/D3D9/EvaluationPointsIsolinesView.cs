@@ -9,7 +9,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
-using LorsaRa.Modelling.Scene.Viewers.Models;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Views.D3;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;

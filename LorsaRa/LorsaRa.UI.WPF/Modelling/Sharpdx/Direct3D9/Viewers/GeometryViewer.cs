@@ -36,6 +36,12 @@ namespace LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers
 		}
 
 		/// <summary>
+		/// Tells the views whose meshes are kept for the views made again later; the stand-in
+		/// device keeps no meshes on a graphics card, so there is nothing to keep.
+		/// </summary>
+		public static Predicate<ISceneNodeView<V>> MeshCachePredicate { get; set; }
+
+		/// <summary>
 		/// Raised before (true) and after (false) the viewer draws its meshes.
 		/// </summary>
 		public event Action<Effect, SceneViewer<V>, bool> Rendering;
