@@ -4,14 +4,12 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Documents;
 using LorsaRa.Common.Factories;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Plugin;
 using LorsaRa.Common.Reports;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Common.WPF.Converters;
 using LorsaRa.Common.XML;
 using LorsaRa.Data;
 using LorsaRa.Lighting.Radiosity;
-using LorsaRa.Lighting.SharpDX;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
@@ -21,18 +19,16 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
+<<<<<<< HEAD
 using LorsaRa.Modelling.WPF.Converters;
+=======
+>>>>>>> main
 using LorsaRa.Modelling.WPF.Scene;
 using LorsaRa.Products;
 using LorsaRa.UI.WPF;
-using LorsaRa.UI.WPF.Converters;
-using LorsaRa.UI.WPF.Menus;
 using LorsaRa.UI.WPF.XML;
 using BuildingDesign.CAD;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.ListItemTemplates.Mappings;
-using BuildingDesign.Modelling.Legend;
-using BuildingDesign.PlanarFit;
 using BuildingDesign.Plugin;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewMode;

@@ -1,12 +1,10 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Controls.Commands.Preexecutors;
 using LorsaRa.Common.IO;
 using LorsaRa.Common.Properties;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Common.WelcomePage;
 using LorsaRa.Common.WPF.Converters;
-using LorsaRa.Common.WPF.Input;
 using LorsaRa.Common.XML;
 using LorsaRa.Data;
 using LorsaRa.Math.LinearAlgebra;
@@ -14,17 +12,15 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Viewers;
+<<<<<<< HEAD
 using LorsaRa.Modelling.WPF.NavigationBar;
+=======
+>>>>>>> main
 using LorsaRa.Products;
 using BuildingDesign.Computations;
-using BuildingDesign.Optimization.Building;
 using BuildingDesign.Project;
 using BuildingDesign.Room;
-using BuildingDesign.Road;
-using BuildingDesign.Startup;
 using BuildingDesign.Tutorials;
-using BuildingDesign.View;
-using BuildingDesign.ViewModel;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.UI.WPF.PropertyDefinitions;

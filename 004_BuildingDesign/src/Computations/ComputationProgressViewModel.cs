@@ -4,17 +4,17 @@ using System.Windows.Controls;
 using LorsaRa.Common;
 using LorsaRa.Common.Computations;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Modelling;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Qualities;
 using LorsaRa.Common.Qualities.SI;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Math;
-using LorsaRa.Common.Math.Float;
 using LorsaRa.Common.WPF;
-using LorsaRa.Common.WPF.MVVM.Controls;
 using LorsaRa.Lighting;
 using LorsaRa.Lighting.Radiosity;
+<<<<<<< HEAD
+=======
+using LorsaRa.Lighting.Sharpdx;
+>>>>>>> main
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Sharpdx;

@@ -2,10 +2,11 @@ using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Lighting.Radiosity;
-using LorsaRa.Lighting.Radiosity.Input;
-using LorsaRa.Lighting.Radiosity.Output;
 using LorsaRa.Lighting.Scene.Nodes;
+<<<<<<< HEAD
 using LorsaRa.Lighting.Scene.Nodes.a3D;
+=======
+>>>>>>> main
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
@@ -13,18 +14,12 @@ using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using BuildingDesign.CAD;
-using BuildingDesign.Documents.Json;
-using BuildingDesign.EmbreeInterop;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Holes;
-using BuildingDesign.Missions;
 using BuildingDesign.Opening;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewMode;
 using BuildingDesign.Room;
 using BuildingDesign.Viewers.D3D9;
-using BuildingDesign.Viewers.Geometry;
-using BuildingDesign.Viewers.Nodes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -28,17 +28,17 @@ using LorsaRa.Math;
 using LorsaRa.Modelling.Scene.Animations;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.WPF;
-using LorsaRa.Modelling.WPF.Properties;
-using LorsaRa.Modelling.WPF.PropertyDefinitions;
 using LorsaRa.Modelling.WPF.Scene;
 using System.Runtime.Loader;
 using LorsaRa.Modelling.Scene.Nodes.D2;
 using LorsaRa.Data;
-using LorsaRa.Modelling.WPF.UI;
 using BuildingDesign.Roof;
 using BuildingDesign.Project.Tree;
 using System.Windows.Threading;
+<<<<<<< HEAD
 using LorsaRa.Modelling.WPF.Properties.Types._3d;
+=======
+>>>>>>> main
 using System.Windows.Controls;
 using System.Linq;
 using LorsaRa.Math.LinearAlgebra.Geometry.D2;

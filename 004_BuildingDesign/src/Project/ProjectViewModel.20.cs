@@ -11,7 +11,6 @@ using LorsaRa.Modelling.Scene.Factories;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.WPF;
-using LorsaRa.Modelling.WPF.ItemConfigEditor;
 using BuildingDesign.Computations;
 using BuildingDesign.Computations.Summary.Results;
 using BuildingDesign.EvaluatedPointsGroups;
