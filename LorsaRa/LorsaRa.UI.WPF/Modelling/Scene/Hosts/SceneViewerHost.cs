@@ -72,6 +72,8 @@ namespace LorsaRa.Modelling.Scene
 
 		public event EventHandler SceneViewerMouseMiddleButtonUp;
 
+		public event EventHandler<MouseWheelEventArgs> SceneViewerMouseWheel;
+
 		public event EventHandler<ValueEventArgs<RenderWindow<V>>> RenderWindowAdded;
 
 		public event EventHandler<ValueEventArgs<RenderWindow<V>>> RenderWindowRemoved;
@@ -259,6 +261,7 @@ namespace LorsaRa.Modelling.Scene
 					element.MouseMove += OnHostMouseMove;
 					element.MouseDown += OnHostMouseDown;
 					element.MouseUp += OnHostMouseUp;
+					element.MouseWheel += OnHostMouseWheel;
 				}
 				Update2DCameraWidth(renderWindow, renderWindow.Host.Size.Width);
 			}
@@ -282,6 +285,7 @@ namespace LorsaRa.Modelling.Scene
 					element.MouseMove -= OnHostMouseMove;
 					element.MouseDown -= OnHostMouseDown;
 					element.MouseUp -= OnHostMouseUp;
+					element.MouseWheel -= OnHostMouseWheel;
 				}
 			}
 			if (renderWindow.SceneViewer is SceneViewer<V> sceneViewer)
@@ -466,6 +470,12 @@ namespace LorsaRa.Modelling.Scene
 					SceneViewerMouseMiddleButtonUp?.Invoke(this, e);
 					break;
 			}
+		}
+
+		void OnHostMouseWheel(object sender, MouseWheelEventArgs e)
+		{
+			CurrentRenderWindow = _renderWindows.FirstOrDefault(w => w.Host == sender) ?? CurrentRenderWindow;
+			SceneViewerMouseWheel?.Invoke(this, e);
 		}
 
 		void OnPropertyChanging(string propertyName)
