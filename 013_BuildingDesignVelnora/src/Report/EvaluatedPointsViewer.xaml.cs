@@ -74,7 +74,7 @@ namespace BuildingDesign.Velnora.Report
             AddRenderWindow();
 
 
-            (CurrentRenderWindow.SceneViewerHost as SharpDXControl).BeforeRendering += OnBeforeRenderign;
+            (CurrentRenderWindow.Host as SharpDXControl).BeforeRendering += OnBeforeRenderign;
         }
 
 
@@ -160,11 +160,11 @@ namespace BuildingDesign.Velnora.Report
                                         0.5,
                                         0.5 / 4,
                                         1000);
-                        viewer.Zoom(surface.BoundingBox, SizeModes3D.D1, window.SceneViewerHost.AspectRatio);
+                        viewer.Zoom(surface.BoundingBox, SizeModes3D.D1, window.Host.AspectRatio);
 
                         // A second zoom on the whole scene height follows the rectangle fit; the
                         // order matters since each call sets the view.
-                        viewer.Zoom(bb, SizeModes3D.Height, window.SceneViewerHost.AspectRatio);
+                        viewer.Zoom(bb, SizeModes3D.Height, window.Host.AspectRatio);
                         return;
                     }
                 }
@@ -178,7 +178,7 @@ namespace BuildingDesign.Velnora.Report
                             0.5,
                             0.5 / 4,
                             1000);
-                viewer.Zoom(bb, SizeModes3D.All, window.SceneViewerHost.AspectRatio);
+                viewer.Zoom(bb, SizeModes3D.All, window.Host.AspectRatio);
 
             }
         }

@@ -82,10 +82,10 @@ namespace BuildingDesign.Velnora.Report
             {
                 return false;
             }
-            var clientSize = renderWindow.SceneViewerHost.Size;
+            var clientSize = renderWindow.Host.Size;
             // With a zero width or height the aspect ratio below would divide by zero, so the
             // overlay is left untouched.
-            if (!renderWindow.SceneViewerHost.Size.HasArea)
+            if (!renderWindow.Host.Size.HasArea)
             {
                 return false;
             }
@@ -186,7 +186,7 @@ namespace BuildingDesign.Velnora.Report
             if (!(base.DoReceiveWeakEvent(managerType, sender, e)))
             {
                 RenderWindow<Vector3> current = CurrentRenderWindow;
-                if ((current != null) && (sender == current.SceneViewerHost))
+                if ((current != null) && (sender == current.Host))
                 {
                     UpdateOverlay();
                 }

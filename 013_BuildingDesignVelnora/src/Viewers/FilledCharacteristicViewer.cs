@@ -100,7 +100,7 @@ namespace BuildingDesign.Velnora.Viewers
             ILuminaireGroup luminaireGroup = view.SceneNode.FindSemanticParent(Helper.LuminaireGroupSemantic) as ILuminaireGroup;
 
             //извлечение устройства из 3Д контекста
-            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.SceneViewerHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
+            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.RenderWindowHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
             Device device = control.Device;
             
             //формирование ключа по данным
@@ -141,7 +141,7 @@ namespace BuildingDesign.Velnora.Viewers
 
             ILuminaireGroup luminaireGroup = view.SceneNode.FindSemanticParent(Helper.LuminaireGroupSemantic) as ILuminaireGroup;
             //извлечение устройства из 3Д контекста
-            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.SceneViewerHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
+            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.RenderWindowHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
             Device device = control.Device;
             //формирование ключа по данным
             CacheKey key = new CacheKey(device, luminaireGroup.Luminaire);

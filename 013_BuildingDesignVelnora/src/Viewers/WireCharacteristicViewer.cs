@@ -79,7 +79,7 @@ namespace BuildingDesign.Velnora.Viewers
 
       // The cache key includes the device because vertex buffers belong to one device; reusing
       // them on another would be invalid.
-      Device device = (view.SceneViewer.SceneViewerHost as SharpDXControl).Device;
+      Device device = (view.SceneViewer.RenderWindowHost as SharpDXControl).Device;
       CacheKey cacheKey = new CacheKey(device, luminaireGroup.Luminaire);
 
       VerticesStorage verticesStorage = MeshCache<CacheKey, LorsaRa.Products.Electrical.Luminaire>.GetCachedMesh(luminaireGroup.Luminaire, cacheKey);
@@ -118,7 +118,7 @@ namespace BuildingDesign.Velnora.Viewers
       var totalFlux = luminaireGroup.Luminaire.TotalFlux;
       var ratio = luminaireGroup.Luminaire.Ratio;
 
-      Device device = (view.SceneViewer.SceneViewerHost as SharpDXControl).Device;
+      Device device = (view.SceneViewer.RenderWindowHost as SharpDXControl).Device;
       CacheKey cacheKey = new CacheKey(device, luminaireGroup.Luminaire);
 
       VerticesStorage verticesStorage = MeshCache<CacheKey, LorsaRa.Products.Electrical.Luminaire>.GetCachedMesh(luminaireGroup.Luminaire, cacheKey);

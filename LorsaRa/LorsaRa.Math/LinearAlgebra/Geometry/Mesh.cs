@@ -59,6 +59,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		int ChildrenCount { get; }
 
 		/// <summary>
+		/// The indexes of the points of the part at <paramref name="index"/>.
+		/// </summary>
+		IIndexes GetChildrenIndexesAt(int index);
+
+		/// <summary>
 		/// Adds a planar face given by its corners (counterclockwise about its normal) with the
 		/// normal at each corner and its texture coordinates (both may be null), and makes the
 		/// channels of <paramref name="channels"/>. A polygon mesh adds one polygon, a triangle
@@ -77,7 +82,6 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 	/// </summary>
 	public interface IPolygonMesh<V> : IMesh<V>, IGeometryWithTransformation<V>
 	{
-		IIndexes GetChildrenIndexesAt(int index);
 	}
 
 	/// <summary>

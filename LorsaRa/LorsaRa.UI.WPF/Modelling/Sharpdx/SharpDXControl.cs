@@ -91,7 +91,7 @@ namespace LorsaRa.Modelling.Sharpdx
 		/// <summary>
 		/// The resolution the control draws at, in dots per inch; 0 draws at the resolution of the screen.
 		/// </summary>
-		public int DPI { get; set; }
+		public double DPI { get; set; }
 
 		/// <summary>
 		/// True when the viewers draw the depth into a second render target too.

@@ -82,12 +82,12 @@ namespace LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers
 			return geometry != null;
 		}
 
-		public IGeometryView<V> CreateGeometryView(ISceneNodeView<V> sceneNodeView)
+		public virtual IGeometryView<V> CreateGeometryView(ISceneNodeView<V> sceneNodeView)
 		{
 			return Create(sceneNodeView);
 		}
 
-		public bool UpdateGeometryView(IGeometryView<V> geometryView, ISceneNodeView<V> sceneNodeView)
+		public virtual bool UpdateGeometryView(IGeometryView<V> geometryView, ISceneNodeView<V> sceneNodeView)
 		{
 			return geometryView is Mesh<V> mesh && Update(mesh, sceneNodeView);
 		}
