@@ -472,7 +472,7 @@ namespace BuildingDesign.Project
 				}
 				else
 				{
-					SceneViewer<LorsaRa.Math.LinearAlgebra.Vector3> sceneViewer = currentRenderWindow.SceneViewer;
+					var sceneViewer = currentRenderWindow.SceneViewer;
 					if (sceneViewer == null)
 					{
 						result = null;
