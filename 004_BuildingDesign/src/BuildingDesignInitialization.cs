@@ -19,10 +19,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
-<<<<<<< HEAD
-using LorsaRa.Modelling.WPF.Converters;
-=======
->>>>>>> main
 using LorsaRa.Modelling.WPF.Scene;
 using LorsaRa.Products;
 using LorsaRa.UI.WPF;

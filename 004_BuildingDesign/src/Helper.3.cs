@@ -12,10 +12,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Viewers;
-<<<<<<< HEAD
-using LorsaRa.Modelling.WPF.NavigationBar;
-=======
->>>>>>> main
 using LorsaRa.Products;
 using BuildingDesign.Computations;
 using BuildingDesign.Project;

@@ -11,10 +11,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.WPF;
 using LorsaRa.Lighting;
 using LorsaRa.Lighting.Radiosity;
-<<<<<<< HEAD
-=======
-using LorsaRa.Lighting.Sharpdx;
->>>>>>> main
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Sharpdx;

@@ -3,10 +3,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Lighting.Scene.Nodes;
-<<<<<<< HEAD
-using LorsaRa.Lighting.Scene.Nodes.a3D;
-=======
->>>>>>> main
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;

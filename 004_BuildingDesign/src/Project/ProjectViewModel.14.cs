@@ -18,11 +18,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx;
-<<<<<<< HEAD
-using LorsaRa.Modelling.WPF.Resources;
-using LorsaRa.Physics;
-=======
->>>>>>> main
 using BuildingDesign.ModelFactories;
 using BuildingDesign.PropertyProviders;
 using Microsoft.Extensions.DependencyInjection;

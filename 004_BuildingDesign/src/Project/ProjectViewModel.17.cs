@@ -35,10 +35,6 @@ using LorsaRa.Data;
 using BuildingDesign.Roof;
 using BuildingDesign.Project.Tree;
 using System.Windows.Threading;
-<<<<<<< HEAD
-using LorsaRa.Modelling.WPF.Properties.Types._3d;
-=======
->>>>>>> main
 using System.Windows.Controls;
 using System.Linq;
 using LorsaRa.Math.LinearAlgebra.Geometry.D2;
