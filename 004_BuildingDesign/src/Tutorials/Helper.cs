@@ -25,7 +25,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
-using LorsaRa.UI.WPF.MVVM.Controls;
 using LorsaRa.UI.WPF.PropertyDefinitions;
 using LorsaRa.UI.WPF.Reports;
 using BuildingDesign.Area.Factories;

@@ -1,4 +1,3 @@
-using BuildingDesign.CAD.Viewers.D3D9;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Views.D3D9;
@@ -8,7 +7,6 @@ using LorsaRa.Math.Geometry;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.Channels;
-using LorsaRa.Math.LinearAlgebra.Geometry.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
