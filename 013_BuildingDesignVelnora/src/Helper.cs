@@ -8,28 +8,16 @@ using System.Windows;
 using System.Windows.Data;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Comparers;
-using LorsaRa.Common.IncrementalIdGenerators;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Storage;
-using LorsaRa.Common.Strings;
 using LorsaRa.Common.WPF.Converters;
-using LorsaRa.General;
-using LorsaRa.General.Degradations;
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
-using LorsaRa.Math.WPF;
-using LorsaRa.Math.WPF.Views.Media;
 using LorsaRa.Modelling;
-using LorsaRa.Physics;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
-using LorsaRa.UI.WPF.Graphics;
-using LorsaRa.UI.WPF.Graphics.Tools;
 using BuildingDesign.CAD;
 using BuildingDesign.Server;
-using BuildingDesign.Velnora.Calculations;
 using BuildingDesign.Velnora.LuminaireModelFactories;
 
 namespace BuildingDesign.Velnora;
@@ -64,6 +52,22 @@ public static partial class Helper
     /// Holds the luminaire model factories. Null until it is assigned.
     /// </summary>
     private static ILuminaireModelFactory[] _luminaireModelFactories;
+
+    /// <summary>
+    /// The luminaire models offered for a luminaire; the first is the one a luminaire that names
+    /// no model gets.
+    /// </summary>
+    public static ILuminaireModelFactory[] LuminaireModelFactories
+        => _luminaireModelFactories ??= new ILuminaireModelFactory[] { new CuboidFactory(), new ColumnFactory(), new ConeFactory(), new TorusWithHoleFactory() };
+
+    /// <summary>
+    /// The model factory the luminaire names, or the first one.
+    /// </summary>
+    public static ILuminaireModelFactory GetLuminaireModelFactory(Luminaire luminaire)
+    {
+        var id = luminaire.Value(LuminaireModelFactoryIdProperty);
+        return LuminaireModelFactories.FirstOrDefault(f => f.Id == id) ?? LuminaireModelFactories[0];
+    }
 
     /// <summary>
     /// The supplier ids 9996 to 9999 mark pseudo-suppliers and must stay distinct from each other

@@ -29,6 +29,8 @@ namespace BuildingDesign.Velnora.LuminaireModelFactories
 
         public static readonly DynamicProperty LuminousAreaOffsetFromTopProperty;
 
+        private const string LuminousAreaOffsetFromTop = nameof(LuminousAreaOffsetFromTop);
+
         #endregion
         #endregion
 
@@ -43,7 +45,7 @@ namespace BuildingDesign.Velnora.LuminaireModelFactories
             LorsaRa.Common.Metadata.Group[LuminousAreaOffsetFromTopProperty.Metadata] = LorsaRa.Products.Electrical.Properties.Resources.LuminousArea;
             LorsaRa.Common.WPF.Metadata.ValidationRule[LuminousAreaOffsetFromTopProperty.Metadata] = BuildingDesign.Helper.GreaterThanOrZeroValidationRule;
             LorsaRa.Common.Metadata.StepChange[LuminousAreaOffsetFromTopProperty.Metadata] = 0.1;
-            LorsaRa.Common.Metadata.Quality[LuminousAreaOffsetFromTopProperty.Metadata] = SI.Base.Meter;
+            LorsaRa.Common.Metadata.Quality[LuminousAreaOffsetFromTopProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
         }
 
         public ColumnFactory() : base("Column", Resources.ColumnLuminaire) { }

@@ -6,8 +6,8 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
+using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
-using LorsaRa.Products.Electrical.Accessories;
 using System.Collections.Generic;
 
 
