@@ -618,7 +618,7 @@ public static partial class Helper
     public static readonly IProperty<bool> CreateUgrEvaluatePointsProperty
         = Register<bool>(
                 "CreateUgrEvaluatePoints",
-                typeof(Room.Room),
+                typeof(BuildingDesign.Room.Room),
                 false,
                 serializeValue: true)
             .SetName(new ResourceValue<string>("CreateUgrEvaluatePoints"))
@@ -627,7 +627,7 @@ public static partial class Helper
     public static readonly IProperty<bool> CreateWallEvaluatePointsProperty
         = Register<bool>(
                 "CreateWallEvaluatePoints",
-                typeof(Room.Room),
+                typeof(BuildingDesign.Room.Room),
                 false,
                 serializeValue: true)
             .SetName(new ResourceValue<string>("CreateWallEvaluatePoints"))
@@ -636,7 +636,7 @@ public static partial class Helper
     public static readonly IProperty<bool> CreateCeilingEvaluatePointsProperty
         = Register<bool>(
                 "CreateCeilingEvaluatePoints",
-                typeof(Room.Room),
+                typeof(BuildingDesign.Room.Room),
                 false,
                 serializeValue: true)
             .SetName(new ResourceValue<string>("CreateCeilingEvaluatePoints"))
@@ -645,7 +645,7 @@ public static partial class Helper
     public static readonly IProperty<bool> CreateCylindricEvaluatePointsProperty
         = Register<bool>(
                 "CreateCylindricEvaluatePoints",
-                typeof(Room.Room),
+                typeof(BuildingDesign.Room.Room),
                 false,
                 serializeValue: true)
             .SetName(new ResourceValue<string>("CreateCylindricEvaluatePoints"))

@@ -75,6 +75,11 @@ namespace LorsaRa.Common
 
 		public static bool NotNull<T>(this T item) => !TypeHelper.IsNull(item);
 
+		/// <summary>
+		/// <paramref name="item"/> as a <typeparamref name="T"/>, or null when it is not one.
+		/// </summary>
+		public static T As<T>(this object item) where T : class => item as T;
+
 		public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 
 		public static void Swap<T>(ref T a, ref T b)

@@ -4,15 +4,12 @@ using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Toolbox;
-using LorsaRa.Common.Visitors;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Physics;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
 using BuildingDesign.Velnora.EvaluatedPoints;
@@ -37,7 +34,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
         /// </summary>
         public int ChildrenCount => Children.Count(child => child.IsEnabled);
         
-        private CustomLuminaireGroup(){}
+        protected CustomLuminaireGroup(){}
 
         public CustomLuminaireGroup(string name, ISceneNodeLayer layer)
         {
@@ -120,7 +117,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
                 if (lastChild != null)
                     position.X2 = lastChild.Transformation.ToMatrixD3().TransformPoint(Vector3.Zero).X2;
                 else
-                    position.X2 = GetInitialLuminaireHeight(BuildingDesign.Project.Helper.FindSemanticParent(this, BuildingDesign.Project.Helper.Area), Luminaire is null ? 0.0 : LorsaRa.Products.Helper.HangingHeight(Luminaire));
+                    position.X2 = GetInitialLuminaireHeight(BuildingDesign.Project.Helper.FindSemanticParent(this, BuildingDesign.Project.Helper.RoomSemantic, BuildingDesign.Project.Helper.AreaSemantic), Luminaire is null ? 0.0 : LorsaRa.Products.Helper.HangingHeight(Luminaire));
 
                 transformation = MatrixD3.Translation(position);
             }
@@ -138,7 +135,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
 
         public static double GetInitialLuminaireHeight(ISceneNode<Vector3> area, double hangingHeight)
         {
-            if (area is Room.Room room)
+            if (area is BuildingDesign.Room.Room room)
                 return room.Geometry.Height - hangingHeight;
 
             // Areas that are not rooms have no height to measure from, so the fixed default is

@@ -237,7 +237,7 @@ namespace BuildingDesign.Velnora.Report
             // returned.
             ISceneNode<Vector3> node = Scene.FindSemanticChildren(new[] { "Room", "Area" }).FirstOrDefault();
 
-            var room = node as Room.Room;
+            var room = node as BuildingDesign.Room.Room;
             if (room != null)
             {
                 IGeometryNode<Vector3> roomBase = BuildingDesign.Helper.GetRoomBase(room);
