@@ -12,6 +12,14 @@ namespace LorsaRa.Common.Collections
 	/// </summary>
 	public static class Helper
 	{
+		extension(DynamicProperties item)
+		{
+			/// <summary>
+			/// The properties with a value set on the object.
+			/// </summary>
+			public IEnumerable<DynamicProperty> Properties => item.GetProperties();
+		}
+
 		#region Dynamic properties
 
 		/// <summary>
@@ -360,6 +368,15 @@ namespace LorsaRa.Common.Collections
 		{
 			var comparer = EqualityComparer<T>.Default;
 			return items.Where(i => !comparer.Equals(i, item));
+		}
+
+		/// <summary>
+		/// The items that are none of <paramref name="removed"/>, in their order, repeats kept.
+		/// </summary>
+		public static IEnumerable<T> Except<T>(IEnumerable<T> items, IEnumerable<T> removed)
+		{
+			var set = new HashSet<T>(removed);
+			return items.Where(i => !set.Contains(i));
 		}
 
 		public static bool Contains<T>(IEnumerable<T> items, T item, IEqualityComparer<T> comparer)
