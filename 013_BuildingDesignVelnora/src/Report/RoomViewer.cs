@@ -23,7 +23,6 @@ using LorsaRa.Modelling.Sharpdx.Scene;
 using LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers;
 using LorsaRa.Modelling.Sharpdx.Views;
 using LorsaRa.Modelling.WPF.Scene;
-using LorsaRa.Modelling.WPF.Scene.D3;
 using LorsaRa.UI.WPF.Reports;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewMode;
@@ -83,10 +82,10 @@ namespace BuildingDesign.Velnora.Report
             {
                 return false;
             }
-            var clientSize = renderWindow.SceneViewerHost.Size;
+            var clientSize = renderWindow.Host.Size;
             // With a zero width or height the aspect ratio below would divide by zero, so the
             // overlay is left untouched.
-            if (!renderWindow.SceneViewerHost.Size.HasArea)
+            if (!renderWindow.Host.Size.HasArea)
             {
                 return false;
             }
@@ -187,7 +186,7 @@ namespace BuildingDesign.Velnora.Report
             if (!(base.DoReceiveWeakEvent(managerType, sender, e)))
             {
                 RenderWindow<Vector3> current = CurrentRenderWindow;
-                if ((current != null) && (sender == current.SceneViewerHost))
+                if ((current != null) && (sender == current.Host))
                 {
                     UpdateOverlay();
                 }
@@ -237,7 +236,7 @@ namespace BuildingDesign.Velnora.Report
             // returned.
             ISceneNode<Vector3> node = Scene.FindSemanticChildren(new[] { "Room", "Area" }).FirstOrDefault();
 
-            var room = node as Room.Room;
+            var room = node as BuildingDesign.Room.Room;
             if (room != null)
             {
                 IGeometryNode<Vector3> roomBase = BuildingDesign.Helper.GetRoomBase(room);
