@@ -16,7 +16,7 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.UI.WPF;
 using LorsaRa.UI.WPF.MVVM;
-using LorsaRa.UI.WPF.Reports.Metadata;
+using static LorsaRa.UI.WPF.Reports.Metadata;
 using BuildingDesign.Computations;
 using BuildingDesign.Computations.Summary.Settings;
 using BuildingDesign.Daylight.SolarTubes;
@@ -33,6 +33,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using ProjectsViewModel = LorsaRa.Data.Project.ProjectsViewModel;
 
 namespace BuildingDesign.Daylight;
 
@@ -368,7 +369,7 @@ public abstract class DaylightPluginBase : PluginBase
 		ValidationHelper.ValidateNonNullArgument(factory, "factory");
 		((ICollection<ISceneNode<Vector3>>)((SceneViewerHost<Vector3>)projectViewModel.SceneEditor).SceneManager.SelectedNodes).Clear();
 		((SceneEditorHost<Vector3>)projectViewModel.SceneEditor).ModellingHelper.PushValue<Action<ISceneNode<Vector3>, ISceneManager<Vector3>>>("SolarTubeFactory.AddNodeToEditor", factory.AddNodeToEditor);
-		((NotifyPropertyChangeSimple)factory).PropertyChanged += OnSolarTubeFactoryPropertyChanged;
+		((NotifyPropertyChange)factory).PropertyChanged += OnSolarTubeFactoryPropertyChanged;
 		((ObservableWithStateMachine<Vector3>)factory).ModellingFinished += OnSolarTubeFactoryModellingFinished;
 		// While the tool is active, each drawn node goes through AddSolarTubeNode into the current
 		// room instead of the factory's default handling.
@@ -398,7 +399,7 @@ public abstract class DaylightPluginBase : PluginBase
 		if (e.PropertyName == "IsEnabled" && !((ObserverBase<Vector3>)factory).IsEnabled)
 		{
 			ProjectViewModel projectViewModel = ((ProjectsViewModel)AppInitialization<BuildingDesignInitialization>.Instance.ProjectsViewModel).CurrentProjectViewModel as ProjectViewModel;
-			((NotifyPropertyChangeSimple)factory).PropertyChanged -= OnSolarTubeFactoryPropertyChanged;
+			((NotifyPropertyChange)factory).PropertyChanged -= OnSolarTubeFactoryPropertyChanged;
 			((ObservableWithStateMachine<Vector3>)factory).ModellingFinished -= OnSolarTubeFactoryModellingFinished;
 			factory.AddNodeToEditor = ((SceneEditorHost<Vector3>)projectViewModel.SceneEditor).ModellingHelper.PopValue<Action<ISceneNode<Vector3>, ISceneManager<Vector3>>>("SolarTubeFactory.AddNodeToEditor");
 		}

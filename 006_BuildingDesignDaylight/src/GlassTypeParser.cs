@@ -6,7 +6,7 @@ namespace BuildingDesign.Daylight
 {
     public class GlassTypeParser : IXmlParser
     {
-        public object ParseXml(IReader reader, XmlReader xmlReader)
+        public object Parse(IReader reader, XmlReader xmlReader)
         {
             // Moves to the text node inside the element, so the value read next is the element's
             // content.

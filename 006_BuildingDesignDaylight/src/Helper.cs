@@ -11,7 +11,6 @@ using LorsaRa.Products.Electrical;
 using BuildingDesign.Computations;
 using BuildingDesign.Opening;
 using BuildingDesign.Project;
-using BuildingDesign.Project.Library.House;
 using BuildingDesign.Room;
 using System;
 using System.Collections.Generic;
@@ -279,7 +278,7 @@ namespace BuildingDesign.Daylight
         /// </summary>
         public static LuminousCharacteristic CreateSolarTubeCharacteristic()
         {
-            var IntCurve = new LuminousCharacteristic(LuminousCharacteristic.Symetries.N1_Rotational);
+            var IntCurve = new LuminousCharacteristic(LuminousCharacteristic.Symetries.Rotationally);
 
             IntCurve.LuminousIntensities = new LuminousCharacteristic.CPlanesList();
             var co1 = new List<LuminousCharacteristic.CPlane.Item>();
@@ -332,16 +331,16 @@ namespace BuildingDesign.Daylight
             // An existing cleanness is kept; only a missing one becomes Normal.
             if (room.Contains(BuildingDesign.Room.Helper.CleannessProperty) == false)
             {
-                room.SetCleanness(Cleanness.Normal);
+                room.SetCleanness(Cleanness.Standard);
             }
 
             // Called before the settings fill.
-            room.InitComputationProperties();
+            BuildingDesign.Computations.Helper.InitComputationProperties(room);
             // Copies the division factor and mesh step from the settings only where the room lacks
             // them.
             room.SetFromSettingsIfNotContained(
                 OpeningDivisionFactorProperty,
-                Computations.Helper.ComputeComputationMeshStepProperty);
+                BuildingDesign.Computations.Helper.ComputeComputationMeshStepProperty);
         }
         #endregion //Methods
     }

@@ -15,7 +15,6 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Nodes.D3;
 using BuildingDesign.Computations;
-using BuildingDesign.Daylight.Opening;
 using BuildingDesign.Daylight.SolarTubes;
 using BuildingDesign.Opening;
 using BuildingDesign.Project;
@@ -163,9 +162,8 @@ namespace BuildingDesign.Daylight.Computations
         private static void SetRadiosityValues( ISceneNode<Vector3> node, Radiosity radiosity, LightCalculator lightCalculator )
         {
             SkyType skyType = node.Value( Helper.SkyTypeProperty );
-            // Clear sky is mapped to the overcast characteristic as well, so only the uniformly
-            // snowy type changes the result.
-            if ( skyType == SkyType.Clear )
+            // Only the uniformly snowy type changes the characteristic from the overcast one.
+            if ( skyType == SkyType.UniformlyOvercast )
                 radiosity.SkyCharacteristic = Sky.OvecastSky;
             else if ( skyType == SkyType.UniformlySnowy )
                 radiosity.SkyCharacteristic = Sky.SnowySky;
@@ -442,7 +440,7 @@ namespace BuildingDesign.Daylight.Computations
             LiningInclination liningInclination = opening.Value( OpeningHelper.LiningAnglesConfigurationProperty );
             LiningDirection liningDirection = opening.Value( OpeningHelper.LiningDirectionProperty );
 
-            double length = OpeningHelper.ModifyExtrusionVector( OpeningLiningType.OneSide, liningDirection, ref extrusionVector, distance );
+            double length = OpeningHelper.ModifyExtrusionVector( OpeningLiningType.InnerPart, liningDirection, ref extrusionVector, distance );
 
             List<double> multiplicators;
             bool differentLiningDirections;
@@ -454,7 +452,7 @@ namespace BuildingDesign.Daylight.Computations
 
             // With the lining toward the outside the outer edge of the lining bounds the glazing;
             // otherwise the base points do; both are reversed to set the winding.
-            if ( liningDirection == LiningDirection.Outside )
+            if ( liningDirection == LiningDirection.FromOutsideIn )
                 result = new Polygon( Enumerable.Reverse( topEdge ).ToArray() );
             else
                 result = new Polygon( Enumerable.Reverse( points ).ToArray() );

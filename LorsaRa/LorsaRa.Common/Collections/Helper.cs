@@ -674,6 +674,15 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// The item and its descendants for which <paramref name="predicate"/> holds, depth first.
+		/// </summary>
+		public static IEnumerable<T> ThisAndAllChildren<T>(this T item, Predicate<T> predicate)
+			where T : IChildren<T>
+		{
+			return ThisAndAllChildren(item).Where(i => predicate(i));
+		}
+
+		/// <summary>
 		/// All descendants of the item, depth first.
 		/// </summary>
 		public static IEnumerable<T> AllChildren<T>(this T item)

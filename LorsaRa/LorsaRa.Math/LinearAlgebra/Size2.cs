@@ -71,6 +71,11 @@ namespace LorsaRa.Math.LinearAlgebra
 			return string.Format(CultureInfo.InvariantCulture, "{0} x {1}", Width, Height);
 		}
 
+		public static Size2 operator *(Size2 a, double factor)
+		{
+			return new Size2(a.Width * factor, a.Height * factor);
+		}
+
 		public static Size2 operator /(Size2 a, double divisor)
 		{
 			return new Size2(a.Width / divisor, a.Height / divisor);

@@ -376,6 +376,15 @@ namespace LorsaRa.UI.WPF.MVVM
 		}
 
 		/// <summary>
+		/// A template of a view host, as an assigning editor of a value, whose view model
+		/// <paramref name="createViewModel"/> makes from the value.
+		/// </summary>
+		public static DataTemplate CreateViewHostTemplate<T>(DataTemplate view, Func<ViewHost, T, IViewModel> createViewModel)
+		{
+			return CreateViewHostTemplate(view, ValueControl.CreateAssigningEditorBinding(), createViewModel);
+		}
+
+		/// <summary>
 		/// A template of a view host whose view model is made by <paramref name="createViewModel"/>
 		/// from the value.
 		/// </summary>
