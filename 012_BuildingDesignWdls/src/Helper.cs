@@ -45,7 +45,7 @@ public static class Helper
         LorsaRa.Common.Metadata.StepChange[dynamicProperty.Metadata] = 0.05;
         // Default outdoor illuminance is 5000 lux, accepted from 0 to 100000 lux.
         OuterIlluminanceProperty = dynamicProperty = DynamicProperty.Register("OuterIlluminance", 5000.0, true, null, true);
-        LorsaRa.Common.Metadata.Quality[dynamicProperty.Metadata] = SI.Derived.Lux;
+        LorsaRa.Common.Metadata.Quality[dynamicProperty.Metadata] = LorsaRa.Common.Qualities.SI.Derived.Lux;
         LorsaRa.Common.Metadata.Name.SetValue(dynamicProperty.Metadata, new ResourceValue<string>("OuterIlluminance"), null, null);
         ((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group).SetValue(dynamicProperty.Metadata, global::BuildingDesign.Helper.ComputationGroup, null, null);
         ((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group).SetValue(dynamicProperty.Metadata, text, null, "Settings");
@@ -72,7 +72,7 @@ public static class Helper
         // from settings.
         if (!area.DP.Contains(global::BuildingDesign.Room.Helper.CleannessProperty))
         {
-            global::BuildingDesign.Room.Helper.SetCleanness(area, Cleanness.Large);
+            global::BuildingDesign.Room.Helper.SetCleanness(area, Cleanness.Dirty);
         }
 
         // Computation properties are initialised before the settings copy so the mesh step it

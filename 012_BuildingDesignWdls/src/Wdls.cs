@@ -102,8 +102,8 @@ namespace BuildingDesign.Wdls
 			foreach (var building in scene.FindSemanticPath("Building").Where(r => r.IsEnabledInStructure))
 			{
 				//Building
-				var buildingItem = Report.Helper.SetupBuildingItem(project, building);					
-				Report.Helper.RemoveDeletedOrDisabledSceneNodeItems(buildingItem.Children, building, 1); 
+				var buildingItem = BuildingDesign.Report.Helper.SetupBuildingItem(project, building);					
+				BuildingDesign.Report.Helper.RemoveDeletedOrDisabledSceneNodeItems(buildingItem.Children, building, 1); 
 
 				// Opening groups hang directly under the building, so only
 				// DaylightRatioOnOpeningsGroup children of the building are turned into report
@@ -113,8 +113,8 @@ namespace BuildingDesign.Wdls
 				foreach (var level in building.FindSemanticPath("Level").Where(l => l.IsEnabledInStructure))
 				{	
 					//Level
-					var levelItem = Report.Helper.EnsureLevelItem(project, buildingItem, level);					
-					Report.Helper.RemoveDeletedOrDisabledSceneNodeItems(levelItem.Children, level, 2);
+					var levelItem = BuildingDesign.Report.Helper.EnsureLevelItem(project, buildingItem, level);					
+					BuildingDesign.Report.Helper.RemoveDeletedOrDisabledSceneNodeItems(levelItem.Children, level, 2);
 
 					AddRoomOrAreaReportItems(projectViewModel, level, levelItem.Children, "Room");
 				}
@@ -410,9 +410,9 @@ namespace BuildingDesign.Wdls
 
 			foreach (var area in areas)
 			{
-				var areaHeaderReport = Report.Helper.SetupAreaHeaderAndFloorPlanItem(area, parentChildren, projectViewModel);
+				var areaHeaderReport = BuildingDesign.Report.Helper.SetupAreaHeaderAndFloorPlanItem(area, parentChildren, projectViewModel);
 
-				Report.Helper.RemoveDeletedOrDisabledSceneNodeItems(areaHeaderReport.Children, area, 1);
+				BuildingDesign.Report.Helper.RemoveDeletedOrDisabledSceneNodeItems(areaHeaderReport.Children, area, 1);
 
 				//Openings of rooms
 
@@ -460,9 +460,9 @@ namespace BuildingDesign.Wdls
 							Data = wall,
 						};
 
-						item.SetValueFast(Report.Helper.ViewModeProperty, ViewModes.UAndV);
-						item.SetValueFast(Report.Helper.RoomDimensionSemanticsProperty, new NotifyChangeList<string>(false));
-						item.SetValueFast(Report.Helper.ShowDescriptionProperty, true);
+						item.SetValueFast(BuildingDesign.Report.Helper.ViewModeProperty, ViewModes.AutoZoom);
+						item.SetValueFast(BuildingDesign.Report.Helper.RoomDimensionSemanticsProperty, new NotifyChangeList<string>(false));
+						item.SetValueFast(BuildingDesign.Report.Helper.ShowDescriptionProperty, true);
 						areaHeaderReport.Children.Add(item);
 					}
 
@@ -518,8 +518,8 @@ namespace BuildingDesign.Wdls
 				
 				// The same filter is applied to the area's own groups and to building-level groups
 				// associated with the area.
-				Report.Helper.AddEvaluatedPointsGroups(area, areaHeaderReport, p, predicate);
-				Report.Helper.AddBuildingEvaluatedPointGroups(projectViewModel, p, area, predicate);
+				BuildingDesign.Report.Helper.AddEvaluatedPointsGroups(area, areaHeaderReport, p, predicate);
+				BuildingDesign.Report.Helper.AddBuildingEvaluatedPointGroups(projectViewModel, p, area, predicate);
 			}
 		}
 

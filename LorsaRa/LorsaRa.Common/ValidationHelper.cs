@@ -8,7 +8,7 @@ namespace LorsaRa.Common
 	/// </summary>
 	public static class ValidationHelper
 	{
-		public static void ValidateNonNullArgument(object argument, string argumentName)
+		public static void ValidateNonNullArgument(this object argument, string argumentName)
 		{
 			if (TypeHelper.IsNull(argument))
 			{

@@ -23,10 +23,6 @@ namespace LorsaRa.Lighting.Radiosity
             // A radiosity that receives light from outside through openings: the daylight one.
             LightReceiving = Daylight,
             // The computation kinds that the plugins' observed values ask for (IsCompatible).
-            DirectPlusReflect = 32,
-            DirectPlusTransmitPlusReflect = 64,
-            Static = 128,
-            Dynamic = 256,
             Floor = 512,
             Window = 1024,
             RT = 2048,

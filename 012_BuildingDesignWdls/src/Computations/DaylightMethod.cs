@@ -94,7 +94,7 @@ namespace BuildingDesign.Wdls.Computations
       {
         // The area property is read as a double and narrowed to float for the radiosity run, so
         // precision beyond float is lost.
-        radiosity.OuterIlluminance = (float)area.Value<double>(Helper.OuterIlluminanceProperty);
+        radiosity.OuterIlluminance = (float)area.Value<double>(BuildingDesign.Wdls.Helper.OuterIlluminanceProperty);
       }
     }
     #endregion

@@ -206,10 +206,10 @@ namespace BuildingDesign.Wdls.EvaluatedPointsGroups
 			var names = new List<string>();
 
 			var openingGeometryNodes = new List<IGeometryNode>();
-			building.FindEnabledOpeningGeometryNodes(openingGeometryNodes);
+			BuildingDesign.Opening.Helper.FindEnabledOpeningGeometryNodes(building, openingGeometryNodes);
 			// Openings between two rooms get no point, so only openings facing outside are
 			// evaluated.
-			openingGeometryNodes.RemoveRoomToRoomOpenings();
+			BuildingDesign.Opening.Helper.RemoveRoomToRoomOpenings(openingGeometryNodes, null);
 
 			var neighborGeometryNodes = area.FindSemanticPath("Object", false).SelectMany(n => n.ThisAndAllChildren()).OfType<IGeometryNode<Vector3>>()
 				.Where(n => n.IsEnabledInStructure).Select(n => n.Intersectable).NonNull().ToArray();

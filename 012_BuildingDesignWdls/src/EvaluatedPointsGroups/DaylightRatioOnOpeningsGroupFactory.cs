@@ -5,6 +5,7 @@ namespace BuildingDesign.Wdls.EvaluatedPointsGroups
   using LorsaRa.Modelling.Scene.Nodes;
   using LorsaRa.Math.LinearAlgebra;
   using BuildingDesign.Project;
+  using Helper = BuildingDesign.Project.Helper;
 
   /// <summary>
   /// Factory for creating daylight ratio on openings groups.

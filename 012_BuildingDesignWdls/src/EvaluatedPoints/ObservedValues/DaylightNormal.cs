@@ -11,11 +11,9 @@ using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.UI.WPF.Charting;
 using LorsaRa.UI.WPF.PropertyDefinitions;
 using BuildingDesign.Computations.Summary.Results;
 using BuildingDesign.Daylight;
-using BuildingDesign.Dataflow.Flow;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
@@ -126,12 +124,11 @@ namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
         }
 
         /// <summary>
-        /// Daylight always needs reflected light; only the direct-plus-reflect computations, with
-        /// or without transmission, are accepted.
+        /// Only the computations with daylight, which the daylight method sets, are accepted.
         /// </summary>
         public override bool IsCompatible(Radiosity.ComputationTypeEnum computationType)
         {
-            return computationType == Radiosity.ComputationTypeEnum.DirectPlusTransmitPlusReflect || computationType == Radiosity.ComputationTypeEnum.DirectPlusReflect;
+            return computationType.HasFlag(Radiosity.ComputationTypeEnum.Daylight);
         }
 
         public override void Serialize(ISerializationData data)
@@ -146,7 +143,7 @@ namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
             var material = base.CreateDefaultMaterial();
 
             // view point normals if enabled
-            BuildingDesign.Helper.SetViewEvaluationPointNormal(material, LorsaRa.Common.ApplicationSettings.Instance.GetValue(BuildingDesign.Helper.ViewEvaluationPointNormalProperty));
+            BuildingDesign.Helper.SetViewEvaluationPointNormal(material, LorsaRa.Common.ApplicationSettings.Instance.GetValue<bool>(BuildingDesign.Helper.ViewEvaluationPointNormalProperty));
 
             return material;
         }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Values;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math.LinearAlgebra;
@@ -216,7 +216,7 @@ namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
 		/// <returns>True if the evaluated value type is compatible with the computation type.</returns>
 		public override bool IsCompatible(Radiosity.ComputationTypeEnum computationType)
 		{
-			return computationType == Radiosity.ComputationTypeEnum.Dynamic || computationType == Radiosity.ComputationTypeEnum.Static;
+			return computationType.HasFlag(Radiosity.ComputationTypeEnum.Daylight);
 		}
 
 		/// <summary>
@@ -226,7 +226,7 @@ namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
 		public override void Serialize(ISerializationData data)
 		{
 			base.Serialize(data);
-			data.Add(Name, nameof(Name), Element.Attribute);
+			data.Add(Name, nameof(Name), SerializationType.Attribute);
 		}
 		/// <summary>
 		/// Gets the <see cref="DesiredValueProperty"/>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Values;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math.LinearAlgebra;
@@ -75,7 +74,7 @@ namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
 		/// <returns>True if the evaluated value type is compatible with the computation type.</returns>
 		public override bool IsCompatible(Radiosity.ComputationTypeEnum computationType)
 		{
-			return computationType == Radiosity.ComputationTypeEnum.Dynamic || computationType == Radiosity.ComputationTypeEnum.Static;
+			return computationType.HasFlag(Radiosity.ComputationTypeEnum.Daylight);
 		}
 
 		/// <inheritdoc />
