@@ -45,6 +45,8 @@ using BuildingDesign.Room.Factories;
 using BuildingDesign.Room.Wizard;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
+using ProjectsViewModel = BuildingDesign.Project.ProjectsViewModel;
+using ReportViewViewModel = BuildingDesign.Report.ReportViewViewModel;
 
 namespace BuildingDesign.Tutorials
 {

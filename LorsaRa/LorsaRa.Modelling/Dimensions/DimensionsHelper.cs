@@ -74,7 +74,7 @@ namespace LorsaRa.Modelling.Dimensions
 			var placed = new List<OrientedBoundingBox<Vector2>>();
 			foreach (var batch in DimensionBatches.Where(b => b != null))
 			{
-				foreach (var data in batch.DimensionsData ?? System.Array.Empty<IDimensionData<Vector3>>())
+				foreach (var data in DimensionDataGroup<Vector3>.Flatten(batch.DimensionsData ?? System.Array.Empty<IDimensionData<Vector3>>()))
 				{
 					switch (data)
 					{

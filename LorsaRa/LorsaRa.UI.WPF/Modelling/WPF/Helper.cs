@@ -24,12 +24,12 @@ namespace LorsaRa.Modelling.WPF
 			activators[typeof(LorsaRa.Modelling.Sharpdx.MultisampleMode).ToString()] = new LorsaRa.Modelling.Sharpdx.MultisampleMode.Activator();
 		}
 
-		public static FontWeight Convert(LorsaRa.Modelling.Materials.FontWeights weight)
+		public static FontWeight Convert(this LorsaRa.Modelling.Materials.FontWeights weight)
 		{
 			return FontWeight.FromOpenTypeWeight((int)weight);
 		}
 
-		public static FontStyle Convert(LorsaRa.Modelling.Materials.FontStyles style)
+		public static FontStyle Convert(this LorsaRa.Modelling.Materials.FontStyles style)
 		{
 			switch (style)
 			{
@@ -42,7 +42,7 @@ namespace LorsaRa.Modelling.WPF
 			}
 		}
 
-		public static TextAlignment Convert(Alignment alignment)
+		public static TextAlignment Convert(this Alignment alignment)
 		{
 			switch (alignment)
 			{

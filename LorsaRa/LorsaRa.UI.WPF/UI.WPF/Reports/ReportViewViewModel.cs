@@ -120,6 +120,11 @@ namespace LorsaRa.UI.WPF.Reports
 		}
 
 		/// <summary>
+		/// The flow document the pages are built from; null until the report is built.
+		/// </summary>
+		public FlowDocument FlowDocument => Report?.Template?.Document;
+
+		/// <summary>
 		/// The number (from 1) of the page shown.
 		/// </summary>
 		public int PageNumber

@@ -59,17 +59,12 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 	/// <summary>
 	/// A planar surface that can be the base of an extruded geometry.
 	/// </summary>
-	public interface IExtrudable : IPlanarGeometry, ISurface<Vector3>
+	public interface IExtrudable : IPlanarGeometry, ISurface<Vector3>, IArea
 	{
 		/// <summary>
 		/// The middle of the surface (transformed).
 		/// </summary>
 		Vector3 Middle { get; }
-
-		/// <summary>
-		/// The area of the surface.
-		/// </summary>
-		double Area { get; }
 	}
 
 	/// <summary>

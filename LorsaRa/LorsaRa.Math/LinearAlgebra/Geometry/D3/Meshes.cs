@@ -11,7 +11,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 	/// <summary>
 	/// A mesh of planar polygons.
 	/// </summary>
-	public class PolygonMesh : Mesh<Polygon, IndexPolygon, Vector3>, IPolygonMesh<Vector3>, ISurface<Vector3>, ISolid
+	public class PolygonMesh : Mesh<Polygon, IndexPolygon, Vector3>, IPolygonMesh<Vector3>, ISurface<Vector3>, ISolid, IArea
 	{
 		BoundingVolumeHierarchy<int, Vector3> _bvh;
 
