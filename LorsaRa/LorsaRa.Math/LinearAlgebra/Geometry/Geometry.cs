@@ -149,14 +149,6 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 	}
 
 	/// <summary>
-	/// A geometry with an area.
-	/// </summary>
-	public interface IArea
-	{
-		double Area { get; }
-	}
-
-	/// <summary>
 	/// A solid sized by half its width, height and depth, such as a cuboid or an ellipsoid.
 	/// </summary>
 	public interface IGeometryWithHalfSize3
