@@ -41,7 +41,12 @@ namespace LorsaRa.Lighting.Materials
 		private IlluminationMaterial() { }
 
 		public IlluminationMaterial(ColorScRGB color, ISurfaceMeshParameters<Vector3> meshParameters, double transparency = 0)
-			: base(SurfaceModes.Fill, new ColorBrush(color, 1 - transparency, true), meshParameters, null)
+			: this(SurfaceModes.Fill, color, meshParameters, transparency)
+		{
+		}
+
+		public IlluminationMaterial(SurfaceModes mode, ColorScRGB color, ISurfaceMeshParameters<Vector3> meshParameters, double transparency = 0)
+			: base(mode, new ColorBrush(color, 1 - transparency, true), meshParameters, null)
 		{
 			UpdateTransparencySpectrum();
 			UpdateReflectanceSpectrum();
@@ -62,7 +67,7 @@ namespace LorsaRa.Lighting.Materials
 			UpdateTransparencySpectrum();
 		}
 
-		public IlluminationMaterial(SurfaceModes mode, ColorScRGB color, ISurfaceMeshParameters<Vector3> meshParameters, double luminescence, double opacity, CurveMaterial<Vector3> wire)
+		public IlluminationMaterial(SurfaceModes mode, ColorScRGB color, ISurfaceMeshParameters<Vector3> meshParameters, double luminescence, double opacity, CurveMaterial<Vector3> wire = null)
 			: base(mode, new ColorBrush(color, opacity, true), meshParameters, wire)
 		{
 			double planarTransparency = 1 - opacity;
@@ -75,7 +80,7 @@ namespace LorsaRa.Lighting.Materials
 			UpdateTransparencySpectrum();
 		}
 
-		public IlluminationMaterial(SurfaceModes mode, IBrush fill, ISurfaceMeshParameters<Vector3> meshParameters, Vector3 reflectanceSpectrum, Vector3 transparencySpectrum, CurveMaterial<Vector3> wire)
+		public IlluminationMaterial(SurfaceModes mode, IBrush fill, ISurfaceMeshParameters<Vector3> meshParameters, Vector3 reflectanceSpectrum, Vector3 transparencySpectrum, CurveMaterial<Vector3> wire = null)
 			: base(mode, fill, meshParameters, wire)
 		{
 			this._reflectanceSpectrum = reflectanceSpectrum;

@@ -1138,7 +1138,7 @@ namespace BuildingDesign.Opening
             return liningThickness;
         }
 
-        public static void AddOpeningGeometryBorderPoints(IExtrudable extrudable, List<Vector3> points)
+        public static void AddOpeningGeometryBorderPoints(this IExtrudable extrudable, List<Vector3> points)
         {
             if (extrudable is Rectangle)
             {
