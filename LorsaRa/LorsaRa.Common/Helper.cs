@@ -75,6 +75,19 @@ namespace LorsaRa.Common
 
 		public static bool NotNull<T>(this T item) => !TypeHelper.IsNull(item);
 
+		/// <summary>
+		/// A sequence holding <paramref name="item"/> alone.
+		/// </summary>
+		public static IEnumerable<T> ToEnumerable<T>(this T item)
+		{
+			yield return item;
+		}
+
+		/// <summary>
+		/// <paramref name="item"/> as a T, null when it is not one.
+		/// </summary>
+		public static T As<T>(this object item) where T : class => item as T;
+
 		public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 
 		public static void Swap<T>(ref T a, ref T b)

@@ -1029,7 +1029,21 @@ public static class Helper
 		return namePrefix + " " + (parent.FindSemanticChildren(semantic).Count() + 1);
 	}
 
-	public static string GetNextPosition(ISceneNode<Vector3> parent, string semantic, PositionFormat positionFormat)
+	/// <summary>
+	/// The box whose position is moved to the origin for the computations, so that a model far from
+	/// the origin keeps its precision: the box of the areas of the scene, else of the whole scene.
+	/// </summary>
+	public static IBoundingBox<Vector3> GetBoundingBoxForOffset(ISceneNode<Vector3> scene)
+	{
+		if (scene == null)
+		{
+			return null;
+		}
+		var areaBoxes = scene.FindDirectSemanticChildren("Area").Select(a => a.GlobalBoundingBox).NonNull().ToArray();
+		return areaBoxes.Length > 0 ? areaBoxes.Merge() : scene.GlobalBoundingBox;
+	}
+
+	public static string GetNextPosition(this ISceneNode<Vector3> parent, string semantic, PositionFormat positionFormat)
 	{
 		if (parent.IsNull())
 		{

@@ -559,7 +559,7 @@ namespace BuildingDesign.Project
 		/// <param name="factoryPredicate">The factory predicate.</param>
 		public void UnRegister(Predicate<IFactory> factoryPredicate)
 		{
-			(_factoryProvider.Factories as IList<IFactory>).Remove(factoryPredicate);
+			(_factoryProvider.Factories as IList<IFactory>).Remove(new Func<IFactory, bool>(factoryPredicate));
 		}
 
 

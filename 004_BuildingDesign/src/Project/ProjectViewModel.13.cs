@@ -191,7 +191,7 @@ namespace BuildingDesign.Project
 			{
 				// Trackball and Snapper stay active while a factory draws; only observers that
 				// were enabled have their state pushed, so the matching pop restores just those.
-				if (o != observer && o is not (Trackball or Snapper) && o.IsEnabled)
+				if (o != observer && o is not (Trackball or LorsaRa.Modelling.Scene.D3.Snapper) && o.IsEnabled)
 				{
 					_sceneEditor.ModellingHelper.PushValue($"{o}.IsEnabled", o.IsEnabled);
 					o.IsEnabled = false;
@@ -207,7 +207,7 @@ namespace BuildingDesign.Project
 			{
 				// A value is popped only if one was pushed for this observer, so observers that
 				// were already disabled are left as they are.
-				if (o != observer && o is not (Trackball or Snapper) && _sceneEditor.ModellingHelper.TryPopValue<bool>($"{o}.IsEnabled", out var v))
+				if (o != observer && o is not (Trackball or LorsaRa.Modelling.Scene.D3.Snapper) && _sceneEditor.ModellingHelper.TryPopValue<bool>($"{o}.IsEnabled", out var v))
 				{
 					o.IsEnabled = v;
 				}

@@ -441,7 +441,7 @@ namespace BuildingDesign.Project
       var calculation = _lightCalculator.PrepareComputation(new List<ISceneNode<Vector3>>(1) {node}, offset, usedMethods);
       if (calculation != null)
       {
-        NavigationService.Current.NavigateTo(new ComputationProgressViewModel(this, calculation, false), false);
+        NavigationService.Current.NavigateTo(new Computations.ComputationProgressViewModel(this, calculation, false), false);
         calculation.ComputeAsync();
       }
     }

@@ -98,7 +98,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
                         }
                     }
 
-                    var supportedFactories = _observers.OfType<SceneNodeFactory<Vector3>>();
+                    var supportedFactories = _observers.OfType<LorsaRa.Modelling.Scene.Factories.SceneNodeFactory<Vector3>>();
 
                     if (selectedNode is not null)
                     {
@@ -322,7 +322,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
             
             for (var i = 0; i < _observers.Count; i++)
             {
-                (_observers[i] as SceneNodeFactory<Vector3>)?.RemoveAllManipulationNodes();
+                (_observers[i] as LorsaRa.Modelling.Scene.Factories.SceneNodeFactory<Vector3>)?.RemoveAllManipulationNodes();
             }
 
             if (_translator is not null)

@@ -1,3 +1,4 @@
+using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using System.Threading;
 using System.Threading.Tasks;
 using System;
@@ -86,7 +87,7 @@ namespace BuildingDesign.Project
         {
             if (building == null)
                 return;
-            ISceneNode<Vector3> semanticParent = global::BuildingDesign.Helper.FindSemanticParent(sceneNode, "Wall", "Ceiling", "Floor");
+            ISceneNode<Vector3> semanticParent = global::BuildingDesign.Project.Helper.FindSemanticParent(sceneNode, "Wall", "Ceiling", "Floor");
 
             // While dragging with the left button down, only the wall, ceiling or floor containing
             // the node is rebuilt right away. The whole building waits for mouse-up, and a
@@ -257,7 +258,7 @@ namespace BuildingDesign.Project
         {
             if (!IsFillVisible(sceneNode))
                 return false;
-            string semantics = global::BuildingDesign.Helper.Semantic(sceneNode);
+            string semantics = global::BuildingDesign.Project.Helper.Semantic(sceneNode);
             return !_hiddenSemantics.Contains(semantics);
         }
         public void UpdateWorkingPlaneSnapStep()
@@ -353,7 +354,7 @@ namespace BuildingDesign.Project
         {
             if (node == null)
                 return int.MaxValue;
-            string semantics = global::BuildingDesign.Helper.Semantic(node);
+            string semantics = global::BuildingDesign.Project.Helper.Semantic(node);
             if (string.Equals(semantics, "Wall") || string.Equals(semantics, "Floor") || string.Equals(semantics, "Ceiling"))
                 return 10;
             if (string.Equals(semantics, "BuildingGeometry"))
@@ -362,7 +363,7 @@ namespace BuildingDesign.Project
                 return -5;
             if (semantics == "Object")
             {
-                var parentRoom = global::BuildingDesign.Helper.FindSemanticParent(node, "Room");
+                var parentRoom = global::BuildingDesign.Project.Helper.FindSemanticParent(node, "Room");
                 if (parentRoom == null)
                     return 15;
                 return 5;

@@ -118,7 +118,7 @@ namespace BuildingDesign.Project
 
       if (viewModel.UseGeneralObjects)
       {
-        foreach (var objNode in this.CurrentRoomOrArea.FindSemanticPath("Object", isNeedLastNode: false))
+        foreach (var objNode in this.CurrentRoomOrArea.FindSemanticPath("Object", false))
         {
           foreach (var geometryNode in objNode
                      .ThisAndAllChildren()

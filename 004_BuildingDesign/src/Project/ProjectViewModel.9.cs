@@ -115,7 +115,7 @@ namespace BuildingDesign.Project
                 {
                     if (arguments.OldValue is ISceneNode<Vector3> sceneNode)
                     {
-                        if (TreeViewModel.TreeRoot.FindItem(sceneNode) == null)
+                        if (TreeViewModel.FindTreeViewItem(sceneNode) == null)
                         {
                             if (sceneNode is Scenario scenario && Model.Scene().Scenarios().IndexOf(scenario) >= 0)
                             {

@@ -625,7 +625,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     {
         foreach (var observer in _observers.ToArray())
         {
-            if (observer is not (Trackball or Snapper or LorsaRa.Modelling.Scene.D3.Selector) && observer.IsEnabled)
+            if (observer is not (Trackball or LorsaRa.Modelling.Scene.D3.Snapper or LorsaRa.Modelling.Scene.D3.Selector) && observer.IsEnabled)
                 observer.IsEnabled = false;
         }
         IsManipulatingOn = false;

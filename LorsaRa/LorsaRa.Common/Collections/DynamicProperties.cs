@@ -95,6 +95,28 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// True when a value is set for the property named <paramref name="propertyName"/>.
+		/// </summary>
+		public bool Contains(string propertyName)
+		{
+			lock (_values)
+			{
+				return _values.Keys.Any(p => p.Name == propertyName);
+			}
+		}
+
+		/// <summary>
+		/// Tells whether a value is set for <paramref name="property"/>, and gives the value read
+		/// without the read coercion.
+		/// </summary>
+		public bool GetValueFast(DynamicProperty property, out object value)
+		{
+			bool contains = Contains(property);
+			value = GetValueFast(property);
+			return contains;
+		}
+
+		/// <summary>
 		/// The value of <paramref name="property"/>: the value set, or with
 		/// <paramref name="inherit"/> the inherited value, or the default.
 		/// </summary>

@@ -228,6 +228,18 @@ namespace LorsaRa.Common.Collections
 
 		/// <summary>
 		/// The registered property <paramref name="name"/>, the one registered by
+		/// <paramref name="ownerType"/> or its bases first; when there is none, with
+		/// <paramref name="registerIfNotFound"/> a new property of any value for
+		/// <paramref name="ownerType"/>, else null or an exception.
+		/// </summary>
+		public static DynamicProperty FromName(string name, Type ownerType, bool throwExceptionIfNotFound, bool registerIfNotFound)
+		{
+			return FromName(name, ownerType, throwExceptionIfNotFound && !registerIfNotFound)
+				?? (registerIfNotFound ? Register(name, typeof(object), ownerType, null) : null);
+		}
+
+		/// <summary>
+		/// The registered property <paramref name="name"/>, the one registered by
 		/// <paramref name="ownerType"/> or its bases first; null or an exception when there is none.
 		/// </summary>
 		public static DynamicProperty FromName(string name, Type ownerType, bool throwExceptionIfNotFound)

@@ -202,6 +202,22 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// The index of the first item equal to <paramref name="item"/> by <paramref name="equals"/>;
+		/// -1 when none is.
+		/// </summary>
+		public static int IndexOf<T>(this IList<T> items, T item, EqualityComparison<T> equals)
+		{
+			for (int i = 0; i < items.Count; i++)
+			{
+				if (equals(items[i], item))
+				{
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
 		/// The index of the first item (with <paramref name="fromStart"/>, else the last) that matches
 		/// <paramref name="match"/>; -1 when none does.
 		/// </summary>
@@ -335,6 +351,31 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// Replaces the items of <paramref name="items"/> by those of <paramref name="newItems"/>,
+		/// which are items of another type.
+		/// </summary>
+		public static void SetFromWithCast<T, TSource>(this ICollection<T> items, IEnumerable<TSource> newItems)
+		{
+			items.SetFrom(newItems?.Cast<T>().ToArray() ?? Array.Empty<T>());
+		}
+
+		/// <summary>
+		/// The nearest parent of <paramref name="item"/> that matches <paramref name="match"/>; null when none does.
+		/// </summary>
+		public static T FindParent<T>(this IParent<T> item, Func<T, bool> match)
+			where T : class
+		{
+			for (T parent = item?.Parent; parent != null; parent = (parent as IParent<T>)?.Parent)
+			{
+				if (match(parent))
+				{
+					return parent;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
 		/// Replaces the items of <paramref name="items"/> by <paramref name="newItems"/>.
 		/// </summary>
 		public static void SetFrom<T>(this ICollection<T> items, params T[] newItems)
@@ -379,7 +420,7 @@ namespace LorsaRa.Common.Collections
 		/// True when both hold the same items (compared by <paramref name="equals"/>, or by their
 		/// equality when null); with <paramref name="sameOrder"/> also in the same order.
 		/// </summary>
-		public static bool AreEqual<T>(this IEnumerable<T> first, IEnumerable<T> second, EqualityComparison<T> equals, bool sameOrder)
+		public static bool AreEqual<T>(this IEnumerable<T> first, IEnumerable<T> second, EqualityComparison<T> equals, bool sameOrder = false)
 		{
 			if (ReferenceEquals(first, second))
 			{

@@ -71,6 +71,11 @@ namespace LorsaRa.Math.LinearAlgebra
 			return string.Format(CultureInfo.InvariantCulture, "{0} x {1}", Width, Height);
 		}
 
+		public static explicit operator Vector2(Size2 size)
+		{
+			return new Vector2(size.Width, size.Height);
+		}
+
 		public static Size2 operator /(Size2 a, double divisor)
 		{
 			return new Size2(a.Width / divisor, a.Height / divisor);

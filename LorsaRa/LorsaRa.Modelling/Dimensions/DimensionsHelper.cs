@@ -27,6 +27,11 @@ namespace LorsaRa.Modelling.Dimensions
 		public List<DimensionDataBatch<Vector3>> DimensionBatches { get; } = new List<DimensionDataBatch<Vector3>>();
 
 		/// <summary>
+		/// The nodes set by <see cref="SetSceneNodes"/>.
+		/// </summary>
+		public IReadOnlyList<ISceneNode<Vector3>> SceneNodes => _sceneNodes;
+
+		/// <summary>
 		/// The nodes (with their descendants) the dimensions keep off and may be hidden behind.
 		/// </summary>
 		public void SetSceneNodes(IEnumerable<ISceneNode<Vector3>> sceneNodes)

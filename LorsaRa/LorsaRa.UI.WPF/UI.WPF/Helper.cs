@@ -117,9 +117,10 @@ namespace LorsaRa.UI.WPF
 
 		/// <summary>
 		/// All the elements inside <paramref name="element"/>, breadth first; the children of the
-		/// elements <paramref name="isLeaf"/> accepts are not searched.
+		/// elements <paramref name="isLeaf"/> accepts are not searched. With
+		/// <paramref name="logicalTree"/> the logical children are followed, else the visual ones.
 		/// </summary>
-		public static IEnumerable<DependencyObject> AllChildrenWithLeafFilter(DependencyObject element, Func<DependencyObject, bool> isLeaf)
+		public static IEnumerable<DependencyObject> AllChildrenWithLeafFilter(this DependencyObject element, Func<DependencyObject, bool> isLeaf, bool logicalTree = false)
 		{
 			if (element == null)
 			{
@@ -140,7 +141,7 @@ namespace LorsaRa.UI.WPF
 						continue;
 					}
 				}
-				foreach (DependencyObject child in Children(current))
+				foreach (DependencyObject child in logicalTree ? LogicalTreeHelper.GetChildren(current).OfType<DependencyObject>() : Children(current))
 				{
 					if (seen.Add(child))
 					{
@@ -168,10 +169,34 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
+		/// The first element inside <paramref name="element"/> that <paramref name="predicate"/> accepts.
+		/// </summary>
+		public static DependencyObject FindChild(DependencyObject element, Func<DependencyObject, bool> predicate)
+		{
+			return element.AllChildren().FirstOrDefault(predicate);
+		}
+
+		/// <summary>
+		/// The position of the first item of <paramref name="items"/> that <paramref name="match"/>
+		/// accepts; -1 when none does.
+		/// </summary>
+		public static int IndexOf(this ItemCollection items, Func<object, bool> match)
+		{
+			for (int i = 0; i < items.Count; i++)
+			{
+				if (match(items[i]))
+				{
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
 		/// The element named <paramref name="name"/> inside <paramref name="element"/>; with
 		/// <paramref name="templateOnly"/>, only in the template of the element.
 		/// </summary>
-		public static DependencyObject FindChild(DependencyObject element, string name, bool templateOnly)
+		public static DependencyObject FindChild(DependencyObject element, string name, bool templateOnly = true)
 		{
 			if (element is Control control && control.Template != null)
 			{

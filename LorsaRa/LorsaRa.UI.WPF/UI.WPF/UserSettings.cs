@@ -107,6 +107,16 @@ namespace LorsaRa.UI.WPF.UserSettings
 		}
 
 		/// <summary>
+		/// The kept band and index in the band of the tool bar named <paramref name="toolBarName"/>;
+		/// null when it has no kept place.
+		/// </summary>
+		public Tuple<int, int> GetToolbarData(string toolBarName)
+		{
+			var place = _toolBars.FirstOrDefault(t => t.Item1 == toolBarName);
+			return place == null ? null : Tuple.Create(place.Item2, place.Item3);
+		}
+
+		/// <summary>
 		/// Puts the tool bars of <paramref name="toolBarTray"/> in their kept places.
 		/// </summary>
 		public void SetupToolBarTray(ToolBarTray toolBarTray)

@@ -150,11 +150,6 @@ namespace BuildingDesign.Project.Tree
 
         public Dictionary<string, Func<ISceneNode<Vector3>, Item, Item>> ConvertFunctions => _convertFunctions;
 
-        /// <summary>
-        /// The item of the project, root of the whole tree.
-        /// </summary>
-        public ProjectItem TreeRoot => Model?.TreeViewItem;
-
         public IEnumerable<Item> ItemsSource
         {
             get => _itemsSource;

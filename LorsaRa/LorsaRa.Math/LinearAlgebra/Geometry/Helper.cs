@@ -141,7 +141,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		/// <summary>
 		/// The box holding all <paramref name="boxes"/>; null when there is none.
 		/// </summary>
-		public static IBoundingBox<V> Merge<V>(IEnumerable<IBoundingBox<V>> boxes)
+		public static IBoundingBox<V> Merge<V>(this IEnumerable<IBoundingBox<V>> boxes)
 		{
 			BoundingBox<V> result = null;
 			foreach (IBoundingBox<V> box in boxes)

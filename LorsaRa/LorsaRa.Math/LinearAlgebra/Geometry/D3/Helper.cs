@@ -214,14 +214,34 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 
 		#region Boxes and cones
 
+		/// <summary>
+		/// Grows the box by <paramref name="point"/>; a box of NaN corners is empty and becomes the point.
+		/// </summary>
 		public static void Grow(Vector3 point, ref Vector3 minCorner, ref Vector3 maxCorner)
 		{
+			if (minCorner.IsNaN() || maxCorner.IsNaN())
+			{
+				minCorner = point;
+				maxCorner = point;
+				return;
+			}
 			if (point.X1 < minCorner.X1) minCorner.X1 = point.X1;
 			if (point.X2 < minCorner.X2) minCorner.X2 = point.X2;
 			if (point.X3 < minCorner.X3) minCorner.X3 = point.X3;
 			if (point.X1 > maxCorner.X1) maxCorner.X1 = point.X1;
 			if (point.X2 > maxCorner.X2) maxCorner.X2 = point.X2;
 			if (point.X3 > maxCorner.X3) maxCorner.X3 = point.X3;
+		}
+
+		/// <summary>
+		/// Grows the box by the points of <paramref name="intersections"/>.
+		/// </summary>
+		public static void Grow(IEnumerable<PointIntersection<Vector3>> intersections, ref Vector3 minCorner, ref Vector3 maxCorner)
+		{
+			foreach (PointIntersection<Vector3> intersection in intersections)
+			{
+				Grow(intersection.Point, ref minCorner, ref maxCorner);
+			}
 		}
 
 		/// <summary>
