@@ -84,7 +84,7 @@ namespace LorsaRa.Common
 		}
 
 		/// <summary>
-		/// <paramref name="item"/> as a T, null when it is not one.
+		/// <paramref name="item"/> as a <typeparamref name="T"/>, or null when it is not one.
 		/// </summary>
 		public static T As<T>(this object item) where T : class => item as T;
 

@@ -11,7 +11,6 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.WPF;
 using LorsaRa.Lighting;
 using LorsaRa.Lighting.Radiosity;
-using LorsaRa.Lighting.Sharpdx;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Sharpdx;
