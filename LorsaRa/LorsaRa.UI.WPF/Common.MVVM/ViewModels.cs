@@ -161,11 +161,12 @@ namespace LorsaRa.Common.MVVM
 		}
 
 		/// <summary>
-		/// Releases the model.
+		/// Tears the view model down. The model is not released here: a derived view model releases
+		/// it itself once it is done with it (the project view model, for one, still deactivates its
+		/// plugins with the model after calling this).
 		/// </summary>
 		public virtual void Clear()
 		{
-			Model = default;
 		}
 	}
 
