@@ -106,6 +106,22 @@ namespace LorsaRa.Common.MVVM.Validation
 	}
 
 	/// <summary>
+	/// Lets pass the texts that are not empty.
+	/// </summary>
+	public class StringValidator : ValidationRule
+	{
+		/// <summary>
+		/// Refuses empty and blank texts.
+		/// </summary>
+		public static StringValidator NonEmptyStringValidation { get; } = new StringValidator();
+
+		public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+		{
+			return string.IsNullOrWhiteSpace(value?.ToString()) ? new ValidationResult(false, UI.WPF.Properties.Resources.ValueIsRequired) : ValidationResult.ValidResult;
+		}
+	}
+
+	/// <summary>
 	/// Checks the properties of a view model with the rules given by property name; a property
 	/// is checked again when it changes.
 	/// </summary>

@@ -60,6 +60,40 @@ namespace LorsaRa.Math.MVVM
 	}
 
 	/// <summary>
+	/// Edits a <see cref="Vector2"/> (a position in metres) by its two components.
+	/// </summary>
+	public class Vector2ViewModel : SimpleViewModelBase<Vector2>
+	{
+		public static readonly IProperty X1IProperty = Vector3ViewModel.Length<Vector2ViewModel>(nameof(X1), "X");
+		public static readonly IProperty X2IProperty = Vector3ViewModel.Length<Vector2ViewModel>(nameof(X2), "Y");
+
+		private double _x1;
+		private double _x2;
+		private bool _synchronizing;
+
+		public double X1
+		{
+			get => _x1;
+			set { if (SetValue(nameof(X1), _x1 != value, value, ref _x1) && !_synchronizing) Model = new Vector2(_x1, _x2); }
+		}
+
+		public double X2
+		{
+			get => _x2;
+			set { if (SetValue(nameof(X2), _x2 != value, value, ref _x2) && !_synchronizing) Model = new Vector2(_x1, _x2); }
+		}
+
+		protected override void OnModelChanged(Vector2 newValue, Vector2 oldValue)
+		{
+			base.OnModelChanged(newValue, oldValue);
+			_synchronizing = true;
+			X1 = newValue.X1;
+			X2 = newValue.X2;
+			_synchronizing = false;
+		}
+	}
+
+	/// <summary>
 	/// Edits a <see cref="Size2"/> in metres.
 	/// </summary>
 	public class Size2ViewModel : SimpleViewModelBase<Size2>

@@ -87,5 +87,11 @@ namespace LorsaRa.UI.WPF.Properties
 		public static string Save => ResourceManager.GetString(nameof(Save), Culture);
 
 		public static string DontSave => ResourceManager.GetString(nameof(DontSave), Culture);
+
+		public static string Colors => ResourceManager.GetString(nameof(Colors), Culture);
+
+		public static string MatchCase => ResourceManager.GetString(nameof(MatchCase), Culture);
+
+		public static string MatchPart => ResourceManager.GetString(nameof(MatchPart), Culture);
 	}
 }
