@@ -30,6 +30,8 @@ namespace BuildingDesign.Tests.Modelling
 
 			public ICameraNode<Vector3> Camera { get; set; }
 
+			public ITransformation<Vector3, double> View => null;
+
 			public ITransformation<Vector3, double> WorldToViewport => ToWorld.Inverse;
 
 			public ITransformation<Vector3, double> ViewportToWorld => ToWorld;

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using LorsaRa.Common.Colors;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Viewers;
 
@@ -26,9 +27,19 @@ namespace LorsaRa.Modelling.Scene
 		Size2 Size { get; }
 
 		/// <summary>
+		/// True when the surface has a width and a height.
+		/// </summary>
+		bool HasSize { get; }
+
+		/// <summary>
 		/// The width of the surface to its height.
 		/// </summary>
 		double AspectRatio { get; }
+
+		/// <summary>
+		/// The colour the surface is cleared with before the scene is drawn.
+		/// </summary>
+		IColor BackgroundColor { get; set; }
 
 		/// <summary>
 		/// Raised before the scene is drawn, when the viewers may still change what they draw.

@@ -30,6 +30,11 @@ namespace LorsaRa.Modelling.Scene.Viewers
 		IRenderWindowHost RenderWindowHost { get; set; }
 
 		/// <summary>
+		/// From the space of the root to the space of the camera.
+		/// </summary>
+		ITransformation<V, double> View { get; }
+
+		/// <summary>
 		/// From the space of the root to the viewport (the depth in the last coordinate).
 		/// </summary>
 		ITransformation<V, double> WorldToViewport { get; }

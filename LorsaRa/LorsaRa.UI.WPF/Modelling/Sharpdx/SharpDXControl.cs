@@ -119,6 +119,8 @@ namespace LorsaRa.Modelling.Sharpdx
 
 		public Size2 Size => _size;
 
+		public bool HasSize => _size.HasArea;
+
 		public double AspectRatio => _size.Width > 0 && _size.Height > 0 ? _size.Width / _size.Height : 1.0;
 
 		public bool NeedsRedraw

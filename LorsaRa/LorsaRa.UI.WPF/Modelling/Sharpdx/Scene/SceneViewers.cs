@@ -19,20 +19,11 @@ using VertexDeclaration = LorsaRa.Modelling.Scene.Viewers.VertexDeclaration;
 namespace LorsaRa.Modelling.Sharpdx.Scene
 {
 	/// <summary>
-	/// The key of a mesh kept in a <see cref="MeshCache{TKey, TOwner}"/>: the data of a mesh
-	/// belongs to the device it was made for.
-	/// </summary>
-	public interface IMeshCacheKey
-	{
-		Device Device { get; }
-	}
-
-	/// <summary>
 	/// The vertices of meshes kept for their owners, so that meshes of the same owner share them;
 	/// an entry goes with its owner.
 	/// </summary>
 	public static class MeshCache<TKey, TOwner>
-		where TKey : IMeshCacheKey
+		where TKey : LorsaRa.Math.LinearAlgebra.Geometry.IMeshCacheKey
 		where TOwner : class
 	{
 		static readonly ConditionalWeakTable<TOwner, Dictionary<TKey, LorsaRa.Modelling.Sharpdx.Views.VerticesStorage>> _cache = new ConditionalWeakTable<TOwner, Dictionary<TKey, LorsaRa.Modelling.Sharpdx.Views.VerticesStorage>>();
