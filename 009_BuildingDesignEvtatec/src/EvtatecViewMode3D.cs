@@ -9,6 +9,7 @@ using LorsaRa.Modelling.Scene.Materials;
 using BuildingDesign.Project.ViewMode;
 using BuildingDesign.Viewers.D3D9;
 using LorsaRa.Modelling.Scene.Viewers;
+using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Direct3D9;
 using LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers;
 using LorsaRa.Products.Electrical;

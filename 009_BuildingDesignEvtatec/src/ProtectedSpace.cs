@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-using LorsaRa.Modelling.SharpDX.Helpers;
-using LorsaRa.Modelling.SharpDX.Scene.Visual;
 
 using LorsaRa.Math.Geometry;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Modelling.SharpDX.Scene.Visual.Material;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Common;

@@ -77,8 +77,16 @@ namespace LorsaRa.Modelling.Scene.Views
 		/// <summary>
 		/// Called when the node or one of its parents moved.
 		/// </summary>
-		protected internal virtual void OnGlobalTransformationChanged()
+		protected virtual void OnGlobalTransformationChanged()
 		{
+		}
+
+		internal void NotifyGlobalTransformationChanged()
+		{
+			if (!_isDisposed)
+			{
+				OnGlobalTransformationChanged();
+			}
 		}
 
 		protected virtual void OnIsSelectedChanged()

@@ -486,7 +486,7 @@ namespace LorsaRa.Modelling.Sharpdx.Direct3D9.Viewers
 					{
 						foreach (var view in GetViews(n))
 						{
-							(view as SceneNodeViewBase<V>)?.OnGlobalTransformationChanged();
+							(view as SceneNodeViewBase<V>)?.NotifyGlobalTransformationChanged();
 						}
 					}
 					ForceRedraw();
