@@ -27,6 +27,11 @@ namespace LorsaRa.Modelling.Dimensions
 		public List<DimensionDataBatch<Vector3>> DimensionBatches { get; } = new List<DimensionDataBatch<Vector3>>();
 
 		/// <summary>
+		/// The nodes set by <see cref="SetSceneNodes"/>.
+		/// </summary>
+		public IReadOnlyList<ISceneNode<Vector3>> SceneNodes => _sceneNodes;
+
+		/// <summary>
 		/// The nodes (with their descendants) the dimensions keep off and may be hidden behind.
 		/// </summary>
 		public void SetSceneNodes(IEnumerable<ISceneNode<Vector3>> sceneNodes)
@@ -74,7 +79,7 @@ namespace LorsaRa.Modelling.Dimensions
 			var placed = new List<OrientedBoundingBox<Vector2>>();
 			foreach (var batch in DimensionBatches.Where(b => b != null))
 			{
-				foreach (var data in batch.DimensionsData ?? System.Array.Empty<IDimensionData<Vector3>>())
+				foreach (var data in DimensionDataGroup<Vector3>.Flatten(batch.DimensionsData ?? System.Array.Empty<IDimensionData<Vector3>>()))
 				{
 					switch (data)
 					{
