@@ -76,6 +76,14 @@ namespace LorsaRa.Common
 		public static bool NotNull<T>(this T item) => !TypeHelper.IsNull(item);
 
 		/// <summary>
+		/// A sequence holding <paramref name="item"/> alone.
+		/// </summary>
+		public static IEnumerable<T> ToEnumerable<T>(this T item)
+		{
+			yield return item;
+		}
+
+		/// <summary>
 		/// <paramref name="item"/> as a <typeparamref name="T"/>, or null when it is not one.
 		/// </summary>
 		public static T As<T>(this object item) where T : class => item as T;
