@@ -15,6 +15,7 @@ using LorsaRa.Modelling.WPF.Scene;
 using Pt = DocumentFormat.OpenXml.Spreadsheet.Font;
 using Ft = DocumentFormat.OpenXml.Spreadsheet.Fonts;
 using LorsaRa.Modelling.Materials;
+using Alignment = DocumentFormat.OpenXml.Spreadsheet.Alignment;
 
 namespace BuildingDesign
 {

@@ -1,6 +1,7 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Qualities;
+using SI = LorsaRa.Common.Qualities.SI;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.XML;
 using LorsaRa.Modelling.Scene.Nodes;

@@ -7,6 +7,7 @@ using LorsaRa.Common.Computations;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Qualities;
+using SI = LorsaRa.Common.Qualities.SI;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
 using LorsaRa.Math.LinearAlgebra;

@@ -9,6 +9,7 @@ using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common;
 using LorsaRa.Common.Qualities;
+using SI = LorsaRa.Common.Qualities.SI;
 using BuildingDesign.Evtatec.Easat;
 using LorsaRa.UI.WPF.Wizard;
 using LorsaRa.Modelling.Scene;
