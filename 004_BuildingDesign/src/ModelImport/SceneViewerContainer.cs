@@ -16,6 +16,7 @@ global using LorsaRa.Common;
 global using LorsaRa.Common.Colors;
 global using LorsaRa.Common.Events;
 global using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
+global using SI = LorsaRa.Common.Qualities.SI;
 
 global using LorsaRa.Modelling.Sharpdx;
 
