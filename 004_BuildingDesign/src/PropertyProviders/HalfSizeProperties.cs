@@ -2,7 +2,7 @@ using System;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Qualities;
+using LorsaRa.Common.Qualities.SI;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 
@@ -21,7 +21,7 @@ namespace BuildingDesign.PropertyProviders
 		{
 			_index = index;
 			LorsaRa.Common.Metadata.Name.SetValue(Metadata, new ResourceValue<string>(name));
-			LorsaRa.Common.Metadata.Quality[Metadata] = SI.Base.Meter;
+			LorsaRa.Common.Metadata.Quality[Metadata] = Base.Meter;
 		}
 
 		public override string PropertyName => "HalfSize";
