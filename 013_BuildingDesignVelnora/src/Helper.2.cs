@@ -67,9 +67,9 @@ public static partial class Helper
     /// These fallback design targets are used where a project supplies none. The values are in lux
     /// for illuminance, with the glare ratings as unitless indices.
     /// </summary>
-    public static readonly IValue<double> DefaultRequiredIlluminance = 500.0;
-    public static readonly IValue<double> DefaultRequiredUGR = 19.0;
-    public static readonly IValue<double> DefaultRequiredGR = 50.0;
+    public static readonly double DefaultRequiredIlluminance = 500.0;
+    public static readonly double DefaultRequiredUGR = 19.0;
+    public static readonly double DefaultRequiredGR = 50.0;
 
     #region Luminaires characteristic
 

@@ -16,9 +16,6 @@ namespace BuildingDesign.Velnora.Computations
     {
       _computedNode = computedNode;
       _radiosity = radiosity;
-      // Progress from the radiosity calculation is passed on to the computation's own progress
-      // reporting.
-      _radiosity.ProgressReporter = base.ReportProgress;
       base.RunFunction = Compute;
     }
 
@@ -29,8 +26,6 @@ namespace BuildingDesign.Velnora.Computations
 
     public override void Dispose()
     {
-      if (_radiosity != null)
-        _radiosity.ProgressReporter = null;
       _radiosity = null;
 
       base.Dispose();
@@ -38,10 +33,6 @@ namespace BuildingDesign.Velnora.Computations
 
     protected override void OnBackgroundWorkerRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-      // The progress callback is cleared once the worker has finished, so the radiosity object no
-      // longer holds this computation.
-      _radiosity.ProgressReporter = null;
-
       base.OnBackgroundWorkerRunWorkerCompleted(sender, e);
     }
 
@@ -56,7 +47,7 @@ namespace BuildingDesign.Velnora.Computations
         // Each cache entry is counted as one ulong plus one CacheKey; e.g. 2,000,000,000 bytes
         // with a 24-byte key gives 62,500,000 entries.
         ulong maxCacheCount = maxBytesForCache / (ulong)(sizeof(ulong) + 
-          System.Runtime.InteropServices.Marshal.SizeOf(typeof(IlluminatedElement.CacheKey)));
+          System.Runtime.InteropServices.Marshal.SizeOf(typeof(Radiosity.CacheKey)));
         // Only half of that memory budget goes to cache entries.
         maxCacheCount /= 2;
         // MaxCacheCount is an int, so the count is clamped before the cast to keep it from
@@ -64,16 +55,22 @@ namespace BuildingDesign.Velnora.Computations
         if (maxCacheCount > Int32.MaxValue)
           maxCacheCount = Int32.MaxValue;
 
-        _radiosity.MaxCacheCount = (int)maxCacheCount;
+        _radiosity.InitCache();
       }
       catch
       {
         // If the free memory can't be read, a cache size of zero is used and the computation still
         // runs.
-        _radiosity.MaxCacheCount = 0;
+        _radiosity.InitCache();
       }
 
-      if (!_radiosity.Compute())
+      // The direct light of the luminaires and its bounces, the progress counted in State.
+      State.StepsTotal = _radiosity.IlluminatedGeometries.Count * (1 + (int)_radiosity.Iterations);
+      bool completed = _radiosity.ComputeDirectIllumination(_radiosity.IlluminatedGeometries, State);
+      for (uint i = 0; completed && i < _radiosity.Iterations; i++)
+        completed = _radiosity.ComputeReflectedIllumination(_radiosity.IlluminatedGeometries, State);
+      _radiosity.ClearCache();
+      if (!completed)
         return new Tuple<bool, object>(false, null);
       // On success the result holds both the node and the radiosity object, so a caller can tell
       // which node was computed.

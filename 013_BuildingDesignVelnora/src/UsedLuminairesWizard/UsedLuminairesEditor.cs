@@ -164,7 +164,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 				_lampProperties.Add(property.SubProperty(Lamp.LuminousFluxProperty));
 
 				var quantityProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<ItemQuantity<Lamp, int>>("Quantity", true, false);
-				LorsaRa.Common.Metadata.Name.SetValue(quantityProperty.Metadata, new BuildingDesign.ResourceValue<string>("Quantity"), null, null);
+				LorsaRa.Common.Metadata.Name.SetValue(quantityProperty.Metadata, new ResourceValue<string>("Quantity"), null, null);
 				_lampProperties.Add(quantityProperty);
 			}
 		}

@@ -828,11 +828,11 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
             // X1 is dropped here, so alpha depends only on the X2 and X3 components. A direction
             // along E1 alone projects to the zero vector, and the result then depends on
             // Helper.Angle.
-            double angle = Helper.Angle(Vector3.E2, new Vector3(0, direction.X2, direction.X3)); //al
+            double angle = LorsaRa.Math.LinearAlgebra.Helper.Angle(Vector3.E2, new Vector3(0, direction.X2, direction.X3)); //al
             if (angle > Math.PI / 2)
                 return double.MaxValue;
 
-            double gamma = Helper.Angle(Vector3.E1, direction); //be
+            double gamma = LorsaRa.Math.LinearAlgebra.Helper.Angle(Vector3.E1, direction); //be
             return GuthFactor(angle, gamma);
         }
 

@@ -8,9 +8,10 @@ using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Physics.Qualities.SI;
+using LorsaRa.Common.Qualities.SI;
 using LorsaRa.UI.WPF;
 using BuildingDesign.EvaluatedPoints;
+using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Project;
 using System;
 using System.Collections.Generic;
@@ -38,32 +39,32 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       // Per-point value is registered on EvaluatedPoint with default NaN, so a point that was
       // never computed reads as NaN, not zero.
       RoadBrightnessValueProperty = property = DynamicProperty.Register<double>("RoadBrightnessValue", typeof (EvaluatedPoint), double.NaN, false, true, (DynamicProperty.CoerceReadValueDelegate) null, (DynamicProperty.CoerceWriteValueDelegate) null);
-      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, (IValue<string>) new ResourceValue<string>("IlluminationToCamera"), (Type) null, (string) null);
+      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, new ResourceValue<string>("IlluminationToCamera"), (Type) null, (string) null);
       LorsaRa.Common.Metadata.Quality[property.Metadata] = (LorsaRa.Common.Qualities.IQuality) Derived.Lux;
       LorsaRa.Common.Metadata.NumberFormat[property.Metadata] = BuildingDesign.Helper.NumberStringFormat;
       // The desired, min, mid and max values live on the group; only the desired value is
       // editable, the other three are read-only results.
       RoadBrightnessDesiredValueProperty = property = DynamicProperty.Register<double>("RoadBrightnessDesiredValue", typeof (IEvaluatedPointsGroup), 0.0, false, true, (DynamicProperty.CoerceReadValueDelegate) null, (DynamicProperty.CoerceWriteValueDelegate) null);
-      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = new bool?(false);
-      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, (IValue<string>) new BuildingDesign.ResourceValue<string>("DesiredValue"), (Type) null, (string) null);
+      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = false;
+      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, new ResourceValue<string>("DesiredValue"), (Type) null, (string) null);
       ((IMetadataKey<string, object>) LorsaRa.Common.Metadata.Group)[property.Metadata] = (object) BuildingDesign.Properties.Resources.Group_Design;
       LorsaRa.Common.Metadata.Quality[property.Metadata] = (LorsaRa.Common.Qualities.IQuality) Derived.Lux;
       LorsaRa.Common.Metadata.NumberFormat[property.Metadata] = BuildingDesign.Helper.NumberStringFormat;
       RoadBrightnessMinValueProperty = property = DynamicProperty.Register<double>("RoadBrightnessMinValue", typeof (IEvaluatedPointsGroup), 0.0, false, true, (DynamicProperty.CoerceReadValueDelegate) null, (DynamicProperty.CoerceWriteValueDelegate) null);
-      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = new bool?(true);
-      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, (IValue<string>) new BuildingDesign.ResourceValue<string>("MinValue"), (Type) null, (string) null);
+      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = true;
+      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, new ResourceValue<string>("MinValue"), (Type) null, (string) null);
       ((IMetadataKey<string, object>) LorsaRa.Common.Metadata.Group)[property.Metadata] = (object) BuildingDesign.Properties.Resources.Group_Design;
       LorsaRa.Common.Metadata.Quality[property.Metadata] = (LorsaRa.Common.Qualities.IQuality) Derived.Lux;
       LorsaRa.Common.Metadata.NumberFormat[property.Metadata] = BuildingDesign.Helper.NumberStringFormat;
       RoadBrightnessMidValueProperty = property = DynamicProperty.Register<double>("RoadBrightnessMidValue", typeof (IEvaluatedPointsGroup), 0.0, false, true, (DynamicProperty.CoerceReadValueDelegate) null, (DynamicProperty.CoerceWriteValueDelegate) null);
-      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = new bool?(true);
-      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, (IValue<string>) new ResourceValue<string>("MainteinedIlluminance"), (Type) null, (string) null);
+      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = true;
+      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, new ResourceValue<string>("MainteinedIlluminance"), (Type) null, (string) null);
       ((IMetadataKey<string, object>) LorsaRa.Common.Metadata.Group)[property.Metadata] = (object) BuildingDesign.Properties.Resources.Group_Design;
       LorsaRa.Common.Metadata.Quality[property.Metadata] = (LorsaRa.Common.Qualities.IQuality) Derived.Lux;
       LorsaRa.Common.Metadata.NumberFormat[property.Metadata] = BuildingDesign.Helper.NumberStringFormat;
       RoadBrightnessMaxValueProperty = property = DynamicProperty.Register<double>("RoadBrightnessMaxValue", typeof (IEvaluatedPointsGroup), 0.0, false, true, (DynamicProperty.CoerceReadValueDelegate) null, (DynamicProperty.CoerceWriteValueDelegate) null);
-      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = new bool?(true);
-      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, (IValue<string>) new BuildingDesign.ResourceValue<string>("MaxValue"), (Type) null, (string) null);
+      LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = true;
+      LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, new ResourceValue<string>("MaxValue"), (Type) null, (string) null);
       ((IMetadataKey<string, object>) LorsaRa.Common.Metadata.Group)[property.Metadata] = (object) BuildingDesign.Properties.Resources.Group_Design;
       LorsaRa.Common.Metadata.Quality[property.Metadata] = (LorsaRa.Common.Qualities.IQuality) Derived.Lux;
       LorsaRa.Common.Metadata.NumberFormat[property.Metadata] = BuildingDesign.Helper.NumberStringFormat;
@@ -231,7 +232,6 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
           this._progressReporter((num2 += 1.0) / num1 * 100.0, string.Empty);
       }
       double itemIncrement = this.ComputeThresholdIncrement(radiosity, numArray2);
-      radiosity.ProgressReporter = (Func<double, string, bool>) null;
       return new Tuple<bool, object>(true, (object) Tuple.Create<IEvaluatedPointsGroup, double[], double>(item2, numArray1, itemIncrement));
     }
 
@@ -248,11 +248,13 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       {
         // Surface detail is picked by squared distance from the geometry's bounding-box position
         // to the observer.
-        LuminescentGeometry.SurfaceLevel surfaceLevel = luminescentGeometry.SurfaceElements(luminescentGeometry.BoundingBox.Position.DistanceSquared(this.ObserverPosition));
-        foreach (LuminescentElement element in surfaceLevel.SurfaceElements)
+        LuminescentSurface surfaceLevel = luminescentGeometry.SurfaceElements(((Vector3)luminescentGeometry.Position).DistanceSquared(this.ObserverPosition));
+        for (int i = 0; i < surfaceLevel.Areas.Length; i++)
         {
-          double num2 = radiosity.CleanLightIlluminance(luminescentGeometry, element, this.ObserverPosition, new Vector3?(this.ObserverDirection));
-          double radian = AngleHelper.RadianToDegree(LorsaRa.Math.LinearAlgebra.Helper.Angle<Vector3>(this.ObserverDirection, element.Position - this.ObserverPosition));
+          Vector3F illuminance = Vector3F.Zero;
+          radiosity.CleanLightIlluminance(luminescentGeometry, surfaceLevel.GetPosition(i), surfaceLevel.AreaFractions[i], (Vector3F)this.ObserverPosition, (Vector3F)this.ObserverDirection, ref illuminance);
+          double num2 = ((Vector3)illuminance).SumComponent() / 3;
+          double radian = AngleHelper.RadianToDegree(LorsaRa.Math.LinearAlgebra.Helper.Angle<Vector3>(this.ObserverDirection, (Vector3)surfaceLevel.GetPosition(i) - this.ObserverPosition));
           num1 += num2 / (radian * radian);
         }
       }
@@ -267,16 +269,17 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       foreach (LuminescentGeometry luminescentGeometry in radiosity.LuminescentGeometries)
       {
         // Surface detail is picked by squared distance from the geometry to this point.
-        LuminescentGeometry.SurfaceLevel surfaceLevel = luminescentGeometry.SurfaceElements(luminescentGeometry.BoundingBox.Position.DistanceSquared(position));
-        foreach (LuminescentElement element in surfaceLevel.SurfaceElements)
+        LuminescentSurface surfaceLevel = luminescentGeometry.SurfaceElements(((Vector3)luminescentGeometry.Position).DistanceSquared(position));
+        for (int i = 0; i < surfaceLevel.Areas.Length; i++)
         {
-          Vector3 lightDirection = element.Position - position;
+          Vector3 elementPosition = (Vector3)surfaceLevel.GetPosition(i);
+          Vector3 lightDirection = elementPosition - position;
           Vector3 observerDirection = globalObserverPosition - position;
           double num1 = this.RFactor(this.Eps(lightDirection), this.Beta(lightDirection, observerDirection));
           // Divides by the square of the element's X2 coordinate, not by the distance to the
           // point.
-          double num2 = element.Position.X2 * element.Position.X2;
-          double num3 = radiosity.CleanLuminousIntensity(luminescentGeometry, element, position) * num1 / num2;
+          double num2 = elementPosition.X2 * elementPosition.X2;
+          double num3 = luminescentGeometry.CleanLuminousIntensity(-lightDirection.Normalized) * surfaceLevel.AreaFractions[i] * num1 / num2;
           cleanValue += num3;
           // The reduced value scales each contribution by its geometry's ReductionFactor.
           value += num3 * luminescentGeometry.ReductionFactor;
