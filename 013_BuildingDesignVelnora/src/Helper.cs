@@ -58,7 +58,7 @@ public static partial class Helper
     /// no model gets.
     /// </summary>
     public static ILuminaireModelFactory[] LuminaireModelFactories
-        => _luminaireModelFactories ??= new ILuminaireModelFactory[] { new CuboidFactory(), new ColumnFactory(), new ConeFactory(), new TorusWithHoleFactory() };
+        => _luminaireModelFactories ??= new ILuminaireModelFactory[] { new CuboidFactory(), new ColumnFactory(), new ConeFactory(), new TorusWithHoleFactory(), new StreetLuminaireFactory() };
 
     /// <summary>
     /// The model factory the luminaire names, or the first one.

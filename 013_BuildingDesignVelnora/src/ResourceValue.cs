@@ -22,6 +22,11 @@ namespace BuildingDesign.Velnora
 		}
 
 		/// <summary>
+		/// The value of <paramref name="name"/> in the current UI culture.
+		/// </summary>
+		public static T GetValue(string name) => new ResourceValue<T>(name).Current;
+
+		/// <summary>
 		/// Resources resolve from this assembly's own resource file, not from the base library's.
 		/// </summary>
 		protected override ResourceManager ResourceManager

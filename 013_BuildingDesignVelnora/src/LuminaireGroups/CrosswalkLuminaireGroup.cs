@@ -6,14 +6,12 @@ namespace BuildingDesign.Velnora.LuminaireGroups
     using LorsaRa.Common.Events;
     using LorsaRa.Common.PropertyDefinitions;
     using LorsaRa.Common.XML;
-    using LorsaRa.Common.Initialization;
     using LorsaRa.Math.LinearAlgebra;
     using LorsaRa.Math.LinearAlgebra.Geometry;
     using LorsaRa.Modelling.Scene;
     using LorsaRa.Modelling.Scene.Nodes;
     using LorsaRa.Modelling.Scene.Nodes.Factories;
     using LorsaRa.Products.Electrical;
-    using BuildingDesign;
     using BuildingDesign.Project;
     using BuildingDesign.Properties;
     using BuildingDesign.Velnora;
@@ -648,7 +646,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
             return clone;
         }
 
-        private void OnCrosswalkPropertyChanged(object? sender, PropertyChangedEventArgs e)
+        private void OnCrosswalkPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var propertyName = e.SinglePropertyName();
 

@@ -28,7 +28,9 @@ namespace BuildingDesign.Velnora.LuminaireModelFactories
 			LorsaRa.Common.Metadata.Group[SlantBottomEdgesProperty.Metadata] = LorsaRa.Products.Electrical.Properties.Resources.LuminousArea;
 		}
 
-		public CuboidFactory() : base("Cuboid", LorsaRa.Math.Properties.Resources.Cuboid) { }
+		public CuboidFactory() : this("Cuboid", LorsaRa.Math.Properties.Resources.Cuboid) { }
+
+		protected CuboidFactory(string id, string name) : base(id, name) { }
 
 		public override bool ShouldRegenerate(string propertyName)
 		{

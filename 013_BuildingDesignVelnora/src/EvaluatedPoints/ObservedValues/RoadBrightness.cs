@@ -275,7 +275,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
           Vector3 elementPosition = (Vector3)surfaceLevel.GetPosition(i);
           Vector3 lightDirection = elementPosition - position;
           Vector3 observerDirection = globalObserverPosition - position;
-          double num1 = this.RFactor(this.Eps(lightDirection), this.Beta(lightDirection, observerDirection));
+          double num1 = this.RFactor(Math.Tan(this.Eps(lightDirection)), this.Beta(lightDirection, observerDirection));
           // Divides by the square of the element's X2 coordinate, not by the distance to the
           // point.
           double num2 = elementPosition.X2 * elementPosition.X2;
@@ -292,7 +292,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
     /// </summary>
     private double RFactor(double tanEps, double beta)
     {
-      RTable rtable = Helper.RTables.FirstOrDefault<RTable>();
+      RTable rtable = Roads.Helper.RTables.FirstOrDefault<RTable>();
       if (rtable == null)
         return 0.0;
       return rtable.GetValue(tanEps, beta);

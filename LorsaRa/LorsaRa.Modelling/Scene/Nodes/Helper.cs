@@ -77,6 +77,14 @@ namespace LorsaRa.Modelling.Scene.Nodes
 			node.DP.SetValue(SceneNode.IsGeneratedProperty, value);
 		}
 
+		/// <summary>
+		/// Marks the node as generated without notifying the change.
+		/// </summary>
+		public static void SetIsGeneratedFast(this ISceneNode node, bool value)
+		{
+			node.DP.SetValueFast(SceneNode.IsGeneratedProperty, value);
+		}
+
 		public static bool IsVisibleInStructure(this ISceneNode node)
 		{
 			return node.IsVisibleInStructure;
