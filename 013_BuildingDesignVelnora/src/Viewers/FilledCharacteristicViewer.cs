@@ -10,7 +10,6 @@ using BuildingDesign.CAD;
 using BuildingDesign.Velnora.LuminaireGroups;
 using SharpDX.Direct3D9;
 using LorsaRa.Products.Electrical;
-using LorsaRa.Modelling.Sharpdx.Scene.Extensions;
 using System.ComponentModel;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Viewers;
@@ -101,7 +100,7 @@ namespace BuildingDesign.Velnora.Viewers
             ILuminaireGroup luminaireGroup = view.SceneNode.FindSemanticParent(Helper.LuminaireGroupSemantic) as ILuminaireGroup;
 
             //извлечение устройства из 3Д контекста
-            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.SceneViewerHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
+            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.RenderWindowHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
             Device device = control.Device;
             
             //формирование ключа по данным
@@ -142,7 +141,7 @@ namespace BuildingDesign.Velnora.Viewers
 
             ILuminaireGroup luminaireGroup = view.SceneNode.FindSemanticParent(Helper.LuminaireGroupSemantic) as ILuminaireGroup;
             //извлечение устройства из 3Д контекста
-            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.SceneViewerHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
+            LorsaRa.Modelling.Sharpdx.SharpDXControl control = view.SceneViewer.RenderWindowHost as LorsaRa.Modelling.Sharpdx.SharpDXControl;
             Device device = control.Device;
             //формирование ключа по данным
             CacheKey key = new CacheKey(device, luminaireGroup.Luminaire);
