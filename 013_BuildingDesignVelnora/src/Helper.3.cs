@@ -80,7 +80,7 @@ namespace BuildingDesign.Velnora
             activators[typeof(IlluminationHemispheric).ToString()] = new IlluminationHemispheric.Activator();
             activators[typeof(IlluminationSemicylindric).ToString()] = new IlluminationSemicylindric.Activator();
             activators[typeof(IlluminationVertical).ToString()] = new IlluminationVertical.Activator();
-            activators[typeof(RoadLuminance).ToString()] = new RoadLuminance.Activator();
+            activators[typeof(RoadBrightness).ToString()] = new RoadBrightness.Activator();
             activators[typeof(RTable).ToString()] = new RTable.Activator();
 
             activators[typeof(EscapeRouteEvaluationPointsGroup).ToString()] = new EscapeRouteEvaluationPointsGroup.Activator();

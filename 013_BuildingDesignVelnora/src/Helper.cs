@@ -19,6 +19,8 @@ using LorsaRa.Products.Electrical;
 using BuildingDesign.CAD;
 using BuildingDesign.Server;
 using BuildingDesign.Velnora.LuminaireModelFactories;
+using LorsaRa.Modelling.Scene.Nodes;
+using BuildingDesign.Velnora.Room;
 
 namespace BuildingDesign.Velnora;
 
@@ -67,6 +69,57 @@ public static partial class Helper
     {
         var id = luminaire.Value(LuminaireModelFactoryIdProperty);
         return LuminaireModelFactories.FirstOrDefault(f => f.Id == id) ?? LuminaireModelFactories[0];
+    }
+
+    /// <summary>
+    /// The interior room types of EN 12464-1 the plugin holds (maintained illuminance, uniformity,
+    /// UGR limit, colour rendering); the first is the type of a new room.
+    /// </summary>
+    public static readonly IReadOnlyList<Room.RoomType> InteriorRoomTypes = new Room.RoomType[]
+    {
+        new("0", Properties.Resources.StandardInterior, 500, 0.6, 19, 80),
+        new("1.1.1", "Corridors and circulation areas", 100, 0.4, 28, 40),
+        new("1.1.2", "Stairs, escalators", 100, 0.4, 25, 40),
+        new("1.2.1", "Canteens, pantries", 200, 0.4, 22, 80),
+        new("1.2.2", "Rest rooms", 100, 0.4, 22, 80),
+        new("1.2.4", "Cloakrooms, washrooms, bathrooms, toilets", 200, 0.4, 25, 80),
+        new("1.4.1", "Store and stock rooms", 100, 0.4, 25, 60),
+        new("5.26.1", "Filing, copying", 300, 0.4, 19, 80),
+        new("5.26.2", "Writing, typing, reading, data processing", 500, 0.6, 19, 80),
+        new("5.26.3", "Technical drawing", 750, 0.7, 16, 80),
+        new("5.26.5", "Conference and meeting rooms", 500, 0.6, 19, 80),
+        new("5.26.6", "Reception desk", 300, 0.6, 22, 80),
+        new("5.26.7", "Archives", 200, 0.4, 25, 80),
+        new("6.2.2", "Classrooms", 500, 0.6, 19, 80)
+    };
+
+    /// <summary>
+    /// The outdoor area types of EN 12464-2 the plugin holds; the glare limit is a GR.
+    /// </summary>
+    public static readonly IReadOnlyList<Room.RoomType> OutdoorAreaTypes = new Room.RoomType[]
+    {
+        new Room.AreaType("0", Properties.Resources.StandardOutdoor, 20, 0.4, 45, 20),
+        new Room.AreaType("5.1.1", "Walkways exclusively for pedestrians", 5, 0.25, 50, 20),
+        new Room.AreaType("5.1.2", "Traffic areas for slowly moving vehicles", 10, 0.4, 50, 20),
+        new Room.AreaType("5.1.3", "Regular vehicle traffic", 20, 0.4, 45, 20),
+        new Room.AreaType("5.1.4", "Pedestrian crossings, vehicle turning, loading and unloading points", 50, 0.4, 45, 20),
+        new Room.AreaType("5.9.1", "Parking areas, light traffic", 5, 0.25, 55, 20),
+        new Room.AreaType("5.9.3", "Parking areas, heavy traffic", 20, 0.25, 50, 20)
+    };
+
+    /// <summary>
+    /// The room type of a room, an area or an evaluated points group.
+    /// </summary>
+    public static Room.RoomType RoomType(this ISceneNode<Vector3> node)
+        => node.Value(EvaluatedPointsGroupRoomTypeProperty) as Room.RoomType ?? node.Value(RoomTypeProperty) as Room.RoomType;
+
+    /// <summary>
+    /// Gives a room that has no room type the default one of <paramref name="roomTypeService"/>.
+    /// </summary>
+    public static void SetDefaultRoomVelnoraValues(this BuildingDesign.Room.Room room, IRoomTypeService roomTypeService)
+    {
+        if (room.Value(RoomTypeProperty) is null && roomTypeService?.DefaultRoomType is { } roomType)
+            room.SetValueFast((DynamicProperty)RoomTypeProperty, roomType.Clone());
     }
 
     /// <summary>

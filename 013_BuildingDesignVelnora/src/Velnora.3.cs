@@ -33,7 +33,7 @@ public partial class Velnora : PluginBase
             || IlluminationSemicylindric.IlluminationSemicylinderValueProperty is null
             || CrosswalkIlluminationVertical.CrosswalkIlluminationVerticalMaximalAverageValueProperty is null
             || EscapeRouteIllumination.RouteAxisIlluminationDesiredValueProperty is null
-            || RoadLuminance.RoadLuminanceDesiredValueProperty is null
+            || RoadBrightness.RoadBrightnessDesiredValueProperty is null
             || UGR.UgrFactorProperty is null
             || UGR_NV361.UgrFactorProperty is null
             || GR.GrFactorProperty is null

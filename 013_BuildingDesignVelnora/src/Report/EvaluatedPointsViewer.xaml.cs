@@ -21,6 +21,7 @@ using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewMode;
 using Microsoft.Win32;
+using BuildingDesign.EvaluatedPointsGroups;
 
 namespace BuildingDesign.Velnora.Report
 {
@@ -31,7 +32,7 @@ namespace BuildingDesign.Velnora.Report
     public class EvaluatedPointsViewer : DefaultSceneViewer, IReportControl
     {
         public static readonly DependencyProperty PointsGroupProperty = DependencyProperty.Register(
-           "PointsGroup", typeof(GridEvaluatedPointsGroup), typeof(EvaluatedPointsViewer));
+           "PointsGroup", typeof(GridEvaluatedPointsGroupInRoom), typeof(EvaluatedPointsViewer));
 
         public static readonly DependencyProperty ZoomToRoomProperty = DependencyProperty.Register(
           "ZoomToRoom", typeof(bool), typeof(EvaluatedPointsViewer));
@@ -41,9 +42,9 @@ namespace BuildingDesign.Velnora.Report
         {
 
         }
-        public GridEvaluatedPointsGroup PointsGroup
+        public GridEvaluatedPointsGroupInRoom PointsGroup
         {
-            get { return (GridEvaluatedPointsGroup)GetValue(PointsGroupProperty); }
+            get { return (GridEvaluatedPointsGroupInRoom)GetValue(PointsGroupProperty); }
             set { SetValue(PointsGroupProperty, value); }
         }
 

@@ -9,6 +9,11 @@ namespace BuildingDesign.Velnora.Room
         {
 
         }
+
+        public AreaType(string id, string description, double illuminance, double uniformity, double glareRatio, double colorRenderingIndex)
+            : base(id, description, illuminance, uniformity, glareRatio, colorRenderingIndex)
+        {
+        }
         /// <summary>
         /// Hides the base activator so deserialized area type data builds an AreaType instead of a
         /// plain RoomType.

@@ -4,6 +4,7 @@ using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx;
 using LorsaRa.Modelling.Sharpdx.Scene;
 using LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers;
+using BuildingDesign.EvaluatedPointsGroups;
 
 namespace BuildingDesign.Velnora.Viewers
 {

@@ -7,6 +7,7 @@ using BuildingDesign.CAD.Textures;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.Velnora.Views;
 using SharpDX.Direct3D9;
+using BuildingDesign.EvaluatedPointsGroups;
 
 namespace BuildingDesign.Velnora.Viewers
 {

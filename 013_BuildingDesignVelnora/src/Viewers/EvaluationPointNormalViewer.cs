@@ -6,6 +6,7 @@ using BuildingDesign.CAD;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using BuildingDesign.Velnora.EvaluatedPoints;
 using BuildingDesign.Velnora.Views;
+using BuildingDesign.EvaluatedPointsGroups;
 
 namespace BuildingDesign.Velnora.Viewers
 {

@@ -23,7 +23,7 @@ namespace BuildingDesign.Velnora.Viewers
         {
             if (!base.IsCompatible(sceneNode))
                 return false;
-            if ((sceneNode as IEvaluatedPointsGroup)?.ObservedValue is not RoadLuminance)
+            if ((sceneNode as IEvaluatedPointsGroup)?.ObservedValue is not RoadBrightness)
                 return false;
             return true;
         }

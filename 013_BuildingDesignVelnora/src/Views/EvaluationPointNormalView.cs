@@ -12,6 +12,8 @@ using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.Project;
 using BuildingDesign.Velnora.EvaluatedPoints;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
+using BuildingDesign.EvaluatedPointsGroups;
+using BuildingDesign.EvaluatedPoints.ObservedValues;
 
 namespace BuildingDesign.Velnora.Views
 {
@@ -146,9 +148,9 @@ namespace BuildingDesign.Velnora.Views
 
       double step = 1.0;
 
-      if (group is GridEvaluatedPointsGroup)
+      if (group is GridEvaluatedPointsGroupInRoom)
       {
-        var gridGroup = group as GridEvaluatedPointsGroup;
+        var gridGroup = group as GridEvaluatedPointsGroupInRoom;
 
         // Marker size follows the smaller grid step, so markers don't overlap. For example, steps
         // 2 and 0.5 give a disc radius of 0.0625 and a stick length of 0.25. Other groups use step

@@ -9,7 +9,9 @@ using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Sharpdx.Scene.Views;
-using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.GlareRatingBase;
+using BuildingDesign.EvaluatedPoints.ObservedValues;
+using BuildingDesign.EvaluatedPointsGroups;
+using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Velnora.Viewers;
 using System;
 using LorsaRa;
@@ -152,9 +154,9 @@ namespace BuildingDesign.Velnora.Views
 			{
 				return null;
 			}
-			if (group is GridEvaluatedPointsGroup)
+			if (group is GridEvaluatedPointsGroupInRoom)
 			{
-				GridEvaluatedPointsGroup evaluatedPointsGroup = group as GridEvaluatedPointsGroup;
+				GridEvaluatedPointsGroupInRoom evaluatedPointsGroup = group as GridEvaluatedPointsGroupInRoom;
 				// On a grid the arrow scale is a quarter of the smaller step, e.g. steps 2 and 1
 				// give 0.25, so arrows from neighbouring points stay short relative to the
 				// spacing.

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Input;
 using LorsaRa.Common.Factories;
@@ -11,9 +12,24 @@ namespace LorsaRa.UI.WPF
 	/// </summary>
 	public class UIFactory<TContent, TWindow, T> : Factory<T> where TContent : FrameworkElement, new() where TWindow : Window, new()
 	{
+		readonly Func<TContent, T> _getResult;
+		readonly Func<TContent, bool> _canGetResult;
+
 		public UIFactory(string name, string description = null)
 			: base(name, description)
 		{
+		}
+
+		/// <summary>
+		/// A factory whose content holds the chosen object: <paramref name="getResult"/> reads it
+		/// when the content runs <see cref="CommandHelper.SelectCommand"/> and
+		/// <paramref name="canGetResult"/> allows it.
+		/// </summary>
+		public UIFactory(string name, Func<TContent, T> getResult, Func<TContent, bool> canGetResult, string description = null)
+			: base(name, description)
+		{
+			_getResult = getResult;
+			_canGetResult = canGetResult;
 		}
 
 		/// <summary>
@@ -41,6 +57,11 @@ namespace LorsaRa.UI.WPF
 				if (e.Parameter is T selected)
 				{
 					result = selected;
+					window.DialogResult = true;
+				}
+				else if (_getResult != null && (_canGetResult == null || _canGetResult(content)))
+				{
+					result = _getResult(content);
 					window.DialogResult = true;
 				}
 			}));

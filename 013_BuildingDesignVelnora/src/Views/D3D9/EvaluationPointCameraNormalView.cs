@@ -45,25 +45,25 @@ namespace BuildingDesign.Velnora.Views.D3D9
                 return true;
             // Any change of observed value, its camera-normal flag, camera position or children
             // clears the geometry and queues a rebuild.
-            if (singlePropertyName == nameof(EvaluatedPointsGroup<Vector3>.ObservedValue))
+            if (singlePropertyName == nameof(IEvaluatedPointsGroup.ObservedValue))
             {
                 this.InvalidateGeometry();
                 SceneViewer.EnqueViewUpdate(this);
                 return true;
             }
-            if (e.PropertyName == $"{nameof(EvaluatedPointsGroup<Vector3>.ObservedValue)}.{nameof(IEvaluatedPointValue.Material)}.{nameof(EvaluatedPointValueMaterial.ViewEvaluationPointCameraNormal)}")
+            if (e.PropertyName == $"{nameof(IEvaluatedPointsGroup.ObservedValue)}.{nameof(IEvaluatedPointValue.Material)}.{nameof(EvaluatedPointValueMaterial.ViewEvaluationPointCameraNormal)}")
             {
                 this.InvalidateGeometry();
                 SceneViewer.EnqueViewUpdate(this);
                 return true;
             }
-            if (e.PropertyName == $"{nameof(EvaluatedPointsGroup<Vector3>.ObservedValue)}.{nameof(IlluminationCamera.CameraPosition)}")
+            if (e.PropertyName == $"{nameof(IEvaluatedPointsGroup.ObservedValue)}.{nameof(IlluminationCamera.CameraPosition)}")
             {
                 this.InvalidateGeometry();
                 SceneViewer.EnqueViewUpdate(this);
                 return true;
             }
-            if (e.PropertyName.StartsWith(nameof(EvaluatedPointsGroup<Vector3>.Children)))
+            if (e.PropertyName.StartsWith(nameof(IEvaluatedPointsGroup.Children)))
             {
                 this.InvalidateGeometry();
                 SceneViewer.EnqueViewUpdate(this);
