@@ -16,7 +16,6 @@ using LorsaRa.Common.WPF.Converters;
 
 using LorsaRa.Data;
 
-using LorsaRa.Lighting.Projects;
 
 using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
@@ -38,14 +37,8 @@ using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Velnora.LuminaireGroups;
 using BuildingDesign.Velnora.Roads;
 using BuildingDesign.Velnora.Roads.IlluminationClasses;
-using BuildingDesign.Velnora.Roads.LightPoints;
-using BuildingDesign.Velnora.Roads.LightPoints.MainRoad;
-using BuildingDesign.Velnora.Roads.LightPoints.RoadJunction;
 using BuildingDesign.Velnora.Roads.TrafficLightingSituation;
-using BuildingDesign.Velnora.Scene.Roads.LightPoints;
 using BuildingDesign.Velnora.UsedLuminairesWizard;
-using BuildingDesign.Velnora.UsedLuminairesWizard.OptimumDesign;
-using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.PNorm;
 using System.Linq.Expressions;
 
 using static LorsaRa.Common.Collections.DynamicProperty;
@@ -57,7 +50,6 @@ using System.Collections.Immutable;
 using BuildingDesign.Velnora.ImportLuminaireWizard;
 using System.Windows.Media;
 using System.Xml.Serialization;
-using BuildingDesign.Velnora.Roads.TrafficLightingSituation.PoleSpacing;
 namespace BuildingDesign.Velnora;
 
 public static partial class Helper

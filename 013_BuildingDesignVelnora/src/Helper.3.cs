@@ -1,7 +1,6 @@
 using System;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Conditions;
-using LorsaRa.Common.Plugin;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Common.XML;
 using LorsaRa.Data;

@@ -8,8 +8,6 @@ using LorsaRa.Common.UserSettings;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
 using LorsaRa.UI.WPF;
-using BuildingDesign.Data.PropertyStorage;
-using BuildingDesign.Velnora.ProductsFiltering;
 using System;
 using System.Linq;
 

@@ -5,8 +5,6 @@ using LorsaRa.Common.Events;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.UserSettings;
 using LorsaRa.Data;
-using BuildingDesign.Data.PropertyStorage;
-using BuildingDesign.Velnora.ProductsFiltering;
 using System;
 using System.Linq;
 

@@ -36,14 +36,11 @@ using System.Windows.Media;
 using BuildingDesign.Velnora.LuminaireGroups;
 using BuildingDesign.Velnora.Roads.IlluminationClasses;
 
-using BuildingDesign.Velnora.Utils;
 using LorsaRa.Math;
-using LorsaRa.UI.WPF.DataGridControl;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Math.LinearAlgebra;
 using BuildingDesign.Velnora.EvaluatedPoints;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
-using LorsaRa.Physics;
 using static LorsaRa.UI.WPF.Reports.Metadata;
 
 namespace BuildingDesign.Velnora
@@ -77,7 +74,7 @@ namespace BuildingDesign.Velnora
                Mode = BindingMode.OneWay,
             };
 
-            var template = Helper.CreateTemplate<BuildingDesign.Room.RoomType, TextBlock>(TextBlock.TextProperty, binding);
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<BuildingDesign.Room.RoomType, TextBlock>(TextBlock.TextProperty, binding);
             template.VisualTree.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
             template.VisualTree.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 0, 2, 0));
             // The width cap together with wrapping keeps long room descriptions from widening the
@@ -95,12 +92,12 @@ namespace BuildingDesign.Velnora
          // editor exists.
          if (AppInitialization.Instance is BuildingDesignInitialization)
          {
-            var setButtonStyle = Helper.FindStyle(typeof(BuildingDesignInitialization), "DetailWindowSetButtonStyle");
-            var setButtonEvaluatedPointsStyle = Helper.FindStyle(typeof(BuildingDesignInitialization), "EvaluatedPointsGroupSetButtonStyle");
+            var setButtonStyle = LorsaRa.UI.WPF.Helper.FindStyle(typeof(BuildingDesignInitialization), "DetailWindowSetButtonStyle");
+            var setButtonEvaluatedPointsStyle = LorsaRa.UI.WPF.Helper.FindStyle(typeof(BuildingDesignInitialization), "EvaluatedPointsGroupSetButtonStyle");
 
             // AssigningEditor
             {
-               var template = Helper.CreateTemplate<RoomTypeFactoryButton>(FactoryDetailWindowButton.ResultProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<RoomTypeFactoryButton>(FactoryDetailWindowButton.ResultProperty,
                   ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(DetailWindowButton.SetButtonStyleProperty, setButtonStyle);
                template.VisualTree.SetValue(DetailWindowButton.ClearButtonStyleProperty, BuildingDesignInitialization.CollapsedClearButtonStyle);
@@ -111,7 +108,7 @@ namespace BuildingDesign.Velnora
             }
             
             {
-               var template = Helper.CreateTemplate<RoomTypeFactoryButton>(FactoryDetailWindowButton.ResultProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<RoomTypeFactoryButton>(FactoryDetailWindowButton.ResultProperty,
                   ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(DetailWindowButton.SetButtonStyleProperty, setButtonStyle);
                template.VisualTree.SetValue(DetailWindowButton.ClearButtonStyleProperty, BuildingDesignInitialization.CollapsedClearButtonStyle);
@@ -122,7 +119,7 @@ namespace BuildingDesign.Velnora
             }
             
             {
-               var template = Helper.CreateTemplate<RoomTypeFactoryButton>(FactoryDetailWindowButton.ResultProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<RoomTypeFactoryButton>(FactoryDetailWindowButton.ResultProperty,
                   ValueControl.CreateAssigningEditorBinding());
                // This variant uses the evaluated-points set-button style and leaves
                // ClearButtonStyle unset. Unlike the two editors above, its clear button therefore
@@ -136,7 +133,7 @@ namespace BuildingDesign.Velnora
          }
 
          {
-            var template = Helper.CreateTemplate<EnumEditor.Unitialized>(EnumEditor.ValueProperty,
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<EnumEditor.Unitialized>(EnumEditor.ValueProperty,
                ValueControl.CreateAssigningEditorBinding());
             // The EnumEditor shows only the enum values that appear as keys here. A LampsChanging
             // member added later needs an entry here and a resource text, or it cannot be picked.
@@ -150,7 +147,7 @@ namespace BuildingDesign.Velnora
 
          // Symetries
          {
-            var template = Helper.CreateTemplate<EnumEditor.Unitialized>(EnumEditor.ValueProperty,
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<EnumEditor.Unitialized>(EnumEditor.ValueProperty,
                ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(EnumEditor.ValueToItemProperty, new Dictionary<Enum, object>
             {
@@ -167,7 +164,7 @@ namespace BuildingDesign.Velnora
          {
             // The empty binding path binds the viewer to the whole data context, which is the
             // Symetries value itself.
-            var template = Helper.CreateTemplate<EnumViewer>(EnumViewer.ValueProperty, "");
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<EnumViewer>(EnumViewer.ValueProperty, "");
             template.VisualTree.SetValue(EnumViewer.ValueToDisplayValueProperty, new Dictionary<Enum, object>
             {
                {LorsaRa.Products.Electrical.LuminousCharacteristic.Symetries.Asymetry, LorsaRa.Products.Electrical.Properties.Resources.LuminaireSymetries_Asymetry},
@@ -186,7 +183,7 @@ namespace BuildingDesign.Velnora
 
          // LuminousCharacteristic
          {
-            var template = Helper.CreateTemplate<LuminousCharacteristicViewer>(LuminousCharacteristicViewer.CharacteristicProperty, "");
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<LuminousCharacteristicViewer>(LuminousCharacteristicViewer.CharacteristicProperty, "");
             template.VisualTree.SetValue(FrameworkElement.MarginProperty, new Thickness(2D));
             // A step of 20 is passed to the characteristic viewer. The 200 x 200 minimums keep the
             // diagram readable when the panel is narrow.
@@ -211,7 +208,7 @@ namespace BuildingDesign.Velnora
 
          // Luminaire editor
          {
-            var template = Helper.CreateViewHostTemplate<Luminaire, ViewHost>(null, ValueControl.CreateAssigningEditorBinding(),
+            var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Luminaire, ViewHost>(null, ValueControl.CreateAssigningEditorBinding(),
                m =>
                {
                   // The view model is built from whichever project is current when the editor is
@@ -230,14 +227,14 @@ namespace BuildingDesign.Velnora
          
          // itemTemplate is reassigned many times below. Each ComboBox captures the value it holds
          // at its SetValue call, so a later reassignment never changes an editor set up earlier.
-         var itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding
+         var itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding
          {
             Mode = BindingMode.OneTime,
             Converter = EnumToTextConverter.Create<DatabaseEditor.LuminairesDatabasePublicationType>(name => new ResourceValue<string>(name))
          });
          {
             // LuminaireDataPublicationTypeProperty
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             // The list holds every member Enum.GetValues returns, in underlying-value order.
@@ -248,14 +245,14 @@ namespace BuildingDesign.Velnora
             DatabaseEditor.Helper.LuminairesDatabasePublicationTypeProperty.Metadata.AssigningEditorTemplate = template;
          }
 
-         itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding
+         itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding
          {
             Mode = BindingMode.OneTime,
             Converter = EnumToTextConverter.Create<DatabaseEditor.LuminaireEqualityOptions>(name => new ResourceValue<string>(name))
          });
          {
             // LuminaireEqualityOptions
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(DatabaseEditor.LuminaireEqualityOptions)));
@@ -265,7 +262,7 @@ namespace BuildingDesign.Velnora
          // Maintenance Definition
          PropertyControl.PropertyEditorTemplateFactories[typeof(LuminaireMaintenanceType)] = _ =>
          {
-            var itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding
+            var itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding
             {
                Mode = BindingMode.OneTime,
                Converter = EnumToTextConverter.Create<LuminaireMaintenanceType>(Properties.Resources.LuminaireMaintenanceType_A_WithouthCover,
@@ -281,7 +278,7 @@ namespace BuildingDesign.Velnora
             // back two-way on every change, so a selection is stored as soon as it is made.
             Binding binding = string.IsNullOrEmpty(bindingPath) ? ValueControl.CreateAssigningEditorBinding()
                                                           : ValueControl.SetupTwoWayBinding(null, bindingPath, UpdateSourceTrigger.PropertyChanged);
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, binding);
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, binding);
             template.VisualTree.SetValue(ItemsControl.IsTextSearchCaseSensitiveProperty, false);
             // Typing in the closed list jumps to a matching item regardless of case. Because the
             // items are enum values, the search matches their ToString names, not the translated
@@ -294,7 +291,7 @@ namespace BuildingDesign.Velnora
 
          // Memo
          {
-            var template = Helper.CreateTemplate<TextBoxWithDefaultValue>(TextBoxWithDefaultValue.TextValueProperty,
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBoxWithDefaultValue>(TextBoxWithDefaultValue.TextValueProperty,
                                               ValueControl.CreateAssigningEditorBinding());
             // Return keys are accepted so the memo can hold several lines. At least five lines are
             // always shown.
@@ -305,7 +302,7 @@ namespace BuildingDesign.Velnora
 
          // Divison
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                                               ValueControl.CreateAssigningEditorBinding());
             // The items are doubles on purpose. SelectedItem compares boxed values, and a boxed
             // int 10 does not equal a boxed double 10.0, so int items would never match a stored
@@ -317,7 +314,7 @@ namespace BuildingDesign.Velnora
 
          // No converter is set here, so LDT luminaire types are shown by their enum member names,
          // untranslated.
-         itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
+         itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
                                     new Binding
                                     {
                                        Mode = BindingMode.OneTime
@@ -325,7 +322,7 @@ namespace BuildingDesign.Velnora
          {
             // LDT Luminaire Type
             {
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                   ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
                template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(LDTLuminaireType)));
@@ -344,12 +341,12 @@ namespace BuildingDesign.Velnora
                   Converter = Helper.CIECodeConverter,
                };
 
-               var template = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, binding);
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, binding);
                Luminaire.CIECodeProperty.Metadata.ViewerTemplate = template;
             }
             // Select
             {
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
                // Looked up once for the assigning editor. The allocator below performs its own
                // lookup and builds its own block list for each editor it makes.
                var item = FindDataTemplate<Velnora>("ElProCADBlockViewer");
@@ -369,7 +366,7 @@ namespace BuildingDesign.Velnora
                // every change instead of going through the assigning binding.
                Helper.ElproCADBlockProperty.Metadata.EditorTemplateAllocator = input =>
                {
-                  var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+                  var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                                           ValueControl.SetupTwoWayBinding(null, input.GetBindingPath(), UpdateSourceTrigger.PropertyChanged));
                   var item = FindDataTemplate<Velnora>("ElProCADBlockViewer");
                   template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, item);
@@ -387,7 +384,7 @@ namespace BuildingDesign.Velnora
          {
             // TextCondition
             {
-               var template = Helper.CreateTemplate<TextCondition, TextConditionEditor>(TextConditionEditor.ConditionProperty, "");
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<TextCondition, TextConditionEditor>(TextConditionEditor.ConditionProperty, "");
                // The simple UI is used. Tab stops are turned off on the host control so focus
                // moves into the editor's own fields.
                template.VisualTree.SetValue(TextConditionEditor.SimpleUIProperty, true);
@@ -407,7 +404,7 @@ namespace BuildingDesign.Velnora
          {
             // The value (a Uri) is turned into an image view model by the converter. OneWay,
             // because the image is only shown, never written back.
-            var template = Helper.CreateTemplate<ViewHost>(ViewHost.ViewModelProperty,
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ViewHost>(ViewHost.ViewModelProperty,
                new Binding
                {
                   Mode = BindingMode.OneWay,
@@ -429,20 +426,20 @@ namespace BuildingDesign.Velnora
             // CadPositionConverter sits between the stored vector and the editor, so the values
             // shown are converted positions, not the raw model coordinates.
             binding.Converter = BuildingDesignInitialization.CadPositionConverter;
-            var template = Helper.CreateViewHostTemplate<Vector3, Vector3ViewModel>(dataTemplate, binding);
+            var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Vector3, Vector3ViewModel>(dataTemplate, binding);
             EvaluatedPoints.ObservedValues.IlluminationCamera.CameraPositionProperty.Metadata.AssigningEditorTemplate = template;
          }
 
          // IP Code
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             // Editable, so codes not in the generated list can still be typed in.
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Helper.CreateIPCodeList());
             template.VisualTree.SetValue(ComboBox.IsEditableProperty, true);
             LorsaRa.Products.Helper.IPCodeProperty.Metadata.AssigningEditorTemplate = template;
             LorsaRa.Products.Helper.IPCodeProperty.Metadata.EditorTemplateAllocator = input =>
             {
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                   ValueControl.SetupTwoWayBinding(null, input.GetBindingPath(), UpdateSourceTrigger.PropertyChanged));
                template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Helper.CreateIPCodeList());
                template.VisualTree.SetValue(ComboBox.IsEditableProperty, true);
@@ -497,141 +494,141 @@ namespace BuildingDesign.Velnora
             SportFieldSceneNode.SportRequirementsProperty.Metadata.ToTextConverter = new DelegateConverter(v => (v as ISportRequirements)?.Name);
             // The illuminance editor gets the whole value as its DataContext instead of a bound
             // value property.
-            Helper.RequiredIlluminanceProperty.Metadata.AssigningEditorTemplate  = Helper.CreateTemplate<IlluminanceEditor>(FrameworkElement.DataContextProperty, "");
-            var template = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, ValueControl.CreateAssigningEditorBinding());
+            Helper.RequiredIlluminanceProperty.Metadata.AssigningEditorTemplate  = LorsaRa.UI.WPF.Helper.CreateTemplate<IlluminanceEditor>(FrameworkElement.DataContextProperty, "");
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(FrameworkElement.MaxWidthProperty, 220.0D);
             template.VisualTree.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
             SportFieldSceneNode.SportRequirementsNoteProperty.Metadata.ViewerTemplate = template;
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
 
             // The AmbientLuminosity block and the ones after it follow the same pattern. The items
             // are all the enum's values, and each item's label comes from EnumToTextConverter for
             // that type.
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(AmbientLuminosity)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(AmbientLuminosity)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(AmbientLuminosity)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(AmbientLuminosity));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(DesignOrLimitSpeed)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(DesignOrLimitSpeed)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(DesignOrLimitSpeed)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(DesignOrLimitSpeed));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(FacialRecognition)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(FacialRecognition)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(FacialRecognition)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(FacialRecognition));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(JunctionDensityIntersections)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(JunctionDensityIntersections)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(JunctionDensityIntersections)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(JunctionDensityIntersections));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(JunctionDensityInterchanges)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(JunctionDensityInterchanges)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(JunctionDensityInterchanges)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(JunctionDensityInterchanges));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(JunctionType)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(JunctionType)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(JunctionType)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(JunctionType));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(MC_TrafficComposition)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(MC_TrafficComposition)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(MC_TrafficComposition)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(MC_TrafficComposition));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(NavigationalTask)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(NavigationalTask)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(NavigationalTask)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(NavigationalTask));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(P_TrafficComposition)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(P_TrafficComposition)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(P_TrafficComposition)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(P_TrafficComposition));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(ParkedVehicles)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(ParkedVehicles)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(ParkedVehicles)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(ParkedVehicles));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(RoadType)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(RoadType)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(RoadType)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(RoadType));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(TrafficVolume)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TrafficVolume)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TrafficVolume)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(TrafficVolume));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(TrafficVolumeMultiline)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TrafficVolumeMultiline)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TrafficVolumeMultiline)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(TrafficVolumeMultiline));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(TrafficVolumeTwoLines)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TrafficVolumeTwoLines)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TrafficVolumeTwoLines)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(TrafficVolumeTwoLines));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(TravelSpeed)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TravelSpeed)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(TravelSpeed)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(TravelSpeed));
          }
 
          {
-            var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+            var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
             template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(UseIntensity)));
-            itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(UseIntensity)) });
+            itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = EnumToTextConverter.Create(typeof(UseIntensity)) });
             template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
             resources.Add(template, ValueControl.AssigningEditorContext, typeof(UseIntensity));
          }
@@ -646,14 +643,14 @@ namespace BuildingDesign.Velnora
                   Properties.Resources.RoadLuminaireGroupPlacement_Left,
                   Properties.Resources.RoadLuminaireGroupPlacement_Both,
                   Properties.Resources.RoadLuminaireGroupPlacement_BothAlternately);
-               itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
+               itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
                   new Binding
                   {
                      Mode = BindingMode.OneTime,
                      Converter = converter
                   }
                );
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                   ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
                template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(RoadLuminaireGroup.PlacementType)));
@@ -669,14 +666,14 @@ namespace BuildingDesign.Velnora
                   Properties.Resources.RoadLuminaireGroupPlacement_Left,
                   Properties.Resources.RoadLuminaireGroupPlacement_Both,
                   Properties.Resources.CrosswalkLuminaireGroupPlacement_BothSidesOfTheRoadBothSidesOfCrosswalk);
-               itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
+               itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
                   new Binding
                   {
                      Mode = BindingMode.OneTime,
                      Converter = converter
                   }
                );
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                   ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
                template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(typeof(CrosswalkLuminaireGroup.PlacementType)));
@@ -687,7 +684,7 @@ namespace BuildingDesign.Velnora
             // Lamp Group
             {
                // View Template
-               itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
+               itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
                   new Binding("Name.Current")
                   {
                      Mode = BindingMode.OneTime
@@ -699,7 +696,7 @@ namespace BuildingDesign.Velnora
                var lampsGroup = new List<Group>(Helper.CreateRootLampGroupWithChildren().Children);
                lampsGroup.Sort((a, b) => string.Compare(a.Name.CurrentOrDefault(), b.Name.CurrentOrDefault()));
 
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                   ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, lampsGroup);
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
@@ -713,14 +710,14 @@ namespace BuildingDesign.Velnora
                   // start-up appear, unlike in the fixed assigning template above.
                   var lampsGroup = new List<Group>(Helper.CreateRootLampGroupWithChildren().Children);
                   lampsGroup.Sort((a, b) => string.Compare(a.Name.CurrentOrDefault(), b.Name.CurrentOrDefault()));
-                  var itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
+                  var itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
                      new Binding("Name.Current")
                      {
                         Mode = BindingMode.OneTime
                      }
                   );
 
-                  var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+                  var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                      ValueControl.SetupTwoWayBinding(null, input.GetBindingPath(), UpdateSourceTrigger.PropertyChanged));
                   template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, lampsGroup);
                   template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
@@ -730,7 +727,7 @@ namespace BuildingDesign.Velnora
 
             // LuminaireGroup
             {
-               var template = Helper.CreateViewHostTemplate<Group>(null, ValueControl.CreateAssigningEditorBinding(),
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Group>(null, ValueControl.CreateAssigningEditorBinding(),
                   (host, g) =>
                   {
                      // Flattens every group under the root, its children at all depths included,
@@ -752,8 +749,8 @@ namespace BuildingDesign.Velnora
          {
                // Factories are shown by Name, read once. The list is the shared
                // Helper.LuminaireModelFactories instance, not a copy.
-               itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding(nameof(ItemWithName.Name)) { Mode = BindingMode.OneTime });
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+               itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding(nameof(ItemWithName.Name)) { Mode = BindingMode.OneTime });
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, Helper.LuminaireModelFactories);
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
                ImportLuminaireWizard.DimensionsPageData.ModelFactoryIProperty.Metadata.AssigningEditorTemplate = template;
@@ -771,7 +768,7 @@ namespace BuildingDesign.Velnora
 
             // AssigningEditorTemplate
             {
-               var template = Helper.CreateViewHostTemplate<Uri, DatabaseEditor.LuminaireImageUriViewModel>(null, ValueControl.CreateAssigningEditorBinding());
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Uri, DatabaseEditor.LuminaireImageUriViewModel>(null, ValueControl.CreateAssigningEditorBinding());
                DatabaseEditor.Helper.ImageUriProperty.Metadata.AssigningEditorTemplate = template;
             }
 
@@ -780,7 +777,7 @@ namespace BuildingDesign.Velnora
                // The same view model as the assigning editor above, but written back two-way on
                // every change through the requester's binding path.
                DatabaseEditor.Helper.ImageUriProperty.Metadata.EditorTemplateAllocator = _ =>
-                  Helper.CreateViewHostTemplate<Uri, DatabaseEditor.LuminaireImageUriViewModel>(null, ValueControl.SetupTwoWayBinding(null, _.GetBindingPath(), UpdateSourceTrigger.PropertyChanged));
+                  LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Uri, DatabaseEditor.LuminaireImageUriViewModel>(null, ValueControl.SetupTwoWayBinding(null, _.GetBindingPath(), UpdateSourceTrigger.PropertyChanged));
             }
          }
 
@@ -790,7 +787,7 @@ namespace BuildingDesign.Velnora
             // InvariantValueConverter sits between the stored value and the editor.
             var binding = ValueControl.CreateAssigningEditorBinding(converter: InvariantValueConverter.Instance);
 
-            var template = Helper.CreateViewHostTemplate<IMultiCulture<string>>(dataTemplate, binding,
+            var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IMultiCulture<string>>(dataTemplate, binding,
                (host, m) =>
                {
                   // Values that are already MultiCulture are edited as they are. A plain invariant
@@ -817,8 +814,8 @@ namespace BuildingDesign.Velnora
            {
               // Each editor binds to the lamps value itself. The click handler receives the
               // requesting input, so the popup knows which property and owner it belongs to.
-              var lampTemplate = Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
-              lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, Helper.FindDataTemplate(typeof(Helper), "LampsHorizontalTemplate"));
+              var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
+              lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "LampsHorizontalTemplate"));
               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampsCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
               return lampTemplate;
            });
@@ -830,9 +827,9 @@ namespace BuildingDesign.Velnora
                // This fixed editor takes its content from SubPropertyParentValue of the nearest
                // enclosing PropertyControl (ancestor level 1). Its click handler gets no
                // requesting input, unlike the allocator above.
-               var template = Helper.CreateTemplate<Button>(ContentControl.ContentProperty, 
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, 
                   new Binding("SubPropertyParentValue") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PropertyControl), 1) });
-               template.VisualTree.SetValue(ContentControl.ContentTemplateProperty, Helper.FindDataTemplate(typeof(Helper), "LampsVerticalTemplate"));
+               template.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "LampsVerticalTemplate"));
                template.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampsCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(e))));
                Luminaire.LampsProperty.Metadata.EditorTemplate = template;
 
@@ -841,25 +838,25 @@ namespace BuildingDesign.Velnora
             // driver template.
             var editorTemplateDriver = new Func<DataTemplateInput, DataTemplate>(_ =>
             {
-               var lampTemplate = Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
-               lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
+               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
+               lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
                lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => DriverNavel.DriversCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
                return lampTemplate;
             });
 
             Luminaire.DriverProperty.Metadata.ShowEditorDirectly = true;
             Luminaire.DriverProperty.Metadata.EditorTemplateAllocator = editorTemplateDriver;
-            var templatedDriver = Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding("SubPropertyParentValue") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PropertyControl), 1) });
-            templatedDriver.VisualTree.SetValue(ContentControl.ContentTemplateProperty, Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
+            var templatedDriver = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding("SubPropertyParentValue") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PropertyControl), 1) });
+            templatedDriver.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
             templatedDriver.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => DriverNavel.DriversCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(e))));
             Luminaire.DriverProperty.Metadata.EditorTemplate = templatedDriver;
 
             var productLamp = new Func<DataTemplateInput, DataTemplate>(_ =>
             {
-               var lampTemplate = Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
+               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
                // The button shows the producer's current-culture name. Clicking it opens the lamp
                // popup, not a producer list.
-               lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty,  Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding("Producer.Name.Current") { Mode = BindingMode.OneWay } ));
+               lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty,  LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding("Producer.Name.Current") { Mode = BindingMode.OneWay } ));
                lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
                return lampTemplate;
             });
@@ -874,7 +871,7 @@ namespace BuildingDesign.Velnora
                (inputData) =>
                {
                   // The binding path is always "Group", whatever path the requester has.
-                  return Helper.CreateViewHostTemplate<Group>(null,
+                  return LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Group>(null,
                      ValueControl.SetupTwoWayBinding(null, "Group", UpdateSourceTrigger.PropertyChanged),
                   (host, g) =>
                   {
@@ -892,7 +889,7 @@ namespace BuildingDesign.Velnora
          }
          {
             // Parent Group
-            var template = Helper.CreateViewHostTemplate<Group>(null, ValueControl.CreateAssigningEditorBinding(),
+            var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Group>(null, ValueControl.CreateAssigningEditorBinding(),
                (host, g) =>
                {
                   // In the new-group dialog only its available groups are offered. Elsewhere every
@@ -947,7 +944,7 @@ namespace BuildingDesign.Velnora
                Helper.LuminaireModelFactoryIdProperty.Metadata.EditorTemplateAllocator = input =>
                {
                   // A null luminaire yields no view model, so nothing is hosted.
-                  return Helper.CreateViewHostTemplate<Luminaire>(null, new Binding { Mode = BindingMode.OneWay }, (host, l) => l == null ? null : new DatabaseEditor.LuminaireModelViewModel(l));
+                  return LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Luminaire>(null, new Binding { Mode = BindingMode.OneWay }, (host, l) => l == null ? null : new DatabaseEditor.LuminaireModelViewModel(l));
                };
             }
 
@@ -960,7 +957,7 @@ namespace BuildingDesign.Velnora
                   {
                      var editorTemplate = ValueControl.CreateAssigningEditorBinding(input.GetBindingPath(), LorsaRa.UI.WPF.Colors.ColorConverter.Instance);
 
-                     var template = Helper.CreateTemplate<ColorPicker>(LorsaRa.UI.WPF.Colors.ColorPicker.ColorProperty, editorTemplate);
+                     var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ColorPicker>(LorsaRa.UI.WPF.Colors.ColorPicker.ColorProperty, editorTemplate);
                      template.VisualTree.SetValue(ColorPicker.DropDownModeProperty, true);
                      template.VisualTree.SetValue(ColorPicker.ShowAlphaEditorProperty, false);
 
@@ -979,14 +976,14 @@ namespace BuildingDesign.Velnora
                   var propertyStep = LorsaRa.Common.Metadata.StepChange.GetValue(itemTemplate.Property.Metadata, itemTemplate.Owner, itemTemplate.Context);
                   if (double.IsNaN(propertyStep))
                      propertyStep = 1;
-                  return Helper.CreateViewHostTemplate<double>(valueTemplate, ValueControl.CreateAssigningEditorBinding(itemTemplate.GetBindingPath()),
+                  return LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<double>(valueTemplate, ValueControl.CreateAssigningEditorBinding(itemTemplate.GetBindingPath()),
                   (host, temperature) => new UpDownDoubleViewModel(temperature) { Step = propertyStep });
                };
             }
 
             // Illumination Class 
             {
-               var template = Helper.CreateViewHostTemplate<IlluminationClassBase>(null,
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IlluminationClassBase>(null,
                                         ValueControl.CreateAssigningEditorBinding(),
                                         (host, illuminationClass) =>
                                         {
@@ -1010,7 +1007,7 @@ namespace BuildingDesign.Velnora
             // Additonal PClasses
             {
                // Vertical illumination in P-class computations offers EV1 to EV6.
-               var template = Helper.CreateViewHostTemplate<IlluminationClassBase>(null, ValueControl.CreateAssigningEditorBinding(converter: AdditionalPClassIlluminationClassViewModel.ValueConverter),
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IlluminationClassBase>(null, ValueControl.CreateAssigningEditorBinding(converter: AdditionalPClassIlluminationClassViewModel.ValueConverter),
                                                (host, m) => new AdditionalPClassIlluminationClassViewModel(EVClass.EV1, EVClass.EV2, EVClass.EV3, EVClass.EV4, EVClass.EV5, EVClass.EV6));
                Helper.ComputePClassVerticalIlluminationProperty.Metadata.AssigningEditorTemplate = template;
             }
@@ -1019,7 +1016,7 @@ namespace BuildingDesign.Velnora
                // shared by every view model this template creates.
                var pClasses = new IlluminationClassBase[]
                { SCClass.SC1  , SCClass.SC2  , SCClass.SC3  , SCClass.SC4  , SCClass.SC5  , SCClass.SC6  , SCClass.SC7  , SCClass.SC8  , SCClass.SC9 };
-               var template = Helper.CreateViewHostTemplate<IlluminationClassBase>(null,
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IlluminationClassBase>(null,
                                               ValueControl.CreateAssigningEditorBinding(converter: BuildingDesign.Velnora.Roads.IlluminationClasses.AdditionalPClassIlluminationClassViewModel.ValueConverter),
                                               (host, m) => new AdditionalPClassIlluminationClassViewModel(pClasses));
                Helper.ComputePClassSemicylinderIlluminationProperty.Metadata.AssigningEditorTemplate = template;
@@ -1028,20 +1025,20 @@ namespace BuildingDesign.Velnora
             // Traffic Lightning Situation
             {
                // No binding is passed, so the view model gets no value from the model here.
-               var template = Helper.CreateViewHostTemplate<IlluminationClassBase>(null,
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IlluminationClassBase>(null,
                                               (host, m) => new Roads.TrafficLightingSituation.TrafficLightingSituationEditorViewModel());
                Roads.TrafficLightingSituation.TrafficLightingSituation.TrafficLightingSituationTypeProperty.Metadata.AssigningEditorTemplate = template;
             }
 
             // TraficDirections 
             {
-               var template = Helper.CreateViewHostTemplate<TraficDirection[], TraficDirectionsEditorViewModel>(null,
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<TraficDirection[], TraficDirectionsEditorViewModel>(null,
                                            ValueControl.CreateAssigningEditorBinding());
                Helper.TraficDirectionsProperty.Metadata.AssigningEditorTemplate = template;
             }
             // CrosswalkRequirement
             {
-               itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
+               itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
                   new Binding
                   {
                      Converter = new DelegateConverter(_ =>
@@ -1053,7 +1050,7 @@ namespace BuildingDesign.Velnora
                      Mode = BindingMode.OneTime
                   }
                );
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                   ValueControl.CreateAssigningEditorBinding());
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
                template.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, CrosswalkRequirement.Options);
@@ -1062,17 +1059,17 @@ namespace BuildingDesign.Velnora
 
             // ISportRequirements
             {
-               var template = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, nameof(ISportRequirements.Name));
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, nameof(ISportRequirements.Name));
                resources.Add(template, ValueControl.ViewerContext, typeof(ISportRequirements));
             }
 
             // ReferenceArea
             {
-               var template = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, nameof(ReferenceArea.Name));
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, nameof(ReferenceArea.Name));
                resources.Add(template, ValueControl.ViewerContext, typeof(ReferenceArea));
             }
             {
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
                // The items are read once, when the combo box is created, from the nearest
                // PropertyControl's value. They are not refreshed if the parent's areas change
                // afterwards.
@@ -1096,7 +1093,7 @@ namespace BuildingDesign.Velnora
                         return ra.Parent!.ReferenceAreas.Where(a => a.SportLocations.HasFlag(ra.Parent.SportLocation));
                      })
                   });
-               itemTemplate = Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
+               itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty,
                   new Binding
                   {
                      Converter = new DelegateConverter(v =>
@@ -1146,7 +1143,7 @@ namespace BuildingDesign.Velnora
 
             // Replace Lamps
             {
-               var template = Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
+               var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
                // The items come from the item's "AvailableProducers" property, not from a global
                // list.
                template.VisualTree.SetBinding(ItemsControl.ItemsSourceProperty, PropertyControl.CreateOtherItemPropertyBinding("AvailableProducers", null));
@@ -1160,14 +1157,14 @@ namespace BuildingDesign.Velnora
 
             // Road way class
             {
-               var vdtemplate = Helper.CreateViewHostTemplate<RTable, RoadwayClassSelectorViewModel>(null,
+               var vdtemplate = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<RTable, RoadwayClassSelectorViewModel>(null,
                            ValueControl.CreateAssigningEditorBinding());
                Helper.RoadWayClassProperty.Metadata.AssigningEditorTemplate = vdtemplate;
             }
 
             // Image Editor
             {
-               var template = Helper.CreateViewHostTemplate<Uri>(null,
+               var template = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Uri>(null,
                   (host, m) => new UriEditorViewModel { Model = m, Filter = BuildingDesign.Properties.Resources.ImageFiles + "|*.bmp;*.jpg;*.jpeg;*.gif;*.png;*.tif" });
                Luminaire.ImageProperty.Metadata.AssigningEditorTemplate = template;
             }
@@ -1177,11 +1174,11 @@ namespace BuildingDesign.Velnora
                {
                   // No value-to-item dictionary is set here, unlike the editors above, so the
                   // EnumEditor shows SportLightingClass with its own default item presentation.
-                  var template = Helper.CreateTemplate<EnumEditor.Unitialized>(EnumEditor.ValueProperty, ValueControl.CreateAssigningEditorBinding());
+                  var template = LorsaRa.UI.WPF.Helper.CreateTemplate<EnumEditor.Unitialized>(EnumEditor.ValueProperty, ValueControl.CreateAssigningEditorBinding());
                   resources.Add(template, ValueControl.AssigningEditorContext, typeof(SportLightingClass));
                }
                {
-                  var template = Helper.CreateTemplate<EnumViewer>(EnumViewer.ValueProperty, "");
+                  var template = LorsaRa.UI.WPF.Helper.CreateTemplate<EnumViewer>(EnumViewer.ValueProperty, "");
                   resources.Add(template, ValueControl.ViewerContext, typeof(SportLightingClass));
                }
             }

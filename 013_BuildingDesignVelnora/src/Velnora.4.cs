@@ -5,9 +5,7 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.WPF;
 using BuildingDesign.CAD;
-using BuildingDesign.LightingModeling;
 using BuildingDesign.Plugin;
-using BuildingDesign.Task;
 using Microsoft.VisualBasic;
 using System.IO.Compression;
 

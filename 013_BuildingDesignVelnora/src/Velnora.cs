@@ -1,9 +1,7 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.MVVM;
-using LorsaRa.Common.Physics;
 using LorsaRa.Common.PropertyDefinitions;
-using LorsaRa.Common.Repositories;
 using LorsaRa.Data.Project;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;
@@ -16,20 +14,15 @@ using BuildingDesign.Project;
 using BuildingDesign.Report;
 using BuildingDesign.Room;
 using BuildingDesign.Velnora.Computations;
-using BuildingDesign.Velnora.Export;
 using BuildingDesign.Velnora.LuminaireGroups;
 using BuildingDesign.Velnora.Report;
-using BuildingDesign.Velnora.Rooms;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using BuildingDesign.Velnora.TextVariables;
 using BuildingDesign.Velnora.UsedLuminairesWizard;
 using static BuildingDesign.Velnora.UsedLuminairesWizard.UsedLuminairesInRoomViewModel;
-using BuildingDesign.Velnora.CalculationObjects;
-using BuildingDesign.Velnora.Rooms.Wizards;
 
 namespace BuildingDesign.Velnora;
 

@@ -1,7 +1,6 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Colors;
 using LorsaRa.Common.Factories;
-using LorsaRa.Common.Formulas;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Data;
 using LorsaRa.Lighting.Materials;

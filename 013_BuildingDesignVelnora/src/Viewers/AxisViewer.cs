@@ -7,7 +7,6 @@ using LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers;
 using LorsaRa.Modelling.Sharpdx.Views;
 using BuildingDesign.Project;
 using BuildingDesign.CAD;
-using BuildingDesign.CAD.Geometries;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Nodes;
 

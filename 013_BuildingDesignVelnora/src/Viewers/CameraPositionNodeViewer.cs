@@ -3,7 +3,6 @@ using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
 using LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers;
-using BuildingDesign.CAD.Textures;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.Velnora.Views;
 using SharpDX.Direct3D9;

@@ -15,7 +15,6 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Viewers;
 using LorsaRa.Modelling.Scene.Views;
 using BuildingDesign.Velnora.Views;
-using BuildingDesign.Velnora.Luminaires.Characteristics.Geometry;
 
 namespace BuildingDesign.Velnora.Viewers
 {

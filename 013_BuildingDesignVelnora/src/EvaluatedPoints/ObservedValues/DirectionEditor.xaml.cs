@@ -80,7 +80,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       LorsaRa.Common.Metadata.Name.SetValue(angle1Metadata,
         new ResourceValue<string>("NormalEditorAngle1"), null, null);
 
-      LorsaRa.Common.Metadata.Quality[angle1Metadata] = LorsaRa.Physics.Qualities.SI.Derived.Radian;
+      LorsaRa.Common.Metadata.Quality[angle1Metadata] = LorsaRa.Common.Qualities.SI.Derived.Radian;
       LorsaRa.Common.Metadata.NumberFormat[angle1Metadata] = BuildingDesign.Helper.NumberStringFormat;
       Angle1IProperty = angle1IProperty;
       #endregion Angle1IProperty
@@ -93,7 +93,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       LorsaRa.Common.Metadata.Name.SetValue(angle2Metadata,
         new ResourceValue<string>("NormalEditorAngle2"), null, null);
 
-      LorsaRa.Common.Metadata.Quality[angle2Metadata] = LorsaRa.Physics.Qualities.SI.Derived.Radian;
+      LorsaRa.Common.Metadata.Quality[angle2Metadata] = LorsaRa.Common.Qualities.SI.Derived.Radian;
       LorsaRa.Common.Metadata.NumberFormat[angle2Metadata] = BuildingDesign.Helper.NumberStringFormat;
       Angle2IProperty = angle2IProperty;
       #endregion Angle2IProperty
