@@ -264,9 +264,9 @@ public partial class BuildingDesignInitialization : AppInitialization<BuildingDe
         DisableGeometryAndMaterialProperties<PolylineMesh>();
         DisableGeometryAndMaterialProperties<PolygonMesh>();
         DisableGeometryAndMaterialProperties<TriangleMesh>();
-        DisableGeometryAndMaterialProperties<IGeometry>();
+        DisableGeometryAndMaterialProperties<IGeometry<Vector3>>();
         DisableGeometryAndMaterialProperties<HeightMap>();
-        DisableGeometryAndMaterialProperties<IGeometry>();
+        DisableGeometryAndMaterialProperties<IGeometry<Vector3>>();
 
         #endregion
 

@@ -59,7 +59,7 @@ namespace BuildingDesign
         new Tuple<Margin, string>(defaultMargin.Multiple(1.25), Properties.Resources.PageMargin_BigMargin));
 
       // Prepare default reports.
-      LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[LorsaRa.Products.Helper.ProducerProperty.Metadata] = new DelegateConverter(pv => (pv as Producer)?.Name, null);
+      LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[LorsaRa.Products.Helper.ProducerProperty.Metadata] = new DelegateConverter(pv => (pv as Subject)?.Name, null);
       // Contact persons are shown as first and last name with their localized labels; any other
       // value passes through unchanged.
       LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[LorsaRa.Data.Company.ContactPersonProperty.Metadata] = new DelegateConverter(pv => pv is Person p ? $"{LorsaRa.Data.Properties.Resources.FirstName}: {p.GivenName}, {LorsaRa.Data.Properties.Resources.LastName}: {p.FamilyName}" : pv, null);
@@ -254,11 +254,11 @@ namespace BuildingDesign
       nf[RectangleFactory.AreaDepthProperty.Metadata] = lengthNumberFormat;
       nf[RectangleFactory.AreaWidthProperty.Metadata] = lengthNumberFormat;
 
-      nf[Factory.RoomHeightProperty.Metadata] = lengthNumberFormat;
-      nf[Factory.RoomHeightProperty.Metadata] = lengthNumberFormat;
+      nf[Room.Factories.Factory.RoomHeightProperty.Metadata] = lengthNumberFormat;
+      nf[Room.Factories.Factory.RoomHeightProperty.Metadata] = lengthNumberFormat;
       nf[CuboidFactory.RoomWidthProperty.Metadata] = lengthNumberFormat;
       nf[CuboidFactory.RoomDepthProperty.Metadata] = lengthNumberFormat;
-      nf[Factory.RoomHeightProperty.Metadata] = lengthNumberFormat;
+      nf[Room.Factories.Factory.RoomHeightProperty.Metadata] = lengthNumberFormat;
 
       nf[GridNodeFactory<Vector3>.WidthStepProperty.Metadata] = lengthNumberFormat;
       nf[GridNodeFactory<Vector3>.DepthStepProperty.Metadata] = lengthNumberFormat;

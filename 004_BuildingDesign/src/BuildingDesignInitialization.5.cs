@@ -170,7 +170,7 @@ namespace BuildingDesign
             if (view is GroupTextViewerBase.ViewBase)
                 return false;
 
-            return view.SceneNode.WithParents<ISceneNode<Vector3>>().Any(n => n is LorsaRa.Modelling.Scene.Nodes.Factories.SceneNodeFactory<Vector3>);
+            return view.SceneNode.WithParents().Any(n => n is LorsaRa.Modelling.Scene.Nodes.Factories.SceneNodeFactory<Vector3>);
         }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace BuildingDesign
         /// </summary>
         private void ClearReportAndRecreateViewMode(object s, RoutedEventArgs e)
         {
-            var report = ((s as Page)?.Content as ViewHost)?.ViewModel as ReportViewViewModel;
+            var report = ((s as Page)?.Content as ViewHost)?.ViewModel as LorsaRa.UI.WPF.Reports.ReportViewViewModel;
             var r = report?.Report;
             var currentProjectViewModel = ProjectsViewModel.CurrentProjectViewModel as ProjectViewModel;
             report?.Clear();
@@ -321,7 +321,7 @@ namespace BuildingDesign
 
                 // A light gray overlay at half opacity lets the disabled control still show
                 // through.
-                SolidColorBrush transGrayBrush = new SolidColorBrush(Colors.LightGray);
+                SolidColorBrush transGrayBrush = new SolidColorBrush(System.Windows.Media.Colors.LightGray);
                 transGrayBrush.Opacity = 0.5;
 
                 // The rectangle covers the adorned element's full actual size, starting at its

@@ -61,6 +61,8 @@ namespace BuildingDesign
 			services.AddSingleton<IModelExportService, ModelExportService>();
 			services.AddSingleton<IEvaluatedPointsGroupsExportService, EvaluatedPointsGroupsExportService>();
 			services.AddSingleton<IRoomLookupService, RoomLookupService>();
+			services.AddSingleton<LorsaRa.Common.IO.IAccessToFilesService, LorsaRa.Common.IO.AccessToFilesService>();
+			services.AddSingleton<LorsaRa.Common.Factories.IPropertyValueSuggestionsServiceFactory, LorsaRa.Common.Factories.PropertyValueSuggestionsServiceFactory>();
 			// The files of the installations server; its address is a setting.
 			services.AddSingleton<IFTPBasedFileTransferService>(_ => new FTPBasedFileTransferService(
 				new FTPSettings(DeploymentManager.InstallationsFtpPath, null, null, false, DeploymentManager.Instance.Proxy)));

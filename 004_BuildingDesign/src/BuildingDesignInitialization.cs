@@ -126,9 +126,9 @@ namespace BuildingDesign
             FromCadRotation = MatrixD3.Rotation(Vector3.E1, double.Pi / 2.0);
             // The first delegate converts to CAD coordinates and the second converts back with the
             // inverse rotation. The value must be a Vector3, or the cast throws.
-            CadPositionConverter = new DelegateConverter((object value) => ModelCadConverter.CadRotation * ((Vector3)value), (object value) => ModelCadConverter.CadRotationInverted * ((Vector3)value));
-            ReflectanceArrayConverter = new DelegateConverter((object value) => ReflectanceArrayToIrradianceConverter.GetDisplayString((IList<Reflection>)value));
-            BrushConverter = new DelegateConverter((object brush) => ((Brush)brush).ToColor().ToBaseObject<Bgra>());
+            CadPositionConverter = new DelegateConverter((object value) => ToCadRotation.TransformPoint((Vector3)value), (object value) => FromCadRotation.TransformPoint((Vector3)value));
+            ReflectanceArrayConverter = new DelegateConverter((object value) => ((IList<double>)value).ToText((double reflectance) => reflectance.ToString("0.##"), "; "));
+            BrushConverter = new DelegateConverter((object brush) => brush is SolidColorBrush solid ? new LorsaRa.Common.Colors.ColorSRGB(solid.Color.R, solid.Color.G, solid.Color.B, solid.Color.A) : null);
             // A style that only collapses the element it is applied to.
             CollapsedClearButtonStyle = new Style();
             CollapsedClearButtonStyle.Setters.Add(new Setter

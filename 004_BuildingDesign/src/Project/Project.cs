@@ -357,6 +357,15 @@ namespace BuildingDesign.Project
 			}
 		}
 		/// <summary>
+		/// Reads the list of methods that files of former versions kept: the methods now come from
+		/// the active plugins (<see cref="UsedMethods"/>), so the list read is empty.
+		/// </summary>
+		public static object MethodListActivator(IDeserializationData data)
+		{
+			return new List<Method>();
+		}
+
+		/// <summary>
 		/// Gets the project selected items.
 		/// </summary>
 		public NotifyChangeList<object> SelectedItems => _selectedItems;

@@ -49,6 +49,31 @@ namespace LorsaRa.Common.Conditions
 	}
 
 	/// <summary>
+	/// Lets pass the values held by a containment, such as an interval; with none, every value.
+	/// </summary>
+	public class ContainmentCondition<T> : Condition<T>
+	{
+		IContainment<T> _containment;
+
+		public ContainmentCondition(IContainment<T> containment)
+		{
+			Containment = containment;
+		}
+
+		public IContainment<T> Containment
+		{
+			get => _containment;
+			set => SetValue(nameof(Containment), _containment != value, value, ref _containment, true);
+		}
+
+		public override bool IsAlwaysSatisfied() => Containment == null;
+
+		public override bool IsSatisfied(T item) => Containment == null || Containment.Contains(item);
+
+		public override void Clear() => Containment = null;
+	}
+
+	/// <summary>
 	/// Lets pass the items whose value of a property satisfies the inner condition.
 	/// </summary>
 	public class PropertyCondition<T, TValue> : ConditionWithCondition<T, TValue>

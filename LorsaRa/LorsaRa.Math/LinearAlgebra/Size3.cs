@@ -51,5 +51,15 @@ namespace LorsaRa.Math.LinearAlgebra
 		{
 			return string.Format(CultureInfo.InvariantCulture, "{0} x {1} x {2}", Width, Height, Depth);
 		}
+
+		public static Size3 operator *(Size3 a, double factor)
+		{
+			return new Size3(a.Width * factor, a.Height * factor, a.Depth * factor);
+		}
+
+		public static Size3 operator /(Size3 a, double divisor)
+		{
+			return new Size3(a.Width / divisor, a.Height / divisor, a.Depth / divisor);
+		}
 	}
 }

@@ -270,12 +270,21 @@ namespace LorsaRa.Data
 	}
 
 	/// <summary>
+	/// A way to reach a company or a person, kept in the user's settings.
+	/// </summary>
+	public interface IContact
+	{
+	}
+
+	/// <summary>
 	/// A contact written as one text: an e-mail address, a phone number, a web site or a
 	/// registration number. Two contacts of one kind with the same text are equal.
 	/// </summary>
-	public abstract class ContactValue : ICloneable, ISerializable
+	public abstract class StringContact : IContact, ICloneable, ISerializable
 	{
-		protected ContactValue(string value)
+		public static readonly IProperty ValueProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<StringContact>(nameof(Value), false, false, new ResourceValue<string>(nameof(Value)));
+
+		protected StringContact(string value)
 		{
 			Value = value;
 		}
@@ -284,7 +293,7 @@ namespace LorsaRa.Data
 
 		public override string ToString() => Value ?? string.Empty;
 
-		public override bool Equals(object obj) => obj != null && obj.GetType() == GetType() && ((ContactValue)obj).Value == Value;
+		public override bool Equals(object obj) => obj != null && obj.GetType() == GetType() && ((StringContact)obj).Value == Value;
 
 		public override int GetHashCode() => Value?.GetHashCode() ?? 0;
 
@@ -295,15 +304,15 @@ namespace LorsaRa.Data
 			data.Add(Value, nameof(Value), SerializationType.Value);
 		}
 
-		public static bool operator ==(ContactValue a, ContactValue b) => Equals(a, b);
+		public static bool operator ==(StringContact a, StringContact b) => Equals(a, b);
 
-		public static bool operator !=(ContactValue a, ContactValue b) => !Equals(a, b);
+		public static bool operator !=(StringContact a, StringContact b) => !Equals(a, b);
 
 		/// <summary>
 		/// Builds a contact of type <typeparamref name="T"/> from its text.
 		/// </summary>
 		public class Activator<T> : IObjectActivator
-			where T : ContactValue
+			where T : StringContact
 		{
 			private readonly Func<string, T> _create;
 
@@ -322,35 +331,35 @@ namespace LorsaRa.Data
 		}
 	}
 
-	public class Email : ContactValue
+	public class Email : StringContact
 	{
 		public Email() : base(null) { }
 
 		public Email(string value) : base(value) { }
 	}
 
-	public class PhoneNumber : ContactValue
+	public class PhoneNumber : StringContact
 	{
 		public PhoneNumber() : base(null) { }
 
 		public PhoneNumber(string value) : base(value) { }
 	}
 
-	public class WebSite : ContactValue
+	public class WebSite : StringContact
 	{
 		public WebSite() : base(null) { }
 
 		public WebSite(string value) : base(value) { }
 	}
 
-	public class VATRegistrationNumber : ContactValue
+	public class VATRegistrationNumber : StringContact
 	{
 		public VATRegistrationNumber() : base(null) { }
 
 		public VATRegistrationNumber(string value) : base(value) { }
 	}
 
-	public class CompanyRegistrationNumber : ContactValue
+	public class CompanyRegistrationNumber : StringContact
 	{
 		public CompanyRegistrationNumber() : base(null) { }
 

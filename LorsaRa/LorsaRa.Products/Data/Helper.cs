@@ -17,11 +17,11 @@ namespace LorsaRa.Data
 			activators[typeof(Company).ToString()] = new Company.Activator();
 			activators[typeof(Person).ToString()] = new Person.Activator();
 			activators[typeof(Address).ToString()] = new Address.Activator();
-			activators[typeof(Email).ToString()] = new ContactValue.Activator<Email>(v => new Email(v));
-			activators[typeof(PhoneNumber).ToString()] = new ContactValue.Activator<PhoneNumber>(v => new PhoneNumber(v));
-			activators[typeof(WebSite).ToString()] = new ContactValue.Activator<WebSite>(v => new WebSite(v));
-			activators[typeof(VATRegistrationNumber).ToString()] = new ContactValue.Activator<VATRegistrationNumber>(v => new VATRegistrationNumber(v));
-			activators[typeof(CompanyRegistrationNumber).ToString()] = new ContactValue.Activator<CompanyRegistrationNumber>(v => new CompanyRegistrationNumber(v));
+			activators[typeof(Email).ToString()] = new StringContact.Activator<Email>(v => new Email(v));
+			activators[typeof(PhoneNumber).ToString()] = new StringContact.Activator<PhoneNumber>(v => new PhoneNumber(v));
+			activators[typeof(WebSite).ToString()] = new StringContact.Activator<WebSite>(v => new WebSite(v));
+			activators[typeof(VATRegistrationNumber).ToString()] = new StringContact.Activator<VATRegistrationNumber>(v => new VATRegistrationNumber(v));
+			activators[typeof(CompanyRegistrationNumber).ToString()] = new StringContact.Activator<CompanyRegistrationNumber>(v => new CompanyRegistrationNumber(v));
 			activators[typeof(ImageAppearance).ToString()] = new ImageAppearance.Activator();
 			activators[typeof(Project.Project).ToString()] = new Project.Project.Activator();
 			activators.AddArrayActivator<Group>();

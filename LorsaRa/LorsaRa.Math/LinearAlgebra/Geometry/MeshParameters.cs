@@ -69,9 +69,9 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 	public abstract class MeshParameters<V> : IMeshParameters<V>
 	{
 		/// <summary>
-		/// The fewest segments a closed curve or a parametric direction is divided into.
+		/// The fewest segments a closed curve or a parametric direction is divided into; the application may raise it.
 		/// </summary>
-		public const int MinMeshStep = 3;
+		public static int MinMeshStep { get; set; } = 3;
 
 		GeometryValueHash _valueHash;
 

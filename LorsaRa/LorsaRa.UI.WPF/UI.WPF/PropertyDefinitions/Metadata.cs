@@ -21,6 +21,13 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 		public static readonly IMetadataKey<string, bool> ShowEditorDirectly = new StringMetadataKey<bool>(nameof(ShowEditorDirectly), false);
 
 		/// <summary>
+		/// True lets the editor of the property offer the values suggested by the service of
+		/// <see cref="LorsaRa.Common.Metadata.SuggestionsServiceFactory"/>, at most
+		/// <see cref="LorsaRa.Common.Metadata.SuggestionsLimit"/> of them.
+		/// </summary>
+		public static readonly IMetadataKey<string, bool> EnableSuggestions = new StringMetadataKey<bool>(nameof(EnableSuggestions), false);
+
+		/// <summary>
 		/// Converts the value to the text shown in viewers, tables and reports.
 		/// </summary>
 		public static readonly IMetadataKey<string, IValueConverter> ToTextConverter = new StringMetadataKey<IValueConverter>(nameof(ToTextConverter));

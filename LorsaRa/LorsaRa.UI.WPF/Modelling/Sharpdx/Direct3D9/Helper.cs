@@ -20,11 +20,13 @@ namespace LorsaRa.Modelling.Sharpdx.Direct3D9
 
 		/// <summary>
 		/// The file of the shader <paramref name="name"/> (such as "D3D9\\Color_NoLighting") in the
-		/// Shaders folder beside the program.
+		/// Shaders folder beside the program, or in the folder the application set for the effects.
 		/// </summary>
 		public static string GetShaderPath(string name)
 		{
-			return Path.Combine(AppContext.BaseDirectory, "Shaders", name.Replace('\\', Path.DirectorySeparatorChar) + ".fx");
+			Uri baseUri = StaticBaseAndDefaultUriContainer<Effect>.StaticBaseUri;
+			string folder = baseUri != null && baseUri.IsFile ? baseUri.LocalPath : Path.Combine(AppContext.BaseDirectory, "Shaders");
+			return Path.Combine(folder, name.Replace('\\', Path.DirectorySeparatorChar) + ".fx");
 		}
 	}
 }
