@@ -1,6 +1,5 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Actions;
-using LorsaRa.Common.CAD;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
 using LorsaRa.Common.Factories;
@@ -14,7 +13,6 @@ using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Products;
 using LorsaRa.UI.WPF;
-using LorsaRa.UI.WPF.Manipulators;
 using LorsaRa.UI.WPF.MVVM;
 using LorsaRa.UI.WPF.UserSettings;
 using LorsaRa.UI.WPF.Wizard;
@@ -26,10 +24,10 @@ using BuildingDesign.Evtatec.Easat;
 using BuildingDesign.Evtatec.Easat.Wizard;
 using BuildingDesign.Evtatec.Properties;
 using BuildingDesign.Evtatec.Report;
-using BuildingDesign.Manipulators;
 using BuildingDesign.Plugin;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewMode;
+using BuildingDesign.Services;
 using BuildingDesign.Tutorials;
 using System;
 using System.Collections.Generic;
@@ -567,7 +565,8 @@ namespace BuildingDesign.Evtatec
       /// <en>
       /// Clipboard is nul if project has been created only by PrividerData.
       /// </en>
-      var clipboard = ClipboardService.Clipboard;
+      var clipboardService = AppInitialization<BuildingDesignInitialization>.Instance.ServiceProvider.GetService(typeof(IClipboardService)) as IClipboardService;
+      var clipboard = clipboardService.Clipboard;
       // Clipboard is null when the project was created only from provider data.
       if (clipboard != null)
       {
@@ -580,7 +579,7 @@ namespace BuildingDesign.Evtatec
         /// Would be evalueted as no matching copy.
         /// </en>
         if (clipboard.SceneNodes.Any(n => Project.Helper.IsArea(n)))
-          ClipboardService.Clipboard = null;
+          clipboardService.Clipboard = null;
       }
     }
     /// <summary>

@@ -57,7 +57,7 @@ namespace BuildingDesign.Evtatec
                 // Ids are checked so that repeated calls do not add the same item twice.
                 if (!additionalViewModeItems.Any(i => i.Id == "ProtectedSpace"))
                 {
-                    additionalViewModeItems.Add(new ViewModeItem<Vector3>("ProtectedSpace", Evtatec.Properties.Resources.DisplayProtectedSpace, AddViewProtectedSpace));
+                    additionalViewModeItems.Add(new ViewModeItem<Vector3>("ProtectedSpace", Properties.Resources.DisplayProtectedSpace, AddViewProtectedSpace));
                 }
             }
 

@@ -142,6 +142,38 @@ namespace BuildingDesign.Evtatec
 		/// </summary>
 		private static Group _rootGroup;
 
+		/// <summary>
+		/// The root of the product groups of the Evtatec database (the group with <see cref="RootGroupId"/>),
+		/// read once from the database of the enabled plugin. Documents name their groups by id within it.
+		/// Without the database the root is an empty group, looked for again on the next use.
+		/// </summary>
+		public static LorsaRa.Data.Group RootGroup
+		{
+			get
+			{
+				if (_rootGroup == null)
+				{
+					string dataPath = AppInitialization<BuildingDesignInitialization>.Instance.PluginHost.EnabledPlugins.Where(p => p.Id == "Evtatec").Select(p => p.DataPath).FirstOrDefault();
+					if (!string.IsNullOrEmpty(dataPath) && System.IO.File.Exists(System.IO.Path.Combine(dataPath, "Evtatec.db")))
+					{
+						using (var source = new CompressedXmlDataSource(CompressedXmlDataSource.WriteFormat.Optimal, System.IO.Path.Combine(dataPath, "Evtatec.db")))
+						{
+							source.Reader.Initializators.Add(SetupGroupDataSourceReaders);
+							source.Reader.Initializators.Add(SetupEasatsDataSourceReaders);
+							_rootGroup = source.Query<Group>().FirstOrDefault(g => !DynamicProperty.IsUnsetValue(g.GetValue(EvtatecIdProperty)) && g.EvtatecId() == RootGroupId);
+						}
+					}
+					if (_rootGroup == null)
+					{
+						var empty = new Group();
+						empty.SetEvtatecId(RootGroupId);
+						return empty;
+					}
+				}
+				return _rootGroup;
+			}
+		}
+
 		#endregion
 
 		/// <summary>
@@ -150,7 +182,7 @@ namespace BuildingDesign.Evtatec
 		static Helper()
         {
 			// Protection level
-			ProtectionLevelProperty = DynamicProperty.Register("ProtectionLevel", typeof(SceneNode<Vector3>), ProtectionLevels.Level3, true);
+			ProtectionLevelProperty = DynamicProperty.Register("ProtectionLevel", typeof(SceneNode<Vector3>), ProtectionLevels.III, true);
             // The display name is a resource key, so the label follows the UI language.
             Name.SetValue(ProtectionLevelProperty.Metadata, new LorsaRa.Common.Collections.ResourceValue<string>("ProtectionLevel"));
             Metadata.Group[ProtectionLevelProperty.Metadata] = LorsaRa.Common.Properties.Resources.Group_Technical;

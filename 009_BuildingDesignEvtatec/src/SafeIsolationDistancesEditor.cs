@@ -4,7 +4,6 @@ using BuildingDesign.Project;
 using System.Windows.Controls;
 using System.Windows;
 using LorsaRa.Common.Collections;
-using LorsaRa.UI.WPF.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using LorsaRa.Common.Qualities;

@@ -7,7 +7,6 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.Scene.Materials;
 using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.LinearAlgebra.Geometry.GraphicalTree;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Common.XML;
@@ -108,7 +107,7 @@ namespace BuildingDesign.Evtatec.Easat
             if (GlobalTransformation != null) position = GlobalTransformation.TransformPoint(position);
             // The first argument is the tip elevation: base X2 plus mast height, e.g. base at 12
             // with height 5 gives 17.
-            return new ProtectedSpace(position.X2 + height, rollingSphereRadiusProperty, Easat.Value(Helper.AdvanceTimeProperty), height, Value(Helper.ProtectedRadiusReductionProperty));
+            return new ProtectedSpace(position.X2 + height, rollingSphereRadiusProperty, Easat.Value(Helper.AdvanceTimeProperty), height, Value<bool>(Helper.ProtectedRadiusReductionProperty));
         }
 
         public override void GrowBoundingBoxByThisNode(ref Vector3 min, ref Vector3 max, ITransformation<Vector3, double> transformation)
@@ -125,7 +124,7 @@ namespace BuildingDesign.Evtatec.Easat
         {
             EasatNode easat = new EasatNode(height);
             easat.SetSemantic(Helper.EasatSemantic);
-            easat.Name = Evtatec.Properties.Resources.EarlyStreamerEmissionAirTerminal;
+            easat.Name = Properties.Resources.EarlyStreamerEmissionAirTerminal;
             easat.Material = new SurfaceMaterial<Vector3>(SurfaceModes.Fill, new ColorBrush(Colors.DarkGray), BuildingDesign.Project.Helper.DefaultMeshParameters);
             // The extrusion runs along its own axis; rotating by -90° about X makes the mast stand
             // upright in the model.

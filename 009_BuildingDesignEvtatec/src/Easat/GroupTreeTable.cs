@@ -7,7 +7,6 @@ using LorsaRa.Products;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Conditions;
-using LorsaRa.Common.DataSources;
 using System.Threading.Tasks;
 using LorsaRa.Common.MVVM;
 using BuildingDesign.Evtatec.Properties;
@@ -116,8 +115,8 @@ namespace BuildingDesign.Evtatec.Easat
 
         protected override void InitCommands()
         {
-            Helper.AddSelectCommand(Commands, OnSelect, OnCanSelect);
-            Helper.AddCancelCommand(Commands, OnCancel, OnCanCancel);
+            LorsaRa.Common.MVVM.Helper.AddSelectCommand(Commands, OnSelect, OnCanSelect);
+            LorsaRa.Common.MVVM.Helper.AddCancelCommand(Commands, OnCancel, OnCanCancel);
         }
 
         private void OnSelect()

@@ -12,7 +12,6 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.Evtatec.Easat;
-using BuildingDesign.Evtatec.Project;
 using BuildingDesign.Report;
 
 namespace BuildingDesign.Evtatec.Report;

@@ -1,3 +1,5 @@
+using System.Linq;
+
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.XML;
 using LorsaRa.Data;

@@ -13,6 +13,7 @@ namespace LorsaRa.Common.Collections
 	public abstract class ResourceValueBase<T> : IMultiCulture<T>, ISerializable
 	{
 		static readonly List<ResourceManager> _resourceSets = new List<ResourceManager>();
+		static readonly Dictionary<string, ResourceManager> _namedResourceSets = new Dictionary<string, ResourceManager>();
 
 		protected ResourceValueBase(string name)
 		{
@@ -78,6 +79,26 @@ namespace LorsaRa.Common.Collections
 		{
 			lock (_resourceSets)
 			{
+				if (!_resourceSets.Contains(resourceManager))
+				{
+					_resourceSets.Add(resourceManager);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Adds the set under <paramref name="name"/>; a set added before under the same name is
+		/// replaced by it.
+		/// </summary>
+		public static void AddResourceSet(string name, ResourceManager resourceManager)
+		{
+			lock (_resourceSets)
+			{
+				if (_namedResourceSets.TryGetValue(name, out var old))
+				{
+					_resourceSets.Remove(old);
+				}
+				_namedResourceSets[name] = resourceManager;
 				if (!_resourceSets.Contains(resourceManager))
 				{
 					_resourceSets.Add(resourceManager);

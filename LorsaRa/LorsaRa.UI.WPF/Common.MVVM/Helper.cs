@@ -16,6 +16,11 @@ namespace LorsaRa.Common.MVVM
 			return commands.Add(execute, canExecute, "OK", UIResources.OK);
 		}
 
+		public static RelayCommand AddSelectCommand(this CommandCollection commands, Action execute, Func<bool> canExecute = null)
+		{
+			return commands.Add(execute, canExecute, "Select", UIResources.Select);
+		}
+
 		public static RelayCommand AddCancelCommand(this CommandCollection commands, Action execute, Func<bool> canExecute = null)
 		{
 			return commands.Add(execute, canExecute, "Cancel", CommonResources.Cancel);

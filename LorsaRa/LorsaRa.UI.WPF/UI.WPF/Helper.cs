@@ -328,10 +328,32 @@ namespace LorsaRa.UI.WPF
 		/// <summary>
 		/// Closes the window <paramref name="element"/> is in.
 		/// </summary>
-		public static void CloseParentWindow(DependencyObject element)
+		public static void CloseParentWindow(this DependencyObject element)
 		{
 			Window window = element == null ? null : Window.GetWindow(element);
 			window?.Close();
+		}
+
+		/// <summary>
+		/// Closes the window <paramref name="element"/> is in with <paramref name="dialogResult"/>
+		/// as the result of its ShowDialog; a window not shown as a dialog is just closed.
+		/// </summary>
+		public static void CloseParentWindow(this DependencyObject element, bool? dialogResult)
+		{
+			Window window = element == null ? null : Window.GetWindow(element);
+			if (window == null)
+			{
+				return;
+			}
+			try
+			{
+				// Setting the result closes a dialog.
+				window.DialogResult = dialogResult;
+			}
+			catch (InvalidOperationException)
+			{
+				window.Close();
+			}
 		}
 
 		/// <summary>
