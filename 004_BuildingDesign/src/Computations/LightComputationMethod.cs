@@ -215,7 +215,7 @@ namespace BuildingDesign.Computations
                 Helper.ClearIlluminatedMeshes(node);
                 foreach (var observedNode in Helper.GetEnabledEvaluatedPointsGroups(node))
                 {
-                    observedNode.ObservedValue.Clear(observedNode);
+                    observedNode.ObservedValue.Clear(observedNode, false);
                 }
 
                 // With no computation on the node there are no dependent rooms to clear.
@@ -324,7 +324,7 @@ namespace BuildingDesign.Computations
             {
                 // An area meshes the inner and border lining of an opening, a room the border and
                 // outer lining.
-                var openingMeshType = areaNode.IsArea() ? OpeningLiningType.InnerAndBorder : OpeningLiningType.BorderAndOuter;
+                var openingMeshType = areaNode.IsArea() ? OpeningLiningType.InnerPart : OpeningLiningType.OuterPart;
                 if (useWholeOpening)
                 {
                     openingMeshType = OpeningLiningType.Whole;
@@ -466,7 +466,7 @@ namespace BuildingDesign.Computations
                 meshes.Clear();
                 foreach (var geo in luminescentGeometries)
                 {
-                    var key = new GeometryValueHashCacheKey(geo, meshParameters.ValueHash, typeof(PolygonMesh));
+                    var key = new GeometryValueHashCacheKey((D3.IGeometry)geo, meshParameters.ValueHash, typeof(PolygonMesh));
                     var mesh = meshCache.GetCachedMesh(key);
                     if (mesh == null)
                     {

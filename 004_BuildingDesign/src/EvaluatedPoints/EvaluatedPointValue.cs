@@ -28,6 +28,7 @@ namespace BuildingDesign.EvaluatedPoints
 	{
 		#region Static
 
+		public static readonly IProperty MaterialProperty;
 		public static readonly IProperty IsoValuesProperty;
 
 		// The columns of the computation summary that the values providers fill.
@@ -38,6 +39,8 @@ namespace BuildingDesign.EvaluatedPoints
 
 		static EvaluatedPointValue()
 		{
+			MaterialProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<EvaluatedPointValue>(nameof(Material), true, false, new ResourceValue<string>("EvaluatedPointValueMaterial"));
+			Metadata.Group[MaterialProperty.Metadata] = BuildingDesign.Properties.Resources.Group_Design;
 			IsoValuesProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<EvaluatedPointValue>(nameof(IsoValues), false, false, new ResourceValue<string>("IsoValues"));
 			Metadata.Group[IsoValuesProperty.Metadata] = LorsaRa.Common.Properties.Resources.Group_Settings;
 

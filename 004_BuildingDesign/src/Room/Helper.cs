@@ -101,11 +101,11 @@ namespace BuildingDesign.Room
         /// </summary>
         /// <remarks>
         /// <para>
-        /// This property is read-write, inheritable and has default value <see cref="Cleanness.Excellent"/>.
+        /// This property is read-write, inheritable and has default value <see cref="Cleanness.VeryClean"/>.
         /// </para>
         /// </remarks>
         public static readonly DynamicProperty CleannessProperty = DynamicProperty.Register("Cleanness",
-                                             typeof(SceneNode<Vector3>), BuildingDesign.Room.Cleanness.Excellent, true);
+                                             typeof(SceneNode<Vector3>), BuildingDesign.Room.Cleanness.VeryClean, true);
 
         /// <summary>
         /// Gets value of room property <see cref="CleannessProperty"/>.

@@ -213,4 +213,35 @@ namespace LorsaRa.Common.PropertyDefinitions
 		}
 
 	}
+
+	/// <summary>
+	/// A property whose value is its owner itself, so that a property view shows the owner's
+	/// properties gathered under one name.
+	/// </summary>
+	public class Owner : PropertyBase
+	{
+		public Owner(string name, MetadataCollection metadata = null)
+			: base(metadata, name)
+		{
+		}
+
+		protected override Type GetOwnerType() => typeof(object);
+
+		protected override object GetDefaultValue(object owner) => owner;
+
+		protected override bool GetIsReadOnly(object owner) => true;
+
+		protected override bool GetValue(object owner, out object value, bool throwExceptionIfNotFound)
+		{
+			value = owner;
+			return true;
+		}
+
+		protected override Type GetValueType(object owner) => owner?.GetType() ?? typeof(object);
+
+		protected override void SetValue(object owner, object value)
+		{
+			throw new InvalidOperationException($"The property {Name} is its owner and cannot be set.");
+		}
+	}
 }

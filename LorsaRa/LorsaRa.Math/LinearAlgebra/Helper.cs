@@ -14,6 +14,12 @@ namespace LorsaRa.Math.LinearAlgebra
 		/// </summary>
 		public const double DefaultTolerance = 1e-6;
 
+		/// <summary>
+		/// The ratio of a circle's circumference to its diameter, for the angles of the files that
+		/// import this class.
+		/// </summary>
+		public const double PI = System.Math.PI;
+
 		#region vectors
 
 		public static bool VectorEqual<V>(this V a, V b, double tolerance)

@@ -37,7 +37,9 @@ namespace BuildingDesign.Computations.Summary.Results
             var room = group.Node as Room.Room;
             // Reads the room type property of the room; nodes that are not rooms give only the
             // name.
-            RoomType roomType = room?.GetValue(RoomBase.RoomTypeProperty.Path, true) as RoomType;
+            // The room type is registered under its name by the plugin that brings room types.
+            var roomTypeProperty = DynamicProperty.FromName("RoomType", typeof(Room.Room), false);
+            RoomType roomType = roomTypeProperty == null ? null : room?.GetValue(roomTypeProperty, true) as RoomType;
             if (!string.IsNullOrEmpty(roomType?.Description))
             {
                 // The separator is added only when a name precedes it, so an empty name gives just
