@@ -1,6 +1,7 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Qualities;
+using SI = LorsaRa.Common.Qualities.SI;
 using LorsaRa.Common.WPF;
 using LorsaRa.Common.XML;
 using LorsaRa.Modelling.Scene.Nodes;
@@ -45,7 +46,7 @@ public static class Helper
         LorsaRa.Common.Metadata.StepChange[dynamicProperty.Metadata] = 0.05;
         // Default outdoor illuminance is 5000 lux, accepted from 0 to 100000 lux.
         OuterIlluminanceProperty = dynamicProperty = DynamicProperty.Register("OuterIlluminance", 5000.0, true, null, true);
-        LorsaRa.Common.Metadata.Quality[dynamicProperty.Metadata] = SI.Derived.Lux;
+        LorsaRa.Common.Metadata.Quality[dynamicProperty.Metadata] = LorsaRa.Common.Qualities.SI.Derived.Lux;
         LorsaRa.Common.Metadata.Name.SetValue(dynamicProperty.Metadata, new ResourceValue<string>("OuterIlluminance"), null, null);
         ((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group).SetValue(dynamicProperty.Metadata, global::BuildingDesign.Helper.ComputationGroup, null, null);
         ((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group).SetValue(dynamicProperty.Metadata, text, null, "Settings");
@@ -72,7 +73,7 @@ public static class Helper
         // from settings.
         if (!area.DP.Contains(global::BuildingDesign.Room.Helper.CleannessProperty))
         {
-            global::BuildingDesign.Room.Helper.SetCleanness(area, Cleanness.Large);
+            global::BuildingDesign.Room.Helper.SetCleanness(area, Cleanness.Dirty);
         }
 
         // Computation properties are initialised before the settings copy so the mesh step it

@@ -197,6 +197,22 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
+		/// The position of the first item of <paramref name="items"/> that <paramref name="match"/>
+		/// accepts; -1 when none does.
+		/// </summary>
+		public static int IndexOf(this ItemCollection items, Func<object, bool> match)
+		{
+			for (int i = 0; i < items.Count; i++)
+			{
+				if (match(items[i]))
+				{
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
 		/// The element named <paramref name="name"/> inside <paramref name="element"/>; with
 		/// <paramref name="templateOnly"/>, only in the template of the element.
 		/// </summary>
