@@ -273,6 +273,9 @@ namespace BuildingDesign
             // once for the settings just read, not only for later changes.
             ApplicationSettings.Instance.PropertyChanged += OnApplicationSettingsChanged;
             ApplicationSettings.Instance.NotifyPropertyChanged();
+            // The loaded plugins put their tutorials on the welcome page, which sorts them with the user settings.
+            foreach (PluginBase plugin in PluginHost.EnabledPlugins.OfType<PluginBase>())
+                plugin.AddTutorials(WelcomePage.Tutorials);
             LorsaRa.Common.UserSettings.Helper.LoadUserSettings(WelcomePage);
             WelcomePage.UpdateLoginButtonText();
         }

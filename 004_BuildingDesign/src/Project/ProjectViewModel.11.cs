@@ -334,7 +334,7 @@ namespace BuildingDesign.Project
 		/// Switches to perspective only if the current camera is a projection camera that is not
 		/// already perspective. The new camera keeps the old camera's transformation.
 		/// </summary>
-		private void SetPerspectiveCamera()
+		internal void SetPerspectiveCamera()
 		{
 			RenderWindow<LorsaRa.Math.LinearAlgebra.Vector3> renderWindow = this._sceneEditor.CurrentRenderWindow;
 			if (renderWindow == null)
@@ -387,7 +387,7 @@ namespace BuildingDesign.Project
 		/// view. The real switch happens in SwitchToOrthoWhenAnimationIsDone. Without a known area,
 		/// the switch is made at once.
 		/// </summary>
-		private void SetOrthoCamera()
+		internal void SetOrthoCamera()
 		{
 			RenderWindow<LorsaRa.Math.LinearAlgebra.Vector3> renderWindow = this._sceneEditor.CurrentRenderWindow;
 			if (renderWindow == null)

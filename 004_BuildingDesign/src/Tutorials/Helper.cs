@@ -1515,7 +1515,7 @@ namespace BuildingDesign.Tutorials
                                 // The release is followed by `StopManipulating`, which ends the
                                 // drag started in the previous step.
                                 ch.Tutorial.ProjectViewModel.SceneEditor.OnSceneViewerMouseLeftButtonUp();
-                                ch.Tutorial.ProjectViewModel.ExecuteCommand(nameof(SceneViewerHostObserver.StopManipulating));
+                                ch.Tutorial.ProjectViewModel.ExecuteCommand("StopManipulating");
                             });
         }
 

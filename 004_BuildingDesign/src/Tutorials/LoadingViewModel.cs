@@ -28,7 +28,7 @@ namespace BuildingDesign.Tutorials
 
         protected override void InitCommands()
         {
-            Commands.Add(OnStart, OnCanStart, nameof(Resources.Play), Properties.Resources.Play);
+            Commands.Add(OnStart, OnCanStart, nameof(Properties.Resources.Play), Properties.Resources.Play);
         }
 
         /// <summary>

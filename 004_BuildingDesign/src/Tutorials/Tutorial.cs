@@ -32,9 +32,9 @@ namespace BuildingDesign.Tutorials;
 public class Tutorial : NotifyPropertyChangeSimple
 {
 	/// <summary>
-	/// The tags array is kept as passed, not copied.
+	/// The versions (plugins) the tutorial is for are its tags; the array is kept as passed, not copied.
 	/// </summary>
-	public Tutorial(string id, string name, DateTime date, params string[] tags)
+	public Tutorial(string id, string name, DateTime date, params string[] versions)
 	{
 		ValidationHelper.ValidateNonNullOrEmptyArgument(id, "id");
 		ValidationHelper.ValidateNonNullOrEmptyArgument(name, "name");
@@ -43,7 +43,7 @@ public class Tutorial : NotifyPropertyChangeSimple
 		Date = date;
 		Name = name;
 		Id = id;
-		Tags = tags;
+		Tags = versions;
 		Data = new Dictionary<string, object>();
 	}
 

@@ -265,6 +265,31 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// Replaces the items by <paramref name="items"/>: when at most <paramref name="maxSingleChanges"/>
+		/// items go or come, each is notified on its own, so the views keep the items that stay;
+		/// more make one reset.
+		/// </summary>
+		public void SetFrom(IEnumerable<T> items, int maxSingleChanges)
+		{
+			var newItems = items?.ToList() ?? new List<T>();
+			var removed = _items.Where(i => !newItems.Contains(i)).ToList();
+			var added = newItems.Where(i => !_items.Contains(i)).ToList();
+			if (removed.Count + added.Count > maxSingleChanges)
+			{
+				SetFrom(newItems);
+				return;
+			}
+			foreach (T item in removed)
+			{
+				Remove(item);
+			}
+			foreach (T item in added)
+			{
+				Add(item);
+			}
+		}
+
+		/// <summary>
 		/// Adds <paramref name="item"/> unless the list holds it; true when it was added.
 		/// </summary>
 		public bool AddNotContained(T item)

@@ -26,6 +26,11 @@ namespace LorsaRa.Common.MVVM
 		bool ExecuteCommand(string name, object parameter);
 
 		/// <summary>
+		/// Whether the command named <paramref name="name"/> can run with <paramref name="parameter"/>.
+		/// </summary>
+		bool CanExecuteCommand(string name, object parameter);
+
+		/// <summary>
 		/// Closes the view with <paramref name="result"/>.
 		/// </summary>
 		void NavigateBack(bool? result = null);

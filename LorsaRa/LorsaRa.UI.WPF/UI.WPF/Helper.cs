@@ -116,12 +116,38 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
+		/// All the elements inside <paramref name="element"/>, breadth first or depth first; the
+		/// children of the elements <paramref name="isLeaf"/> accepts are not searched; with
+		/// <paramref name="logicalTree"/> true the logical tree is searched.
+		/// </summary>
+		public static IEnumerable<DependencyObject> AllChildren(this DependencyObject element, bool breadthFirst, Func<DependencyObject, bool> isLeaf, bool? logicalTree)
+		{
+			if (breadthFirst)
+			{
+				return AllChildrenWithLeafFilter(element, isLeaf, logicalTree);
+			}
+			var children = logicalTree == true ? LogicalTreeHelper.GetChildren(element).OfType<DependencyObject>() : Children(element);
+			return children.SelectMany(c => new[] { c }.Concat(isLeaf != null && isLeaf(c) ? Enumerable.Empty<DependencyObject>() : AllChildren(c, false, isLeaf, logicalTree)));
+		}
+
+		/// <summary>
+		/// The elements around <paramref name="element"/>, the nearest first.
+		/// </summary>
+		public static IEnumerable<DependencyObject> Parents(this DependencyObject element)
+		{
+			for (DependencyObject d = GetParent(element); d != null; d = GetParent(d))
+			{
+				yield return d;
+			}
+		}
+
+		/// <summary>
 		/// All the elements inside <paramref name="element"/>, breadth first; the children of the
 		/// elements <paramref name="isLeaf"/> accepts are not searched. With
 		/// <paramref name="logicalTree"/> the logical tree is searched, else the visual tree; with
 		/// <paramref name="includeElement"/> the element itself comes first.
 		/// </summary>
-		public static IEnumerable<DependencyObject> AllChildrenWithLeafFilter(this DependencyObject element, Func<DependencyObject, bool> isLeaf, bool logicalTree = false, bool includeElement = false)
+		public static IEnumerable<DependencyObject> AllChildrenWithLeafFilter(this DependencyObject element, Func<DependencyObject, bool> isLeaf, bool? logicalTree = false, bool includeElement = false)
 		{
 			if (element == null)
 			{
@@ -142,7 +168,7 @@ namespace LorsaRa.UI.WPF
 						continue;
 					}
 				}
-				foreach (DependencyObject child in logicalTree ? LogicalTreeHelper.GetChildren(current).OfType<DependencyObject>() : Children(current))
+				foreach (DependencyObject child in logicalTree == true ? LogicalTreeHelper.GetChildren(current).OfType<DependencyObject>() : Children(current))
 				{
 					if (seen.Add(child))
 					{
@@ -175,6 +201,15 @@ namespace LorsaRa.UI.WPF
 		public static DependencyObject FindChild(this DependencyObject element, Func<DependencyObject, bool> predicate)
 		{
 			return element.AllChildren().FirstOrDefault(predicate);
+		}
+
+		/// <summary>
+		/// The first element inside <paramref name="element"/> that <paramref name="predicate"/>
+		/// accepts, in its logical tree with <paramref name="logicalTree"/>.
+		/// </summary>
+		public static DependencyObject FindChild(this DependencyObject element, Predicate<DependencyObject> predicate, bool logicalTree)
+		{
+			return element.AllChildrenWithLeafFilter(null, logicalTree).FirstOrDefault(d => predicate(d));
 		}
 
 		/// <summary>

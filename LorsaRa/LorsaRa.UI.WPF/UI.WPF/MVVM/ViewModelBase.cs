@@ -80,6 +80,11 @@ namespace LorsaRa.UI.WPF.MVVM
 			return true;
 		}
 
+		public bool CanExecuteCommand(string name, object parameter = null)
+		{
+			return Commands.FirstOrDefault(name)?.CanExecute(parameter) == true;
+		}
+
 		public void NavigateBack(bool? result = null)
 		{
 			NavigationService.Current.NavigateBack(this, result);

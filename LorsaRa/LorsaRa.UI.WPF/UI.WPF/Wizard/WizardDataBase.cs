@@ -86,6 +86,11 @@ namespace LorsaRa.UI.WPF.Wizard
 			return true;
 		}
 
+		public bool CanExecuteCommand(string name, object parameter = null)
+		{
+			return Commands.FirstOrDefault(name)?.CanExecute(parameter) == true;
+		}
+
 		public void NavigateBack(bool? result = null)
 		{
 			NavigationService.Current.NavigateBack(this, result);

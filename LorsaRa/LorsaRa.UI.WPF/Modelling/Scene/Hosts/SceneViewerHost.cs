@@ -478,6 +478,32 @@ namespace LorsaRa.Modelling.Scene
 			SceneViewerMouseWheel?.Invoke(this, e);
 		}
 
+		/// <summary>
+		/// Presses the left button of the mouse over the current render window, as the user
+		/// would: the observers take it as the mouse's own.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonDown()
+		{
+			SceneViewerMouseLeftButtonDown?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// Releases the left button of the mouse over the current render window.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonUp()
+		{
+			SceneViewerMouseLeftButtonUp?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// Clicks with the left button at the cursor: pressed, then released.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonClick()
+		{
+			OnSceneViewerMouseLeftButtonDown();
+			OnSceneViewerMouseLeftButtonUp();
+		}
+
 		void OnPropertyChanging(string propertyName)
 		{
 			PropertyChanging?.Invoke(this, new PropertyChangedEventArgs(propertyName));
