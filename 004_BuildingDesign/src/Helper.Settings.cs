@@ -31,6 +31,8 @@ namespace BuildingDesign
 		public static readonly DynamicProperty ProxyConfigurationProperty = Setting<ProxySettings>("ProxyConfiguration", null);
 		public static readonly DynamicProperty KeyboardShortCutsProperty = Setting<List<KeyboardShortCutItem>>("KeyboardShortCuts", null);
 		public static readonly DynamicProperty AntialiasingProperty = Setting<object>("Antialiasing", null);
+		public static readonly DynamicProperty BackupDelayProperty = Setting("BackupDelay", BuildingDesign.Project.ProjectsViewModel.DefaultBackupDelay);
+		public static readonly DynamicProperty ShowRulerProperty = Setting("ShowRuler", true);
 
 		public static readonly DynamicProperty NameProperty = Setting<IMultiCulture<string>>("Name", null);
 		public static readonly DynamicProperty ContactPersonProperty = Setting<string>("ContactPerson", null);
@@ -81,10 +83,10 @@ namespace BuildingDesign
 		/// </summary>
 		public static void AddApplicationSettings(ApplicationSettings settings)
 		{
-			settings.AddProperties("General", LenghtQualityProperty, LenghtDecimalNumbersProperty, AngleDecimalNumbersProperty, CheckForUpdatesProperty, ProxyConfigurationProperty);
+			settings.AddProperties("General", LenghtQualityProperty, LenghtDecimalNumbersProperty, AngleDecimalNumbersProperty, CheckForUpdatesProperty, ProxyConfigurationProperty, BackupDelayProperty);
 			settings.AddProperties("User", NameProperty, ContactPersonProperty, AddressProperty, EmailProperty, PhoneNumberProperty, WebSiteProperty,
 				VATRegistrationNumberProperty, CompanyRegistrationNumberProperty, DeliveryAddressProperty, UseDeliveryAddressProperty, LogoProperty);
-			settings.AddProperties("Rendering", AntialiasingProperty, EditorBackgroundProperty, FontSizeProperty, PointSizeProperty, LinesThicknessProperty,
+			settings.AddProperties("Rendering", AntialiasingProperty, ShowRulerProperty, EditorBackgroundProperty, FontSizeProperty, PointSizeProperty, LinesThicknessProperty,
 				IsoLinesThicknessProperty, ShowDimensionsOfSelectedNodesProperty, MaxVerticesNumberOfNonConvexDimensionedObjectsProperty);
 			settings.AddProperties("EvaluationPointGroups", EvaluatedPointsFontRatioProperty, InsufficientValueProperty, SufficientValueColorProperty,
 				DesiredValueColorProperty, DisplayOnlyDesiredValueIsoliniesProperty, SurroundingWidthProperty, SurroundingPointsStepProperty,
@@ -142,6 +144,7 @@ namespace BuildingDesign
 		public static readonly Brush BuildingDesignGray = Frozen(new SolidColorBrush(Color.FromRgb(128, 128, 128)));
 		public static readonly Brush BuildingDesignRed = Frozen(new SolidColorBrush(Color.FromRgb(200, 30, 30)));
 		public static readonly Brush BuildingDesignGreen = Frozen(new SolidColorBrush(Color.FromRgb(30, 150, 30)));
+		public static readonly Pen DnDPen = (Pen)new Pen(BuildingDesignRed, 2.0).GetCurrentValueAsFrozen();
 
 		public static readonly ComponentResourceKey DefaultWizardControlsTemplateKey = new ComponentResourceKey(typeof(Helper), "DefaultWizardControlsTemplate");
 		public static readonly ComponentResourceKey RecentProjectsMenuItemContainerStyleKey = new ComponentResourceKey(typeof(Helper), "RecentProjectsMenuItemContainerStyle");

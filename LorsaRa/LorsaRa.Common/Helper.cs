@@ -90,6 +90,11 @@ namespace LorsaRa.Common
 
 		public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 
+		/// <summary>
+		/// The full text of <paramref name="exception"/> for a log: type, message, stack and inner exceptions.
+		/// </summary>
+		public static string ToText(this Exception exception) => exception?.ToString();
+
 		public static void Swap<T>(ref T a, ref T b)
 		{
 			T c = a;

@@ -29,6 +29,19 @@ namespace LorsaRa.Common
 			}
 		}
 
+		public static void ValidateNonNullOrEmptyArgument<T>(LorsaRa.Common.Collections.IMultiCulture<T> argument, string argumentName)
+		{
+			if (argument == null)
+			{
+				throw new ArgumentNullException(argumentName);
+			}
+
+			if (argument.Cultures != null && argument.Cultures.Length == 0)
+			{
+				throw new ArgumentException("The argument must not be empty.", argumentName);
+			}
+		}
+
 		public static void ValidateNonNullOrEmptyArgument(IEnumerable argument, string argumentName)
 		{
 			if (argument == null)

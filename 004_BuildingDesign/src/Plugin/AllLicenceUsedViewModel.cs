@@ -58,7 +58,7 @@ namespace BuildingDesign.Plugin
 		protected override void InitCommands()
 		{
 			// Command RequestLicenseReset
-			Commands.Add(this.OnRequestLicenceReset, null, "RequestLicensesReset", Resources.RequestLicensesReset);
+			Commands.Add<object>(this.OnRequestLicenceReset, null, "RequestLicensesReset", Resources.RequestLicensesReset);
 
 			// Close command
 			Helper.AddCloseCommand(Commands, this.OnClose);

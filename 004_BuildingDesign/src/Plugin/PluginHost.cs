@@ -32,7 +32,12 @@ namespace BuildingDesign.Plugin
 		/// </summary>
 		public IEnumerable<IPlugin> EnabledPlugins => _loadedPlugins.Where(p => p.IsEnabled).ToArray();
 
-		public bool HasEnabledPluginsWithMethods => EnabledPlugins.Any(p => p.Methods != null && p.Methods.Length > 0);
+		/// <summary>
+		/// The enabled plugins that bring computation methods.
+		/// </summary>
+		public IEnumerable<IPlugin> EnabledPluginsWithMethods => EnabledPlugins.Where(p => p.Methods != null && p.Methods.Length > 0).ToArray();
+
+		public bool HasEnabledPluginsWithMethods => EnabledPluginsWithMethods.Any();
 
 		/// <summary>
 		/// The document types the enabled plugins import, with their readers.
@@ -86,6 +91,7 @@ namespace BuildingDesign.Plugin
 		{
 			OnPropertyChanged(nameof(LoadedPlugins));
 			OnPropertyChanged(nameof(EnabledPlugins));
+			OnPropertyChanged(nameof(EnabledPluginsWithMethods));
 			OnPropertyChanged(nameof(HasEnabledPluginsWithMethods));
 		}
 

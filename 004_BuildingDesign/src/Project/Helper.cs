@@ -1310,7 +1310,7 @@ public static class Helper
 		}
 	}
 
-	public static void CopyItemTemplatePropertiesToNodeFactory(ISceneNode<Vector3> itemTemplate, ISceneNode<Vector3> nodeFactory)
+	public static void CopyItemTemplatePropertiesToNodeFactory(this ISceneNode<Vector3> itemTemplate, ISceneNode<Vector3> nodeFactory)
 	{
 		foreach (DynamicProperty property in itemTemplate.DP.Properties)
 		{

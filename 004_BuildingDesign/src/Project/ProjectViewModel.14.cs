@@ -187,7 +187,7 @@ namespace BuildingDesign.Project
         {
             // Builds a standard numeric format such as "F2" from the configured count of length
             // decimals and pushes it to every provider that supports it.
-            var format = "F" + ApplicationSettings.Instance.GetValue<int>(Helper.LenghtDecimalNumbersProperty).ToString();
+            var format = "F" + ApplicationSettings.Instance.GetValue<int>(BuildingDesign.Helper.LenghtDecimalNumbersProperty).ToString();
             foreach (var property in BaseAndHostPropertiesProvider.Children.OfType<IProviderWithNumberFormatSupport>())
             {
                 property.SetNumberFormat(format);

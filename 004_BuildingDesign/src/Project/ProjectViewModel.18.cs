@@ -361,7 +361,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         private void AddOpeningNodeToProject(ISceneNode<Vector3> sceneNode, ISceneManager<Vector3> sceneManager)
         {
             // The tag lets the finishing handler find this temporary line among the root children.
-            sceneNode.DP.SetValueFast(Helper.IsOpeningTmpNodeProperty, true);
+            sceneNode.DP.SetValueFast(BuildingDesign.Helper.IsOpeningTmpNodeProperty, true);
             sceneManager.Root.Children.Add(sceneNode);
             sceneManager.SelectedNodes.SetFrom(sceneNode);
         }
@@ -377,7 +377,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
             l.PropertyChanged -= OnOpeningLineNodeFactoryPropertyChanged;
             l.AddNodeToEditor = _sceneEditor.ModellingHelper.PopValue<Action<ISceneNode<Vector3>, ISceneManager<Vector3>>>("OpeningNodeFactory.AddNodeToEditor");
             Snapper.Settings.SnapToWorkingPlane = _sceneEditor.ModellingHelper.PopValue<bool>("OpeningNodeFactory.SnapToWorkingPlane");
-            if (SceneManager.Root.Children.FirstOrDefault(n => n.Value<bool>(Helper.IsOpeningTmpNodeProperty)) is not GeometryNode<Line> lineNode)
+            if (SceneManager.Root.Children.FirstOrDefault(n => n.Value<bool>(BuildingDesign.Helper.IsOpeningTmpNodeProperty)) is not GeometryNode<Line> lineNode)
             {
                 // If no temporary line was drawn, the open transaction is discarded, so cancelling
                 // leaves no undo entry.

@@ -271,7 +271,7 @@ namespace BuildingDesign.Project
         , data);
 
       NavigationService.Current.NavigateTo(
-        Helper.CreateBackgroundTaskViewModel(ref task, Properties.Resources.ExportEvaluatedPointsToCAD,
+        BuildingDesign.Helper.CreateBackgroundTaskViewModel(ref task, Properties.Resources.ExportEvaluatedPointsToCAD,
           data.Item3), false);
       return task;
     }
@@ -283,7 +283,7 @@ namespace BuildingDesign.Project
         return;
 
       var lenghtQuality =
-        ApplicationSettings.Instance.GetValue<IQuality<double>>(Helper.LenghtQualityProperty);
+        ApplicationSettings.Instance.GetValue<IQuality<double>>(BuildingDesign.Helper.LenghtQualityProperty);
       var dxfInterop = new DXFCADInterop(Properties.Resources.SelectOriginalDrawing,
         Properties.Resources.ExportEvaluatedPointsToDXF,
         Properties.Resources.DwgOrDxfFiles, this.Model.Name.CurrentOrDefault(), Properties.Resources.ExportFailed,

@@ -110,7 +110,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
                 _projectBackupService.BackupDocuments(o as IDocument[]);
             }, docs);
 
-            NavigationService.Current.NavigateTo(Helper.CreateBackgroundTaskViewModel(ref backupDocumentTask, BuildingDesign.Properties.Resources.SavingBackups), false);
+            NavigationService.Current.NavigateTo(BuildingDesign.Helper.CreateBackgroundTaskViewModel(ref backupDocumentTask, BuildingDesign.Properties.Resources.SavingBackups), false);
             await backupDocumentTask;
         }
         finally
@@ -131,14 +131,14 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
         ApplicationSettingsViewModel vm = new();
 
         //fill in the default values for the shortcuts, in case these were not initialized yet
-        List<KeyboardShortCutItem> shortcuts = ApplicationSettings.Instance.GetValue(Helper.KeyboardShortCutsProperty) as List<KeyboardShortCutItem>;
-        List<KeyboardShortCutItem> defaultShortcuts = Helper.CreateDefaultKeyboardShortCuts();
+        List<KeyboardShortCutItem> shortcuts = ApplicationSettings.Instance.GetValue(BuildingDesign.Helper.KeyboardShortCutsProperty) as List<KeyboardShortCutItem>;
+        List<KeyboardShortCutItem> defaultShortcuts = BuildingDesign.Helper.CreateDefaultKeyboardShortCuts();
         // On first use the defaults are stored in the settings; otherwise the stored list is
         // filled in from the defaults.
         if (shortcuts == null)
         {
             shortcuts = defaultShortcuts;
-            ApplicationSettings.Instance.SetValue(Helper.KeyboardShortCutsProperty, shortcuts);
+            ApplicationSettings.Instance.SetValue(BuildingDesign.Helper.KeyboardShortCutsProperty, shortcuts);
         }
         else
         {
@@ -292,10 +292,10 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
 
     private void SetupShortcuts()
     {
-        IEnumerable<KeyboardShortCutItem> shortcuts = ApplicationSettings.Instance.GetValue(Helper.KeyboardShortCutsProperty) as IEnumerable<KeyboardShortCutItem>;
+        IEnumerable<KeyboardShortCutItem> shortcuts = ApplicationSettings.Instance.GetValue(BuildingDesign.Helper.KeyboardShortCutsProperty) as IEnumerable<KeyboardShortCutItem>;
         if (shortcuts == null)
         {
-            shortcuts = Helper.KeyboardShortCutsProperty.DefaultValue as IEnumerable<KeyboardShortCutItem>;
+            shortcuts = BuildingDesign.Helper.KeyboardShortCutsProperty.DefaultValue as IEnumerable<KeyboardShortCutItem>;
         }
 
         if (shortcuts == null)
@@ -347,7 +347,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
     {
         // A delay of zero or less turns automatic backup off and drops the timer; a positive value
         // is in seconds, e.g. 600 gives a backup every 10 minutes.
-        int delay = ApplicationSettings.Instance.GetValue<int>(Helper.BackupDelayProperty);
+        int delay = ApplicationSettings.Instance.GetValue<int>(BuildingDesign.Helper.BackupDelayProperty);
         if (delay > 0)
         {
             if (_projectBackupTimer == null)

@@ -66,7 +66,7 @@ namespace BuildingDesign.Project
             LinePen.MiterLimit = 1.0;
             LinePen.Freeze();
 
-            RedLinePen = new Pen(Helper.BuildingDesignRed, 1.0);
+            RedLinePen = new Pen(BuildingDesign.Helper.BuildingDesignRed, 1.0);
             RedLinePen.MiterLimit = 1.0;
             RedLinePen.Freeze();
 
@@ -83,7 +83,7 @@ namespace BuildingDesign.Project
             FontSize = 11.0;
 
             FontBrush = new SolidColorBrush(defaultFontColor);
-            ZeroFontBrush = Helper.BuildingDesignRed;
+            ZeroFontBrush = BuildingDesign.Helper.BuildingDesignRed;
         }
 
         public Brush FontBrush { get; private set; }

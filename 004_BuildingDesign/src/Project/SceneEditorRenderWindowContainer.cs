@@ -53,7 +53,7 @@ namespace BuildingDesign.Project
             if (_adornerLayer is null)
                 return;
 
-            if (Instance.GetValue<bool>(Helper.ShowRulerProperty))
+            if (Instance.GetValue<bool>(BuildingDesign.Helper.ShowRulerProperty))
             {
                 ViewHost? vh = LorsaRa.UI.WPF.Helper.FindParent<ViewHost>(this);
                 SceneNodeFactoryEditor snfe = LorsaRa.UI.WPF.Helper.FindChild<SceneNodeFactoryEditor>(vh);

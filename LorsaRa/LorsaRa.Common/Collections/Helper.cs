@@ -493,7 +493,7 @@ namespace LorsaRa.Common.Collections
 		/// The texts of the items joined by <paramref name="separator"/>; the items' own texts when
 		/// <paramref name="toText"/> is null.
 		/// </summary>
-		public static string ToText<T>(this IEnumerable<T> items, Func<T, string> toText, string separator)
+		public static string ToText<T>(this IEnumerable<T> items, Func<T, string> toText = null, string separator = ", ")
 		{
 			return string.Join(separator, items.Select(i => toText != null ? toText(i) : i?.ToString()));
 		}

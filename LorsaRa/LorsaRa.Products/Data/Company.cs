@@ -238,6 +238,11 @@ namespace LorsaRa.Data
 
 		public override string ToString() => LorsaRa.Common.Collections.Helper.Concat(_street.CurrentOrDefault(), _zipCode, _city.CurrentOrDefault());
 
+		/// <summary>
+		/// An address given as plain texts, written as the addresses are.
+		/// </summary>
+		public static string ToString(string city, string street, string zipCode) => LorsaRa.Common.Collections.Helper.Concat(street, zipCode, city);
+
 		public virtual void Serialize(ISerializationData data)
 		{
 			data.AddReferenceType(_street, nameof(Street));

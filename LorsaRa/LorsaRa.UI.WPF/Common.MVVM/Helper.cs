@@ -70,7 +70,7 @@ namespace LorsaRa.Common.MVVM
 
 		#region Message boxes
 
-		public static BradazaMessageBoxResult ShowMessageBox(NavigationService navigationService, string message, string caption, BradazaMessageBoxButton button, BradazaMessageBoxImage image, BradazaMessageBoxResult defaultResult)
+		public static BradazaMessageBoxResult ShowMessageBox(NavigationService navigationService, string message, string caption, BradazaMessageBoxButton button, BradazaMessageBoxImage image, BradazaMessageBoxResult defaultResult = BradazaMessageBoxResult.None)
 		{
 			return (navigationService ?? NavigationService.Current).ShowMessageBox(new MessageBoxData(message, caption, button, image, defaultResult));
 		}

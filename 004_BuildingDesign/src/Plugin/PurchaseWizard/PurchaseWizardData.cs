@@ -101,11 +101,11 @@ namespace BuildingDesign.Plugin.PurchaseWizard
 
                 LorsaRa.Common.WPF.Metadata.ValidationRule.SetValue(Company.NameProperty.Metadata, MultiCultureStringValidationRule.NonEmptyValueValidation, null, "InvoicePropertiesControl");
 
-                IsEnabled.SetValue(Company.ContactPersonProperty.Metadata, false, null, "InvoicePropertiesControl");
+                LorsaRa.Common.Metadata.IsEnabled.SetValue(Company.ContactPersonProperty.Metadata, false, null, "InvoicePropertiesControl");
 
-                IsEnabled.SetValue(Company.WebSiteProperty.Metadata, false, null, "InvoicePropertiesControl");
+                LorsaRa.Common.Metadata.IsEnabled.SetValue(Company.WebSiteProperty.Metadata, false, null, "InvoicePropertiesControl");
 
-                IsEnabled.SetValue(Company.PhoneNumberProperty.Metadata, false, null, "InvoicePropertiesControl");
+                LorsaRa.Common.Metadata.IsEnabled.SetValue(Company.PhoneNumberProperty.Metadata, false, null, "InvoicePropertiesControl");
 
                 //Properties
 

@@ -678,11 +678,11 @@ namespace BuildingDesign.Project.Tree
             }
             if (dropType == DropType.Insert)
             {
-                AdornerManager.Instance.SetAdorner(new DnDAdorner(hookElement, DnDAdorner.Placement.TargetChild) { Pen = Helper.DnDPen });
+                AdornerManager.Instance.SetAdorner(new DnDAdorner(hookElement, DnDAdorner.Placement.TargetChild) { Pen = BuildingDesign.Helper.DnDPen });
                 return;
             }
             DnDAdorner.Placement placement = draggingUp ? DnDAdorner.Placement.Top : DnDAdorner.Placement.Bottom;
-            AdornerManager.Instance.SetAdorner(new DnDAdorner(hookElement, placement) { Pen = Helper.DnDPen });
+            AdornerManager.Instance.SetAdorner(new DnDAdorner(hookElement, placement) { Pen = BuildingDesign.Helper.DnDPen });
 
         }
         #endregion
