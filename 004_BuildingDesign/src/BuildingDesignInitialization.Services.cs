@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Navigation;
 using System.Xml.Linq;
 using LorsaRa.Common;
+using LorsaRa.Common.Actions;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
@@ -320,6 +321,28 @@ namespace BuildingDesign
 			if (LorsaRa.Common.UserSettings.Helper.Settings.TryGetValue(UserLoginSettingsId, out IEnumerable<IUserSettings> settings))
 				userService.UserName = settings.GetSettingsValue<string>(nameof(IUserService.UserName), null);
 			User.FillFromSettings(userService.User);
+		}
+
+		#endregion
+
+		#region Action stack
+
+		/// <summary>
+		/// Keeps the changes made until the result is disposed out of the history of the project
+		/// being edited.
+		/// </summary>
+		public static IDisposable SuppressCurrentActionStack()
+		{
+			return ActionStack.SuppressCurrent();
+		}
+
+		/// <summary>
+		/// Joins the changes made until the result is disposed into one step of the history of the
+		/// project being edited; null when no project is edited.
+		/// </summary>
+		public static IDisposable BeginTransactionOnCurrentActionStack(string name)
+		{
+			return ActionStack.Current?.BeginTransaction(name);
 		}
 
 		#endregion

@@ -21,7 +21,7 @@ namespace BuildingDesign
         {
             // Only direct children of the scene root are searched; nested origin nodes are left
             // unchanged.
-            var originNodes = viewMode?.SceneViewerHost?.SceneManager.Root.Children.Where(n => Helper.Semantic(n) == DefaultId);
+            var originNodes = viewMode?.SceneViewerHost?.SceneManager.Root.Children.Where(n => Project.Helper.Semantic(n) == DefaultId);
             if (originNodes != null && originNodes.Any())
             {
                 foreach (var originNode in originNodes)

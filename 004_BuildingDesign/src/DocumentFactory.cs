@@ -19,6 +19,7 @@ using LorsaRa.Modelling;
 using LorsaRa.Modelling.Materials;
 using LorsaRa.Products.Electrical;
 using LorsaRa.UI.WPF.Reports;
+using BuildingDesign.Project;
 
 namespace BuildingDesign
 {

@@ -108,7 +108,7 @@ namespace BuildingDesign
             // Only EvaluatedPointValueFactory instances are checked for compatibility; other value
             // factories always stay in the list.
             factories.Remove(f => f is EvaluatedPointValueFactory &&
-                                 !(f as EvaluatedPointValueFactory).IsCompatible(evaluatedPointsGroup));
+                                 !(f as EvaluatedPointValueFactory).IsCompatible(evaluatedPointsGroup as IEvaluatedPointsGroup));
             // Sorted ascending by Preference, so the lowest preference value appears first.
             factories.Sort((a, b) => a.Preference.CompareTo(b.Preference));
             return factories.ToArray();

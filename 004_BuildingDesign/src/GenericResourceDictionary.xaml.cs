@@ -174,7 +174,7 @@ namespace BuildingDesign
         private void OnReportItemsTreeViewInitialized(object sender, EventArgs e)
         {
             if (sender is TreeViewEx)
-                (sender as TreeViewEx).FindParents = (item) => Item.GetParents(item);
+                (sender as TreeViewEx).FindParents = (item) => Report.Item.GetParents(item);
         }
 
         private void OnCADPositionButtonClicked(object sender, RoutedEventArgs e)

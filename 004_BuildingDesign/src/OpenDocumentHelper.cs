@@ -16,6 +16,7 @@ using Pt = DocumentFormat.OpenXml.Spreadsheet.Font;
 using Ft = DocumentFormat.OpenXml.Spreadsheet.Fonts;
 using LorsaRa.Modelling.Materials;
 using Alignment = DocumentFormat.OpenXml.Spreadsheet.Alignment;
+using Border = DocumentFormat.OpenXml.Spreadsheet.Border;
 
 namespace BuildingDesign
 {

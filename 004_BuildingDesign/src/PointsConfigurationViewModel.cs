@@ -24,8 +24,8 @@ namespace BuildingDesign
 
 		protected override void InitCommands()
 		{
-			Commands.Add<object>(OnCenterPadding, OnCanCenterPadding, nameof(CenterPadding), Resources.CenterPadding);
-			Commands.Add<object>(OnMinimizePadding, OnCanMinimizePadding, nameof(MinimizePadding), Resources.MinimizePadding);
+			Commands.Add<object>(OnCenterPadding, OnCanCenterPadding, nameof(GridNodeOnSurfaceFactory.CenterPadding), Resources.CenterPadding);
+			Commands.Add<object>(OnMinimizePadding, OnCanMinimizePadding, nameof(GridNodeOnSurfaceFactory.MinimizePadding), Resources.MinimizePadding);
 		}
 
 		bool OnCanCenterPadding(object frontPadding)

@@ -110,7 +110,7 @@ namespace BuildingDesign
 
 		protected override void InitCommands()
 		{
-			Commands.Add<MouseButtonEventArgs>(OnButtonUp, null, nameof(ButtonUp), nameof(ButtonUp));
+			Commands.Add<MouseButtonEventArgs>(OnButtonUp, null, "ButtonUp", "ButtonUp");
 		}
 
 		private void OnButtonUp(MouseButtonEventArgs e)

@@ -17,7 +17,7 @@ namespace BuildingDesign
 
         protected override void InitCommands()
         {
-            Commands.Add(OnRemove, OnCanRemove, "Remove", Resources.Remove);
+            Commands.Add<NamedUri>(OnRemove, OnCanRemove, "Remove", Resources.Remove);
         }
 
         private bool OnCanRemove(NamedUri namedUri)

@@ -27,18 +27,18 @@ namespace BuildingDesign
         {           
             DeliveryAddressProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<User>(nameof(DeliveryAddress));
             Metadata.Name[DeliveryAddressProperty.Metadata] = Resources.DeliveryAddress;
-            Metadata.IsEnabled.SetValue(DeliveryAddressProperty.Metadata, false, null, nameof(LoginDialog));
-            Metadata.IsEnabled.SetValue(DeliveryAddressProperty.Metadata, false, null, nameof(ProjectPropertiesControl));
-            Metadata.IsEnabled.SetValue(DeliveryAddressProperty.Metadata, false, null, nameof(NewProjectWizardPropertiesControl));
+            Metadata.IsEnabled.SetValue(DeliveryAddressProperty.Metadata, false, null, "LoginDialog");
+            Metadata.IsEnabled.SetValue(DeliveryAddressProperty.Metadata, false, null, "ProjectPropertiesControl");
+            Metadata.IsEnabled.SetValue(DeliveryAddressProperty.Metadata, false, null, "NewProjectWizardPropertiesControl");
 
             UseDeliveryAddressProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<User>(nameof(UseDeliveryAddress));
             Metadata.Name[UseDeliveryAddressProperty.Metadata] = Resources.UseDeliveryAddress;
             Metadata.IsReadOnly[UseDeliveryAddressProperty.Metadata] = false;
             Metadata.IsReadOnlyValue[UseDeliveryAddressProperty.Metadata] = true;
             Metadata.IsReadOnlyValueAccess[UseDeliveryAddressProperty.Metadata] = false;
-            Metadata.IsEnabled.SetValue(UseDeliveryAddressProperty.Metadata, false, null, nameof(LoginDialog));
-            Metadata.IsEnabled.SetValue(UseDeliveryAddressProperty.Metadata, false, null, nameof(ProjectPropertiesControl));
-            Metadata.IsEnabled.SetValue(UseDeliveryAddressProperty.Metadata, false, null, nameof(NewProjectWizardPropertiesControl));
+            Metadata.IsEnabled.SetValue(UseDeliveryAddressProperty.Metadata, false, null, "LoginDialog");
+            Metadata.IsEnabled.SetValue(UseDeliveryAddressProperty.Metadata, false, null, "ProjectPropertiesControl");
+            Metadata.IsEnabled.SetValue(UseDeliveryAddressProperty.Metadata, false, null, "NewProjectWizardPropertiesControl");
         }
 
         #endregion
@@ -90,7 +90,7 @@ namespace BuildingDesign
             company.VATRegistrationNumber = ApplicationSettings.Instance.GetValue<VATRegistrationNumber>(Helper.VATRegistrationNumberProperty).CloneOrDefault();
             company.CompanyRegistrationNumber = ApplicationSettings.Instance.GetValue<CompanyRegistrationNumber>(Helper.CompanyRegistrationNumberProperty).CloneOrDefault();
             company.ContactPerson = new Person() { GivenName = ApplicationSettings.Instance.GetValue<string>(Helper.ContactPersonProperty) };
-            company.SetValue(Helper.LogoProperty, ApplicationSettings.Instance.GetValue<ImageData>(Helper.LogoProperty));
+            company.SetValue(Helper.LogoProperty, ApplicationSettings.Instance.GetValue<System.Windows.Media.ImageSource>(Helper.LogoProperty));
 
             if (company is User)
             {

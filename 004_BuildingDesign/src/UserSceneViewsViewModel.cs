@@ -100,6 +100,56 @@ namespace BuildingDesign
         /// </summary>
         private bool OnCanSaveAllViews() => !LorsaRa.Common.Collections.Helper.IsNullOrEmpty(Model) && !_isSaving;
 
+        /// <summary>
+        /// Saves a picture of each view, as the current render window shows it, into a folder the
+        /// user picks: "1 name.png", "2 name.png"... The camera and the visible nodes of the window
+        /// are given back afterwards.
+        /// </summary>
+        private void OnSaveAllViews()
+        {
+            var renderWindow = _projectViewModel?.SceneEditor?.CurrentRenderWindow;
+            if (!(renderWindow?.Host is System.Windows.FrameworkElement element) || element.ActualWidth < 1 || element.ActualHeight < 1)
+                return;
+
+            var dialog = new Microsoft.Win32.OpenFolderDialog { Title = Properties.Resources.SelectFolder, InitialDirectory = _folder };
+            if (dialog.ShowDialog() != true)
+                return;
+            _folder = dialog.FolderName;
+
+            var sceneViewer = renderWindow.SceneViewer;
+            _isSaving = true;
+            _tmpCamera = sceneViewer.Camera;
+            _visibilityPredicateTmp = sceneViewer.VisibleNodePredicate;
+            try
+            {
+                _index = 0;
+                foreach (var view in Model.ToArray())
+                {
+                    DoView(view, 0, false, false);
+                    element.UpdateLayout();
+                    var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)element.ActualWidth, (int)element.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                    bitmap.Render(element);
+                    var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+                    string fileName = LorsaRa.Common.IO.Helper.ReplaceInvalidFileNameChars($"{++_index} {view.Name}.png", '_');
+                    using (var stream = System.IO.File.Create(System.IO.Path.Combine(_folder, fileName)))
+                        encoder.Save(stream);
+                }
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.Instance.AddException(ex);
+            }
+            finally
+            {
+                sceneViewer.VisibleNodePredicate = _visibilityPredicateTmp;
+                sceneViewer.Camera = _tmpCamera;
+                _tmpCamera = null;
+                _visibilityPredicateTmp = null;
+                _isSaving = false;
+            }
+        }
+
         #region Commands implementation
 
         private void OnAdd()
@@ -302,7 +352,7 @@ namespace BuildingDesign
             var scene = Project.Helper.Scene(project);
             // Every hidden node in the scene is stored, including children of hidden parents.
             userSceneView.SetInvisibleNodes(scene.ThisAndAllChildren()
-                .Where(n => !n.IsVisible()).ToArray());
+                .Where(n => !n.IsVisible).ToArray());
             userSceneView.ComputationMode = Computations.Helper.ComputationModes(project)?.Current;
 
             var viewModeAllVersion3D = Project.Helper.ViewMode3D(project);

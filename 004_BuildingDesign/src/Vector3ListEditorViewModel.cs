@@ -118,7 +118,7 @@ namespace BuildingDesign
 		{
 			// Returns without changes if attaching to CAD fails; the attach state is disposed
 			// after the points are fetched.
-			if (!CADProvider.Instance.TryAttach(out var state, bringApplicationToForeground: true))
+			if (!CADProvider.Instance.TryAttach(out var state))
 			{
 				return;
 			}

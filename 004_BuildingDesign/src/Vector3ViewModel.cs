@@ -25,7 +25,7 @@ namespace BuildingDesign
 		/// </summary>
 		protected void GetPositionFromCad()
 		{
-			if (!CADProvider.Instance.TryAttach(out var state, bringApplicationToForeground: true))
+			if (!CADProvider.Instance.TryAttach(out var state))
 			{
 				return;
 			}

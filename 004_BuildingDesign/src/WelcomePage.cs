@@ -601,7 +601,7 @@ public class WelcomePage : LorsaRa.Common.WelcomePage.WelcomePage, IHaveUserSett
 
     private void SetLogoFromApplicationSettings()
     {
-        Logo = ApplicationSettings.Instance.GetValue<ImageData>(Helper.LogoProperty);
+        Logo = ApplicationSettings.Instance.GetValue<System.Windows.Media.ImageSource>(Helper.LogoProperty);
     }
 
     private async Task OnPurchase(IPlugin plugin)

@@ -157,7 +157,12 @@ namespace BuildingDesign.Plugin
 		/// <summary>
 		/// The folder of the plugin's own data, under the plugins' data folder.
 		/// </summary>
-		public string DataPath => Path.Combine(DeploymentManager.Instance.PluginDataDirectory, Id);
+		public string DataPath => GetDataPath(Id);
+
+		/// <summary>
+		/// The folder of the data of the plugin <paramref name="pluginId"/>.
+		/// </summary>
+		public static string GetDataPath(string pluginId) => Path.Combine(DeploymentManager.Instance.PluginDataDirectory, pluginId);
 
 		public Method[] Methods => _methods;
 

@@ -364,7 +364,7 @@ namespace BuildingDesign.Project
                 var phoneNumber = ApplicationSettings.Instance.GetValue<PhoneNumber>(BuildingDesign.Helper.PhoneNumberProperty);
                 var email = ApplicationSettings.Instance.GetValue<Email>(BuildingDesign.Helper.EmailProperty);
                 var webSite = ApplicationSettings.Instance.GetValue<WebSite>(BuildingDesign.Helper.WebSiteProperty);
-                var logo = ApplicationSettings.Instance.GetValue<ImageData>(BuildingDesign.Helper.LogoProperty);
+                var logo = ApplicationSettings.Instance.GetValue<System.Windows.Media.ImageSource>(BuildingDesign.Helper.LogoProperty);
 
                 // The address is copied only when settings have one; city and street are cloned,
                 // while the zip code is assigned directly.

@@ -104,6 +104,26 @@ namespace LorsaRa.Common.Collections
 		/// </summary>
 		public bool NotifyItemChanges => _notifyItemChanges;
 
+		/// <summary>
+		/// True stops passing on the changes of the items; false passes them on from now on.
+		/// </summary>
+		public bool DontNotifyItemsSubchanges
+		{
+			get => !_notifyItemChanges;
+			set
+			{
+				if (value != _notifyItemChanges)
+				{
+					return;
+				}
+				foreach (var item in _items)
+				{
+					RegisterSubChange(!value, item, IndexerName);
+				}
+				_notifyItemChanges = !value;
+			}
+		}
+
 		#region IList
 
 		public int Count => _items.Count;

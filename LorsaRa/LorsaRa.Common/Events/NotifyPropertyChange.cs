@@ -51,6 +51,14 @@ namespace LorsaRa.Common.Events
 			return true;
 		}
 
+		/// <summary>
+		/// Sets the property that calls it.
+		/// </summary>
+		protected bool SetValue<T>(bool isChanged, T newValue, ref T oldValue, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+		{
+			return SetValue(propertyName, isChanged, newValue, ref oldValue);
+		}
+
 		protected bool SetValue<T>(string propertyName, T newValue, ref T oldValue, bool notifyName = false)
 		{
 			return SetValue(propertyName, !EqualityComparer<T>.Default.Equals(newValue, oldValue), newValue, ref oldValue, notifyName);

@@ -743,7 +743,7 @@ namespace LorsaRa.UI.WPF
 		/// Opens <paramref name="popup"/> and gives the keyboard focus to the first element in it
 		/// that takes it.
 		/// </summary>
-		public static void OpenAndFocus(Popup popup)
+		public static void OpenAndFocus(this Popup popup)
 		{
 			ValidationHelper.ValidateNonNullArgument(popup, nameof(popup));
 			popup.Closed -= OnClosed;
@@ -762,6 +762,43 @@ namespace LorsaRa.UI.WPF
 					focusable?.Focus();
 				}
 			}));
+		}
+
+		/// <summary>
+		/// A popup showing <paramref name="content"/> at <paramref name="placementTarget"/>; it
+		/// closes when the user clicks outside it unless <paramref name="staysOpen"/>, on Escape if
+		/// <paramref name="closeOnEscape"/>, and on a click on the content if
+		/// <paramref name="closeOnContentClick"/>.
+		/// </summary>
+		public static Popup ToPopup(this UIElement content, UIElement placementTarget, bool closeOnEscape, Brush background, bool staysOpen, bool withBorder, bool closeOnContentClick)
+		{
+			ValidationHelper.ValidateNonNullArgument(content, nameof(content));
+			var popup = new Popup
+			{
+				PlacementTarget = placementTarget,
+				StaysOpen = staysOpen,
+				AllowsTransparency = true,
+				PopupAnimation = PopupAnimation.Fade,
+				Child = withBorder
+					? new Border { Child = content, Background = background ?? Brushes.White, BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(1), Padding = new Thickness(5) }
+					: content,
+			};
+			if (closeOnEscape)
+			{
+				popup.PreviewKeyDown += (sender, e) =>
+				{
+					if (e.Key == Key.Escape)
+					{
+						popup.IsOpen = false;
+						e.Handled = true;
+					}
+				};
+			}
+			if (closeOnContentClick)
+			{
+				content.MouseLeftButtonUp += (sender, e) => popup.IsOpen = false;
+			}
+			return popup;
 		}
 
 		static void OnClosed(object sender, EventArgs e)

@@ -74,6 +74,10 @@ namespace LorsaRa.Modelling.Scene
 
 		public event EventHandler<MouseWheelEventArgs> SceneViewerMouseWheel;
 
+		public event EventHandler<ValueEventArgs<Key>> SceneViewerKeyDown;
+
+		public event EventHandler<ValueEventArgs<Key>> SceneViewerKeyUp;
+
 		public event EventHandler<ValueEventArgs<RenderWindow<V>>> RenderWindowAdded;
 
 		public event EventHandler<ValueEventArgs<RenderWindow<V>>> RenderWindowRemoved;
@@ -502,6 +506,23 @@ namespace LorsaRa.Modelling.Scene
 		{
 			OnSceneViewerMouseLeftButtonDown();
 			OnSceneViewerMouseLeftButtonUp();
+		}
+
+		/// <summary>
+		/// Presses <paramref name="key"/> in the scene, as when the render window has the focus:
+		/// for an editor beside the scene that passes its keys on.
+		/// </summary>
+		public void OnSceneViewerKeyDown(Key key)
+		{
+			SceneViewerKeyDown?.Invoke(this, new ValueEventArgs<Key>(key));
+		}
+
+		/// <summary>
+		/// Releases <paramref name="key"/> in the scene.
+		/// </summary>
+		public void OnSceneViewerKeyUp(Key key)
+		{
+			SceneViewerKeyUp?.Invoke(this, new ValueEventArgs<Key>(key));
 		}
 
 		void OnPropertyChanging(string propertyName)
