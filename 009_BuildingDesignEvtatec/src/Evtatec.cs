@@ -269,6 +269,20 @@ namespace BuildingDesign.Evtatec
     {
     }
     /// <summary>
+    /// Zavolá sa po aktivácii pluginu.
+    /// </summary>
+    /// <param name="projectViewModel">Projekt viewmodel.</param>
+    public override void OnActivated(ProjectViewModel projectViewModel)
+    {
+      base.OnActivated(projectViewModel);
+      // The handlers and the tree item of the rods that OnDeactivated removes, and the properties of the rods.
+      projectViewModel.AddNodePropertyChangedHandler("EvaluatedPoint", OnEvaluatedPointPropertyChanged);
+      projectViewModel.AddNodePropertyChangedHandler(Helper.EasatSemantic, OnEasatPropertyChanged);
+
+      projectViewModel.TreeViewModel.ConvertFunctions[Helper.EasatSemantic] = BuildingDesign.Project.Tree.TreeViewModel.DefaultNodeToItemWithoutChildren;
+      projectViewModel.BaseAndHostPropertiesProvider.PropertyProviders.Add(new EasatPropertyProvider());
+    }
+    /// <summary>
     /// Zavolá sa po deaktivácii pluginu.
     /// </summary>
     /// <param name="projectViewModel">Projekt viewmodel.</param>
