@@ -111,8 +111,8 @@ namespace BuildingDesign
 		public static readonly DynamicProperty IsOpeningTmpNodeProperty = DynamicProperty.Register("IsOpeningTmpNode", false);
 		public static readonly DynamicProperty ExplodedNodeIndexProperty = DynamicProperty.Register("ExplodedNodeIndex", -1);
 		public static readonly DynamicProperty DirectionRotatorPointProperty = DynamicProperty.Register<object>("DirectionRotatorPoint", null);
-		public static readonly DynamicProperty CADPositionProperty = DynamicProperty.Register("CADPosition", Vector3.Zero);
-		public static readonly DynamicProperty CADRotationProperty = DynamicProperty.Register("CADRotation", 0.0);
+		public static readonly DynamicProperty<Vector3> CADPositionProperty = DynamicProperty.Register("CADPosition", Vector3.Zero);
+		public static readonly DynamicProperty<double> CADRotationProperty = DynamicProperty.Register("CADRotation", 0.0);
 		public static readonly DynamicProperty CADDrawingOffsetProperty = DynamicProperty.Register("CADDrawingOffset", Vector3.Zero);
 		public static readonly DynamicProperty DrawingUnitsProperty = DynamicProperty.Register("DrawingUnits", WW.Cad.Model.DrawingUnits.Meters);
 

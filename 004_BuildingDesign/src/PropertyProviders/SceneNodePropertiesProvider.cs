@@ -78,7 +78,7 @@ namespace BuildingDesign.PropertyProviders
 					properties.Add(TransformationOffsetProperty.InstanceX1_X);
 					properties.Add(TransformationOffsetProperty.InstanceX2_Z);
 					IProperty rotationProperty = TransformationRotationProperty.InstanceX3_Y.CloneWithForcedMetadata();
-					Name.SetValue(rotationProperty.Metadata, new ResourceValue<string>(nameof(Properties.Resources.Rotation)));
+					Name.SetValue(rotationProperty.Metadata, new ResourceValue<string>("Rotation"));
 					properties.Add(rotationProperty);
 				}
 				else

@@ -25,7 +25,7 @@ namespace BuildingDesign.PropertyProviders
 		private TransformationOffsetProperty(int index, string namePart) :
 			base("TransformationOffset" + index.ToString(), null, typeof(ISceneNode<Vector3>), new MetadataCollection())
 		{
-			MultiCulture<string> name = LorsaRa.Common.Collections.Helper.MultiCultureFormat("{0} {1}", new ResourceValue<string>(nameof(BuildingDesign.Properties.Resources.Translation)), new InvariantValue<string>(namePart));
+			IMultiCulture<string> name = LorsaRa.Common.Collections.Helper.MultiCultureFormat("{0} {1}", new ResourceValue<string>("Translation"), new InvariantValue<string>(namePart));
 			LorsaRa.Common.Metadata.Name.SetValue(Metadata, name);
 			LorsaRa.Common.Metadata.Group.SetValue(Metadata, new ResourceValue<string>("Group_General"));
 			LorsaRa.Common.Metadata.RowGroup.SetValue(Metadata, "TransformationOffset");

@@ -94,7 +94,7 @@ namespace BuildingDesign.PropertyProviders
 		private TransformationRotationProperty(int index, string namePart) : base($"TransformationRotation{index}", null,
 			typeof(ISceneNode<Vector3>), new MetadataCollection())
 		{
-			MultiCulture<string> name=LorsaRa.Common.Collections.Helper.MultiCultureFormat("{0} {1}", new ResourceValue<string>("Rotation"), new InvariantValue<string>(namePart));
+			IMultiCulture<string> name=LorsaRa.Common.Collections.Helper.MultiCultureFormat("{0} {1}", new ResourceValue<string>("Rotation"), new InvariantValue<string>(namePart));
 
 			LorsaRa.Common.Metadata.Name.SetValue(Metadata, name);
 			LorsaRa.Common.Metadata.Group.SetValue(Metadata, new ResourceValue<string>("Group_General"));

@@ -17,7 +17,7 @@ namespace BuildingDesign.PropertyProviders
 
 			// Only nodes whose semantic is Floor, Wall or Ceiling get this provider. For those,
 			// the geometry list stays empty.
-			string semantic=Semantic(item as IGeometryNode);
+			string semantic=Project.Helper.Semantic(item as IGeometryNode);
 
 			return semantic=="Floor" ||
 			       semantic=="Wall" ||

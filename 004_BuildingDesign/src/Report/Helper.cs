@@ -626,7 +626,7 @@ namespace BuildingDesign.Report
 			Item item = project.ReportSettings.Items.FirstOrDefault((Item i) => i.Id == "TableOfContent");
 			if (item == null)
 			{
-				item = new Item(project, "TableOfContent", isEnabled: true, isMutallyInclusive: true, addToTableOfContent: true);
+				item = new Item(project, "TableOfContent", isEnabled: true, storeData: true, addToTableOfContent: true);
 				// int.MinValue + 1 sorts the contents item before all others.
 				item.SortIndex = int.MinValue + 1;
 				item.StartAtNewPage = true;
@@ -643,7 +643,7 @@ namespace BuildingDesign.Report
 			Item reportItem = projectViewModel.Model.ReportSettings.Items.FirstOrDefault((Item i) => i.Id == "ComputationOverview");
 			if (reportItem == null)
 			{
-				reportItem = new Item(projectViewModel.Model, "ComputationOverview", isEnabled: true, isMutallyInclusive: false, addToTableOfContent: true);
+				reportItem = new Item(projectViewModel.Model, "ComputationOverview", isEnabled: true, storeData: false, addToTableOfContent: true);
 				reportItem.SetValueFast(ComputationOverviewSummaryProperty, string.Empty);
 				reportItem.SortIndex = 50;
 				projectViewModel.Model.ReportSettings.Items.Add(reportItem);
@@ -746,7 +746,7 @@ namespace BuildingDesign.Report
 				{
 					if (reportItem == null)
 					{
-						reportItem = new Item(project, "EvaluatedPointsGroup", node.IsVisible, isMutallyInclusive: true, addToTableOfContent);
+						reportItem = new Item(project, "EvaluatedPointsGroup", node.IsVisible, storeData: true, addToTableOfContent);
 						reportItem.Data = node;
 						// The surface view mode setting is skipped for grid factories inside
 						// rooms.
@@ -775,7 +775,7 @@ namespace BuildingDesign.Report
 				{
 					if (reportItem == null)
 					{
-						reportItem = new Item(project, "EvaluatedPointsGroup", node.IsVisible, isMutallyInclusive: true, addToTableOfContent);
+						reportItem = new Item(project, "EvaluatedPointsGroup", node.IsVisible, storeData: true, addToTableOfContent);
 						reportItem.Data = node;
 						reportItem.SetValueFast(ReportSceneProperty, parent);
 						reportItem.SetValueFast(ReportSurfaceNodeProperty, node);
@@ -830,7 +830,7 @@ namespace BuildingDesign.Report
 			Item item = parentChildren.FirstOrDefault((Item i) => i.Id == "RoomItem" && i.Data == area);
 			if (item == null)
 			{
-				item = new Item(projectViewModel.Model, "RoomItem", isEnabled: true, isMutallyInclusive: true, addToTableOfContent: true)
+				item = new Item(projectViewModel.Model, "RoomItem", isEnabled: true, storeData: true, addToTableOfContent: true)
 				{
 					Data = area,
 					StartAtNewPage = true,
@@ -856,7 +856,7 @@ namespace BuildingDesign.Report
 			Item item = parentChildren.FirstOrDefault((Item i) => LorsaRa.Common.Collections.Helper.Value<ISceneNode<Vector3>>(i, ReportSceneProperty) == area && i.Id == "RoomFloorPlanItem");
 			if (item == null)
 			{
-				item = new Item(project, "RoomFloorPlanItem", isEnabled: true, isMutallyInclusive: true, addToTableOfContent: false);
+				item = new Item(project, "RoomFloorPlanItem", isEnabled: true, storeData: true, addToTableOfContent: false);
 				BuildingDesign.Helper.SetFromSettings(item, new DynamicProperty[] { ViewerHeightModeProperty, ViewModeProperty });
 				item.SetValueFast(ReportSceneProperty, area);
 				parentChildren.Add(item);
@@ -885,7 +885,7 @@ namespace BuildingDesign.Report
 			Item item = parentChildren.FirstOrDefault((Item i) => LorsaRa.Common.Collections.Helper.Value<ISceneNode<Vector3>>(i, ReportSceneProperty) == level && i.Id == "LevelFloorPlanItem");
 			if (item == null)
 			{
-				item = new Item(project, "LevelFloorPlanItem", isEnabled: true, isMutallyInclusive: true, addToTableOfContent: false);
+				item = new Item(project, "LevelFloorPlanItem", isEnabled: true, storeData: true, addToTableOfContent: false);
 				// ViewModeProperty appears twice in this list.
 				BuildingDesign.Helper.SetFromSettings(item, new DynamicProperty[] { ViewModeProperty, ViewerHeightModeProperty, ViewModeProperty });
 				item.SetValueFast(ReportSceneProperty, level);
@@ -992,7 +992,7 @@ namespace BuildingDesign.Report
 			Item item = project.ReportSettings.Items.FirstOrDefault((Item i) => i.Id == "BuildingItem" && i.Data == building);
 			if (item == null)
 			{
-				item = new Item(project, "BuildingItem", isEnabled: true, isMutallyInclusive: true, addToTableOfContent: true)
+				item = new Item(project, "BuildingItem", isEnabled: true, storeData: true, addToTableOfContent: true)
 				{
 					Data = building
 				};
@@ -1009,7 +1009,7 @@ namespace BuildingDesign.Report
 			Item item = parentItems.FirstOrDefault((Item i) => i.Id == "BuildingItem" && i.Data == building);
 			if (item == null)
 			{
-				item = new Item(project, "BuildingItem", isEnabled: true, isMutallyInclusive: true, addToTableOfContent: true)
+				item = new Item(project, "BuildingItem", isEnabled: true, storeData: true, addToTableOfContent: true)
 				{
 					Data = building
 				};
@@ -1026,7 +1026,7 @@ namespace BuildingDesign.Report
 			Item item = buildingItem.Children.FirstOrDefault((Item i) => i.Data == level);
 			if (item == null)
 			{
-				item = new Item(project, "LevelItem", isEnabled: true, isMutallyInclusive: true, addToTableOfContent: true)
+				item = new Item(project, "LevelItem", isEnabled: true, storeData: true, addToTableOfContent: true)
 				{
 					Data = level
 				};

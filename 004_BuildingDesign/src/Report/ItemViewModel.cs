@@ -40,7 +40,7 @@ public class ItemViewModel : WindowViewModelBase<DynamicProperties>, IWeakEventL
 			Model?.UpdateConfiguration(size);
 		}
 
-		ReportViewViewModel = new ReportViewViewModel() {
+		ReportViewViewModel = new LorsaRa.UI.WPF.Reports.ReportViewViewModel() {
 			Report = report, ReportSettings = reportSettings, AutoRefresh = false
 		};
 	}
@@ -76,7 +76,7 @@ public class ItemViewModel : WindowViewModelBase<DynamicProperties>, IWeakEventL
 	public ReportSettings ReportSettings => _reportSettings;
 	public string ReportTemplateFileName => _reportTemplateFileName;
 
-	public ReportViewViewModel ReportViewViewModel { get; }
+	public LorsaRa.UI.WPF.Reports.ReportViewViewModel ReportViewViewModel { get; }
 
 	public bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)
 	{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using BuildingDesign.Project;
@@ -24,7 +25,7 @@ public class RoomViewerHost : ReportSceneViewerHostBase
 		if (String.IsNullOrEmpty(semantic) || semantic == "Room")
 			return true;
 
-		var visibleLayers = this.Item?.Value(Helper.VisibleLayersProperty);
+		var visibleLayers = this.Item?.Value<IList<ISceneNodeLayer>>(Helper.VisibleLayersProperty);
 		// An empty or missing layer list means no filtering.
 		if (visibleLayers.IsNullOrEmpty())
 			return true;

@@ -8,5 +8,9 @@ namespace BuildingDesign.Report
         ViewAll,
         ViewGroup,
         Auto,
+        /// <summary>
+        /// The view is not zoomed to the surfaces: the whole content is shown.
+        /// </summary>
+        DontView,
     }
 }

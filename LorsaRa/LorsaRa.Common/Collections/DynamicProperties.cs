@@ -277,10 +277,26 @@ namespace LorsaRa.Common.Collections
 		/// </summary>
 		public void CopyTo(IHaveDynamicProperties target)
 		{
+			CopyTo(target, true);
+		}
+
+		/// <summary>
+		/// Copies the values set on this object to <paramref name="target"/>; with
+		/// <paramref name="fast"/> false each change is notified.
+		/// </summary>
+		public void CopyTo(IHaveDynamicProperties target, bool fast)
+		{
 			ValidationHelper.ValidateNonNullArgument(target, nameof(target));
 			foreach (var pair in Values())
 			{
-				target.DP.SetValueFast(pair.Key, pair.Value);
+				if (fast)
+				{
+					target.DP.SetValueFast(pair.Key, pair.Value);
+				}
+				else
+				{
+					target.DP.SetValue(pair.Key, pair.Value);
+				}
 			}
 		}
 

@@ -124,6 +124,18 @@ namespace LorsaRa.Common.PropertyDefinitions
 			return property;
 		}
 
+		/// <summary>
+		/// Puts <paramref name="properties"/> into the row <paramref name="rowGroup"/>: an editor
+		/// shows them in one row.
+		/// </summary>
+		public static void SetRowGroup(this IEnumerable<IProperty> properties, object rowGroup)
+		{
+			foreach (IProperty property in properties)
+			{
+				Metadata.RowGroup[property.Metadata] = rowGroup;
+			}
+		}
+
 		public static P SetDescription<P>(this P property, object description)
 			where P : IProperty
 		{

@@ -44,7 +44,7 @@ namespace LorsaRa.Common.Qualities
 		/// The value stays as it is when either quality is missing or they are the same.
 		/// </summary>
 		/// <exception cref="ArgumentException">The qualities measure different quantities.</exception>
-		public static T Convert<T>(T value, IQuality from, IQuality to)
+		public static T Convert<T>(this T value, IQuality from, IQuality to)
 		{
 			if (from == null || to == null || from.Equals(to))
 			{

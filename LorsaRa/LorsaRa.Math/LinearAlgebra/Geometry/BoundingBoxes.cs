@@ -40,6 +40,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		void Grow(V size);
 
 		/// <summary>
+		/// Moves every face out by <paramref name="size"/>.
+		/// </summary>
+		void Grow(double size);
+
+		/// <summary>
 		/// Becomes the axis aligned box of the transformed corners.
 		/// </summary>
 		void Transform(ITransformation<V, double> transformation);
@@ -187,6 +192,11 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		{
 			_minCorner = S.Subtract(_minCorner, size);
 			_maxCorner = S.Add(_maxCorner, size);
+		}
+
+		public void Grow(double size)
+		{
+			Grow(S.Filled(size));
 		}
 
 		public void Transform(ITransformation<V, double> transformation)
