@@ -17,9 +17,10 @@ namespace LorsaRa.Common
 		}
 
 		/// <summary>
-		/// Runs <paramref name="function"/> with its argument on <paramref name="scheduler"/>.
+		/// Runs <paramref name="function"/> with its argument on <paramref name="scheduler"/> (the
+		/// thread pool when null).
 		/// </summary>
-		public static Task<TResult> ProcessAsync<TResult, T1>(T1 argument1, Func<T1, TResult> function, TaskScheduler scheduler, bool longRunning = false)
+		public static Task<TResult> ProcessAsync<TResult, T1>(this T1 argument1, Func<T1, TResult> function, TaskScheduler scheduler = null, bool longRunning = false)
 		{
 			return Run(() => function(argument1), scheduler, longRunning);
 		}
@@ -28,19 +29,24 @@ namespace LorsaRa.Common
 		/// Runs <paramref name="function"/> with its argument in the background until it ends or
 		/// <paramref name="cancellationToken"/> cancels it.
 		/// </summary>
-		public static Task<TResult> ProcessAsync<TResult, T1>(T1 argument1, Func<T1, TResult> function, CancellationToken cancellationToken)
+		public static Task<TResult> ProcessAsync<TResult, T1>(this T1 argument1, Func<T1, TResult> function, CancellationToken cancellationToken)
 		{
 			return Run(() => function(argument1), TaskScheduler.Default, false, cancellationToken);
 		}
 
-		public static Task<TResult> ProcessAsync<TResult, T1, T2>(T1 argument1, Func<T1, T2, TResult> function, T2 argument2, TaskScheduler scheduler, bool longRunning = false)
+		public static Task<TResult> ProcessAsync<TResult, T1, T2>(this T1 argument1, Func<T1, T2, TResult> function, T2 argument2, TaskScheduler scheduler = null, bool longRunning = false)
 		{
 			return Run(() => function(argument1, argument2), scheduler, longRunning);
 		}
 
-		public static Task<TResult> ProcessAsync<TResult, T1, T2, T3>(T1 argument1, Func<T1, T2, T3, TResult> function, T2 argument2, T3 argument3, TaskScheduler scheduler, bool longRunning = false)
+		public static Task<TResult> ProcessAsync<TResult, T1, T2, T3>(this T1 argument1, Func<T1, T2, T3, TResult> function, T2 argument2, T3 argument3, TaskScheduler scheduler = null, bool longRunning = false)
 		{
 			return Run(() => function(argument1, argument2, argument3), scheduler, longRunning);
+		}
+
+		public static Task<TResult> ProcessAsync<TResult, T1, T2, T3, T4>(this T1 argument1, Func<T1, T2, T3, T4, TResult> function, T2 argument2, T3 argument3, T4 argument4, TaskScheduler scheduler = null, bool longRunning = false)
+		{
+			return Run(() => function(argument1, argument2, argument3, argument4), scheduler, longRunning);
 		}
 
 		#endregion

@@ -210,7 +210,7 @@ namespace BuildingDesign.CAD
             }
 
             var node = new ExtrudedGeometryVector(polygon, height, false).Node3D(Project.Helper.CreateGeneralObjectIlluminationMaterial());
-            node.Name = Properties.Resources.NewCADObject;
+            node.Name = Properties.Resources.CADObject;
             node.SetSemantic("Object");
             node.Layer = _project.GetLayer(Project.Project.GeneralObjectsLayerId);
             var matrix = Parent.InverseGlobalTransformation.ToMatrixD3();

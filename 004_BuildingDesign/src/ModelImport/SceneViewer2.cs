@@ -1,3 +1,4 @@
+using System.Linq;
 using LorsaRa.Modelling.Scene;
 using LorsaRa.Modelling.Scene.D3;
 using LorsaRa.Modelling.Scene.Nodes;

@@ -27,7 +27,7 @@ namespace BuildingDesign.Report
                     {
                         // Copies the changed property from this model to each item that has that
                         // property; items without it are left alone.
-                        ReportViewViewModel.SetValueIfPropertyIsPresent(Model, item, propertyChangedEventArgs.Property);
+                        global::BuildingDesign.Report.ReportViewViewModel.SetValueIfPropertyIsPresent(Model, item, propertyChangedEventArgs.Property);
                     }
                 }
             }

@@ -53,6 +53,12 @@ namespace BuildingDesign.CAD.Properties {
             }
         }
         
+        public static string CADObject {
+            get {
+                return ResourceManager.GetString("CADObject", resourceCulture);
+            }
+        }
+        
         public static string CADisNotOpen {
             get {
                 return ResourceManager.GetString("CADisNotOpen", resourceCulture);

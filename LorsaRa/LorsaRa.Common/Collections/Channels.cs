@@ -50,9 +50,26 @@ namespace LorsaRa.Common.Collections
 			Data = data ?? new List<T>();
 		}
 
+		/// <summary>
+		/// A channel of the values of <paramref name="data"/>, copied.
+		/// </summary>
+		public Channel(K id, IEnumerable<T> data)
+			: this(id, data?.ToList())
+		{
+		}
+
 		public K Id { get; }
 
 		public List<T> Data { get; }
+
+		/// <summary>
+		/// The value of the item at <paramref name="index"/>.
+		/// </summary>
+		public T this[int index]
+		{
+			get => Data[index];
+			set => Data[index] = value;
+		}
 
 		public Type ItemType => typeof(T);
 

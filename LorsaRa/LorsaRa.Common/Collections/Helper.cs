@@ -188,6 +188,17 @@ namespace LorsaRa.Common.Collections
 
 		#region Collections
 
+		/// <summary>
+		/// Adds the items of <paramref name="items"/> to <paramref name="target"/>.
+		/// </summary>
+		public static void CopyTo<T>(this IEnumerable<T> items, ICollection<T> target)
+		{
+			foreach (T item in items)
+			{
+				target.Add(item);
+			}
+		}
+
 		public static bool IsNullOrEmpty<T>(this IEnumerable<T> items)
 		{
 			return items == null || !items.Any();

@@ -35,6 +35,11 @@ namespace LorsaRa.Common.Colors
 			return (byte)System.Math.Round(c * 255);
 		}
 
+		/// <summary>
+		/// The colour with each component multiplied by <paramref name="factor"/>.
+		/// </summary>
+		public static ColorScRGB operator *(float factor, ColorScRGB color) => new ColorScRGB(factor * color.R, factor * color.G, factor * color.B);
+
 		public bool Equals(ColorScRGB other) => R == other.R && G == other.G && B == other.B;
 
 		public override bool Equals(object obj) => obj is ColorScRGB other && Equals(other);

@@ -24,6 +24,11 @@ namespace LorsaRa.Modelling.Dimensions
 			_renderWindow = renderWindow;
 		}
 
+		/// <summary>
+		/// The render window whose overlay shows the dimensions.
+		/// </summary>
+		public RenderWindow<Vector3> RenderWindow => _renderWindow;
+
 		public List<DimensionDataBatch<Vector3>> DimensionBatches { get; } = new List<DimensionDataBatch<Vector3>>();
 
 		/// <summary>

@@ -67,7 +67,7 @@ namespace LorsaRa.Modelling.Scene.Nodes.Factories
 		/// The places of the layout whose children <see cref="RemoveInvalidChildren"/> removed at the
 		/// last regeneration, in increasing order.
 		/// </summary>
-		protected List<int> InvalidIndexes => _invalidIndexes;
+		public List<int> InvalidIndexes => _invalidIndexes;
 
 		#region Regeneration
 
