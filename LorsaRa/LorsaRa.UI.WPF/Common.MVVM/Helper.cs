@@ -16,6 +16,11 @@ namespace LorsaRa.Common.MVVM
 			return commands.Add(execute, canExecute, "OK", UIResources.OK);
 		}
 
+		public static RelayCommand AddSelectCommand(this CommandCollection commands, Action execute, Func<bool> canExecute = null)
+		{
+			return commands.Add(execute, canExecute, "Select", UIResources.Select);
+		}
+
 		public static RelayCommand AddCancelCommand(this CommandCollection commands, Action execute, Func<bool> canExecute = null)
 		{
 			return commands.Add(execute, canExecute, "Cancel", CommonResources.Cancel);
@@ -70,7 +75,7 @@ namespace LorsaRa.Common.MVVM
 
 		#region Message boxes
 
-		public static BradazaMessageBoxResult ShowMessageBox(NavigationService navigationService, string message, string caption, BradazaMessageBoxButton button, BradazaMessageBoxImage image, BradazaMessageBoxResult defaultResult)
+		public static BradazaMessageBoxResult ShowMessageBox(NavigationService navigationService, string message, string caption, BradazaMessageBoxButton button, BradazaMessageBoxImage image, BradazaMessageBoxResult defaultResult = BradazaMessageBoxResult.None)
 		{
 			return (navigationService ?? NavigationService.Current).ShowMessageBox(new MessageBoxData(message, caption, button, image, defaultResult));
 		}
