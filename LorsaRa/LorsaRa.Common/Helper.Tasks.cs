@@ -26,6 +26,16 @@ namespace LorsaRa.Common
 		}
 
 		/// <summary>
+		/// Runs <paramref name="action"/> with its argument on <paramref name="scheduler"/> (the
+		/// thread pool when null).
+		/// </summary>
+		public static Task ProcessAsync<T1>(this T1 argument1, Action<T1> action, TaskScheduler scheduler = null, bool longRunning = false)
+		{
+			return Task.Factory.StartNew(() => action(argument1), CancellationToken.None,
+				longRunning ? TaskCreationOptions.LongRunning : TaskCreationOptions.None, scheduler ?? TaskScheduler.Default);
+		}
+
+		/// <summary>
 		/// Runs <paramref name="function"/> with its argument in the background until it ends or
 		/// <paramref name="cancellationToken"/> cancels it.
 		/// </summary>
