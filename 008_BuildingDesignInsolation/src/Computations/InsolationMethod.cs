@@ -42,7 +42,7 @@ namespace BuildingDesign.Insolation.Computations
 		/// </summary>
 		public ComputationType ComputationType
 		{
-			get { return ComputationType.SunRay; }
+			get { return ComputationType.Insolation; }
 		}
 
 		/// <summary>

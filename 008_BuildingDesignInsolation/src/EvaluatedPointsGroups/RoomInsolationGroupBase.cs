@@ -11,7 +11,6 @@ using LorsaRa.Modelling.Scene.Nodes.Factories;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Semantics;
 
 namespace BuildingDesign.Insolation.EvaluatedPointsGroups
 {

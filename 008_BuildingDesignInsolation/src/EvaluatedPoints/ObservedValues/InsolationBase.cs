@@ -22,7 +22,6 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 	using LorsaRa.UI.WPF;
 
 	using BuildingDesign.Computations;
-	using BuildingDesign.Computations.LightPowerDensity;
 	using BuildingDesign.Computations.Summary.Results;
 	using BuildingDesign.EvaluatedPoints;
 	using BuildingDesign.EvaluatedPointsGroups;
@@ -34,7 +33,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 	using static LorsaRa.Common.Metadata;
 
 	using CommonMetadata = LorsaRa.Common.Metadata;
-	using Metadata = BuildingDesign.Metadata;
+	using Metadata = BuildingDesign.BDMetadata;
 	using SIBase = LorsaRa.Common.Qualities.SI.Base;
 	using SIDerived = LorsaRa.Common.Qualities.SI.Derived;
 	using WPFMetadata = LorsaRa.Common.WPF.Metadata;
@@ -90,7 +89,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 		/// </summary>
 		public static DynamicProperty SummaryItemInsolationProperty = DynamicProperty.Register<object>(
 			"SummaryItemInsolation",
-			typeof(Computations.Summary.Item),
+			typeof(BuildingDesign.Computations.Summary.Item),
 			null,
 			true,
 			register: true);
@@ -132,7 +131,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 			{
 				try
 				{
-					return Helper.FormatTime(Convert.ToDouble(v));
+					return Insolation.Helper.FormatTime(Convert.ToDouble(v));
 				}
 				catch (Exception e)
 				{
@@ -144,7 +143,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			// Desired insolation
 			DesiredInsolationProperty = DynamicProperty.Register<double>(
-				nameof(DesiredInsolation),
+				"DesiredInsolation",
 				0d,
 				true,
 				register: true);
@@ -162,7 +161,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			// Insolation percentage
 			InsolationPercentageProperty = DynamicProperty.Register<double>(
-				nameof(InsolationPercentage),
+				"InsolationPercentage",
 				0d,
 				true,
 				register: true);
@@ -176,7 +175,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			// Intersection distances
 			IntersectionDistancesProperty = DynamicProperty.Register<List<double>>(
-				nameof(IntersectionDistances),
+				"IntersectionDistances",
 				null,
 				true,
 				register: true);
@@ -187,7 +186,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			// Insolation min
 			InsolationMinProperty = DynamicProperty.Register<double>(
-				nameof(InsolationMin),
+				"InsolationMin",
 				0d,
 				true,
 				register: true);
@@ -203,7 +202,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			// Insolation mid
 			InsolationMidProperty = DynamicProperty.Register<double>(
-				nameof(InsolationMid),
+				"InsolationMid",
 				0d,
 				true,
 				register: true);
@@ -219,7 +218,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			// Insolation max
 			InsolationMaxProperty = DynamicProperty.Register<double>(
-				nameof(InsolationMax),
+				"InsolationMax",
 				0d,
 				true,
 				register: true);
@@ -381,7 +380,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 			var geometryIntersectables = new List<IIntersectable<Vector3>>();
 			var boundingVolumes = new List<PointTuple<Vector3>>();
 
-			foreach (IGeometryNode openingGeometryNode in from path in Project.Helper.FindSemanticPath(
+			foreach (IGeometryNode openingGeometryNode in from path in BuildingDesign.Project.Helper.FindSemanticPath(
 				                                               area,
 				                                               Metadata.SemanticDeclaration.Opening,
 				                                               true)
@@ -430,7 +429,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 			{
 				child.DP.ClearValueFast(insolationProperty);
 				child.DP.ClearValueFast(IntersectionDistancesProperty);
-				child.DP.ClearValueFast(Helper.WallNormalProperty);
+				child.DP.ClearValueFast(Insolation.Helper.WallNormalProperty);
 			}
 
 			if (clearDesiredValue)
@@ -914,13 +913,13 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			// Openings are collected from the area itself when the node is an area, and otherwise
 			// from its whole building.
-			if (Project.Helper.IsArea(areaNode))
+			if (BuildingDesign.Project.Helper.IsArea(areaNode))
 			{
 				Opening.Helper.FindEnabledOpeningGeometryNodes(areaNode, openingNodes);
 			}
 			else
 			{
-				Opening.Helper.FindEnabledOpeningGeometryNodes(Project.Helper.Building(areaNode), openingNodes);
+				Opening.Helper.FindEnabledOpeningGeometryNodes(BuildingDesign.Project.Helper.Building(areaNode), openingNodes);
 			}
 
 			foreach (IGeometryNode occludingNode in occludingNodes)

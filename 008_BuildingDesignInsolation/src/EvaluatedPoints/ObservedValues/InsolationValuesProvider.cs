@@ -34,7 +34,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 					double actualInsolation;
 					if( group.DP.Contains( InsolationBase.DesiredInsolationProperty ) )
-						actualInsolation = group.Value<double>( Insolation.InsolationBase.DesiredInsolationProperty );
+						actualInsolation = group.Value<double>( InsolationBase.DesiredInsolationProperty );
 					else
 						actualInsolation = 5400;
 
@@ -43,17 +43,17 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 					if( actualInsolation > 0 )
 					{
 						bool success = insolation.InsolationLength >= actualInsolation;
-						item.SetValue( InsolationBase.SummaryItemInsolationProperty, new ItemValueWithLimit( insolation, Helper.FormatTime( actualInsolation ), success: success ) );
+						item.SetValue( InsolationBase.SummaryItemInsolationProperty, new ItemValueWithLimit( insolation, Helper.FormatTime( actualInsolation ), null, success ) );
 					}
 					else
-						item.SetValue( InsolationBase.SummaryItemInsolationProperty, new ItemValue( insolation, success: true ) );
+						item.SetValue( InsolationBase.SummaryItemInsolationProperty, new ItemValue( insolation, null, true ) );
 				}
 				else
 				{
-					double value = group.Value<double>( Insolation.InsolationBase.InsolationPercentageProperty );
+					double value = group.Value<double>( InsolationBase.InsolationPercentageProperty );
 					// A percentage of at least 50 counts as success.
 					double limit = 50;
-					ItemValueWithLimit iva = ItemValueWithLimit.Create( value, limit, LorsaRa.Common.Metadata.Quality[ Insolation.InsolationBase.InsolationPercentageProperty.Metadata ], Insolation.InsolationBase.InsolationPercentageProperty.Metadata, Insolation.InsolationBase.InsolationPercentageProperty.Metadata, group, ( a, b ) => a >= b );
+					ItemValueWithLimit iva = ItemValueWithLimit.Create( value, limit, LorsaRa.Common.Metadata.Quality[ InsolationBase.InsolationPercentageProperty.Metadata ], InsolationBase.InsolationPercentageProperty.Metadata, InsolationBase.InsolationPercentageProperty.Metadata, group, ( a, b ) => a >= b );
 					item.SetValue( InsolationBase.SummaryItemInsolationProperty, iva );
 				}
 			}

@@ -94,7 +94,7 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry
 		/// <summary>
 		/// True when <paramref name="point"/> lies inside the closed volume or on its surface.
 		/// </summary>
-		bool SolidContains(V point, double tolerance);
+		bool SolidContains(V point, double tolerance = 1e-6);
 	}
 
 	/// <summary>

@@ -461,6 +461,14 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 		{
 		}
 
+		/// <summary>
+		/// The polylines of plane points, laid in the plane z = 0 (as the nodes of the plane show them).
+		/// </summary>
+		public PolylineMesh(IList<Vector2> points, IList<IndexPolyline> polylines)
+			: this(points.Select(p => new Vector3(p, 0)).ToList(), polylines)
+		{
+		}
+
 		public override string Name => nameof(PolylineMesh);
 
 		protected internal override IndexPolyline CreateChild(IList<int> indexes) => new IndexPolyline(indexes);
