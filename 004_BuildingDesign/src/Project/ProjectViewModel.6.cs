@@ -362,7 +362,7 @@ namespace BuildingDesign.Project
         objToSelect = parentItem.Tag;
      
 
-      var name1 = Helper.GetActionName(LorsaRa.Common.Properties.Resources.Remove, model.SelectedItems);
+      var name1 = BuildingDesign.Helper.GetActionName(LorsaRa.Common.Properties.Resources.Remove, model.SelectedItems);
       using (model.ActionStack.BeginTransaction(name1))
       {
         // The selection is copied and cleared first, since removing nodes while they stay selected

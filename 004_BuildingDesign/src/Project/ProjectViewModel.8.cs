@@ -228,7 +228,7 @@ namespace BuildingDesign.Project
                         {
                             var nodeCopyId = node.Value<int>(Helper.CopyIdProperty);
 
-                            var oldValue = mode.GetValue(node);
+                            var oldValue = mode.GetValue(node, false);
 
                             var pastedNode = copyPasteData.Select(i => i.PastedNode)
                                 .SelectMany(n => n.ThisAndAllChildren())

@@ -110,7 +110,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
                 _projectBackupService.BackupDocuments(o as IDocument[]);
             }, docs);
 
-            NavigationService.Current.NavigateTo(BuildingDesign.Helper.CreateBackgroundTaskViewModel(ref backupDocumentTask, BuildingDesign.Properties.Resources.SavingBackups), false);
+            NavigationService.Current.NavigateTo(BuildingDesign.Helper.CreateBackgroundTaskViewModel(ref backupDocumentTask, BuildingDesign.Properties.Resources.SavingBackups, null), false);
             await backupDocumentTask;
         }
         finally

@@ -70,7 +70,7 @@ namespace BuildingDesign.Project
             RedLinePen.MiterLimit = 1.0;
             RedLinePen.Freeze();
 
-            BackroundBrush = new SolidColorBrush(Colors.Black) { Opacity = 0.75 };
+            BackroundBrush = new SolidColorBrush(System.Windows.Media.Colors.Black) { Opacity = 0.75 };
 
             _typeFace = new Typeface(new FontFamily("Calibri"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             _redTypeFace = new Typeface(new FontFamily("Calibri"), FontStyles.Normal, FontWeights.ExtraBold, FontStretches.Normal);

@@ -56,7 +56,7 @@ namespace BuildingDesign.Services
                 {
                     var parameters = new CurveMeshParameters<Vector3>(new UniformParametricCurveMesher(1),
                                                                       new ChannelSetDeclaration<Vector3>(CommonChannelsD3.Position, CommonChannelsD3.IsoValues),
-                                                                      tolerance: 100d);
+                                                                      100d);
 
                     // A fresh polyline mesh for each band keeps the isolines of one band out of
                     // another band's layer.

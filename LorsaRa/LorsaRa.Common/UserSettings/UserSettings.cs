@@ -99,7 +99,7 @@ namespace LorsaRa.Common.UserSettings
 		/// The setting of type T named <paramref name="name"/>, <paramref name="defaultValue"/> when
 		/// there is none.
 		/// </summary>
-		public static T GetSettings<T>(IEnumerable<IUserSettings> userSettings, string name, T defaultValue)
+		public static T GetSettings<T>(this IEnumerable<IUserSettings> userSettings, string name, T defaultValue = default)
 			where T : IUserSettings
 		{
 			if (userSettings == null)

@@ -174,5 +174,15 @@ namespace LorsaRa.Modelling.Properties
 		{
 			get { return ResourceManager.GetString("Wire", Culture); }
 		}
+
+		public static string UnknownDXFFile
+		{
+			get { return ResourceManager.GetString("UnknownDXFFile", Culture); }
+		}
+
+		public static string DXFVersionsInfo
+		{
+			get { return ResourceManager.GetString("DXFVersionsInfo", Culture); }
+		}
 	}
 }

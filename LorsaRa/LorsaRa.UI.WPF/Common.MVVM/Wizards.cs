@@ -140,17 +140,16 @@ namespace LorsaRa.Common.MVVM
 	}
 
 	/// <summary>
-	/// A page of a wizard whose data is <typeparamref name="T"/>: the properties edited on it.
+	/// A page of a wizard whose data is <typeparamref name="T"/>: a view model of the wizard's data
+	/// with the properties edited on it.
 	/// </summary>
-	public abstract class SimpleWizardSubDataBase<T> : NotifyPropertyChange, IHaveAvailableProperties where T : class
+	public abstract class SimpleWizardSubDataBase<T> : SimpleViewModelBase<T>, IHaveAvailableProperties where T : class
 	{
 		public static readonly IProperty ParentDataProperty = PropertyDefinitions.Helper.PropertyOf<SimpleWizardSubDataBase<T>>(nameof(ParentData));
 
-		T _parentData;
-
 		protected SimpleWizardSubDataBase(T parentData)
+			: base(parentData)
 		{
-			_parentData = parentData;
 		}
 
 		/// <summary>
@@ -158,18 +157,25 @@ namespace LorsaRa.Common.MVVM
 		/// </summary>
 		public T ParentData
 		{
-			get => _parentData;
-			set => SetValue(nameof(ParentData), _parentData != value, value, ref _parentData);
+			get => Model;
+			set => Model = value;
 		}
 
 		public virtual IEnumerable<IProperty> AvailableProperties => Array.Empty<IProperty>();
 
+		protected override void OnModelChanged(T newValue, T oldValue)
+		{
+			base.OnModelChanged(newValue, oldValue);
+			OnPropertyChanged(nameof(ParentData));
+		}
+
 		/// <summary>
 		/// Releases the data of the wizard.
 		/// </summary>
-		public virtual void Clear()
+		public override void Clear()
 		{
 			ParentData = null;
+			base.Clear();
 		}
 	}
 }

@@ -110,6 +110,8 @@ namespace LorsaRa.Common
 		protected virtual Task OnInit()
 		{
 			MainThreadTaskScheduler ??= TaskScheduler.FromCurrentSynchronizationContext();
+			// Timers and watchers of the views raise their events on the main thread through it.
+			LorsaRa.Common.Factories.Helper.Register<System.ComponentModel.ISynchronizeInvoke>(new LorsaRa.Common.Factories.DelegateFactory<LorsaRa.UI.WPF.DispatcherSynchronizer>(nameof(LorsaRa.UI.WPF.DispatcherSynchronizer), () => new LorsaRa.UI.WPF.DispatcherSynchronizer()));
 			NavigationService.Current.SetWPFImplementations();
 			BuildServiceProvider();
 			InitializeUserSettingsReader();

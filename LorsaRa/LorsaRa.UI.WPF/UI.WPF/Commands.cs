@@ -1,4 +1,7 @@
 using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using CommonResources = LorsaRa.Common.Properties.Resources;
 
@@ -27,6 +30,50 @@ namespace LorsaRa.UI.WPF
 		}
 
 		public string Description { get; }
+
+		/// <summary>
+		/// A button showing the icon of its command (IconStr), the command's text as its tool tip.
+		/// </summary>
+		public static readonly Style ButtonIconStyle = CreateButtonIconStyle(null);
+
+		/// <summary>
+		/// <see cref="ButtonIconStyle"/> without a frame, for the tool bars.
+		/// </summary>
+		public static readonly Style ButtonToolbarIconStyle = CreateButtonIconStyle(ButtonIconStyle);
+
+		/// <summary>
+		/// A menu item showing the text and the input gesture of its command.
+		/// </summary>
+		public static readonly Style MenuItemStyle = CreateMenuItemStyle();
+
+		static Binding CommandBinding(string path) => new Binding("Command." + path) { RelativeSource = RelativeSource.Self };
+
+		static Style CreateButtonIconStyle(Style basedOn)
+		{
+			var style = new Style(typeof(Button), basedOn);
+			if (basedOn == null)
+			{
+				var image = new FrameworkElementFactory(typeof(IconProviderImage));
+				image.SetBinding(IconProviderImage.IconNameProperty, new Binding());
+				style.Setters.Add(new Setter(ContentControl.ContentProperty, CommandBinding(nameof(LorsaRa.Common.MVVM.IRelayCommand.IconStr))));
+				style.Setters.Add(new Setter(ContentControl.ContentTemplateProperty, new DataTemplate { VisualTree = image }));
+				style.Setters.Add(new Setter(FrameworkElement.ToolTipProperty, CommandBinding(nameof(LorsaRa.Common.MVVM.IRelayCommand.Text))));
+			}
+			else
+			{
+				style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
+				style.Setters.Add(new Setter(Control.BackgroundProperty, System.Windows.Media.Brushes.Transparent));
+			}
+			return style;
+		}
+
+		static Style CreateMenuItemStyle()
+		{
+			var style = new Style(typeof(MenuItem));
+			style.Setters.Add(new Setter(HeaderedItemsControl.HeaderProperty, CommandBinding(nameof(LorsaRa.Common.MVVM.IRelayCommand.Text))));
+			style.Setters.Add(new Setter(MenuItem.InputGestureTextProperty, CommandBinding(nameof(LorsaRa.Common.MVVM.IRelayCommand.InputGestureText))));
+			return style;
+		}
 	}
 
 	/// <summary>

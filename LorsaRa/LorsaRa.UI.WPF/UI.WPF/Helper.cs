@@ -232,16 +232,17 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
-		/// The position of the first item of <paramref name="items"/> that <paramref name="match"/>
-		/// accepts; -1 when none does.
+		/// The position of the first item (with <paramref name="fromStart"/>, else the last) of
+		/// <paramref name="items"/> that <paramref name="match"/> accepts; -1 when none does.
 		/// </summary>
-		public static int IndexOf(this ItemCollection items, Func<object, bool> match)
+		public static int IndexOf(this ItemCollection items, Func<object, bool> match, bool fromStart = true)
 		{
 			for (int i = 0; i < items.Count; i++)
 			{
-				if (match(items[i]))
+				int index = fromStart ? i : items.Count - 1 - i;
+				if (match(items[index]))
 				{
-					return i;
+					return index;
 				}
 			}
 			return -1;

@@ -1354,10 +1354,10 @@ namespace BuildingDesign.Project.ViewMode {
 			OpeningGlassViewer = new OpeningGlassMeshViewer { GeometryMeshProperty = BuildingDesign.Opening.Helper.OpeningGlassMeshProperty };
 			OpeningFrameViewer = new OpeningFrameMeshViewer { GeometryMeshProperty = BuildingDesign.Opening.Helper.OpeningFrameMeshProperty };
 
-			GridNodeOnSurfaceFactoryViewer = new GridNodeOnSurfaceFactoryViewer();
-			PolylineNodeFactoryViewer = new PolylineNodeFactoryViewer();
+			GridNodeOnSurfaceFactoryViewer = new GridNodeOnSurfaceFactoryViewer(false, null);
+			PolylineNodeFactoryViewer = new PolylineNodeFactoryViewer(false);
 			TextMaterial<Vector3> groupLabelMaterial = Helper.CreateTextMaterial(Colors.Black, -1, RelativePositions.Center);
-			EvaluationPointsGroupNamesViewer = new EvaluationPointsGroupNamesViewer(groupLabelMaterial, TextMeshTolerance) { FontSizeRatio = FontSizeRatio};
+			EvaluationPointsGroupNamesViewer = new EvaluationPointsGroupNamesViewer(groupLabelMaterial, TextMeshTolerance, false) { FontSizeRatio = FontSizeRatio};
 			EvaluationPointNormalViewer = new EvaluationPointsGroupNormalViewer();
 
 			//value viewers for specific illuminance values
@@ -1367,16 +1367,16 @@ namespace BuildingDesign.Project.ViewMode {
 
 			TextMaterial<Vector3> selectedMaterial = Helper.CreateTextMaterial(DefaultMaterials.SelectingColor, -1, RelativePositions.Center);
 			EvaluationPointsGroupValuesViewers = new[] {
-				new EvaluationPointsGroupValuesViewer(DisplayedValues.Above, sufficientValueMaterial, TextMeshTolerance) { FontSizeRatio = FontSizeRatio },
-				new EvaluationPointsGroupValuesViewer(DisplayedValues.Below, insufficientValueMaterial, TextMeshTolerance) { FontSizeRatio = FontSizeRatio },
-				new EvaluationPointsGroupValuesViewer(DisplayedValues.Good, desiredValueMaterial, TextMeshTolerance) { FontSizeRatio = FontSizeRatio }
+				new EvaluationPointsGroupValuesViewer(DisplayedValues.Above, sufficientValueMaterial, TextMeshTolerance, false) { FontSizeRatio = FontSizeRatio },
+				new EvaluationPointsGroupValuesViewer(DisplayedValues.Below, insufficientValueMaterial, TextMeshTolerance, false) { FontSizeRatio = FontSizeRatio },
+				new EvaluationPointsGroupValuesViewer(DisplayedValues.Good, desiredValueMaterial, TextMeshTolerance, false) { FontSizeRatio = FontSizeRatio }
 			};
 
 			EvaluationPointsGroupValuesViewersForSelectedNodes = new EvaluationPointsGroupValuesViewerForSelectedNodes(selectedMaterial, TextMeshTolerance, true) { FontSizeRatio = FontSizeRatio};
 			IsolinesValueViewers = new[] {
-				new IsolinesValueViewer(DisplayedValues.Below, insufficientValueMaterial, TextMeshTolerance){ FontSizeRatio = FontSizeRatio},
-				new IsolinesValueViewer(DisplayedValues.Above, sufficientValueMaterial, TextMeshTolerance){ FontSizeRatio = FontSizeRatio},
-				new IsolinesValueViewer(DisplayedValues.Good, desiredValueMaterial, TextMeshTolerance){ FontSizeRatio = FontSizeRatio}
+				new IsolinesValueViewer(DisplayedValues.Below, insufficientValueMaterial, TextMeshTolerance, false){ FontSizeRatio = FontSizeRatio},
+				new IsolinesValueViewer(DisplayedValues.Above, sufficientValueMaterial, TextMeshTolerance, false){ FontSizeRatio = FontSizeRatio},
+				new IsolinesValueViewer(DisplayedValues.Good, desiredValueMaterial, TextMeshTolerance, false){ FontSizeRatio = FontSizeRatio}
 			};
 			IsolinesValueViewersForSelectedNodes = new[] {
 				new IsolinesValueViewer(DisplayedValues.Below, insufficientValueMaterial, TextMeshTolerance, true){ FontSizeRatio = FontSizeRatio},
@@ -1403,13 +1403,13 @@ namespace BuildingDesign.Project.ViewMode {
 			ExteriorIlluminationIntensityGeometryViewer = new IlluminatedMeshViewer(LightMeshShader, GeometryRenderingIndex + 1, 2);
 			ExteriorIlluminationIntensityGeometryViewerForTransparentGeometries = new IlluminatedMeshViewer(LightMeshShader, TransparentGeometryRenderingIndex + 1, 2, false, true);
 			
-			ColorLightingViewer = new BDColorWithLightingGeometryViewer(FilledColorWithLightingShader, GeometryRenderingIndex);
-			ColorLightingViewerForGeneralObjects = new BDColorWithLightingGeometryViewer(FilledColorWithLightingShader, GeometryRenderingIndex + 1);
-			ColorLightingViewerForBuildings = new BDColorWithLightingGeometryViewer(FilledColorWithLightingShader, GeometryRenderingIndex + 2);
+			ColorLightingViewer = new BDColorWithLightingGeometryViewer(FilledColorWithLightingShader, GeometryRenderingIndex, false);
+			ColorLightingViewerForGeneralObjects = new BDColorWithLightingGeometryViewer(FilledColorWithLightingShader, GeometryRenderingIndex + 1, false);
+			ColorLightingViewerForBuildings = new BDColorWithLightingGeometryViewer(FilledColorWithLightingShader, GeometryRenderingIndex + 2, false);
 			ColorLightingViewerTransparent = new BDColorWithLightingGeometryViewer(FilledColorWithLightingShader, TransparentGeometryRenderingIndex, true);
 			
-			ColorWithoutLightingGeometryViewer = new BDColorWithoutLightingGeometryViewer(FilledColorWithoutLightingShader, GeometryRenderingIndex + 50);
-			ColorWithoutLightingForNodesWithoutSemanticGeometryViewer = new BDColorWithoutLightingGeometryViewer(FilledColorWithoutLightingShader, DecalsGeometryRenderingIndex);
+			ColorWithoutLightingGeometryViewer = new BDColorWithoutLightingGeometryViewer(FilledColorWithoutLightingShader, GeometryRenderingIndex + 50, false);
+			ColorWithoutLightingForNodesWithoutSemanticGeometryViewer = new BDColorWithoutLightingGeometryViewer(FilledColorWithoutLightingShader, DecalsGeometryRenderingIndex, false);
 			ColorWithoutLightingGeometryWithTransparencyViewer = new BDColorWithoutLightingGeometryViewer(FilledColorWithoutLightingShader, TransparentGeometryRenderingIndex + 50, true);
 			OpeningGlassGeometryViewer = new OpeningGlassGeometryViewer(FilledColorWithoutLightingShader, TransparentGeometryRenderingIndex + 50, true);
 			
@@ -1418,14 +1418,14 @@ namespace BuildingDesign.Project.ViewMode {
 			// Each billboard mode gets its own viewer, because the billboard variants need a
 			// different shader from the fixed-orientation one.
 			FilledGroupTextMeshGeometryViewers = new[] {
-				new FilledGroupTextMeshGeometryViewer(FilledColorWithoutLightingShader, GeometryRenderingIndex + 401, billboardMode: BillboardMode.NoBillboarding), 
-				new FilledGroupTextMeshGeometryViewer(FilledColorWithoutLightingBillboardShader, GeometryRenderingIndex + 401, billboardMode: BillboardMode.ConstainedBillboarding),
-				new FilledGroupTextMeshGeometryViewer(FilledColorWithoutLightingBillboardShader, GeometryRenderingIndex + 403, billboardMode: BillboardMode.BillboardingToCamera),
+				new FilledGroupTextMeshGeometryViewer(FilledColorWithoutLightingShader, GeometryRenderingIndex + 401, false, BillboardMode.NoBillboarding), 
+				new FilledGroupTextMeshGeometryViewer(FilledColorWithoutLightingBillboardShader, GeometryRenderingIndex + 401, false, BillboardMode.ConstainedBillboarding),
+				new FilledGroupTextMeshGeometryViewer(FilledColorWithoutLightingBillboardShader, GeometryRenderingIndex + 403, false, BillboardMode.BillboardingToCamera),
 			};
 			OutlineGroupTextMeshGeometryViewers = new[] {
-				new OutlineGroupTextMeshGeometryViewer(ThinLineShader, GeometryRenderingIndex + 402, billboardMode: BillboardMode.NoBillboarding), 
-				new OutlineGroupTextMeshGeometryViewer(ThinLineBillboardShader, GeometryRenderingIndex + 404, billboardMode: BillboardMode.ConstainedBillboarding),
-				new OutlineGroupTextMeshGeometryViewer(ThinLineBillboardShader, GeometryRenderingIndex + 404, billboardMode: BillboardMode.BillboardingToCamera),
+				new OutlineGroupTextMeshGeometryViewer(ThinLineShader, GeometryRenderingIndex + 402, false, BillboardMode.NoBillboarding), 
+				new OutlineGroupTextMeshGeometryViewer(ThinLineBillboardShader, GeometryRenderingIndex + 404, false, BillboardMode.ConstainedBillboarding),
+				new OutlineGroupTextMeshGeometryViewer(ThinLineBillboardShader, GeometryRenderingIndex + 404, false, BillboardMode.BillboardingToCamera),
 			};
 			
 			// A rendering index of int.MaxValue with the depth test disabled makes this viewer
@@ -1439,7 +1439,7 @@ namespace BuildingDesign.Project.ViewMode {
 				DashLengthRatio = DashLengthRatio
 			};
 			
-			WorkingPlaneGeometryViewer = new WorkingPlaneGeometryViewer(WorkingPlaneThickLineShader);
+			WorkingPlaneGeometryViewer = new WorkingPlaneGeometryViewer(WorkingPlaneThickLineShader, TransparentWireGeometryRenderingIndex, true);
 			
 			PointSpriteViewer = new PointSpriteGeometryViewer<Vector3>(PointSpriteShader, int.MaxValue);
 			var pointSize = ApplicationSettings.Instance.GetValue<double>(BuildingDesign.Helper.PointSizeProperty);
@@ -1456,7 +1456,7 @@ namespace BuildingDesign.Project.ViewMode {
 			
 			TextSpriteViewer = new TextSpriteViewer<Vector3>(PointSpriteShader, PointSpriteRenderingIndex + 1);
 			
-			PositionViewer = new RoomPositionNodeViewer(TextMeshTolerance, ellipseTolerance: 1);
+			PositionViewer = new RoomPositionNodeViewer(TextMeshTolerance, false);
 			
 			RegisterRenderingEvents(true);
 		}

@@ -185,6 +185,8 @@ namespace LorsaRa.Modelling.Scene.Materials
 
 		public TextMaterial<V> CloneWithChange(double size) => CloneWith<TextMaterial<V>>(m => m._size = size);
 
+		public TextMaterial<V> CloneWithChange(IColor color) => CloneWith<TextMaterial<V>>(m => m._color = color);
+
 		public TextMaterial<V> CloneWithChange(double size, RelativePositions relativePosition) => CloneWith<TextMaterial<V>>(m =>
 		{
 			m._size = size;

@@ -58,6 +58,32 @@ namespace LorsaRa.Modelling.Scene.D3
 		public bool IsPerpendicularTranslationEnabled { get; set; }
 
 		/// <summary>
+		/// The point the move started at, in the world.
+		/// </summary>
+		public Vector3 MouseDownPosition
+		{
+			get => _mouseDownPosition;
+			set => _mouseDownPosition = value;
+		}
+
+		/// <summary>
+		/// Moves the nodes selected in the scene from the cursor on, as a press of the left button
+		/// does; the translator is enabled for it.
+		/// </summary>
+		public void StartTranslatingSelectedNodes()
+		{
+			TranslatedNodes = Observable?.SceneManager.SelectedNodes.ToList();
+			if (IsEnabled)
+			{
+				StartMove();
+			}
+			else
+			{
+				IsEnabled = true;
+			}
+		}
+
+		/// <summary>
 		/// Takes the cursor as the point the move started at.
 		/// </summary>
 		public void UpdateMouseDownPosition()

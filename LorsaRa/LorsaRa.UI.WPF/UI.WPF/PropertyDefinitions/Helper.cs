@@ -101,7 +101,7 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 		/// The text the to-text converter of the metadata gives for <paramref name="value"/>; where
 		/// there is none, <see cref="FormatValue"/>.
 		/// </summary>
-		public static object FormatValueWithToTextConverter(object value, MetadataCollection metadata, object owner = null, string context = null)
+		public static object FormatValueWithToTextConverter(this object value, MetadataCollection metadata, object owner = null, string context = null)
 		{
 			var converter = metadata != null ? Metadata.ToTextConverter.GetValue(metadata, owner, context) : null;
 			if (converter != null)

@@ -342,6 +342,12 @@ namespace LorsaRa.Modelling.Scene
 		static readonly object CursorTag = new object();
 
 		/// <summary>
+		/// The node that marks the cursor in the overlay of the current render window; null when
+		/// there is none.
+		/// </summary>
+		public ISceneNode<Vector2> CursorNode => CurrentRenderWindow?.SceneViewer2D?.SceneManager?.Root.Children.FirstOrDefault(n => n.Tag == CursorTag);
+
+		/// <summary>
 		/// Zooms the camera of <paramref name="renderWindow"/> to the visible scene.
 		/// </summary>
 		protected virtual void AutoZoom(RenderWindow<V> renderWindow)
