@@ -66,11 +66,11 @@ namespace BuildingDesign.Project
             LinePen.MiterLimit = 1.0;
             LinePen.Freeze();
 
-            RedLinePen = new Pen(Helper.BuildingDesignRed, 1.0);
+            RedLinePen = new Pen(BuildingDesign.Helper.BuildingDesignRed, 1.0);
             RedLinePen.MiterLimit = 1.0;
             RedLinePen.Freeze();
 
-            BackroundBrush = new SolidColorBrush(Colors.Black) { Opacity = 0.75 };
+            BackroundBrush = new SolidColorBrush(System.Windows.Media.Colors.Black) { Opacity = 0.75 };
 
             _typeFace = new Typeface(new FontFamily("Calibri"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             _redTypeFace = new Typeface(new FontFamily("Calibri"), FontStyles.Normal, FontWeights.ExtraBold, FontStretches.Normal);
@@ -83,7 +83,7 @@ namespace BuildingDesign.Project
             FontSize = 11.0;
 
             FontBrush = new SolidColorBrush(defaultFontColor);
-            ZeroFontBrush = Helper.BuildingDesignRed;
+            ZeroFontBrush = BuildingDesign.Helper.BuildingDesignRed;
         }
 
         public Brush FontBrush { get; private set; }

@@ -342,6 +342,12 @@ namespace LorsaRa.Modelling.Scene
 		static readonly object CursorTag = new object();
 
 		/// <summary>
+		/// The node that marks the cursor in the overlay of the current render window; null when
+		/// there is none.
+		/// </summary>
+		public ISceneNode<Vector2> CursorNode => CurrentRenderWindow?.SceneViewer2D?.SceneManager?.Root.Children.FirstOrDefault(n => n.Tag == CursorTag);
+
+		/// <summary>
 		/// Zooms the camera of <paramref name="renderWindow"/> to the visible scene.
 		/// </summary>
 		protected virtual void AutoZoom(RenderWindow<V> renderWindow)
@@ -476,6 +482,32 @@ namespace LorsaRa.Modelling.Scene
 		{
 			CurrentRenderWindow = _renderWindows.FirstOrDefault(w => w.Host == sender) ?? CurrentRenderWindow;
 			SceneViewerMouseWheel?.Invoke(this, e);
+		}
+
+		/// <summary>
+		/// Presses the left button of the mouse over the current render window, as the user
+		/// would: the observers take it as the mouse's own.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonDown()
+		{
+			SceneViewerMouseLeftButtonDown?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// Releases the left button of the mouse over the current render window.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonUp()
+		{
+			SceneViewerMouseLeftButtonUp?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// Clicks with the left button at the cursor: pressed, then released.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonClick()
+		{
+			OnSceneViewerMouseLeftButtonDown();
+			OnSceneViewerMouseLeftButtonUp();
 		}
 
 		void OnPropertyChanging(string propertyName)
