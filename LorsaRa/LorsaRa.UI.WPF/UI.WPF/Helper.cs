@@ -232,16 +232,17 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
-		/// The position of the first item of <paramref name="items"/> that <paramref name="match"/>
-		/// accepts; -1 when none does.
+		/// The position of the first item (with <paramref name="fromStart"/>, else the last) of
+		/// <paramref name="items"/> that <paramref name="match"/> accepts; -1 when none does.
 		/// </summary>
-		public static int IndexOf(this ItemCollection items, Func<object, bool> match)
+		public static int IndexOf(this ItemCollection items, Func<object, bool> match, bool fromStart = true)
 		{
 			for (int i = 0; i < items.Count; i++)
 			{
-				if (match(items[i]))
+				int index = fromStart ? i : items.Count - 1 - i;
+				if (match(items[index]))
 				{
-					return i;
+					return index;
 				}
 			}
 			return -1;
@@ -363,10 +364,32 @@ namespace LorsaRa.UI.WPF
 		/// <summary>
 		/// Closes the window <paramref name="element"/> is in.
 		/// </summary>
-		public static void CloseParentWindow(DependencyObject element)
+		public static void CloseParentWindow(this DependencyObject element)
 		{
 			Window window = element == null ? null : Window.GetWindow(element);
 			window?.Close();
+		}
+
+		/// <summary>
+		/// Closes the window <paramref name="element"/> is in with <paramref name="dialogResult"/>
+		/// as the result of its ShowDialog; a window not shown as a dialog is just closed.
+		/// </summary>
+		public static void CloseParentWindow(this DependencyObject element, bool? dialogResult)
+		{
+			Window window = element == null ? null : Window.GetWindow(element);
+			if (window == null)
+			{
+				return;
+			}
+			try
+			{
+				// Setting the result closes a dialog.
+				window.DialogResult = dialogResult;
+			}
+			catch (InvalidOperationException)
+			{
+				window.Close();
+			}
 		}
 
 		/// <summary>
