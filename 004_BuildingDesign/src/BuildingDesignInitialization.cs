@@ -126,9 +126,9 @@ namespace BuildingDesign
             FromCadRotation = MatrixD3.Rotation(Vector3.E1, double.Pi / 2.0);
             // The first delegate converts to CAD coordinates and the second converts back with the
             // inverse rotation. The value must be a Vector3, or the cast throws.
-            CadPositionConverter = new DelegateConverter((object value) => ModelCadConverter.CadRotation * ((Vector3)value), (object value) => ModelCadConverter.CadRotationInverted * ((Vector3)value));
-            ReflectanceArrayConverter = new DelegateConverter((object value) => ReflectanceArrayToIrradianceConverter.GetDisplayString((IList<Reflection>)value));
-            BrushConverter = new DelegateConverter((object brush) => ((Brush)brush).ToColor().ToBaseObject<Bgra>());
+            CadPositionConverter = new DelegateConverter((object value) => ToCadRotation.TransformPoint((Vector3)value), (object value) => FromCadRotation.TransformPoint((Vector3)value));
+            ReflectanceArrayConverter = new DelegateConverter((object value) => ((IList<double>)value).ToText((double reflectance) => reflectance.ToString("0.##"), "; "));
+            BrushConverter = new DelegateConverter((object brush) => brush is SolidColorBrush solid ? new LorsaRa.Common.Colors.ColorSRGB(solid.Color.R, solid.Color.G, solid.Color.B, solid.Color.A) : null);
             // A style that only collapses the element it is applied to.
             CollapsedClearButtonStyle = new Style();
             CollapsedClearButtonStyle.Setters.Add(new Setter
@@ -254,6 +254,16 @@ namespace BuildingDesign
             OpenBackupProjects();
         }
 
+        /// <summary>
+        /// Opens a transaction named <paramref name="name"/> on the action stack of the current
+        /// project: the changes made until it is disposed are undone as one step. Null when no
+        /// project is open.
+        /// </summary>
+        public static IDisposable BeginTransactionOnCurrentActionStack(string name)
+        {
+            return (Instance?.ProjectsViewModel?.GetCurrentProject() as global::BuildingDesign.Project.Project)?.ActionStack.BeginTransaction(name);
+        }
+
         public void InitAfterPluginsLoaded()
         {
             // User settings are parsed only after plugins are loaded. Application settings are
@@ -273,6 +283,9 @@ namespace BuildingDesign
             // once for the settings just read, not only for later changes.
             ApplicationSettings.Instance.PropertyChanged += OnApplicationSettingsChanged;
             ApplicationSettings.Instance.NotifyPropertyChanged();
+            // The loaded plugins put their tutorials on the welcome page, which sorts them with the user settings.
+            foreach (PluginBase plugin in PluginHost.EnabledPlugins.OfType<PluginBase>())
+                plugin.AddTutorials(WelcomePage.Tutorials);
             LorsaRa.Common.UserSettings.Helper.LoadUserSettings(WelcomePage);
             WelcomePage.UpdateLoginButtonText();
         }

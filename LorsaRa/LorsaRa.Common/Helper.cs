@@ -90,6 +90,11 @@ namespace LorsaRa.Common
 
 		public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
 
+		/// <summary>
+		/// The full text of <paramref name="exception"/> for a log: type, message, stack and inner exceptions.
+		/// </summary>
+		public static string ToText(this Exception exception) => exception?.ToString();
+
 		public static void Swap<T>(ref T a, ref T b)
 		{
 			T c = a;
@@ -143,7 +148,7 @@ namespace LorsaRa.Common
 		/// <paramref name="value"/> as text in <paramref name="format"/>, rounded first so that a
 		/// value that rounds to zero shows no minus sign.
 		/// </summary>
-		public static string FormatWithRounding(double value, string format, IFormatProvider provider)
+		public static string FormatWithRounding(this double value, string format, IFormatProvider provider = null)
 		{
 			provider ??= System.Globalization.CultureInfo.CurrentCulture;
 			string text = value.ToString(format, provider);

@@ -104,6 +104,26 @@ namespace LorsaRa.Common.Collections
 		/// </summary>
 		public bool NotifyItemChanges => _notifyItemChanges;
 
+		/// <summary>
+		/// True stops passing on the changes of the items; false passes them on from now on.
+		/// </summary>
+		public bool DontNotifyItemsSubchanges
+		{
+			get => !_notifyItemChanges;
+			set
+			{
+				if (value != _notifyItemChanges)
+				{
+					return;
+				}
+				foreach (var item in _items)
+				{
+					RegisterSubChange(!value, item, IndexerName);
+				}
+				_notifyItemChanges = !value;
+			}
+		}
+
 		#region IList
 
 		public int Count => _items.Count;
@@ -261,6 +281,31 @@ namespace LorsaRa.Common.Collections
 			using (SuppressChangeNotifications(false))
 			{
 				SetFrom(items);
+			}
+		}
+
+		/// <summary>
+		/// Replaces the items by <paramref name="items"/>: when at most <paramref name="maxSingleChanges"/>
+		/// items go or come, each is notified on its own, so the views keep the items that stay;
+		/// more make one reset.
+		/// </summary>
+		public void SetFrom(IEnumerable<T> items, int maxSingleChanges)
+		{
+			var newItems = items?.ToList() ?? new List<T>();
+			var removed = _items.Where(i => !newItems.Contains(i)).ToList();
+			var added = newItems.Where(i => !_items.Contains(i)).ToList();
+			if (removed.Count + added.Count > maxSingleChanges)
+			{
+				SetFrom(newItems);
+				return;
+			}
+			foreach (T item in removed)
+			{
+				Remove(item);
+			}
+			foreach (T item in added)
+			{
+				Add(item);
 			}
 		}
 

@@ -74,6 +74,10 @@ namespace LorsaRa.Modelling.Scene
 
 		public event EventHandler<MouseWheelEventArgs> SceneViewerMouseWheel;
 
+		public event EventHandler<ValueEventArgs<Key>> SceneViewerKeyDown;
+
+		public event EventHandler<ValueEventArgs<Key>> SceneViewerKeyUp;
+
 		public event EventHandler<ValueEventArgs<RenderWindow<V>>> RenderWindowAdded;
 
 		public event EventHandler<ValueEventArgs<RenderWindow<V>>> RenderWindowRemoved;
@@ -342,6 +346,12 @@ namespace LorsaRa.Modelling.Scene
 		static readonly object CursorTag = new object();
 
 		/// <summary>
+		/// The node that marks the cursor in the overlay of the current render window; null when
+		/// there is none.
+		/// </summary>
+		public ISceneNode<Vector2> CursorNode => CurrentRenderWindow?.SceneViewer2D?.SceneManager?.Root.Children.FirstOrDefault(n => n.Tag == CursorTag);
+
+		/// <summary>
 		/// Zooms the camera of <paramref name="renderWindow"/> to the visible scene.
 		/// </summary>
 		protected virtual void AutoZoom(RenderWindow<V> renderWindow)
@@ -476,6 +486,49 @@ namespace LorsaRa.Modelling.Scene
 		{
 			CurrentRenderWindow = _renderWindows.FirstOrDefault(w => w.Host == sender) ?? CurrentRenderWindow;
 			SceneViewerMouseWheel?.Invoke(this, e);
+		}
+
+		/// <summary>
+		/// Presses the left button of the mouse over the current render window, as the user
+		/// would: the observers take it as the mouse's own.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonDown()
+		{
+			SceneViewerMouseLeftButtonDown?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// Releases the left button of the mouse over the current render window.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonUp()
+		{
+			SceneViewerMouseLeftButtonUp?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// Clicks with the left button at the cursor: pressed, then released.
+		/// </summary>
+		public void OnSceneViewerMouseLeftButtonClick()
+		{
+			OnSceneViewerMouseLeftButtonDown();
+			OnSceneViewerMouseLeftButtonUp();
+		}
+
+		/// <summary>
+		/// Presses <paramref name="key"/> in the scene, as when the render window has the focus:
+		/// for an editor beside the scene that passes its keys on.
+		/// </summary>
+		public void OnSceneViewerKeyDown(Key key)
+		{
+			SceneViewerKeyDown?.Invoke(this, new ValueEventArgs<Key>(key));
+		}
+
+		/// <summary>
+		/// Releases <paramref name="key"/> in the scene.
+		/// </summary>
+		public void OnSceneViewerKeyUp(Key key)
+		{
+			SceneViewerKeyUp?.Invoke(this, new ValueEventArgs<Key>(key));
 		}
 
 		void OnPropertyChanging(string propertyName)
