@@ -1,4 +1,5 @@
 using LorsaRa.Common;
+using LorsaRa.Common.MVVM;
 using LorsaRa.Data;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
@@ -65,9 +66,9 @@ namespace BuildingDesign.Velnora
     public LuminaireDataSourceFilterView()
       : base(Properties.Resources.LuminaireSelector_FiltersHeader, Properties.Resources.Luminaires, LorsaRa.Common.Properties.Resources.Properties)
     {
-      this._importLuminaireCommand = new RelayCommand((System.Action) (() => this.OnImportLuminaire()), Properties.Resources.ImportLuminaire, Properties.Resources.ImportLuminaire_Description, "ImportLuminaire", new InputGesture[0]);
-      this._exportLuminaireCommand = new RelayCommand((System.Action) (() => this.OnExportLuminaire()), (System.Func<bool>) (() => this.OnCanExportLuminaire()), Properties.Resources.ExportLuminaire, Properties.Resources.ExportLuminaire_Description, "ExportLuminaireToEulumdat", new InputGestureCollection());
-      this._removeLuminaireCommand = new RelayCommand((System.Action) (() => this.OnRemoveLuminaire()), (System.Func<bool>) (() => this.OnCanRemoveLuminaire()), Properties.Resources.RemoveLuminaire, Properties.Resources.RemoveLuminaire_Description, "RemoveLuminaire", new InputGestureCollection());
+      this._importLuminaireCommand = new RelayCommand((System.Action) (() => this.OnImportLuminaire()), null, Properties.Resources.ImportLuminaire, "ImportLuminaire", Properties.Resources.ImportLuminaire_Description);
+      this._exportLuminaireCommand = new RelayCommand((System.Action) (() => this.OnExportLuminaire()), (System.Func<bool>) (() => this.OnCanExportLuminaire()), Properties.Resources.ExportLuminaire, "ExportLuminaireToEulumdat", Properties.Resources.ExportLuminaire_Description);
+      this._removeLuminaireCommand = new RelayCommand((System.Action) (() => this.OnRemoveLuminaire()), (System.Func<bool>) (() => this.OnCanRemoveLuminaire()), Properties.Resources.RemoveLuminaire, "RemoveLuminaire", Properties.Resources.RemoveLuminaire_Description);
     }
 
     public RelayCommand ImportLuminaireCommand

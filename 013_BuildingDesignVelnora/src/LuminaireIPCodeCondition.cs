@@ -29,10 +29,10 @@ namespace BuildingDesign.Velnora
 		static LuminaireIPCodeCondition()
 		{
 			// The step change of 0 is applied to both bounds.
-			FromProperty = PropertyOf<LuminaireIPCodeCondition>(nameof(From), true, false, new ResourceValue<string>(nameof(LorsaRa.Products.Electrical.Resources.IPCode)));
+			FromProperty = PropertyOf<LuminaireIPCodeCondition>(nameof(From), true, false, new ResourceValue<string>(nameof(LorsaRa.Products.Electrical.Properties.Resources.IPCode)));
 			StepChange.SetValue(FromProperty.Metadata, 0);
 
-			ToProperty = PropertyOf<LuminaireIPCodeCondition>(nameof(To), true, false, new ResourceValue<string>(nameof(LorsaRa.Products.Electrical.Resources.IPCode)));
+			ToProperty = PropertyOf<LuminaireIPCodeCondition>(nameof(To), true, false, new ResourceValue<string>(nameof(LorsaRa.Products.Electrical.Properties.Resources.IPCode)));
 			StepChange.SetValue(ToProperty.Metadata, 0);
 		}
 

@@ -123,6 +123,11 @@ namespace LorsaRa.Common
 			_quantity = quantity;
 		}
 
+		/// <summary>
+		/// The item, as the property panels show and edit it.
+		/// </summary>
+		public static readonly IProperty ItemProperty = PropertyDefinitions.Helper.PropertyOf<ItemQuantity<TItem, TQuantity>>(nameof(Item), false);
+
 		public TItem Item => _item;
 
 		public TQuantity Quantity => _quantity;

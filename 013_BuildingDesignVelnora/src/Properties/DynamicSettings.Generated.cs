@@ -10,6 +10,15 @@ namespace BuildingDesign.Velnora.Properties {
             }
         }
         
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ftp://localhost")]
+        public string LuminairesDatabaseFtpPath {
+            get {
+                return ((string)(this["LuminairesDatabaseFtpPath"]));
+            }
+        }
+        
         public Settings() {
         }
         

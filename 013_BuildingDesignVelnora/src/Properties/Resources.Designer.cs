@@ -5601,5 +5601,47 @@ namespace BuildingDesign.Velnora.Properties {
                 return ResourceManager.GetString("Wrestling_name", resourceCulture);
             }
         }
+        
+        public static string ExportToCAD {
+            get {
+                return ResourceManager.GetString("ExportToCAD", resourceCulture);
+            }
+        }
+        
+        public static string GridLuminaireGroup {
+            get {
+                return ResourceManager.GetString("GridLuminaireGroup", resourceCulture);
+            }
+        }
+        
+        public static string GridLuminaireGroupOnSurface {
+            get {
+                return ResourceManager.GetString("GridLuminaireGroupOnSurface", resourceCulture);
+            }
+        }
+        
+        public static string LuminaireImageNotAvailable {
+            get {
+                return ResourceManager.GetString("LuminaireImageNotAvailable", resourceCulture);
+            }
+        }
+        
+        public static string NormalDirections_Custom {
+            get {
+                return ResourceManager.GetString("NormalDirections_Custom", resourceCulture);
+            }
+        }
+        
+        public static string RemoveLuminaire {
+            get {
+                return ResourceManager.GetString("RemoveLuminaire", resourceCulture);
+            }
+        }
+        
+        public static string RemoveLuminaire_Description {
+            get {
+                return ResourceManager.GetString("RemoveLuminaire_Description", resourceCulture);
+            }
+        }
     }
 }
