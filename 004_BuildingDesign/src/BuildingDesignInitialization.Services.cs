@@ -336,15 +336,6 @@ namespace BuildingDesign
 			return ActionStack.SuppressCurrent();
 		}
 
-		/// <summary>
-		/// Joins the changes made until the result is disposed into one step of the history of the
-		/// project being edited; null when no project is edited.
-		/// </summary>
-		public static IDisposable BeginTransactionOnCurrentActionStack(string name)
-		{
-			return ActionStack.Current?.BeginTransaction(name);
-		}
-
 		#endregion
 
 		#region Properties
