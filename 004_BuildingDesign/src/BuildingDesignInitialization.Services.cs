@@ -61,6 +61,7 @@ namespace BuildingDesign
 			services.AddSingleton<IModelExportService, ModelExportService>();
 			services.AddSingleton<IEvaluatedPointsGroupsExportService, EvaluatedPointsGroupsExportService>();
 			services.AddSingleton<IRoomLookupService, RoomLookupService>();
+			services.AddSingleton<Tutorials.ISoundsDownloadService, Tutorials.SoundsDownloadService>();
 			services.AddSingleton<LorsaRa.Common.IO.IAccessToFilesService, LorsaRa.Common.IO.AccessToFilesService>();
 			services.AddSingleton<LorsaRa.Common.Factories.IPropertyValueSuggestionsServiceFactory, LorsaRa.Common.Factories.PropertyValueSuggestionsServiceFactory>();
 			// The files of the installations server; its address is a setting.
