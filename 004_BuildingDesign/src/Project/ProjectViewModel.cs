@@ -541,6 +541,8 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         Commands.Add(OnAddMapNode, OnCanAddMapNode, "AddMapNode", Resources.AddMapNode);
         Commands.Add(OnDxfImport, OnCanAddCADObject, "DxfImport", Resources.DxfImport);
         Commands.Add(OnPdfImport, OnCanAddCADObject, "PdfImport", Resources.PdfImport);
+        Commands.Add(OnModelImport, () => !IsManipulatingOn, "ModelImport", Resources.ModelImport);
+        Commands.Add(OnModelExport, () => Model.SelectedItems.OfType<ISceneNode<Vector3>>().Any(), "ModelExport", Resources.ModelExport);
 
         Commands.Add(OnAddRectangleOpeningToWall, OnCanAddOpening, AddRectangleOpeningToWall, Resources.AddOpeningToWall);
         Commands.Add(OnAddRectangleOpeningToCeiling, OnCanAddOpening, AddRectangleOpeningToCeiling, Resources.AddOpeningToCeiling);
@@ -845,6 +847,47 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         using (Model.ActionStack.BeginTransaction(Resources.DxfImport))
         {
             AddDxfNode(dxfNode);
+        }
+    }
+
+    /// <summary>
+    /// Imports the models of the files chosen by the user, as the import dialog made them, into
+    /// the scene as one general object, in one undoable step.
+    /// </summary>
+    void OnModelImport()
+    {
+        StopManipulators();
+        var paths = NavigationService.Current.ShowOpenDialog(new OpenDialogData(ApplicationInfo.Instance.Name, Resources.ModelFiles, true));
+        if (paths == null || paths.Length == 0 || string.IsNullOrEmpty(paths[0]))
+            return;
+
+        var node = _modelImportService.ImportModel(paths);
+        if (node == null)
+            return;
+        using (Model.ActionStack.BeginTransaction(Resources.ModelImport))
+        {
+            node.SetSemantic("Object");
+            node.Layer = Model.GetLayer(Project.GeneralObjectsLayerId);
+            AddDxfNode(node);
+        }
+    }
+
+    /// <summary>
+    /// Writes the selected nodes to the model file chosen by the user.
+    /// </summary>
+    void OnModelExport()
+    {
+        var fileData = NavigationService.Current.ShowSaveDialog(new SaveDialogData(ApplicationInfo.Instance.Name, Resources.ModelFiles, Model.Name.CurrentOrDefault()));
+        if (fileData == null || string.IsNullOrEmpty(fileData.Path))
+            return;
+        try
+        {
+            _modelExportService.ExportModel(fileData.Path, Model.SelectedItems.OfType<ISceneNode<Vector3>>().ToArray());
+        }
+        catch (Exception e)
+        {
+            ApplicationLog.Instance.AddException(e);
+            NavigationService.Current.ShowErrorMessageBox(Resources.ExportFailed);
         }
     }
 
