@@ -10,6 +10,7 @@ using System.Linq;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Common.Collections;
 using BuildingDesign.Properties;
+using Selector = LorsaRa.Modelling.Scene.D3.Selector;
 
 namespace BuildingDesign.Opening
 {

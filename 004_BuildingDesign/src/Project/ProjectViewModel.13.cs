@@ -41,6 +41,7 @@ using Colors = LorsaRa.Common.Colors;
 using Random = System.Random;
 using RenderWindow = LorsaRa.Modelling.Scene.RenderWindow<LorsaRa.Math.LinearAlgebra.Vector3>;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using Selector = LorsaRa.Modelling.Scene.D3.Selector;
 using Vector2 = LorsaRa.Math.LinearAlgebra.Vector2;
 using Vector3 = LorsaRa.Math.LinearAlgebra.Vector3;
 
