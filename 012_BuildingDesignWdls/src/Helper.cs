@@ -11,6 +11,8 @@ using BuildingDesign.Daylight;
 using BuildingDesign.Daylight.SolarTubes;
 using BuildingDesign.Plugin;
 using BuildingDesign.Room;
+using BuildingDesign.Wdls.EvaluatedPoints.ObservedValues;
+using BuildingDesign.Wdls.EvaluatedPointsGroups;
 using BuildingDesign.Wdls.Properties;
 
 namespace BuildingDesign.Wdls;
@@ -57,11 +59,20 @@ public static class Helper
     public static void AddXMLActivators(IReader reader)
     {
         reader.XmlParsers["BuildingDesign.Wdls.Openings.GlassType"] = new GlassTypeParser();
-        reader.Activators["BuildingDesign.Wdls.SolarTubes.SolarTube"] = new SolarTube.Activator();
+        // One activator serves the solar tubes of older files, saved under the Wdls name, and of new ones.
+        SolarTube.Activator solarTubeActivator = new SolarTube.Activator();
+        reader.Activators["BuildingDesign.Wdls.SolarTubes.SolarTube"] = solarTubeActivator;
+        reader.Activators[typeof(SolarTube).ToString()] = solarTubeActivator;
         reader.XmlParsers["BuildingDesign.Wdls.SkyType"] = new EnumXMLParser(typeof(SkyType));
         // The key is the full type name, so renaming or moving the Wdls type changes which saved
         // entries this activator matches.
         reader.Activators[typeof(global::BuildingDesign.Wdls.Wdls).ToString()] = PluginBase.Activator.Instance;
+        // The groups and observed values that the plugin puts into projects, read back by their own activators.
+        reader.Activators[typeof(DaylightRatioInRoomGroup).ToString()] = new DaylightRatioInRoomGroup.Activator();
+        reader.Activators[typeof(DaylightRatioOnOpeningsGroup).ToString()] = new DaylightRatioOnOpeningsGroup.Activator();
+        reader.Activators[typeof(DaylightNormal).ToString()] = new DaylightNormal.Activator();
+        reader.Activators[typeof(DaylightRatioNormal).ToString()] = new DaylightRatioNormal.Activator();
+        reader.Activators[typeof(SupplementalIlluminanceNormal).ToString()] = new SupplementalIlluminanceNormal.Activator();
     }
 
     /// <summary>
