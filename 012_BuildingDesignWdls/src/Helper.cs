@@ -80,7 +80,7 @@ public static class Helper
     /// </summary>
     public static void SetDefaultAreaWdlsValues(this ISceneNode<Vector3> area)
     {
-        // Cleanness is checked separately because its default is fixed at Large instead of coming
+        // Cleanness is checked separately because its default is fixed at Dirty instead of coming
         // from settings.
         if (!area.DP.Contains(global::BuildingDesign.Room.Helper.CleannessProperty))
         {
