@@ -32,10 +32,10 @@ using BuildingDesign.EN17037.EvaluatedPointsGroups;
 using BuildingDesign.EN17037.Properties;
 using BuildingDesign.EN17037.Tutorials;
 using BuildingDesign.EvaluatedPoints;
+using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Geolocation;
 using BuildingDesign.Insolation;
 using BuildingDesign.Node.Wizard;
-using BuildingDesign.Object;
 using BuildingDesign.Plugin;
 using BuildingDesign.Project;
 using BuildingDesign.Project.ViewMode;
@@ -655,7 +655,7 @@ public class EN17037 : DaylightPluginBase
     {
         // The cast assumes every node given to this predicate is an evaluated point group; any
         // other node throws here.
-        IEvaluatedPointValue observedValue = (node as IEvaluatedPointsGroup).ObservedValue;
+        BuildingDesign.EvaluatedPoints.ObservedValues.IEvaluatedPointValue observedValue = (node as IEvaluatedPointsGroup).ObservedValue;
         return observedValue is DaylightNormal or DaylightRatioNormal;
     }
 

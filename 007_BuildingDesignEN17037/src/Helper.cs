@@ -68,7 +68,7 @@ namespace BuildingDesign.EN17037
          dynamicProperty.PropertyChanged += OnDaylightRequirementChanged;
          Metadata.Name.SetValue(dynamicProperty.Metadata, new ResourceValue<string>("DaylightRequirement"));
          Metadata.Group.SetValue(dynamicProperty.Metadata, BuildingDesign.Helper.ComputationGroup);
-         PropertyDefinitions.Metadata.ToTextConverter[dynamicProperty.Metadata] = new DelegateConverter(v =>
+         LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[dynamicProperty.Metadata] = new DelegateConverter(v =>
          {
             if (v is DaylightLevel)
             {
@@ -94,7 +94,7 @@ namespace BuildingDesign.EN17037
          dynamicProperty.PropertyChanged += OnOpeningsTypeChanged;
          Metadata.Name.SetValue(dynamicProperty.Metadata, new ResourceValue<string>("OpeningsType"));
          Metadata.Group.SetValue(dynamicProperty.Metadata, BuildingDesign.Helper.ComputationGroup);
-         PropertyDefinitions.Metadata.ToTextConverter[dynamicProperty.Metadata] = EnumToTextConverter.Create(typeof(OpeningsType));
+         LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ToTextConverter[dynamicProperty.Metadata] = EnumToTextConverter.Create(typeof(OpeningsType));
       }
 
       #endregion Static Constructors
@@ -519,7 +519,7 @@ namespace BuildingDesign.EN17037
       {
          if (!area.DP.Contains(Room.Helper.CleannessProperty))
          {
-            Room.Helper.SetCleanness(area, Cleanness.Normal);
+            Room.Helper.SetCleanness(area, Cleanness.Standard);
          }
 
          BuildingDesign.Computations.Helper.InitComputationProperties(area);

@@ -21,7 +21,7 @@ public class MinimalSunHeightAngleViewModel : UpDownDoubleViewModel
     {
         base.InitCommands();
 
-        Commands.Add(OnSetFromDateAndCoordinates, OnCanSetFromDateAndCoordinates, nameof(OnSetFromDateAndCoordinates), Properties.Resources.SetFromDateAndCoordinates);
+        Commands.Add(OnSetFromDateAndCoordinates, OnCanSetFromDateAndCoordinates, nameof(OnSetFromDateAndCoordinates), BuildingDesign.Properties.Resources.SetFromDateAndCoordinates);
     }
 
     private bool OnCanSetFromDateAndCoordinates()

@@ -16,7 +16,6 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using BuildingDesign.Geolocation;
 using BuildingDesign.Insolation;
 using BuildingDesign.Project;
-using BuildingDesign.Project.Commands.Undo;
 using BuildingDesign.Project.ViewMode;
 using InsolationHelper = BuildingDesign.Insolation.Helper;
 

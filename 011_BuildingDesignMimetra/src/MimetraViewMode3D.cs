@@ -4,8 +4,6 @@ namespace BuildingDesign.Mimetra
 	using LorsaRa.Math.LinearAlgebra;
 	using System.Linq;
 	using LorsaRa.Modelling.Scene.Viewers;
-	using BuildingDesign.Project.GeometryTransform;
-	using BuildingDesign.Project.Item;
 	using BuildingDesign.Project.ViewMode;
 	using BuildingDesign.Mimetra.Viewers.D3D9;
 

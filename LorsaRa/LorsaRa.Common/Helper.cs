@@ -148,7 +148,7 @@ namespace LorsaRa.Common
 		/// <paramref name="value"/> as text in <paramref name="format"/>, rounded first so that a
 		/// value that rounds to zero shows no minus sign.
 		/// </summary>
-		public static string FormatWithRounding(this double value, string format, IFormatProvider provider = null)
+		public static string FormatWithRounding(this double value, string format = null, IFormatProvider provider = null)
 		{
 			provider ??= System.Globalization.CultureInfo.CurrentCulture;
 			string text = value.ToString(format, provider);

@@ -36,6 +36,7 @@ namespace BuildingDesign.EvaluatedPoints
 		public static readonly DynamicProperty SummaryItemAverageValueProperty;
 		public static readonly DynamicProperty SummaryItemMaximalValueProperty;
 		public static readonly DynamicProperty SummaryItemUniformityProperty;
+		public static readonly DynamicProperty SummaryItemDesiredValueProperty;
 
 		static EvaluatedPointValue()
 		{
@@ -48,6 +49,7 @@ namespace BuildingDesign.EvaluatedPoints
 			SummaryItemAverageValueProperty = RegisterSummaryItemProperty("SummaryItemAverageValue", "Average");
 			SummaryItemMaximalValueProperty = RegisterSummaryItemProperty("SummaryItemMaximalValue", "MaxValue");
 			SummaryItemUniformityProperty = RegisterSummaryItemProperty("SummaryItemUniformity", "Uniformity");
+			SummaryItemDesiredValueProperty = RegisterSummaryItemProperty("SummaryItemDesiredValue", "DesiredValue");
 		}
 
 		private static DynamicProperty RegisterSummaryItemProperty(string name, string resourceName)

@@ -212,7 +212,7 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
         {
             // Keeps the global undo stack pointing at the current project's stack, or null when no
             // project is current.
-            ActionStack.Current = (CurrentProjectViewModel?.ModelObject as Project)?.ActionStack;
+            ActionStack.Current = (CurrentProjectViewModel?.Model as Project)?.ActionStack;
         }
     }
 

@@ -7,6 +7,7 @@ namespace BuildingDesign.Report
     {
         AutoZoom,
         UseRatio,
-        Auto
+        Auto,
+        Values
     }
 }

@@ -1,5 +1,3 @@
-using BuildingDesign.EN17037.Evaluation;
-using BuildingDesign.EvaluatedPoints.Applying;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Insolation.EvaluatedPointsGroups;
 using BuildingDesign.Project;

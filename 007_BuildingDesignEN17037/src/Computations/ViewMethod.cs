@@ -8,12 +8,8 @@ using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Insolation.Computations;
 using BuildingDesign.Opening;
 using BuildingDesign.Project;
-using BuildingDesign.EN17037.Evaluation;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
-using BuildingDesign.Illumination.ObservedValues;
 using BuildingDesign.Insolation.EvaluatedPointsGroups;
-using BuildingDesign.Material;
-using BuildingDesign.Object;
 using Resources = BuildingDesign.EN17037.Properties.Resources;
 
 namespace BuildingDesign.EN17037.Computations

@@ -31,7 +31,7 @@ namespace BuildingDesign.EN17037.EvaluatedPointsGroups
     /// The observed value name selects which Insolation observed value is created.
     /// </summary>
     public RoomInsolationGroup(string observedValueName, ISceneNodeLayer layer)
-      : this(EvaluatedPoints.ObservedValues.Insolation.CreateInitialized(observedValueName))
+      : this(BuildingDesign.EN17037.EvaluatedPoints.ObservedValues.Insolation.CreateInitialized(observedValueName))
     {
       this.SetSemantic("EvaluatedPointsGroup");
       Template = new EvaluatedPoint(layer);

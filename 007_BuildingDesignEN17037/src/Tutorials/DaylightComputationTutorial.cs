@@ -148,7 +148,7 @@ public static class DaylightComputationTutorial
         // the x < 0 wing.
         chapter.AddRectangleEvaluatedPointsGroupSteps("DaylightRatioNormal_EN17037", 0.85, ch => [new Vector3(0, 0, 0), new Vector3(5, 0, -6)]);
 
-        chapter = tutorial.AppendComputationOverviewChapter();
+        chapter = tutorial.AppendComputationOverviewChapter(false);
 
         chapter.AddCommentCS(
             "Nyní po dokončení výpočtu vidíme, že jsme na vymezené ploše dosáli požadovaných hodnot.");

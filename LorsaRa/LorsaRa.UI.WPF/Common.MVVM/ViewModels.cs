@@ -18,7 +18,7 @@ namespace LorsaRa.Common.MVVM
 		/// <summary>
 		/// The model shown.
 		/// </summary>
-		object ModelObject { get; }
+		object Model { get; }
 
 		/// <summary>
 		/// Runs the command named <paramref name="name"/> when it can run; false otherwise.
@@ -75,7 +75,7 @@ namespace LorsaRa.Common.MVVM
 			}
 		}
 
-		object IViewModel.ModelObject => Model;
+		object IViewModel.Model => Model;
 
 		/// <summary>
 		/// The commands; <see cref="InitCommands"/> makes them when they are first asked for.

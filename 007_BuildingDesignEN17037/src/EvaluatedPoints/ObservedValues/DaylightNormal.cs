@@ -12,12 +12,12 @@ using BuildingDesign.Computations.Summary.Results;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Help;
 using BuildingDesign.Project;
 using BuildingDesign.Report;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Item = BuildingDesign.Computations.Summary.Item;
 using PropertyChangedEventArgs = System.ComponentModel.PropertyChangedEventArgs;
 
 namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues;

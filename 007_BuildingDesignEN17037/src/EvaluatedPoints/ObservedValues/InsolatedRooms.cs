@@ -3,24 +3,17 @@ using LorsaRa.Common.Collections;
 using LorsaRa.Common.Computations;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.XML;
-using LorsaRa.Lighting.Illumination;
 using LorsaRa.Lighting.Materials;
 using LorsaRa.Lighting.Radiosity;
-using LorsaRa.Lighting.UoM;
 using LorsaRa.Math.Geometry;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.UI.WPF;
 using BuildingDesign.Computations;
-using BuildingDesign.Computations.Instructions;
 using BuildingDesign.Computations.Summary;
 using BuildingDesign.Computations.Summary.Results;
-using BuildingDesign.EN16841.EvaluatedPoints;
-using BuildingDesign.EN17037.Project;
 using BuildingDesign.EvaluatedPoints;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
-using BuildingDesign.EvaluatedPoints.ObservedValues.Material;
 using BuildingDesign.EvaluatedPointsGroups;
-using BuildingDesign.Insolation.Analyses.Sections.Insolation.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Project;
 using System;
 using System.Collections.Generic;
@@ -186,7 +179,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
           var value = group.Value<int>(InsolatedRooms.NumberOfInsolatedRoomsProperty);
           var metaData = InsolatedRooms.NumberOfInsolatedRoomsProperty.Metadata;
           // The apartment passes when at least one room is insolated.
-          var itemValueWithLimit = ItemValueWithLimit.Create<double, double>(value, 1, null, metaData, metaData, group, (a, b) => a >= b);
+          var itemValueWithLimit = ItemValueWithLimit.Create(value, 1, null, metaData, metaData, group, (a, b) => a >= b);
 
           item.SetValue(SumaryItemInsolatedRoomsItemProperty, itemValueWithLimit);
         }

@@ -1,9 +1,7 @@
 using LorsaRa.Common;
-using LorsaRa.Common.Arrays;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Computations;
 using LorsaRa.Common.Containments;
-using LorsaRa.Common.Functions;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
@@ -219,7 +217,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 				() => new ComputationContext(), // initialize thread-local context
 				(i, state, context) =>
 				{
-					if (!GetToSunDirection(gpsCoordinates, day, month, timeValues[i], angleToNorth, 
+					if (!Helper.GetToSunDirection(gpsCoordinates, day, month, timeValues[i], angleToNorth, 
 										   minimalSunHeightAngle, out Vector3 toSunDirection))
 					{
 						// Sun below horizon or blocked
@@ -304,7 +302,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 				GPSCoordinates gpsCoordinates, double angleToNorth, double minimalSunHeightAngle, IInterval<double> timeInterval)
 				: base(((AppInitialization)AppInitialization<BuildingDesignInitialization>.Instance).BackgroundTaskScheduler,
 					   ((AppInitialization)AppInitialization<BuildingDesignInitialization>.Instance).MainThreadTaskScheduler,
-					   (Func<object, ComputationResult>?)null)
+					   (RunFunctionDelegate)null)
 			{
 				ValidationHelper.ValidateNonNullArgument(insolation, nameof(insolation));
 				ValidationHelper.ValidateNonNullArgument(group, nameof(group));

@@ -63,8 +63,8 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 		/// </summary>
 		static View()
 		{
-			SummaryItemViewLengthProperty = DynamicProperty.Register<object>("SummaryItemViewLength", typeof(Computations.Summary.Item), null);
-			SummaryItemHorizontalViewAngleProperty = DynamicProperty.Register<object>("SummaryItemHorizontalViewAngle", typeof(Computations.Summary.Item), null);
+			SummaryItemViewLengthProperty = DynamicProperty.Register<object>("SummaryItemViewLength", typeof(BuildingDesign.Computations.Summary.Item), null);
+			SummaryItemHorizontalViewAngleProperty = DynamicProperty.Register<object>("SummaryItemHorizontalViewAngle", typeof(BuildingDesign.Computations.Summary.Item), null);
 
 			DynamicProperty dp;
 			ViewLengthProperty = dp = DynamicProperty.Register("ViewLength", 0.0);
@@ -135,7 +135,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 			Material = material;
 			RegisterSubChanged(true, Material, nameof(Material));
 
-			var valuesProvider = new Computations.Summary.Results.ValuesProvider();
+			var valuesProvider = new BuildingDesign.Computations.Summary.Results.ValuesProvider();
 			// Each observed value is compared against its desired minimum, passing when the value
 			// is greater than or equal to it.
 			valuesProvider.Add(ViewLengthProperty, ViewDesiredMinimalViewLengthProperty, SummaryItemViewLengthProperty, ComparisonOperators.GreaterThanOrEqual);
@@ -190,7 +190,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 		}
 
 		/// <inheritdoc/>
-		public void Clear(EvaluatedPointsGroups.IEvaluatedPointsGroup group, bool clearDesiredValue)
+		public void Clear(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group, bool clearDesiredValue)
 		{
 			// Only the computed values are cleared per child; desired minimums live on the group
 			// and are cleared only on request.
@@ -207,43 +207,43 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 		}
 
 		/// <inheritdoc/>
-		public double GetDesiredValue(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public double GetDesiredValue(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			return double.NaN;
 		}
 
 		/// <inheritdoc/>
-		public double GetDesiredMinimalValue(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public double GetDesiredMinimalValue(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			return 0.0;
 		}
 
 		/// <inheritdoc/>
-		public double GetMaxValue(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public double GetMaxValue(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			return double.NaN;
 		}
 
 		/// <inheritdoc/>
-		public double GetMidValue(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public double GetMidValue(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			return double.NaN;
 		}
 
 		/// <inheritdoc/>
-		public double GetMinValue(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public double GetMinValue(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			return double.NaN;
 		}
 
 		/// <inheritdoc/>
-		public double GetSurroundingsDesiredValue(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public double GetSurroundingsDesiredValue(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			return double.NaN;
 		}
 
 		/// <inheritdoc/>
-		public bool IsComputed(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public bool IsComputed(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			// Only the first enabled point is checked; the group counts as computed when that
 			// point holds the view length value.
@@ -257,7 +257,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 		}
 
 		/// <inheritdoc/>
-		public void OnObservedValueChanged(EvaluatedPointsGroups.IEvaluatedPointsGroup group)
+		public void OnObservedValueChanged(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group)
 		{
 			// Targets come from the room's view requirement level; groups outside a room keep
 			// their current targets.
@@ -280,7 +280,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 
 		#region IEvaluatedPointValueAsync Members - - - - - - - - - -
 		/// <inheritdoc/>
-		public IComputation[] Update(EvaluatedPointsGroups.IEvaluatedPointsGroup group, LightCalculator calculator)
+		public IComputation[] Update(BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup group, LightCalculator calculator)
 		{
 			var mode = group.ComputationMode();
 			ValidationHelper.ValidateNonNullArgument(mode, "ComputationMode");

@@ -23,6 +23,7 @@ using BuildingDesign.Project;
 using BuildingDesign.Report;
 using BuildingDesign.Room;
 using ResourcesP = BuildingDesign.Mimetra.Properties.Resources;
+using Item = BuildingDesign.Computations.Summary.Item;
 
 namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
 {

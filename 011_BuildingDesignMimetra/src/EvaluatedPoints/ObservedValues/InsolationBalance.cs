@@ -9,7 +9,6 @@ using LorsaRa.Common.PropertyDefinitions;
 using static LorsaRa.Common.Qualities.SI.Base;
 using static LorsaRa.Common.Qualities.SI.Derived;
 using static LorsaRa.Common.Qualities.Units;
-using LorsaRa.Common.Scope;
 using LorsaRa.Common.WPF.Converters;
 using LorsaRa.Common.XML;
 using LorsaRa.Lighting.Radiosity;
@@ -35,6 +34,7 @@ using BuildingDesignInitialization=BuildingDesign.BuildingDesignInitialization;
 using Metadata=LorsaRa.Common.Metadata;
 using InsolationHelper=BuildingDesign.Insolation.Helper;
 using ReportHelper=BuildingDesign.Report.Helper;
+using Item=BuildingDesign.Computations.Summary.Item;
 
 namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
 {
@@ -833,7 +833,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
             double value = group.Value<double>(InsolationBalanceProperty);
             item.SetValue(
               SumaryItemInsolationBalanceItemProperty,
-              new ItemValue(InsolationHelper.FormatTime(value)));
+              new ItemValue(InsolationHelper.FormatTime(value), null, true));
           }
         }
 

@@ -477,9 +477,9 @@ namespace LorsaRa.UI.WPF.MVVM
 			/// </summary>
 			void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 			{
-				if (e.PropertyName == "Model" && sender is IViewModel viewModel && viewModel == ViewModel && !Equals(viewModel.ModelObject, Value))
+				if (e.PropertyName == "Model" && sender is IViewModel viewModel && viewModel == ViewModel && !Equals(viewModel.Model, Value))
 				{
-					WriteBack(viewModel.ModelObject);
+					WriteBack(viewModel.Model);
 				}
 			}
 

@@ -22,7 +22,7 @@ namespace LorsaRa.UI.WPF.MVVM
 			set => SetValue(ModelProperty, value);
 		}
 
-		object IViewModel.ModelObject => Model;
+		object IViewModel.Model => Model;
 
 		/// <summary>
 		/// The view host showing the view model, null while it is not shown.

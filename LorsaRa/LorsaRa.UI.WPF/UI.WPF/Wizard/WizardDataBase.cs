@@ -50,7 +50,7 @@ namespace LorsaRa.UI.WPF.Wizard
 
 		public NavigationConfiguration NavigationConfiguration { get; } = new NavigationConfiguration();
 
-		object IViewModel.ModelObject => null;
+		object IViewModel.Model => null;
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
