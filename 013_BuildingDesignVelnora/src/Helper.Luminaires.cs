@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
+using LorsaRa.Common.XML;
 using LorsaRa.Data;
 using LorsaRa.Products.Electrical;
 using BuildingDesign.Plugin;
@@ -251,4 +252,21 @@ public static partial class Helper
 	}
 
 	#endregion User database
+
+	/// <summary>
+	/// Writes the Velnora types as <see cref="AddXMLActivators"/> reads them: the enums by name and
+	/// the groups by <see cref="Xml.GroupSerializator"/>.
+	/// </summary>
+	public static void AddXMLSerializators(IWriter writer)
+	{
+		writer.AddEnumXmlWriter<BindingType>();
+		writer.AddEnumXmlWriter<LampsChanging>();
+		writer.AddEnumXmlWriter<LuminaireMaintenanceType>();
+		writer.AddEnumXmlWriter<StateOptions>();
+		writer.AddEnumXmlWriter<LuminaireGroups.RoadLuminaireGroup.PlacementType>();
+		writer.AddEnumXmlWriter<Roads.TraficDirection>();
+		writer.AddEnumXmlWriter<LuminairesDatabasePublicationType>();
+		writer.AddEnumXmlWriter<UsedLuminairesWizard.SortBy>();
+		writer.Serializators[typeof(Group)] = Xml.GroupSerializator.Instance;
+	}
 }

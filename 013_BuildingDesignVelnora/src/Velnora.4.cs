@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
 using LorsaRa.Common;
 using LorsaRa.Common.WPF;
 using LorsaRa.Data;
