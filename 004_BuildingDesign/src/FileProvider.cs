@@ -153,9 +153,9 @@ namespace BuildingDesign
             string originalString = uri.OriginalString;
             string appName = DeploymentManager.Instance.ApplicationName;
 
-            // For example, an application name "A", plugin "p" and uri "x.png" give the vendor
-            // base followed by A, p, Data and x.png.
-            return Path.Combine("http://images.vendor.example/", appName, pluginId, "Data", originalString);
+            // For example, an application name "A", plugin "p" and uri "x.png" give the images
+            // address of the settings followed by A, p, Data and x.png.
+            return Path.Combine(Properties.Settings.Default.ImagesUrl, appName, pluginId, "Data", originalString);
         }
 
         private void OnFileDownloadCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)

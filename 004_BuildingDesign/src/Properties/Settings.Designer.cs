@@ -51,6 +51,18 @@ namespace BuildingDesign.Properties {
         }
         
         /// <summary>
+        /// The web address of the images of the plugins, one folder for each application.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/")]
+        public string ImagesUrl {
+            get {
+                return ((string)(this["ImagesUrl"]));
+            }
+        }
+        
+        /// <summary>
         /// The web address under which the server data of the updates lie, one folder for each application.
         /// </summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
