@@ -106,14 +106,14 @@ namespace BuildingDesign
 
                 // Earlier parts already merged into the mesh are trimmed by this part before its
                 // own surface is imported, so overlaps leave no inner faces.
-                Room.Room.DoSubtract(mesh, null, intersectable);
+                Room.Room.DoSubtract(mesh, null, intersectable, false);
 
                 var itemMesh = partMeshList[i];
 
                 // Slot i is cleared so a part's own surface is not removed as inside itself; it is
                 // restored right after, so the returned list still holds one entry per part.
                 intersectables[i] = null;
-                Room.Room.RemovePolygonsInsideSolids(itemMesh, intersectables, -1);
+                Room.Room.RemovePolygonsInsideSolids(itemMesh, intersectables, -1, false);
                 intersectables[i] = intersectable;
 
                 mesh.ImportChildren(itemMesh, 0, itemMesh.ChildrenIndexes.Count);

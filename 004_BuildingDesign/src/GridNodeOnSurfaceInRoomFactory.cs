@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using LorsaRa.Common;
+using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;

@@ -138,6 +138,7 @@ namespace BuildingDesign
 		public static readonly ValidationRule GreaterThanZeroToOneValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<double>(0.0, 1.0, false, true);
 		public static readonly ValidationRule GreaterThanOrZeroToOneValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<double>(0.0, 1.0, true, true);
 		public static readonly ValidationRule GreaterThanZeroIntValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<int>(1, int.MaxValue, true, true);
+		public static readonly ValidationRule ZeroToHundertValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<double>(0.0, 100.0, true, true);
 
 		public static readonly Brush BuildingDesignGray = Frozen(new SolidColorBrush(Color.FromRgb(128, 128, 128)));
 		public static readonly Brush BuildingDesignRed = Frozen(new SolidColorBrush(Color.FromRgb(200, 30, 30)));

@@ -19,9 +19,17 @@ namespace LorsaRa.Common
 		/// <summary>
 		/// Runs <paramref name="function"/> with its argument on <paramref name="scheduler"/>.
 		/// </summary>
-		public static Task<TResult> ProcessAsync<TResult, T1>(T1 argument1, Func<T1, TResult> function, TaskScheduler scheduler, bool longRunning = false)
+		public static Task<TResult> ProcessAsync<TResult, T1>(this T1 argument1, Func<T1, TResult> function, TaskScheduler scheduler, bool longRunning = false)
 		{
 			return Run(() => function(argument1), scheduler, longRunning);
+		}
+
+		/// <summary>
+		/// Runs <paramref name="action"/> with its argument on <paramref name="scheduler"/>.
+		/// </summary>
+		public static Task ProcessAsync<T1>(this T1 argument1, Action<T1> action, TaskScheduler scheduler, bool longRunning = false)
+		{
+			return Run(() => { action(argument1); return true; }, scheduler, longRunning);
 		}
 
 		/// <summary>

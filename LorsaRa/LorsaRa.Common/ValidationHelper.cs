@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using LorsaRa.Common.Collections;
 
 namespace LorsaRa.Common
 {
@@ -24,6 +25,23 @@ namespace LorsaRa.Common
 			}
 
 			if (argument.Length == 0)
+			{
+				throw new ArgumentException("The argument must not be empty.", argumentName);
+			}
+		}
+
+		/// <summary>
+		/// A text given in several cultures must be there and hold a text in the current or the
+		/// invariant culture.
+		/// </summary>
+		public static void ValidateNonNullOrEmptyArgument(IMultiCulture<string> argument, string argumentName)
+		{
+			if (argument == null)
+			{
+				throw new ArgumentNullException(argumentName);
+			}
+
+			if (string.IsNullOrEmpty(argument.Current) && string.IsNullOrEmpty(argument.Invariant))
 			{
 				throw new ArgumentException("The argument must not be empty.", argumentName);
 			}
@@ -94,6 +112,14 @@ namespace LorsaRa.Common
 		{
 			return value == null || value is DBNull;
 		}
+
+		/// <summary>
+		/// True when <paramref name="item"/> is of <paramref name="type"/> or of a type derived from it.
+		/// </summary>
+		public static bool IsOfType(this object item, Type type)
+		{
+			return item != null && type != null && type.IsInstanceOfType(item);
+		}
 	}
 
 	/// <summary>
@@ -127,6 +153,14 @@ namespace LorsaRa.Common
 		public static bool Equal0(this double a, double tolerance = Tolerance)
 		{
 			return Equal(a, 0.0, tolerance);
+		}
+
+		/// <summary>
+		/// Like <see cref="Equal0"/>, false for NaN and the infinities.
+		/// </summary>
+		public static bool Equal0Safe(this double a, double tolerance = Tolerance)
+		{
+			return !double.IsNaN(a) && !double.IsInfinity(a) && Equal0(a, tolerance);
 		}
 	}
 }

@@ -43,7 +43,7 @@ namespace BuildingDesign.Computations
             LorsaRa.Common.Metadata.Quality[DefaultValueIProperty.Metadata] = Derived.Effectivity;
             // This rule limits the value to 0 through 100, while OnCanOK checks only the lower
             // bound.
-            LorsaRa.Common.WPF.Metadata.ValidationRule[DefaultValueIProperty.Metadata] = Helper.ZeroToHundertValidationRule;
+            LorsaRa.Common.WPF.Metadata.ValidationRule[DefaultValueIProperty.Metadata] = BuildingDesign.Helper.ZeroToHundertValidationRule;
         }
 
         public ComputationModeViewModel()

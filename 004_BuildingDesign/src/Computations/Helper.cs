@@ -521,7 +521,7 @@ namespace BuildingDesign.Computations
             }
         }
 
-        public static void ClearIlluminatedMeshes(ISceneNode<Vector3> node)
+        public static void ClearIlluminatedMeshes(this ISceneNode<Vector3> node)
         {
             ValidationHelper.ValidateNonNullArgument(node, "node");
             List<DynamicProperty> foundIlluminatedMeshProperties = new List<DynamicProperty>();

@@ -186,7 +186,7 @@ namespace BuildingDesign.Computations
 
       // Stale results are cleared before preparing, so the new computation does not start from
       // obsolete values.
-      if (sceneNode.Value<bool>(ComputationIsObsoleteProperty))
+      if (sceneNode.Value<bool>(Helper.ComputationIsObsoleteProperty))
       {
         ClearComputedValues(sceneNode, null);
       }
@@ -248,7 +248,7 @@ namespace BuildingDesign.Computations
 
       foreach (var sceneNode in sceneNodes)
       {
-        if (sceneNode.Value<bool>(ComputationIsObsoleteProperty))
+        if (sceneNode.Value<bool>(Helper.ComputationIsObsoleteProperty))
         {
           ClearComputedValues(sceneNode, null);
         }

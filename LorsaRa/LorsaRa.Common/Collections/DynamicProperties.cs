@@ -82,6 +82,22 @@ namespace LorsaRa.Common.Collections
 			set => SetValue(property, value);
 		}
 
+		/// <summary>
+		/// The value of the property named <paramref name="propertyName"/> set here; null when none is set.
+		/// </summary>
+		public object this[string propertyName]
+		{
+			get
+			{
+				DynamicProperty property;
+				lock (_values)
+				{
+					property = _values.Keys.FirstOrDefault(p => p.Name == propertyName);
+				}
+				return property == null ? null : GetValue(property, true);
+			}
+		}
+
 		#endregion
 
 		#region Reading

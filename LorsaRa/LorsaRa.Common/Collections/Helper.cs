@@ -362,10 +362,10 @@ namespace LorsaRa.Common.Collections
 		/// <summary>
 		/// The nearest parent of <paramref name="item"/> that matches <paramref name="match"/>; null when none does.
 		/// </summary>
-		public static T FindParent<T>(this IParent<T> item, Func<T, bool> match)
+		public static IParent<T> FindParent<T>(this IParent<T> item, Func<IParent<T>, bool> match)
 			where T : class
 		{
-			for (T parent = item?.Parent; parent != null; parent = (parent as IParent<T>)?.Parent)
+			for (IParent<T> parent = item?.Parent as IParent<T>; parent != null; parent = parent.Parent as IParent<T>)
 			{
 				if (match(parent))
 				{

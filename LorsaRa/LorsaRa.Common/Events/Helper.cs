@@ -38,6 +38,19 @@ namespace LorsaRa.Common.Events
 		}
 
 		/// <summary>
+		/// The arguments of nested sub property changes, from the outermost to the innermost.
+		/// </summary>
+		public static IEnumerable<EventArgs> Arguments(this EventArgs e)
+		{
+			yield return e;
+			while (e is SubPropertyChangedEventArgs sub)
+			{
+				e = sub.Arguments;
+				yield return e;
+			}
+		}
+
+		/// <summary>
 		/// The innermost arguments of nested sub property changes.
 		/// </summary>
 		public static EventArgs LastSubArguments(this EventArgs e)

@@ -33,6 +33,12 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// </summary>
 		object this[object owner] { get; set; }
 
+		/// <summary>
+		/// The value of the property of <paramref name="owner"/>; <paramref name="defaultValue"/>
+		/// when the owner has none.
+		/// </summary>
+		object this[object owner, object defaultValue] => TryGetValue(owner, out object value) ? value : defaultValue;
+
 		Type ValueType(object owner);
 
 		bool IsReadOnly(object owner);

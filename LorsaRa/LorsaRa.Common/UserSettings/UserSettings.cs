@@ -76,7 +76,7 @@ namespace LorsaRa.Common.UserSettings
 		/// <summary>
 		/// Keeps the settings of <paramref name="owner"/> under its id, in place of those kept before.
 		/// </summary>
-		public static void StoreSettings(IHaveUserSettings owner)
+		public static void StoreSettings(this IHaveUserSettings owner)
 		{
 			ValidationHelper.ValidateNonNullArgument(owner, nameof(owner));
 			var userSettings = new List<IUserSettings>();
@@ -87,7 +87,7 @@ namespace LorsaRa.Common.UserSettings
 		/// <summary>
 		/// Hands <paramref name="owner"/> the settings kept under its id, if there are any.
 		/// </summary>
-		public static void LoadUserSettings(IHaveUserSettings owner)
+		public static void LoadUserSettings(this IHaveUserSettings owner)
 		{
 			if (owner != null && Settings.TryGetValue(owner.Id, out IEnumerable<IUserSettings> userSettings))
 			{
@@ -99,7 +99,7 @@ namespace LorsaRa.Common.UserSettings
 		/// The setting of type T named <paramref name="name"/>, <paramref name="defaultValue"/> when
 		/// there is none.
 		/// </summary>
-		public static T GetSettings<T>(IEnumerable<IUserSettings> userSettings, string name, T defaultValue)
+		public static T GetSettings<T>(this IEnumerable<IUserSettings> userSettings, string name, T defaultValue = default)
 			where T : IUserSettings
 		{
 			if (userSettings == null)
@@ -134,7 +134,7 @@ namespace LorsaRa.Common.UserSettings
 		/// <summary>
 		/// Adds the setting named <paramref name="name"/> holding <paramref name="value"/>.
 		/// </summary>
-		public static void Add<T>(List<IUserSettings> userSettings, string name, T value)
+		public static void Add<T>(this List<IUserSettings> userSettings, string name, T value)
 		{
 			ValidationHelper.ValidateNonNullArgument(userSettings, nameof(userSettings));
 			userSettings.Add(new ValueUserSettings<T>(name, value));

@@ -434,6 +434,17 @@ namespace LorsaRa.Math.LinearAlgebra
 
 		#region equality and operators
 
+		/// <summary>
+		/// True when no element differs from the other's by more than <paramref name="tolerance"/>.
+		/// </summary>
+		public bool Equals(MatrixD3 other, double tolerance)
+		{
+			return System.Math.Abs(M11 - other.M11) <= tolerance && System.Math.Abs(M12 - other.M12) <= tolerance && System.Math.Abs(M13 - other.M13) <= tolerance && System.Math.Abs(M14 - other.M14) <= tolerance
+				&& System.Math.Abs(M21 - other.M21) <= tolerance && System.Math.Abs(M22 - other.M22) <= tolerance && System.Math.Abs(M23 - other.M23) <= tolerance && System.Math.Abs(M24 - other.M24) <= tolerance
+				&& System.Math.Abs(M31 - other.M31) <= tolerance && System.Math.Abs(M32 - other.M32) <= tolerance && System.Math.Abs(M33 - other.M33) <= tolerance && System.Math.Abs(M34 - other.M34) <= tolerance
+				&& System.Math.Abs(M41 - other.M41) <= tolerance && System.Math.Abs(M42 - other.M42) <= tolerance && System.Math.Abs(M43 - other.M43) <= tolerance && System.Math.Abs(M44 - other.M44) <= tolerance;
+		}
+
 		public bool Equals(MatrixD3 other)
 		{
 			return M11 == other.M11 && M12 == other.M12 && M13 == other.M13 && M14 == other.M14

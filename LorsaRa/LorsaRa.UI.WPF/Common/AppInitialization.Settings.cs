@@ -40,6 +40,14 @@ namespace LorsaRa.Common
 		public Dictionary<string, IEnumerable<IUserSettings>> UserSettings => LorsaRa.Common.UserSettings.Helper.Settings;
 
 		/// <summary>
+		/// The user settings kept under <paramref name="id"/>, null when there are none.
+		/// </summary>
+		public IEnumerable<IUserSettings> TryGetUserSettings(string id)
+		{
+			return id != null && UserSettings.TryGetValue(id, out IEnumerable<IUserSettings> settings) ? settings : null;
+		}
+
+		/// <summary>
 		/// Reads the user settings written by <see cref="SaveUserSettings"/> into
 		/// <see cref="UserSettings"/>; settings that cannot be read are logged and left out.
 		/// </summary>

@@ -55,7 +55,7 @@ namespace BuildingDesign.Area.Factories
                 polygon.Flip();
             }
 
-            var extrudedGeometry = new ExtrudedGeometryVector(polygon, GeometryHeight, extrudeInNormalDir: false);
+            var extrudedGeometry = new ExtrudedGeometryVector(polygon, GeometryHeight, flipped: false);
 
             return extrudedGeometry;
         }

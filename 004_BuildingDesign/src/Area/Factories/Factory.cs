@@ -1,5 +1,6 @@
 using System;
 using LorsaRa.Common;
+using LorsaRa.Common.Collections;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Materials;

@@ -43,7 +43,7 @@ namespace BuildingDesign.Area.Factories
         {
             // Throws if the drawn geometry is not IExtrudable; the slab is extruded against the
             // normal, below the drawn plane.
-            return new ExtrudedGeometryVector(geometry as IExtrudable, GeometryHeight, extrudeInNormalDir: false);
+            return new ExtrudedGeometryVector(geometry as IExtrudable, GeometryHeight, flipped: false);
         }
         #endregion Logic
     }

@@ -12,10 +12,11 @@ using LorsaRa.Modelling.Scene.Nodes;
 using BuildingDesign.Project;
 
 using Metadata = LorsaRa.Common.Metadata;
-using Properties = BuildingDesign.CAD.Properties.Resources;
 
 namespace BuildingDesign.Building.Factories
 {
+	using Properties = BuildingDesign.CAD.Properties.Resources;
+
 	/// <summary>
 	/// Cuboid built from four corner points of an imported drawing. Width and depth are read-only
 	/// because they are derived from the corners.

@@ -10,10 +10,11 @@ using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 
 using Metadata = LorsaRa.Common.Metadata;
-using Properties = LorsaRa.Math.Properties.Resources;
 
 namespace BuildingDesign.Building.Factories
 {
+	using Properties = LorsaRa.Math.Properties.Resources;
+
 	/// <summary>
 	/// Building shaped as an elliptical cylinder, where width and depth are the two diameters of
 	/// the ellipse.

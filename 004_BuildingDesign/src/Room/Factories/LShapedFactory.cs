@@ -54,25 +54,25 @@ namespace BuildingDesign.Room.Factories
             LorsaRa.Common.Metadata.Name[property.Metadata] = LorsaRa.Common.Properties.Resources.Length;
             LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
             LorsaRa.Common.Metadata.Quality[property.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
-            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = Helper.GreaterThanZeroValidationRule;
+            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
             property = RoomDepthProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<LShapedFactory>(nameof(RoomDepth), true);
             LorsaRa.Common.Metadata.Name[property.Metadata] = LorsaRa.Common.Properties.Resources.Width;
             LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
             LorsaRa.Common.Metadata.Quality[property.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
-            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = Helper.GreaterThanZeroValidationRule;
+            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
             property = AProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<LShapedFactory>(nameof(A), true);
             LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
             LorsaRa.Common.Metadata.Quality[property.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
             LorsaRa.Common.Metadata.Name[property.Metadata] = Properties.Resources.CornerWidth_Name;
-            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = Helper.GreaterThanZeroValidationRule;
+            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
             property = BProperty = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<LShapedFactory>(nameof(B), true);
             LorsaRa.Common.Metadata.Group[property.Metadata] = LorsaRa.Math.Properties.Resources.Geometry;
             LorsaRa.Common.Metadata.Quality[property.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
             LorsaRa.Common.Metadata.Name[property.Metadata] = Properties.Resources.CornerDepth_Name;
-            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = Helper.GreaterThanZeroValidationRule;
+            LorsaRa.Common.WPF.Metadata.ValidationRule[property.Metadata] = BuildingDesign.Helper.GreaterThanZeroValidationRule;
 
             // These entries set the display order of properties in the editor: width, depth,
             // height, A, B, then corner. The map is shared, so the keys apply to any factory whose

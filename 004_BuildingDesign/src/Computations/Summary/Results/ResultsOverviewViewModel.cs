@@ -12,6 +12,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using BuildingDesign.Room;
 using LorsaRa.Common.PropertyDefinitions;
 using BuildingDesign.EvaluatedPointsGroups;
+using ISceneNode = LorsaRa.Modelling.Scene.Nodes.ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3>;
 
 namespace BuildingDesign.Computations.Summary.Results
 {

@@ -19,6 +19,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
+using Tuple = System.Tuple;
 
 namespace BuildingDesign.Computations.Summary.Results
 {

@@ -26,7 +26,7 @@ public abstract class SemanticItemsProvider : ItemsProviderBase
     {
         HashSet<ISceneNode<Vector3>> semanticPaths = new ();
 
-        Project.Helper.FindSemanticPath(root, _semantic, semanticPaths, withGenerated: true);
+        Project.Helper.FindSemanticPath(root, _semantic, semanticPaths);
 
         return semanticPaths.ToArray();
     }

@@ -213,7 +213,7 @@ namespace BuildingDesign.Computations.Summary.Settings
             List<IProperty> itemsProps = itemsProvider.GetProperties(nodes);
             GroupDescription groupDescription = itemsProvider.GroupDescription;
 
-            return Tuple.Create(nodes, new ObservableCollection<IProperty>(itemsProps), groupDescription);          
+            return Tuple.Create((ISceneNode[])nodes, new ObservableCollection<IProperty>(itemsProps), groupDescription);          
         }
     }
 }
