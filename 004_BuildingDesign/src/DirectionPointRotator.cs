@@ -181,7 +181,7 @@ namespace BuildingDesign
                 Vector3 posLocal = Vector3.Zero;
                 if (node.GlobalTransformation != null)
                 {
-                    _ = node.GlobalTransformation.TransformPoint(ref posLocal);
+                    node.GlobalTransformation.TransformPoint(ref posLocal);
                 }
 
                 Line linelocal = new Line(posLocal, Observable.CursorPositionInWorld);
@@ -273,7 +273,7 @@ namespace BuildingDesign
             // stored point.
             if (room.GlobalTransformation != null)
             {
-                _ = room.InverseGlobalTransformation.TransformPoint(ref cursorPos);
+                room.InverseGlobalTransformation.TransformPoint(ref cursorPos);
             }
 
             bool containsSetting = false;

@@ -20,6 +20,7 @@ using LorsaRa.Modelling.Scene.Nodes.Factories;
 using LorsaRa.Modelling.Scene.Nodes.Factories.D3;
 using BuildingDesign.Project;
 using Polygon = LorsaRa.Math.LinearAlgebra.Geometry.D3.Polygon;
+using Point = LorsaRa.Math.LinearAlgebra.Geometry.D3.Point;
 
 namespace BuildingDesign
 {
@@ -332,7 +333,7 @@ namespace BuildingDesign
 
             // Width comes from the X1 extent and depth from the X3 extent of the rotated template
             // box, matching the X1/X3 mapping of UsableRectangle.
-            var barSize = new Size2(boundingBox.Size.X1, boundingBox.BoundingBox.Size.X3);
+            var barSize = new Size2(boundingBox.Size.X1, boundingBox.Size.X3);
 
             DoDeploy(count, surfaceSize, barSize, true);
 

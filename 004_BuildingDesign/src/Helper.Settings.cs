@@ -62,6 +62,8 @@ namespace BuildingDesign
 		public static readonly DynamicProperty MinGridNodeStepProperty = Setting("MinGridNodeStep", 0.05);
 		public static readonly DynamicProperty MeshStepProperty = Setting("MeshStep", 0.5);
 		public static readonly DynamicProperty EvaluatedPointsGroupConfigurationProperty = Setting<ConfigurationData>("EvaluatedPointsGroupConfiguration", null);
+		public static readonly DynamicProperty EvaluatedPointsGroupHeightProperty = Setting("EvaluatedPointsGroupHeight", 0.85);
+		public static readonly DynamicProperty AlternateDefaultObservedValuesProperty = Setting("AlternateDefaultObservedValues", false);
 		public static readonly DynamicProperty ModifyDxfColorsProperty = Setting("ModifyDxfColors", true);
 
 		public static readonly DynamicProperty GeneralObjectMaterialProperty = Setting<IlluminationMaterial>("GeneralObjectMaterial", null);
@@ -88,7 +90,7 @@ namespace BuildingDesign
 				IsoLinesThicknessProperty, ShowDimensionsOfSelectedNodesProperty, MaxVerticesNumberOfNonConvexDimensionedObjectsProperty);
 			settings.AddProperties("EvaluationPointGroups", EvaluatedPointsFontRatioProperty, InsufficientValueProperty, SufficientValueColorProperty,
 				DesiredValueColorProperty, DisplayOnlyDesiredValueIsoliniesProperty, SurroundingWidthProperty, SurroundingPointsStepProperty,
-				MinGridNodeStepProperty, EvaluatedPointsGroupConfigurationProperty);
+				MinGridNodeStepProperty, EvaluatedPointsGroupConfigurationProperty, EvaluatedPointsGroupHeightProperty, AlternateDefaultObservedValuesProperty);
 			settings.AddProperties("Materials", GeneralObjectMaterialProperty, WallsMaterialProperty, FloorMaterialProperty, CeilingMaterialProperty, OpeningMaterialProperty);
 			settings.AddProperties("Report", AreaPositionFormatProperty, BuildingPositionFormatProperty, LevelPositionFormatProperty, ApartmentPositionFormatProperty, RoomPositionFormatProperty);
 			settings.AddProperties("CAD", MeshStepProperty, ModifyDxfColorsProperty, KeyboardShortCutsProperty);

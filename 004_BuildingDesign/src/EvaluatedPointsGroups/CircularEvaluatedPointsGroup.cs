@@ -74,7 +74,7 @@ public class CircularEvaluatedPointsGroup : CircularNodeFactory, IEvaluatedPoint
         ISceneNodeLayer sceneNodeLayer)
     {
         var cg = new CircularEvaluatedPointsGroup(observedValue);
-        cg.SetSemantic(nameof(EvaluatedPointsGroup));
+        cg.SetSemantic("EvaluatedPointsGroup");
         cg.Layer = sceneNodeLayer;
         // Children are built from this template, so every generated point lands on the same layer
         // as the group.

@@ -58,7 +58,7 @@ namespace BuildingDesign.EvaluatedPointsGroups
         private void OnCancel()
         {
             // Returns false so the caller can tell cancel from confirm.
-            NavigateBack(returnValue: false);
+            NavigateBack(false);
         }
 
         private bool OnCanOk()
@@ -69,7 +69,7 @@ namespace BuildingDesign.EvaluatedPointsGroups
 
         private void OnOk()
         {
-            NavigateBack(returnValue: true);
+            NavigateBack(true);
         }
     }
 }

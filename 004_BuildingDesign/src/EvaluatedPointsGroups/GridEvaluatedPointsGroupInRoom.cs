@@ -101,7 +101,7 @@ namespace BuildingDesign.EvaluatedPointsGroups
 
             WidthStep = (standardMaxPartPointsDistance > usableRectangle.Width) ? usableRectangle.Width : standardMaxPartPointsDistance;
             DepthStep = (standardMaxPartPointsDistance > usableRectangle.Height) ? usableRectangle.Height : standardMaxPartPointsDistance;
-            ComputeCountFromStep();
+            ComputeCountFromStep(true, true, true);
 
             SkipRegeneration = skipRegeneration;
             // Called explicitly because the setters above did not trigger a rebuild.

@@ -311,7 +311,7 @@ public class GridEvaluatedPointsGroupOnSurface : GridNodeOnSurfaceFactory, IEval
         // the width step is 3 and the depth step is 5.
         WidthStep = steps > size.Width ? size.Width : steps;
         DepthStep = steps > size.Height ? size.Height : steps;
-        ComputeCountFromStep();
+        ComputeCountFromStep(true, true, true);
         SkipRegeneration = skipState;
 
         Regenerate();

@@ -409,7 +409,7 @@ namespace BuildingDesign.Geolocation
             {
                 // When the user only typed coordinates, the result is built from them so the
                 // caller always receives a position.
-                SelectedItem = new GPSCoordinatesWithName(Latitude, Longitude);
+                SelectedItem = new GPSCoordinatesWithName(Latitude, Longitude, string.Empty);
             }
 
             NavigateBack(true);

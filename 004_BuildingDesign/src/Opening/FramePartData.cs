@@ -9,7 +9,7 @@ namespace BuildingDesign.Opening
         /// </summary>
         public static FramePartData Whole = new FramePartData(1, Opening.ValueType.Relative);
 
-        public FramePartData(double value, ValueType valueType)
+        public FramePartData(double value, ValueType valueType = ValueType.Relative)
         {
             // Negative values throw; zero is accepted.
             ValidationHelper.ValidateArgument(value, 0, ComparisonOperators.GreaterThanOrEqual, "Value");

@@ -12,6 +12,7 @@ using LorsaRa.Modelling.Scene.Nodes.D2;
 
 using BuildingDesign.Project;
 using TextNode = LorsaRa.Modelling.Scene.Nodes.D2.TextNode;
+using ProjectHelper = BuildingDesign.Project.Helper;
 
 namespace BuildingDesign.Opening
 {

@@ -274,6 +274,16 @@ public static class Helper
 		project[UserSceneViewsProperty] = userSceneViews;
 	}
 
+	/// <summary>
+	/// The direction a dimension text runs along when its up direction is
+	/// <paramref name="outgoingDirection"/>: that direction turned a quarter clockwise, so that
+	/// the two make a right-handed frame.
+	/// </summary>
+	public static Vector2 GenerateTextDirection(Vector2 outgoingDirection)
+	{
+		return new Vector2(outgoingDirection.X2, -outgoingDirection.X1);
+	}
+
 	public static string Semantic(this ISceneNode<Vector3> sceneNode)
 	{
 		sceneNode.DP.GetValueFast(SemanticProperty, out var value);

@@ -360,6 +360,17 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// Adds the items to the end of <paramref name="target"/>.
+		/// </summary>
+		public static void CopyTo<T>(this IEnumerable<T> items, ICollection<T> target)
+		{
+			foreach (T item in items)
+			{
+				target.Add(item);
+			}
+		}
+
+		/// <summary>
 		/// The nearest parent of <paramref name="item"/> that matches <paramref name="match"/>; null when none does.
 		/// </summary>
 		public static IParent<T> FindParent<T>(this IParent<T> item, Func<IParent<T>, bool> match)
@@ -390,6 +401,14 @@ namespace LorsaRa.Common.Collections
 			{
 				items.Add(item);
 			}
+		}
+
+		/// <summary>
+		/// Replaces the items of <paramref name="items"/> by those of <paramref name="newItems"/>.
+		/// </summary>
+		public static void SetFrom<T>(this ICollection<T> items, IEnumerable<T> newItems)
+		{
+			items.SetFrom(newItems.ToArray());
 		}
 
 		public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, params T[] added)

@@ -77,6 +77,11 @@ namespace LorsaRa.Modelling.Properties
 			get { return ResourceManager.GetString("AlignTranslator", Culture); }
 		}
 
+		public static string DirectionPointRotator
+		{
+			get { return ResourceManager.GetString("DirectionPointRotator", Culture); }
+		}
+
 		public static string GridNodeItemsRotator
 		{
 			get { return ResourceManager.GetString("GridNodeItemsRotator", Culture); }

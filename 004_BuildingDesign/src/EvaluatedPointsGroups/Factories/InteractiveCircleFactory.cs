@@ -53,7 +53,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 			if (ProjectViewModel == null)
 				return null;
 
-			var editedNode = ProjectViewModel.SceneEditor.SceneManager.Root.Children.FirstOrDefault(n => n.DP.GetValue(Helper.InteractiveFactoryProperty, true) == this);
+			var editedNode = ProjectViewModel.SceneEditor.SceneManager.Root.Children.FirstOrDefault(n => n.DP.GetValue(BuildingDesign.Helper.InteractiveFactoryProperty, true) == this);
 			if (editedNode == null)
 				return null;
 
@@ -68,10 +68,10 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 				geometryNode.Transform(editedNode.GlobalTransformation);
 
 			geometryNode.Parent.Children.Remove(geometryNode);
-			geometryNode.DP.ClearValueFast(Helper.InteractiveFactoryProperty);
+			geometryNode.DP.ClearValueFast(BuildingDesign.Helper.InteractiveFactoryProperty);
 
 			var project = ProjectViewModel.Model;
-			geometryNode.DP.ClearValueFast(Helper.InteractiveFactoryProperty);
+			geometryNode.DP.ClearValueFast(BuildingDesign.Helper.InteractiveFactoryProperty);
 			ProjectViewModel.SceneEditor.SceneManager.Root.Children.Remove(geometryNode);
 			ProjectViewModel.SceneEditor.SceneManager.SelectedNodes.Remove(geometryNode);
 
@@ -100,7 +100,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 
 		private bool IsInteractiveNode(ISceneNode<Vector3> n)
 		{
-			return n.DP.GetValue(Helper.InteractiveFactoryProperty, true) == this;
+			return n.DP.GetValue(BuildingDesign.Helper.InteractiveFactoryProperty, true) == this;
 		}
 	}
 }

@@ -66,7 +66,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 
 			// The node being drawn is the root child tagged with this factory; if there is none,
 			// nothing was drawn.
-			var editedNode = ProjectViewModel.SceneEditor.SceneManager.Root.Children.FirstOrDefault(n => n.DP.GetValue(Helper.InteractiveFactoryProperty, true) == this);
+			var editedNode = ProjectViewModel.SceneEditor.SceneManager.Root.Children.FirstOrDefault(n => n.DP.GetValue(BuildingDesign.Helper.InteractiveFactoryProperty, true) == this);
 			if (editedNode == null)
 				return null;
 
@@ -83,7 +83,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 				geometryNode.Transform(editedNode.GlobalTransformation);
 
 			geometryNode.Parent.Children.Remove(geometryNode);
-			geometryNode.DP.ClearValueFast(Helper.InteractiveFactoryProperty);
+			geometryNode.DP.ClearValueFast(BuildingDesign.Helper.InteractiveFactoryProperty);
 			
 			return CreateNode(geometryNode, ProjectViewModel);
 		}
@@ -119,13 +119,13 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 		protected static ISceneNode<Vector3> CreateNode(IGeometryNode<Vector3> geometryNode, ProjectViewModel projectViewModel)
 		{
 			var project = projectViewModel.Model;
-			geometryNode.DP.ClearValueFast(Helper.InteractiveFactoryProperty);
+			geometryNode.DP.ClearValueFast(BuildingDesign.Helper.InteractiveFactoryProperty);
 			projectViewModel.SceneEditor.SceneManager.Root.Children.Remove(geometryNode);
 			projectViewModel.SceneEditor.SceneManager.SelectedNodes.Remove(geometryNode);
 			var evaluatedPointGroup = project.CreateUsingFactory<IEvaluatedPointValue>();
 			// The grid spacing comes from the stored application configuration, not from this
 			// factory.
-			var gridConfiguration = ApplicationSettings.Instance.GetValue<ConfigurationData>(Helper.EvaluatedPointsGroupConfigurationProperty);
+			var gridConfiguration = ApplicationSettings.Instance.GetValue<ConfigurationData>(BuildingDesign.Helper.EvaluatedPointsGroupConfigurationProperty);
 			return GridEvaluatedPointsGroupOnSurface.CreateInitialized(evaluatedPointGroup, project.GetLayer(Project.Project.EvaluatedPointsLayerId), gridConfiguration, geometryNode, false);
 		}
 

@@ -96,7 +96,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
             var project = projectViewModel.Model;
 
             // The interactive factory marker is cleared before the node is handed to the group.
-            geometryNode.DP.ClearValueFast(Helper.InteractiveFactoryProperty);
+            geometryNode.DP.ClearValueFast(BuildingDesign.Helper.InteractiveFactoryProperty);
 
             // The geometry is detached from the scene root and the selection because the group
             // takes it over; the same node must not also stay in the scene.

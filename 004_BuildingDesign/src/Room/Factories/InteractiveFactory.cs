@@ -120,7 +120,7 @@ namespace BuildingDesign.Room.Factories
             // Finds the drawn node that was tagged with this factory, detaches it from the scene,
             // and builds the room from its first child geometry. If no such node or geometry
             // exists, it returns null with a null transformation.
-            var node = ProjectViewModel.SceneEditor.SceneManager.Root.Children.FirstOrDefault(n => n.DP.GetValue(Helper.InteractiveFactoryProperty, true) == this);
+            var node = ProjectViewModel.SceneEditor.SceneManager.Root.Children.FirstOrDefault(n => n.DP.GetValue(BuildingDesign.Helper.InteractiveFactoryProperty, true) == this);
             if (node != null)
             {
                 if (node.Parent != null)

@@ -21,6 +21,17 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
 			return mesh;
 		}
 
+		/// <summary>
+		/// A polygon mesh of the given points and polygons, with the surface channels of
+		/// <paramref name="parameters"/>.
+		/// </summary>
+		public static PolygonMesh CreatePolygonMesh(this ISurfaceMeshParameters<Vector3> parameters, List<Vector3> points, List<IndexPolygon> polygons)
+		{
+			var mesh = new PolygonMesh(points, polygons);
+			mesh.EnsureChannels(parameters?.RequiredSurfaceChannels);
+			return mesh;
+		}
+
 		public static TriangleMesh CreateTriangleMesh(this ISurfaceMeshParameters<Vector3> parameters, int pointsCount = 0, int trianglesCount = 0)
 		{
 			var mesh = new TriangleMesh(new List<Vector3>(pointsCount), new List<IndexTriangle>(trianglesCount));
