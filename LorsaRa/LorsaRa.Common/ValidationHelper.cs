@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using LorsaRa.Common.Collections;
 
 namespace LorsaRa.Common
 {
@@ -30,18 +29,14 @@ namespace LorsaRa.Common
 			}
 		}
 
-		/// <summary>
-		/// A text given in several cultures must be there and hold a text in the current or the
-		/// invariant culture.
-		/// </summary>
-		public static void ValidateNonNullOrEmptyArgument(IMultiCulture<string> argument, string argumentName)
+		public static void ValidateNonNullOrEmptyArgument<T>(LorsaRa.Common.Collections.IMultiCulture<T> argument, string argumentName)
 		{
 			if (argument == null)
 			{
 				throw new ArgumentNullException(argumentName);
 			}
 
-			if (string.IsNullOrEmpty(argument.Current) && string.IsNullOrEmpty(argument.Invariant))
+			if (argument.Cultures != null && argument.Cultures.Length == 0)
 			{
 				throw new ArgumentException("The argument must not be empty.", argumentName);
 			}
