@@ -40,7 +40,7 @@ namespace LorsaRa.Common
 		public Dictionary<string, IEnumerable<IUserSettings>> UserSettings => LorsaRa.Common.UserSettings.Helper.Settings;
 
 		/// <summary>
-		/// The user settings kept under <paramref name="id"/>, null when there are none.
+		/// The user settings kept under the id <paramref name="id"/>; null when there are none.
 		/// </summary>
 		public IEnumerable<IUserSettings> TryGetUserSettings(string id)
 		{
