@@ -75,15 +75,6 @@ namespace LorsaRa.Common.Collections
 
 		public int Count => Data.Count;
 
-		/// <summary>
-		/// The value of the item at <paramref name="index"/>.
-		/// </summary>
-		public T this[int index]
-		{
-			get => Data[index];
-			set => Data[index] = value;
-		}
-
 		public void AddDefault() => Data.Add(default);
 
 		public void AddFrom(IChannel<K> source, int index) => Data.Add(((Channel<K, T>)source).Data[index]);

@@ -371,17 +371,6 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
-		/// Adds the items to the end of <paramref name="target"/>.
-		/// </summary>
-		public static void CopyTo<T>(this IEnumerable<T> items, ICollection<T> target)
-		{
-			foreach (T item in items)
-			{
-				target.Add(item);
-			}
-		}
-
-		/// <summary>
 		/// The nearest parent of <paramref name="item"/> that matches <paramref name="match"/>; null when none does.
 		/// </summary>
 		public static IParent<T> FindParent<T>(this IParent<T> item, Func<IParent<T>, bool> match)
