@@ -20,7 +20,7 @@ namespace BuildingDesign.Mimetra.Computations
     {
         public override string Id => "Mimetra Insolation calculation";
 
-        public override string Name => Mimetra.Properties.Resources.MimetraShortDescription;
+        public override string Name => BuildingDesign.Mimetra.Properties.Resources.MimetraShortDescription;
 
         /// <summary>
         /// Names of the observed values this method computes: the room values Insolation and

@@ -105,7 +105,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPointsGroups
                 ValidationHelper.ValidateNonNullArgument(value, "ObservedValue");
                 // Values that are not Mimetra Insolation are ignored without an error, so the
                 // property keeps its old value.
-                if (value is Mimetra.EvaluatedPoints.ObservedValues.Insolation)
+                if (value is BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues.Insolation)
                     SetValue<IEvaluatedPointValue>(nameof(ObservedValue), _observedValue != value, value, ref _observedValue, true);
             }
         }

@@ -53,7 +53,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPointsGroups
 
         static RoomInsolationGroup()
         {
-            IProperty p = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<RoomInsolationGroup>(nameof(ComputeBalance), true, false, new ResourceValue<string>(nameof(Mimetra.Properties.Resources.ComputeBalance)));
+            IProperty p = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<RoomInsolationGroup>(nameof(ComputeBalance), true, false, new ResourceValue<string>(nameof(BuildingDesign.Mimetra.Properties.Resources.ComputeBalance)));
             ComputeBalanceProperty = p;
             ((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group).SetValue(p.Metadata, BuildingDesign.Helper.ComputationGroup);
             ((IMetadataKey<string, object>)LorsaRa.Common.Metadata.Group)[p.Metadata] = BuildingDesign.Properties.Resources.Computation;
@@ -66,7 +66,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPointsGroups
         /// <summary>
         /// observedValueName becomes the measure name of the initial Insolation value.
         /// </summary>
-        public RoomInsolationGroup(string observedValueName, ISceneNodeLayer layer) : this(Mimetra.EvaluatedPoints.ObservedValues.Insolation.CreateInitialized(observedValueName))
+        public RoomInsolationGroup(string observedValueName, ISceneNodeLayer layer) : this(BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues.Insolation.CreateInitialized(observedValueName))
         {
             this.SetSemantic("EvaluatedPointsGroup");
             // Points are cloned from this template during regeneration.
@@ -176,8 +176,8 @@ namespace BuildingDesign.Mimetra.EvaluatedPointsGroups
         /// </summary>
         protected override bool IsValidObservedValue(IEvaluatedPointValue value)
         {
-            return value is Mimetra.EvaluatedPoints.ObservedValues.Insolation ||
-                value is Mimetra.EvaluatedPoints.ObservedValues.InsolationBalance;
+            return value is BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues.Insolation ||
+                value is BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues.InsolationBalance;
         }
     }
 }

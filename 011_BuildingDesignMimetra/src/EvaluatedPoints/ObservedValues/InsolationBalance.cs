@@ -201,7 +201,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
       #region СВОЙСТВА ПРИ СВОДКЕ ЗНАЧЕНИЙ
 
       // InsolationBalance.
-      Metadata.Name[SumaryItemInsolationBalanceItemProperty.Metadata] = Mimetra.Properties.Resources.InsolationBalance;
+      Metadata.Name[SumaryItemInsolationBalanceItemProperty.Metadata] = BuildingDesign.Mimetra.Properties.Resources.InsolationBalance;
 
       ReportHelper.InitParagraphAllocator(SumaryItemInsolationBalanceItemProperty.Property);
 
