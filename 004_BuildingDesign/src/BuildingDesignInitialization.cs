@@ -254,16 +254,6 @@ namespace BuildingDesign
             OpenBackupProjects();
         }
 
-        /// <summary>
-        /// Opens a transaction named <paramref name="name"/> on the action stack of the current
-        /// project: the changes made until it is disposed are undone as one step. Null when no
-        /// project is open.
-        /// </summary>
-        public static IDisposable BeginTransactionOnCurrentActionStack(string name)
-        {
-            return (Instance?.ProjectsViewModel?.GetCurrentProject() as global::BuildingDesign.Project.Project)?.ActionStack.BeginTransaction(name);
-        }
-
         public void InitAfterPluginsLoaded()
         {
             // User settings are parsed only after plugins are loaded. Application settings are
