@@ -62,6 +62,7 @@ namespace BuildingDesign
 			services.AddSingleton<IModelExportService, ModelExportService>();
 			services.AddSingleton<IEvaluatedPointsGroupsExportService, EvaluatedPointsGroupsExportService>();
 			services.AddSingleton<IRoomLookupService, RoomLookupService>();
+			services.AddSingleton<Tutorials.ISoundsDownloadService, Tutorials.SoundsDownloadService>();
 			services.AddSingleton<LorsaRa.Common.IO.IAccessToFilesService, LorsaRa.Common.IO.AccessToFilesService>();
 			services.AddSingleton<LorsaRa.Common.Factories.IPropertyValueSuggestionsServiceFactory, LorsaRa.Common.Factories.PropertyValueSuggestionsServiceFactory>();
 			// The files of the installations server; its address is a setting.
@@ -334,15 +335,6 @@ namespace BuildingDesign
 		public static IDisposable SuppressCurrentActionStack()
 		{
 			return ActionStack.SuppressCurrent();
-		}
-
-		/// <summary>
-		/// Joins the changes made until the result is disposed into one step of the history of the
-		/// project being edited; null when no project is edited.
-		/// </summary>
-		public static IDisposable BeginTransactionOnCurrentActionStack(string name)
-		{
-			return ActionStack.Current?.BeginTransaction(name);
 		}
 
 		#endregion
