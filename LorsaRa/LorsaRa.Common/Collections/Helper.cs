@@ -373,10 +373,10 @@ namespace LorsaRa.Common.Collections
 		/// <summary>
 		/// The nearest parent of <paramref name="item"/> that matches <paramref name="match"/>; null when none does.
 		/// </summary>
-		public static T FindParent<T>(this IParent<T> item, Func<T, bool> match)
+		public static IParent<T> FindParent<T>(this IParent<T> item, Func<IParent<T>, bool> match)
 			where T : class
 		{
-			for (T parent = item?.Parent; parent != null; parent = (parent as IParent<T>)?.Parent)
+			for (IParent<T> parent = item?.Parent as IParent<T>; parent != null; parent = parent.Parent as IParent<T>)
 			{
 				if (match(parent))
 				{
@@ -401,6 +401,14 @@ namespace LorsaRa.Common.Collections
 			{
 				items.Add(item);
 			}
+		}
+
+		/// <summary>
+		/// Replaces the items of <paramref name="items"/> by those of <paramref name="newItems"/>.
+		/// </summary>
+		public static void SetFrom<T>(this ICollection<T> items, IEnumerable<T> newItems)
+		{
+			items.SetFrom(newItems.ToArray());
 		}
 
 		public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, params T[] added)
