@@ -64,6 +64,8 @@ namespace BuildingDesign
 		public static readonly DynamicProperty MinGridNodeStepProperty = Setting("MinGridNodeStep", 0.05);
 		public static readonly DynamicProperty MeshStepProperty = Setting("MeshStep", 0.5);
 		public static readonly DynamicProperty EvaluatedPointsGroupConfigurationProperty = Setting<ConfigurationData>("EvaluatedPointsGroupConfiguration", null);
+		public static readonly DynamicProperty EvaluatedPointsGroupHeightProperty = Setting("EvaluatedPointsGroupHeight", 0.85);
+		public static readonly DynamicProperty AlternateDefaultObservedValuesProperty = Setting("AlternateDefaultObservedValues", false);
 		public static readonly DynamicProperty ModifyDxfColorsProperty = Setting("ModifyDxfColors", true);
 
 		public static readonly DynamicProperty GeneralObjectMaterialProperty = Setting<IlluminationMaterial>("GeneralObjectMaterial", null);
@@ -90,7 +92,7 @@ namespace BuildingDesign
 				IsoLinesThicknessProperty, ShowDimensionsOfSelectedNodesProperty, MaxVerticesNumberOfNonConvexDimensionedObjectsProperty);
 			settings.AddProperties("EvaluationPointGroups", EvaluatedPointsFontRatioProperty, InsufficientValueProperty, SufficientValueColorProperty,
 				DesiredValueColorProperty, DisplayOnlyDesiredValueIsoliniesProperty, SurroundingWidthProperty, SurroundingPointsStepProperty,
-				MinGridNodeStepProperty, EvaluatedPointsGroupConfigurationProperty);
+				MinGridNodeStepProperty, EvaluatedPointsGroupConfigurationProperty, EvaluatedPointsGroupHeightProperty, AlternateDefaultObservedValuesProperty);
 			settings.AddProperties("Materials", GeneralObjectMaterialProperty, WallsMaterialProperty, FloorMaterialProperty, CeilingMaterialProperty, OpeningMaterialProperty);
 			settings.AddProperties("Report", AreaPositionFormatProperty, BuildingPositionFormatProperty, LevelPositionFormatProperty, ApartmentPositionFormatProperty, RoomPositionFormatProperty);
 			settings.AddProperties("CAD", MeshStepProperty, ModifyDxfColorsProperty, KeyboardShortCutsProperty);
@@ -140,6 +142,7 @@ namespace BuildingDesign
 		public static readonly ValidationRule GreaterThanZeroToOneValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<double>(0.0, 1.0, false, true);
 		public static readonly ValidationRule GreaterThanOrZeroToOneValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<double>(0.0, 1.0, true, true);
 		public static readonly ValidationRule GreaterThanZeroIntValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<int>(1, int.MaxValue, true, true);
+		public static readonly ValidationRule ZeroToHundertValidationRule = new LorsaRa.Common.WPF.RangeValidationRule<double>(0.0, 100.0, true, true);
 
 		public static readonly Brush BuildingDesignGray = Frozen(new SolidColorBrush(Color.FromRgb(128, 128, 128)));
 		public static readonly Brush BuildingDesignRed = Frozen(new SolidColorBrush(Color.FromRgb(200, 30, 30)));
