@@ -107,6 +107,14 @@ namespace LorsaRa.Common
 		{
 			return value == null || value is DBNull;
 		}
+
+		/// <summary>
+		/// True when <paramref name="item"/> is of <paramref name="type"/> or of a type derived from it.
+		/// </summary>
+		public static bool IsOfType(this object item, Type type)
+		{
+			return item != null && type != null && type.IsInstanceOfType(item);
+		}
 	}
 
 	/// <summary>
@@ -140,6 +148,14 @@ namespace LorsaRa.Common
 		public static bool Equal0(this double a, double tolerance = Tolerance)
 		{
 			return Equal(a, 0.0, tolerance);
+		}
+
+		/// <summary>
+		/// Like <see cref="Equal0"/>, false for NaN and the infinities.
+		/// </summary>
+		public static bool Equal0Safe(this double a, double tolerance = Tolerance)
+		{
+			return !double.IsNaN(a) && !double.IsInfinity(a) && Equal0(a, tolerance);
 		}
 	}
 }
