@@ -58,6 +58,7 @@ namespace BuildingDesign
 			services.AddSingleton<IProjectBackupService, ProjectBackupService>();
 			services.AddSingleton<IClipboardService, ClipboardService>();
 			services.AddSingleton<ICADDrawingService, CADDrawingService>();
+			services.AddSingleton<IPDFDrawingService, PDFDrawingService>();
 			services.AddSingleton<IModelImportService, ModelImportService>();
 			services.AddSingleton<IModelExportService, ModelExportService>();
 			services.AddSingleton<IEvaluatedPointsGroupsExportService, EvaluatedPointsGroupsExportService>();
@@ -322,19 +323,6 @@ namespace BuildingDesign
 			if (LorsaRa.Common.UserSettings.Helper.Settings.TryGetValue(UserLoginSettingsId, out IEnumerable<IUserSettings> settings))
 				userService.UserName = settings.GetSettingsValue<string>(nameof(IUserService.UserName), null);
 			User.FillFromSettings(userService.User);
-		}
-
-		#endregion
-
-		#region Action stack
-
-		/// <summary>
-		/// Keeps the changes made until the result is disposed out of the history of the project
-		/// being edited.
-		/// </summary>
-		public static IDisposable SuppressCurrentActionStack()
-		{
-			return ActionStack.SuppressCurrent();
 		}
 
 		#endregion

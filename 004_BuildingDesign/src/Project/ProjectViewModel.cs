@@ -615,9 +615,9 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     /// <summary>
     /// Tells who waits for a wizard of the project that it is finished, with its result.
     /// </summary>
-    public void OnWizardFinished(IWizardData wizard, bool result)
+    public void OnWizardFinished(IWizardData wizard, bool success)
     {
-        WizardFinished?.Invoke(this, new WizardEventArgs(wizard, result));
+        WizardFinished?.Invoke(this, new WizardEventArgs(wizard, success));
     }
 
     /// <summary>
