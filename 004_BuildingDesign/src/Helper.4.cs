@@ -193,7 +193,7 @@ namespace BuildingDesign
         /// Registers an int setting for a number of decimal places under the shared decimal-places
         /// group. The property is left editable in the property grid.
         /// </summary>
-        public static DynamicProperty RegisterDecimalPlacesProperty(string propertyName, string name, int defaultValue)
+        public static DynamicProperty<int> RegisterDecimalPlacesProperty(string propertyName, string name, int defaultValue)
         {
             var nbDecimalsProperty = DynamicProperty.Register<int>(propertyName, defaultValue);
             LorsaRa.Common.Metadata.IsReadOnly[nbDecimalsProperty.Metadata] = false;

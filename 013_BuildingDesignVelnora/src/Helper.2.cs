@@ -48,6 +48,7 @@ using SIBase = LorsaRa.Common.Qualities.SI.Base;
 using SIDerived = LorsaRa.Common.Qualities.SI.Derived;
 using System.Collections.Immutable;
 using BuildingDesign.Velnora.ImportLuminaireWizard;
+using BuildingDesign.Velnora.Room;
 using System.Windows.Media;
 using System.Xml.Serialization;
 namespace BuildingDesign.Velnora;

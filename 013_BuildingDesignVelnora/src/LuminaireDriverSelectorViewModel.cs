@@ -38,7 +38,7 @@ namespace BuildingDesign.Velnora
 			if (!TypeHelper.IsNull(newValue))
 			{
 				// Without drivers there is nothing to match, so any previous selection is cleared.
-				if (Collections.Helper.IsNullOrEmpty(Model.Driver))
+				if (LorsaRa.Common.Collections.Helper.IsNullOrEmpty(Model.Driver))
 				{
 					SelectedDriverItem = null;
 					return;
@@ -46,7 +46,7 @@ namespace BuildingDesign.Velnora
 
 				// A driver is matched to exactly one lamp; with zero or several lamps the match
 				// would be ambiguous, so the selection is cleared.
-				if (Collections.Helper.IsNullOrEmpty(Model.Lamps) || Model.Lamps.Count != 1)
+				if (LorsaRa.Common.Collections.Helper.IsNullOrEmpty(Model.Lamps) || Model.Lamps.Count != 1)
 				{
 					SelectedDriverItem = null;
 					return;
@@ -87,7 +87,7 @@ namespace BuildingDesign.Velnora
 				if (TypeHelper.IsNull(luminaire))
 					return;
 
-				if (Collections.Helper.IsNullOrEmpty(luminaire.Lamps))
+				if (LorsaRa.Common.Collections.Helper.IsNullOrEmpty(luminaire.Lamps))
 					return;
 
 				if (luminaire.Lamps.Count != 1)

@@ -14,6 +14,7 @@ using BuildingDesign.Plugin;
 using LorsaRa.Common.PropertyDefinitions;
 using static BuildingDesign.Velnora.LuminairesDataSourceFilter;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
+using BuildingDesign.Velnora.Room;
 using LorsaRa.Data;
 using LorsaRa.Common.Conditions;
 

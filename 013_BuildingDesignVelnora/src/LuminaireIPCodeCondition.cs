@@ -7,6 +7,8 @@ using LorsaRa.Data;
 using LorsaRa.Products;
 using LorsaRa.Products.Electrical;
 using System.Linq;
+using static LorsaRa.Common.Metadata;
+using static LorsaRa.Common.PropertyDefinitions.Helper;
 
 namespace BuildingDesign.Velnora
 {

@@ -816,7 +816,7 @@ namespace BuildingDesign.Velnora
               // requesting input, so the popup knows which property and owner it belongs to.
               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
               lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "LampsHorizontalTemplate"));
-              lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampsCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
+              lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireLamps));
               return lampTemplate;
            });
             
@@ -830,7 +830,7 @@ namespace BuildingDesign.Velnora
                var template = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, 
                   new Binding("SubPropertyParentValue") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PropertyControl), 1) });
                template.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "LampsVerticalTemplate"));
-               template.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampsCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(e))));
+               template.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireLamps));
                Luminaire.LampsProperty.Metadata.EditorTemplate = template;
 
             // The driver editors mirror the lamp editors: a horizontal allocator for direct
@@ -840,7 +840,7 @@ namespace BuildingDesign.Velnora
             {
                var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
                lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
-               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => DriverNavel.DriversCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
+               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireDriver));
                return lampTemplate;
             });
 
@@ -848,7 +848,7 @@ namespace BuildingDesign.Velnora
             Luminaire.DriverProperty.Metadata.EditorTemplateAllocator = editorTemplateDriver;
             var templatedDriver = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding("SubPropertyParentValue") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PropertyControl), 1) });
             templatedDriver.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
-            templatedDriver.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => DriverNavel.DriversCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(e))));
+            templatedDriver.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireDriver));
             Luminaire.DriverProperty.Metadata.EditorTemplate = templatedDriver;
 
             var productLamp = new Func<DataTemplateInput, DataTemplate>(_ =>
@@ -857,7 +857,7 @@ namespace BuildingDesign.Velnora
                // The button shows the producer's current-culture name. Clicking it opens the lamp
                // popup, not a producer list.
                lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty,  LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding("Producer.Name.Current") { Mode = BindingMode.OneWay } ));
-               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
+               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(SelectLuminaireProducer));
                return lampTemplate;
             });
             LorsaRa.Products.Helper.ProducerProperty.Metadata.ShowEditorDirectly = true;
@@ -1087,7 +1087,7 @@ namespace BuildingDesign.Velnora
                         if (TypeHelper.IsNull(pc)) return null;
                         var ra = pc.Value as ReferenceArea;
                         if (TypeHelper.IsNull(ra)) return null;
-                        if (Helper.IsNullOrEmpty(ra.Parent!.ReferenceAreas)) return null;
+                        if (LorsaRa.Common.Collections.Helper.IsNullOrEmpty(ra.Parent!.ReferenceAreas)) return null;
                         // Keeps only areas whose SportLocations include every flag of the parent's
                         // SportLocation.
                         return ra.Parent!.ReferenceAreas.Where(a => a.SportLocations.HasFlag(ra.Parent.SportLocation));

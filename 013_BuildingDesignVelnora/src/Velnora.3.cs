@@ -12,6 +12,7 @@ using BuildingDesign.Velnora.ImportLuminaireWizard;
 using BuildingDesign.Velnora.LuminaireModelFactories;
 using BuildingDesign.Velnora.Roads.IlluminationClasses;
 using BuildingDesign.Velnora.UsedLuminairesWizard;
+using BuildingDesign.Velnora.Room;
 
 namespace BuildingDesign.Velnora;
 
@@ -133,30 +134,30 @@ public partial class Velnora : PluginBase
         ApplicationSettings.Instance.AddProperties("EvaluationPointGroups", new DynamicProperty[] { BuildingDesign.Helper.ViewEvaluationPointNormalProperty });
         ApplicationSettings.Instance.AddProperties("EvaluationPointGroups", new DynamicProperty[]
         {
-            Helper.GR_ViewEvaluationPointsProperty,
-            Helper.GR_ViewEvaluationPointsValuesProperty,
-            Helper.GR_ViewIsoLinesProperty,
-            Helper.GR_ViewFilledIsoLinesProperty,
-            Helper.GR_ViewNamesProperty,
-            Helper.GR_EvaluatedPointsGroupHeightProperty,
-            Helper.ViewLessUGRArrowsProperty,
-            Helper.GR_DirectionsCountProperty,
-            Helper.GR_PlaneAngleProperty
+            (DynamicProperty)Helper.GR_ViewEvaluationPointsProperty,
+            (DynamicProperty)Helper.GR_ViewEvaluationPointsValuesProperty,
+            (DynamicProperty)Helper.GR_ViewIsoLinesProperty,
+            (DynamicProperty)Helper.GR_ViewFilledIsoLinesProperty,
+            (DynamicProperty)Helper.GR_ViewNamesProperty,
+            (DynamicProperty)Helper.GR_EvaluatedPointsGroupHeightProperty,
+            (DynamicProperty)Helper.ViewLessUGRArrowsProperty,
+            (DynamicProperty)Helper.GR_DirectionsCountProperty,
+            (DynamicProperty)Helper.GR_PlaneAngleProperty
         });
         ApplicationSettings.Instance.AddProperties("ApplicationSettings", new DynamicProperty[]
         {
-            Helper.IlluminationNormalNumberOfDecimalPlacesProperty,
-            Helper.IlluminationSphericNumberOfDecimalPlacesProperty,
-            Helper.IlluminationHemisphericNumberOfDecimalPlacesProperty,
-            Helper.IlluminationSemicylindricNumberOfDecimalPlacesProperty,
-            Helper.IlluminationCylindricNumberOfDecimalPlacesProperty,
-            Helper.IlluminationCameraNumberOfDecimalPlacesProperty,
-            Helper.ObtrusiveLightNumberOfDecimalPlacesProperty,
-            Helper.UGRNumberOfDecimalPlacesProperty,
-            Helper.GRNumberOfDecimalPlacesProperty,
-            Helper.ExportLuminaireHeightToCADProperty,
-            Helper.ExportLuminaireAttributesToCADProperty,
-            Helper.ExportUniversalLuminaireBlocksToCADProperty
+            (DynamicProperty)Helper.IlluminationNormalNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.IlluminationSphericNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.IlluminationHemisphericNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.IlluminationSemicylindricNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.IlluminationCylindricNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.IlluminationCameraNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.ObtrusiveLightNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.UGRNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.GRNumberOfDecimalPlacesProperty,
+            (DynamicProperty)Helper.ExportLuminaireHeightToCADProperty,
+            (DynamicProperty)Helper.ExportLuminaireAttributesToCADProperty,
+            (DynamicProperty)Helper.ExportUniversalLuminaireBlocksToCADProperty
         });
         ApplicationSettings.Instance.AddProperties("Report", new DynamicProperty[] { Report.Helper.ShowLuminairePositionsTableProperty });
     }

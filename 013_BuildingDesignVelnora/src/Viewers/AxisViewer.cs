@@ -28,7 +28,7 @@ namespace BuildingDesign.Velnora.Viewers
         public override bool IsCompatible(ISceneNodeView<Vector3> sceneNodeView)
         {
             var geometryNode = sceneNodeView.SceneNode as IGeometryNode<Vector3>;
-            if (geometryNode != null && geometryNode.Semantic() == Helper.LuminescentGeometrySemantic)
+            if (geometryNode != null && geometryNode.Semantic() == Project.Helper.LuminescentGeometrySemantic)
                 return true;
             return false;
         }

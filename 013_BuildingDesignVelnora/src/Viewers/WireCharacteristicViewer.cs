@@ -60,7 +60,7 @@ namespace BuildingDesign.Velnora.Viewers
 
       // Only geometry tagged with the luminescent semantic is drawn by this viewer; other geometry
       // nodes are left to other viewers.
-      if (geometryNode != null && Project.Helper.Semantic(geometryNode) == Velnora.Helper.LuminescentGeometrySemantic)
+      if (geometryNode != null && Project.Helper.Semantic(geometryNode) == Project.Helper.LuminescentGeometrySemantic)
         return true;
 
       return false;
@@ -75,7 +75,7 @@ namespace BuildingDesign.Velnora.Viewers
     {
       ISurfaceMeshParameters<Vector3> surfaceMeshParameters = _material.MeshParameters;
 
-      ILuminaireGroup luminaireGroup = Project.Helper.FindSemanticParent(view.SceneNode, new string[] { Velnora.Helper.LuminaireGroupSemantic }) as ILuminaireGroup;
+      ILuminaireGroup luminaireGroup = Project.Helper.FindSemanticParent(view.SceneNode, new string[] { BuildingDesign.Velnora.Helper.LuminaireGroupSemantic }) as ILuminaireGroup;
 
       // The cache key includes the device because vertex buffers belong to one device; reusing
       // them on another would be invalid.
@@ -112,7 +112,7 @@ namespace BuildingDesign.Velnora.Viewers
     {
       ISurfaceMeshParameters<Vector3> surfaceMeshParameters = _material.MeshParameters;
 
-      ILuminaireGroup luminaireGroup = Project.Helper.FindSemanticParent(view.SceneNode, new string[] { Velnora.Helper.LuminaireGroupSemantic }) as ILuminaireGroup;
+      ILuminaireGroup luminaireGroup = Project.Helper.FindSemanticParent(view.SceneNode, new string[] { BuildingDesign.Velnora.Helper.LuminaireGroupSemantic }) as ILuminaireGroup;
 
       var luminousCharacteristic = luminaireGroup.Luminaire.LuminousCharacteristic;
       var totalFlux = luminaireGroup.Luminaire.TotalFlux;

@@ -42,7 +42,7 @@ namespace BuildingDesign.Velnora.Views
           // Only normal and camera illumination values have a direction to show, and the material
           // must have the display switched on.
           if (observedValue is IlluminationNormal || observedValue is IlluminationCamera)
-            if (Helper.ViewEvaluationPointNormal(observedValue.Material))
+            if (BuildingDesign.Helper.ViewEvaluationPointNormal(observedValue.Material))
               return true;
         }
 

@@ -44,6 +44,13 @@ namespace LorsaRa.Products
 		/// </summary>
 		public static double InputPower(this Product product) => product.Value<double>(InputPowerProperty);
 
+		public static void SetInputPower(this Product product, double inputPower) => product.SetValue(InputPowerProperty, inputPower);
+
+		/// <summary>
+		/// The ingress protection code of the product (such as "IP65").
+		/// </summary>
+		public static string IPCode(this Product product) => product.Value<string>(IPCodeProperty);
+
 		/// <summary>
 		/// The width of the product, in m.
 		/// </summary>
