@@ -337,6 +337,16 @@ namespace BuildingDesign
 			return ActionStack.SuppressCurrent();
 		}
 
+		/// <summary>
+		/// Gathers the changes made until the result is disposed into one undo step named
+		/// <paramref name="name"/> of the project being edited; nothing is gathered when no project is open.
+		/// </summary>
+		public static IDisposable BeginTransactionOnCurrentActionStack(string name)
+		{
+			// With no project open, SuppressCurrent gives a disposable that does nothing.
+			return (IDisposable)ActionStack.Current?.BeginTransaction(name) ?? ActionStack.SuppressCurrent();
+		}
+
 		#endregion
 
 		#region Properties

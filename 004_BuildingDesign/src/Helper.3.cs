@@ -178,7 +178,7 @@ namespace BuildingDesign
             return false;
         }
 
-        public static Vector3 FindOffsetAndMinimizeValues(IList<Vector3> points)
+        public static Vector3 FindOffsetAndMinimizeValues(this IList<Vector3> points)
         {
             ValidationHelper.ValidateNonNullArgument(points, "points");
             if (points.Count == 0)

@@ -18,11 +18,12 @@ using LorsaRa.Modelling.Scene.Nodes.D3;
 using LorsaRa.Modelling.WorkingPlane;
 using LorsaRa.Modelling.WorkingPlane.D3;
 using BuildingDesign.Project;
-using Helper = LorsaRa.Modelling.Scene.Helper;
 using Plane = LorsaRa.Math.LinearAlgebra.Geometry.D3.Plane;
 
 namespace BuildingDesign.ModelFactories
 {
+	using Helper = LorsaRa.Modelling.Scene.Helper;
+
 	public abstract class CuboidLikeNodeFactory : SceneNodeFactory<Vector3>
 	{
 		private Vector3 _first;

@@ -1122,7 +1122,7 @@ namespace BuildingDesign.Room
             var roomMeshChannelsSet = new ChannelSetDeclaration<Vector3>(CommonChannelsD3.Position);
             var createdMeshChannelsSet = new ChannelSetDeclaration<Vector3>(CommonChannelsD3.Position);
 
-            double meshingStep = ApplicationSettings.Instance.GetValue<double>(Helper.MeshStepProperty);
+            double meshingStep = ApplicationSettings.Instance.GetValue<double>(BuildingDesign.Helper.MeshStepProperty);
             // Steps below 0.05 are clamped up to 0.05 to limit the number of mesh elements.
             if (meshingStep < 0.05)
                 meshingStep = 0.05;
@@ -1141,7 +1141,7 @@ namespace BuildingDesign.Room
                 // If the roof fails to mesh, the partly filled mesh is discarded and the room's
                 // own surfaces are meshed into a fresh one. If it succeeds, surfaces facing
                 // straight down are dropped, because the roof supplies the ceiling.
-                if (this.Roof.Mesh(roomMesh, this, true)) 
+                if (this.Roof.Mesh(roomMesh, this, true, 0)) 
                 {
                     // Room.Ceiling doesn't have any geometry
                     surfaces.Remove(g => 
@@ -1193,7 +1193,7 @@ namespace BuildingDesign.Room
                 SortPolygonPoints(pureSurface);
 
                 var node = LorsaRa.Math.LinearAlgebra.Geometry.D3.Helper.PolygonPointsToRectangle(pureSurface.Points, pureSurface.PlaneNormal, pureSurface.Mode);
-                ISurface<Vector3> taken = node ?? pureSurface;
+                ISurface<Vector3> taken = node ?? (ISurface<Vector3>)pureSurface;
                 string semantic = Semantic(pureSurface);
 
                 if (semantic == "Ceiling")

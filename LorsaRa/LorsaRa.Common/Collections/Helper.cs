@@ -404,6 +404,17 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// Sets each item of <paramref name="items"/> to what <paramref name="create"/> gives for its index.
+		/// </summary>
+		public static void Fill<T>(this IList<T> items, Func<int, T> create)
+		{
+			for (int i = 0; i < items.Count; i++)
+			{
+				items[i] = create(i);
+			}
+		}
+
+		/// <summary>
 		/// Replaces the items of <paramref name="items"/> by those of <paramref name="newItems"/>.
 		/// </summary>
 		public static void SetFrom<T>(this ICollection<T> items, IEnumerable<T> newItems)

@@ -105,7 +105,7 @@ namespace BuildingDesign.Opening.CADWizard
 		private async void OnGetPointsFromCAD(object sender, ExecutedRoutedEventArgs e)
 		{
 			// If CAD cannot be attached, nothing is picked and the value stays as it was.
-			if (!CADProvider.Instance.TryAttach(out var d, topMost: true))
+			if (!CADProvider.Instance.TryAttach(out var d))
 			{
 				return;
 			}

@@ -191,7 +191,7 @@ namespace BuildingDesign.Opening.CADWizard
             // non-null here.
             _projectViewModel.Model.SelectedItems.SetFrom(Opening);
             _projectViewModel.OnNodeCreated(Opening);
-            _projectViewModel.OnWizardFinished(this, success: true);
+            _projectViewModel.OnWizardFinished(this, true);
             if (_transaction != null)
             {
                 // Disposing keeps the recorded changes. This contrasts with Discard in Clear.
@@ -215,7 +215,7 @@ namespace BuildingDesign.Opening.CADWizard
                 _openingNode.RemoveFromParent();
                 _projectViewModel.RegenerateBuildingAfterTransactionEnds(null, building);
             }
-            _projectViewModel.OnWizardFinished(this, success: false);
+            _projectViewModel.OnWizardFinished(this, false);
             if (_transaction != null)
             {
                 // Rolls back everything recorded since the constructor. The buildings are then
