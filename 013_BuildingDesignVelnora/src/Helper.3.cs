@@ -11,7 +11,7 @@ using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Plugin;
 using BuildingDesign.Velnora.DatabaseEditor;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
-using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.GlareRatingBase;
+using static BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.GlareRatingBase;
 using BuildingDesign.Velnora.EvaluatedPointsGroups;
 using BuildingDesign.Velnora.LuminaireGroups;
 using BuildingDesign.Velnora.Report;
@@ -147,7 +147,7 @@ namespace BuildingDesign.Velnora
 
             activators[typeof(PClassIlluminationValuesProvider).ToString()] = new PClassIlluminationValuesProvider.Activator();
 
-            activators[typeof(ValueUserSettings<LuminaireExportViewModel.ExportFileType>).ToString()] = new ValueUserSettings<LuminaireExportViewModel.ExportFileType>.Activator();
+            activators[typeof(ValueUserSettings<DatabaseEditor.LuminaireExportViewModel.ExportFileType>).ToString()] = new ValueUserSettings<DatabaseEditor.LuminaireExportViewModel.ExportFileType>.Activator();
             activators[typeof(ValueUserSettings<UsedLuminairesWizard.SortBy>).ToString()] = new ValueUserSettings<UsedLuminairesWizard.SortBy>.Activator();
 
             parsers.AddEnumParser<LuminairesDatabasePublicationType>();

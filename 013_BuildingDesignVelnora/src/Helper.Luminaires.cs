@@ -269,4 +269,23 @@ public static partial class Helper
 		writer.AddEnumXmlWriter<UsedLuminairesWizard.SortBy>();
 		writer.Serializators[typeof(Group)] = Xml.GroupSerializator.Instance;
 	}
+
+	/// <summary>
+	/// The lamps of the luminaire as text (see <see cref="LampsToText"/>).
+	/// </summary>
+	public static string GetLuminaireLampsString(this Luminaire luminaire) => LampsToText(luminaire?.Lamps);
+
+	/// <summary>
+	/// The position label of the luminaire in the list of the used luminaires (such as "A").
+	/// </summary>
+	public static IMultiCulture<string> Position(this Luminaire luminaire)
+	{
+		string position = luminaire.Value<string>(LorsaRa.Products.Helper.PositionProperty);
+		return position == null ? null : new InvariantValue<string>(position);
+	}
+
+	public static void SetPosition(this Luminaire luminaire, IMultiCulture<string> position)
+	{
+		luminaire.SetValue(LorsaRa.Products.Helper.PositionProperty, position?.Invariant);
+	}
 }

@@ -121,7 +121,7 @@ namespace BuildingDesign.Velnora
 
 				userSettingsList.Add(new ValueUserSettings<int[]>(nameof(model.PinnedSupplierIds), pinnedSupplierIds.ToArray()));
 
-				Common.AppInitialization.Instance.UserSettings[model.Id] = userSettingsList;
+				LorsaRa.Common.AppInitialization.Instance.UserSettings[model.Id] = userSettingsList;
 			}
 
 			// Settings are loaded before loading starts, so the first load already uses the stored

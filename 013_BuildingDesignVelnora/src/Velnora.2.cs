@@ -349,7 +349,7 @@ namespace BuildingDesign.Velnora
                var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
                // Looked up once for the assigning editor. The allocator below performs its own
                // lookup and builds its own block list for each editor it makes.
-               var item = FindDataTemplate<Velnora>("ElProCADBlockViewer");
+               var item = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "ElProCADBlockViewer");
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, item);
                template.VisualTree.SetValue(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch);
                // The block list can be long. Virtualization keeps only the visible rows realised,
@@ -368,7 +368,7 @@ namespace BuildingDesign.Velnora
                {
                   var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                                           ValueControl.SetupTwoWayBinding(null, input.GetBindingPath(), UpdateSourceTrigger.PropertyChanged));
-                  var item = FindDataTemplate<Velnora>("ElProCADBlockViewer");
+                  var item = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "ElProCADBlockViewer");
                   template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, item);
                   template.VisualTree.SetValue(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch);
                   template.VisualTree.SetValue(VirtualizingStackPanel.IsVirtualizingProperty, true);
@@ -421,7 +421,7 @@ namespace BuildingDesign.Velnora
 
          // Vector 3
          {
-            var dataTemplate = FindDataTemplate<BuildingDesignInitialization>("Vector3Template");
+            var dataTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "Vector3Template");
             var binding = ValueControl.CreateAssigningEditorBinding();
             // CadPositionConverter sits between the stored vector and the editor, so the values
             // shown are converted positions, not the raw model coordinates.
@@ -906,7 +906,7 @@ namespace BuildingDesign.Velnora
 
          // Lamps
          {
-            var lampTemplate = FindDataTemplate<Velnora>("LampsViewModelLampColumnTemplate");
+            var lampTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "LampsViewModelLampColumnTemplate");
 
             // Set Editor
             ItemQuantity<Lamp, int>.ItemProperty.Metadata.IsReadOnly = false;
@@ -969,7 +969,7 @@ namespace BuildingDesign.Velnora
             {
                Lamp.ColorTemperatureProperty.Metadata.EditorTemplateAllocator = itemTemplate =>
                {
-                  var valueTemplate = FindDataTemplate<Velnora>("ColorTemperatureEditorView");
+                  var valueTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "ColorTemperatureEditorView");
                   // The step is read from the property's StepChange metadata for this owner and
                   // context. For example, NaN (no step defined) falls back to 1, so each up/down
                   // click changes the temperature by 1.

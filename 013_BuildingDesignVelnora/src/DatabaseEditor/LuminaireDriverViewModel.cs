@@ -88,9 +88,9 @@ namespace BuildingDesign.Velnora.DatabaseEditor
     {
       base.InitCommands();
 
-      Commands.Add(OnAdd, OnCanAdd, "AddDriverItem", Resources.AddDriverItem);
-      LorsaRa.Common.MVVM.Helper.AddEditCommand(Commands, OnEdit, OnCanEdit);
-      LorsaRa.Common.MVVM.Helper.AddRemoveCommand(Commands, OnRemove, OnCanRemove);
+      Commands.Add<object>(OnAdd, OnCanAdd, "AddDriverItem", Resources.AddDriverItem);
+      LorsaRa.Common.MVVM.Helper.AddEditCommand<object>(Commands, OnEdit, OnCanEdit);
+      LorsaRa.Common.MVVM.Helper.AddRemoveCommand<object>(Commands, OnRemove, OnCanRemove);
       LorsaRa.Common.MVVM.Helper.AddCancelCommand(Commands, OnCancel);
       LorsaRa.Common.MVVM.Helper.AddOKCommand(Commands, OnOK, OnCanOK);
     }

@@ -42,7 +42,7 @@ public class SessionLog : ISerializable, IComparable<SessionLog>
         /// <inheritdoc />
         public object CreateObject(IDeserializationData data)
         {
-            return new SessionLog(userName: data.GetPropertyValue<string>(propertyName: nameof(UserName), defaultValue: null),
+            return new SessionLog(userName: data.GetPropertyValue<string>(nameof(UserName), null),
                                   date: data.GetPropertyValue(nameof(Date), default(DateTime)),
                                   id: data.GetPropertyValue<int>(nameof(Id), 0));
         }

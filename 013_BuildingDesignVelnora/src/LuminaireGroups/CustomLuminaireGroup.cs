@@ -34,7 +34,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
         /// </summary>
         public int ChildrenCount => Children.Count(child => child.IsEnabled);
         
-        protected CustomLuminaireGroup(){}
+        public CustomLuminaireGroup(){}
 
         public CustomLuminaireGroup(string name, ISceneNodeLayer layer)
         {

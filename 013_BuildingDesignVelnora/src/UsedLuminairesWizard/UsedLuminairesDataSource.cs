@@ -15,9 +15,9 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard;
 /// </summary>
 public class UsedLuminairesDataSource : DataSource
 {
-    private Project _project;
+    private Project.Project _project;
 
-    public UsedLuminairesDataSource(Project project)
+    public UsedLuminairesDataSource(Project.Project project)
     {
         // A null project is rejected here, so Query can rely on it.
         ValidationHelper.ValidateNonNullArgument(project, nameof(project));

@@ -60,7 +60,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 			_luminaireProperties.Add(Product.TypeProperty);
 			_luminaireProperties.Add(ItemWithNameDescription<Product>.NameProperty);
 			_luminaireProperties.Add(Product.ProducerProperty);
-			_luminaireProperties.Add(LorsaRa.Products.Helper.PositionProperty.Property());
+			_luminaireProperties.Add(LorsaRa.Products.Helper.PositionProperty.Property);
 			_luminaireProperties.Add(Luminaire.LampsProperty);
 
 			// Marks the producer as enabled for this editor's context, keyed by the
@@ -87,7 +87,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 				// Luminaire columns are sub-properties of the row's Item, so each grid row is one
 				// luminaire with its quantity.
 				var property = LorsaRa.Common.PropertyDefinitions.Helper.PropertyOf<ItemQuantityWritable<Luminaire, int>>("Item", true, false);
-				LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, new LorsaRa.Products.Electrical.ResourceValue<string>("Luminaire"), null, null);
+				LorsaRa.Common.Metadata.Name.SetValue(property.Metadata, new LorsaRa.Common.Collections.ResourceValue<string>("Luminaire"), null, null);
 
 				TypeProperty = property.SubProperty(Product.TypeProperty);
 				LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = true;
@@ -95,7 +95,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 
 				LuminaireNameProperty = property.SubProperty(ItemWithNameDescription<Product>.NameProperty);
 				LorsaRa.Common.Metadata.IsReadOnly[LuminaireNameProperty.Metadata] = true;
-				PositionProperty = property.SubProperty(LorsaRa.Products.Helper.PositionProperty.Property());
+				PositionProperty = property.SubProperty(LorsaRa.Products.Helper.PositionProperty.Property);
 				ProducerProperty = property.SubProperty(Product.ProducerProperty);
 				LampsProperty = property.SubProperty(Luminaire.LampsProperty);
 				LuminousCharacteristicProperty = property.SubProperty(Luminaire.LuminousCharacteristicProperty);
@@ -258,10 +258,11 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 
 		private void OnExportToCAD(object sender, ExecutedRoutedEventArgs e)
 		{
-			if (!BuildingDesign.CAD.CADProvider.Instance.TryAttach(true))
+			if (!BuildingDesign.CAD.CADProvider.Instance.TryAttach(out var connection, true))
 			{
 				return;
 			}
+			using var attachment = connection;
 
 			var cadInterop = BuildingDesign.CAD.CADProvider.Instance.ActiveInterop;
 

@@ -31,7 +31,7 @@ namespace BuildingDesign.Velnora.Viewers
             var iView = view as BuildingDesign.Velnora.Views.CameraPositionNodeView;
             if (iView != null)
             {
-                var iGroup = iView.SceneNode as BuildingDesign.EvaluatedPoints.IEvaluatedPointsGroup;
+                var iGroup = iView.SceneNode as BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup;
                 if (iGroup != null)
                     return iGroup.ObservedValue is BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.IlluminationCamera;
             }
@@ -45,7 +45,7 @@ namespace BuildingDesign.Velnora.Viewers
         /// </summary>
         protected override SharpDX.Vector3 GetPosition(ISceneNodeView<Vector3> nodeView)
         {
-            var iGroup = nodeView.SceneNode as BuildingDesign.EvaluatedPoints.IEvaluatedPointsGroup;
+            var iGroup = nodeView.SceneNode as BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup;
             var camera = iGroup.ObservedValue as BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.IlluminationCamera;
             var p = camera.CameraPosition;
             return p.ToSharpDXVector();

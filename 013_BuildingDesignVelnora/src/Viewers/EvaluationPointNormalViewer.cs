@@ -22,7 +22,7 @@ namespace BuildingDesign.Velnora.Viewers
         /// </summary>
         public override bool IsCompatible(ISceneNode<Vector3> node)
         {
-            var iGroup = node as BuildingDesign.EvaluatedPoints.IEvaluatedPointsGroup;
+            var iGroup = node as BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup;
             if (iGroup == null)
                 return false;
             return true;
@@ -30,7 +30,7 @@ namespace BuildingDesign.Velnora.Viewers
 
         protected override ISceneNodeView<Vector3> DoCreateView(ISceneNode<Vector3> node, ISceneViewer<Vector3> sceneViewer)
         {
-            var iGroup = node as BuildingDesign.EvaluatedPoints.IEvaluatedPointsGroup;
+            var iGroup = node as BuildingDesign.EvaluatedPointsGroups.IEvaluatedPointsGroup;
             return new EvaluationPointNormalView(iGroup, this, sceneViewer);
         }
     }

@@ -63,7 +63,7 @@ namespace LorsaRa.Common.WPF.Converters
 		/// <summary>
 		/// The texts are the resource values <paramref name="resource"/> gives for the value names.
 		/// </summary>
-		public static EnumToTextConverter Create<T>(Func<string, ResourceValue<string>> resource) where T : struct, Enum
+		public static EnumToTextConverter Create<T>(Func<string, ResourceValueBase<string>> resource) where T : struct, Enum
 		{
 			ValidationHelper.ValidateNonNullArgument(resource, nameof(resource));
 			return new EnumToTextConverter(typeof(T), value =>
