@@ -215,7 +215,7 @@ namespace BuildingDesign.Geolocation
         {
             try
             {
-                string url = $"http://dev.virtualearth.net/REST/v1/Locations?{query}&output=json&key={apiKey}";
+                string url = $"{Properties.Settings.Default.BingMapsUrl}REST/v1/Locations?{query}&output=json&key={apiKey}";
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
 

@@ -33,7 +33,7 @@ namespace BuildingDesign.Geolocation
             {
                 // The bbox order is left, bottom, right, top, which is min longitude, min
                 // latitude, max longitude, max latitude.
-                return LorsaRa.Common.ServerTools.Helper.GetResponseAsync($"https://api.openstreetmap.org/api/0.6/map?bbox={sLeft},{sBottom},{sRight},{sTop}", DeploymentManager.Instance?.Proxy, null);
+                return LorsaRa.Common.ServerTools.Helper.GetResponseAsync($"{Properties.Settings.Default.MapDataUrl}api/0.6/map?bbox={sLeft},{sBottom},{sRight},{sTop}", DeploymentManager.Instance?.Proxy, null);
             }
             catch (Exception e)
             {
@@ -57,7 +57,7 @@ namespace BuildingDesign.Geolocation
             {
                 // At most 10 results are requested. Network or JSON errors are logged and returned
                 // as null.
-                return JsonConvert.DeserializeObject<List<GPSCoordinatesWithName>>(await LorsaRa.Common.ServerTools.Helper.GetResponseAsync($"https://nominatim.openstreetmap.org/search?q={query}&format=json&limit=10", DeploymentManager.Instance?.Proxy, "https://www.vendor.example"));
+                return JsonConvert.DeserializeObject<List<GPSCoordinatesWithName>>(await LorsaRa.Common.ServerTools.Helper.GetResponseAsync($"{Properties.Settings.Default.GeocodingUrl}search?q={query}&format=json&limit=10", DeploymentManager.Instance?.Proxy, "https://www.vendor.example"));
             }
             catch(Exception e)
             {

@@ -85,5 +85,41 @@ namespace BuildingDesign.Properties {
                 return ((string)(this["BugReportEndpoint"]));
             }
         }
+        
+        /// <summary>
+        /// The web address of the OpenStreetMap map data service the map of the surroundings is read from.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/")]
+        public string MapDataUrl {
+            get {
+                return ((string)(this["MapDataUrl"]));
+            }
+        }
+        
+        /// <summary>
+        /// The web address of the OpenStreetMap search service addresses are looked up with.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/")]
+        public string GeocodingUrl {
+            get {
+                return ((string)(this["GeocodingUrl"]));
+            }
+        }
+        
+        /// <summary>
+        /// The web address of the Bing Maps locations service.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/")]
+        public string BingMapsUrl {
+            get {
+                return ((string)(this["BingMapsUrl"]));
+            }
+        }
     }
 }
