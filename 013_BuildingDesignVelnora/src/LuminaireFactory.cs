@@ -1,6 +1,7 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
+using LorsaRa.Common.Factories;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Products.Electrical;
 using LorsaRa.Products;
@@ -33,6 +34,12 @@ namespace BuildingDesign.Velnora
 		private UGRTable.IUGRTableFactory _ugrTableFactory;
 
 		#endregion fields
+
+		/// <summary>
+		/// The luminaire factory of the services of the current project.
+		/// </summary>
+		public static IFactory<Luminaire> Instance
+			=> ((AppInitialization<BuildingDesignInitialization>.Instance.ProjectsViewModel.CurrentProjectViewModel as ProjectViewModel)?.ServiceProvider?.GetService(typeof(IFactory<Luminaire>))) as IFactory<Luminaire>;
 
 		public LuminaireFactory(ILuminaireDatabaseUpdateService luminaireDatabaseUpdateService, IPositionIndexProvider positionIndexProvider, UGRTable.IUGRTableFactory ugrTableFactory) : base(nameof(LuminaireFactory))
         {
