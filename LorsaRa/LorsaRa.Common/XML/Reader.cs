@@ -169,6 +169,14 @@ namespace LorsaRa.Common.XML
 			{
 				return value;
 			}
+			// A type read under its own name that brings its activator as a nested Activator class
+			// needs no registration.
+			IObjectActivator nested = TypeResolver.NestedActivator(basicType);
+			if (nested != null)
+			{
+				Activators[key] = nested;
+				return Activate(element, id, nested);
+			}
 			Exceptions.Add(new DeserializationException($"No activator or parser is registered for {key}."));
 			return null;
 		}
@@ -301,6 +309,28 @@ namespace LorsaRa.Common.XML
 				_cache[name] = type;
 				return type;
 			}
+		}
+
+		/// <summary>
+		/// A new instance of the class Activator nested in <paramref name="type"/> (made for the
+		/// type arguments of a generic type); null when the type has none.
+		/// </summary>
+		public static IObjectActivator NestedActivator(Type type)
+		{
+			Type activatorType = type?.GetNestedType("Activator", BindingFlags.Public);
+			if (activatorType == null)
+			{
+				return null;
+			}
+			if (activatorType.IsGenericTypeDefinition)
+			{
+				activatorType = activatorType.MakeGenericType(type.GetGenericArguments());
+			}
+			if (!typeof(IObjectActivator).IsAssignableFrom(activatorType) || activatorType.IsAbstract || activatorType.GetConstructor(Type.EmptyTypes) == null)
+			{
+				return null;
+			}
+			return (IObjectActivator)System.Activator.CreateInstance(activatorType);
 		}
 	}
 }
