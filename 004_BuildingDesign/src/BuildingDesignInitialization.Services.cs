@@ -58,6 +58,7 @@ namespace BuildingDesign
 			services.AddSingleton<IProjectBackupService, ProjectBackupService>();
 			services.AddSingleton<IClipboardService, ClipboardService>();
 			services.AddSingleton<ICADDrawingService, CADDrawingService>();
+			services.AddSingleton<IPDFDrawingService, PDFDrawingService>();
 			services.AddSingleton<IModelImportService, ModelImportService>();
 			services.AddSingleton<IModelExportService, ModelExportService>();
 			services.AddSingleton<IEvaluatedPointsGroupsExportService, EvaluatedPointsGroupsExportService>();
