@@ -253,5 +253,33 @@ namespace BuildingDesign.Tests.Modelling
 			host.CursorPositionOnViewportWithoutSnap = new Vector2(2.95, 1.93);
 			AssertNear(new Vector3(2.95, 0, 1.93), host.CursorPositionInWorld);
 		}
+
+		[Fact]
+		public void SelectorPicksTheNearestNodeUnderTheCursorAndSelectsItOnAClick()
+		{
+			var host = new Host();
+			var lower = new Polygon(new[] { new Vector3(1, 0, 1), new Vector3(3, 0, 1), new Vector3(3, 0, 2), new Vector3(1, 0, 2) }).Node3D();
+			var upper = new Polygon(new[] { new Vector3(2, 1, 1), new Vector3(4, 1, 1), new Vector3(4, 1, 2), new Vector3(2, 1, 2) }).Node3D();
+			host.SceneManager.Root.Children.Add(lower);
+			host.SceneManager.Root.Children.Add(upper);
+			var selector = new Selector(null, null) { IsEnabled = true };
+			selector.Subscribe(host);
+
+			// Seen from above, the upper polygon hides the lower one where they overlap.
+			host.CursorPositionOnViewportWithoutSnap = new Vector2(2.5, 1.5);
+			Assert.Same(upper, Assert.Single(host.SceneManager.HighlightedNodes));
+			host.Click(2.5, 1.5);
+			Assert.Same(upper, Assert.Single(host.SceneManager.SelectedNodes));
+
+			// Nodes the predicate refuses are looked through.
+			selector.SceneNodePredicate = n => n != upper;
+			host.Click(2.5, 1.5);
+			Assert.Same(lower, Assert.Single(host.SceneManager.SelectedNodes));
+
+			// A click on empty space clears the selection.
+			host.Click(6, 6);
+			Assert.Empty(host.SceneManager.SelectedNodes);
+			Assert.Empty(host.SceneManager.HighlightedNodes);
+		}
 	}
 }
