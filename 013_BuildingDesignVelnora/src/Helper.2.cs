@@ -142,7 +142,7 @@ public static partial class Helper
     /// The resource key is looked up by the owning type plus the name, so a template registered
     /// under this name in the theme resources is found.
     /// </summary>
-    private static readonly ComponentResourceKey LuminaireNodeTooltipTemplateKey = new(typeof(Helper), "LuminaireNodeTooltipTemplate");
+    public static readonly ComponentResourceKey LuminaireNodeTooltipTemplateKey = new(typeof(Helper), "LuminaireNodeTooltipTemplate");
 
     /// <summary>
     /// This wraps the stored block string in a viewer control for the grid. A non-string value
@@ -663,7 +663,7 @@ public static partial class Helper
         .SetValidationRule(NullReferenceValidationRule.Instance);
 
     public static readonly IProperty<IList<LuminaireData>> UsedLuminairesProperty
-        = Register<IList<LuminaireData>>("UsedLuminaires", typeof(Project.Project))
+        = Register<IList<LuminaireData>>("UsedLuminaires", typeof(Project.Project), null)
             .SetIsEnabled(false);
 
     /// <summary>

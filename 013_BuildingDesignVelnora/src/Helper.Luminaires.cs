@@ -288,4 +288,20 @@ public static partial class Helper
 	{
 		luminaire.SetValue(LorsaRa.Products.Helper.PositionProperty, position?.Invariant);
 	}
+
+	/// <summary>
+	/// The luminaire put in the place of one that an imported project names but no database on this
+	/// computer holds: it is named as invalid with its number in the file, and its producer is the
+	/// invalid producer, so that the user sees it and replaces it.
+	/// </summary>
+	public static Luminaire CreateInvalidLuminaire(int item, BuildingDesign.Project.Project project)
+	{
+		var producer = new Company { Name = new ResourceValue<string>("InvalidLuminaire") };
+		SetVelnoraIdFast(producer, InvalidLuminaireProducerId);
+		var luminaire = new Luminaire(new ResourceValue<string>("InvalidLuminaire"), new InvariantValue<string>(item.ToString()))
+		{
+			Producer = producer
+		};
+		return luminaire;
+	}
 }

@@ -880,7 +880,7 @@ namespace BuildingDesign.Velnora
                      var list = host.FindParentViewModel<DatabaseEditor.LuminaireDatabaseEditorViewModel>()?.AllLuminaireGroups
                                  ?? new NotifyChangeList<Group>(Helper.CreateRootLuminaireGroupWithChildren(false).Children.
                                  SelectMany(ch => ch.ThisAndAllChildren()), false);
-                     return new LuminaireGroupSelectorViewModel(g, isEditable: true, other: list);
+                     return new LuminaireGroupSelectorViewModel(g, true, false, list);
                   });
                });
             // Registered only for Luminaire owners. Lamp owners keep the sorted drop-down set
@@ -899,7 +899,7 @@ namespace BuildingDesign.Velnora
                            ? new NotifyChangeList<Group>(parent.AvailableGroups, false)
                            : new NotifyChangeList<Group>(Helper.CreateRootLuminaireGroupWithChildren(false).Children.
                                        SelectMany(ch => ch.ThisAndAllChildren()), false);
-                  return new LuminaireGroupSelectorViewModel(g, other: list);
+                  return new LuminaireGroupSelectorViewModel(g, false, false, list);
                });
             NewLuminaireGroupViewModel.ParentGroupIProperty.Metadata.AssigningEditorTemplate.SetFor(null, null, template);
          }
@@ -1122,7 +1122,7 @@ namespace BuildingDesign.Velnora
                LorsaRa.UI.WPF.PropertyDefinitions.Helper.SetupDirectEditor(new IProperty[]
                {
                   LorsaRa.Products.Electrical.Luminaire.RatioProperty,
-                  Helper.LuminaireMaintenanceTypeProperty.Property,
+                  Helper.LuminaireMaintenanceTypeProperty,
                   LorsaRa.Products.Helper.EfficiencyProperty.Property,
                   LorsaRa.Products.Helper.WidthProperty.Property, 
                   LorsaRa.Products.Helper.DepthProperty.Property,

@@ -752,7 +752,7 @@ public class Velnora6Import
         }
         else if (justify == 89)
         {
-            gridEvaluatedPointsGroup.ObservedValue = new BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.UGR();
+            gridEvaluatedPointsGroup.ObservedValue = BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.UGR.CreateInitialized();
         }
         else if (justify == 161)
         {
@@ -999,7 +999,7 @@ public class Velnora6Import
                 _ = int.TryParse(array[0],out itemValue);
             }
 
-            luminaire.Lamps = new LorsaRa.Common.Collections.NotifyChangeList<LorsaRa.Common.ItemQuantityWritable<LorsaRa.Products.Electrical.Lamp,int>>(new LorsaRa.Common.ItemQuantityWritable<LorsaRa.Products.Electrical.Lamp, int>(lamp, itemValue));
+            luminaire.Lamps = new LorsaRa.Common.Collections.NotifyChangeList<LorsaRa.Common.ItemQuantityWritable<LorsaRa.Products.Electrical.Lamp,int>>(new[] { new LorsaRa.Common.ItemQuantityWritable<LorsaRa.Products.Electrical.Lamp, int>(lamp, itemValue) });
             luminaire.LuminousCharacteristic = luminousCharacteristic;
         }
 

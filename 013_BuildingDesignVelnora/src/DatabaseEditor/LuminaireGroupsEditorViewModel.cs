@@ -12,7 +12,6 @@ using LorsaRa.Common.Documents;
 using LorsaRa.Common.MVVM;
 using BuildingDesign.Velnora.Properties;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System;
 using System.Linq;
@@ -31,7 +30,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 			base( userName, new Company(), dataSource )
 		{
 			Properties = new ObservableCollectionEx<IProperty>( new IProperty[]{
-				BuildingDesign.Velnora.Helper.VelnoraIdProperty.Property ,
+				BuildingDesign.Velnora.Helper.VelnoraIdProperty ,
 				ItemWithNameDescription.NameProperty
 			} );
 
@@ -191,7 +190,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 					// The id is incremented before use; it serves as both the Velnora id and the
 					// Guid, so the two stay in step for each new group.
 					DatabaseInfo.IncrementLastUsedVelnoraId();
-					newItem.DP.SetValueFast( BuildingDesign.Velnora.Helper.VelnoraIdProperty, DatabaseInfo.LastUsedVelnoraId );
+					newItem.DP.SetValueFast( (DynamicProperty)BuildingDesign.Velnora.Helper.VelnoraIdProperty, DatabaseInfo.LastUsedVelnoraId );
 					newItem.SetValueFast( BuildingDesign.Velnora.Helper.IsGeneralLuminaireGroupProperty, true );
 
 					newItem.Id = BuildingDesign.Helper.ToGuid( DatabaseInfo.LastUsedVelnoraId );

@@ -110,7 +110,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 		{
 			base.InitCommands();
 			
-			Commands.Add( SelectFromWeb, "SelectFromWeb", Resources.FindImageOnWeb );
+			Commands.Add( SelectFromWeb, null, "SelectFromWeb", Resources.FindImageOnWeb );
 		}
 
 		protected override void DoOnPropertyChanged( string propertyName, object newValue = null, object oldValue = null )

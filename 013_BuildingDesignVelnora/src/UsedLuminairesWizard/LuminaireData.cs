@@ -289,7 +289,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
             if (!onlyFromEnabledLuminaireGroups)
             {
                 // Only store all luminaires.
-                project.SetValueFast(Helper.UsedLuminairesProperty, newLuminaires);
+                project.SetValueFast((DynamicProperty)Helper.UsedLuminairesProperty, newLuminaires);
             }
 
             return newLuminaires;

@@ -70,8 +70,8 @@ namespace BuildingDesign.Velnora.Viewers
                 _material = Project.Helper.CreateIsolineMaterial(ApplicationSettings.Instance.GetValue<IColor>(BuildingDesign.Helper.SufficientValueColorProperty));
             else
                 _material = Project.Helper.CreateIsolineMaterial(ApplicationSettings.Instance.GetValue<IColor>(BuildingDesign.Helper.InsufficientValueProperty));
-            _UGRNumberOfDecimalPlaces = ApplicationSettings.Instance.GetValue<int>(Helper.UGRNumberOfDecimalPlacesProperty);
-            _GRNumberOfDecimalPlaces = ApplicationSettings.Instance.GetValue<int>(Helper.GRNumberOfDecimalPlacesProperty);
+            _UGRNumberOfDecimalPlaces = ApplicationSettings.Instance.GetValue<int>((LorsaRa.Common.Collections.DynamicProperty)Helper.UGRNumberOfDecimalPlacesProperty);
+            _GRNumberOfDecimalPlaces = ApplicationSettings.Instance.GetValue<int>((LorsaRa.Common.Collections.DynamicProperty)Helper.GRNumberOfDecimalPlacesProperty);
         }
     }
 }

@@ -136,7 +136,7 @@ namespace BuildingDesign.Velnora.Views
       // The marker is built along E2, so a rotation is needed only when the normal differs from
       // E2. For a normal view it is shared by all points.
       if (normal && illuminationNormal.Normal != Vector3.E2)
-        transformation = MatrixD3.Rotation(Vector3.E2, illuminationNormal.Normal);
+        transformation = MatrixD3.Rotation(Vector3.E2, illuminationNormal.Normal, Vector3.Zero);
 
       var curveMeshParameters = new CurveMeshParameters<Vector3>
       (
@@ -170,7 +170,7 @@ namespace BuildingDesign.Velnora.Views
               ep.Transformation.TransformPoint(ref position);
 
             // For camera illumination each point gets its own rotation toward the camera.
-            transformation = MatrixD3.Rotation(Vector3.E2, illuminationCamera.CameraPosition - position);
+            transformation = MatrixD3.Rotation(Vector3.E2, illuminationCamera.CameraPosition - position, Vector3.Zero);
           }
 
           Ellipse ellipse = new Ellipse(step * 0.125);

@@ -51,7 +51,7 @@ namespace BuildingDesign.Velnora.Views.D3D9
                 SceneViewer.EnqueViewUpdate(this);
                 return true;
             }
-            if (e.PropertyName == $"{nameof(IEvaluatedPointsGroup.ObservedValue)}.{nameof(IEvaluatedPointValue.Material)}.{nameof(EvaluatedPointValueMaterial.ViewEvaluationPointCameraNormal)}")
+            if (e.PropertyName == $"{nameof(IEvaluatedPointsGroup.ObservedValue)}.{nameof(IEvaluatedPointValue.Material)}.{nameof(BuildingDesign.Velnora.Helper.ViewEvaluationPointCameraNormal)}")
             {
                 this.InvalidateGeometry();
                 SceneViewer.EnqueViewUpdate(this);
