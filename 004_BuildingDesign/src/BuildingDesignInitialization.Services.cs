@@ -58,6 +58,7 @@ namespace BuildingDesign
 			services.AddSingleton<IProjectBackupService, ProjectBackupService>();
 			services.AddSingleton<IClipboardService, ClipboardService>();
 			services.AddSingleton<ICADDrawingService, CADDrawingService>();
+			services.AddSingleton<IPDFDrawingService, PDFDrawingService>();
 			services.AddSingleton<IModelImportService, ModelImportService>();
 			services.AddSingleton<IModelExportService, ModelExportService>();
 			services.AddSingleton<IEvaluatedPointsGroupsExportService, EvaluatedPointsGroupsExportService>();
@@ -335,6 +336,16 @@ namespace BuildingDesign
 		public static IDisposable SuppressCurrentActionStack()
 		{
 			return ActionStack.SuppressCurrent();
+		}
+
+		/// <summary>
+		/// Gathers the changes made until the result is disposed into one undo step named
+		/// <paramref name="name"/> of the project being edited; nothing is gathered when no project is open.
+		/// </summary>
+		public static IDisposable BeginTransactionOnCurrentActionStack(string name)
+		{
+			// With no project open, SuppressCurrent gives a disposable that does nothing.
+			return (IDisposable)ActionStack.Current?.BeginTransaction(name) ?? ActionStack.SuppressCurrent();
 		}
 
 		#endregion

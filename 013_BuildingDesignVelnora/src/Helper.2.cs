@@ -48,6 +48,7 @@ using SIBase = LorsaRa.Common.Qualities.SI.Base;
 using SIDerived = LorsaRa.Common.Qualities.SI.Derived;
 using System.Collections.Immutable;
 using BuildingDesign.Velnora.ImportLuminaireWizard;
+using BuildingDesign.Velnora.Room;
 using System.Windows.Media;
 using System.Xml.Serialization;
 namespace BuildingDesign.Velnora;
@@ -141,7 +142,7 @@ public static partial class Helper
     /// The resource key is looked up by the owning type plus the name, so a template registered
     /// under this name in the theme resources is found.
     /// </summary>
-    private static readonly ComponentResourceKey LuminaireNodeTooltipTemplateKey = new(typeof(Helper), "LuminaireNodeTooltipTemplate");
+    public static readonly ComponentResourceKey LuminaireNodeTooltipTemplateKey = new(typeof(Helper), "LuminaireNodeTooltipTemplate");
 
     /// <summary>
     /// This wraps the stored block string in a viewer control for the grid. A non-string value
@@ -662,7 +663,7 @@ public static partial class Helper
         .SetValidationRule(NullReferenceValidationRule.Instance);
 
     public static readonly IProperty<IList<LuminaireData>> UsedLuminairesProperty
-        = Register<IList<LuminaireData>>("UsedLuminaires", typeof(Project.Project))
+        = Register<IList<LuminaireData>>("UsedLuminaires", typeof(Project.Project), null)
             .SetIsEnabled(false);
 
     /// <summary>

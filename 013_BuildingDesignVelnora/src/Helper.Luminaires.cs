@@ -269,4 +269,39 @@ public static partial class Helper
 		writer.AddEnumXmlWriter<UsedLuminairesWizard.SortBy>();
 		writer.Serializators[typeof(Group)] = Xml.GroupSerializator.Instance;
 	}
+
+	/// <summary>
+	/// The lamps of the luminaire as text (see <see cref="LampsToText"/>).
+	/// </summary>
+	public static string GetLuminaireLampsString(this Luminaire luminaire) => LampsToText(luminaire?.Lamps);
+
+	/// <summary>
+	/// The position label of the luminaire in the list of the used luminaires (such as "A").
+	/// </summary>
+	public static IMultiCulture<string> Position(this Luminaire luminaire)
+	{
+		string position = luminaire.Value<string>(LorsaRa.Products.Helper.PositionProperty);
+		return position == null ? null : new InvariantValue<string>(position);
+	}
+
+	public static void SetPosition(this Luminaire luminaire, IMultiCulture<string> position)
+	{
+		luminaire.SetValue(LorsaRa.Products.Helper.PositionProperty, position?.Invariant);
+	}
+
+	/// <summary>
+	/// The luminaire put in the place of one that an imported project names but no database on this
+	/// computer holds: it is named as invalid with its number in the file, and its producer is the
+	/// invalid producer, so that the user sees it and replaces it.
+	/// </summary>
+	public static Luminaire CreateInvalidLuminaire(int item, BuildingDesign.Project.Project project)
+	{
+		var producer = new Company { Name = new ResourceValue<string>("InvalidLuminaire") };
+		SetVelnoraIdFast(producer, InvalidLuminaireProducerId);
+		var luminaire = new Luminaire(new ResourceValue<string>("InvalidLuminaire"), new InvariantValue<string>(item.ToString()))
+		{
+			Producer = producer
+		};
+		return luminaire;
+	}
 }

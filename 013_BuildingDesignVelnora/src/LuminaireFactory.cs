@@ -1,6 +1,7 @@
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.Events;
+using LorsaRa.Common.Factories;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Products.Electrical;
 using LorsaRa.Products;
@@ -14,6 +15,7 @@ using BuildingDesign.Plugin;
 using LorsaRa.Common.PropertyDefinitions;
 using static BuildingDesign.Velnora.LuminairesDataSourceFilter;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
+using BuildingDesign.Velnora.Room;
 using LorsaRa.Data;
 using LorsaRa.Common.Conditions;
 
@@ -32,6 +34,12 @@ namespace BuildingDesign.Velnora
 		private UGRTable.IUGRTableFactory _ugrTableFactory;
 
 		#endregion fields
+
+		/// <summary>
+		/// The luminaire factory of the services of the current project.
+		/// </summary>
+		public static IFactory<Luminaire> Instance
+			=> ((AppInitialization<BuildingDesignInitialization>.Instance.ProjectsViewModel.CurrentProjectViewModel as ProjectViewModel)?.ServiceProvider?.GetService(typeof(IFactory<Luminaire>))) as IFactory<Luminaire>;
 
 		public LuminaireFactory(ILuminaireDatabaseUpdateService luminaireDatabaseUpdateService, IPositionIndexProvider positionIndexProvider, UGRTable.IUGRTableFactory ugrTableFactory) : base(nameof(LuminaireFactory))
         {
@@ -120,7 +128,7 @@ namespace BuildingDesign.Velnora
 
 				userSettingsList.Add(new ValueUserSettings<int[]>(nameof(model.PinnedSupplierIds), pinnedSupplierIds.ToArray()));
 
-				Common.AppInitialization.Instance.UserSettings[model.Id] = userSettingsList;
+				LorsaRa.Common.AppInitialization.Instance.UserSettings[model.Id] = userSettingsList;
 			}
 
 			// Settings are loaded before loading starts, so the first load already uses the stored

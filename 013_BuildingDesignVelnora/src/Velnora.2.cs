@@ -349,7 +349,7 @@ namespace BuildingDesign.Velnora
                var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty, ValueControl.CreateAssigningEditorBinding());
                // Looked up once for the assigning editor. The allocator below performs its own
                // lookup and builds its own block list for each editor it makes.
-               var item = FindDataTemplate<Velnora>("ElProCADBlockViewer");
+               var item = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "ElProCADBlockViewer");
                template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, item);
                template.VisualTree.SetValue(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch);
                // The block list can be long. Virtualization keeps only the visible rows realised,
@@ -368,7 +368,7 @@ namespace BuildingDesign.Velnora
                {
                   var template = LorsaRa.UI.WPF.Helper.CreateTemplate<ComboBox>(Selector.SelectedItemProperty,
                                           ValueControl.SetupTwoWayBinding(null, input.GetBindingPath(), UpdateSourceTrigger.PropertyChanged));
-                  var item = FindDataTemplate<Velnora>("ElProCADBlockViewer");
+                  var item = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "ElProCADBlockViewer");
                   template.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, item);
                   template.VisualTree.SetValue(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch);
                   template.VisualTree.SetValue(VirtualizingStackPanel.IsVirtualizingProperty, true);
@@ -421,7 +421,7 @@ namespace BuildingDesign.Velnora
 
          // Vector 3
          {
-            var dataTemplate = FindDataTemplate<BuildingDesignInitialization>("Vector3Template");
+            var dataTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "Vector3Template");
             var binding = ValueControl.CreateAssigningEditorBinding();
             // CadPositionConverter sits between the stored vector and the editor, so the values
             // shown are converted positions, not the raw model coordinates.
@@ -816,7 +816,7 @@ namespace BuildingDesign.Velnora
               // requesting input, so the popup knows which property and owner it belongs to.
               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
               lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "LampsHorizontalTemplate"));
-              lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampsCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
+              lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireLamps));
               return lampTemplate;
            });
             
@@ -830,7 +830,7 @@ namespace BuildingDesign.Velnora
                var template = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, 
                   new Binding("SubPropertyParentValue") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PropertyControl), 1) });
                template.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "LampsVerticalTemplate"));
-               template.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampsCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(e))));
+               template.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireLamps));
                Luminaire.LampsProperty.Metadata.EditorTemplate = template;
 
             // The driver editors mirror the lamp editors: a horizontal allocator for direct
@@ -840,7 +840,7 @@ namespace BuildingDesign.Velnora
             {
                var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
                lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
-               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => DriverNavel.DriversCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
+               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireDriver));
                return lampTemplate;
             });
 
@@ -848,7 +848,7 @@ namespace BuildingDesign.Velnora
             Luminaire.DriverProperty.Metadata.EditorTemplateAllocator = editorTemplateDriver;
             var templatedDriver = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding("SubPropertyParentValue") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PropertyControl), 1) });
             templatedDriver.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
-            templatedDriver.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => DriverNavel.DriversCollectionPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(e))));
+            templatedDriver.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireDriver));
             Luminaire.DriverProperty.Metadata.EditorTemplate = templatedDriver;
 
             var productLamp = new Func<DataTemplateInput, DataTemplate>(_ =>
@@ -857,7 +857,7 @@ namespace BuildingDesign.Velnora
                // The button shows the producer's current-culture name. Clicking it opens the lamp
                // popup, not a producer list.
                lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty,  LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding("Producer.Name.Current") { Mode = BindingMode.OneWay } ));
-               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => LampPopup_Clicked((s as FrameworkElement)!, LampTemplateInput.Create(_, e))));
+               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(SelectLuminaireProducer));
                return lampTemplate;
             });
             LorsaRa.Products.Helper.ProducerProperty.Metadata.ShowEditorDirectly = true;
@@ -880,7 +880,7 @@ namespace BuildingDesign.Velnora
                      var list = host.FindParentViewModel<DatabaseEditor.LuminaireDatabaseEditorViewModel>()?.AllLuminaireGroups
                                  ?? new NotifyChangeList<Group>(Helper.CreateRootLuminaireGroupWithChildren(false).Children.
                                  SelectMany(ch => ch.ThisAndAllChildren()), false);
-                     return new LuminaireGroupSelectorViewModel(g, isEditable: true, other: list);
+                     return new LuminaireGroupSelectorViewModel(g, true, false, list);
                   });
                });
             // Registered only for Luminaire owners. Lamp owners keep the sorted drop-down set
@@ -899,14 +899,14 @@ namespace BuildingDesign.Velnora
                            ? new NotifyChangeList<Group>(parent.AvailableGroups, false)
                            : new NotifyChangeList<Group>(Helper.CreateRootLuminaireGroupWithChildren(false).Children.
                                        SelectMany(ch => ch.ThisAndAllChildren()), false);
-                  return new LuminaireGroupSelectorViewModel(g, other: list);
+                  return new LuminaireGroupSelectorViewModel(g, false, false, list);
                });
             NewLuminaireGroupViewModel.ParentGroupIProperty.Metadata.AssigningEditorTemplate.SetFor(null, null, template);
          }
 
          // Lamps
          {
-            var lampTemplate = FindDataTemplate<Velnora>("LampsViewModelLampColumnTemplate");
+            var lampTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "LampsViewModelLampColumnTemplate");
 
             // Set Editor
             ItemQuantity<Lamp, int>.ItemProperty.Metadata.IsReadOnly = false;
@@ -969,7 +969,7 @@ namespace BuildingDesign.Velnora
             {
                Lamp.ColorTemperatureProperty.Metadata.EditorTemplateAllocator = itemTemplate =>
                {
-                  var valueTemplate = FindDataTemplate<Velnora>("ColorTemperatureEditorView");
+                  var valueTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "ColorTemperatureEditorView");
                   // The step is read from the property's StepChange metadata for this owner and
                   // context. For example, NaN (no step defined) falls back to 1, so each up/down
                   // click changes the temperature by 1.
@@ -1087,7 +1087,7 @@ namespace BuildingDesign.Velnora
                         if (TypeHelper.IsNull(pc)) return null;
                         var ra = pc.Value as ReferenceArea;
                         if (TypeHelper.IsNull(ra)) return null;
-                        if (Helper.IsNullOrEmpty(ra.Parent!.ReferenceAreas)) return null;
+                        if (LorsaRa.Common.Collections.Helper.IsNullOrEmpty(ra.Parent!.ReferenceAreas)) return null;
                         // Keeps only areas whose SportLocations include every flag of the parent's
                         // SportLocation.
                         return ra.Parent!.ReferenceAreas.Where(a => a.SportLocations.HasFlag(ra.Parent.SportLocation));
@@ -1122,7 +1122,7 @@ namespace BuildingDesign.Velnora
                LorsaRa.UI.WPF.PropertyDefinitions.Helper.SetupDirectEditor(new IProperty[]
                {
                   LorsaRa.Products.Electrical.Luminaire.RatioProperty,
-                  Helper.LuminaireMaintenanceTypeProperty.Property,
+                  Helper.LuminaireMaintenanceTypeProperty,
                   LorsaRa.Products.Helper.EfficiencyProperty.Property,
                   LorsaRa.Products.Helper.WidthProperty.Property, 
                   LorsaRa.Products.Helper.DepthProperty.Property,
