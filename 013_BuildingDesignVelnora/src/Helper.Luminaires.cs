@@ -304,4 +304,36 @@ public static partial class Helper
 		};
 		return luminaire;
 	}
+
+	/// <summary>
+	/// Exports the luminaire to an Eulumdat file that the user chooses, named after its type or name.
+	/// </summary>
+	public static void ExportLuminaire(Luminaire luminaire)
+	{
+		if (luminaire == null)
+		{
+			return;
+		}
+		string name = !string.IsNullOrEmpty(luminaire.Type.CurrentOrDefault()) ? luminaire.Type.Current
+			: !string.IsNullOrEmpty(luminaire.Name.CurrentOrDefault()) ? luminaire.Name.Current
+			: LorsaRa.Products.Electrical.Properties.Resources.Luminaire;
+		var saveFileDialog = new Microsoft.Win32.SaveFileDialog
+		{
+			Filter = Properties.Resources.ExportLuminaireFiles_Filter,
+			FileName = name.Replace("/", "_").Replace(",", "_")
+		};
+		if (saveFileDialog.ShowDialog() != true)
+		{
+			return;
+		}
+		try
+		{
+			LorsaRa.Products.Electrical.Helper.ExportToEulumdatFile(luminaire, saveFileDialog.FileName);
+		}
+		catch (System.Exception e)
+		{
+			ApplicationLog.Instance.AddException(e);
+			System.Windows.MessageBox.Show(Properties.Resources.LuminaireExportFailed, ApplicationInfo.Instance.Name, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+		}
+	}
 }

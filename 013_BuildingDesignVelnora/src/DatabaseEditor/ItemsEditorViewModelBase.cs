@@ -85,7 +85,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
       _actionStack = new ActionStack(int.MaxValue);
       // Changes to ItemState are bookkeeping rather than edits, so they are kept off the undo
       // stack.
-      _actionStack.SkipPropertyChangePredicate = (propertyName) => (propertyName != null && propertyName.EndsWith(nameof(IxItem.ItemState)));
+      _actionStack.SkipPropertyChangePredicate = (propertyName) => (propertyName != null && propertyName.EndsWith(Helper.ItemStateProperty.Name));
       _selectedItems =new NotifyChangeList<T>(false);
 
       CanDoMultiSelectDataChange = true;
@@ -782,7 +782,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
       if (product.Type is MultiCulture<string>)
       {
-        InvariantValue<string> value = (product.Type as MultiCulture<string>).ToInvariantIfInvariant();
+        InvariantValue<string> value = (product.Type as MultiCulture<string>).ToInvariantIfInvariant() as InvariantValue<string>;
         if (value != null)
         {
           product.Type = value;
@@ -791,7 +791,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
       if (product.Name is MultiCulture<string>)
       {
-        InvariantValue<string> value = (product.Name as MultiCulture<string>).ToInvariantIfInvariant();
+        InvariantValue<string> value = (product.Name as MultiCulture<string>).ToInvariantIfInvariant() as InvariantValue<string>;
         if (value != null)
         {
           product.Name = value;

@@ -330,7 +330,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
               string type = luminaire.Type?[culture, null];
               string name = luminaire.Name?[culture, null];
-              string productLine = luminaire.Value(Helper.ProductLineProperty)?[culture, null];
+              string productLine = luminaire.Value(BuildingDesign.Velnora.Helper.ProductLineProperty)?[culture, null];
 
               try
               {

@@ -11,6 +11,11 @@ namespace LorsaRa.Common.Conditions
 		bool IsAlwaysSatisfied();
 
 		bool IsSatisfied(object item);
+
+		/// <summary>
+		/// Sets the condition back so that it lets every item pass.
+		/// </summary>
+		void Clear();
 	}
 
 	/// <summary>
