@@ -47,6 +47,27 @@ namespace LorsaRa.UI.WPF.Reports
 			return cell;
 		}
 
+		/// <summary>
+		/// The cell of the value of <paramref name="property"/> of <paramref name="owner"/>: the view
+		/// that the <see cref="Metadata.ReportTemplate"/> of the property makes of the value where it
+		/// makes a block, else the text of the value.
+		/// </summary>
+		protected static TableCell CreateValueCell(IProperty property, object owner)
+		{
+			DataTemplate template = owner != null ? Metadata.ReportTemplate.GetValue(property.Metadata, owner, "Report") : null;
+			if (template != null && property.TryGetValue(owner, out object value) && value != null && template.LoadTemplatedContentWithBindings(value) is Block block)
+			{
+				var cell = new TableCell(block);
+				var style = Metadata.PropertiesTableCellStyle[property.Metadata];
+				if (style != null)
+				{
+					cell.Style = style;
+				}
+				return cell;
+			}
+			return CreateCell(ValueText(property, owner), property, false);
+		}
+
 		protected static string ValueText(IProperty property, object owner)
 		{
 			if (owner == null || !property.TryGetValue(owner, out object value) || value == null)
@@ -116,7 +137,7 @@ namespace LorsaRa.UI.WPF.Reports
 					group.Rows.Add(row);
 				}
 				row.Cells.Add(CreateCell(properties[i].NameWithQualityFromMetadata(Item), properties[i], true));
-				row.Cells.Add(CreateCell(ValueText(properties[i], Item), properties[i], false));
+				row.Cells.Add(CreateValueCell(properties[i], Item));
 			}
 			RowGroups.Add(group);
 		}
@@ -165,7 +186,7 @@ namespace LorsaRa.UI.WPF.Reports
 				var row = new TableRow { DataContext = item };
 				foreach (var property in properties)
 				{
-					row.Cells.Add(CreateCell(ValueText(property, item), property, false));
+					row.Cells.Add(CreateValueCell(property, item));
 				}
 				body.Rows.Add(row);
 			}
