@@ -1,4 +1,5 @@
 using LorsaRa.Common;
+using LorsaRa.Common.Events;
 
 namespace BuildingDesign.Velnora
 {

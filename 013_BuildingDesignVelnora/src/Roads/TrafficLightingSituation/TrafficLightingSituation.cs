@@ -1,4 +1,5 @@
 using LorsaRa.Common.Collections;
+using LorsaRa.Common.Events;
 using LorsaRa.Common.MVVM;
 using LorsaRa.Common.PropertyDefinitions;
 using LorsaRa.Common.XML;

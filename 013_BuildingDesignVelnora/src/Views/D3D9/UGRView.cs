@@ -10,7 +10,6 @@ using BuildingDesign.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using BuildingDesign.Velnora.Viewers;
-using DWGreference;
 
 namespace BuildingDesign.Velnora.Views.D3D9
 {
