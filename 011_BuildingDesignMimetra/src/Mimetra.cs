@@ -125,7 +125,8 @@ public class Mimetra : PluginBase
 		Item item = project.ReportSettings.Items.FirstOrDefault(i => i.Id == InsolationTableItemId);
 		if (item is null)
 		{
-			item = new Item(project, InsolationTableItemId);
+			// The apartments are found again each time, so they are not stored with the project.
+			item = new Item(project, InsolationTableItemId, storeData: false);
 			// Right after the results overview (50).
 			item.SortIndex = 60;
 			project.ReportSettings.Items.Add(item);
