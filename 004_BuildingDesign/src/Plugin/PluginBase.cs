@@ -318,8 +318,31 @@ namespace BuildingDesign.Plugin
 			UnRegisterFactories(project);
 		}
 
+		/// <summary>
+		/// Registers the host's factories of rooms, areas, building geometries and evaluated points,
+		/// which the wizards and the tutorials find in the project; a factory whose Id is already
+		/// registered is skipped by <see cref="Project.Project.Register"/>.
+		/// </summary>
 		protected virtual void RegisterFactories(ProjectViewModel projectViewModel)
 		{
+			var project = projectViewModel.Model;
+			foreach (var factory in new LorsaRa.Common.Factories.IFactory[]
+			{
+				new Room.Factories.CuboidFactory(), new Room.Factories.LShapedFactory(), new Room.Factories.SlantCornerFactory(),
+				new Room.Factories.InteractiveCuboidFactory(), new Room.Factories.InteractivePolygonFactory(),
+				new Room.Factories.CADCuboidFactory(), new Room.Factories.CADPolygonFactory(), new Room.Factories.CADPolylineFactory(),
+				new Area.Factories.RectangleFactory(), new Area.Factories.InteractiveRectangleFactory(), new Area.Factories.InteractivePolygonFactory(),
+				new Area.Factories.CADRectangleFactory(), new Area.Factories.CADPolygonFactory(),
+				new Building.Factories.CuboidBuildingGeometryNodeFactory(), new Building.Factories.LShapedBuildingGeometryNodeFactory(),
+				new Building.Factories.EllipseBuildingGeometryNodeFactory(), new Building.Factories.InteractiveCuboidBuildingGeometryNodeFactory(),
+				new Building.Factories.InteractiveEllipseBuildingGeometryNodeFactory(), new Building.Factories.InteractivePolygonBuildingGeometryFactory(),
+				new Building.Factories.CADCuboidBuildingGeometryNodeFactory(), new Building.Factories.CADPolygonBuildingGeometryNodeFactory(),
+				new Building.Factories.CADPolylineBuildingGeometryNodeFactory(),
+				new EvaluatedPoints.Factories.InteractiveFactory(), new EvaluatedPoints.Factories.CoordinatesFactory(), new EvaluatedPoints.Factories.CADFactory()
+			})
+			{
+				project.Register(factory);
+			}
 		}
 
 		protected virtual void UnRegisterFactories(Project.Project project)
