@@ -543,6 +543,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         Commands.Add(OnPdfImport, OnCanAddCADObject, "PdfImport", Resources.PdfImport);
         Commands.Add(OnModelImport, () => !IsManipulatingOn, "ModelImport", Resources.ModelImport);
         Commands.Add(OnModelExport, () => Model.SelectedItems.OfType<ISceneNode<Vector3>>().Any(), "ModelExport", Resources.ModelExport);
+        Commands.Add(OnShowModelCatalog, () => !IsManipulatingOn, "ShowModelCatalog", Resources.ModelCatalog);
 
         Commands.Add(OnAddRectangleOpeningToWall, OnCanAddOpening, AddRectangleOpeningToWall, Resources.AddOpeningToWall);
         Commands.Add(OnAddRectangleOpeningToCeiling, OnCanAddOpening, AddRectangleOpeningToCeiling, Resources.AddOpeningToCeiling);
@@ -854,6 +855,18 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     /// Imports the models of the files chosen by the user, as the import dialog made them, into
     /// the scene as one general object, in one undoable step.
     /// </summary>
+    /// <summary>
+    /// Opens the model catalog: its list and models on the installations server (a setting), the
+    /// models kept in the "Models" folder of the program's data.
+    /// </summary>
+    void OnShowModelCatalog()
+    {
+        StopManipulators();
+        NavigationService.Current.NavigateTo(new ModelImport.CatalogViewModel(new ModelImport.ModelCatalogDataSource(
+            System.IO.Path.Combine(DeploymentManager.Instance.PluginDataDirectory, "Models"), DeploymentManager.Instance.RemoteDataDirectoryName,
+            new LorsaRa.Data.FTP.FTPSettings(DeploymentManager.InstallationsFtpPath, null, null, false, DeploymentManager.Instance.Proxy))));
+    }
+
     void OnModelImport()
     {
         StopManipulators();
