@@ -205,6 +205,23 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// The first item of <paramref name="items"/> that is a <typeparamref name="T"/>, or the
+		/// default when there is none.
+		/// </summary>
+		public static T FirstOrDefault<T>(this System.Collections.IEnumerable items)
+		{
+			return items.OfType<T>().FirstOrDefault();
+		}
+
+		/// <summary>
+		/// True when <paramref name="items"/> (a text, for one) has no item.
+		/// </summary>
+		public static bool IsEmpty<T>(this IEnumerable<T> items)
+		{
+			return !items.Any();
+		}
+
+		/// <summary>
 		/// True for null and for a value with no text (or no value) in any culture.
 		/// </summary>
 		public static bool IsNullOrEmpty<T>(this IMultiCulture<T> value)

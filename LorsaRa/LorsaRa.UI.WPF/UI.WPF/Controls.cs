@@ -146,6 +146,14 @@ namespace LorsaRa.UI.WPF
 			base.OnPropertyChanged(e);
 			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(e.Property.Name));
 		}
+
+		/// <summary>
+		/// Tells that the plain property <paramref name="propertyName"/> changed.
+		/// </summary>
+		protected void OnPropertyChanged(string propertyName)
+		{
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+		}
 	}
 
 	/// <summary>

@@ -51,7 +51,7 @@ namespace LorsaRa.UI.WPF
 		/// The nearest element around <paramref name="element"/> (the element not included) that
 		/// <paramref name="predicate"/> accepts.
 		/// </summary>
-		public static DependencyObject FindParent(DependencyObject element, Func<DependencyObject, bool> predicate)
+		public static DependencyObject FindParent(this DependencyObject element, Func<DependencyObject, bool> predicate)
 		{
 			for (DependencyObject d = GetParent(element); d != null; d = GetParent(d))
 			{
