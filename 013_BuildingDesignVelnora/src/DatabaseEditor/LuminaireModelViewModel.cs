@@ -18,14 +18,14 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 		{
 		}
 
-		public ILuminaireModelFactory[] ModelFactories => Helper.LuminaireModelFactories;
+		public ILuminaireModelFactory[] ModelFactories => BuildingDesign.Velnora.Helper.LuminaireModelFactories;
 
 		/// <summary>
 		/// The model of the luminaire; choosing one marks the luminaire with it.
 		/// </summary>
 		public ILuminaireModelFactory ModelFactory
 		{
-			get => Model == null ? null : Helper.GetLuminaireModelFactory(Model);
+			get => Model == null ? null : BuildingDesign.Velnora.Helper.GetLuminaireModelFactory(Model);
 			set
 			{
 				if (value != null && Model != null && !ReferenceEquals(value, ModelFactory))
