@@ -217,6 +217,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         _roomLookupService = roomLookupService;
 
         BaseAndHostPropertiesProvider = new BaseAndHostPropertiesProvider();
+        BaseAndHostPropertiesProvider.AddDefaultProviders();
         _observers.CollectionChanged += OnObserversChanged;
         _animationManager.AnimationDone += OnAnimationDone;
         _animationManager.AnimationAdded += OnAnimationAdded;
