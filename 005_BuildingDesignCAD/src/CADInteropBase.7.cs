@@ -132,7 +132,7 @@ namespace BuildingDesign.CAD
                 try
                 {
                     //// activate cad window
-                    WindowUtilities.ActivateWindow((nint)app.HWND);
+                    WindowOperations.ActivateWindow((nint)app.HWND);
 
                     //// add adorner
                     UIElement? element = null;
@@ -195,7 +195,7 @@ namespace BuildingDesign.CAD
                     }
 
                     // Focus returns to the tool's window before the overlay is removed.
-                    WindowUtilities.ActivateWindow(WindowUtilities.WindowToHwnd(_window));
+                    WindowOperations.ActivateWindow(WindowOperations.WindowToHwnd(_window));
 
                     _window = null;
 

@@ -162,7 +162,7 @@ namespace BuildingDesign.CAD
         {
             try
             {
-                WindowUtilities.ActivateWindow((IntPtr)this.App.HWND);
+                WindowOperations.ActivateWindow((IntPtr)this.App.HWND);
             }
             catch (Exception ex)
             {

@@ -1444,4 +1444,13 @@ public static class Helper
 			}
 		}
 	}
+
+	/// <summary>
+	/// Puts <paramref name="data"/> on the clipboard in the format <paramref name="format"/> (such as
+	/// <see cref="System.Windows.DataFormats.UnicodeText"/>).
+	/// </summary>
+	public static void SetClipboardData(string format, object data)
+	{
+		System.Windows.Clipboard.SetData(format, data);
+	}
 }

@@ -184,7 +184,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 			var editor = page.ProjectsEditor.GetCurrentProjectEditor() as ProjectEditor;
 
 			// Assumes a current project editor exists; a null editor would fail here.
-			UsedLuminaires = LuminaireData.GetUsedLuminaires(editor.Project, false);
+			UsedLuminaires = LuminaireData.GetUsedLuminaires((Project.Project)editor.Project, false);
 		}
 
 		public static IEnumerable<IProperty> LuminaireLampsReportProperties
@@ -438,7 +438,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 			var page = ((AppInitialization<MainPage, BuildingDesignInitialization>) AppInitialization<MainPage, BuildingDesignInitialization>.Instance).Page;
 			var editor = page.ProjectsEditor.GetCurrentProjectEditor() as ProjectEditor;
 
-			var scene = Project.Helper.Scene(editor.Project);
+			var scene = Project.Helper.Scene((Project.Project)editor.Project);
 
 			if (scene == null)
 			{
@@ -461,7 +461,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 
 			// The list is rebuilt from the project rather than edited in place, so quantities of
 			// merged or replaced luminaires come out recounted.
-			UsedLuminaires = LuminaireData.GetUsedLuminaires(editor.Project, false);
+			UsedLuminaires = LuminaireData.GetUsedLuminaires((Project.Project)editor.Project, false);
 
 			// First throws if no used luminaire equals the applied one, so this relies on at least
 			// one group having been matched and reassigned above.

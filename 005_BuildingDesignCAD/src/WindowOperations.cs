@@ -8,7 +8,7 @@ namespace BuildingDesign.CAD
 	/// <summary>
 	/// Bringing windows, also those of other programs, to the front.
 	/// </summary>
-	public static class WindowUtilities
+	public static class WindowOperations
 	{
 		private const int SW_RESTORE = 9;
 
@@ -25,6 +25,17 @@ namespace BuildingDesign.CAD
 		}
 
 		public static IntPtr WindowToHwnd(Window window) => new WindowInteropHelper(window).Handle;
+
+		/// <summary>
+		/// The handle of the window in front now, so that it can be brought back with
+		/// <see cref="SetHwndForegroundWindow"/>.
+		/// </summary>
+		public static int GetHwndForegroundWindow() => (int)GetForegroundWindow();
+
+		public static void SetHwndForegroundWindow(int hwnd) => ActivateWindow((IntPtr)hwnd);
+
+		[DllImport("user32.dll")]
+		private static extern IntPtr GetForegroundWindow();
 
 		[DllImport("user32.dll")]
 		private static extern bool SetForegroundWindow(IntPtr hWnd);
