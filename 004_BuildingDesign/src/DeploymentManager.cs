@@ -182,6 +182,14 @@ namespace BuildingDesign
             get { return _proxy; }
         }
 
+        /// <summary>
+        /// The user agent the program's web requests name.
+        /// </summary>
+        public string WebClientIdentifier
+        {
+            get { return _webclientIdentifier; }
+        }
+
         public bool UseInstallationsFolders
         {
             get { return true; }

@@ -24,6 +24,11 @@ namespace BuildingDesign;
 
 public static partial class Helper
 {
+   /// <summary>
+   /// The user agent the program's web requests name.
+   /// </summary>
+   public static string WebClientIdentifier => DeploymentManager.Instance.WebClientIdentifier;
+
    public static void AddXMLSerializators(XML.IWriter writer)
    {
       XML.Helper.AddEnumXmlWriter<Room.Cleanness>(writer);

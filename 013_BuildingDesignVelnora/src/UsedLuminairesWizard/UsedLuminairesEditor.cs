@@ -184,7 +184,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 			var editor = page.ProjectsEditor.GetCurrentProjectEditor() as ProjectEditor;
 
 			// Assumes a current project editor exists; a null editor would fail here.
-			UsedLuminaires = LuminaireData.GetUsedLuminaires((Project.Project)editor.Project, false);
+			UsedLuminaires = LuminaireData.GetUsedLuminaires((Project.Project)editor.Project, false).Select(d => new ItemQuantityWritable<Luminaire, int>(d.Luminaire, (int)d.Quantity)).ToList();
 		}
 
 		public static IEnumerable<IProperty> LuminaireLampsReportProperties
@@ -461,7 +461,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
 
 			// The list is rebuilt from the project rather than edited in place, so quantities of
 			// merged or replaced luminaires come out recounted.
-			UsedLuminaires = LuminaireData.GetUsedLuminaires((Project.Project)editor.Project, false);
+			UsedLuminaires = LuminaireData.GetUsedLuminaires((Project.Project)editor.Project, false).Select(d => new ItemQuantityWritable<Luminaire, int>(d.Luminaire, (int)d.Quantity)).ToList();
 
 			// First throws if no used luminaire equals the applied one, so this relies on at least
 			// one group having been matched and reassigned above.
