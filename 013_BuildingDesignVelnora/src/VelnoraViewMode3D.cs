@@ -160,7 +160,7 @@ namespace BuildingDesign.Velnora
             viewModeItems.Remove(i => i.Id == "CameraPosition");
         }
 
-        private static void AddViewCharacteristic(ViewMode<Vector3> mode)
+        private static void AddViewCharacteristic(ViewMode3D mode)
         {
             // Only 3D views take part. Any other view mode is ignored.
             var viewMode3D = mode as ViewMode3D;
@@ -266,7 +266,7 @@ namespace BuildingDesign.Velnora
         /// Adds the node and geometry viewers for camera positions, plus the point sprite brush
         /// that the point material needs.
         /// </summary>
-        private static void AddViewCameraPosition(ViewMode<Vector3> mode)
+        private static void AddViewCameraPosition(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)
@@ -293,7 +293,7 @@ namespace BuildingDesign.Velnora
         /// Less and greater glare values each have their own viewer instance. Both are drawn with
         /// the shared wire geometry viewers and stroke brushes.
         /// </summary>
-        private static void AddViewUGRArrows(ViewMode<Vector3> mode)
+        private static void AddViewUGRArrows(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)
@@ -323,7 +323,7 @@ namespace BuildingDesign.Velnora
         /// Luminaire axes are drawn with the red wire material passed to AxisViewer when it was
         /// registered.
         /// </summary>
-        private static void AddViewLuminaireAxis(ViewMode<Vector3> mode)
+        private static void AddViewLuminaireAxis(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)
@@ -352,7 +352,7 @@ namespace BuildingDesign.Velnora
         /// Evaluation point normals reuse the same wire geometry viewers and stroke brushes as the
         /// glare arrows.
         /// </summary>
-        private static void AddViewEvaluationPointNormal(ViewMode<Vector3> mode)
+        private static void AddViewEvaluationPointNormal(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)

@@ -453,6 +453,17 @@ namespace BuildingDesign.Project.ViewMode {
 
 		public PointSpriteGeometryViewer<Vector3> PointSpriteViewer { get; private set; }
 
+		private LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers.ColorStrokeViewer _colorStrokeBrushViewer;
+
+		/// <summary>
+		/// gets the viewer that sets the colour and width of strokes, made once by <see cref="CreateColorStrokeViewer"/>.
+		/// </summary>
+		public LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers.ColorStrokeViewer ColorStrokeBrushViewer => _colorStrokeBrushViewer ??= CreateColorStrokeViewer();
+
+		protected virtual LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers.ColorStrokeViewer CreateColorStrokeViewer() {
+			return new LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers.ColorStrokeViewer();
+		}
+
 
 		/// <summary>
 		/// gets or the <see cref="filled isolines geometry viewer"/> for evaluation point groups.
