@@ -87,6 +87,32 @@ namespace BuildingDesign.Velnora
 				provider.GetService<ILuminaireDatabaseUpdateService>(), provider.GetService<IPositionIndexProvider>(), provider.GetService<IUGRTableFactory>()));
 		}
 
+		/// <summary>
+		/// What the plugin evaluates, as the project wizard offers it.
+		/// </summary>
+		protected override Method[] InitMethods()
+		{
+			Method Create(string id) => new Method(this, id + "_Method", new LorsaRa.Common.Collections.ResourceValue<string>(id + "_MethodName"));
+			return new[]
+			{
+				Create("IlluminationValue"),
+				Create("UGR"),
+				Create("UGR_NV361"),
+				Create("GR"),
+				Create("RoadLighting"),
+				Create("CrosswalkLighting"),
+				Create("EmergencyLighting"),
+			};
+		}
+
+		/// <summary>
+		/// The artificial lighting computation through the radiosity.
+		/// </summary>
+		protected override BuildingDesign.Computations.IComputationMethod[] InitComputationMethods()
+		{
+			return new BuildingDesign.Computations.IComputationMethod[] { new Computations.ArtificialLightingMethod() };
+		}
+
 		protected override void OnOneTimeLoaded()
 		{
 			base.OnOneTimeLoaded();
