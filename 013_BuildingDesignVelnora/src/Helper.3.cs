@@ -179,6 +179,18 @@ namespace BuildingDesign.Velnora
         }
 
         /// <summary>
+        /// Illuminance values read from files older than version 25 have no values provider:
+        /// they get the default one they are created with now.
+        /// </summary>
+        private static void OnItemActivated(object sender, LorsaRa.Common.Events.ValueEventArgs<object> e)
+        {
+            if (e.Value is BuildingDesign.EvaluatedPoints.ObservedValues.IlluminationNormal value && value.ValuesProvider == null)
+            {
+                value.ValuesProvider = BuildingDesign.EvaluatedPoints.ObservedValues.IlluminationNormal.CreateDefaultValuesProvider();
+            }
+        }
+
+        /// <summary>
         /// Group database reading needs only the basic, common, data and BuildingDesign
         /// registrations, plus DatabaseInfo.
         /// </summary>

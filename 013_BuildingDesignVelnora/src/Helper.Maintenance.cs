@@ -17,4 +17,6 @@ public static partial class Helper
 	public static void SetFunctionalReliability(this ISceneNode<Vector3> room, double percent) => room.SetValue((DynamicProperty)FunctionalReliabilityProperty, percent);
 
 	public static void SetLampsChangingType(this ISceneNode<Vector3> room, LampsChanging lampsChanging) => room.SetValue((DynamicProperty)LampsChangingTypeProperty, lampsChanging);
+
+	public static void SetRoomMaintenanceFactor(this ISceneNode<Vector3> room, double maintenanceFactor) => room.SetValue((DynamicProperty)MaintenanceFactorProperty, maintenanceFactor);
 }

@@ -40,10 +40,10 @@ namespace BuildingDesign.Velnora.Computations
     {
       try
       {
-        var computerInfo = new Microsoft.VisualBasic.Devices.ComputerInfo();
+        var memoryInfo = GC.GetGCMemoryInfo();
         // The cache never gets more than 2,000,000,000 bytes, even when more physical memory is
         // free.
-        ulong maxBytesForCache = Math.Min(computerInfo.AvailablePhysicalMemory, 2000000000UL);
+        ulong maxBytesForCache = Math.Min((ulong)memoryInfo.TotalAvailableMemoryBytes, 2000000000UL);
         // Each cache entry is counted as one ulong plus one CacheKey; e.g. 2,000,000,000 bytes
         // with a 24-byte key gives 62,500,000 entries.
         ulong maxCacheCount = maxBytesForCache / (ulong)(sizeof(ulong) + 

@@ -24,6 +24,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
     using System.Linq;
     using static LorsaRa.Common.Qualities.SI.Base;
     using static LorsaRa.Common.Qualities.SI.Derived;
+    using Helper = BuildingDesign.Velnora.Helper;
 
     /// <summary>
     /// The crosswalk <see cref="Luminaire"/> group.

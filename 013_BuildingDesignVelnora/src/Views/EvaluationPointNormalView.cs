@@ -14,6 +14,7 @@ using BuildingDesign.Velnora.EvaluatedPoints;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
+using IlluminationNormal = BuildingDesign.EvaluatedPoints.ObservedValues.IlluminationNormal;
 
 namespace BuildingDesign.Velnora.Views
 {

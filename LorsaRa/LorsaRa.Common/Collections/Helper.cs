@@ -205,6 +205,14 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
+		/// True for a text with no characters.
+		/// </summary>
+		public static bool IsEmpty(this string text)
+		{
+			return text.Length == 0;
+		}
+
+		/// <summary>
 		/// True for null and for a value with no text (or no value) in any culture.
 		/// </summary>
 		public static bool IsNullOrEmpty<T>(this IMultiCulture<T> value)

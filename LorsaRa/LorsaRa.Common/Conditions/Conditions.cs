@@ -131,5 +131,16 @@ namespace LorsaRa.Common.Conditions
 			}
 			return false;
 		}
+
+		/// <summary>
+		/// Reads the condition back with the inner condition it was written with.
+		/// </summary>
+		public new class Activator : Condition<IMultiCulture<T>>.Activator
+		{
+			public override object CreateObject(XML.IDeserializationData data)
+			{
+				return new MultiCultureValueCondition<T>(data.GetPropertyValue<ICondition<T>>(nameof(Condition)));
+			}
+		}
 	}
 }

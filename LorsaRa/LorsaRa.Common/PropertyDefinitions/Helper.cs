@@ -20,9 +20,9 @@ namespace LorsaRa.Common.PropertyDefinitions
 		/// <param name="isAnimatable">Whether the value may be animated.</param>
 		/// <param name="resource">The display name: a text, a resource value or a multi culture text.</param>
 		/// <param name="metadata">The metadata; null gives new metadata.</param>
-		public static PropertyWithDescriptor PropertyOf<T>(string name, bool isWritable = true, bool isAnimatable = false, object resource = null, MetadataCollection metadata = null)
+		public static PropertyWithDescriptor<T> PropertyOf<T>(string name, bool isWritable = true, bool isAnimatable = false, object resource = null, MetadataCollection metadata = null)
 		{
-			var property = new PropertyWithDescriptor(typeof(T), name, isWritable, metadata);
+			var property = new PropertyWithDescriptor<T>(name, isWritable, metadata);
 			if (resource != null)
 			{
 				Metadata.Name[property.Metadata] = resource;

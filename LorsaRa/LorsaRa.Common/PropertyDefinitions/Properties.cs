@@ -5,6 +5,17 @@ using System.Reflection;
 namespace LorsaRa.Common.PropertyDefinitions
 {
 	/// <summary>
+	/// A property of a .NET property of the owner type T, typed by it.
+	/// </summary>
+	public class PropertyWithDescriptor<T> : PropertyWithDescriptor, IProperty<T>
+	{
+		public PropertyWithDescriptor(string name, bool isWritable, MetadataCollection metadata = null)
+			: base(typeof(T), name, isWritable, metadata)
+		{
+		}
+	}
+
+	/// <summary>
 	/// A property of a .NET property of the owner type, read and written by reflection.
 	/// </summary>
 	public class PropertyWithDescriptor : Property

@@ -240,4 +240,20 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 			return property;
 		}
 	}
+
+	/// <summary>
+	/// The fluent setters of <see cref="MetadataCollectionExtensions"/> for the properties of .NET
+	/// properties.
+	/// </summary>
+	public static class PropertyMetadataExtensions
+	{
+		/// <summary>
+		/// Checks the values entered for the property with <paramref name="rule"/>.
+		/// </summary>
+		public static P SetValidationRule<P>(this P property, System.Windows.Controls.ValidationRule rule) where P : LorsaRa.Common.PropertyDefinitions.PropertyBase
+		{
+			WpfMetadata.ValidationRule[property.Metadata] = rule;
+			return property;
+		}
+	}
 }
