@@ -3,18 +3,19 @@ using System;
 namespace LorsaRa.Common.Aspects
 {
 	/// <summary>
-	/// How a serialized member is stored back on reading.
+	/// How a member is restored when its owner is read back.
 	/// </summary>
 	public enum StorageMode
 	{
 		/// <summary>
-		/// The read items are added to the collection the member already holds.
+		/// The stored items are added to the collection that the owner already holds, rather than
+		/// a new collection being put in its place.
 		/// </summary>
 		Add
 	}
 
 	/// <summary>
-	/// Marks how a field or property is stored back when its object is read.
+	/// Tells how the member is restored when its owner is read back.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
 	public sealed class SerializeModeAttribute : Attribute
