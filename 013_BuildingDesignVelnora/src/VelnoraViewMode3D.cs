@@ -228,27 +228,16 @@ namespace BuildingDesign.Velnora
                 }
             }
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
             // geometry
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GeometryNodeViewer);
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GeometryNodeViewer);
 
             // wire / filled geometry viewers
             {
-                // AddNotContained keeps repeated enabling from adding a viewer twice. The same
-                // holds for every AddNotContained call in this class.
-                viewMode3D.GeometryViewers.AddNotContained(wireLuminaireCharactaristicViewer);
-                viewMode3D.GeometryViewers.AddNotContained(filledCharactaristicViewer);
+                // The buffers are sets, so repeated enabling never adds a viewer twice. The same
+                // holds for every buffer in this class.
+                viewMode3D.GeometryViewersBuffer.Add(wireLuminaireCharactaristicViewer);
+                viewMode3D.GeometryViewersBuffer.Add(filledCharactaristicViewer);
             }
-
-            // colors
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.LightBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
         }
 
         private static void OnSliderValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
@@ -272,21 +261,12 @@ namespace BuildingDesign.Velnora
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
             // This is added after the group and scene node viewers, like every custom node viewer
             // in this class.
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetCameraPositionNodeViewer());
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetCameraPositionNodeViewer());
 
             // geometry
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.GetCameraPositionGeometryViewer());
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.PointSpriteBrushViewer);
+            viewMode3D.GeometryViewersBuffer.Add(viewMode3D.GetCameraPositionGeometryViewer());
         }
 
         /// <summary>
@@ -299,24 +279,13 @@ namespace BuildingDesign.Velnora
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
             // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetLessUGRViewer());
 
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetLessUGRViewer());
-
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetGreaterUGRViewer());
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetGreaterUGRViewer());
 
             // geometry
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.WireGeometryViewer);
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.SimpleWireGeometryViewer);
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
+            viewMode3D.GeometryViewersBuffer.Add(viewMode3D.WireGeometryViewer);
         }
 
         /// <summary>
@@ -329,23 +298,13 @@ namespace BuildingDesign.Velnora
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
             // geometry
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GeometryNodeViewer);
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GeometryNodeViewer);
 
             // geometry axis
             {
-                viewMode3D.GeometryViewers.AddNotContained(viewMode3D.GetAxisViewer());
+                viewMode3D.GeometryViewersBuffer.Add(viewMode3D.GetAxisViewer());
             }
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
         }
 
         /// <summary>
@@ -358,22 +317,11 @@ namespace BuildingDesign.Velnora
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
             // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetEvaluationPointNormalViewer());
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetEvaluationPointNormalViewer());
 
             // geometry
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.WireGeometryViewer);
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.SimpleWireGeometryViewer);
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
+            viewMode3D.GeometryViewersBuffer.Add(viewMode3D.WireGeometryViewer);
         }
     }
 }

@@ -794,6 +794,13 @@ public static class Helper
 		return new CurveMaterial<Vector3>(thickness, new ColorBrush(color, opacity, enableDepthTest), dashStyle, DefaultCurveMeshParameters);
 	}
 
+	private static CurveMaterial<Vector3> _defaultRedWireMaterial;
+
+	/// <summary>
+	/// A thin red line, made once.
+	/// </summary>
+	public static CurveMaterial<Vector3> DefaultRedWireMaterial => _defaultRedWireMaterial ??= CreateCurveMaterial(new ColorSRGB(255, 0, 0), 1.0);
+
 	public static CurveMaterial<Vector3> CreateIsolineMaterial(IColor color)
 	{
 		return new CurveMaterial<Vector3>(ApplicationSettings.Instance.GetValue<double>(BuildingDesign.Helper.IsoLinesThicknessProperty), new ColorBrush(color), null, DefaultCurveMeshParameters);

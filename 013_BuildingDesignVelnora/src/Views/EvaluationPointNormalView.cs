@@ -114,7 +114,7 @@ namespace BuildingDesign.Velnora.Views
       if (group.ObservedValue == null || group.ObservedValue.Material == null)
         return null;
 
-      return group.ObservedValue.Material.EqualIsolinesMaterial;
+      return Project.Helper.CreateIsolineMaterial(LorsaRa.Common.ApplicationSettings.Instance.GetValue<LorsaRa.Common.Colors.IColor>(BuildingDesign.Helper.DesiredValueColorProperty));
     }
 
     private IGeometry<Vector3> CreateGeometry()

@@ -125,9 +125,9 @@ namespace BuildingDesign.Velnora.Views
 			}
 			if (_displayedValues == UGRViewer.DisplayedValues.Less)
 			{
-				return evaluatedPointsGroup.ObservedValue.Material.LessIsolinesMaterial;
+				return Project.Helper.CreateIsolineMaterial(LorsaRa.Common.ApplicationSettings.Instance.GetValue<LorsaRa.Common.Colors.IColor>(BuildingDesign.Helper.InsufficientValueProperty));
 			}
-			return evaluatedPointsGroup.ObservedValue.Material.GreaterIsolinesMaterial;
+			return Project.Helper.CreateIsolineMaterial(LorsaRa.Common.ApplicationSettings.Instance.GetValue<LorsaRa.Common.Colors.IColor>(BuildingDesign.Helper.SufficientValueColorProperty));
 		}
 
 		/// <summary>

@@ -55,9 +55,9 @@ namespace BuildingDesign.Velnora.Views.D3D9
             // Any change of a rating limit clears the geometry, because the limits decide what is
             // shown.
             if (singlePropertyName == "UgrFactoryDesiredValue" ||
-                singlePropertyName == nameof(UGRFactory.MinValue) ||
-                singlePropertyName == nameof(UGRFactory.MaxValue) ||
-                singlePropertyName == nameof(UGRFactory.DesiredValue))
+                singlePropertyName == UGR.UgrFactorMinProperty.Name ||
+                singlePropertyName == UGR.UgrFactorMaxProperty.Name ||
+                singlePropertyName == UGR.UgrFactorDesiredValueProperty.Name)
             {
                 this.InvalidateGeometry();
                 return true;
