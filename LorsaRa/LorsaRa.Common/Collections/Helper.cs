@@ -205,11 +205,20 @@ namespace LorsaRa.Common.Collections
 		}
 
 		/// <summary>
-		/// True for a text with no characters.
+		/// The first item of <paramref name="items"/> that is a <typeparamref name="T"/>, or the
+		/// default when there is none.
 		/// </summary>
-		public static bool IsEmpty(this string text)
+		public static T FirstOrDefault<T>(this System.Collections.IEnumerable items)
 		{
-			return text.Length == 0;
+			return items.OfType<T>().FirstOrDefault();
+		}
+
+		/// <summary>
+		/// True when <paramref name="items"/> (a text, for one) has no item.
+		/// </summary>
+		public static bool IsEmpty<T>(this IEnumerable<T> items)
+		{
+			return !items.Any();
 		}
 
 		/// <summary>
