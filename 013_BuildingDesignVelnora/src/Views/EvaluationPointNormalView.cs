@@ -14,6 +14,7 @@ using BuildingDesign.Velnora.EvaluatedPoints;
 using BuildingDesign.Velnora.EvaluatedPoints.ObservedValues;
 using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.EvaluatedPoints.ObservedValues;
+using IlluminationNormal = BuildingDesign.EvaluatedPoints.ObservedValues.IlluminationNormal;
 
 namespace BuildingDesign.Velnora.Views
 {
@@ -113,7 +114,7 @@ namespace BuildingDesign.Velnora.Views
       if (group.ObservedValue == null || group.ObservedValue.Material == null)
         return null;
 
-      return group.ObservedValue.Material.EqualIsolinesMaterial;
+      return Project.Helper.CreateIsolineMaterial(LorsaRa.Common.ApplicationSettings.Instance.GetValue<LorsaRa.Common.Colors.IColor>(BuildingDesign.Helper.DesiredValueColorProperty));
     }
 
     private IGeometry<Vector3> CreateGeometry()
