@@ -9,6 +9,7 @@ using LorsaRa.Common.Actions;
 using LorsaRa.Common.Collections;
 using LorsaRa.Data;
 using LorsaRa.Data.FTP;
+using LorsaRa.Products.Electrical;
 
 namespace BuildingDesign.Velnora.DatabaseEditor;
 
@@ -175,6 +176,60 @@ public class FTPLuminaireDataSource : ILuminaireDataSource
 				dataSource.Store(group);
 			}
 		});
+	}
+
+	public async Task<Tuple<DatabaseInfo, List<Luminaire>>> ReadLuminaires(string velnoraId)
+	{
+		var databaseInfo = await ReadLuminairesInfo(velnoraId);
+		return Tuple.Create(databaseInfo, await Read($"{velnoraId}/Luminaires.db", dataSource => dataSource.Query<Luminaire>().ToList()));
+	}
+
+	public async Task<bool> StoreLuminaires(string velnoraId, IEnumerable<Luminaire> luminaires, DatabaseInfo databaseInfo)
+	{
+		return await Upload($"{velnoraId}/Luminaires.db", dataSource =>
+			{
+				foreach (Luminaire luminaire in luminaires)
+				{
+					dataSource.Store(luminaire);
+				}
+			})
+			&& await Upload($"{velnoraId}/LuminairesInfo.db", dataSource => dataSource.Store(databaseInfo));
+	}
+
+	public Task<List<Company>> ReadProducers() => Read("Subjects/Subjects.db", dataSource => dataSource.Query<Company>().ToList());
+
+	public Task<bool> StoreProducers(IEnumerable<Company> producers)
+	{
+		return Upload("Subjects/Subjects.db", dataSource =>
+		{
+			foreach (Company producer in producers)
+			{
+				dataSource.Store(producer);
+			}
+		});
+	}
+
+	/// <summary>
+	/// Reads the database file <paramref name="remotePath"/> by <paramref name="read"/>; null when
+	/// it could not be had.
+	/// </summary>
+	private async Task<T> Read<T>(string remotePath, Func<XMLDataSourceBase, T> read) where T : class
+	{
+		string fileName = Path.GetTempFileName();
+		try
+		{
+			if (await StoreToFile(remotePath, fileName) != null)
+			{
+				return null;
+			}
+			using var dataSource = new CompressedXmlDataSource(LorsaRa.Data.XMLDataSourceBase.WriteFormat.Compressed, fileName);
+			dataSource.Reader.Initializators.Add(BuildingDesign.Velnora.Helper.SetupLuminairesDataSourceReaders);
+			return read(dataSource);
+		}
+		finally
+		{
+			File.Delete(fileName);
+		}
 	}
 
 	public Task StoreSessionActions(SessionLog sessionLog, IAction[] actions)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using LorsaRa.Common.Actions;
 using LorsaRa.Data;
+using LorsaRa.Products.Electrical;
 
 namespace BuildingDesign.Velnora.DatabaseEditor;
 
@@ -33,6 +34,21 @@ public interface ILuminaireDataSource
 	Task<Tuple<DatabaseInfo, List<Group>>> ReadLuminaireGroups();
 
 	Task<bool> StoreLuminaireGroups(IEnumerable<Group> groups, DatabaseInfo databaseInfo);
+
+	/// <summary>
+	/// The luminaires of the producer <paramref name="velnoraId"/> with the information of their
+	/// database.
+	/// </summary>
+	Task<Tuple<DatabaseInfo, List<Luminaire>>> ReadLuminaires(string velnoraId);
+
+	Task<bool> StoreLuminaires(string velnoraId, IEnumerable<Luminaire> luminaires, DatabaseInfo databaseInfo);
+
+	/// <summary>
+	/// The producers of luminaires.
+	/// </summary>
+	Task<List<Company>> ReadProducers();
+
+	Task<bool> StoreProducers(IEnumerable<Company> producers);
 
 	Task StoreSessionActions(SessionLog sessionLog, IAction[] actions);
 
