@@ -160,7 +160,7 @@ namespace BuildingDesign.Velnora
             viewModeItems.Remove(i => i.Id == "CameraPosition");
         }
 
-        private static void AddViewCharacteristic(ViewMode<Vector3> mode)
+        private static void AddViewCharacteristic(ViewMode3D mode)
         {
             // Only 3D views take part. Any other view mode is ignored.
             var viewMode3D = mode as ViewMode3D;
@@ -228,27 +228,16 @@ namespace BuildingDesign.Velnora
                 }
             }
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
             // geometry
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GeometryNodeViewer);
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GeometryNodeViewer);
 
             // wire / filled geometry viewers
             {
-                // AddNotContained keeps repeated enabling from adding a viewer twice. The same
-                // holds for every AddNotContained call in this class.
-                viewMode3D.GeometryViewers.AddNotContained(wireLuminaireCharactaristicViewer);
-                viewMode3D.GeometryViewers.AddNotContained(filledCharactaristicViewer);
+                // The buffers are sets, so repeated enabling never adds a viewer twice. The same
+                // holds for every buffer in this class.
+                viewMode3D.GeometryViewersBuffer.Add(wireLuminaireCharactaristicViewer);
+                viewMode3D.GeometryViewersBuffer.Add(filledCharactaristicViewer);
             }
-
-            // colors
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.LightBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
         }
 
         private static void OnSliderValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
@@ -266,114 +255,73 @@ namespace BuildingDesign.Velnora
         /// Adds the node and geometry viewers for camera positions, plus the point sprite brush
         /// that the point material needs.
         /// </summary>
-        private static void AddViewCameraPosition(ViewMode<Vector3> mode)
+        private static void AddViewCameraPosition(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
             // This is added after the group and scene node viewers, like every custom node viewer
             // in this class.
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetCameraPositionNodeViewer());
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetCameraPositionNodeViewer());
 
             // geometry
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.GetCameraPositionGeometryViewer());
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.PointSpriteBrushViewer);
+            viewMode3D.GeometryViewersBuffer.Add(viewMode3D.GetCameraPositionGeometryViewer());
         }
 
         /// <summary>
         /// Less and greater glare values each have their own viewer instance. Both are drawn with
         /// the shared wire geometry viewers and stroke brushes.
         /// </summary>
-        private static void AddViewUGRArrows(ViewMode<Vector3> mode)
+        private static void AddViewUGRArrows(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
             // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetLessUGRViewer());
 
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetLessUGRViewer());
-
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetGreaterUGRViewer());
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetGreaterUGRViewer());
 
             // geometry
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.WireGeometryViewer);
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.SimpleWireGeometryViewer);
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
+            viewMode3D.GeometryViewersBuffer.Add(viewMode3D.WireGeometryViewer);
         }
 
         /// <summary>
         /// Luminaire axes are drawn with the red wire material passed to AxisViewer when it was
         /// registered.
         /// </summary>
-        private static void AddViewLuminaireAxis(ViewMode<Vector3> mode)
+        private static void AddViewLuminaireAxis(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
             // geometry
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GeometryNodeViewer);
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GeometryNodeViewer);
 
             // geometry axis
             {
-                viewMode3D.GeometryViewers.AddNotContained(viewMode3D.GetAxisViewer());
+                viewMode3D.GeometryViewersBuffer.Add(viewMode3D.GetAxisViewer());
             }
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
         }
 
         /// <summary>
         /// Evaluation point normals reuse the same wire geometry viewers and stroke brushes as the
         /// glare arrows.
         /// </summary>
-        private static void AddViewEvaluationPointNormal(ViewMode<Vector3> mode)
+        private static void AddViewEvaluationPointNormal(ViewMode3D mode)
         {
             var viewMode3D = mode as ViewMode3D;
             if (viewMode3D == null)
                 return;
 
-            // group node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GroupNodeViewer);
-
             // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.SceneNodeViewer);
-
-            // node
-            viewMode3D.NodeViewers.AddNotContained(viewMode3D.GetEvaluationPointNormalViewer());
+            viewMode3D.SceneNodeViewersBuffer.Add(viewMode3D.GetEvaluationPointNormalViewer());
 
             // geometry
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.WireGeometryViewer);
-            viewMode3D.GeometryViewers.AddNotContained(viewMode3D.SimpleWireGeometryViewer);
-
-            // color
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorStrokeBrushViewer);
-            viewMode3D.BrushViewers.AddNotContained(viewMode3D.ColorSimpleStrokeBrushViewer);
+            viewMode3D.GeometryViewersBuffer.Add(viewMode3D.WireGeometryViewer);
         }
     }
 }

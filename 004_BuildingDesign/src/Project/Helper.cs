@@ -794,6 +794,13 @@ public static class Helper
 		return new CurveMaterial<Vector3>(thickness, new ColorBrush(color, opacity, enableDepthTest), dashStyle, DefaultCurveMeshParameters);
 	}
 
+	private static CurveMaterial<Vector3> _defaultRedWireMaterial;
+
+	/// <summary>
+	/// A thin red line, made once.
+	/// </summary>
+	public static CurveMaterial<Vector3> DefaultRedWireMaterial => _defaultRedWireMaterial ??= CreateCurveMaterial(new ColorSRGB(255, 0, 0), 1.0);
+
 	public static CurveMaterial<Vector3> CreateIsolineMaterial(IColor color)
 	{
 		return new CurveMaterial<Vector3>(ApplicationSettings.Instance.GetValue<double>(BuildingDesign.Helper.IsoLinesThicknessProperty), new ColorBrush(color), null, DefaultCurveMeshParameters);
@@ -1443,5 +1450,14 @@ public static class Helper
 				projectViewModel.SceneEditor.CurrentRenderWindow?.SceneViewer.ForceCompleteViewRecreation();
 			}
 		}
+	}
+
+	/// <summary>
+	/// Puts <paramref name="data"/> on the clipboard in the format <paramref name="format"/> (such as
+	/// <see cref="System.Windows.DataFormats.UnicodeText"/>).
+	/// </summary>
+	public static void SetClipboardData(string format, object data)
+	{
+		System.Windows.Clipboard.SetData(format, data);
 	}
 }
