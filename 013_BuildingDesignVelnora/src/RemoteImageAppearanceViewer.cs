@@ -192,7 +192,7 @@ namespace BuildingDesign.Velnora
             }
 
             var webPath = System.IO.Path.Combine(
-            "http://images.vendor.example/",
+            Properties.Settings.Default.ImagesUrl,
             DeploymentManager.Instance.ApplicationName,
             "Velnora",
             "Data",

@@ -215,7 +215,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
             using (var wc = DeploymentManager.Instance.CreateWebClient())
             {
-                string root = @"https://image.talratixcdn.com/ldt/";
+                string root = Properties.Settings.Default.TalratixLdtUrl;
 
                 foreach (string cn in catalogNumbers)
                 {

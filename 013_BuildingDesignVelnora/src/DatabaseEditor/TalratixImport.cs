@@ -58,8 +58,8 @@ public class TalratixImport
             List<Luminaire> luminaires = new List<Luminaire>();
             try
             {
-                string baseUrl = "http://image.talratix.com/";
-                string xlmUrl = "http://image.talratix.com/talratix-cad-live/talratix-cad-light-live_cz.xml";
+                string baseUrl = Properties.Settings.Default.TalratixUrl;
+                string xlmUrl = baseUrl + "talratix-cad-live/talratix-cad-light-live_cz.xml";
 
                 WebClient client = new WebClient();
 
