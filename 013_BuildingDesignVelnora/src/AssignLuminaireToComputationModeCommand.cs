@@ -67,7 +67,7 @@ namespace BuildingDesign.Velnora
 				// The same semantic test appears in Execute; keep both in step, or the command may
 				// be enabled for a selection it then ignores.
 				var semantic = BuildingDesign.Project.Helper.Semantic(node);
-				if ((semantic == "Luminaire") || (semantic == nameof(LuminaireGroup)))
+				if ((semantic == "Luminaire") || (semantic == "LuminaireGroup"))
 					return true;
 			}
 			return false;
@@ -94,7 +94,7 @@ namespace BuildingDesign.Velnora
 			foreach (var node in nodes)
 			{
 				var semantic = BuildingDesign.Project.Helper.Semantic(node);
-				if ((semantic == "Luminaire") || (semantic == nameof(LuminaireGroup)))
+				if ((semantic == "Luminaire") || (semantic == "LuminaireGroup"))
 					luminaires.Add(node);
 			}
 
@@ -139,7 +139,7 @@ namespace BuildingDesign.Velnora
 			// succeed.
 			var modesViewModel = sender as ModesViewModel;
 			// Is this the IsLoading property which changed?
-			if ((e.PropertyName == nameof(IViewModel.IsLoading)) && (!modesViewModel.IsLoading))
+			if ((e.PropertyName == nameof(ModesViewModel.IsLoading)) && (!modesViewModel.IsLoading))
 			{
 				// The ModesViewModel got renegerated; thus unregister.
 				modesViewModel.PropertyChanged -= OnModesViewModelPropertyChanged;
