@@ -111,6 +111,14 @@ namespace BuildingDesign.CAD
 			return EntityColor.CreateFromRgb(c.R, c.G, c.B);
 		}
 
+		/// <summary>
+		/// The model point of a drawing point given as x, y, z.
+		/// </summary>
+		public static Vector3 GetVectorFromCadCoordinates(double[] coordinates, double dimensionScale)
+		{
+			return ToModel(coordinates, 0, dimensionScale);
+		}
+
 		static Vector3 ToModel(double[] coordinates, int index, double scale)
 		{
 			return new Vector3(coordinates[index] * scale, coordinates[index + 2] * scale, -coordinates[index + 1] * scale);

@@ -51,8 +51,8 @@ namespace BuildingDesign.Velnora
                     cad.Document.EndUndoMark();
                 }
 
-                double[] p1 = Helper.CreateCADPoint(cad, boundingBox.MinCorner, true);
-                double[] p2 = Helper.CreateCADPoint(cad, boundingBox.MaxCorner, true);
+                double[] p1 = BuildingDesign.CAD.Helper.CreateCADPoint(cad, boundingBox.MinCorner, true);
+                double[] p2 = BuildingDesign.CAD.Helper.CreateCADPoint(cad, boundingBox.MaxCorner, true);
                 // Both corners share the min corner's Z so the crossing window lies in one plane.
                 p2[2] = p1[2];
 
@@ -107,7 +107,7 @@ namespace BuildingDesign.Velnora
                         if (tokens.Length < 10)
                             continue;
 
-                        var rotation = Helper.GetVectorFromCadCoordinates(ip, cad.DimensionScale);
+                        var rotation = BuildingDesign.CAD.Helper.GetVectorFromCadCoordinates(ip, cad.DimensionScale);
 
                         ITransformation<Vector3, double> transform;
                         if (rot != 0.0)

@@ -647,7 +647,7 @@ public class Velnora6Import
     private BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom ReadEvaluatePointsGroup(LorsaRa.Modelling.Scene.ISceneNodeLayer sceneNodeLayer, BuildingDesign.Room.Room room, IEnumerable<IFactory<IEvaluatedPointValue>> observedValueFactories, bool onWall = true)
     {
         int num = 0;
-        BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom gridEvaluatedPointsGroup = BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom.CreateInitialized(BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.IlluminationNormal.CreateInitialized(true, true), sceneNodeLayer, false);
+        BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom gridEvaluatedPointsGroup = BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom.CreateInitialized(BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.IlluminationNormal.CreateInitialized(), sceneNodeLayer, false);
         gridEvaluatedPointsGroup.SurfaceNode = room.GetFirstFloorNode();
         gridEvaluatedPointsGroup.Name = LorsaRa.Common.Helper.ReadCString(_reader);
         int pointsXCount = _reader.ReadInt32();
@@ -1384,7 +1384,7 @@ public class Velnora6Import
                 polygon.Flip();
             }
 
-            geometryNode = LorsaRa.Modelling.Scene.Nodes.Helper.Node3D(new LorsaRa.Math.LinearAlgebra.Geometry.D3.ExtrudedGeometryVector(polygon, height, false), BuildingDesign.Project.Helper.CreateGeneralObjectIlluminationMaterial());
+            geometryNode = LorsaRa.Modelling.Scene.Nodes.Helper.Node3D(new LorsaRa.Math.LinearAlgebra.Geometry.D3.ExtrudedGeometryVector(polygon, height.Norm, false), BuildingDesign.Project.Helper.CreateGeneralObjectIlluminationMaterial());
             geometryNode.Transformation = null;
         }
 
