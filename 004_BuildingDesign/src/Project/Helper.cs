@@ -883,6 +883,17 @@ public static class Helper
 		return new IlluminationMaterial(SurfaceModes.Fill, value.Fill, DefaultMeshParameters, value.ReflectanceSpectrum, value.TransparencySpectrum);
 	}
 
+	static SceneViewMode<Vector2> _defaultSceneViewMode2D;
+
+	/// <summary>
+	/// The shared 2D view mode; views clone it before changing it.
+	/// </summary>
+	public static SceneViewMode<Vector2> DefaultSceneViewMode2D => _defaultSceneViewMode2D ??= CreateSceneViewMode2D();
+
+	public static TextMaterial<Vector2> DimensionTextMaterial => CreateDimension2TextMaterial(Colors.Black);
+
+	public static SurfaceMaterial<Vector2> DimensionsMaterial => CreateDimensionsMaterial(Colors.Black);
+
 	public static SceneViewMode<Vector2> CreateSceneViewMode2D()
 	{
 		SceneViewMode<Vector2> obj = LorsaRa.Modelling.Scene.Helper.CreateDefaultSceneViewMode2D() as SceneViewMode<Vector2>;

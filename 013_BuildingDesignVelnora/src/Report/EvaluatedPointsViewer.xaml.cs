@@ -68,7 +68,7 @@ namespace BuildingDesign.Velnora.Report
             var viewMode3D = project.ViewMode3D();
             var items = LorsaRa.Common.Helper.CloneOrDefault(viewMode3D.ViewModeItems, null);
             var viewMode = new ViewMode3D(items);
-            viewMode.SetEnableModeItems("ViewWireGeometry", "ViewEvaluationPoints");
+            viewMode.SetEnabledItems(new[] { "ViewWireGeometry", "ViewEvaluationPoints" });
             this.SceneViewMode = viewMode;
             this.SceneViewMode2D = LorsaRa.Common.Helper.CloneOrDefault(Project.Helper.DefaultSceneViewMode2D, null);
 

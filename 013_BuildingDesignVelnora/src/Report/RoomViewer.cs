@@ -238,7 +238,7 @@ namespace BuildingDesign.Velnora.Report
             var room = node as BuildingDesign.Room.Room;
             if (room != null)
             {
-                IGeometryNode<Vector3> roomBase = BuildingDesign.Helper.GetRoomBase(room);
+                IGeometryNode<Vector3> roomBase = BuildingDesign.Helper.GetFirstFloorNode(room);
 
                 // Bases whose geometry has no border get no dimension batch, and null is returned.
                 if (roomBase.Geometry is IGeometryWithBorder<ICurve<Vector3>, Vector3>)
@@ -252,8 +252,6 @@ namespace BuildingDesign.Velnora.Report
                     dimensionsDataBatch.DimensionEnd = DimensionEnd.ArrowAndArrow;
 
                     var rayonDimensionsData = new List<IDimensionData<Vector3>>();
-                    dimensionsDataBatch.DimensionsData =
-                        rayonDimensionsData;
 
                     Vector3 rayonPlaneNormal = ((IPlanarGeometry)roomBase.Geometry).Plane.Normal;
                     ICurve<Vector3>[] curves =
@@ -325,6 +323,7 @@ namespace BuildingDesign.Velnora.Report
                         }
                     }
 
+                    dimensionsDataBatch.DimensionsData = rayonDimensionsData.ToArray();
                     return dimensionsDataBatch;
                 }
             }

@@ -78,6 +78,13 @@ namespace BuildingDesign.Project.ViewMode {
 		}
 
 		/// <summary>
+		/// Creates a new instance with the given main items and the default materials.
+		/// </summary>
+		public ViewMode3D(NotifyChangeList<ViewModeItem<Vector3>> viewModeItems)
+			: this(viewModeItems, new NotifyChangeList<ViewModeItem<Vector3>>(), new NotifyChangeList<ViewModeItem<Vector3>>(), new SurfaceMaterial<Vector3>(SurfaceModes.WireAndFillOnly, new ColorBrush(Colors.White), Helper.DefaultMeshParameters, Helper.CreateCurveMaterial()), Helper.CreateTextMaterial()) {
+		}
+
+		/// <summary>
 		/// Creates a new instance.
 		/// </summary>
 		private ViewMode3D() {
@@ -450,6 +457,13 @@ namespace BuildingDesign.Project.ViewMode {
 		/// gets the wire geometry without depth test viewer.
 		/// </summary>
 		public WireGeometryViewer WireGeometryWithoutDepthTestViewer { get; private set; }
+
+		/// <summary>
+		/// Wire viewer that views can narrow to some nodes, beside <see cref="WireGeometryViewer"/>.
+		/// </summary>
+		public WireGeometryViewer SimpleWireGeometryViewer { get; private set; }
+
+		public LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers.ColorStrokeViewer ColorSimpleStrokeBrushViewer { get; } = new LorsaRa.Modelling.Sharpdx.Scene.D3.Viewers.ColorStrokeViewer();
 
 		public PointSpriteGeometryViewer<Vector3> PointSpriteViewer { get; private set; }
 
@@ -1447,6 +1461,9 @@ namespace BuildingDesign.Project.ViewMode {
 			};
 			
 			WireGeometryViewer = new WireGeometryViewer(ThickLineShader, GeometryRenderingIndex + 200) {
+				DashLengthRatio = DashLengthRatio
+			};
+			SimpleWireGeometryViewer = new WireGeometryViewer(ThickLineShader, GeometryRenderingIndex + 200) {
 				DashLengthRatio = DashLengthRatio
 			};
 			
