@@ -154,6 +154,19 @@ public static partial class Helper
             ElproCADBlock = v as string
         });
 
+    /// <summary>
+    /// The ElproCAD blocks already given to the luminaires of the current project, sorted, to pick
+    /// one from.
+    /// </summary>
+    public static List<string> CreateELProCADBlockList()
+    {
+        var projectViewModel = AppInitialization<BuildingDesignInitialization>.Instance?.ProjectsViewModel?.CurrentProjectViewModel as BuildingDesign.Project.ProjectViewModel;
+        if (projectViewModel?.Model == null)
+            return [];
+        return LuminaireData.GetUsedLuminaires(projectViewModel.Model, false, false).Select(d => ElproCADBlockProperty[d.Luminaire, null] as string)
+            .Where(b => !string.IsNullOrEmpty(b)).Distinct().Order().ToList();
+    }
+
     #endregion DataGrid
 
     #region Id comparer

@@ -909,9 +909,9 @@ namespace BuildingDesign.Velnora
             var lampTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Velnora), "LampsViewModelLampColumnTemplate");
 
             // Set Editor
-            ItemQuantity<Lamp, int>.ItemProperty.Metadata.IsReadOnly = false;
-            ItemQuantity<Lamp, int>.ItemProperty.Metadata.IsReadOnlyValue = false;
-            ItemQuantity<Lamp, int>.ItemProperty.Metadata.IsReadOnlyValueAccess = false;
+            LorsaRa.Common.Metadata.IsReadOnly[ItemQuantity<Lamp, int>.ItemProperty.Metadata] = false;
+            LorsaRa.Common.Metadata.IsReadOnlyValue[ItemQuantity<Lamp, int>.ItemProperty.Metadata] = false;
+            LorsaRa.Common.Metadata.IsReadOnlyValueAccess[ItemQuantity<Lamp, int>.ItemProperty.Metadata] = false;
 
             ItemQuantity<Lamp, int>.ItemProperty.Metadata.AssigningEditorTemplate = lampTemplate;
             ItemQuantity<Lamp, int>.ItemProperty.Metadata.ShowEditorDirectly = true;
@@ -933,7 +933,7 @@ namespace BuildingDesign.Velnora
             // Cylindric - Vector 3
             {
                // The cylindric axis direction is edited with the shared normal-vector editor.
-               IlluminationCylindric.AxisDirectionProperty.Metadata.AssigningEditorTemplate = BuildingDesign.Helper.NormalEditorTemplate;
+               IlluminationCylindric.AxisDirectionProperty.Metadata.AssigningEditorTemplate = AppInitialization<BuildingDesignInitialization>.Instance.Vector3EditorTemplate;
             }
         }
 
@@ -1151,7 +1151,7 @@ namespace BuildingDesign.Velnora
                template.VisualTree.SetValue(ItemsControl.IsTextSearchCaseSensitiveProperty, false);
                // Type-to-search matches the producer's current-culture name (Name.Current),
                // case-insensitively.
-               template.VisualTree.SetValue(TextSearch.TextPathProperty, $"{nameof(Producer.Name)}.{nameof(ResourceValue<string>.Current)}");
+               template.VisualTree.SetValue(TextSearch.TextPathProperty, $"{nameof(Subject.Name)}.{nameof(ResourceValue<string>.Current)}");
                DatabaseEditor.ReplaceLampsViewModel.ProducerIProperty.Metadata.AssigningEditorTemplate = template;
             }
 

@@ -59,7 +59,7 @@ public partial class Velnora : PluginBase {
         }
         return true;
       },
-      "AddCompleteVelnoraRoom", "Building", isSeparated: false));
+      "AddCompleteVelnoraRoom", "Building", usableWithMultipleItems: false));
 
     // The command is shown only when at least one room under the node still lacks its
     // evaluated-points groups. Because this runs the room search each time the menu opens, its
@@ -85,7 +85,7 @@ public partial class Velnora : PluginBase {
     if (modes.Count > 1) {
       var viewModel = AppInitialization<BuildingDesignInitialization>.Instance.ProjectsViewModel.CurrentProjectViewModel as ProjectViewModel;
       foreach (var mode in modes) {
-        contextMenuCommands.Add(new ContextMenuCommandItemData(new AssignLuminaireToComputationModeCommand(viewModel, mode), BuildingDesign.Properties.Resources.ComputationModes, isSeparated: true));
+        contextMenuCommands.Add(new ContextMenuCommandItemData(new AssignLuminaireToComputationModeCommand(viewModel, mode), BuildingDesign.Properties.Resources.ComputationModes, usableWithMultipleItems: true));
       }
     }
   }
@@ -98,6 +98,30 @@ public partial class Velnora : PluginBase {
     _isCompleteRoom = false;
     _lastRoomType = null;
     _lastAreaType = null;
+  }
+
+  /// <summary>
+  /// Gives the rooms in and under <paramref name="nodes"/> that hold no evaluated points group yet.
+  /// </summary>
+  private static ISceneNode<Vector3>[] FindRoomsForReplenishMissingEvaluatedPointsGroups(IEnumerable<ISceneNode<Vector3>> nodes) {
+    return nodes.SelectMany(n => n.ThisAndAllChildren()).Where(n => n.Semantic() == "Room" && !n.Children.Any(c => c.Semantic() == "EvaluatedPointsGroup")).Distinct().ToArray();
+  }
+
+  /// <summary>
+  /// Builds the luminaire group wizard: the page of the factories of luminaire groups, then the base page.
+  /// </summary>
+  private static BuildingDesign.Node.Wizard.Data CreateLuminaireGroupWizard(ProjectViewModel projectViewModel, Factory luminaireGroupFactory, int startingPageIndex) {
+    var factories = projectViewModel.Model.GetFactoriesAlongSemantic("LuminaireGroup").ToArray();
+    var data = new LuminaireGroupWizardData(projectViewModel, projectViewModel.FindSuitableParent("LuminaireGroup"));
+    data.SetPages(startingPageIndex, new IViewModel[] {
+      new BuildingDesign.Node.Wizard.NodeFactoryPageData(data, factories, luminaireGroupFactory),
+      new BuildingDesign.Node.Wizard.NodeBasePageData(data, projectViewModel.BaseAndHostPropertiesProvider)
+    });
+    return data;
+  }
+
+  private sealed class LuminaireGroupWizardData(ProjectViewModel projectViewModel, ISceneNode<Vector3> nodeParent) : BuildingDesign.Node.Wizard.Data(projectViewModel, nodeParent) {
+    public override string Context => "LuminaireGroup";
   }
 
   /// <summary>
@@ -130,7 +154,7 @@ public partial class Velnora : PluginBase {
       // The used-luminaires list is shown by default only when more than one luminaire type is
       // used. A single luminaire is already covered by the catalogue sheets, which are visible for
       // any non-empty list.
-      luminairesItem = new(project, "LuminaireList", visible: usedLuminaires != null && usedLuminaires.Count > 1, isStandardPageField: false, isSystem: true) {
+      luminairesItem = new(project, "LuminaireList", isEnabled: usedLuminaires != null && usedLuminaires.Count > 1) {
         StartAtNewPage = false,
         NeedsWholePage = false
       };
@@ -157,7 +181,7 @@ public partial class Velnora : PluginBase {
       // The section is inserted at index 0, ahead of the used-luminaires list that was also
       // inserted at 0, so on first creation it comes before that list in the collection. SortIndex
       // 11 is what places it after the list.
-      usedLuminairesInRoomsItem = new(project, "UsedLuminairesInRooms", visible: usedLuminaires != null && usedLuminaires.Count > 1, isStandardPageField: false, isSystem: true) {
+      usedLuminairesInRoomsItem = new(project, "UsedLuminairesInRooms", isEnabled: usedLuminaires != null && usedLuminaires.Count > 1) {
         StartAtNewPage = false,
         NeedsWholePage = false
       };
@@ -176,7 +200,7 @@ public partial class Velnora : PluginBase {
       // The UGR table is off by default for new items. The else branch below adds the same default
       // to items from older settings that lack the property, but it leaves a value the user has
       // already set alone.
-      luminairesCatalogListsItem = new(project, "LuminairesItem", visible: !luminaires.IsNullOrEmpty(), isStandardPageField: false, isSystem: true) {
+      luminairesCatalogListsItem = new(project, "LuminairesItem", isEnabled: !luminaires.IsNullOrEmpty()) {
         StartAtNewPage = true,
         NeedsWholePage = true
       };
@@ -196,7 +220,7 @@ public partial class Velnora : PluginBase {
       // The modes section is visible by default only when there is more than one mode. With a
       // single mode there is nothing to compare.
       var visible = computationModes.Count > 1;
-      computationModesItem = new(project, "ComputationModesItem", visible: visible, isStandardPageField: false, isSystem: true) {
+      computationModesItem = new(project, "ComputationModesItem", isEnabled: visible) {
         StartAtNewPage = true
       };
       project.ReportSettings.Items.Add(computationModesItem);
@@ -225,7 +249,7 @@ public partial class Velnora : PluginBase {
       var roomTypesItem = project.ReportSettings.Items.FirstOrDefault(i => i.Id == "RoomTypesItem");
       if (roomTypesItem == null) {
         var visible = roomTypes.Length > 1;
-        roomTypesItem = new(project, "RoomTypesItem", visible: visible, isStandardPageField: false, isSystem: true) {
+        roomTypesItem = new(project, "RoomTypesItem", isEnabled: visible) {
           StartAtNewPage = true
         };
         project.ReportSettings.Items.Add(roomTypesItem);

@@ -478,6 +478,18 @@ namespace LorsaRa.UI.WPF
 		}
 
 		/// <summary>
+		/// A template of the data of type <typeparamref name="TData"/> shown by a
+		/// <typeparamref name="T"/> whose <paramref name="property"/> is bound by
+		/// <paramref name="binding"/>.
+		/// </summary>
+		public static DataTemplate CreateTemplate<TData, T>(DependencyProperty property, BindingBase binding) where T : FrameworkElement
+		{
+			DataTemplate template = CreateTemplate<T>(property, binding);
+			template.DataType = typeof(TData);
+			return template;
+		}
+
+		/// <summary>
 		/// The key of a data template of <paramref name="dataType"/> in
 		/// <paramref name="context"/> (such as <see cref="ValueControl.ViewerContext"/>).
 		/// </summary>
@@ -507,7 +519,7 @@ namespace LorsaRa.UI.WPF
 		/// <typeparamref name="T"/> whose <paramref name="property"/> is bound to
 		/// <paramref name="path"/>.
 		/// </summary>
-		public static void AddTemplate<TData, T>(ResourceDictionary resources, DependencyProperty property, string path) where T : FrameworkElement
+		public static void AddTemplate<TData, T>(this ResourceDictionary resources, DependencyProperty property, string path) where T : FrameworkElement
 		{
 			Add(resources, CreateTemplate<TData, T>(property, path));
 		}
