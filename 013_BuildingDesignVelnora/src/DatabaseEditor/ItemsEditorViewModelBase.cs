@@ -477,6 +477,27 @@ namespace BuildingDesign.Velnora.DatabaseEditor
     }
 
     /// <summary>
+    /// Marks an item changed by the user as changed, validates it again and records the change for
+    /// undo; the editor's own state and validation properties are passed over.
+    /// </summary>
+    protected void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e)
+    {
+      string propertyName = LorsaRa.Common.Events.Helper.SinglePropertyName(e);
+      if (propertyName == "ItemState" || propertyName == "ValidationState")
+      {
+        return;
+      }
+
+      var item = (T)sender;
+      if (item.Value<State>(Helper.ItemStateProperty) == State.Default)
+      {
+        item.SetValue(Helper.ItemStateProperty, State.Changed);
+      }
+      ValidateItem(item, new StringBuilder(), true);
+      ActionStack.AddActionFromEvent(sender, e);
+    }
+
+    /// <summary>
     /// Stores the validation text on the item, trimmed of the final line break, or clears it when
     /// there is none. With notify false, the fast setters are used. The builder is emptied both
     /// before and after, so it can be shared across items.

@@ -91,7 +91,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
 		protected override void ClearItem(Luminaire item)
 		{
-			item.PropertyChanged -= OnLuminairePropertyChanged;
+			item.PropertyChanged -= OnItemPropertyChanged;
 		}
 
 		protected override async void DoLoadItems()
@@ -113,7 +113,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 			{
 				ValidateItem(luminaire, checkContext, true);
 				luminaire.SetValue(Helper.ItemStateProperty, State.Default);
-				luminaire.PropertyChanged += OnLuminairePropertyChanged;
+				luminaire.PropertyChanged += OnItemPropertyChanged;
 			}
 
 			Model = new NotifyChangeList<Luminaire>(luminaires, true);
@@ -148,23 +148,6 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 				await DoRefresh();
 			}
 			IsLoading = false;
-		}
-
-		private void OnLuminairePropertyChanged(object sender, PropertyChangedEventArgs e)
-		{
-			string propertyName = e.SinglePropertyName();
-			if (propertyName == "ItemState" || propertyName == "ValidationState")
-			{
-				return;
-			}
-
-			var luminaire = (Luminaire)sender;
-			if (luminaire.Value<State>(Helper.ItemStateProperty) == State.Default)
-			{
-				luminaire.SetValue(Helper.ItemStateProperty, State.Changed);
-			}
-			ValidateItem(luminaire, new StringBuilder(), true);
-			ActionStack.AddActionFromEvent(sender, e);
 		}
 	}
 }

@@ -41,7 +41,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
 		protected override void ClearItem(Company item)
 		{
-			item.PropertyChanged -= OnProducerPropertyChanged;
+			item.PropertyChanged -= OnItemPropertyChanged;
 		}
 
 		protected override async void DoLoadItems()
@@ -52,7 +52,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 			{
 				ValidateItem(producer, checkContext, true);
 				producer.SetValue(Helper.ItemStateProperty, State.Default);
-				producer.PropertyChanged += OnProducerPropertyChanged;
+				producer.PropertyChanged += OnItemPropertyChanged;
 			}
 			Model = new NotifyChangeList<Company>(producers, true);
 			IsLoading = false;
@@ -82,23 +82,6 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 				await DoRefresh();
 			}
 			IsLoading = false;
-		}
-
-		private void OnProducerPropertyChanged(object sender, PropertyChangedEventArgs e)
-		{
-			string propertyName = e.SinglePropertyName();
-			if (propertyName == "ItemState" || propertyName == "ValidationState")
-			{
-				return;
-			}
-
-			var producer = (Company)sender;
-			if (producer.Value<State>(Helper.ItemStateProperty) == State.Default)
-			{
-				producer.SetValue(Helper.ItemStateProperty, State.Changed);
-			}
-			ValidateItem(producer, new StringBuilder(), true);
-			ActionStack.AddActionFromEvent(sender, e);
 		}
 	}
 }
