@@ -477,6 +477,20 @@ namespace BuildingDesign.Velnora.DatabaseEditor
     }
 
     /// <summary>
+    /// Validates the items just loaded, marks them unchanged and follows their changes.
+    /// </summary>
+    protected void AttachLoadedItems(IEnumerable<T> items)
+    {
+      var checkContext = new StringBuilder();
+      foreach (T item in items)
+      {
+        ValidateItem(item, checkContext, true);
+        item.SetValue(Helper.ItemStateProperty, State.Default);
+        item.PropertyChanged += OnItemPropertyChanged;
+      }
+    }
+
+    /// <summary>
     /// Marks an item changed by the user as changed, validates it again and records the change for
     /// undo; the editor's own state and validation properties are passed over.
     /// </summary>

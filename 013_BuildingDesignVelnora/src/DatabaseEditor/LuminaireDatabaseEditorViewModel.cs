@@ -108,13 +108,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 				DatabaseInfo.SetLastUsedIdFromItems(luminaires);
 			}
 
-			var checkContext = new StringBuilder();
-			foreach (Luminaire luminaire in luminaires)
-			{
-				ValidateItem(luminaire, checkContext, true);
-				luminaire.SetValue(Helper.ItemStateProperty, State.Default);
-				luminaire.PropertyChanged += OnItemPropertyChanged;
-			}
+			AttachLoadedItems(luminaires);
 
 			Model = new NotifyChangeList<Luminaire>(luminaires, true);
 			IsLoading = false;

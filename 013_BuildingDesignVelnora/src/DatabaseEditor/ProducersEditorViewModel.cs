@@ -47,13 +47,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 		protected override async void DoLoadItems()
 		{
 			var producers = await DataSource.ReadProducers() ?? new List<Company>();
-			var checkContext = new StringBuilder();
-			foreach (Company producer in producers)
-			{
-				ValidateItem(producer, checkContext, true);
-				producer.SetValue(Helper.ItemStateProperty, State.Default);
-				producer.PropertyChanged += OnItemPropertyChanged;
-			}
+			AttachLoadedItems(producers);
 			Model = new NotifyChangeList<Company>(producers, true);
 			IsLoading = false;
 		}
