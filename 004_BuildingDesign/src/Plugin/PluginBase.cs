@@ -343,6 +343,20 @@ namespace BuildingDesign.Plugin
 			{
 				project.Register(factory);
 			}
+			// The pages of the computation summary and the items its settings page lists, once a
+			// project (their factories have no Id that Register would skip them by).
+			var owner = projectViewModel.BaseAndHostPropertiesProvider;
+			foreach (var factory in new LorsaRa.Common.Factories.IFactory[]
+			{
+				new LorsaRa.Common.Factories.DelegateFactory<Computations.Summary.ISumarryPageViewModel>("SummaryResultsPage", () => new Computations.Summary.Results.ViewModel()),
+				new LorsaRa.Common.Factories.DelegateFactory<Computations.Summary.ISumarryPageViewModel>("SummarySettingsPage", () => new Computations.Summary.Settings.ViewModel()),
+				new LorsaRa.Common.Factories.DelegateFactory<Computations.Summary.ISumarryPageViewModel>("SummaryValidationPage", () => new Computations.Summary.Validation.ViewModel()),
+				new LorsaRa.Common.Factories.DelegateFactory<Computations.Summary.Settings.ItemsProviderBase>("RoomsItemsProvider", () => new Computations.Summary.Settings.AreaItemsProvider(Properties.Resources.Rooms, "Level", "Room", owner)),
+				new LorsaRa.Common.Factories.DelegateFactory<Computations.Summary.Settings.ItemsProviderBase>("EvaluatedPointsGroupItemsProvider", () => new Computations.Summary.Settings.EvaluatedPointsGroupItemsProvider(owner)),
+			}.Where(f => project.FactoryProvider.Factories.All(r => r.Name != f.Name)))
+			{
+				project.Register(factory);
+			}
 		}
 
 		protected virtual void UnRegisterFactories(Project.Project project)
