@@ -286,6 +286,8 @@ public abstract class DaylightPluginBase : PluginBase
 		project.Register((IFactory)new InteractiveRectangleFactory());
 		project.Register((IFactory)new InteractivePolygonFactory());
 		project.Register((IFactory)new InteractiveSelectorFactory());
+		project.Register((IFactory)new InteractiveCircleFactory());
+		project.Register((IFactory)new StairsEvaluatedPointsGroupFactory());
 		global::BuildingDesign.EvaluatedPointsGroups.Factories.CustomFactory customFactory = new global::BuildingDesign.EvaluatedPointsGroups.Factories.CustomFactory();
 		((global::LorsaRa.Common.Factories.Factory<ISceneNode<Vector3>>)customFactory).Preference = 220;
 		project.Register((IFactory)customFactory);
