@@ -373,8 +373,8 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     }
 
     /// <summary>
-    /// The current room, else the current area: the place new objects go, the status bar shows
-    /// and the computations run in.
+    /// The current room, else the current area: the place new objects go, the status bar and the
+    /// results overview show and the computations run in.
     /// </summary>
     public ISceneNode<Vector3> CurrentRoomOrArea
     {
@@ -387,6 +387,8 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
                     _currentAreaSizeViewModel.Area = value;
                 if (_currentAreaPositionViewModel != null)
                     _currentAreaPositionViewModel.Area = value;
+                if (_resultsViewModel != null)
+                    _resultsViewModel.Model = value;
             }
         }
     }
