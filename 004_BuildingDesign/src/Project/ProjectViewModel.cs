@@ -998,6 +998,12 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
             IsEnabled = false
         }, null, null);
 
+        //Stairs selector (stairs evaluated points groups)
+        AddManipulator(new StairsSelector()
+        {
+            IsEnabled = false
+        }, null, null);
+
         //DistanceMeasurement
         DistanceMeasurement distanceMeasurement = new DistanceMeasurement()
         {
