@@ -6,8 +6,9 @@ namespace LorsaRa.UI.WPF
 {
 	/// <summary>
 	/// Follows a computation: the progress and message it reports, a header telling what is
-	/// computed, and the cancelling of it. Completion is handed to
-	/// <see cref="OnComputationCompleted(object, EventArgs)"/>.
+	/// computed, and the cancelling of it. It is shown in a window of its own that does not block,
+	/// so that the computation runs meanwhile; when the computation completes or is cancelled the
+	/// window closes and completion is handed to <see cref="OnComputationCompleted(object, EventArgs)"/>.
 	/// </summary>
 	public class ComputationProgressViewModel : SimpleViewModelBase<object>
 	{
@@ -20,6 +21,7 @@ namespace LorsaRa.UI.WPF
 
 		public ComputationProgressViewModel()
 		{
+			NavigationConfiguration.NavigationType = NavigationType.NewWindow;
 			RefreshCommandsOnPropertyChange(nameof(AllowCancel));
 			RefreshCommandsOnPropertyChange(nameof(Computation));
 		}
@@ -129,6 +131,7 @@ namespace LorsaRa.UI.WPF
 
 		void OnCompleted(object sender, ComputationCompletedEventArgs e)
 		{
+			NavigateBack();
 			OnComputationCompleted(sender, e);
 		}
 	}
