@@ -22,11 +22,12 @@ namespace LorsaRa.Lighting.Radiosity
             Compound = 17,
             // A radiosity that receives light from outside through openings: the daylight one.
             LightReceiving = Daylight,
-            // The computation kinds that the plugins' observed values ask for (IsCompatible).
-            Floor = 512,
-            Window = 1024,
-            RT = 2048,
-            RG = 4096,
+            // The computation kinds that the plugins' observed values ask for (IsCompatible); the
+            // daylight factor on floors and windows and the daylight ratios come from the daylight one.
+            Floor = Daylight,
+            Window = Daylight,
+            RT = Daylight,
+            RG = Daylight,
             Iso = 8192,
             Insolation = 16384,
             RadiosityUsingDeviceCoords = 32768,
