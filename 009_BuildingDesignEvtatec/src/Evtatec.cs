@@ -281,6 +281,9 @@ namespace BuildingDesign.Evtatec
 
       projectViewModel.TreeViewModel.ConvertFunctions[Helper.EasatSemantic] = BuildingDesign.Project.Tree.TreeViewModel.DefaultNodeToItemWithoutChildren;
       projectViewModel.BaseAndHostPropertiesProvider.PropertyProviders.Add(new EasatPropertyProvider());
+      // The protected space and the point and name viewers in the project's view mode.
+      var viewMode3D = Project.Helper.ViewMode3D(projectViewModel.Model);
+      EvtatecViewMode3D.AddViewModeItems(viewMode3D.AdditionalViewModeItems, viewMode3D.HiddenViewModeItems);
     }
     /// <summary>
     /// Zavolá sa po deaktivácii pluginu.

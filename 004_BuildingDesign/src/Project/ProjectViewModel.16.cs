@@ -130,10 +130,11 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
                         }
                     }
                 }
-                // Scene listeners, computation commands and services are set up again only after
-                // every new plugin is active.
+                // Scene listeners, computation and view mode commands and services are set up again
+                // only after every new plugin is active.
                 LightSceneListener.RegisterProjectSceneChanges(base.Model.Scene(), LightCalculator.ComputationMethods);
                 AddComputationCommands();
+                AddToggleViewModeItemsCommands();
                 InitServices();
             }
             if (!openingProject)

@@ -122,8 +122,13 @@ namespace LorsaRa.UI.WPF.MVVM
 
 		static void NavigateBack(IViewModel viewModel, bool? result)
 		{
-			if (viewModel == null || !_navigations.TryGetValue(viewModel, out Navigation navigation))
+			if (viewModel == null)
 			{
+				return;
+			}
+			if (!_navigations.TryGetValue(viewModel, out Navigation navigation))
+			{
+				CloseWindowShowing(viewModel, result);
 				return;
 			}
 			_navigations.Remove(viewModel);
@@ -141,6 +146,33 @@ namespace LorsaRa.UI.WPF.MVVM
 				navigation.Host.GoBack();
 			}
 			navigation.Frame.Continue = false;
+		}
+
+		/// <summary>
+		/// Closes the window that shows <paramref name="viewModel"/> and that another navigation
+		/// opened (a plugin's own window), with the result its ShowDialog gives.
+		/// </summary>
+		static void CloseWindowShowing(IViewModel viewModel, bool? result)
+		{
+			Window window = Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.Content is ViewHost host && host.ViewModel == viewModel);
+			if (window == null)
+			{
+				return;
+			}
+			try
+			{
+				// A dialog ends with the result (setting it closes the dialog); a window that is
+				// no dialog refuses it and is closed.
+				if (result.HasValue)
+				{
+					window.DialogResult = result;
+					return;
+				}
+			}
+			catch (InvalidOperationException)
+			{
+			}
+			window.Close();
 		}
 
 		static BradazaMessageBoxResult ShowMessageBox(MessageBoxData data)
