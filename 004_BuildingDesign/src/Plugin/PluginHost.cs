@@ -63,7 +63,8 @@ namespace BuildingDesign.Plugin
 		}
 
 		/// <summary>
-		/// Initializes and loads the plugin, once.
+		/// Initializes and loads the plugin, once, then the plugins of the repository that it made
+		/// enabled.
 		/// </summary>
 		public void LoadPlugin(IPlugin plugin)
 		{
@@ -80,6 +81,15 @@ namespace BuildingDesign.Plugin
 			{
 				_loadedPlugins.Remove(plugin);
 				ApplicationLog.Instance.AddException(exception);
+			}
+			// The plugins of the repository that need this one may be used now.
+			if (_repository != null && _loadedPlugins.Contains(plugin))
+			{
+				foreach (IPlugin next in OrderByPrerequisities(_repository.Plugins))
+				{
+					if (!_loadedPlugins.Contains(next) && next.IsEnabled)
+						LoadPlugin(next);
+				}
 			}
 			UpdatePluginsLists();
 		}
