@@ -445,7 +445,7 @@ namespace BuildingDesign.Evtatec
     /// </summary>
     protected override void FillCoreCommands()
     {
-      AddCoreCommands("Building", "AddBuilding", "AddRoof", "AddBuildingGeometry", "DxfImport");
+      AddCoreCommands("Building", "AddBuilding", "AddRoof", "AddBuildingGeometry", "DxfImport", "PdfImport", "AddMapNode");
     }
     /// <summary>
     /// Zavolá sa pri inicializácii pluginu len počas jednej aplikačnej session.

@@ -429,7 +429,8 @@ namespace BuildingDesign.Plugin
 		}
 
 		/// <summary>
-		/// The buildings, their rooms, ceilings and roofs, and the import of a drawing.
+		/// The buildings, their rooms, ceilings and roofs, the import of a drawing (DXF or PDF) and
+		/// the map.
 		/// </summary>
 		protected void AddBuildingGroupCommands()
 		{
@@ -438,7 +439,8 @@ namespace BuildingDesign.Plugin
 				new IndexedCommandsNames(10, "AddRoom"),
 				new IndexedCommandsNames(20, "AddCeiling"),
 				new IndexedCommandsNames(30, "AddRoof"),
-				new IndexedCommandsNames(40, "DxfImport"));
+				new IndexedCommandsNames(40, "DxfImport", "PdfImport"),
+				new IndexedCommandsNames(50, "AddMapNode"));
 		}
 
 		/// <summary>

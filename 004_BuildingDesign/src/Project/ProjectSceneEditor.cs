@@ -88,6 +88,8 @@ namespace BuildingDesign.Project
 					// The transaction groups the added node into a single undoable step.
 					using (Model.ActionStack.BeginTransaction(Resources.PdfImport))
 					{
+						// The drawing is treated as the DXF drawings are.
+						vm.SceneNode.SetSemantic("Dxf");
 						AddDxfNode(vm.SceneNode);
 					}
 				}
