@@ -172,12 +172,15 @@ namespace BuildingDesign
 		}
 
 		/// <summary>
-		/// The transformation of scene nodes is edited in the CAD axes.
+		/// The transformation of scene nodes is edited in the CAD axes; the project's active plugins
+		/// are added from a group of plugins.
 		/// </summary>
 		private static void InitPropertyTemplates()
 		{
 			if (Application.Current.TryFindResource(new ComponentResourceKey(typeof(BuildingDesignInitialization), "TransformationEditorTemplate")) != null)
 				LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[SceneNode.TransformationProperty.Metadata] = Helper.CreateTransformationTemplate("TransformationEditorTemplate");
+			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
+				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
 		}
 
 		/// <summary>

@@ -55,6 +55,7 @@ public class Mimetra : PluginBase
 	public override string Name => Resources.MimetraName;
 	public override string Description => Resources.MimetraDescription;
 	public override string ShortDescription => Resources.MimetraShortDescription;
+	public override string Group => Resources.MimetraShortDescription;
 	public override string InfoPath => Resources.MimetraInfoPath;
 
 	public override void AddTutorials(IList<Tutorial> tutorials)
@@ -186,7 +187,10 @@ public class Mimetra : PluginBase
 	protected override void FillCoreCommands()
 	{
 		base.FillCoreCommands();
-		// The insolated area is judged for apartments.
+		// The buildings and openings that the insolation is computed on, and the apartments whose
+		// insolated area is judged.
+		AddBuildingGroupCommands();
+		AddOpeningCommands();
 		AddCoreCommand(MenuGroup.BuildingGroupId, 35, "AddApartment");
 	}
 
