@@ -57,7 +57,8 @@ namespace BuildingDesign
 			services.AddSingleton<IPluginConfigurationService, PluginConfigurationService>();
 			services.AddSingleton<IProjectBackupService, ProjectBackupService>();
 			services.AddSingleton<IClipboardService, ClipboardService>();
-			services.AddSingleton<ICADDrawingService, CADDrawingService>();
+			// Each project watches the files of its own drawings.
+			services.AddTransient<ICADDrawingService, CADDrawingService>();
 			services.AddSingleton<IPDFDrawingService, PDFDrawingService>();
 			services.AddSingleton<IModelImportService, ModelImportService>();
 			services.AddSingleton<IModelExportService, ModelExportService>();

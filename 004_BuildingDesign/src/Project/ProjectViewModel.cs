@@ -449,6 +449,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
                 CollectionChangedEventManager.RemoveListener(oldPlugins, this);
             RegisterSceneChanges(oldValue, false);
             _selectedItemsViewModel.Project = null;
+            _cadDrawingService?.ClearDxfWatchers();
         }
         if (newValue == null)
             return;
@@ -496,6 +497,9 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         AddNodePropertyChangedHandler("AddedPart", OnRoomPartPropertyChanged);
         AddNodePropertyChangedHandler("EvaluatedPointsGroup", OnEvaluatedPointsGroupPropertyChanged);
         AddNodePropertyChangedHandler("Dxf", OnDXFNodePropertyChanged);
+        // The drawings of the project are offered for reloading when their files change.
+        foreach (var dxfNode in Helper.FindSemanticPath(newValue.Scene(), "Dxf", false))
+            _cadDrawingService?.StartObservingDxfFile(dxfNode);
 
         newValue.SelectedItems.CollectionChanged += OnSelectedItemsChanged;
         newValue.SelectedItems.CollectionChanged += OnSelectionChanged;
@@ -850,6 +854,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         {
             AddDxfNode(dxfNode);
         }
+        _cadDrawingService.StartObservingDxfFile(dxfNode);
     }
 
     /// <summary>

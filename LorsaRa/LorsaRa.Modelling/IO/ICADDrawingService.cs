@@ -24,5 +24,16 @@ namespace LorsaRa.Modelling.IO
 		/// <param name="colorFactory">Turns the colours of the drawing into scene colours; null keeps them.</param>
 		/// <param name="units">The units of the drawing; unspecified takes those the drawing names.</param>
 		ISceneNode<Vector3> ImportCADDrawing(string path, ITransformation<Vector3, double> transformation, IColorFactory colorFactory = null, DrawingUnits units = DrawingUnits.Unspecified);
+
+		/// <summary>
+		/// Watches the file of the drawing <paramref name="dxfNode"/> (its tag), so that
+		/// <see cref="CADDrawingChanged"/> tells when it changes.
+		/// </summary>
+		void StartObservingDxfFile(ISceneNode<Vector3> dxfNode);
+
+		/// <summary>
+		/// Stops watching the drawing files.
+		/// </summary>
+		void ClearDxfWatchers();
 	}
 }
