@@ -57,7 +57,8 @@ namespace BuildingDesign
 			services.AddSingleton<IPluginConfigurationService, PluginConfigurationService>();
 			services.AddSingleton<IProjectBackupService, ProjectBackupService>();
 			services.AddSingleton<IClipboardService, ClipboardService>();
-			services.AddSingleton<ICADDrawingService, CADDrawingService>();
+			// Each project watches the files of its own drawings.
+			services.AddTransient<ICADDrawingService, CADDrawingService>();
 			services.AddSingleton<IPDFDrawingService, PDFDrawingService>();
 			services.AddSingleton<IModelImportService, ModelImportService>();
 			services.AddSingleton<IModelExportService, ModelExportService>();
@@ -172,12 +173,15 @@ namespace BuildingDesign
 		}
 
 		/// <summary>
-		/// The transformation of scene nodes is edited in the CAD axes.
+		/// The transformation of scene nodes is edited in the CAD axes; the project's active plugins
+		/// are added from a group of plugins.
 		/// </summary>
 		private static void InitPropertyTemplates()
 		{
 			if (Application.Current.TryFindResource(new ComponentResourceKey(typeof(BuildingDesignInitialization), "TransformationEditorTemplate")) != null)
 				LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[SceneNode.TransformationProperty.Metadata] = Helper.CreateTransformationTemplate("TransformationEditorTemplate");
+			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
+				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
 		}
 
 		/// <summary>
