@@ -128,6 +128,15 @@ namespace LorsaRa.UI.WPF.MVVM
 			}
 			if (!_navigations.TryGetValue(viewModel, out Navigation navigation))
 			{
+				// A page shown in the view of a navigated view model (such as a tab of it) closes
+				// that view.
+				IViewModel shownIn = WPF.Helper.FindViewHost(viewModel, true)?.Parents().OfType<ViewHost>().Select(h => h.ViewModel)
+					.FirstOrDefault(v => v != null && _navigations.ContainsKey(v));
+				if (shownIn != null)
+				{
+					NavigateBack(shownIn, result);
+					return;
+				}
 				CloseWindowShowing(viewModel, result);
 				return;
 			}
