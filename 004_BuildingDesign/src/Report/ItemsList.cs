@@ -10,6 +10,17 @@ namespace BuildingDesign.Report;
 
 public class ItemsList : Section, IReportControl
 {
+	public static readonly DependencyProperty ItemTemplateProperty = DependencyProperty.Register(nameof(ItemTemplate), typeof(DataTemplate), typeof(ItemsList), new PropertyMetadata(null));
+
+	/// <summary>
+	/// With a template, every element of the list (such as a page of the computation overview) is
+	/// shown by it; without one, the list holds report items shown by their own templates.
+	/// </summary>
+	public DataTemplate ItemTemplate {
+		get => (DataTemplate)GetValue(ItemTemplateProperty);
+		set => SetValue(ItemTemplateProperty, value);
+	}
+
 	public ItemsList()
 	{
 		// Inner report adds margins. Set it to zero to prevent this.
@@ -21,6 +32,15 @@ public class ItemsList : Section, IReportControl
 
 	public void OnFlowDocumentReady()
 	{
+		if (ItemTemplate is not null && DataContext is System.Collections.IEnumerable elements) {
+			foreach (var element in elements) {
+				if (ItemTemplate.LoadTemplatedContentWithBindings(element) is Block elementContent) {
+					Blocks.Add(elementContent);
+				}
+			}
+			return;
+		}
+
 		// Nothing is added when the data context is not a list of items or the list is empty.
 		if (DataContext is not IList<Item> items || items.IsNullOrEmpty()) {
 			return;

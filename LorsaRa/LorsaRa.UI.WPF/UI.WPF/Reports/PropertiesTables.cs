@@ -86,6 +86,8 @@ namespace LorsaRa.UI.WPF.Reports
 	{
 		public static readonly DependencyProperty ItemProperty = DependencyProperty.Register(nameof(Item), typeof(object), typeof(ItemPropertiesTable), new PropertyMetadata(null));
 
+		public static readonly DependencyProperty ItemPropertiesProperty = DependencyProperty.Register(nameof(ItemProperties), typeof(IEnumerable<IProperty>), typeof(ItemPropertiesTable), new PropertyMetadata(null));
+
 		public object Item
 		{
 			get => GetValue(ItemProperty);
@@ -95,7 +97,11 @@ namespace LorsaRa.UI.WPF.Reports
 		/// <summary>
 		/// The properties shown; null shows the available properties of the item.
 		/// </summary>
-		public IEnumerable<IProperty> ItemProperties { get; set; }
+		public IEnumerable<IProperty> ItemProperties
+		{
+			get => (IEnumerable<IProperty>)GetValue(ItemPropertiesProperty);
+			set => SetValue(ItemPropertiesProperty, value);
+		}
 
 		/// <summary>
 		/// The number of pairs of header and value columns.
@@ -151,13 +157,19 @@ namespace LorsaRa.UI.WPF.Reports
 	{
 		public static readonly DependencyProperty ItemsProperty = DependencyProperty.Register(nameof(Items), typeof(IEnumerable), typeof(ItemsPropertiesTable), new PropertyMetadata(null));
 
+		public static readonly DependencyProperty ItemsPropertiesProperty = DependencyProperty.Register(nameof(ItemsProperties), typeof(IEnumerable<IProperty>), typeof(ItemsPropertiesTable), new PropertyMetadata(null));
+
 		public IEnumerable Items
 		{
 			get => (IEnumerable)GetValue(ItemsProperty);
 			set => SetValue(ItemsProperty, value);
 		}
 
-		public IEnumerable<IProperty> ItemsProperties { get; set; }
+		public IEnumerable<IProperty> ItemsProperties
+		{
+			get => (IEnumerable<IProperty>)GetValue(ItemsPropertiesProperty);
+			set => SetValue(ItemsPropertiesProperty, value);
+		}
 
 		protected override void GenerateContent()
 		{
