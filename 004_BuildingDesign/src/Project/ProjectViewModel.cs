@@ -497,8 +497,9 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         AddNodePropertyChangedHandler("AddedPart", OnRoomPartPropertyChanged);
         AddNodePropertyChangedHandler("EvaluatedPointsGroup", OnEvaluatedPointsGroupPropertyChanged);
         AddNodePropertyChangedHandler("Dxf", OnDXFNodePropertyChanged);
-        // The drawings of the project are offered for reloading when their files change.
-        foreach (var dxfNode in Helper.FindSemanticPath(newValue.Scene(), "Dxf", false))
+        // The DXF drawings of the project are offered for reloading when their files change (the
+        // PDF drawings share their semantic, but the DXF reader can't read them again).
+        foreach (var dxfNode in Helper.FindSemanticPath(newValue.Scene(), "Dxf", false).Where(n => !string.Equals(System.IO.Path.GetExtension(n.Tag as string), ".pdf", StringComparison.OrdinalIgnoreCase)))
             _cadDrawingService?.StartObservingDxfFile(dxfNode);
 
         newValue.SelectedItems.CollectionChanged += OnSelectedItemsChanged;
