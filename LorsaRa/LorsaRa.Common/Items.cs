@@ -124,9 +124,9 @@ namespace LorsaRa.Common
 		}
 
 		/// <summary>
-		/// The item, as the property panels show and edit it.
+		/// The item, as the property panels show it; they edit it where the quantity is writable.
 		/// </summary>
-		public static readonly IProperty ItemProperty = PropertyDefinitions.Helper.PropertyOf<ItemQuantity<TItem, TQuantity>>(nameof(Item), false);
+		public static readonly IProperty ItemProperty = PropertyDefinitions.Helper.PropertyOf<ItemQuantityWritable<TItem, TQuantity>>(nameof(Item));
 
 		public TItem Item => _item;
 

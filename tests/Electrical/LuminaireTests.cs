@@ -96,5 +96,21 @@ namespace BuildingDesign.Tests.Electrical
 			Assert.Equal(Symetries.Rotationally, read.LuminousCharacteristic.Symetry);
 			Assert.True(LuminousCharacteristic.AreEqual(luminaire.LuminousCharacteristic, read.LuminousCharacteristic));
 		}
+
+		[Fact]
+		public void TheLampColumnSetsTheLampOfAWritableQuantityAndOnlyShowsThatOfAPlainOne()
+		{
+			var item = ItemQuantity<Lamp, int>.ItemProperty;
+			var lamp = NewLamp("LED 1000", 1000, 10);
+			var row = new ItemQuantityWritable<Lamp, int>(null, 1);
+			var plain = new ItemQuantity<Lamp, int>(lamp, 1);
+
+			Assert.False(item.IsReadOnly(row));
+			item[row] = lamp;
+
+			Assert.Same(lamp, row.Item);
+			Assert.True(item.IsReadOnly(plain));
+			Assert.Same(lamp, item[plain]);
+		}
 	}
 }
