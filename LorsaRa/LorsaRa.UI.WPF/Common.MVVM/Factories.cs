@@ -25,8 +25,9 @@ namespace LorsaRa.Common.MVVM
 		protected abstract T GetSelectedObject(TViewModel viewModel);
 
 		/// <summary>
-		/// Shows the view model; the chosen object when the user confirms it, else the default.
+		/// Shows the view model; the chosen object when the user confirms it.
 		/// </summary>
+		/// <exception cref="UIFactoryCreateValueCanceledException">The user cancelled the choice.</exception>
 		public override T CreateObject()
 		{
 			TViewModel viewModel = CreateViewModel();
@@ -36,7 +37,11 @@ namespace LorsaRa.Common.MVVM
 			}
 			try
 			{
-				return NavigationService.Current.NavigateTo(viewModel, false) == true ? GetSelectedObject(viewModel) : default;
+				if (NavigationService.Current.NavigateTo(viewModel, false) != true)
+				{
+					throw new UIFactoryCreateValueCanceledException();
+				}
+				return GetSelectedObject(viewModel);
 			}
 			finally
 			{

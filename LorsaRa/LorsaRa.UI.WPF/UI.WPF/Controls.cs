@@ -446,7 +446,7 @@ namespace LorsaRa.UI.WPF
 	/// <summary>
 	/// Sets <see cref="Result"/> to what <see cref="Factory"/> makes (a factory that lets the user
 	/// choose, such as a <see cref="LorsaRa.Common.MVVM.UIFactoryMVVM{TViewModel, T}"/>); nothing
-	/// changes when it makes nothing.
+	/// changes when it makes nothing or the user cancels.
 	/// </summary>
 	public class FactoryDetailWindowButton : DetailWindowButton
 	{
@@ -497,7 +497,15 @@ namespace LorsaRa.UI.WPF
 			{
 				return;
 			}
-			object result = factory.CreateObject();
+			object result;
+			try
+			{
+				result = factory.CreateObject();
+			}
+			catch (UIFactoryCreateValueCanceledException)
+			{
+				return;
+			}
 			if (result != null)
 			{
 				Result = result;

@@ -358,12 +358,22 @@ namespace LorsaRa.UI.WPF.MVVM
 		/// <summary>
 		/// A template of a view host whose view model <paramref name="createViewModel"/> makes
 		/// from the value that <paramref name="valueBinding"/> gives, shown with
-		/// <paramref name="view"/> (null: the view found for the view model).
+		/// <paramref name="view"/> (null: the view found for the view model). A view model of the
+		/// value made without it gets the value as its model.
 		/// </summary>
 		public static DataTemplate CreateViewHostTemplate<T>(DataTemplate view, BindingBase valueBinding, Func<ViewHost, T, IViewModel> createViewModel)
 		{
 			var factory = new FrameworkElementFactory(typeof(ValueViewHost));
-			factory.SetValue(ValueViewHost.CreateViewModelProperty, new Func<ViewHost, object, IViewModel>((host, value) => createViewModel(host, value is T t ? t : default)));
+			factory.SetValue(ValueViewHost.CreateViewModelProperty, new Func<ViewHost, object, IViewModel>((host, value) =>
+			{
+				T model = value is T t ? t : default;
+				IViewModel viewModel = createViewModel(host, model);
+				if (viewModel is SimpleViewModelBase<T> simple && EqualityComparer<T>.Default.Equals(simple.Model, default))
+				{
+					simple.Model = model;
+				}
+				return viewModel;
+			}));
 			if (view != null)
 			{
 				factory.SetValue(ContentControl.ContentTemplateProperty, view);

@@ -31,7 +31,7 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 		public static readonly RoutedUICommand ClearFiltersCommand = new RoutedUICommand(LorsaRa.UI.WPF.Properties.Resources.ClearFilters, "ClearFilters", typeof(PropertyTable));
 
 		public static readonly DependencyProperty PropertiesProperty = DependencyProperty.Register(nameof(Properties), typeof(IEnumerable<IProperty>), typeof(PropertyTable),
-			new PropertyMetadata(null, OnPropertiesChanged));
+			new PropertyMetadata(null, OnPropertiesCollectionChanged));
 
 		public static readonly DependencyProperty ContextProperty = DependencyProperty.Register(nameof(Context), typeof(string), typeof(PropertyTable),
 			new PropertyMetadata(null, OnPropertiesChanged));
@@ -104,6 +104,28 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 		static void OnPropertiesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			((PropertyTable)d).UpdateColumns();
+		}
+
+		/// <summary>
+		/// The columns follow the properties also when a list of them changes its items.
+		/// </summary>
+		static void OnPropertiesCollectionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			var table = (PropertyTable)d;
+			if (e.OldValue is INotifyCollectionChanged oldProperties)
+			{
+				oldProperties.CollectionChanged -= table.OnPropertiesItemsChanged;
+			}
+			if (e.NewValue is INotifyCollectionChanged newProperties)
+			{
+				newProperties.CollectionChanged += table.OnPropertiesItemsChanged;
+			}
+			table.UpdateColumns();
+		}
+
+		void OnPropertiesItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
+		{
+			UpdateColumns();
 		}
 
 		/// <summary>
