@@ -189,6 +189,32 @@ namespace BuildingDesign.Velnora
             }
         }
 
+        /// <summary>
+        /// Shows the import, export and removal of luminaires under the catalogue: a view of the
+        /// catalogue's data source, made once the host has the catalogue as its data context.
+        /// </summary>
+        private void OnLuminaireDataSourceFilterViewHostLoaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            var viewHost = sender as LorsaRa.UI.WPF.MVVM.ViewHost;
+
+            if (viewHost.ViewModel == null && viewHost.DataContext is LuminaireDataSourceFilterViewModel catalogue)
+            {
+                viewHost.ViewModel = new LuminaireDataSourceFilterView { Model = catalogue.Model };
+            }
+        }
+
+        /// <summary>
+        /// Turns the traffic direction of the lane whose button was clicked.
+        /// </summary>
+        private void OnTraficDirectionClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            var button = sender as System.Windows.FrameworkElement;
+            var itemsControl = button.FindParent<System.Windows.Controls.ItemsControl>();
+            int index = itemsControl.ItemContainerGenerator.IndexFromContainer(itemsControl.ContainerFromElement(button));
+
+            (itemsControl.DataContext as Roads.TraficDirectionsEditorViewModel)?.Toggle(index);
+        }
+
         private void OnImageViewHostInitialized(object sender, System.EventArgs e)
         {
             var viewHost = sender as LorsaRa.UI.WPF.MVVM.ViewHost;

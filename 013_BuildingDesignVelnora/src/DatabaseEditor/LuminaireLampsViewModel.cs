@@ -15,6 +15,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor;
 public class LuminaireLampsViewModel : ListEditorViewModel
 {
 	private readonly Luminaire _luminaire;
+	private Lamp[] _availableLamps;
 
 	public LuminaireLampsViewModel(Luminaire luminaire)
 	{
@@ -38,6 +39,18 @@ public class LuminaireLampsViewModel : ListEditorViewModel
 	/// The columns of the lamps.
 	/// </summary>
 	public ObservableCollectionEx<IProperty> LampProperties { get; }
+
+	/// <summary>
+	/// The lamps the lamp column offers: those of the luminaire, then those of the local lamp
+	/// databases.
+	/// </summary>
+	public Lamp[] AvailableLamps => _availableLamps ??= Model.OfType<ItemQuantityWritable<Lamp, int>>().Select(l => l.Item).Where(l => l != null)
+		.Concat(BuildingDesign.Velnora.Helper.FindUsableLampSuppliers().SelectMany(producer =>
+		{
+			using var dataSource = BuildingDesign.Velnora.Helper.OpenLampsDataSource(producer.VelnoraId());
+			return dataSource.Query<Lamp>().ToArray();
+		}))
+		.Distinct().ToArray();
 
 	protected override void InitCommands()
 	{
