@@ -25,13 +25,15 @@ namespace LorsaRa.Common
 			}
 		}
 
+		// The awaits go on where the transfer began, so that the events of the client are raised
+		// on the synchronization context of its caller, as by WebClient.
 		static async Task<T> RetryAsync<T>(int attempts, Func<Task<T>> action)
 		{
 			for (int attempt = 1; ; attempt++)
 			{
 				try
 				{
-					return await action().ConfigureAwait(false);
+					return await action();
 				}
 				catch (WebException) when (attempt < attempts)
 				{
@@ -59,62 +61,78 @@ namespace LorsaRa.Common
 		}
 
 		/// <summary>
+		/// The download of one file by <see cref="DownloadFilesAsync(IList{Uri}, IList{string}, int, object)"/>:
+		/// its completion ends the download and is not raised.
+		/// </summary>
+		sealed class Transfer : TaskCompletionSource
+		{
+		}
+
+		protected override void OnDownloadFileCompleted(AsyncCompletedEventArgs e)
+		{
+			if (e.UserState is not Transfer transfer)
+			{
+				base.OnDownloadFileCompleted(e);
+			}
+			else if (e.Cancelled)
+			{
+				transfer.SetCanceled();
+			}
+			else if (e.Error != null)
+			{
+				transfer.SetException(e.Error);
+			}
+			else
+			{
+				transfer.SetResult();
+			}
+		}
+
+		/// <summary>
 		/// Downloads <paramref name="address"/> in the background, trying <paramref name="counter"/>
 		/// times; <see cref="WebClient.DownloadFileCompleted"/> tells the end with
-		/// <paramref name="userToken"/>.
+		/// <paramref name="userToken"/>, on the synchronization context of the caller.
 		/// </summary>
 		public void DownloadFileAsync(Uri address, string fileName, int counter, object userToken)
 		{
-			Task.Run(async () =>
-			{
-				Exception error = null;
-				try
-				{
-					await RetryAsync(counter, async () =>
-					{
-						await DownloadFileTaskAsync(address, fileName).ConfigureAwait(false);
-						return true;
-					}).ConfigureAwait(false);
-				}
-				catch (Exception ex)
-				{
-					error = ex;
-				}
-				OnDownloadFileCompleted(new AsyncCompletedEventArgs(error, false, userToken));
-			});
+			_ = DownloadFilesAsync(new[] { address }, new[] { fileName }, counter, userToken);
 		}
 
 		/// <summary>
 		/// Downloads the files one after the other in the background, trying each
 		/// <paramref name="counter"/> times; <see cref="WebClient.DownloadFileCompleted"/> tells the
-		/// end of all of them.
+		/// end of all of them, on the synchronization context of the caller.
 		/// </summary>
 		public void DownloadFilesAsync(IList<Uri> addresses, IList<string> fileNames, int counter)
 		{
 			ValidationHelper.ValidateNonNullArgument(addresses, nameof(addresses));
 			ValidationHelper.ValidateNonNullArgument(fileNames, nameof(fileNames));
-			Task.Run(async () =>
+			_ = DownloadFilesAsync(addresses, fileNames, counter, null);
+		}
+
+		async Task DownloadFilesAsync(IList<Uri> addresses, IList<string> fileNames, int counter, object userToken)
+		{
+			Exception error = null;
+			try
 			{
-				Exception error = null;
-				try
+				for (int i = 0; i < addresses.Count; i++)
 				{
-					for (int i = 0; i < addresses.Count; i++)
+					var address = addresses[i];
+					var fileName = fileNames[i];
+					await RetryAsync(counter, async () =>
 					{
-						var address = addresses[i];
-						var fileName = fileNames[i];
-						await RetryAsync(counter, async () =>
-						{
-							await DownloadFileTaskAsync(address, fileName).ConfigureAwait(false);
-							return true;
-						}).ConfigureAwait(false);
-					}
+						var transfer = new Transfer();
+						DownloadFileAsync(address, fileName, transfer);
+						await transfer.Task;
+						return true;
+					});
 				}
-				catch (Exception ex)
-				{
-					error = ex;
-				}
-				OnDownloadFileCompleted(new AsyncCompletedEventArgs(error, false, null));
-			});
+			}
+			catch (Exception ex)
+			{
+				error = ex;
+			}
+			OnDownloadFileCompleted(new AsyncCompletedEventArgs(error, error is OperationCanceledException, userToken));
 		}
 	}
 
