@@ -74,6 +74,11 @@ public class WelcomePage : LorsaRa.Common.WelcomePage.WelcomePage, IHaveUserSett
 
     #region Properties
 
+    /// <summary>
+    /// The plugins, which the page offers to purchase.
+    /// </summary>
+    public PluginHost PluginHost => _pluginHost;
+
     public string LoginButtonText
     {
         get { return _loginButtonText; }

@@ -28,6 +28,11 @@ namespace BuildingDesign.Plugin
 		public IList<IPlugin> LoadedPlugins => new ReadOnlyCollection<IPlugin>(_loadedPlugins);
 
 		/// <summary>
+		/// The plugins of the repository, loaded or not (those to purchase among them).
+		/// </summary>
+		public IList<IPlugin> Plugins => _repository?.Plugins ?? LoadedPlugins;
+
+		/// <summary>
 		/// The loaded plugins that may be used now.
 		/// </summary>
 		public IEnumerable<IPlugin> EnabledPlugins => _loadedPlugins.Where(p => p.IsEnabled).ToArray();
@@ -89,6 +94,7 @@ namespace BuildingDesign.Plugin
 		/// </summary>
 		public void UpdatePluginsLists()
 		{
+			OnPropertyChanged(nameof(Plugins));
 			OnPropertyChanged(nameof(LoadedPlugins));
 			OnPropertyChanged(nameof(EnabledPlugins));
 			OnPropertyChanged(nameof(EnabledPluginsWithMethods));
@@ -101,7 +107,7 @@ namespace BuildingDesign.Plugin
 		/// </summary>
 		public async Task CheckPluginRegistrations()
 		{
-			IPlugin[] plugins = (_repository?.Plugins ?? _loadedPlugins).ToArray();
+			IPlugin[] plugins = Plugins.ToArray();
 			IPluginRegistrationService service = AppInitialization<BuildingDesignInitialization>.Instance?.ServiceProvider?.GetService<IPluginRegistrationService>();
 			if (service == null || plugins.Length == 0)
 				return;
