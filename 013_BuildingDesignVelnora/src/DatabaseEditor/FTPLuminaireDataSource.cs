@@ -112,7 +112,7 @@ public class FTPLuminaireDataSource : ILuminaireDataSource
 				string owner = File.ReadAllText(lockFile);
 				if (owner != userName)
 				{
-					return $"{Properties.Resources.DatabaseAlreadyLockedBy} {owner}";
+					return string.Format(Properties.Resources.DatabaseAlreadyLockedBy, owner);
 				}
 			}
 			File.WriteAllText(lockFile, userName ?? string.Empty);
