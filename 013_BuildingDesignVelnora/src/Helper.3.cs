@@ -116,6 +116,7 @@ namespace BuildingDesign.Velnora
 
             activators[typeof(LinearLuminaireGroup).ToString()] = new LinearLuminaireGroup.Activator();
             activators[typeof(RoadLuminaireGroup).ToString()] = new RoadLuminaireGroup.Activator();
+            activators[typeof(CrosswalkLuminaireGroup).ToString()] = new CrosswalkLuminaireGroup.Activator();
 
             activators[typeof(GridLuminaireGroupItem).ToString()] = new GridLuminaireGroupItem.Activator();
             activators[typeof(CustomLuminaireGroupItem).ToString()] = new CustomLuminaireGroupItem.Activator();
@@ -129,6 +130,7 @@ namespace BuildingDesign.Velnora
             activators[typeof(MultiCultureValueCondition<string>).ToString()] = new MultiCultureValueCondition<string>.Activator();
 
             parsers.AddEnumParser<RoadLuminaireGroup.PlacementType>();
+            parsers.AddEnumParser<CrosswalkLuminaireGroup.PlacementType>();
 
             parsers.AddEnumParser<TraficDirection>();
             activators.AddArrayActivator<TraficDirection>();

@@ -264,6 +264,7 @@ public static partial class Helper
 		writer.AddEnumXmlWriter<LuminaireMaintenanceType>();
 		writer.AddEnumXmlWriter<StateOptions>();
 		writer.AddEnumXmlWriter<LuminaireGroups.RoadLuminaireGroup.PlacementType>();
+		writer.AddEnumXmlWriter<LuminaireGroups.CrosswalkLuminaireGroup.PlacementType>();
 		writer.AddEnumXmlWriter<Roads.TraficDirection>();
 		writer.AddEnumXmlWriter<LuminairesDatabasePublicationType>();
 		writer.AddEnumXmlWriter<UsedLuminairesWizard.SortBy>();

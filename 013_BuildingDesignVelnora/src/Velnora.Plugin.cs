@@ -119,6 +119,24 @@ namespace BuildingDesign.Velnora
 			InitResources();
 			DocumentFactory.Instance.Reader.Initializators.Add(Helper.AddXMLActivators);
 			Helper.AddXMLSerializators(DocumentFactory.Instance.Writer);
+
+			// Where the luminaires sit: groups in rooms, areas and roads, their luminaires (on poles
+			// along roads) and the luminous surfaces of each; roads with their road ways and the
+			// evaluated points of these. Parents come before their children.
+			Project.Helper.AddSemanticPath("Area", Helper.RoadSemantic);
+			Project.Helper.AddSemanticPath(Helper.RoadSemantic, Helper.RoadWaySemantic);
+			Project.Helper.AddSemanticPath(Helper.RoadWaySemantic, "EvaluatedPointsGroup");
+			foreach (var parent in new[] { "Room", "Area", Helper.RoadSemantic })
+				Project.Helper.AddSemanticPath(parent, Helper.LuminaireGroupSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminaireGroupSemantic, Helper.LuminairePoleSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminaireGroupSemantic, Helper.LuminaireSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminairePoleSemantic, Helper.LuminaireSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminaireSemantic, Project.Helper.LuminescentGeometrySemantic);
+
+			// Projects of VELNORA 6 open as imports; the first commit names no extension for them.
+			var velnora6 = new LorsaRa.Common.Documents.DocumentType(Properties.Resources.ImportFromVelnora6x, ".velnora6");
+			ImportDocumentTypes.Add(velnora6, Velnora6Import.Import);
+			DocumentFactory.Instance.ImportTypes.Add(velnora6);
 		}
 
 		protected override void DoOnLoaded()
@@ -129,6 +147,15 @@ namespace BuildingDesign.Velnora
 		protected override void DoOnUnLoaded()
 		{
 			VelnoraViewMode3D.RemoveViewModeItems(ViewMode3D.AvailableAdditionalViewModeItems);
+		}
+
+		/// <summary>
+		/// The luminaires light in the computation modes of the project, a default one when it has none.
+		/// </summary>
+		public override void OnActivated(ProjectViewModel projectViewModel)
+		{
+			base.OnActivated(projectViewModel);
+			BuildingDesign.Computations.Helper.InitDefaultComputationMode(projectViewModel.Model);
 		}
 
 		/// <summary>
