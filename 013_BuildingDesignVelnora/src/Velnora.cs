@@ -122,6 +122,29 @@ public partial class Velnora : PluginBase {
 
   private sealed class LuminaireGroupWizardData(ProjectViewModel projectViewModel, ISceneNode<Vector3> nodeParent) : BuildingDesign.Node.Wizard.Data(projectViewModel, nodeParent) {
     public override string Context => "LuminaireGroup";
+
+    /// <summary>
+    /// The group made takes the place of the one made before in its room or area, its luminaires
+    /// hung as the height of the room and their hanging height give.
+    /// </summary>
+    protected override void OnNodeChanged(ISceneNode<Vector3> oldValue, ISceneNode<Vector3> newValue) {
+      base.OnNodeChanged(oldValue, newValue);
+      var factory = NodeFactoryPage?.NodeFactory;
+      if (NodeParent == null || factory == null)
+        return;
+      if (oldValue != null)
+        factory.RemoveNodeFromParent(NodeParent, oldValue);
+      if (newValue == null)
+        return;
+      factory.AddNodeToParent(NodeParent, newValue);
+      if (newValue is CustomLuminaireGroup custom) {
+        custom.Children.Clear();
+        custom.AddLuminaire();
+      }
+      else if (newValue is GridLuminaireGroup grid && grid.Luminaire != null)
+        grid.Transformation = LorsaRa.Math.LinearAlgebra.MatrixD3.Translation(0, CustomLuminaireGroup.GetInitialLuminaireHeight(NodeParent, LorsaRa.Products.Helper.HangingHeight(grid.Luminaire)), 0);
+      ProjectViewModel.OnNodeCreated(newValue);
+    }
   }
 
   /// <summary>

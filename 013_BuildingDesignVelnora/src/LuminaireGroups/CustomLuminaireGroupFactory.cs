@@ -15,7 +15,7 @@ namespace BuildingDesign.Velnora.LuminaireGroups
 
 		public override ILuminaireGroup CreateObject()
 		{
-			CustomLuminaireGroup obj = new CustomLuminaireGroup();
+			CustomLuminaireGroup obj = new CustomLuminaireGroup(Name, null);
 			obj.Luminaire = Luminaire;
 			// The new group starts with one luminaire of the chosen type rather than empty.
 			obj.AddLuminaire();
