@@ -57,21 +57,12 @@ namespace BuildingDesign.Velnora
             var userService = serviceProvider.GetService<IUserService>();
 
             var dataSource = new FTPLuminaireDataSource(DeploymentManager.RemoteDataDirectoryNameBeta, DeploymentManager.Instance.Proxy, fileTransferService);
-            var producerSelector = new ProducerSelectorViewModel("LuminaireProducerSelectorViewModel", fileTransferService, userService);
-            // The remote catalog must be loaded into the selector before it is shown, or the list
-            // would be empty.
-            producerSelector.ExecuteCommandTask("LoadProducers", dataSource);
 
-            // NavigateTo returns bool?; a null or false result (cancelled or closed) leaves the
-            // current producer untouched.
-            if (NavigationService.Current.NavigateTo(producerSelector, false).GetValueOrDefault())
+            // No producer chosen (cancelled or closed) leaves the current producer untouched.
+            if (ChooseProducer(dataSource, fileTransferService, userService) is { } producer)
             {
-                luminaire.Producer = (Subject)producerSelector.SelectedItem;
+                luminaire.Producer = (Subject)producer;
             }
-
-            // Runs whether or not a producer was chosen, so the selector's loaded list is released
-            // on both paths.
-            producerSelector.Clear();
         }
 
         private static bool? ShowReplaceLampsDialog(ReplaceLampsViewModel data)

@@ -141,6 +141,7 @@ namespace BuildingDesign.Velnora
 
 		protected override void DoOnLoaded()
 		{
+			MenuGroup.RegisterMenuGroup(MenuGroup.GetSortIndex(MenuGroup.GeneralObjectsGroupId) + 2, LuminairesMenuGroupId, Properties.Resources.Luminaires);
 			VelnoraViewMode3D.AddViewModeItems(ViewMode3D.AvailableAdditionalViewModeItems);
 		}
 
@@ -156,6 +157,26 @@ namespace BuildingDesign.Velnora
 		{
 			base.OnActivated(projectViewModel);
 			BuildingDesign.Computations.Helper.InitDefaultComputationMode(projectViewModel.Model);
+		}
+
+		/// <summary>
+		/// A new evaluated points group is computed in the current computation mode; a room made by
+		/// the room wizard gets, as a complete room, its room type and evaluated points.
+		/// </summary>
+		protected override void OnProjectNodeCreated(object sender, SceneNodeEventArgs e)
+		{
+			base.OnProjectNodeCreated(sender, e);
+			if (!(sender is ProjectViewModel projectViewModel))
+				return;
+			var node = e.SceneNode;
+			var modes = BuildingDesign.Computations.Helper.ComputationModes(projectViewModel.Model);
+			if (node.Semantic() == "EvaluatedPointsGroup" && !node.DP.Contains(BuildingDesign.Computations.Helper.ComputationModeProperty) && modes != null)
+				node.DP.SetValueFast(BuildingDesign.Computations.Helper.ComputationModeProperty, modes.Current ?? modes.FirstOrDefault());
+			if (_isCompleteRoom && node is BuildingDesign.Room.Room room)
+			{
+				room.SetDefaultRoomVelnoraValues(projectViewModel.ServiceProvider.GetService<IRoomTypeService>());
+				AddEvaluatedPointsGroup(projectViewModel, room);
+			}
 		}
 
 		/// <summary>

@@ -25,10 +25,14 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 	public class LuminaireDatabaseEditorViewModel : ItemsEditorViewModelBase<Luminaire>
 	{
 		private NotifyChangeList<Group> _allLuminaireGroups;
+		private readonly Func<ILuminaireDataSource> _createDataSource;
 
-		public LuminaireDatabaseEditorViewModel(string userName, Company producer, ILuminaireDataSource dataSource)
+		/// <param name="createDataSource">Makes a data source for the editors of the producers and
+		/// the luminaire groups, each of which locks its own part of the database.</param>
+		public LuminaireDatabaseEditorViewModel(string userName, Company producer, ILuminaireDataSource dataSource, Func<ILuminaireDataSource> createDataSource)
 			: base(userName, producer, dataSource)
 		{
+			_createDataSource = createDataSource;
 			Properties = new ObservableCollectionEx<IProperty>(new IProperty[]
 			{
 				BuildingDesign.Velnora.Helper.VelnoraIdProperty,
@@ -82,6 +86,43 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 			BuildingDesign.Velnora.Helper.SetVelnoraIdFast(luminaire, velnoraId);
 			luminaire.SetValueFast(BuildingDesign.Velnora.Helper.SourceFileNameProperty, ldt);
 			luminaire.SetValueFast(Helper.ItemStateProperty, State.New);
+		}
+
+		protected override void InitCommands()
+		{
+			base.InitCommands();
+			Commands.Add(() => ShowEditor(new ProducersEditorViewModel(UserName, _createDataSource())), () => !IsLoading, "EditProducers", BuildingDesign.Velnora.Properties.Resources.Producers);
+			Commands.Add(() => ShowEditor(new LuminaireGroupsEditorViewModel(UserName, _createDataSource())), () => !IsLoading, "EditLuminaireGroups", BuildingDesign.Velnora.Properties.Resources.LuminaireGroups);
+			Commands.Add(OnImportTalratix, () => !IsLoading && Model != null && DatabaseInfo != null, "ImportTalratix", new TalratixComputationProgressViewModel().Header as string);
+		}
+
+		private static void ShowEditor<T>(ItemsEditorViewModelBase<T> editor) where T : DynamicProperties
+		{
+			editor.ExecuteCommand("Refresh", null);
+			NavigationService.Current.NavigateTo(editor, false);
+		}
+
+		/// <summary>
+		/// Reads the luminaires of the Talratix catalogue into the producer's luminaires, as new
+		/// items, while its progress shows.
+		/// </summary>
+		private void OnImportTalratix()
+		{
+			var computation = new TalratixImport.TalratixImportComputation(AppInitialization.Instance.BackgroundTaskScheduler, AppInitialization.Instance.MainThreadTaskScheduler, DatabaseInfo, Producer.VelnoraId());
+			computation.ComputationCompleted += (sender, e) =>
+			{
+				if (!e.Canceled && e.Result is List<Luminaire> luminaires && Model != null)
+				{
+					foreach (var luminaire in luminaires)
+					{
+						luminaire.PropertyChanged += OnItemPropertyChanged;
+						Model.Add(luminaire);
+					}
+					DatabaseInfo.SetLastUsedIdFromItems(Model);
+				}
+			};
+			computation.ComputeAsync();
+			NavigationService.Current.NavigateTo(new TalratixComputationProgressViewModel { Computation = computation }, false);
 		}
 
 		protected override string GetLockPath()

@@ -8,4 +8,13 @@ public class TalratixComputationProgressViewModel : ComputationProgressViewModel
     {
         Header = "Talratix database import";
     }
+
+    /// <summary>
+    /// The progress closes when the import is done.
+    /// </summary>
+    protected override void OnComputationCompleted(object sender, System.EventArgs e)
+    {
+        base.OnComputationCompleted(sender, e);
+        NavigateBack(true);
+    }
 }
