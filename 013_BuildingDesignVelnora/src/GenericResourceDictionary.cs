@@ -168,6 +168,18 @@ namespace BuildingDesign.Velnora
             return parents;
         }
 
+        /// <summary>
+        /// The group selected in the tree of the luminaire groups editor is the one its commands
+        /// work on.
+        /// </summary>
+        private void OnLuminaireGroupsTreeSelectedItemChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<object> e)
+        {
+            if ((sender as System.Windows.FrameworkElement)?.DataContext is LuminaireGroupsEditorViewModel viewModel)
+            {
+                viewModel.SelectedItems.SetFrom(e.NewValue is Group group ? new[] { group } : new Group[0]);
+            }
+        }
+
         private void OnLuminaireSupplierSelectorSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             if (!LorsaRa.Common.Collections.Helper.IsNullOrEmpty(e.AddedItems))

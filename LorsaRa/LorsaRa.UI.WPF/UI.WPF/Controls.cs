@@ -579,7 +579,7 @@ namespace LorsaRa.UI.WPF
 	}
 
 	/// <summary>
-	/// Keeps the selected items of a list box and a list of values equal: the items of the list
+	/// Keeps the selected items of a list box (or a table) and a list of values equal: the items of the list
 	/// are selected, and the selection the user makes is written into the list.
 	/// </summary>
 	public static class SelectedItemsSynchronizer
@@ -595,7 +595,7 @@ namespace LorsaRa.UI.WPF
 
 		static void OnSelectedItemsSynchronizedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			if (!(d is ListBox listBox))
+			if (!(d is Selector listBox) || SelectedItemsOf(listBox) == null)
 			{
 				return;
 			}
@@ -609,20 +609,23 @@ namespace LorsaRa.UI.WPF
 			}
 		}
 
-		static void OnLoaded(object sender, RoutedEventArgs e) => Select((ListBox)sender);
+		static void OnLoaded(object sender, RoutedEventArgs e) => Select((Selector)sender);
 
-		static void Select(ListBox listBox)
+		static IList SelectedItemsOf(Selector selector) => (selector as ListBox)?.SelectedItems ?? (selector as MultiSelector)?.SelectedItems;
+
+		static void Select(Selector listBox)
 		{
 			IList values = GetSelectedItemsSynchronized(listBox);
 			listBox.SetValue(UpdatingProperty, true);
 			try
 			{
-				listBox.SelectedItems.Clear();
+				IList selected = SelectedItemsOf(listBox);
+				selected.Clear();
 				foreach (object item in listBox.Items)
 				{
 					if (values != null && values.Contains(item))
 					{
-						listBox.SelectedItems.Add(item);
+						selected.Add(item);
 					}
 				}
 			}
@@ -634,7 +637,7 @@ namespace LorsaRa.UI.WPF
 
 		static void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var listBox = (ListBox)sender;
+			var listBox = (Selector)sender;
 			IList values = GetSelectedItemsSynchronized(listBox);
 			if ((bool)listBox.GetValue(UpdatingProperty) || values == null || values.IsReadOnly || values.IsFixedSize)
 			{
