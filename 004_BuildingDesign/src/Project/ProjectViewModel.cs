@@ -449,6 +449,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
                 CollectionChangedEventManager.RemoveListener(oldPlugins, this);
             RegisterSceneChanges(oldValue, false);
             _selectedItemsViewModel.Project = null;
+            _cadDrawingService?.ClearDxfWatchers();
         }
         if (newValue == null)
             return;
@@ -496,6 +497,10 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         AddNodePropertyChangedHandler("AddedPart", OnRoomPartPropertyChanged);
         AddNodePropertyChangedHandler("EvaluatedPointsGroup", OnEvaluatedPointsGroupPropertyChanged);
         AddNodePropertyChangedHandler("Dxf", OnDXFNodePropertyChanged);
+        // The DXF drawings of the project are offered for reloading when their files change (the
+        // PDF drawings share their semantic, but the DXF reader can't read them again).
+        foreach (var dxfNode in Helper.FindSemanticPath(newValue.Scene(), "Dxf", false).Where(n => !string.Equals(System.IO.Path.GetExtension(n.Tag as string), ".pdf", StringComparison.OrdinalIgnoreCase)))
+            _cadDrawingService?.StartObservingDxfFile(dxfNode);
 
         newValue.SelectedItems.CollectionChanged += OnSelectedItemsChanged;
         newValue.SelectedItems.CollectionChanged += OnSelectionChanged;
@@ -850,6 +855,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         {
             AddDxfNode(dxfNode);
         }
+        _cadDrawingService.StartObservingDxfFile(dxfNode);
     }
 
     /// <summary>
