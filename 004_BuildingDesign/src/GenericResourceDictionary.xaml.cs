@@ -62,8 +62,33 @@ namespace BuildingDesign
 
         private void OnFactoryDoubleClicked(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            LorsaRa.UI.WPF.MVVM.Helper.FireCommandOnParentViewHost<object>(sender as DependencyObject, "GoNext");
+            LorsaRa.UI.WPF.MVVM.Helper.FireCommandOnParentViewHost<object>(sender as DependencyObject, "Next");
         }
+
+        /// <summary>
+        /// Runs the command named <paramref name="commandName"/> of the view model shown around
+        /// <paramref name="sender"/>, with the event's arguments as its parameter.
+        /// </summary>
+        private static void ExecuteViewModelCommand(object sender, string commandName, EventArgs e)
+        {
+            LorsaRa.UI.WPF.MVVM.Helper.FindParentViewModel<IViewModel>(sender as DependencyObject)?.ExecuteCommand(commandName, e);
+        }
+
+        private void OnTreeViewLoaded(object sender, RoutedEventArgs e) => ExecuteViewModelCommand(sender, "TreeViewLoaded", e);
+
+        private void OnTreeViewItemMouseMove(object sender, MouseEventArgs e)
+        {
+            // Dragging with the left button starts the drag of the item under the mouse only, not
+            // of the items around it.
+            if (e.LeftButton == MouseButtonState.Pressed)
+                e.Handled = LorsaRa.UI.WPF.MVVM.Helper.FireCommandOnParentViewHost<object>(sender as DependencyObject, "DragStart");
+        }
+
+        private void OnRoofRowMouseEnter(object sender, MouseEventArgs e) => ExecuteViewModelCommand(sender, "RowHighlighted", e);
+
+        private void OnRoofRowMouseLeave(object sender, MouseEventArgs e) => ExecuteViewModelCommand(sender, "RemoveRowHighlight", e);
+
+        private void OnRemoteImageMouseUp(object sender, MouseButtonEventArgs e) => ExecuteViewModelCommand(sender, "ButtonUp", e);
 
         private void OnRoofPropertyTableLoadingRow(object sender, System.Windows.Controls.DataGridRowEventArgs e)
         {
