@@ -14,6 +14,11 @@ namespace BuildingDesign.Tutorials
 	/// </summary>
 	public class TutorialDoneViewModel : WindowViewModelBase<Tutorial>
 	{
+		protected override void InitCommands()
+		{
+			Commands.AddCloseCommand(OnClose);
+		}
+
 		private void OnClose()
 		{
 			NavigateBack();
