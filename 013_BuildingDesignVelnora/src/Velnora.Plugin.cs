@@ -119,16 +119,64 @@ namespace BuildingDesign.Velnora
 			InitResources();
 			DocumentFactory.Instance.Reader.Initializators.Add(Helper.AddXMLActivators);
 			Helper.AddXMLSerializators(DocumentFactory.Instance.Writer);
+
+			// Where the luminaires sit: groups in rooms, areas and roads, their luminaires (on poles
+			// along roads) and the luminous surfaces of each; roads with their road ways and the
+			// evaluated points of these. Parents come before their children.
+			Project.Helper.AddSemanticPath("Area", Helper.RoadSemantic);
+			Project.Helper.AddSemanticPath(Helper.RoadSemantic, Helper.RoadWaySemantic);
+			Project.Helper.AddSemanticPath(Helper.RoadWaySemantic, "EvaluatedPointsGroup");
+			foreach (var parent in new[] { "Room", "Area", Helper.RoadSemantic })
+				Project.Helper.AddSemanticPath(parent, Helper.LuminaireGroupSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminaireGroupSemantic, Helper.LuminairePoleSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminaireGroupSemantic, Helper.LuminaireSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminairePoleSemantic, Helper.LuminaireSemantic);
+			Project.Helper.AddSemanticPath(Helper.LuminaireSemantic, Project.Helper.LuminescentGeometrySemantic);
+
+			// Projects of VELNORA 6 open as imports; the first commit names no extension for them.
+			var velnora6 = new LorsaRa.Common.Documents.DocumentType(Properties.Resources.ImportFromVelnora6x, ".velnora6");
+			ImportDocumentTypes.Add(velnora6, Velnora6Import.Import);
+			DocumentFactory.Instance.ImportTypes.Add(velnora6);
 		}
 
 		protected override void DoOnLoaded()
 		{
+			MenuGroup.RegisterMenuGroup(MenuGroup.GetSortIndex(MenuGroup.GeneralObjectsGroupId) + 2, LuminairesMenuGroupId, Properties.Resources.Luminaires);
 			VelnoraViewMode3D.AddViewModeItems(ViewMode3D.AvailableAdditionalViewModeItems);
 		}
 
 		protected override void DoOnUnLoaded()
 		{
 			VelnoraViewMode3D.RemoveViewModeItems(ViewMode3D.AvailableAdditionalViewModeItems);
+		}
+
+		/// <summary>
+		/// The luminaires light in the computation modes of the project, a default one when it has none.
+		/// </summary>
+		public override void OnActivated(ProjectViewModel projectViewModel)
+		{
+			base.OnActivated(projectViewModel);
+			BuildingDesign.Computations.Helper.InitDefaultComputationMode(projectViewModel.Model);
+		}
+
+		/// <summary>
+		/// A new evaluated points group is computed in the current computation mode; a room made by
+		/// the room wizard gets, as a complete room, its room type and evaluated points.
+		/// </summary>
+		protected override void OnProjectNodeCreated(object sender, SceneNodeEventArgs e)
+		{
+			base.OnProjectNodeCreated(sender, e);
+			if (!(sender is ProjectViewModel projectViewModel))
+				return;
+			var node = e.SceneNode;
+			var modes = BuildingDesign.Computations.Helper.ComputationModes(projectViewModel.Model);
+			if (node.Semantic() == "EvaluatedPointsGroup" && !node.DP.Contains(BuildingDesign.Computations.Helper.ComputationModeProperty) && modes != null)
+				node.DP.SetValueFast(BuildingDesign.Computations.Helper.ComputationModeProperty, modes.Current ?? modes.FirstOrDefault());
+			if (_isCompleteRoom && node is BuildingDesign.Room.Room room)
+			{
+				room.SetDefaultRoomVelnoraValues(projectViewModel.ServiceProvider.GetService<IRoomTypeService>());
+				AddEvaluatedPointsGroup(projectViewModel, room);
+			}
 		}
 
 		/// <summary>
