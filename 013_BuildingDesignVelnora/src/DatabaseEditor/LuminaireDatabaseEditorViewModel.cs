@@ -93,7 +93,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 			base.InitCommands();
 			Commands.Add(() => ShowEditor(new ProducersEditorViewModel(UserName, _createDataSource())), () => !IsLoading, "EditProducers", BuildingDesign.Velnora.Properties.Resources.Producers);
 			Commands.Add(() => ShowEditor(new LuminaireGroupsEditorViewModel(UserName, _createDataSource())), () => !IsLoading, "EditLuminaireGroups", BuildingDesign.Velnora.Properties.Resources.LuminaireGroups);
-			Commands.Add(OnImportTalratix, () => !IsLoading && Model != null && DatabaseInfo != null, "ImportTalratix", new TalratixComputationProgressViewModel().Header as string);
+			Commands.Add(OnImportTalratix, () => !IsLoading && Model != null && DatabaseInfo != null, "ImportTalratix", TalratixComputationProgressViewModel.Title);
 		}
 
 		private static void ShowEditor<T>(ItemsEditorViewModelBase<T> editor) where T : DynamicProperties

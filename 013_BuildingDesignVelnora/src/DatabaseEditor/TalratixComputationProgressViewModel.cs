@@ -4,9 +4,14 @@ namespace BuildingDesign.Velnora.DatabaseEditor;
 
 public class TalratixComputationProgressViewModel : ComputationProgressViewModel
 {
+    /// <summary>
+    /// What the import is called, in its progress and in the command that starts it.
+    /// </summary>
+    public const string Title = "Talratix database import";
+
     public TalratixComputationProgressViewModel()
     {
-        Header = "Talratix database import";
+        Header = Title;
     }
 
     /// <summary>
