@@ -88,6 +88,8 @@ namespace BuildingDesign
 
         private void OnRoofRowMouseLeave(object sender, MouseEventArgs e) => ExecuteViewModelCommand(sender, "RemoveRowHighlight", e);
 
+        private void OnRowDoubleClicked(object sender, MouseButtonEventArgs e) => ExecuteViewModelCommand(sender, "RowDoubleClicked", e);
+
         private void OnRemoteImageMouseUp(object sender, MouseButtonEventArgs e) => ExecuteViewModelCommand(sender, "ButtonUp", e);
 
         private void OnRoofPropertyTableLoadingRow(object sender, System.Windows.Controls.DataGridRowEventArgs e)
