@@ -173,13 +173,18 @@ namespace BuildingDesign
 		}
 
 		/// <summary>
-		/// The transformation of scene nodes is edited in the CAD axes; the project's active plugins
-		/// are added from a group of plugins.
+		/// The transformation of scene nodes is edited in the CAD axes, the position of a node and the
+		/// drawing offset are picked in the CAD program; the project's active plugins are added from a
+		/// group of plugins.
 		/// </summary>
 		private static void InitPropertyTemplates()
 		{
 			if (Application.Current.TryFindResource(new ComponentResourceKey(typeof(BuildingDesignInitialization), "TransformationEditorTemplate")) != null)
 				LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[SceneNode.TransformationProperty.Metadata] = Helper.CreateTransformationTemplate("TransformationEditorTemplate");
+			LorsaRa.Common.WPF.Metadata.EditorTemplate[Helper.CADPositionProperty.Metadata] = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "CADPositionEditorTemplate");
+			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[Helper.CADPositionProperty.Metadata] = true;
+			LorsaRa.Common.WPF.Metadata.EditorTemplate[Helper.CADDrawingOffsetProperty.Property.Metadata] = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "CADDrawingOffsetEditorTemplate");
+			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[Helper.CADDrawingOffsetProperty.Property.Metadata] = true;
 			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
 				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
 		}

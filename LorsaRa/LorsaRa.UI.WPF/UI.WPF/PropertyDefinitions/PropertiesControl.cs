@@ -14,8 +14,8 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 {
 	/// <summary>
 	/// Shows the properties of a value, by groups, each in a <see cref="PropertyControl"/>. The
-	/// properties are those the <see cref="PropertiesProvider"/> gives for the value, else its
-	/// available properties; the properties disabled in the context (<see cref="CommonMetadata.IsEnabled"/>)
+	/// properties are those of <see cref="Properties"/>, else those the <see cref="PropertiesProvider"/>
+	/// gives for the value, else its available properties; the properties disabled in the context (<see cref="CommonMetadata.IsEnabled"/>)
 	/// are left out.
 	/// </summary>
 	public class PropertiesControl : ContentControl
@@ -27,6 +27,9 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 			new PropertyMetadata(null, OnPropertiesProviderChanged));
 
 		public static readonly DependencyProperty ContextProperty = DependencyProperty.Register(nameof(Context), typeof(string), typeof(PropertiesControl),
+			new PropertyMetadata(null, OnSourceChanged));
+
+		public static readonly DependencyProperty PropertiesProperty = DependencyProperty.Register(nameof(Properties), typeof(IEnumerable<IProperty>), typeof(PropertiesControl),
 			new PropertyMetadata(null, OnSourceChanged));
 
 		public static readonly DependencyProperty ShowQualityProperty = DependencyProperty.Register(nameof(ShowQuality), typeof(bool), typeof(PropertiesControl),
@@ -68,6 +71,15 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 		{
 			get => (IPropertyProvider)GetValue(PropertiesProviderProperty);
 			set => SetValue(PropertiesProviderProperty, value);
+		}
+
+		/// <summary>
+		/// The properties shown, when they are chosen for the value already; null: the value's.
+		/// </summary>
+		public IEnumerable<IProperty> Properties
+		{
+			get => (IEnumerable<IProperty>)GetValue(PropertiesProperty);
+			set => SetValue(PropertiesProperty, value);
 		}
 
 		/// <summary>
@@ -156,9 +168,9 @@ namespace LorsaRa.UI.WPF.PropertyDefinitions
 			_valueProperties.Clear();
 			if (value != null)
 			{
-				IEnumerable<IProperty> properties = PropertiesProvider != null
+				IEnumerable<IProperty> properties = Properties ?? (PropertiesProvider != null
 					? PropertiesProvider.PropertiesOf(value)
-					: (value as IHaveAvailableProperties)?.AvailableProperties;
+					: (value as IHaveAvailableProperties)?.AvailableProperties);
 				string context = Context;
 				foreach (IProperty property in properties ?? Enumerable.Empty<IProperty>())
 				{
