@@ -43,6 +43,12 @@ namespace BuildingDesign
         }
 
 
+        private void OnHyperlinkRequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+        {
+            OpenDocumentHelper.Open(e.Uri.OriginalString);
+            e.Handled = true;
+        }
+
         #region PurchaseWizard
 
         private void ReSendPurchaseEmailButtonClicked(object sender, RoutedEventArgs e)

@@ -186,8 +186,12 @@ namespace BuildingDesign.Tests.Modelling
 			factory.ModellingFinished += (s, e) => finished++;
 			factory.Subscribe(host);
 			factory.IsEnabled = true;
+			// The values offered for typing in follow the state, so their editor is told of each step.
+			int availablePropertiesChanged = 0;
+			factory.PropertyChanged += (s, e) => availablePropertiesChanged += e.PropertyName == nameof(factory.AvailableProperties) ? 1 : 0;
 
 			host.Click(1, 1);
+			Assert.Equal(1, availablePropertiesChanged);
 			host.Click(4, 3);
 
 			Assert.Equal(1, finished);

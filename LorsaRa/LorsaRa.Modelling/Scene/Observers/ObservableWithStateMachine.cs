@@ -104,6 +104,7 @@ namespace LorsaRa.Modelling.Scene
 			StateMachine.SetStates(CreateStates());
 			_editorData.Reset();
 			Message = IsEnabled ? GetMessage(StateMachine.State) : null;
+			NotifyAvailablePropertiesChanged();
 		}
 
 		void OnStateMachineStateChanged(string oldState, string newState)
@@ -114,6 +115,8 @@ namespace LorsaRa.Modelling.Scene
 				Message = GetMessage(newState);
 			}
 			OnStateChanged(oldState, newState);
+			// The values offered for typing in depend on the state.
+			NotifyAvailablePropertiesChanged();
 			if (newState == EndState && StateMachine.IsInLastState)
 			{
 				Finish();
