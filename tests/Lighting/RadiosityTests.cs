@@ -266,5 +266,26 @@ namespace BuildingDesign.Tests.Lighting
 			Assert.Equal(points[1].DaylightRatio.X1, points[2].DaylightRatio.X1, tolerance: points[1].DaylightRatio.X1 * 0.01);
 			Assert.Equal(points[2].Illumination.X1 + points[2].DaylightRatio.X1 * 10000, points[2].CompoundIllumination(10000).X1, tolerance: 0.01);
 		}
+
+		/// <summary>
+		/// The kind of a radiosity kept in a project file: the daylight kind, which EN 17037's
+		/// floor, window and ratio kinds also name, is written and read back as Daylight.
+		/// </summary>
+		[Fact]
+		public void ComputationTypeIsSavedUnderItsOwnName()
+		{
+			var writer = new LorsaRa.Common.XML.Writer();
+			LorsaRa.Common.Helper.AddXMLBasicTypeSerializators(writer);
+			LorsaRa.Lighting.Helper.AddXMLSerializators(writer);
+			var reader = new LorsaRa.Common.XML.Reader();
+			LorsaRa.Common.Helper.AddXMLBasicTypeDeserializators(0, reader.Activators, reader.XmlParsers);
+			LorsaRa.Lighting.Helper.AddXMLActivators(32, reader.Activators, reader.XmlParsers);
+			var document = writer.Serialize(new Radiosity(false, new Mode(), Vector3.Zero) { ComputationType = Radiosity.ComputationTypeEnum.Daylight });
+
+			Assert.Contains(">Daylight<", document.ToString());
+			reader.Read(document);
+			Assert.Equal(Radiosity.ComputationTypeEnum.Daylight, ((Radiosity)reader.Deserialize()).ComputationType);
+			Assert.Empty(reader.Exceptions);
+		}
 	}
 }

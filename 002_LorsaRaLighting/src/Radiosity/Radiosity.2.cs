@@ -18,8 +18,6 @@ namespace LorsaRa.Lighting.Radiosity
         {
             None = 0,
             Artificial = 1,
-            Daylight = 16,
-            Compound = 17,
             // A radiosity that receives light from outside through openings: the daylight one.
             LightReceiving = Daylight,
             // The computation kinds that the plugins' observed values ask for (IsCompatible); the
@@ -28,6 +26,10 @@ namespace LorsaRa.Lighting.Radiosity
             Window = Daylight,
             RT = Daylight,
             RG = Daylight,
+            // Declared after its other names, as the value of a Flags enum is written (ToString)
+            // under the last of them: projects keep naming it Daylight.
+            Daylight = 16,
+            Compound = 17,
             Iso = 8192,
             Insolation = 16384,
             RadiosityUsingDeviceCoords = 32768,
