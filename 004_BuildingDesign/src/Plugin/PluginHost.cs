@@ -87,12 +87,13 @@ namespace BuildingDesign.Plugin
 				_loadedPlugins.Remove(plugin);
 				ApplicationLog.Instance.AddException(exception);
 			}
-			// The plugins of the repository that need this one may be used now.
+			// The plugins of the repository that need this one may be used now (the others, such as
+			// one that failed to load, are not tried again).
 			if (_repository != null && _loadedPlugins.Contains(plugin))
 			{
 				foreach (IPlugin next in OrderByPrerequisities(_repository.Plugins))
 				{
-					if (!_loadedPlugins.Contains(next) && next.IsEnabled)
+					if (!_loadedPlugins.Contains(next) && next.Prerequisities?.Contains(plugin.Id) == true && next.IsEnabled)
 						LoadPlugin(next);
 				}
 			}
