@@ -53,5 +53,33 @@ namespace BuildingDesign.Tests.Common
 				Directory.Delete(folder, true);
 			}
 		}
+
+		[Fact]
+		public void DownloadFileAsyncTellsItsFailureOnceWithTheCallersToken()
+		{
+			string folder = Directory.CreateTempSubdirectory().FullName;
+			var previous = SynchronizationContext.Current;
+			try
+			{
+				// No context: the end is told on the thread pool, while the test waits for it.
+				SynchronizationContext.SetSynchronizationContext(null);
+				var completions = new BlockingCollection<AsyncCompletedEventArgs>();
+				using var client = new WebClientEx();
+				client.DownloadFileCompleted += (s, e) => completions.Add(e);
+
+				client.DownloadFileAsync(new Uri(Path.Combine(folder, "missing")), Path.Combine(folder, "copy"), 3, "token");
+
+				Assert.True(completions.TryTake(out var completion, TimeSpan.FromSeconds(10)));
+				Assert.Equal("token", completion.UserState);
+				Assert.IsAssignableFrom<System.Net.WebException>(completion.Error);
+				Assert.False(completion.Cancelled);
+				Assert.False(completions.TryTake(out _, TimeSpan.FromMilliseconds(200)));
+			}
+			finally
+			{
+				SynchronizationContext.SetSynchronizationContext(previous);
+				Directory.Delete(folder, true);
+			}
+		}
 	}
 }
