@@ -59,7 +59,8 @@ namespace LorsaRa.UI.WPF.MVVM
 			var host = (ViewHost)d;
 			SetViewHost(e.OldValue, null);
 			SetViewHost(e.NewValue, host);
-			host.DataContext = e.NewValue;
+			// The view gets the view model as its data context through the content; the host
+			// keeps the one it inherits, the source of a binding of its ViewModel.
 			host.Content = e.NewValue;
 			host.AllowDrop = e.NewValue is IDragDropTarget;
 			host.ResetInputBindings();
