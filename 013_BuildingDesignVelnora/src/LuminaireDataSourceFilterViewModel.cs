@@ -109,7 +109,7 @@ namespace BuildingDesign.Velnora
 
 		protected override void InitCommands()
 		{
-			Commands.Add(() => NavigateBack(true), () => Model?.SelectedItem != null, "Select", "Select");
+			Commands.AddSelectCommand(() => NavigateBack(true), () => Model?.SelectedItem != null);
 			Commands.AddCancelCommand(() => NavigateBack(false));
 		}
 

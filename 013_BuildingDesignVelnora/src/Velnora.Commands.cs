@@ -268,7 +268,12 @@ public partial class Velnora
 				ApplicationSettings.Instance.GetValue<ConfigurationData>(BuildingDesign.Helper.EvaluatedPointsGroupConfigurationProperty), roadWay);
 			roadWay.Children.Add(brightness);
 			brightness.UpdateTransformationFromSurfaceNode();
-			group.Luminaire = projectViewModel.ServiceProvider.GetService<IFactory<Luminaire>>()?.CreateObject();
+			try
+			{
+				group.Luminaire = projectViewModel.ServiceProvider.GetService<IFactory<Luminaire>>()?.CreateObject();
+			}
+			catch (UIFactoryCreateValueCanceledException)
+			{ }
 			project.SelectedItems.SetFrom(road);
 			projectViewModel.OnNodeCreated(road);
 		}
