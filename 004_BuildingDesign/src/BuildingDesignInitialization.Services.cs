@@ -164,8 +164,9 @@ namespace BuildingDesign
 		/// </summary>
 		private void InitTemplates()
 		{
-			Vector3EditorTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "Vector3EditorTemplate");
-			Vector3XZEditorTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "Vector3XZEditorTemplate");
+			// A vector is edited through its view model, whose components a binding can set.
+			Vector3EditorTemplate = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<LorsaRa.Math.LinearAlgebra.Vector3, Vector3ViewModel>(LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "Vector3EditorTemplate"), ValueControl.CreateAssigningEditorBinding());
+			Vector3XZEditorTemplate = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<LorsaRa.Math.LinearAlgebra.Vector3, Vector3ViewModel>(LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "Vector3XZEditorTemplate"), ValueControl.CreateAssigningEditorBinding());
 			NumberOfDecimalPlacesTemplate = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "NumberOfDecimalPlacesTemplate");
 			InitReportTemplates();
 			InitConditionTemplates();
