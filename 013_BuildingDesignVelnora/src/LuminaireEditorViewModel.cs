@@ -147,9 +147,9 @@ namespace BuildingDesign.Velnora
 
 			try
 			{
-				// A cancelled catalogue gives no luminaire (or throws this exception), and the
-				// current model is then kept unchanged.
-				Model = luminaireFactory.CreateObject() ?? Model;
+				// Cancelling the catalogue throws this exception, and the current model is then
+				// kept unchanged.
+				Model = luminaireFactory.CreateObject();
 			}
 			catch (UIFactoryCreateValueCanceledException)
 			{ }

@@ -13,13 +13,4 @@ public class TalratixComputationProgressViewModel : ComputationProgressViewModel
     {
         Header = Title;
     }
-
-    /// <summary>
-    /// The progress closes when the import is done.
-    /// </summary>
-    protected override void OnComputationCompleted(object sender, System.EventArgs e)
-    {
-        base.OnComputationCompleted(sender, e);
-        NavigateBack(true);
-    }
 }
