@@ -279,6 +279,11 @@ namespace BuildingDesign.Project
 
             Commands.Add<object>(OnPackAllChildren, null, "PackAllChildren", BuildingDesign.Properties.Resources.PackAllChildren);
             Commands.Add<object>(OnUnpackAllChildren, null, "UnpackAllChildren", BuildingDesign.Properties.Resources.UnpackAllChildren);
+
+            foreach (string name in new[] { "HideAllButThis", "EnableAll", "ShowAll" })
+                _contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => true, name, "Visibility", true));
+            foreach (string name in new[] { "PackAllChildren", "UnpackAllChildren" })
+                _contextMenuCommands.Add(ContextMenuCommandItemData.CreateForTreeViewItem(item => true, name, "Tree", true));
         }
 
         private bool OnCanAddCADObject()

@@ -166,13 +166,12 @@ namespace BuildingDesign.Project
             _renderWindowContainer.ContextMenu = _contextMenu;
             _renderWindowContainer.ContextMenuOpening += OnSceneEditorContextMenuOpening;
 
-            // The tray must be found before toolbars are regenerated, otherwise AddToolbar returns
-            // early; the main menu is looked up after RegenerateMainMenuItems, so on the first
-            // template pass the menu stays empty until the view model or active plugins change.
+            // The tray and the main menu must be found before they are regenerated, otherwise
+            // AddToolbar and RegenerateMainMenuItems return early.
             InitToolbarTray();
             RegenerateToolBars();
-            RegenerateMainMenuItems();
             InitMainMenu();
+            RegenerateMainMenuItems();
 
             // Settings are loaded last so that saved grid and toolbar layouts are applied to parts
             // that already exist.
@@ -669,7 +668,7 @@ namespace BuildingDesign.Project
                     continue;
                 }
                 // now add the commands
-                MenuItem menuItem = new MenuItem { Command = command, CommandParameter = selectedItems };
+                MenuItem menuItem = CreateMenuItem(command, selectedItems);
                 // No separator is added before the first group, since lastGroup is still empty
                 // then.
                 if (commandItem.Group != lastGroup && lastGroup != string.Empty)
