@@ -173,6 +173,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     AreaSizeViewModel _currentAreaSizeViewModel;
     AreaCursorPositionViewModel _currentAreaPositionViewModel;
     ResultsOverviewViewModel _resultsViewModel;
+    ViewModeEditorViewModel _viewModeEditorViewModel;
 
     LightCalculator _lightCalculator;
     LightSceneListener _lightSceneListener;
@@ -275,6 +276,11 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     public BaseAndHostPropertiesProvider BaseAndHostPropertiesProvider { get; }
 
     public ResultsOverviewViewModel ResultsOverviewViewModel => _resultsViewModel;
+
+    /// <summary>
+    /// Switches the items of the project's view mode.
+    /// </summary>
+    public ViewModeEditorViewModel ViewModeEditorViewModel => _viewModeEditorViewModel;
 
     public SelectedItemsViewModel SelectedItemsViewModel => _selectedItemsViewModel;
 
@@ -518,6 +524,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
             InitServices();
 
         UpdateCurrentNodes();
+        _viewModeEditorViewModel = new ViewModeEditorViewModel(CurrentRoomOrArea?.IsRoom() ?? false) { Model = newValue.ViewMode3D() };
         RegenerateResultsOverviewAfterWhile();
     }
 
