@@ -1,4 +1,6 @@
 using BuildingDesign.Project;
+using LorsaRa.Common.Collections;
+using System.Linq;
 using System.Windows;
 
 namespace BuildingDesign.Report
@@ -14,6 +16,11 @@ namespace BuildingDesign.Report
 			DependencyProperty.Register("Project", typeof(Project.Project),
 				typeof(RoomTypesTable), new PropertyMetadata(null));
 
+		public RoomTypesTable()
+			{
+			LorsaRa.UI.WPF.Reports.Report.AddReportControl(this);
+			}
+
 		public Project.Project Project
 			{
 			get => (Project.Project) GetValue(ProjectProperty);
@@ -22,9 +29,18 @@ namespace BuildingDesign.Report
 
 		public void OnFlowDocumentReady()
 			{
-			// The room lookup result is not used further here.
-			var allRooms = BuildingDesign.Project.Helper.FindSemanticPath(
-				BuildingDesign.Project.Helper.Scene(Project), "Room", "Area", false);
+			// A row each room type of the enabled rooms (registered by the plugin that brings room
+			// types), its columns the properties of the types.
+			var roomTypeProperty = DynamicProperty.FromName("RoomType", typeof(Room.Room), false);
+			if (Project is null || roomTypeProperty is null)
+				return;
+			var roomTypes = BuildingDesign.Project.Helper.FindSemanticPath(
+				BuildingDesign.Project.Helper.Scene(Project), "Room", true)
+				.OfType<Room.Room>().Select(room => room.GetValue(roomTypeProperty, true) as Room.RoomType)
+				.Where(roomType => roomType is not null).Distinct().ToArray();
+			if (roomTypes.Length > 0)
+				Blocks.Add(new LorsaRa.UI.WPF.Reports.ItemsPropertiesTable {
+					Items = roomTypes, ItemsProperties = roomTypes.SelectMany(roomType => roomType.AvailableProperties).Distinct().ToArray() });
 			}
 
 		public void OnPageConnected()
