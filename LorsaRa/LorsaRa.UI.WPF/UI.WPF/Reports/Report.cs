@@ -102,9 +102,10 @@ namespace LorsaRa.UI.WPF.Reports
 				{
 					_pendingControls.Clear();
 				}
+				// The parts read the template of the report (its pages) while it is built.
 				ReportTemplate template = CreateReportTemplateFunc?.Invoke(this);
-				template?.Build(this, TakePendingControls);
 				Template = template;
+				template?.Build(this, TakePendingControls);
 			}
 			catch (Exception exception)
 			{

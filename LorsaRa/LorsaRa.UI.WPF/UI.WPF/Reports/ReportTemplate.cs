@@ -96,8 +96,9 @@ namespace LorsaRa.UI.WPF.Reports
 
 		/// <summary>
 		/// Builds the pages of <paramref name="report"/>: lays the content out, lets the parts
-		/// registered meanwhile (<paramref name="takeControls"/>) complete themselves and connects
-		/// them to their pages, lays it out again and maps the pages to the data they show.
+		/// registered meanwhile (<paramref name="takeControls"/>) complete themselves, lays it out
+		/// again and maps the pages to the data they show, then connects the parts to their pages
+		/// (a table of contents reads the map) and lays it out once more.
 		/// </summary>
 		internal void Build(Report report, Func<IReportControl[]> takeControls)
 		{
@@ -131,12 +132,13 @@ namespace LorsaRa.UI.WPF.Reports
 				}
 				controls.AddRange(taken);
 			}
+			_paginator.ComputePageCount();
+			MapPagesToDataContexts(report);
 			foreach (var control in controls)
 			{
 				control.OnPageConnected();
 			}
 			_paginator.ComputePageCount();
-			MapPagesToDataContexts(report);
 		}
 
 		void MapPagesToDataContexts(Report report)
