@@ -49,8 +49,10 @@ public class ItemsList : Section, IReportControl
 		foreach (var item in items) {
 			// Disabled items and items without a template are left out of the report.
 			if (item.IsEnabled && item.DataTemplate is not null) {
-				// Only template content that is a Block can be added to a Section.
+				// Only template content that is a Block can be added to a Section; it starts a new
+				// page where the item asks to (StartAtNewPage, or an earlier item NeedsWholePage).
 				if (item.DataTemplate.LoadTemplatedContentWithBindings(item) is Block dataTemplateContent) {
+					dataTemplateContent.BreakPageBefore = item.BreakPageBefore;
 					Blocks.Add(dataTemplateContent);
 				}
 			}
