@@ -291,7 +291,8 @@ namespace BuildingDesign.Project
             // AutoRefresh is turned off so the preview does not rebuild the report on its own.
             reportViewModel.AutoRefresh = false;
 
-            NavigationService.Current.NavigateTo(reportViewModel);
+            // The preview is shown in the main window, where its Edit shows the item too.
+            NavigationService.Current.NavigateTo(reportViewModel, true);
         }
 
         private void OnLoaded()
