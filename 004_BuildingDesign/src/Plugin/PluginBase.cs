@@ -449,8 +449,8 @@ namespace BuildingDesign.Plugin
 		protected void AddBuildingGroupCommands()
 		{
 			AddCoreCommands(MenuGroup.BuildingGroupId,
-				new IndexedCommandsNames(0, "AddBuilding", "AddBuildingGeometry"),
-				new IndexedCommandsNames(10, "AddRoom"),
+				new IndexedCommandsNames(0, "AddBuilding", "AddBuildingGeometry", "AddArea", "AddLevel"),
+				new IndexedCommandsNames(10, "AddRoom", "RedrawRoomFromCAD"),
 				new IndexedCommandsNames(20, "AddCeiling"),
 				new IndexedCommandsNames(30, "AddRoof"),
 				new IndexedCommandsNames(40, "DxfImport", "PdfImport"),

@@ -443,7 +443,7 @@ namespace BuildingDesign.Project
             // old node's transformation.
             using (Model.ActionStack.BeginTransaction(Properties.Resources.DxfImport))
             {
-                var newDxfNode = _cadDrawingService.ImportCADDrawing(e.Value, dxfNode.Transformation);
+                var newDxfNode = _cadDrawingService.ImportCADDrawing(e.Value, dxfNode.Transformation, CreateColorFactory(), dxfNode.Value<WW.Cad.Model.DrawingUnits>(BuildingDesign.Helper.DrawingUnitsProperty));
                 if (newDxfNode != null)
                 {
                     LorsaRa.Modelling.Scene.Nodes.Helper.RemoveFromParent(dxfNode);

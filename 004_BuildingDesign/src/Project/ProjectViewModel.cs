@@ -850,7 +850,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         if (paths == null || paths.Length == 0 || string.IsNullOrEmpty(paths[0]))
             return;
 
-        var dxfNode = _cadDrawingService.ImportCADDrawing(paths[0], null);
+        var dxfNode = _cadDrawingService.ImportCADDrawing(paths[0], null, CreateColorFactory());
         if (dxfNode == null)
             return;
         using (Model.ActionStack.BeginTransaction(Resources.DxfImport))
