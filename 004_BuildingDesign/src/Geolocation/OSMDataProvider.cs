@@ -10,14 +10,14 @@ namespace BuildingDesign.Geolocation
 {
     public static class OSMDataProvider
     {
-        public static Task<string> GetOSMXml(double latitude, double longitude, double areaRange)
+        public static async Task<string> GetOSMXml(double latitude, double longitude, double areaRange)
         {
             if (double.IsNaN(latitude) || double.IsNaN(longitude)
                 || double.IsNaN(areaRange) || areaRange <= 0)
             {
                 // An invalid input yields null, which the caller treats the same as an empty
                 // response and uses to clear the map.
-                return Task.FromResult<string>(null);
+                return null;
             }
 
             GetAreaBoundingBox(latitude, longitude, areaRange, out double left, out double bottom, out double right, out double top);
@@ -33,12 +33,12 @@ namespace BuildingDesign.Geolocation
             {
                 // The bbox order is left, bottom, right, top, which is min longitude, min
                 // latitude, max longitude, max latitude.
-                return LorsaRa.Common.ServerTools.Helper.GetResponseAsync($"{Properties.Settings.Default.MapDataUrl}api/0.6/map?bbox={sLeft},{sBottom},{sRight},{sTop}", DeploymentManager.Instance?.Proxy, null);
+                return await LorsaRa.Common.ServerTools.Helper.GetResponseAsync($"{Properties.Settings.Default.MapDataUrl}api/0.6/map?bbox={sLeft},{sBottom},{sRight},{sTop}", DeploymentManager.Instance?.Proxy, null);
             }
             catch (Exception e)
             {
                 ApplicationLog.Instance.AddException(e);
-                return Task.FromResult<string>(null);
+                return null;
             }
         }
 
