@@ -192,6 +192,15 @@ public class Mimetra : PluginBase
 		AddBuildingGroupCommands();
 		AddOpeningCommands();
 		AddCoreCommand(MenuGroup.BuildingGroupId, 35, "AddApartment");
+		AddCoreCommands(MenuGroup.WorkPlanesGroupId, new string[1] { "ShowComputationOverview" });
+		AddCoreCommands(MenuGroup.WorkPlanesGroupId, new IndexedCommandsNames(1, "Compute", "ComputeArtificialIllumination", "ComputeDaylight", "ComputeInsolation"));
+		AddCoreCommands(MenuGroup.WorkPlanesGroupId, "AddEvaluatedPointsGroup");
+	}
+
+	public override void AddContextMenuCommands(HashSet<ContextMenuCommandItemData> contextMenuCommands, Project.Project project)
+	{
+		base.AddContextMenuCommands(contextMenuCommands, project);
+		contextMenuCommands.Add(ProjectViewModel.AddEvaluatedPointsGroupCommandItem);
 	}
 
 	protected override void OnOneTimeLoaded()
