@@ -67,8 +67,8 @@ public class DaylightNormal : IlluminationNormal, IReportValuesSource
     }
 
     public override bool IsCompatible(Radiosity.ComputationTypeEnum computationType) =>
-        computationType == Radiosity.ComputationTypeEnum.Floor ||
-        computationType == Radiosity.ComputationTypeEnum.Window;
+        computationType.HasFlag(Radiosity.ComputationTypeEnum.Floor) ||
+        computationType.HasFlag(Radiosity.ComputationTypeEnum.Window);
 
     public override void Clear(IEvaluatedPointsGroup group, bool clearDesiredValue)
     {
@@ -93,7 +93,7 @@ public class DaylightNormal : IlluminationNormal, IReportValuesSource
             new DaylightNormal(data.GetPropertyValue<string>("Name"));
     }
 
-    public class DaylightNormalValuesProvider : IValuesProvider
+    public class DaylightNormalValuesProvider : IValuesProvider, ISerializable
     {
         /// <summary>
         /// Percentages are shares of enabled points at or above each target, e.g. 7 of 10 points

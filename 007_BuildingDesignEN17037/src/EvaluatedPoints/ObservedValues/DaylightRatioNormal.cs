@@ -167,8 +167,8 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
         /// </summary>
         public override bool IsCompatible(Radiosity.ComputationTypeEnum computationType)
         {
-            return computationType == Radiosity.ComputationTypeEnum.RT ||
-                computationType == Radiosity.ComputationTypeEnum.RG;
+            return computationType.HasFlag(Radiosity.ComputationTypeEnum.RT) ||
+                computationType.HasFlag(Radiosity.ComputationTypeEnum.RG);
         }
 
         /// <summary>
