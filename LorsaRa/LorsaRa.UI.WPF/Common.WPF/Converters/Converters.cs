@@ -61,7 +61,8 @@ namespace LorsaRa.Common.WPF.Converters
 		}
 
 		/// <summary>
-		/// The texts are the resource values <paramref name="resource"/> gives for the value names.
+		/// The texts are the resource values <paramref name="resource"/> gives for the names
+		/// "Type_Value" (the value name where there is none).
 		/// </summary>
 		public static EnumToTextConverter Create<T>(Func<string, ResourceValueBase<string>> resource) where T : struct, Enum
 		{
@@ -69,7 +70,7 @@ namespace LorsaRa.Common.WPF.Converters
 			return new EnumToTextConverter(typeof(T), value =>
 			{
 				string name = Enum.GetName(typeof(T), value) ?? value.ToString();
-				return resource(name)?.Current ?? name;
+				return resource(typeof(T).Name + "_" + name)?.Current ?? name;
 			});
 		}
 
