@@ -668,6 +668,9 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         StopManipulators();
         var project = Model;
         var transaction = project.ActionStack.BeginTransaction(actionName);
+        // Opened past the factory page, the wizard takes the node its interactive factory made.
+        if (wizardData.CurrentPage is BuildingDesign.Node.Wizard.NodeBasePageData)
+            wizardData.CreateNodeIfFactoryIsInteractive();
         bool? result = NavigationService.Current.NavigateTo(wizardData, false);
         var node = wizardData.Node;
         if (result != true)

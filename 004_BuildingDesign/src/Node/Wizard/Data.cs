@@ -153,11 +153,12 @@ namespace BuildingDesign.Node.Wizard
 				CreateNode();
 			}
 
-			// An interactive factory that produced no node means the CAD pick was cancelled, so
-			// the wizard returns to the factory page.
+			// An interactive factory makes its node in the scene or in CAD: it is activated on the
+			// node's parent and the wizard closes; the factory opens it again past this page.
 			if (currentPageBeforeGoingNext != null && currentPageBeforeGoingNext.NodeFactory.IsInteractive && currentPageBeforeGoingNext.ParentData.Node == null)
 			{
 				// Wizard cancelled while performing CAD interaction.
+				currentPageBeforeGoingNext.NodeFactory.Activate(ProjectViewModel, NodeParent);
 				NavigateBack(true);
 			}
 		}
