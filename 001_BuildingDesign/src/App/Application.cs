@@ -4,6 +4,7 @@ using LorsaRa.Common;
 
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
   using System.Windows;
 using System.Configuration;
@@ -74,8 +75,17 @@ namespace BuildingDesign.App
 			StartupUri = new Uri("pack://application:,,,/BuildingDesign.App;component/MainWindow.xaml", UriKind.RelativeOrAbsolute);
 		}
     
+		protected override void OnNextInstanceStarted(string[] args)
+		{
+			base.OnNextInstanceStarted(args);
+			// The project files given to a second start open here, as files dropped on the main page.
+			AppInitialization<BuildingDesignInitialization>.Instance.WelcomePage.ExecuteCommand("Drop", args.Where(File.Exists).ToArray());
+		}
+
 		protected override void OnExit(ExitEventArgs e)
 		{
+			// The welcome page keeps its settings before the user settings are saved.
+			AppInitialization<BuildingDesignInitialization>.Instance?.WelcomePage?.Clear();
 			base.OnExit(e);
 
 			// Releasing the mutex on exit lets a later instance take the name.

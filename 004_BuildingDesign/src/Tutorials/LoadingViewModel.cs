@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media.Animation;
 using LorsaRa.Common;
 using LorsaRa.Common.MVVM;
 using BuildingDesign.Services;
@@ -74,7 +76,26 @@ namespace BuildingDesign.Tutorials
             Clear();
             var vm = new ViewModel(AppInitialization<BuildingDesignInitialization>.Instance.ServiceProvider.GetService<IHashService>());
             vm.Model = t;
-            NavigationService.Current.NavigateTo(vm);
+            // The tour plays on the main window, which makes room for the tutorial's own window
+            // beside it (the animation ends without holding its values, so they are set too); the
+            // tag keeps that window out of the input blocking and the step searches.
+            Window mainWindow = System.Windows.Application.Current.MainWindow;
+            Rect bounds = vm.SetMainWindowSize(mainWindow, out Storyboard storyboard);
+            mainWindow.Left = bounds.Left;
+            mainWindow.Top = bounds.Top;
+            mainWindow.Width = bounds.Width;
+            mainWindow.Height = bounds.Height + 3;
+            storyboard.Begin(mainWindow);
+            Window window = LorsaRa.UI.WPF.Helper.CreateWindow<Window>(new LorsaRa.UI.WPF.MVVM.ViewHost(vm), mainWindow, false, ViewModel.TutorialWindowWidth, bounds.Height,
+                                                                       ResizeMode.NoResize, WindowStyle.ToolWindow, SizeToContent.Manual, WindowStartupLocation.Manual);
+            window.Tag = "TutorialWindow";
+            window.Title = t.Name;
+            window.Left = bounds.Right;
+            window.Top = bounds.Top;
+            // Closing the window stops the tour, as its Stop button does.
+            window.Closed += (s, e) => vm.ExecuteCommand("Stop", null);
+            window.Show();
+            vm.Start();
         }
 
         private bool OnCanStart()
