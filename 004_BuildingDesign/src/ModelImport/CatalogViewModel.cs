@@ -7,6 +7,7 @@ using LorsaRa.Common.Properties;
 using LorsaRa.Data;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Scene.Nodes;
+using BuildingDesign.Services;
 
 using System;
 using System.Collections.Generic;
@@ -24,10 +25,11 @@ public class CatalogViewModel : WindowViewModelBase<NotifyChangeList<ModelCatalo
     private bool _hasChanges;
 
     private IModelCatalogDataSource _dataSource;
+    private IModelImportService _modelImportService;
     private List<string> _filesToRemove;
     private List<string> _filesToAdd;
 
-    public CatalogViewModel(IModelCatalogDataSource dataSource)
+    public CatalogViewModel(IModelCatalogDataSource dataSource, IModelImportService modelImportService)
     {
         ValidationHelper.ValidateNonNullArgument(dataSource, "dataSource");
 
@@ -36,6 +38,7 @@ public class CatalogViewModel : WindowViewModelBase<NotifyChangeList<ModelCatalo
         _filesToRemove = new List<string>();
 
         _dataSource = dataSource;
+        _modelImportService = modelImportService;
 
         this.WindowTitle = Properties.Resources.ModelCatalog;
 
@@ -135,8 +138,28 @@ public class CatalogViewModel : WindowViewModelBase<NotifyChangeList<ModelCatalo
         return !this.IsLoading;
     }
 
+    /// <summary>
+    /// Imports the chosen model file (the import reports a failure), and lists it under the name
+    /// the user gives it, saved in the local models folder until the catalogue is saved.
+    /// </summary>
     private void OnAdd()
     {
+        string[] paths = NavigationService.Current.ShowOpenDialog(new OpenDialogData(ApplicationInfo.Instance.Name, Properties.Resources.ModelFiles, false));
+        if (paths == null || paths.Length == 0 || String.IsNullOrEmpty(paths[0]))
+            return;
+
+        ISceneNode<Vector3> node = _modelImportService.ImportModel(paths);
+        if (node == null)
+            return;
+
+        ModelCatalogItem item = new ModelCatalogItem(new MultiCulture<string>(IO.Path.GetFileNameWithoutExtension(paths[0])), IO.Path.Combine(_dataSource.LocalModelsFolder, Guid.NewGuid() + ".xml"), null);
+        if (NavigationService.Current.NavigateTo(new ModelCatalogItemViewModel { Model = item }) != true)
+            return;
+
+        SaveNodeToFile(item.FileName, node);
+        _filesToAdd.Add(item.FileName);
+        Model.Add(item);
+        this.HasChanges = true;
     }
 
     private bool OnCanClose()

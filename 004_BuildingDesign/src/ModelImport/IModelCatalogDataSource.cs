@@ -7,6 +7,7 @@ namespace BuildingDesign.ModelImport
     /// </summary>
     public interface IModelCatalogDataSource
     {
+        string LocalModelsFolder { get; }
         Task<ModelCatalogItem[]> LoadItems();
         Task<bool> UploadItems(ModelCatalogItem[] items);
         Task<bool> UploadModel(string file);

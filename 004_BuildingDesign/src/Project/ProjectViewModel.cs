@@ -873,7 +873,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         StopManipulators();
         NavigationService.Current.NavigateTo(new ModelImport.CatalogViewModel(new ModelImport.ModelCatalogDataSource(
             System.IO.Path.Combine(DeploymentManager.Instance.PluginDataDirectory, "Models"), DeploymentManager.Instance.RemoteDataDirectoryName,
-            new LorsaRa.Data.FTP.FTPSettings(DeploymentManager.InstallationsFtpPath, null, null, false, DeploymentManager.Instance.Proxy))));
+            new LorsaRa.Data.FTP.FTPSettings(DeploymentManager.InstallationsFtpPath, null, null, false, DeploymentManager.Instance.Proxy)), _modelImportService));
     }
 
     void OnModelImport()
