@@ -186,6 +186,15 @@ namespace BuildingDesign
 			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[Helper.CADPositionProperty.Metadata] = true;
 			LorsaRa.Common.WPF.Metadata.EditorTemplate[Helper.CADDrawingOffsetProperty.Property.Metadata] = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), "CADDrawingOffsetEditorTemplate");
 			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[Helper.CADDrawingOffsetProperty.Property.Metadata] = true;
+			// The points of a CAD object, an opening and a CAD building geometry are picked in the CAD
+			// program: an outline, a rectangle's two corners or an opening's two points.
+			foreach (var (property, template) in new[] { (CAD.CADObjectWizardData.PointsIProperty, "CADPolygonEditorTemplate"), (CAD.CADObjectWizardData.CornersIProperty, "CADTwoCornersEditorTemplate"),
+				(Opening.CADWizard.CADWizardData.WallOpeningPointsIProperty, "CADTwoPointsEditorTemplate"), (Opening.CADWizard.CADWizardData.CeilingOpeningPointsIProperty, "CADTwoPointsEditorTemplate"),
+				(Building.Factories.CADPolygonBuildingGeometryNodeFactory.PointsProperty, "CADPolygonEditorTemplate"), (Building.Factories.CADCuboidBuildingGeometryNodeFactory.CornersProperty, "CADTwoCornersEditorTemplate") })
+			{
+				LorsaRa.Common.WPF.Metadata.EditorTemplate[property.Metadata] = LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(BuildingDesignInitialization), template);
+				LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[property.Metadata] = true;
+			}
 			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
 				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
 		}
