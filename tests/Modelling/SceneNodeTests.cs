@@ -127,6 +127,23 @@ namespace BuildingDesign.Tests.Modelling
 		}
 
 		[Fact]
+		public void CloneKeepsAPasteMarkOfEachNode()
+		{
+			// The paste numbers each copied node so that it finds the node's clone by that number.
+			var copyId = DynamicProperty.Register<int>("Tests.Modelling.CopyId", -1, true, null, true);
+			copyId.CloneBehavior = DynamicProperty.CloneBehaviorModes.Reset;
+			var root = new SceneNode<Vector3>();
+			var child = Text(1, 1);
+			root.Children.Add(child);
+			root.SetValue(copyId, 0);
+			child.SetValue(copyId, 1);
+
+			var clone = (SceneNode<Vector3>)root.Clone(new SceneNodeCloningContext());
+
+			Assert.Equal(new[] { 0, 1 }, clone.ThisAndAllChildren().Select(n => n.Value<int>(copyId)));
+		}
+
+		[Fact]
 		public void SceneRoundTripsThroughXml()
 		{
 			var layer = new SceneNodeLayer("objects");

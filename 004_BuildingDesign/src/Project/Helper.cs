@@ -187,8 +187,8 @@ public static class Helper
 		Metadata.IsEnabled[WorkingPlaneProperty.Metadata] = false;
 		Metadata.IsEnabled[UserSceneViewsProperty.Metadata] = false;
 		Metadata.IsEnabled[CopyIdProperty.Metadata] = false;
-		// CopyId is not saved and is reset on clone, so it only marks copies within the current
-		// session.
+		// CopyId is not saved; clones keep it while a paste runs, which then resets it on the
+		// originals and the clones.
 		CopyIdProperty.SerializeValue = false;
 		CopyIdProperty.CloneBehavior = DynamicProperty.CloneBehaviorModes.Reset;
 		Metadata.IsEnabled[BackupFileNameProperty.Metadata] = false;

@@ -218,9 +218,8 @@ namespace BuildingDesign.Project
             {
                 foreach (var mode in modes)
                 {
-                    // Copies each computation mode's value from an original to the clone with the
-                    // same copy id. With several targets, FirstOrDefault returns only the first
-                    // clone, so later targets' clones do not get the value.
+                    // Copies each computation mode's value from an original to every clone with
+                    // the same copy id, one in each target.
                     foreach (var node in selectionNodes.SelectMany(n =>
                                  n.ThisAndAllChildren()))
                     {
@@ -230,13 +229,11 @@ namespace BuildingDesign.Project
 
                             var oldValue = mode.GetValue(node, false);
 
-                            var pastedNode = copyPasteData.Select(i => i.PastedNode)
+                            foreach (var pastedNode in copyPasteData.Select(i => i.PastedNode)
                                 .SelectMany(n => n.ThisAndAllChildren())
-                                .FirstOrDefault(n2 =>
+                                .Where(n2 =>
                                     n2.Value<int>(Helper.CopyIdProperty) ==
-                                    nodeCopyId);
-
-                            if (pastedNode is not null)
+                                    nodeCopyId))
                             {
                                 mode.SetValue(pastedNode, oldValue);
                             }
@@ -247,6 +244,10 @@ namespace BuildingDesign.Project
 
             var updatedPastedNodes = copyPasteData.Select(i => i.PastedNode)
                 .SelectMany(n => n.ThisAndAllChildren()).ToArray();
+
+            // The target of each pasted node: links are repointed to the clones in the same target.
+            var pastedNodeTargets = copyPasteData.SelectMany(i => i.PastedNode.ThisAndAllChildren(),
+                (i, n) => (Node: n, i.TargetNode)).ToDictionary(p => p.Node, p => p.TargetNode);
 
             //Update GridOnSurface
             foreach (var gridNodeOnSurface in updatedPastedNodes.OfType<GridNodeOnSurfaceFactory>())
@@ -262,7 +263,7 @@ namespace BuildingDesign.Project
                     {
                         var selectedNode = updatedPastedNodes.OfType<IGeometryNode<Vector3>>().Where(n =>
                             (int)(n as DynamicProperties).GetValue(Helper.CopyIdProperty, true) ==
-                            copyId).FirstOrDefault();
+                            copyId && pastedNodeTargets[n] == pastedNodeTargets[gridNodeOnSurface]).FirstOrDefault();
 
                         if (selectedNode is not null)
                         {
@@ -281,7 +282,8 @@ namespace BuildingDesign.Project
                 var baseNodeCopyId = roof.BaseNode.Value<int>(Helper.CopyIdProperty);
 
                 var selectedNode = updatedPastedNodes
-                    .Where(n => n.Value<int>(Helper.CopyIdProperty) == baseNodeCopyId).FirstOrDefault() as
+                    .Where(n => n.Value<int>(Helper.CopyIdProperty) == baseNodeCopyId &&
+                        pastedNodeTargets[n] == pastedNodeTargets[roof]).FirstOrDefault() as
                     IGeometryNode;
 
                 if (selectedNode is not null)

@@ -394,7 +394,6 @@ namespace LorsaRa.Common.Collections
 						break;
 					case DynamicProperty.CloneBehaviorModes.DoNotClone:
 					case DynamicProperty.CloneBehaviorModes.Ignore:
-					case DynamicProperty.CloneBehaviorModes.Reset:
 						continue;
 					case DynamicProperty.CloneBehaviorModes.IgnoreIfNotSame:
 						if (!Equals(value, property.DefaultValue))

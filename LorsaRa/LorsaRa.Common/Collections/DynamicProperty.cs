@@ -53,7 +53,7 @@ namespace LorsaRa.Common.Collections
 			Ignore,
 			/// <summary>No value unless the value is the default value.</summary>
 			IgnoreIfNotSame,
-			/// <summary>No value: the clone reads the default.</summary>
+			/// <summary>The value itself, a mark that the owner resets on the source and the clone when done.</summary>
 			Reset,
 			/// <summary>A new instance of the value's type.</summary>
 			CreateNew,
