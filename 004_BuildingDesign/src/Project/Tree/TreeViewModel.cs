@@ -1310,9 +1310,9 @@ namespace BuildingDesign.Project.Tree
                     query = null; //success don't search anymore
                     return;
                 }
-                // This is a plain prefix test with no separator check, so "AB.C" also starts with
-                // "A". The next line then removes one extra character as if it were the separator.
-                if (query.StartsWith(semanticName))
+                // The position must be followed by the separator, so "10.05" does not start with
+                // "1". The next line removes the position and the separator.
+                if (query.StartsWith(semanticName + "."))
                 {
                     // The guard keeps Remove in range when the query is exactly the position plus
                     // nothing more. Equality was already handled above, so this only matters for
