@@ -74,9 +74,8 @@ public class CatalogViewModel : WindowViewModelBase<NotifyChangeList<ModelCatalo
 
     private async Task OnSave()
     {
-        // Saving does nothing when the catalogue is empty, so pending removals are then never sent
-        // and HasChanges stays set.
-        if (!Model.IsNullOrEmpty())
+        // An emptied catalogue is saved too, so that its removals are sent.
+        if (Model is not null)
         {
             IsLoading = true;
             // Item list is uploaded before model files are added or removed.
