@@ -173,14 +173,13 @@ namespace BuildingDesign.Opening
                     ? "1"
                     : (AngleItems.Length + 1).ToString(),
                 0);
+            item.PropertyChanged += OnItemPropertyChanged;
 
             // A new array is built so that the reference changes and SetValue raises the change.
             AngleItems = AngleItems.Concat(new[] { item })
                 .ToArray();
+            OnItemPropertyChanged(item, null);
 
-            // This new row has no PropertyChanged handler attached, so editing its angle does not
-            // reach Model.Angles until the array is written back. Adding or removing a row also
-            // never writes Model.Angles.
             SelectedAngleItem = item;
         }
 
@@ -200,6 +199,7 @@ namespace BuildingDesign.Opening
 
             AngleItems = AngleItems.Except(SelectedAngleItem)
                 .ToArray();
+            OnItemPropertyChanged(this, null);
 
             if (AngleItems.Length > index)
             {
