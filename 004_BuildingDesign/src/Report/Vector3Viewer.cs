@@ -24,6 +24,7 @@ namespace BuildingDesign.Report
         {
             Margin = new Thickness(0.0);
             Columns.Add(new TableColumn());
+            RegenerateContent();
         }
         #endregion
 
@@ -31,8 +32,7 @@ namespace BuildingDesign.Report
 
         #region Vector property
         /// <summary>
-        /// Defaults to the zero vector; the table stays empty until a value different from the
-        /// default is set, since only a change triggers a rebuild.
+        /// Defaults to the zero vector, which the table shows from the start; a change rebuilds it.
         /// </summary>
         public static readonly DependencyProperty VectorProperty = DependencyProperty.Register("Vector", typeof(Vector3), typeof(Vector3Viewer), new PropertyMetadata(Vector3.Zero, new PropertyChangedCallback(OnVectorChanged)));
 
