@@ -183,11 +183,16 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
                 foreach (ISceneNode<Vector3> room in rooms)
                 {
                     IEnumerable<IEvaluatedPointsGroup> enumerable = room.FindSemanticPath("EvaluatedPointsGroup", false).OfType<IEvaluatedPointsGroup>();
-                    // Both kinds of group are checked for every room, so a room carrying both an
-                    // Insolation and an InsolationBalance group has its area added twice, once per
-                    // group.
-                    ProcessInsolationGroups(ref d, ref d2, room, enumerable);
-                    ProcessInsolationBalanceGroups(ref d, ref d2, room, enumerable);
+                    double insolated = 0.0;
+                    double notInsolated = 0.0;
+                    ProcessInsolationGroups(ref insolated, ref notInsolated, room, enumerable);
+                    ProcessInsolationBalanceGroups(ref insolated, ref notInsolated, room, enumerable);
+                    // A room holding both kinds of group counts once, as insolated when either
+                    // group finds it so.
+                    if (insolated > 0.0)
+                        d += GetRoomArea(room);
+                    else if (notInsolated > 0.0)
+                        d2 += GetRoomArea(room);
                 }
                 // The ratio is taken from the apartment group's building, not from each room.
                 double requiredInsolationAreaRatio = GetRequiredInsolationAreaRatio(group);
