@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace BuildingDesign
 {
-    public class DocumentsHeaders : TabControl
+    public class DocumentsHeaders : LorsaRa.DesignCenter.ProjectsEditor
     {
         /// <summary>
         /// Points the default style key at this type, so the theme must define a style for

@@ -16,7 +16,7 @@ namespace BuildingDesign.App
   /// <summary>
   /// Interaction logic for MainPage.xaml
   /// </summary>
-  public partial class MainPage : MainPageBase, IWeakEventListener
+  public partial class MainPage : LorsaRa.DesignCenter.MainPage, IWeakEventListener
 	{
     public MainPage()
 		{

@@ -37,7 +37,7 @@ namespace BuildingDesign.Project
     /// <summary>
     /// Control that shows project properties
     /// </summary>
-    public class ProjectViewModelControl : Control, IHaveUserSettings
+    public class ProjectViewModelControl : LorsaRa.DesignCenter.ProjectEditor, IHaveUserSettings
     {
         /// <summary>
         /// Gets the <see cref="DependencyProperty"/> for the <see cref="ProjectViewModel"/> property
@@ -98,7 +98,12 @@ namespace BuildingDesign.Project
         /// <summary>
         /// Gets the status bar of the project pane
         /// </summary>
-        public StatusBar StatusBar => _statusBar;
+        public override StatusBar StatusBar => _statusBar;
+
+        /// <summary>
+        /// Gets the project shown
+        /// </summary>
+        public override object Project => ProjectViewModel?.Model;
 
         /// <inheritdoc />
         public string Id => "ProjectEditor";

@@ -9,17 +9,15 @@ namespace LorsaRa.DesignCenter
 	/// </summary>
 	public class MainPage : MainPageBase
 	{
-		public MainPage()
-		{
-			ProjectsEditor = new ProjectsEditor();
-			Content = ProjectsEditor;
-		}
-
-		public ProjectsEditor ProjectsEditor { get; }
+		/// <summary>
+		/// The editors of the open projects shown in the page, null while the page shows none.
+		/// </summary>
+		public ProjectsEditor ProjectsEditor => this.FindChild<ProjectsEditor>();
 	}
 
 	/// <summary>
-	/// The editors of the open projects, one tab each.
+	/// The editors of the open projects, one tab each; the selected tab shows the editor of the
+	/// current project.
 	/// </summary>
 	public class ProjectsEditor : TabControl
 	{
@@ -28,25 +26,17 @@ namespace LorsaRa.DesignCenter
 		/// </summary>
 		public ProjectEditor GetCurrentProjectEditor()
 		{
-			return SelectedContent as ProjectEditor ?? SelectedItem as ProjectEditor;
+			return this.FindChild<ProjectEditor>();
 		}
 	}
 
 	/// <summary>
 	/// The editor of a project: its view above a status bar.
 	/// </summary>
-	public class ProjectEditor : DockPanel
+	public abstract class ProjectEditor : Control
 	{
-		public ProjectEditor(object project)
-		{
-			Project = project;
-			StatusBar = new StatusBar();
-			SetDock(StatusBar, Dock.Bottom);
-			Children.Add(StatusBar);
-		}
+		public abstract object Project { get; }
 
-		public object Project { get; }
-
-		public StatusBar StatusBar { get; }
+		public abstract StatusBar StatusBar { get; }
 	}
 }
