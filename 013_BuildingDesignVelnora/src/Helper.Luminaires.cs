@@ -81,13 +81,21 @@ public static partial class Helper
 		=> OpenDataSource(FindDataFile(supplierId, "Characteristics.db"), SetupLuminairesDataSourceReaders);
 
 	/// <summary>
-	/// All producers of luminaires of the local producers database.
+	/// All producers of luminaires of the local producers database, and the user producer, whose
+	/// luminaires are those imported on this computer, also where that database names it not.
 	/// </summary>
 	public static List<Company> GetAllLuminaireSuppliers()
 	{
 		string fileName = Path.Combine(PluginBase.GetDataPath("Velnora"), "Data", "Subjects", "Subjects.db");
 		using var dataSource = OpenDataSource(fileName, SetupSubjectDataSourceReaders);
-		return dataSource.IsAvailable ? dataSource.Query<Company>().ToList() : new List<Company>();
+		var suppliers = dataSource.IsAvailable ? dataSource.Query<Company>().ToList() : new List<Company>();
+		if (!suppliers.Any(IsUserProducer))
+		{
+			var userProducer = new Company { Name = new ResourceValue<string>("UserProducer") };
+			SetVelnoraIdFast(userProducer, UserProducerId);
+			suppliers.Add(userProducer);
+		}
+		return suppliers;
 	}
 
 	/// <summary>
@@ -228,7 +236,7 @@ public static partial class Helper
 	public static void AddLuminaireToUserDatabase(Luminaire luminaire)
 	{
 		Directory.CreateDirectory(Path.GetDirectoryName(UserLuminairesFile));
-		using var dataSource = OpenLuminairesDataSource(UserProducerId);
+		using var dataSource = OpenDataSource(UserLuminairesFile, SetupLuminairesDataSourceReaders);
 		SetupLuminairesDataSourceWriters(dataSource);
 		var copy = (Luminaire)luminaire.Clone();
 		int lastId = dataSource.IsAvailable ? dataSource.Query<Luminaire>().Select(l => l.VelnoraId()).DefaultIfEmpty(0).Max() : 0;

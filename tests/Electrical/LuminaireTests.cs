@@ -112,5 +112,56 @@ namespace BuildingDesign.Tests.Electrical
 			Assert.True(item.IsReadOnly(plain));
 			Assert.Same(lamp, item[plain]);
 		}
+
+		/// <summary>
+		/// The catalogue's import: the luminaire of an Eulumdat file (1500 lm, turned in the C-planes,
+		/// 300 cd/klm falling to none at 90°) is stored in the user database, a new file in a new folder,
+		/// and read back from it.
+		/// </summary>
+		[Fact]
+		public void TheLuminaireOfAnEulumdatFileIsStoredInANewDatabaseAndReadBack()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			var ldt = Path.Combine(folder, "dl2.ldt");
+			var gammas = Enumerable.Range(0, 19).Select(i => i * 10);
+			Directory.CreateDirectory(folder);
+			File.WriteAllLines(ldt, new[] { "Maker", "1", "1", "1", "0", "19", "10", "Report", "Downlight", "DL-2", "dl2.ldt", "2024", "200", "200", "50", "150", "150", "0", "0", "0", "0", "100", "80", "1", "0", "1", "1", "LED", "1500", "3000", "80", "15" }
+				.Concat(Enumerable.Repeat("0.5", 10)).Append("0").Concat(gammas.Select(g => g.ToString())).Concat(gammas.Select(g => g < 90 ? (300 * System.Math.Cos(g * System.Math.PI / 180)).ToString(System.Globalization.CultureInfo.InvariantCulture) : "0")));
+			var database = Path.Combine(folder, "Data", "9999", "Luminaires.db");
+			try
+			{
+				var luminaire = LorsaRa.Products.Electrical.Helper.ImportFromEulumdatFile(new Uri(ldt));
+				Directory.CreateDirectory(Path.GetDirectoryName(database));
+				using (var source = new LorsaRa.Data.CompressedXmlDataSource(LorsaRa.Data.XMLDataSourceBase.WriteFormat.Compressed, database))
+				{
+					LorsaRa.Common.Helper.AddXMLBasicTypeSerializators(source.Writer);
+					LorsaRa.Common.Helper.AddXMLSerializators(source.Writer);
+					LorsaRa.Products.Electrical.Helper.AddXMLSerializators(source.Writer);
+					source.Store((Luminaire)luminaire.Clone());
+				}
+				using (var source = new LorsaRa.Data.CompressedXmlDataSource(LorsaRa.Data.XMLDataSourceBase.WriteFormat.Compressed, database))
+				{
+					source.Reader.Initializators.Add(r =>
+					{
+						LorsaRa.Common.Helper.AddXMLBasicTypeDeserializators(r.Version, r.Activators, r.XmlParsers);
+						LorsaRa.Common.Helper.AddXMLActivators(r.Version, r.Activators, r.XmlParsers);
+						LorsaRa.Data.Helper.AddXMLActivators(r.Version, r.Activators, r.XmlParsers);
+						LorsaRa.Products.Helper.AddXMLActivators(r.Version, r.Activators, r.XmlParsers);
+						LorsaRa.Products.Electrical.Helper.AddXMLActivators(r.Version, r.Activators, r.XmlParsers);
+					});
+					var read = Assert.Single(source.Query<Luminaire>());
+
+					Assert.Equal(("Downlight", "DL-2"), (read.Name.CurrentOrDefault(), read.Type.CurrentOrDefault()));
+					Assert.Equal(1500, read.TotalFlux);
+					Assert.Equal(Symetries.Rotationally, read.LuminousCharacteristic.Symetry);
+					Assert.True(LuminousCharacteristic.AreEqual(luminaire.LuminousCharacteristic, read.LuminousCharacteristic));
+					Assert.Equal(300, read.LuminousCharacteristic.LuminousIntensities[0].Evaluate(0), 6);
+				}
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
 	}
 }
