@@ -11,6 +11,7 @@ using LorsaRa.Products.Electrical;
 using BuildingDesign.Computations;
 using BuildingDesign.Velnora.LuminaireGroups;
 using ProjectHelper = BuildingDesign.Project.Helper;
+using VelnoraHelper = BuildingDesign.Velnora.Helper;
 using LuminescentElement = LorsaRa.Lighting.Radiosity.Helper.LuminescentElement;
 
 namespace BuildingDesign.Velnora.Computations
@@ -80,7 +81,8 @@ namespace BuildingDesign.Velnora.Computations
 		/// <summary>
 		/// Each enabled luminous surface of a luminaire in the room (in an area, those outside its
 		/// rooms) becomes a light source: the photometry of its luminaire (cd/klm, scaled by the
-		/// light output ratio), its flux in klm, reduced by the maintenance factor of the room.
+		/// light output ratio), its flux in klm as much of it as the computation mode gives, reduced
+		/// by the maintenance factor of the room.
 		/// </summary>
 		private static void AddLuminescentGeometries(ISceneNode<Vector3> root, Radiosity radiosity, LightCalculator lightCalculator)
 		{
@@ -102,7 +104,7 @@ namespace BuildingDesign.Velnora.Computations
 					continue;
 				Luminaire luminaire = FindLuminaire(node);
 				LuminousCharacteristic characteristic = luminaire?.LuminousCharacteristic;
-				double flux = luminaire == null ? 0 : luminaire.TotalFlux * luminaire.Ratio / 1000.0;
+				double flux = luminaire == null ? 0 : luminaire.TotalFlux * luminaire.Ratio / 1000.0 * ModeValue(node, radiosity.Context as Mode) / 100.0;
 				if (characteristic == null || flux <= 0)
 					continue;
 
@@ -118,16 +120,31 @@ namespace BuildingDesign.Velnora.Computations
 		}
 
 		/// <summary>
-		/// The luminaire of the group the luminous surface is in, else the one it was made for.
+		/// The luminaire of the luminaire node the luminous surface is in (a crosswalk sets one per
+		/// pole), else that of its group, else the one it was made for.
 		/// </summary>
 		private static Luminaire FindLuminaire(ISceneNode<Vector3> node)
 		{
+			if (ProjectHelper.FindSemanticParent(node, VelnoraHelper.LuminaireSemantic)?.Tag is Luminaire own)
+				return own;
 			for (var parent = node.Parent; parent != null; parent = parent.Parent)
 			{
 				if (parent is ILuminaireGroup group)
 					return group.Luminaire;
 			}
 			return node.Tag as Luminaire;
+		}
+
+		/// <summary>
+		/// How much of its flux the luminaire of the luminous surface gives in the computation mode,
+		/// in %: the luminaire's own value, else its group's; 0 is switched off.
+		/// </summary>
+		private static double ModeValue(ISceneNode<Vector3> node, Mode mode)
+		{
+			var luminaire = ProjectHelper.FindSemanticParent(node, VelnoraHelper.LuminaireSemantic);
+			if (mode == null || luminaire == null)
+				return 100.0;
+			return mode.HasValue(luminaire) ? mode.GetValue(luminaire, true) : mode.GetValue(ProjectHelper.FindSemanticParent(luminaire, VelnoraHelper.LuminaireGroupSemantic), true);
 		}
 	}
 }
