@@ -38,15 +38,22 @@ public partial class Velnora
 	/// </summary>
 	private const double NewRoadLength = 60;
 
+	/// <summary>
+	/// The width of a new crosswalk.
+	/// </summary>
+	private const double NewCrosswalkWidth = 4;
+
 	public override void FillPluginCommands(Dictionary<string, List<ToolBarCommands>> pluginCommands, ProjectViewModel projectViewModel)
 	{
 		base.FillPluginCommands(pluginCommands, projectViewModel);
 		AddPluginCommands(pluginCommands, MenuGroup.BuildingGroupId,
 			new PluginCommand(projectViewModel, OnAddCompleteVelnoraRoom, null, "AddCompleteVelnoraRoom", Properties.Resources.AddCompleteVelnoraRoom),
-			new PluginCommand(projectViewModel, OnAddRoad, null, "AddRoad", Properties.Resources.AddRoad));
+			new PluginCommand(projectViewModel, OnAddRoad, null, "AddRoad", Properties.Resources.AddRoad),
+			new PluginCommand(projectViewModel, OnAddCrosswalk, p => p.FindSuitableParent(Helper.CrosswalkSemantic) != null, "AddCrosswalk", Properties.Resources.AddCrosswalk));
 		AddPluginCommands(pluginCommands, LuminairesMenuGroupId,
 			new PluginCommand(projectViewModel, p => StartLuminaireGroupFactory(p, null, 0), p => p.FindSuitableParent(Helper.LuminaireGroupSemantic) != null, "AddLuminaireGroup", Properties.Resources.AddLuminaireGroup),
 			new PluginCommand(projectViewModel, OnShowLuminaireDatabaseEditor, null, "ShowLuminaireDatabaseEditor", Properties.Resources.ShowLuminaireDatabaseEditor),
+			new PluginCommand(projectViewModel, p => NavigationService.Current.NavigateTo(new UpdateDatabasesViewModel(false), false), null, "UpdateDatabases", Properties.Resources.UpdateDatabases),
 			new PluginCommand<IList<object>>(projectViewModel, OnReplenishMissingEvaluatedPointsGroups, null, "ReplenishMissingEvaluatedPointsGroups", BuildingDesign.Properties.Resources.ReplenishMissingEvaluatedPointsGroups),
 			new PluginCommand<IList<object>>(projectViewModel, OnToGridLuminaireGroup, null, "ToGridLuminaireGroup", Properties.Resources.ToGridLuminaireGroup),
 			new PluginCommand<IList<object>>(projectViewModel, OnToCustomLuminaireGroup, null, "ToCustomLuminaireGroup", Properties.Resources.ToNonGridLuminaireGroup),
@@ -268,14 +275,59 @@ public partial class Velnora
 				ApplicationSettings.Instance.GetValue<ConfigurationData>(BuildingDesign.Helper.EvaluatedPointsGroupConfigurationProperty), roadWay);
 			roadWay.Children.Add(brightness);
 			brightness.UpdateTransformationFromSurfaceNode();
-			try
-			{
-				group.Luminaire = projectViewModel.ServiceProvider.GetService<IFactory<Luminaire>>()?.CreateObject();
-			}
-			catch (UIFactoryCreateValueCanceledException)
-			{ }
+			group.Luminaire = ChooseLuminaire(projectViewModel);
 			project.SelectedItems.SetFrom(road);
 			projectViewModel.OnNodeCreated(road);
+		}
+	}
+
+	/// <summary>
+	/// A new crosswalk across the selected road, in the middle of its length, and the group of the
+	/// poles at its edges with the luminaire chosen from the database on them.
+	/// </summary>
+	private static void OnAddCrosswalk(ProjectViewModel projectViewModel)
+	{
+		var project = projectViewModel.Model;
+		var road = projectViewModel.FindSuitableParent(Helper.CrosswalkSemantic);
+		var boxes = road?.FindSemanticPath(Helper.RoadWaySemantic).Select(r => r.BoundingBox).ToArray();
+		if (boxes == null || boxes.Length == 0)
+			return;
+		using (project.ActionStack.BeginTransaction(Properties.Resources.AddCrosswalk))
+		{
+			var crosswalk = new GeometryNode<Rectangle>(null, Project.Helper.CreateGeneralObjectIlluminationMaterial()) { Name = Properties.Resources.Crosswalk };
+			crosswalk.SetSemantic(Helper.CrosswalkSemantic);
+			var surface = new Rectangle(new Size2(NewCrosswalkWidth, boxes.Max(b => b.MaxCorner.X3) - boxes.Min(b => b.MinCorner.X3)), OriginLocation.BottomLeft);
+			surface.Transform(MatrixD3.Rotation(Vector3.E1, -System.Math.PI / 2));
+			var corner = new Vector3((boxes.Min(b => b.MinCorner.X1) + boxes.Max(b => b.MaxCorner.X1) - NewCrosswalkWidth) / 2, boxes.Max(b => b.MaxCorner.X2), boxes.Min(b => b.MinCorner.X3));
+			surface.Transform(MatrixD3.Translation(corner - surface.BoundingBox.MinCorner));
+			crosswalk.Geometry = surface;
+			road.Children.Add(crosswalk);
+			// The poles stand beside the road at both edges of the crosswalk, turned to light it.
+			var group = new CrosswalkLuminaireGroup
+			{
+				Name = Properties.Resources.CrosswalkLuminaireGroup, Layer = project.GetLayer(Helper.LuminaireLayerId), Placement = CrosswalkLuminaireGroup.PlacementType.Both,
+				LuminaireHeight = 6, CrosswalkEdgeDistance = 1, PoleToRoadDistance = 1, LuminaireToRoadOffset = 1, PoleBranchAngle = System.Math.PI / 2, PoleRotation = System.Math.PI
+			};
+			group.SetSemantic(Helper.LuminaireGroupSemantic);
+			group.Luminaire = ChooseLuminaire(projectViewModel);
+			group.Crosswalk = crosswalk;
+			project.SelectedItems.SetFrom(crosswalk);
+			projectViewModel.OnNodeCreated(crosswalk);
+		}
+	}
+
+	/// <summary>
+	/// The luminaire the user chooses from the database; null when none is chosen.
+	/// </summary>
+	private static Luminaire ChooseLuminaire(ProjectViewModel projectViewModel)
+	{
+		try
+		{
+			return projectViewModel.ServiceProvider.GetService<IFactory<Luminaire>>()?.CreateObject();
+		}
+		catch (UIFactoryCreateValueCanceledException)
+		{
+			return null;
 		}
 	}
 

@@ -122,9 +122,10 @@ namespace BuildingDesign.Velnora
 
 			// Where the luminaires sit: groups in rooms, areas and roads, their luminaires (on poles
 			// along roads) and the luminous surfaces of each; roads with their road ways and the
-			// evaluated points of these. Parents come before their children.
+			// evaluated points of these, and their crosswalks. Parents come before their children.
 			Project.Helper.AddSemanticPath("Area", Helper.RoadSemantic);
 			Project.Helper.AddSemanticPath(Helper.RoadSemantic, Helper.RoadWaySemantic);
+			Project.Helper.AddSemanticPath(Helper.RoadSemantic, Helper.CrosswalkSemantic);
 			Project.Helper.AddSemanticPath(Helper.RoadWaySemantic, "EvaluatedPointsGroup");
 			foreach (var parent in new[] { "Room", "Area", Helper.RoadSemantic })
 				Project.Helper.AddSemanticPath(parent, Helper.LuminaireGroupSemantic);
