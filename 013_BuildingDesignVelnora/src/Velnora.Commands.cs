@@ -263,6 +263,8 @@ public partial class Velnora
 			road.SetSemantic(Helper.RoadSemantic);
 			var roadWay = new GeometryNode<Rectangle>(null, Project.Helper.CreateGeneralObjectIlluminationMaterial()) { Name = Properties.Resources.Roadway };
 			roadWay.SetSemantic(Helper.RoadWaySemantic);
+			// Each lane's traffic direction, by which a crosswalk's poles stand.
+			roadWay.DP.SetValueFast((DynamicProperty)Helper.TraficDirectionsProperty, Enumerable.Repeat(Roads.TraficDirection.Rightward, roadWay.Value(Helper.RoadLinesCountProperty)).ToArray());
 			var surface = new Rectangle(new Size2(NewRoadLength, roadWay.Value(Helper.RoadLinesCountProperty) * roadWay.Value(Helper.RoadLineWidthProperty)), OriginLocation.BottomLeft);
 			surface.Transform(MatrixD3.Rotation(Vector3.E1, -System.Math.PI / 2));
 			roadWay.Geometry = surface;

@@ -9,10 +9,13 @@ namespace LorsaRa.DesignCenter
 	/// </summary>
 	public class MainPage : MainPageBase
 	{
+		readonly ProjectsEditor _noProjectsEditor = new ProjectsEditor();
+
 		/// <summary>
-		/// The editors of the open projects shown in the page, null while the page shows none.
+		/// The editors of the open projects shown in the page; while the page shows none (or not
+		/// yet), an empty one, which has no current project editor.
 		/// </summary>
-		public ProjectsEditor ProjectsEditor => this.FindChild<ProjectsEditor>();
+		public ProjectsEditor ProjectsEditor => this.FindChild<ProjectsEditor>() ?? _noProjectsEditor;
 	}
 
 	/// <summary>
