@@ -668,6 +668,9 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         StopManipulators();
         var project = Model;
         var transaction = project.ActionStack.BeginTransaction(actionName);
+        // Opened past the factory page, the wizard takes the node its interactive factory made.
+        if (wizardData.CurrentPage is BuildingDesign.Node.Wizard.NodeBasePageData)
+            wizardData.CreateNodeIfFactoryIsInteractive();
         bool? result = NavigationService.Current.NavigateTo(wizardData, false);
         var node = wizardData.Node;
         if (result != true)
@@ -850,7 +853,7 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         if (paths == null || paths.Length == 0 || string.IsNullOrEmpty(paths[0]))
             return;
 
-        var dxfNode = _cadDrawingService.ImportCADDrawing(paths[0], null);
+        var dxfNode = _cadDrawingService.ImportCADDrawing(paths[0], null, CreateColorFactory());
         if (dxfNode == null)
             return;
         using (Model.ActionStack.BeginTransaction(Resources.DxfImport))
