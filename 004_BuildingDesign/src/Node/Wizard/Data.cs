@@ -157,7 +157,6 @@ namespace BuildingDesign.Node.Wizard
 			// node's parent and the wizard closes; the factory opens it again past this page.
 			if (currentPageBeforeGoingNext != null && currentPageBeforeGoingNext.NodeFactory.IsInteractive && currentPageBeforeGoingNext.ParentData.Node == null)
 			{
-				// Wizard cancelled while performing CAD interaction.
 				currentPageBeforeGoingNext.NodeFactory.Activate(ProjectViewModel, NodeParent);
 				NavigateBack(true);
 			}
