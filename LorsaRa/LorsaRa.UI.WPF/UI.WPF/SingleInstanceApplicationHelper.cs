@@ -53,7 +53,8 @@ namespace LorsaRa.UI.WPF
 				using var client = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
 				client.Connect(3000);
 				using var writer = new StreamWriter(client);
-				writer.Write(string.Join("\n", _args));
+				// A file is sent by its full path, as the running instance has a working folder of its own.
+				writer.Write(string.Join("\n", Array.ConvertAll(_args, a => File.Exists(a) ? Path.GetFullPath(a) : a)));
 			}
 			catch (Exception e)
 			{
