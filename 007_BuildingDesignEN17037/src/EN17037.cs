@@ -886,7 +886,16 @@ public class EN17037 : DaylightPluginBase
             propertyStep = UpDownViewModel<double>.ConvertStep(quality as IQuality<double>, displayQuality as IQuality<double>, propertyStep);
         }
 
+        DataTemplate qualityTemplate = null;
         Binding itemsBinding = null;
+
+        if (input.ShowQuality && quality is not null)
+        {
+            // The quality viewer uses the display quality when one exists, otherwise the stored
+            // quality.
+            qualityTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<QualifiedValueViewer>(QualifiedValueViewer.ValueProperty, new Binding { Mode = BindingMode.OneWay });
+            qualityTemplate.VisualTree.SetValue(QualifiedValueViewer.QualityProperty, displayQuality ?? quality);
+        }
 
         IValueConverter converter = null;
 
@@ -914,10 +923,8 @@ public class EN17037 : DaylightPluginBase
             }
         }
 
-        // The view model's own template (Themes/Generic.xaml) is the view: its text is typed in and
-        // set from the date and coordinates.
         return
-            LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<double>(null, itemsBinding,
+            LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<double>(qualityTemplate, itemsBinding,
                 (host, v) =>
                 {
                     // The owner is passed on only when it is a project; for any other owner the

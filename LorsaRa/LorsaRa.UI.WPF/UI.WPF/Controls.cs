@@ -361,8 +361,17 @@ namespace LorsaRa.UI.WPF
 		void Update()
 		{
 			string shortcut = Quality?.Shortcut;
+			string symbol = string.IsNullOrEmpty(shortcut) ? null : LorsaRa.Common.Qualities.Helper.FormatQualityShortcut(shortcut);
+			// A view model given as the value (the editor of the number) is shown by its own view, the symbol after it.
+			if (Value is LorsaRa.Common.MVVM.IViewModel)
+			{
+				var unit = new TextBlock { Text = symbol, Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+				DockPanel.SetDock(unit, Dock.Right);
+				Content = new DockPanel { Children = { unit, new ContentPresenter { Content = Value } } };
+				return;
+			}
 			string value = Value is IFormattable formattable ? formattable.ToString(null, CultureInfo.CurrentCulture) : Value?.ToString();
-			Content = string.IsNullOrEmpty(shortcut) ? value : $"{value} {LorsaRa.Common.Qualities.Helper.FormatQualityShortcut(shortcut)}";
+			Content = symbol == null ? value : $"{value} {symbol}";
 		}
 	}
 
