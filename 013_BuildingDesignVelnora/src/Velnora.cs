@@ -144,7 +144,7 @@ public partial class Velnora : PluginBase {
       else if (newValue is GridLuminaireGroup grid && grid.Luminaire != null)
         grid.Transformation = LorsaRa.Math.LinearAlgebra.MatrixD3.Translation(0, CustomLuminaireGroup.GetInitialLuminaireHeight(NodeParent, LorsaRa.Products.Helper.HangingHeight(grid.Luminaire)), 0);
       else if (newValue is GridLuminaireGroupOnSurface onSurface && onSurface.Luminaire != null) {
-        onSurface.SurfaceNode = ProjectViewModel.Model.SelectedItems.OfType<IGeometryNode<Vector3>>().FirstOrDefault(n => n.Geometry is LorsaRa.Math.LinearAlgebra.Geometry.D3.IPlanarGeometry) ?? NodeParent.GetFirstFloorNode();
+        onSurface.SurfaceNode = NodeParent.GetFirstFloorNode();
         onSurface.Height = CustomLuminaireGroup.GetInitialLuminaireHeight(NodeParent, LorsaRa.Products.Helper.HangingHeight(onSurface.Luminaire));
       }
       ProjectViewModel.OnNodeCreated(newValue);
