@@ -197,6 +197,19 @@ namespace BuildingDesign
 			}
 			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
 				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
+			// An opening's lining angles and frame are chosen from the project's presets, whose editor
+			// the selector opens; a project without presets has no selector.
+			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Opening.Helper.LiningAnglesConfigurationProperty.Metadata] = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Opening.LiningInclination>(null,
+				(host, value) => CurrentProjectPresets<Opening.LiningInclination>(Opening.Helper.LiningAnglesConfigurationsProperty) is { } presets ? new Opening.LiningConfigurationSelectorViewModel(presets, value) : null);
+			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Opening.Helper.OpeningFrameProperty.Metadata] = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<Opening.OpeningFrame>(null,
+				(host, value) => CurrentProjectPresets<Opening.OpeningFrame>(Opening.Helper.OpeningFrameConfigurationsProperty) is { } presets ? new Opening.OpeningFrameSelectorViewModel(presets, value) : null);
+			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[Opening.Helper.LiningAnglesConfigurationProperty.Metadata] = true;
+			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[Opening.Helper.OpeningFrameProperty.Metadata] = true;
+		}
+
+		private static IList<T> CurrentProjectPresets<T>(DynamicProperty presetsProperty)
+		{
+			return (Instance?.ProjectsViewModel.GetCurrentProject() as Project.Project)?.Value<IList<T>>(presetsProperty);
 		}
 
 		/// <summary>
