@@ -176,7 +176,7 @@ namespace BuildingDesign
 		/// <summary>
 		/// The transformation of scene nodes is edited in the CAD axes, the position of a node and the
 		/// drawing offset are picked in the CAD program; the project's active plugins are added from a
-		/// group of plugins.
+		/// group of plugins; the CAD files the project was drawn from are listed, each to be removed.
 		/// </summary>
 		private static void InitPropertyTemplates()
 		{
@@ -197,6 +197,8 @@ namespace BuildingDesign
 			}
 			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
 				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
+			LorsaRa.Common.WPF.Metadata.ViewerTemplate[Project.Project.UsedCADFilesProperty.Metadata] =
+				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IList<NamedUri>>(null, ValueControl.CreateAssigningEditorBinding(), (host, files) => new UsedCADFilesViewModel(files));
 		}
 
 		/// <summary>
