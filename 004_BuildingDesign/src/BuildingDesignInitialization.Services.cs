@@ -197,6 +197,23 @@ namespace BuildingDesign
 			}
 			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
 				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
+			// The materials are edited in their view models: an illumination material learns the item and
+			// property it is edited for (a node, the nodes selected together, the room wizard), the
+			// others (also how evaluated points show their values) edit their value alone.
+			ResourceDictionary resources = Application.Current.Resources;
+			resources.Add(LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<LorsaRa.Lighting.Materials.IlluminationMaterial>(null, (host, material) =>
+			{
+				var propertyControl = host.FindParent<LorsaRa.UI.WPF.PropertyDefinitions.PropertyControl>();
+				var viewModel = new IlluminationMaterialViewModel { Model = material, PropertyControlItem = propertyControl?.Item };
+				viewModel.Setup(propertyControl?.Item, propertyControl?.Property);
+				return viewModel;
+			}), ValueControl.AssigningEditorContext, typeof(LorsaRa.Lighting.Materials.IlluminationMaterial));
+			resources.Add(LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<LorsaRa.Modelling.Scene.Materials.SurfaceMaterial<LorsaRa.Math.LinearAlgebra.Vector3>, SurfaceMaterialViewModel>(null, ValueControl.CreateAssigningEditorBinding()),
+				ValueControl.AssigningEditorContext, typeof(LorsaRa.Modelling.Scene.Materials.SurfaceMaterial<LorsaRa.Math.LinearAlgebra.Vector3>));
+			resources.Add(LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<LorsaRa.Modelling.Scene.Materials.TextMaterial<LorsaRa.Math.LinearAlgebra.Vector3>, TextMaterialViewModel>(null, ValueControl.CreateAssigningEditorBinding()),
+				ValueControl.AssigningEditorContext, typeof(LorsaRa.Modelling.Scene.Materials.TextMaterial<LorsaRa.Math.LinearAlgebra.Vector3>));
+			resources.Add(LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<EvaluatedPoints.EvaluatedPointValueMaterial, EvaluatedPointValueMaterialEditorViewModel>(null, ValueControl.CreateAssigningEditorBinding()),
+				ValueControl.AssigningEditorContext, typeof(EvaluatedPoints.EvaluatedPointValueMaterial));
 		}
 
 		/// <summary>

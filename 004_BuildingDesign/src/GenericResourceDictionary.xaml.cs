@@ -98,6 +98,12 @@ namespace BuildingDesign
 
         private void OnRemoteImageMouseUp(object sender, MouseButtonEventArgs e) => ExecuteViewModelCommand(sender, "ButtonUp", e);
 
+        /// <summary>
+        /// Binds a toggle button of a switch of the evaluated points' view (its data context) to the material.
+        /// </summary>
+        private void OnEvaluatedPointValueMaterialToggleButtonLoaded(object sender, RoutedEventArgs e) =>
+            LorsaRa.UI.WPF.MVVM.Helper.FindParentViewModel<EvaluatedPointValueMaterialEditorViewModel>(sender as DependencyObject)?.ExecuteCommand("ButtonInitialized", sender);
+
         private void OnRoofPropertyTableLoadingRow(object sender, System.Windows.Controls.DataGridRowEventArgs e)
         {
             // Numbers rows from 1, e.g. row index 0 gets the header "Wall 1" in the current
