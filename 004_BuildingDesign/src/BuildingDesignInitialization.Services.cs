@@ -197,6 +197,20 @@ namespace BuildingDesign
 			}
 			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Project.Helper.ActivePluginsProperty.Metadata] =
 				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<PluginList, PluginsSelectorViewModel>(null, ValueControl.CreateAssigningEditorBinding());
+			// The observed value of an evaluated points group is chosen among the values compatible with
+			// the group (the one of the properties or of the wizard page), its settings edited apart; the
+			// normal of an illuminance is edited by its direction. A grid of points on a surface rotates
+			// only, and its points are padded inside the surface.
+			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[EvaluatedPointsGroups.Helper.ObservedValueProperty.Metadata] = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<EvaluatedPoints.ObservedValues.IEvaluatedPointValue>(null,
+				(host, value) => EvaluatedPointValueSelector.EnsureEvaluatedPointsGroup(host) is { } group ? new EvaluatedPointValueSelector(group, true) : null);
+			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[EvaluatedPointsGroups.Helper.ObservedValueProperty.Metadata] = true;
+			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[EvaluatedPoints.ObservedValues.IlluminationNormal.NormalProperty.Metadata] = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<LorsaRa.Math.LinearAlgebra.Vector3>(null,
+				(host, normal) => new EvaluatedPoints.ObservedValues.DirectionEditorViewModel { EvaluatedPointsGroupTransformation = (LorsaRa.UI.WPF.MVVM.Helper.FindParentViewModel<ObjectPropertiesViewModel>(host)?.Tag as ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3>)?.Transformation, Model = normal });
+			LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate.SetValue(SceneNode.TransformationProperty.Metadata,
+				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<LorsaRa.Math.LinearAlgebra.ITransformation<LorsaRa.Math.LinearAlgebra.Vector3, double>, RotationEditorViewModel>(null, ValueControl.CreateAssigningEditorBinding()), typeof(GridNodeOnSurfaceFactory), null);
+			LorsaRa.Common.WPF.Metadata.EditorTemplate[EvaluatedPointsGroups.Helper.PointsProperty.Metadata] =
+				LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<GridNodeOnSurfaceFactory, PointsConfigurationViewModel>(null, ValueControl.CreateAssigningEditorBinding());
+			LorsaRa.UI.WPF.PropertyDefinitions.Metadata.ShowEditorDirectly[EvaluatedPointsGroups.Helper.PointsProperty.Metadata] = true;
 		}
 
 		/// <summary>

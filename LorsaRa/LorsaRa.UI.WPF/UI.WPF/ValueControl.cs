@@ -193,7 +193,8 @@ namespace LorsaRa.UI.WPF
 				}
 				try
 				{
-					return Item != null && property.IsReadOnly(Item);
+					// A value that cannot be replaced is still edited in place by its editor template.
+					return Item != null && property.IsReadOnly(Item) && WpfMetadata.EditorTemplate.GetValue(property.Metadata, Item, Context) == null;
 				}
 				catch (Exception)
 				{
