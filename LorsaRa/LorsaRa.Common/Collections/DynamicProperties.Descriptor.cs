@@ -6,38 +6,38 @@ namespace LorsaRa.Common.Collections
 {
 	/// <summary>
 	/// Shows the properties with a value set on the object, beside the members of its class, to
-	/// bindings by their names (a view binds a switch of a material to the property's path).
+	/// bindings by their names (a view binds a switch of a material to the property's path). A
+	/// binding finds a member of the class first; only other names come here.
 	/// </summary>
-	public partial class DynamicProperties : ICustomTypeDescriptor
+	[TypeDescriptionProvider(typeof(DescriptionProvider))]
+	public partial class DynamicProperties
 	{
-		AttributeCollection ICustomTypeDescriptor.GetAttributes() => TypeDescriptor.GetAttributes(this, true);
-
-		string ICustomTypeDescriptor.GetClassName() => TypeDescriptor.GetClassName(this, true);
-
-		string ICustomTypeDescriptor.GetComponentName() => TypeDescriptor.GetComponentName(this, true);
-
-		TypeConverter ICustomTypeDescriptor.GetConverter() => TypeDescriptor.GetConverter(this, true);
-
-		EventDescriptor ICustomTypeDescriptor.GetDefaultEvent() => TypeDescriptor.GetDefaultEvent(this, true);
-
-		PropertyDescriptor ICustomTypeDescriptor.GetDefaultProperty() => TypeDescriptor.GetDefaultProperty(this, true);
-
-		object ICustomTypeDescriptor.GetEditor(Type editorBaseType) => TypeDescriptor.GetEditor(this, editorBaseType, true);
-
-		EventDescriptorCollection ICustomTypeDescriptor.GetEvents() => TypeDescriptor.GetEvents(this, true);
-
-		EventDescriptorCollection ICustomTypeDescriptor.GetEvents(Attribute[] attributes) => TypeDescriptor.GetEvents(this, attributes, true);
-
-		PropertyDescriptorCollection ICustomTypeDescriptor.GetProperties() => ((ICustomTypeDescriptor)this).GetProperties(null);
-
-		PropertyDescriptorCollection ICustomTypeDescriptor.GetProperties(Attribute[] attributes)
+		sealed class DescriptionProvider : TypeDescriptionProvider
 		{
-			var members = TypeDescriptor.GetProperties(this, attributes, true).Cast<PropertyDescriptor>().ToList();
-			var values = GetProperties().Where(p => p.DefaultContextProperty == p && members.All(m => m.Name != p.Name)).Select(p => new ValueDescriptor(p));
-			return new PropertyDescriptorCollection(members.Concat(values).ToArray());
+			public DescriptionProvider() : base(TypeDescriptor.GetProvider(typeof(object)))
+			{
+			}
+
+			public override ICustomTypeDescriptor GetTypeDescriptor(Type objectType, object instance) =>
+				instance is DynamicProperties values ? new ValuesDescriptor(base.GetTypeDescriptor(objectType, instance), values) : base.GetTypeDescriptor(objectType, instance);
 		}
 
-		object ICustomTypeDescriptor.GetPropertyOwner(PropertyDescriptor pd) => this;
+		sealed class ValuesDescriptor : CustomTypeDescriptor
+		{
+			readonly DynamicProperties _values;
+
+			public ValuesDescriptor(ICustomTypeDescriptor parent, DynamicProperties values) : base(parent)
+			{
+				_values = values;
+			}
+
+			public override PropertyDescriptorCollection GetProperties()
+			{
+				PropertyDescriptorCollection members = base.GetProperties();
+				var values = _values.GetProperties().Where(p => p.DefaultContextProperty == p && members.Find(p.Name, false) == null).Select(p => new ValueDescriptor(p));
+				return new PropertyDescriptorCollection(members.Cast<PropertyDescriptor>().Concat(values).ToArray());
+			}
+		}
 
 		/// <summary>
 		/// Reads and writes the value of one property of a <see cref="DynamicProperties"/>.
