@@ -812,9 +812,8 @@ namespace BuildingDesign.Velnora
            
             var editorTemplate = new Func<DataTemplateInput, DataTemplate>(_ =>
            {
-              // Each editor binds to the lamps value itself. The click handler receives the
-              // requesting input, so the popup knows which property and owner it belongs to.
-              var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
+              // Each editor shows the luminaire that owns the lamps, which the click handler opens.
+              var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Source = _.Owner, Mode = BindingMode.OneWay });
               lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "LampsHorizontalTemplate"));
               lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireLamps));
               return lampTemplate;
@@ -838,7 +837,7 @@ namespace BuildingDesign.Velnora
             // driver template.
             var editorTemplateDriver = new Func<DataTemplateInput, DataTemplate>(_ =>
             {
-               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
+               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Source = _.Owner, Mode = BindingMode.OneWay });
                lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty, LorsaRa.UI.WPF.Helper.FindDataTemplate(typeof(Helper), "DriverTemplate"));
                lampTemplate.VisualTree.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(ShowLuminaireDriver));
                return lampTemplate;
@@ -853,7 +852,7 @@ namespace BuildingDesign.Velnora
 
             var productLamp = new Func<DataTemplateInput, DataTemplate>(_ =>
             {
-               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Mode = BindingMode.OneWay });
+               var lampTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<Button>(ContentControl.ContentProperty, new Binding { Source = _.Owner, Mode = BindingMode.OneWay });
                // The button shows the producer's current-culture name. Clicking it opens the lamp
                // popup, not a producer list.
                lampTemplate.VisualTree.SetValue(ContentControl.ContentTemplateProperty,  LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding("Producer.Name.Current") { Mode = BindingMode.OneWay } ));
