@@ -98,6 +98,10 @@ namespace BuildingDesign
 
         private void OnRemoteImageMouseUp(object sender, MouseButtonEventArgs e) => ExecuteViewModelCommand(sender, "ButtonUp", e);
 
+        private void OnLoginButtonMouseEnter(object sender, MouseEventArgs e) => ExecuteViewModelCommand(sender, "OnButtonMouseEnter", e);
+
+        private void OnLoginButtonMouseLeave(object sender, MouseEventArgs e) => ExecuteViewModelCommand(sender, "OnButtonMouseLeave", e);
+
         /// <summary>
         /// Binds a toggle button of a switch of the evaluated points' view (its data context) to the material.
         /// </summary>

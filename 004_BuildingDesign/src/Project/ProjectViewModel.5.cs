@@ -284,6 +284,7 @@ namespace BuildingDesign.Project
                 _contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => true, name, "Visibility", true));
             foreach (string name in new[] { "PackAllChildren", "UnpackAllChildren" })
                 _contextMenuCommands.Add(ContextMenuCommandItemData.CreateForTreeViewItem(item => true, name, "Tree", true));
+            _contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => true, "RegeneratePositions", "Tree", true));
         }
 
         private bool OnCanAddCADObject()
