@@ -265,6 +265,82 @@ namespace BuildingDesign.Project
       }
     }
 
+    /// <summary>
+    /// The selected nodes that a conversion works on: one parent, one semantic, none generated.
+    /// </summary>
+    private List<ISceneNode<Vector3>> SelectedNodesToConvert()
+    {
+      var nodes = Model?.SelectedItems.OfType<ISceneNode<Vector3>>().ToList() ?? new List<ISceneNode<Vector3>>();
+      return IsManipulatingOn || nodes.Any(n => n.IsGenerated() || n.Parent != nodes[0].Parent || n.Semantic() != nodes[0].Semantic()) ? new List<ISceneNode<Vector3>>() : nodes;
+    }
+
+    /// <summary>
+    /// Objects in a room, or the room's parts of the other kind, may become room objects or room cutouts.
+    /// </summary>
+    private bool OnCanConvertToRoomPart(string semantic)
+    {
+      var nodes = SelectedNodesToConvert();
+      return nodes.Count > 0 && nodes[0].Semantic() is "Object" or "RoomObject" or "RoomCutout" && nodes[0].Semantic() != semantic && Helper.CanInsert(nodes[0].Parent?.Semantic(), semantic);
+    }
+
+    private void OnConvertToRoomPart(string semantic, string actionName)
+    {
+      using (Model.ActionStack.BeginTransaction(actionName))
+      {
+        foreach (var node in SelectedNodesToConvert())
+          ConvertNode(node, semantic);
+      }
+    }
+
+    /// <summary>
+    /// The semantic is changed between two refreshes of the tree and the view, as a drop in the tree does it.
+    /// </summary>
+    private void ConvertNode(ISceneNode<Vector3> node, string semantic)
+    {
+      Model.ActionStack.Add(new ConvertToRoomObjectAction(this, node));
+      node.SetSemantic(semantic);
+      Model.ActionStack.Add(new ConvertToRoomObjectAction(this, node));
+    }
+
+    private bool OnCanConvertToRemovedPart()
+    {
+      var nodes = SelectedNodesToConvert();
+      return nodes.Count > 0 && Helper.CanInsert(nodes[0].Semantic(), "RemovedPart");
+    }
+
+    /// <summary>
+    /// The selected objects or building geometries become removed parts of the compound geometry
+    /// (CSGNode) of the first sibling of their semantic they intersect. A sibling that is not a
+    /// compound geometry yet is replaced by a new one, and becomes its added part.
+    /// </summary>
+    private void OnConvertToRemovedPart()
+    {
+      var removedParts = SelectedNodesToConvert();
+      string semantic = removedParts[0].Semantic();
+      var parent = removedParts[0].Parent;
+      var target = CSGNode.FindIntersectedNodes(SceneManager, removedParts.ToArray(), semantic).FirstOrDefault(n => n.Parent == parent && n.Semantic() == semantic);
+      if (target == null)
+        return;
+
+      using (Model.ActionStack.BeginTransaction(Resources.ConvertToCutout))
+      {
+        if (target is not CSGNode csgNode)
+        {
+          csgNode = new CSGNode(new PolygonMesh(), (target as IGeometryNode<Vector3>)?.Material) { Name = target.Name, Layer = target.Layer };
+          csgNode.SetSemantic(semantic);
+          parent.Children.Add(csgNode);
+          ConvertNode(target, "AddedPart");
+          csgNode.Children.Add(target);
+        }
+
+        foreach (var node in removedParts)
+        {
+          ConvertNode(node, "RemovedPart");
+          csgNode.Children.Add(node);
+        }
+      }
+    }
+
     private void OnSceneViewerMouseLeftButtonUp(object sender, EventArgs e)
     {
       // The translator is reset only if it was working on nodes other than the current selection;

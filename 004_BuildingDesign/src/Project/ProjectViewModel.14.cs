@@ -79,6 +79,9 @@ namespace BuildingDesign.Project
             AddTextNodeFactory(new TextNodeFactory(), commons, Helper.CreateTextMaterialForTextNodeFactory);
             commons.Add(new ToolBarCommands(Commands.Add(OnAddCADObject, OnCanAddCADObject, "AddCADObject", Properties.Resources.AddCADObject)));
             commons.Add(new ToolBarCommands(Commands.Add(OnCreateGridNodeObject, OnCanCreateGridNodeObject, "CreateGridNodeObject", Properties.Resources.CreateGridNodeObject)));
+            commons.Add(new ToolBarCommands(Commands.Add(() => OnConvertToRoomPart("RoomObject", Properties.Resources.ConvertToRoomObject), () => OnCanConvertToRoomPart("RoomObject"), ConvertToRoomObject, Properties.Resources.ConvertToRoomObject)));
+            commons.Add(new ToolBarCommands(Commands.Add(() => OnConvertToRoomPart("RoomCutout", Properties.Resources.ConvertToRoomCutout), () => OnCanConvertToRoomPart("RoomCutout"), ConvertToRoomCutout, Properties.Resources.ConvertToRoomCutout)));
+            commons.Add(new ToolBarCommands(Commands.Add(OnConvertToRemovedPart, OnCanConvertToRemovedPart, ConvertToRemovedPart, Properties.Resources.ConvertToCutout)));
 
             AddCommands(MenuGroup.GeneralObjectsGroupId, commons.ToArray());
 
