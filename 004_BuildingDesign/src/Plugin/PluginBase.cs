@@ -443,7 +443,8 @@ namespace BuildingDesign.Plugin
 		}
 
 		/// <summary>
-		/// The buildings, their rooms, ceilings and roofs, the import of a drawing (DXF or PDF) and
+		/// The buildings with their areas and levels, their rooms (also redrawn from CAD), ceilings and
+		/// roofs, the import of a drawing (DXF or PDF) and
 		/// the map.
 		/// </summary>
 		protected void AddBuildingGroupCommands()

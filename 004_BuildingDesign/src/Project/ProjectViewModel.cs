@@ -871,10 +871,6 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
     }
 
     /// <summary>
-    /// Imports the models of the files chosen by the user, as the import dialog made them, into
-    /// the scene as one general object, in one undoable step.
-    /// </summary>
-    /// <summary>
     /// Opens the model catalog: its list and models on the installations server (a setting), the
     /// models kept in the "Models" folder of the program's data.
     /// </summary>
@@ -886,6 +882,10 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
             new LorsaRa.Data.FTP.FTPSettings(DeploymentManager.InstallationsFtpPath, null, null, false, DeploymentManager.Instance.Proxy)), _modelImportService));
     }
 
+    /// <summary>
+    /// Imports the models of the files chosen by the user, as the import dialog made them, into
+    /// the scene as one general object, in one undoable step.
+    /// </summary>
     void OnModelImport()
     {
         StopManipulators();
