@@ -293,13 +293,17 @@ namespace BuildingDesign.Project
     }
 
     /// <summary>
-    /// The semantic is changed between two refreshes of the tree and the view, as a drop in the tree does it.
+    /// The semantic is changed between two refreshes of the tree and the view, as a drop in the tree does it;
+    /// the stack records the second as done, so it is run here (the node stays with its parent, whose tree
+    /// items are re-read).
     /// </summary>
     private void ConvertNode(ISceneNode<Vector3> node, string semantic)
     {
       Model.ActionStack.Add(new ConvertToRoomObjectAction(this, node));
       node.SetSemantic(semantic);
-      Model.ActionStack.Add(new ConvertToRoomObjectAction(this, node));
+      var refresh = new ConvertToRoomObjectAction(this, node);
+      Model.ActionStack.Add(refresh);
+      refresh.Redo();
     }
 
     private bool OnCanConvertToRemovedPart()
@@ -329,6 +333,8 @@ namespace BuildingDesign.Project
           csgNode = new CSGNode(new PolygonMesh(), (target as IGeometryNode<Vector3>)?.Material) { Name = target.Name, Layer = target.Layer };
           csgNode.SetSemantic(semantic);
           parent.Children.Add(csgNode);
+          // Followed from now on, so the parts added below regenerate the building.
+          OnNodeCreated(csgNode);
           ConvertNode(target, "AddedPart");
           csgNode.Children.Add(target);
         }
