@@ -554,8 +554,8 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         Commands.Add<object>(OnAddRoof, OnCanAddRoof, AddRoof, Resources.CreateRoof);
         Commands.Add<object>(OnAddCeiling, OnCanAddCeiling, AddCeiling, Resources.CreateCeiling);
         Commands.Add(OnAddMapNode, OnCanAddMapNode, "AddMapNode", Resources.AddMapNode);
-        Commands.Add(OnDxfImport, OnCanAddCADObject, "DxfImport", Resources.DxfImport);
-        Commands.Add(OnPdfImport, OnCanAddCADObject, "PdfImport", Resources.PdfImport);
+        Commands.Add(OnDxfImport, () => !IsManipulatingOn, "DxfImport", Resources.DxfImport);
+        Commands.Add(OnPdfImport, () => !IsManipulatingOn, "PdfImport", Resources.PdfImport);
         Commands.Add(OnModelImport, () => !IsManipulatingOn, "ModelImport", Resources.ModelImport);
         Commands.Add(OnModelExport, () => Model.SelectedItems.OfType<ISceneNode<Vector3>>().Any(), "ModelExport", Resources.ModelExport);
         Commands.Add(OnShowModelCatalog, () => !IsManipulatingOn, "ShowModelCatalog", Resources.ModelCatalog);
