@@ -167,11 +167,16 @@ namespace LorsaRa.UI.WPF.Reports
 			}
 		}
 
+		/// <summary>
+		/// The content elements below <paramref name="parent"/>, without the rows that take data of
+		/// their own: such a row lists the data shown elsewhere (the table of contents names the
+		/// items), so its page does not count as theirs.
+		/// </summary>
 		static IEnumerable<TextElement> ContentElements(DependencyObject parent)
 		{
 			foreach (object child in LogicalTreeHelper.GetChildren(parent))
 			{
-				if (child is TextElement element)
+				if (child is TextElement element && !(element is TableRow && element.ReadLocalValue(FrameworkContentElement.DataContextProperty) != DependencyProperty.UnsetValue))
 				{
 					yield return element;
 					foreach (var descendant in ContentElements(element))
