@@ -160,11 +160,12 @@ namespace LorsaRa.UI.WPF.Reports
 		}
 
 		/// <summary>
-		/// Called when the report settings changed: builds the report again with <see cref="AutoRefresh"/>.
+		/// Builds the report again for changed settings (an edit of its items); a change of the
+		/// settings themselves calls it with <see cref="AutoRefresh"/> only.
 		/// </summary>
 		protected void OnReportSettingsPropertyChanged()
 		{
-			if (AutoRefresh && Report != null && !Report.IsBusy())
+			if (Report != null && !Report.IsBusy())
 			{
 				Report.Template = null;
 				RefreshTemplate();
@@ -173,7 +174,10 @@ namespace LorsaRa.UI.WPF.Reports
 
 		void OnReportSettingsChanged(object sender, PropertyChangedEventArgs e)
 		{
-			OnReportSettingsPropertyChanged();
+			if (AutoRefresh)
+			{
+				OnReportSettingsPropertyChanged();
+			}
 		}
 
 		protected override void OnModelChanged(Report newValue, Report oldValue)
