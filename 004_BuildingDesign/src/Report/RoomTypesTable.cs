@@ -29,14 +29,14 @@ namespace BuildingDesign.Report
 
 		public void OnFlowDocumentReady()
 			{
-			// A row each room type of the rooms found (registered by the plugin that brings room
+			// A row each room type of the enabled rooms (registered by the plugin that brings room
 			// types), its columns the properties of the types.
 			var roomTypeProperty = DynamicProperty.FromName("RoomType", typeof(Room.Room), false);
 			if (Project is null || roomTypeProperty is null)
 				return;
-			var allRooms = BuildingDesign.Project.Helper.FindSemanticPath(
-				BuildingDesign.Project.Helper.Scene(Project), "Room", "Area", false);
-			var roomTypes = allRooms.OfType<Room.Room>().Select(room => room.GetValue(roomTypeProperty, true) as Room.RoomType)
+			var roomTypes = BuildingDesign.Project.Helper.FindSemanticPath(
+				BuildingDesign.Project.Helper.Scene(Project), "Room", true)
+				.OfType<Room.Room>().Select(room => room.GetValue(roomTypeProperty, true) as Room.RoomType)
 				.Where(roomType => roomType is not null).Distinct().ToArray();
 			if (roomTypes.Length > 0)
 				Blocks.Add(new LorsaRa.UI.WPF.Reports.ItemsPropertiesTable {
