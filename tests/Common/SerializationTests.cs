@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
+using LorsaRa.Common.UserSettings;
 using LorsaRa.Common.XML;
 using Xunit;
 
@@ -51,6 +52,7 @@ namespace BuildingDesign.Tests.Common
 		static readonly DynamicProperty Names = DynamicProperty.Register<NotifyChangeList<string>>("Tests.Serialization.Names", null);
 		static readonly DynamicProperty Caption = DynamicProperty.Register<IMultiCulture<string>>("Tests.Serialization.Caption", null);
 		static readonly DynamicProperty Hidden = DynamicProperty.Register("Tests.Serialization.Hidden", 0);
+		static readonly DynamicProperty Company = DynamicProperty.Register("Tests.Serialization.Company", "");
 
 		static Reader CreateReader()
 		{
@@ -125,6 +127,33 @@ namespace BuildingDesign.Tests.Common
 			Assert.Equal("Tests.Serialization.Unknown", exception.PropertyName);
 			Assert.Same(read, exception.Owner);
 			Assert.Equal(5, exception.Value);
+		}
+
+		[Fact]
+		public void ReadsTheApplicationSettingsWithTheReaderThatReadTheUserSettings()
+		{
+			ApplicationSettings.Instance.AddProperty("Tests", Company);
+			ApplicationSettings.Instance.SetValue(Company, "saved");
+			var saved = new Writer().Serialize(ApplicationSettings.Instance);
+			ApplicationSettings.Instance.SetValue(Company, "");
+			// As the start's user settings reader: its initializer adds an activator with Add.
+			var reader = new Reader();
+			reader.Initializators.Add(r =>
+			{
+				LorsaRa.Common.Helper.AddXMLBasicTypeDeserializators(r.Version, r.Activators, r.XmlParsers);
+				r.Activators.Add(typeof(ValueUserSettings<string>).ToString(), new ValueUserSettings<string>.Activator());
+				r.Activators[typeof(ApplicationSettings).ToString()] = new ApplicationSettings.Activator();
+				r.Activators[typeof(ApplicationSettings.Item).ToString()] = new ApplicationSettings.Item.Activator();
+				r.Activators.AddListActivator<ApplicationSettings.Item>();
+			});
+			reader.Read(new Writer().Serialize("user".ToValueUserSettings("Name")));
+			Assert.Equal("user", ((ValueUserSettings<string>)reader.Deserialize()).Value);
+
+			reader.Read(saved);
+			reader.Deserialize();
+
+			Assert.Empty(reader.Exceptions);
+			Assert.Equal("saved", ApplicationSettings.Instance.GetValue<string>(Company));
 		}
 
 		[Fact]

@@ -21,6 +21,7 @@ namespace LorsaRa.Common.XML
 		readonly Dictionary<int, object> _objects = new Dictionary<int, object>();
 		readonly HashSet<int> _inProgress = new HashSet<int>();
 		readonly List<IDeserializable> _activated = new List<IDeserializable>();
+		List<string> _initializedActivators = new List<string>();
 
 		public Reader()
 		{
@@ -90,10 +91,15 @@ namespace LorsaRa.Common.XML
 			_document = document;
 			Version = (int?)root.Attribute(Names.Version) ?? 0;
 			Exceptions.Clear();
+			// The initializers register anew for each document, with its version: what they
+			// registered for the document read before is taken away first.
+			_initializedActivators.ForEach(key => Activators.Remove(key));
+			string[] registered = Activators.Keys.ToArray();
 			foreach (var initializator in Initializators)
 			{
 				initializator(this);
 			}
+			_initializedActivators = Activators.Keys.Except(registered).ToList();
 			if (Version < MinimalSupportedVersion)
 			{
 				throw new DeserializationException($"Documents of version {Version} are not supported; the oldest supported version is {MinimalSupportedVersion}.");
