@@ -68,7 +68,7 @@ namespace BuildingDesign
 
         private void OnFactoryDoubleClicked(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            LorsaRa.UI.WPF.MVVM.Helper.FireCommandOnParentViewHost<object>(sender as DependencyObject, "Next");
+            LorsaRa.UI.WPF.MVVM.Helper.FireCommandOnParentViewHost<object>(sender as DependencyObject, "GoNext");
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ using CommonResources = LorsaRa.Common.Properties.Resources;
 namespace LorsaRa.Common.MVVM
 {
 	/// <summary>
-	/// The data of a wizard: its pages, the one shown, and the commands "Back", "Next", "Finish"
+	/// The data of a wizard: its pages, the one shown, and the commands "Back", "GoNext", "Finish"
 	/// and "Cancel". <see cref="Closed"/> tells the view that the wizard ended, finished or not.
 	/// </summary>
 	public interface IWizardData : IViewModel
@@ -113,7 +113,7 @@ namespace LorsaRa.Common.MVVM
 		{
 			base.InitCommands();
 			Commands.Add(GoBack, CanGoBack, "Back", UIResources.Back);
-			Commands.Add(GoNext, CanGoNext, "Next", UIResources.Next);
+			Commands.Add(GoNext, CanGoNext, "GoNext", UIResources.Next);
 			Commands.Add(Finish, CanFinish, "Finish", UIResources.Finish);
 			Commands.Add(Cancel, null, "Cancel", CommonResources.Cancel);
 		}

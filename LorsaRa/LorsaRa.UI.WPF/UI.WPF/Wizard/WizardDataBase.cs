@@ -10,7 +10,7 @@ namespace LorsaRa.UI.WPF.Wizard
 {
 	/// <summary>
 	/// The data of a wizard kept in dependency properties: its pages, the commands "Back",
-	/// "Next", "Finish" and "Cancel", and its end.
+	/// "GoNext", "Finish" and "Cancel", and its end.
 	/// </summary>
 	public abstract class WizardDataObject : DependencyObject, IWizardData
 	{
@@ -40,7 +40,7 @@ namespace LorsaRa.UI.WPF.Wizard
 				{
 					_commands = new CommandCollection();
 					_commands.Add(() => _pages.CurrentIndex--, () => _pages.CurrentIndex > 0, "Back", UIResources.Back);
-					_commands.Add(() => _pages.CurrentIndex++, () => _pages.CurrentIndex >= 0 && _pages.CurrentIndex < _pages.Count - 1, "Next", UIResources.Next);
+					_commands.Add(() => _pages.CurrentIndex++, () => _pages.CurrentIndex >= 0 && _pages.CurrentIndex < _pages.Count - 1, "GoNext", UIResources.Next);
 					_commands.Add(OnFinish, CanFinishWizard, "Finish", UIResources.Finish);
 					_commands.Add(() => Close(false), null, "Cancel", CommonResources.Cancel);
 				}
