@@ -169,7 +169,8 @@ namespace LorsaRa.UI.WPF.Wizard
 	}
 
 	/// <summary>
-	/// The data of a wizard of one page, the data itself, notifying the changes of its properties.
+	/// The data of a wizard of one page, the data itself, notifying the changes of its properties;
+	/// "OK" finishes it.
 	/// </summary>
 	public abstract class SimpleOnePageWizardDataBase : SimpleWizardDataBase
 	{
@@ -181,5 +182,11 @@ namespace LorsaRa.UI.WPF.Wizard
 		}
 
 		public override bool CanFinish() => true;
+
+		protected override void InitCommands()
+		{
+			base.InitCommands();
+			Commands.AddOKCommand(Finish, CanFinish);
+		}
 	}
 }
