@@ -154,6 +154,14 @@ namespace BuildingDesign.Tests.Modelling
 			AssertNear(new Vector3(0, 0, -1.5), rows[1].Transformation.TransformPoint(Vector3.Zero));
 		}
 
+		[Fact]
+		public void FactoriesAreKeyedByTheNamesOfTheirShortcuts()
+		{
+			var factories = new LorsaRa.Modelling.Scene.Factories.SceneNodeFactory<Vector3>[] { new CuboidNodeFactory(), new ExtrudedGeometryVectorNodeFactory(), new EllipsoidNodeFactory(), new CylinderNodeFactory(), new TextNodeFactory() };
+
+			Assert.Equal(new[] { "Cuboid", "Prism", "Ellipsoid", "Cylinder", "Text" }, factories.Select(f => f.Id));
+		}
+
 		sealed class DeployedGrid : GridNodeFactory
 		{
 			public DeployedGrid()

@@ -44,9 +44,10 @@ namespace LorsaRa.Modelling.Scene.Factories
 		}
 
 		/// <summary>
-		/// The key of the factory (of its command).
+		/// The key of the factory (of its command): the name of its type without "NodeFactory",
+		/// as "Cuboid" for <c>CuboidNodeFactory</c>.
 		/// </summary>
-		public virtual string Id => GetType().Name;
+		public virtual string Id => GetType().Name.Replace("NodeFactory", "");
 
 		public Action<ISceneNode<V>, ISceneManager<V>> AddNodeToEditor { get; set; }
 

@@ -307,6 +307,8 @@ namespace LorsaRa.Modelling.Scene.D3.Factories
 		Vector3 _heightNormal;
 		bool _reversed;
 
+		public override string Id => "Prism";
+
 		public override string Name => LorsaRa.Math.Properties.Resources.ExtrudedGeometry;
 
 		Polygon Base => (Polygon)EditedGeometry.Base;
