@@ -92,9 +92,9 @@ namespace BuildingDesign.Computations
     public double GetValue(ISceneNode sceneNode, bool useDefaultValue)
     {
       double value = 0;
-      // Without a stored value, gives DefaultValue when asked, else 0; e.g. DefaultValue 0.8 with
-      // no entry gives 0.8 or 0.
-      if (!_values.TryGetValue(sceneNode, out value))
+      // Without a stored value (also for no node, such as the group of a luminaire in none), gives
+      // DefaultValue when asked, else 0; e.g. DefaultValue 0.8 with no entry gives 0.8 or 0.
+      if (sceneNode == null || !_values.TryGetValue(sceneNode, out value))
       {
         value = useDefaultValue ? DefaultValue : 0;
       }

@@ -137,7 +137,7 @@ namespace BuildingDesign.Velnora.Computations
 
 		/// <summary>
 		/// How much of its flux the luminaire of the luminous surface gives in the computation mode,
-		/// in %: the luminaire's own value, else its group's; 0 is switched off.
+		/// in %: the luminaire's own value, else its group's, else the mode's default; 0 is switched off.
 		/// </summary>
 		private static double ModeValue(ISceneNode<Vector3> node, Mode mode)
 		{
