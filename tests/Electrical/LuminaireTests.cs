@@ -114,6 +114,23 @@ namespace BuildingDesign.Tests.Electrical
 		}
 
 		/// <summary>
+		/// The driver editor's columns are copies of the driver's properties whose read only
+		/// metadata is lifted: they write the driver, while the driver's own properties stay read only.
+		/// </summary>
+		[Fact]
+		public void ADriverColumnWhoseReadOnlyIsLiftedWritesTheDriver()
+		{
+			var driver = new LuminaireDriverItem();
+			var power = LuminaireDriverItem.PowerProperty.CloneWithForcedMetadata();
+			power.Metadata.RemoveItemsForKey(Metadata.IsReadOnly.Key);
+
+			power[driver] = 35.0;
+
+			Assert.Equal(35.0, driver.Power);
+			Assert.True(Metadata.IsReadOnly[LuminaireDriverItem.PowerProperty.Metadata]);
+		}
+
+		/// <summary>
 		/// The catalogue's import: the luminaire of an Eulumdat file (1500 lm, turned in the C-planes,
 		/// 300 cd/klm falling to none at 90°) is stored in the user database, a new file in a new folder,
 		/// and read back from it.

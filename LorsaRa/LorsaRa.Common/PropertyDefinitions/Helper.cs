@@ -49,11 +49,14 @@ namespace LorsaRa.Common.PropertyDefinitions
 		}
 
 		/// <summary>
-		/// The read only property <paramref name="name"/> of T.
+		/// The property <paramref name="name"/> of T, shown read only through its metadata, so that
+		/// a copy whose metadata lifts it (an editable column) writes the value.
 		/// </summary>
 		public static PropertyWithDescriptor PropertyOfReadOnly<T>(string name, object resource = null, MetadataCollection metadata = null)
 		{
-			return PropertyOf<T>(name, false, false, resource, metadata);
+			var property = PropertyOf<T>(name, true, false, resource, metadata);
+			Metadata.IsReadOnly[property.Metadata] = true;
+			return property;
 		}
 
 		/// <summary>
