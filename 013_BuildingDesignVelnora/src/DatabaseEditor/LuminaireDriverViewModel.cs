@@ -120,11 +120,13 @@ namespace BuildingDesign.Velnora.DatabaseEditor
     }
 
     /// <summary>
-    /// Edits selected item.
+    /// Edits selected item: its name, power, flux and colour temperature in the editable driver
+    /// properties, in a window of their own.
     /// </summary>
     /// <param name="parameter">Selected item.</param>
     private void OnEdit(object parameter)
     {
+      NavigationService.Current.NavigateTo(new BuildingDesign.ObjectPropertiesViewModel { Model = parameter, Properties = DriverProperties }, false);
     }
 
     /// <inheritdoc/>
