@@ -47,6 +47,27 @@ namespace BuildingDesign.Tests.Common
 			}
 		}
 
+		/// <summary>
+		/// A preset as the project's opening presets are: its activator is private and nested.
+		/// </summary>
+		class Preset : ISerializable
+		{
+			public string Name { get; set; }
+
+			public void Serialize(ISerializationData data) => data.Add(Name, nameof(Name));
+
+			class Activator : IObjectActivator
+			{
+				public bool CanFillProperties => false;
+
+				public object CreateObject(IDeserializationData data) => new Preset { Name = data.GetPropertyValue<string>(nameof(Name)) };
+
+				public void FillProperties(IDeserializationData data, object item)
+				{
+				}
+			}
+		}
+
 		static readonly DynamicProperty Weight = DynamicProperty.Register("Tests.Serialization.Weight", 0.0);
 		static readonly DynamicProperty Names = DynamicProperty.Register<NotifyChangeList<string>>("Tests.Serialization.Names", null);
 		static readonly DynamicProperty Caption = DynamicProperty.Register<IMultiCulture<string>>("Tests.Serialization.Caption", null);
@@ -109,6 +130,18 @@ namespace BuildingDesign.Tests.Common
 			Assert.Equal(new[] { "a", "b" }, readChild.Value<NotifyChangeList<string>>(Names));
 			Assert.Equal("caption", readChild.Value<IMultiCulture<string>>(Caption).Invariant);
 			Assert.Equal(Writer.CurrentVersion, read.ActivatedVersion);
+		}
+
+		[Fact]
+		public void ReadsAListOfAnotherAssemblysTypeThroughItsPrivateNestedActivator()
+		{
+			var presets = new NotifyChangeList<Preset>(new[] { new Preset { Name = "15°" }, new Preset { Name = "30°" } }, true);
+
+			var reader = CreateReader();
+			var read = Assert.IsType<NotifyChangeList<Preset>>(RoundTrip(presets, reader));
+
+			Assert.Empty(reader.Exceptions);
+			Assert.Equal(new[] { "15°", "30°" }, read.Select(preset => preset.Name));
 		}
 
 		[Fact]

@@ -306,6 +306,11 @@ namespace LorsaRa.Common.XML
 						break;
 					}
 				}
+				if (type == null && name.Contains('['))
+				{
+					// A generic type whose arguments stand in other assemblies than the type itself.
+					type = Type.GetType(name, null, (assembly, typeName, ignoreCase) => Find(typeName), false);
+				}
 				_cache[name] = type;
 				return type;
 			}
@@ -317,7 +322,7 @@ namespace LorsaRa.Common.XML
 		/// </summary>
 		public static IObjectActivator NestedActivator(Type type)
 		{
-			Type activatorType = type?.GetNestedType("Activator", BindingFlags.Public);
+			Type activatorType = type?.GetNestedType("Activator", BindingFlags.Public | BindingFlags.NonPublic);
 			if (activatorType == null)
 			{
 				return null;
