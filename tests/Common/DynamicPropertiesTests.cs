@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
@@ -180,6 +181,17 @@ namespace BuildingDesign.Tests.Common
 			Assert.Equal(new object[] { node }, changed);
 			Assert.False(LorsaRa.Common.Metadata.IsEnabled[flag.Metadata]);
 			Assert.Same(flag, flag.Property);
+		}
+
+		[Fact]
+		public void PropertiesRegisteredAsNotDisplayedAreShownAsTheOthers()
+		{
+			var factor = DynamicProperty.RegisterUnset<double>("Tests.Factor", typeof(DynamicProperties), displayed: false);
+			var project = new Node();
+			project.SetValue(factor, 0.5);
+
+			// What the properties control shows: the available properties enabled in its context.
+			Assert.Contains(factor.Property, project.AvailableProperties.Where(p => LorsaRa.Common.Metadata.IsEnabled.GetValue(p.Metadata, project, null)));
 		}
 
 		[Fact]

@@ -400,7 +400,8 @@ namespace LorsaRa.Common.Collections
 		/// Registers a property of values of type T without a default value: an owner without a
 		/// value reads <see cref="UnsetValue"/>.
 		/// </summary>
-		/// <param name="displayed">False keeps the property out of the available properties.</param>
+		/// <param name="displayed">Kept for the callers that tell it; the property is shown anyway, read only
+		/// and in the node factory only where its caller makes it so.</param>
 		/// <param name="isInheritable">True when an owner without a value reads its parent's value.</param>
 		/// <param name="exportable">False keeps the value out of exports.</param>
 		/// <param name="userEditable">False keeps the user from editing the value.</param>
@@ -417,10 +418,6 @@ namespace LorsaRa.Common.Collections
 				AppHasToBeRestartedAfterSettingChange = appHasToBeRestartedAfterSettingChange,
 				SerializeValue = serializeValue,
 			}, true);
-			if (!displayed)
-			{
-				LorsaRa.Common.Metadata.IsEnabled[property.Metadata] = false;
-			}
 			if (!userEditable)
 			{
 				LorsaRa.Common.Metadata.IsReadOnly[property.Metadata] = true;
