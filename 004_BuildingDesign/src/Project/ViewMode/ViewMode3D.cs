@@ -834,9 +834,9 @@ namespace BuildingDesign.Project.ViewMode {
 		#region Static methods
 
 		public static ViewMode3D CreateInitialized() {
-			NotifyChangeList<ViewModeItem<Vector3>> viewModeItems = new NotifyChangeList<ViewModeItem<Vector3>>();
-			NotifyChangeList<ViewModeItem<Vector3>> additionalViewModeItems = new NotifyChangeList<ViewModeItem<Vector3>>();
-			NotifyChangeList<ViewModeItem<Vector3>> hiddenViewModeItems = new NotifyChangeList<ViewModeItem<Vector3>>();
+			NotifyChangeList<ViewModeItem<Vector3>> viewModeItems = new NotifyChangeList<ViewModeItem<Vector3>>(true);
+			NotifyChangeList<ViewModeItem<Vector3>> additionalViewModeItems = new NotifyChangeList<ViewModeItem<Vector3>>(true);
+			NotifyChangeList<ViewModeItem<Vector3>> hiddenViewModeItems = new NotifyChangeList<ViewModeItem<Vector3>>(true);
 			SurfaceMaterial<Vector3> defaultMaterial = new SurfaceMaterial<Vector3>(SurfaceModes.WireAndFillOnly, new ColorBrush(Colors.White), Helper.DefaultMeshParameters, Helper.CreateCurveMaterial());
 			TextMaterial<Vector3> defaultTextMaterial = Helper.CreateTextMaterial();
 
