@@ -134,7 +134,12 @@ namespace BuildingDesign
             if (item.Key == null)
                 return base.DoOpen(stream, ref readOnly);
             else
+            {
+                // An imported document is opened as a new one, so saving it asks for a file
+                // instead of writing the program's package over the imported one.
+                readOnly = true;
                 return item.Value(stream);
+            }
         }
 
         protected override void OnOpenEnd(Package package, IDocument document)
