@@ -29,14 +29,15 @@ namespace BuildingDesign.Report
 
 		public void OnFlowDocumentReady()
 			{
-			// A row each room type of the enabled rooms (registered by the plugin that brings room
-			// types), its columns the properties of the types.
+			// A row each room type of the rooms (registered by the plugin that brings room types), its
+			// columns the properties of the types. No path is forbidden: every path to a room passes
+			// through Area, so forbidding it found no room.
 			var roomTypeProperty = DynamicProperty.FromName("RoomType", typeof(Room.Room), false);
 			if (Project is null || roomTypeProperty is null)
 				return;
-			var roomTypes = BuildingDesign.Project.Helper.FindSemanticPath(
-				BuildingDesign.Project.Helper.Scene(Project), "Room", true)
-				.OfType<Room.Room>().Select(room => room.GetValue(roomTypeProperty, true) as Room.RoomType)
+			var allRooms = BuildingDesign.Project.Helper.FindSemanticPath(
+				BuildingDesign.Project.Helper.Scene(Project), "Room", (string) null, false);
+			var roomTypes = allRooms.OfType<Room.Room>().Select(room => room.GetValue(roomTypeProperty, true) as Room.RoomType)
 				.Where(roomType => roomType is not null).Distinct().ToArray();
 			if (roomTypes.Length > 0)
 				Blocks.Add(new LorsaRa.UI.WPF.Reports.ItemsPropertiesTable {
