@@ -67,9 +67,9 @@ namespace LorsaRa.Common.MVVM
 		public virtual bool CanGoNext() => _pages.CurrentIndex >= 0 && _pages.CurrentIndex < _pages.Count - 1;
 
 		/// <summary>
-		/// Whether the wizard can finish: on its last page.
+		/// Whether the wizard can finish: on any page shown; a wizard narrows it to when its data is complete.
 		/// </summary>
-		public virtual bool CanFinish() => _pages.Count > 0 && _pages.CurrentIndex == _pages.Count - 1;
+		public virtual bool CanFinish() => _pages.CurrentIndex >= 0;
 
 		public virtual void GoBack()
 		{
