@@ -83,7 +83,7 @@ namespace BuildingDesign
         public static void FillFromSettings(Company company)
         {
             company.Name = ApplicationSettings.Instance.GetValue<IMultiCulture<string>>(Helper.NameProperty).CloneOrDefault();
-            company.Address = ApplicationSettings.Instance.GetValue<Address>(Helper.AddressProperty).CloneOrDefault();
+            company.Address = ApplicationSettings.Instance.GetValue<Address>(Helper.AddressProperty).CloneOrDefault(new Address());
             company.Email = ApplicationSettings.Instance.GetValue<Email>(Helper.EmailProperty).CloneOrDefault();
             company.PhoneNumber = ApplicationSettings.Instance.GetValue<PhoneNumber>(Helper.PhoneNumberProperty).CloneOrDefault();
             company.WebSite = ApplicationSettings.Instance.GetValue<WebSite>(Helper.WebSiteProperty).CloneOrDefault();            
