@@ -471,6 +471,9 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
         _selectedItemsViewModel.Project = newValue;
 
         _sceneEditor = new ProjectSceneEditor(this);
+        // The project's view mode takes this editor as its host and, from now on, rebuilds itself
+        // when its items are switched (the plugins' items added below too).
+        newValue.ViewMode3D().ProjectViewModel = this;
         _sceneEditor.WorkingPlane = newValue.WorkingPlane();
         if (_sceneEditor.WorkingPlane is ISceneNode<Vector3> workingPlane)
             AddWorkingPlaneAxisNode(workingPlane);
@@ -524,6 +527,8 @@ public partial class ProjectViewModel : SimpleViewModelBase<Project>, IWeakEvent
             InitServices();
 
         UpdateCurrentNodes();
+        // Its items were set (or read) before it was joined, so its viewers are built once here.
+        newValue.ViewMode3D().ReCreateViewMode();
         _viewModeEditorViewModel = new ViewModeEditorViewModel(CurrentRoomOrArea?.IsRoom() ?? false) { Model = newValue.ViewMode3D() };
         RegenerateResultsOverviewAfterWhile();
     }
