@@ -158,6 +158,10 @@ namespace BuildingDesign.Velnora
 		{
 			base.OnActivated(projectViewModel);
 			BuildingDesign.Computations.Helper.InitDefaultComputationMode(projectViewModel.Model);
+			// The luminaires' characteristics and axes in the project's view mode (once, a saved project holds them).
+			var additionalViewModeItems = Project.Helper.ViewMode3D(projectViewModel.Model).AdditionalViewModeItems;
+			if (!additionalViewModeItems.Any(i => i.Id == "LuminaireCharacteristics"))
+				VelnoraViewMode3D.AddViewModeItems(additionalViewModeItems);
 		}
 
 		/// <summary>
