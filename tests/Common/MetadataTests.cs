@@ -18,6 +18,16 @@ namespace BuildingDesign.Tests.Common
 		{
 		}
 
+		class Room
+		{
+			public Owner Inner { get; } = new Owner();
+		}
+
+		class House
+		{
+			public Room Room { get; } = new Room();
+		}
+
 		[Fact]
 		public void FindsTheValueOfTheNearestOwnerTypeAndContext()
 		{
@@ -61,6 +71,22 @@ namespace BuildingDesign.Tests.Common
 			Assert.False(width.IsReadOnly(owner));
 			Assert.True(name.IsReadOnly(owner));
 			Assert.False(width.TryGetValue("not an owner", out _));
+		}
+
+		[Fact]
+		public void SubPropertiesAreNamedByTheirDottedPathAndReadByTheirOwnName()
+		{
+			IProperty room = PropertyHelper.PropertyOf<House>(nameof(House.Room)), inner = PropertyHelper.PropertyOf<Room>(nameof(Room.Inner));
+			IProperty width = PropertyHelper.PropertyOf<Owner>(nameof(Owner.Width));
+			IProperty nested = room.SubProperty(inner).SubProperty(width);
+			var comparer = new PropertiesNameComparer();
+			comparer.PropertyMap["Width"] = -1;
+
+			Assert.Equal("Inner.Width", inner.SubProperty(width).Name);
+			Assert.Equal("Room.Inner.Width", nested.Name);
+			Assert.Equal("Room.Inner.Width", room.SubProperty(inner.SubProperty(width)).Name);
+			Assert.Equal("Width", nested.NameWithMetadata());
+			Assert.True(comparer.Compare(nested, inner.SubProperty(PropertyHelper.PropertyOf<Owner>(nameof(Owner.Name)))) < 0);
 		}
 	}
 }

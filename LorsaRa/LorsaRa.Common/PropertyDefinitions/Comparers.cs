@@ -11,8 +11,8 @@ namespace LorsaRa.Common.PropertyDefinitions
 	}
 
 	/// <summary>
-	/// Orders properties by the rank given to their names in <see cref="PropertyMap"/> (0 for the
-	/// others), then by their display names.
+	/// Orders properties by the rank given to their own names in <see cref="PropertyMap"/> (0 for
+	/// the others; a sub property ranks as its innermost child), then by their display names.
 	/// </summary>
 	public class PropertiesNameComparer : IComparer<IProperty>
 	{
@@ -36,7 +36,7 @@ namespace LorsaRa.Common.PropertyDefinitions
 			{
 				return x == null ? -1 : 1;
 			}
-			int result = Rank(PropertyMap, x.Name).CompareTo(Rank(PropertyMap, y.Name));
+			int result = Rank(PropertyMap, x.OwnName()).CompareTo(Rank(PropertyMap, y.OwnName()));
 			return result != 0 ? result : string.Compare(x.NameWithMetadata(), y.NameWithMetadata(), StringComparison.CurrentCulture);
 		}
 

@@ -270,6 +270,12 @@ namespace LorsaRa.Common.PropertyDefinitions
 		}
 
 		/// <summary>
+		/// The own name of <paramref name="property"/>: the last part of its dotted name, so that of
+		/// the innermost child of a sub property (and of a property that wraps one under its name).
+		/// </summary>
+		public static string OwnName(this IProperty property) => property.Name.Substring(property.Name.LastIndexOf('.') + 1);
+
+		/// <summary>
 		/// The object that owns the innermost property of <paramref name="property"/> read from
 		/// <paramref name="item"/>: the item itself for a property that is not a sub property.
 		/// </summary>
@@ -287,12 +293,12 @@ namespace LorsaRa.Common.PropertyDefinitions
 		}
 
 		/// <summary>
-		/// The display name of <paramref name="property"/>, its name when it has none.
+		/// The display name of <paramref name="property"/>, its own name when it has none.
 		/// </summary>
 		public static string NameWithMetadata(this IProperty property, object owner = null, string context = null)
 		{
 			ValidationHelper.ValidateNonNullArgument(property, nameof(property));
-			return Metadata.Text(Metadata.Name.GetValue(property.Metadata, owner, context)) ?? property.Name;
+			return Metadata.Text(Metadata.Name.GetValue(property.Metadata, owner, context)) ?? property.OwnName();
 		}
 
 		/// <summary>

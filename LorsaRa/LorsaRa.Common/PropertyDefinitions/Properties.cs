@@ -150,13 +150,14 @@ namespace LorsaRa.Common.PropertyDefinitions
 	}
 
 	/// <summary>
-	/// The property <see cref="Child"/> of the value of the property <see cref="Parent"/>. Writing a
-	/// sub property of a value type writes the changed value back into the parent.
+	/// The property <see cref="Child"/> of the value of the property <see cref="Parent"/>, named by
+	/// their dotted names ("Supplier.Name"). Writing a sub property of a value type writes the
+	/// changed value back into the parent.
 	/// </summary>
 	public class SubProperty : PropertyBase
 	{
 		public SubProperty(IProperty parent, IProperty child, MetadataCollection metadata = null)
-			: base(metadata ?? new MetadataCollection(child?.Metadata), child?.Name ?? "?")
+			: base(metadata ?? new MetadataCollection(child?.Metadata), $"{parent?.Name}.{child?.Name}")
 		{
 			ValidationHelper.ValidateNonNullArgument(parent, nameof(parent));
 			ValidationHelper.ValidateNonNullArgument(child, nameof(child));
