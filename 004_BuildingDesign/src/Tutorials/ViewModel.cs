@@ -641,7 +641,8 @@ namespace BuildingDesign.Tutorials
 			_player.Stop();
 			_playList = commentSoundFiles.ToList();
 			StartPlayingNextFile();
-			_player.Play();
+			if (_currentFile != null)
+				_player.Play();
 		}
 
 		private void StartPlayingNextFile()
@@ -656,7 +657,18 @@ namespace BuildingDesign.Tutorials
 
 			// The file is taken off the list before playback, so each stop event moves on to the
 			// next file.
-			_currentFile = new Mp3FileReader(_playList[0]);
+			try
+			{
+				_currentFile = new Mp3FileReader(_playList[0]);
+			}
+			catch (Exception ex)
+			{
+				// A narration that was not downloaded is not played, nor the rest of its step's; the tour goes on.
+				ApplicationLog.Instance.AddException(ex);
+				_currentFile = null;
+				_playList.Clear();
+				return;
+			}
 			_playList.RemoveAt(0);
 			_player.Init(_currentFile);
 			_player.Play();
