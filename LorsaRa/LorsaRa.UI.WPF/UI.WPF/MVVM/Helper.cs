@@ -38,14 +38,15 @@ namespace LorsaRa.UI.WPF.MVVM
 		static readonly Dictionary<IViewModel, Navigation> _navigations = new Dictionary<IViewModel, Navigation>();
 
 		/// <summary>
-		/// Shows view models in windows and pages of the main window, and message boxes, file
-		/// dialogs and drags, with WPF.
+		/// Shows view models in windows and pages of the main window, and message boxes (no longer
+		/// answered by a forced result), file dialogs and drags, with WPF.
 		/// </summary>
 		public static void SetWPFImplementations(this NavigationService navigationService)
 		{
 			navigationService.DefaultNavigation = Navigate;
 			navigationService.NavigateBackImplementation = NavigateBack;
 			navigationService.ShowMessageBoxImplementation = ShowMessageBox;
+			navigationService.SetShowMessageBoxImplementationResult(null);
 			navigationService.ShowSaveDialogImplementation = ShowSaveDialog;
 			navigationService.ShowOpenDialogImplementation = ShowOpenDialog;
 			navigationService.DragStartImplementation = DragStart;
