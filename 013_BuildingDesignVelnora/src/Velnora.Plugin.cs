@@ -143,6 +143,7 @@ namespace BuildingDesign.Velnora
 		protected override void DoOnLoaded()
 		{
 			MenuGroup.RegisterMenuGroup(MenuGroup.GetSortIndex(MenuGroup.GeneralObjectsGroupId) + 2, LuminairesMenuGroupId, Properties.Resources.Luminaires);
+			ViewMode3D.AddIlluminationViewItems(ViewMode3D.AvailableViewModeItems);
 			VelnoraViewMode3D.AddViewModeItems(ViewMode3D.AvailableAdditionalViewModeItems);
 		}
 
@@ -158,8 +159,12 @@ namespace BuildingDesign.Velnora
 		{
 			base.OnActivated(projectViewModel);
 			BuildingDesign.Computations.Helper.InitDefaultComputationMode(projectViewModel.Model);
-			// The luminaires' characteristics and axes in the project's view mode (once, a saved project holds them).
-			var additionalViewModeItems = Project.Helper.ViewMode3D(projectViewModel.Model).AdditionalViewModeItems;
+			// The shared illumination items, illumination shown only when they were added (as the daylight plugins do),
+			// and the luminaires' characteristics and axes in the project's view mode (once, a saved project holds them).
+			var viewMode3D = Project.Helper.ViewMode3D(projectViewModel.Model);
+			if (ViewMode3D.AddIlluminationViewItems(viewMode3D.ViewModeItems))
+				viewMode3D.SetViewIllumination();
+			var additionalViewModeItems = viewMode3D.AdditionalViewModeItems;
 			if (!additionalViewModeItems.Any(i => i.Id == "LuminaireCharacteristics"))
 				VelnoraViewMode3D.AddViewModeItems(additionalViewModeItems);
 		}
