@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using LorsaRa.Common;
 using LorsaRa.Common.Collections;
 using LorsaRa.Common.PropertyDefinitions;
@@ -26,6 +27,12 @@ namespace BuildingDesign.Tests.Common
 		class House
 		{
 			public Room Room { get; } = new Room();
+		}
+
+		class Ranked
+		{
+			public double Alpha { get; set; }
+			public double Zulu { get; set; }
 		}
 
 		[Fact]
@@ -87,6 +94,17 @@ namespace BuildingDesign.Tests.Common
 			Assert.Equal("Room.Inner.Width", room.SubProperty(inner.SubProperty(width)).Name);
 			Assert.Equal("Width", nested.NameWithMetadata());
 			Assert.True(comparer.Compare(nested, inner.SubProperty(PropertyHelper.PropertyOf<Owner>(nameof(Owner.Name)))) < 0);
+		}
+
+		[Fact]
+		public void ARankGivenThroughTheNameComparerOrdersASortByTheGroupComparer()
+		{
+			var properties = new List<IProperty> { PropertyHelper.PropertyOf<Ranked>(nameof(Ranked.Alpha)), PropertyHelper.PropertyOf<Ranked>(nameof(Ranked.Zulu)) };
+			PropertiesNameComparer.Instance.PropertyMap[nameof(Ranked.Zulu)] = -1;
+
+			properties.Sort(PropertiesGroupNameComparer.Instance);
+
+			Assert.Equal(nameof(Ranked.Zulu), properties[0].Name);
 		}
 	}
 }

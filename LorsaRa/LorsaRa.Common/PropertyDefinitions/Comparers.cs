@@ -17,9 +17,10 @@ namespace LorsaRa.Common.PropertyDefinitions
 	public class PropertiesNameComparer : IComparer<IProperty>
 	{
 		/// <summary>
-		/// The comparer of the property tables of the application.
+		/// The comparer of the property tables of the application: the one of
+		/// <see cref="PropertiesGroupNameComparer.Instance"/>, so that both share one map.
 		/// </summary>
-		public static PropertiesNameComparer Instance { get; } = new PropertiesNameComparer();
+		public static PropertiesNameComparer Instance { get; } = PropertiesGroupNameComparer.Instance;
 
 		/// <summary>
 		/// The ranks of properties by name; lower ranks come first.
