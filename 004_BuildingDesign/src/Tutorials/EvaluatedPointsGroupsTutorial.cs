@@ -240,9 +240,9 @@ namespace BuildingDesign.Tutorials
             chapter.AddCommentSK("Ak nastavíme odsadenie, prepočíta sa počet a rozstup.");
             chapter.AddCommentEN("If we change the padding, the count and step will be recalculated.");
 
-            // Padding values 0.6 and 0.3 are passed to the shared helper, which adds the cursor
-            // and set steps.
-            Helper.AddSetEvaluatedPointsGroupSteps(chapter, 0.6, 0.3);
+            // The left and front paddings 0.6 and 0.3 are set through the shared helper, which adds
+            // the cursor and set steps.
+            Helper.AddSetEvaluatedPointsGroupPaddings(chapter, 0.6, 0.3);
         }
 
         private static void AppendSetPointCountWithoutRecomputationChapter(Tutorial tutorial)
