@@ -74,10 +74,12 @@ namespace BuildingDesign
                                                             "\"" + ApplicationInfo.Instance.Path + "\"");
         }
 
+        private static Mutex instanceMutex;
+
         protected override void Init()
         {
             bool createdNew;
-            Mutex mutex = new Mutex(true, @"BuildingDesign", out createdNew);
+            instanceMutex = new Mutex(true, @"BuildingDesign", out createdNew);
             base.Init();
         }
 
