@@ -267,6 +267,16 @@ namespace BuildingDesign.Tests.Lighting
 			Assert.Equal(points[2].Illumination.X1 + points[2].DaylightRatio.X1 * 10000, points[2].CompoundIllumination(10000).X1, tolerance: 0.01);
 		}
 
+		/// <summary>A material made of a colour reflects as much as the colour is light: a mid grey reflects half.</summary>
+		[Fact]
+		public void AMaterialOfAColourReflectsItsLuminance()
+		{
+			var material = new LorsaRa.Lighting.Materials.IlluminationMaterial(new LorsaRa.Common.Colors.ColorScRGB(0.5f, 0.5f, 0.5f), null);
+
+			Assert.Equal(0.5, material.Reflectance, 3);
+			Assert.Equal(0.5, material.ReflectanceSpectrum.X1, 3);
+		}
+
 		/// <summary>
 		/// The kind of a radiosity kept in a project file: the daylight kind, which EN 17037's
 		/// floor, window and ratio kinds also name, is written and read back as Daylight.

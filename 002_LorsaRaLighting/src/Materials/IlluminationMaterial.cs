@@ -161,7 +161,7 @@ namespace LorsaRa.Lighting.Materials
 
 		private void UpdateReflectanceSpectrum()
 		{
-			this._reflectanceSpectrum = UpdateSpectrum(this.Reflectance, Helper.ToVector(this.Color));
+			this._reflectanceSpectrum = UpdateSpectrum(IlluminationMaterial.ComputeReflectance(Helper.ToVector(this.Color)), Helper.ToVector(this.Color));
 		}
 
 		/// <summary>
