@@ -121,7 +121,7 @@ public class LuminescentGeometry
     {
         if (transformation != null)
         {
-            opticalAxis = transformation.TransformVector(normal);
+            opticalAxis = transformation.TransformVector(normal).Normalized;
             return MatrixD3.Rotation(opticalAxis, Vector3.E2Negated, Vector3.Zero);
         }
         else
