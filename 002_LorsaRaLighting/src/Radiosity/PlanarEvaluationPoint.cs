@@ -272,7 +272,9 @@ namespace LorsaRa.Lighting.Radiosity
                                 if (openingSide.Intersectable.Intersects(
                                        pos, direction3, LineTypes.Segment, 1e-6))
                                 {
-                                    var angle = Math.LinearAlgebra.Helper.AngleNormalized(direction, openingNormal);
+                                    var angle = direction.DotProduct(openingNormal) >= 0 ?
+                                        Math.LinearAlgebra.Helper.AngleNormalized(direction, openingNormal) :
+                                        Math.LinearAlgebra.Helper.AngleNormalized(direction, openingNormal.Negated);
 
                                     // One factor applies to all three channels, so transmission
                                     // through the opening does not change the ratio between
