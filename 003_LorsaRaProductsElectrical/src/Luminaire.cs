@@ -269,9 +269,12 @@ namespace LorsaRa.Products.Electrical
                 double result = 0.0;
                 foreach (var lampQuantity in readonlyLamps)
                 {
-                    // Unlike the text builders and GetLampInputPowerSum, this loop does not skip
-                    // null entries or entries with a null Item.
-                    result += lampQuantity.Item.LuminousFlux * lampQuantity.Quantity;
+                    // Like the text builders and GetLampInputPowerSum, this loop skips null
+                    // entries and entries with a null Item.
+                    if (lampQuantity?.Item != null)
+                    {
+                        result += lampQuantity.Item.LuminousFlux * lampQuantity.Quantity;
+                    }
                 }
                 return result;
             }

@@ -54,6 +54,17 @@ namespace BuildingDesign.Tests.Electrical
 			Assert.Equal(50, luminaire.ComputedEfficiency, 2);
 		}
 
+		/// <summary>A lamp row whose lamp is not chosen yet adds no flux, as it adds no power.</summary>
+		[Fact]
+		public void ALampRowWithoutALampAddsNoFlux()
+		{
+			var luminaire = NewLuminaire();
+			luminaire.Lamps.Add(new ItemQuantityWritable<Lamp, int>(null, 1));
+
+			Assert.Equal(2500, luminaire.TotalFlux);
+			Assert.Equal(26, luminaire.GetLampInputPowerSum());
+		}
+
 		[Fact]
 		public void KeepsItsLampsDriversAndCharacteristicThroughTheXmlSerialization()
 		{
