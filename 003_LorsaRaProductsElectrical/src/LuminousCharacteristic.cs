@@ -430,10 +430,15 @@ namespace LorsaRa.Products.Electrical
 					cPlane2 = this.LuminousIntensities[planeIndex2];
 					double angle1 = cPlane1.Angle;
 					double angle2 = cPlane2.Angle;
-					// For a pair of planes that wraps across ±π, the second angle is moved up by
-					// 2π so that the distance comparison stays continuous.
+					// For a pair of planes that wraps across ±π, the pair is unfolded onto the
+					// side where csym lies, so that the distance comparison stays continuous.
 					if (angle1 > angle2)
-						angle2 += 2 * System.Math.PI;
+					{
+						if (csym <= angle2)
+							angle1 -= 2 * System.Math.PI;
+						else
+							angle2 += 2 * System.Math.PI;
+					}
 					if ((csym - angle1) > (angle2 - csym))
 					{
 						cPlane1 = cPlane2;
