@@ -190,9 +190,10 @@ namespace BuildingDesign.CAD
             // points.
             translation.M42 = VerticalOffset;
             var polygon = new Polygon(light);
-            // Collinear or coincident points give no plane normal; the object stays removed but
-            // Object keeps its old reference.
+            // Collinear or coincident points give no plane normal; the object stays removed and
+            // Object is reset to null.
             if (polygon.PlaneNormal.IsNaN()) { 
+                Object = null;
                 return;
             }
             // The polygon is flipped to face +Y so the extrusion goes upward.
