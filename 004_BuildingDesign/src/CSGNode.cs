@@ -230,7 +230,9 @@ namespace BuildingDesign
                 if (nodes.Contains(intersectedNode))
                     continue;
 
-                var intersectedNodePolygonMesh = (intersectedNode.Geometry as IMeshable<ISurfaceMeshParameters<Vector3>, Vector3>).ToPolygons(Project.Helper.SimpleMeshParameters);
+                var intersectedNodePolygonMesh = (intersectedNode.Geometry as IMeshable<ISurfaceMeshParameters<Vector3>, Vector3>)?.ToPolygons(Project.Helper.SimpleMeshParameters);
+                if (intersectedNodePolygonMesh == null)
+                    continue;
                 
                 var transformation = LorsaRa.Modelling.Scene.Nodes.Helper.Transformation(intersectedNode, parentNode);
                 if (transformation != null)
