@@ -263,6 +263,16 @@ namespace BuildingDesign.Computations
         return null;
       }
 
+      // When only evaluated points computations were prepared, the nodes themselves are tracked so
+      // that completion still recreates their views.
+      if (_scenes.Count == 0)
+      {
+        foreach (var sceneNode in sceneNodes)
+        {
+          _scenes.Add(sceneNode);
+        }
+      }
+
       SortComputations();
 
       var multiComputation = new MultiComputation(PendingComputations.ToArray());
