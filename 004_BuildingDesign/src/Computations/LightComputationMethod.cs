@@ -344,7 +344,7 @@ namespace BuildingDesign.Computations
                 {
                     // A freshly meshed geometry still carries its own transformation, which is
                     // applied into the points here.
-                    mesh = geometry.ToPolygons(meshParameters);
+                    mesh = geometry.ToPolygons(parameters);
                     mesh.ApplyTransformation();
                 }
                 mesh.RemoveInvalidParts();
@@ -1336,6 +1336,8 @@ namespace BuildingDesign.Computations
                 var node = illuminatedNodes[i];
                 if (node.Semantic() == SemanticMapping.Opening.Name)
                 {
+                    boxes.Add(null);
+                    intersectables.Add(empty);
                     continue;
                 }
                 IIntersectable<Vector3> intersectable = null;
