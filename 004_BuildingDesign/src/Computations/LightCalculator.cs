@@ -839,7 +839,7 @@ namespace BuildingDesign.Computations
 
           foreach (var group in computation.ComputedNode.GetEnabledEvaluatedPointsGroups())
           {
-            group.ObservedValue.Clear(group, false);
+            group.ObservedValue?.Clear(group, false);
           }
         }       
       }

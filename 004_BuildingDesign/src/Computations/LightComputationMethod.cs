@@ -215,7 +215,7 @@ namespace BuildingDesign.Computations
                 Helper.ClearIlluminatedMeshes(node);
                 foreach (var observedNode in Helper.GetEnabledEvaluatedPointsGroups(node))
                 {
-                    observedNode.ObservedValue.Clear(observedNode, false);
+                    observedNode.ObservedValue?.Clear(observedNode, false);
                 }
 
                 // With no computation on the node there are no dependent rooms to clear.

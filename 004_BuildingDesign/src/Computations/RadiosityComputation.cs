@@ -245,7 +245,7 @@ namespace BuildingDesign.Computations
 			foreach(IEvaluatedPointsGroup g in groups)
 			{
 				// Force values recomputation.
-				g.ObservedValue.Clear(g, false);
+				g.ObservedValue?.Clear(g, false);
 
 				// Synchronously regenerate points.
 				if(g is IAutomaticalyUpdatedGroup)
