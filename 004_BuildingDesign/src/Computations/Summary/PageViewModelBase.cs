@@ -84,8 +84,14 @@ namespace BuildingDesign.Computations.Summary
 			return GetRegenerationData().ProcessAsync(DoRegenerate, AppInitialization.Instance.BackgroundTaskScheduler, false)
 			                           .ContinueWith(t =>
 			                           {
-				                           ProcessRegenerationResult(t.Result);
-				                           IsLoading = false;
+				                           try
+				                           {
+					                           ProcessRegenerationResult(t.Result);
+				                           }
+				                           finally
+				                           {
+					                           IsLoading = false;
+				                           }
 			                           }, AppInitialization.Instance.MainThreadTaskScheduler);
 		}
 
