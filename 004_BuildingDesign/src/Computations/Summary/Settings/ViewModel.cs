@@ -138,6 +138,7 @@ namespace BuildingDesign.Computations.Summary.Settings
             string propertyName = e.PropertyName;
             IProperty propertyDef = FindProperty(propertyName);
             if (propertyDef == null) return;
+            if (SelectedItems == null || !SelectedItems.Contains(sender as ISceneNode)) return;
 
             // The sender is excluded so the value is not written back onto the node it came from.
             ISceneNode[] nodesToAssign = LorsaRa.Common.Collections.Helper.Except(SelectedItems, sender as ISceneNode).ToArray();
@@ -187,8 +188,11 @@ namespace BuildingDesign.Computations.Summary.Settings
         {
             // GetData runs on the background scheduler, and the results are assigned after the
             // await.
-            var result = await LorsaRa.Common.Helper.ProcessAsync(ProjectViewModel.Model, GetData, ItemsProvider,
+            ItemsProviderBase provider = ItemsProvider;
+            var result = await LorsaRa.Common.Helper.ProcessAsync(ProjectViewModel.Model, GetData, provider,
             BuildingDesignInitialization.Instance.BackgroundTaskScheduler);
+            // A load for a provider that is no longer chosen is discarded.
+            if (provider != ItemsProvider) return;
             // A null result, caused by no project or no provider, clears all three values together
             // so they stay consistent.
             if (result == null)
