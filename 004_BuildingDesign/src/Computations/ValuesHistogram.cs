@@ -100,11 +100,9 @@ namespace BuildingDesign.Computations
 
                                 foreach(var value in channel.Data)
                                 {
-                                    value.Product(spectralReflectance);
                                     // Irradiance times reflectance divided by pi gives luminance
                                     // of a diffuse surface.
-                                    value.DivideBy(System.Math.PI);
-                                    double averageValue = 0.21 * value.X1 + 0.72 * value.X2 + 0.07 * value.X3;
+                                    double averageValue = (0.21 * value.X1 * spectralReflectance.X1 + 0.72 * value.X2 * spectralReflectance.X2 + 0.07 * value.X3 * spectralReflectance.X3) / System.Math.PI;
                                     values.Add(averageValue);
                                 }
                             }
@@ -139,7 +137,7 @@ namespace BuildingDesign.Computations
                 values.Add(0);
             else values.Sort();
             double range = values.Last() - values.First();
-            return new Tuple<double, double>(range * low + 0, values.Last() - range * high);
+            return new Tuple<double, double>(range * low + values.First(), values.Last() - range * high);
         }
 
         public static Tuple<double, double> GetMinMaxValue(List<double> values, double minimumValueMargin, double maximumValueMargin)
