@@ -255,10 +255,11 @@ namespace BuildingDesign.EvaluatedPoints.ObservedValues
             if (normal.VectorEqual(Vector3.E2))
                 return Directions.Perpendicular;
             var transformation = GetTransformation();
-            // The normal is moved into world space before the vertical test; without a
+            // A copy of the normal is moved into world space before the vertical test; without a
             // transformation it is compared as is.
-            transformation?.TransformVector(ref normal);
-            if (normal.VectorEqual(Vector3.E2))
+            var world = normal;
+            transformation?.TransformVector(ref world);
+            if (world.VectorEqual(Vector3.E2))
                 return Directions.Vertical;
             // Angles are set only for Custom, so switching to Perpendicular or Vertical leaves the
             // shown angles to the Set methods.
@@ -276,6 +277,8 @@ namespace BuildingDesign.EvaluatedPoints.ObservedValues
             if (!top.IsZero)
             {
                 var angle = top.Angle(Vector3.E1);
+                if (top.X3 > 0.0)
+                    angle = -angle;
                 Angle1 = angle;
             }
             else
