@@ -50,6 +50,7 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 			// each activation needs one matching disable.
 			ProjectViewModel.SceneEditor.ModellingHelper.PushValue("InteractiveFactory.Factory.AddNodeToEditor", geometryFactory.AddNodeToEditor);
 			geometryFactory.AddNodeToEditor = AddNodeToProjectAndSetMaterial;
+			ProjectViewModel.SceneEditor.ModellingHelper.PushValue("InteractiveFactory.Factory.RemoveNodeFromEditor", geometryFactory.RemoveNodeFromEditor);
 			geometryFactory.RemoveNodeFromEditor = RemoveNodeFromProject;
 			geometryFactory.PropertyChanged += OnFactoryPropertyChanged;
 
@@ -91,8 +92,9 @@ namespace BuildingDesign.EvaluatedPointsGroups.Factories
 		protected virtual async void OnFactoryDisabled(ISceneNodeFactory<Vector3> factory)
 		{
 			factory.PropertyChanged -= OnFactoryPropertyChanged;
-			// Only AddNodeToEditor is restored; RemoveNodeFromEditor keeps the handler set in
+			// AddNodeToEditor and RemoveNodeFromEditor are both restored to the handlers saved in
 			// DoActivate.
+			factory.RemoveNodeFromEditor = ProjectViewModel.SceneEditor.ModellingHelper.PopValue<Action<ISceneNode<Vector3>, ISceneManager<Vector3>>>("InteractiveFactory.Factory.RemoveNodeFromEditor");
 			factory.AddNodeToEditor = ProjectViewModel.SceneEditor.ModellingHelper.PopValue<Action<ISceneNode<Vector3>, ISceneManager<Vector3>>>("InteractiveFactory.Factory.AddNodeToEditor");
 
 			ProjectViewModel.SceneManager.SelectedNodes.SetFrom(_selectedNodes);
