@@ -215,9 +215,9 @@ public class GridEvaluatedPointsGroupOnSurface : GridNodeOnSurfaceFactory, IEval
             // A segment shorter than the remaining gap gets no point; its length counts toward the
             // gap. The first segment is the exception: it places a point at its start, so the
             // border always has a point at its first vertex.
-            if (segmentLength < step - currentDifference)
+            if (segmentLength < currentDifference)
             {
-                currentDifference += segmentLength;
+                currentDifference -= segmentLength;
                 if (i != 0)
                     continue;
 
