@@ -158,12 +158,12 @@ public class Data : global::BuildingDesign.Node.Wizard.Data
             IEvaluatedPointValue observedValue = (evaluatedPointsGroup as IEvaluatedPointsGroup).ObservedValue;
             // Glare values use their own height setting. AntiPanicIllumination keeps whatever
             // height the group already has.
-            if (observedValue.Id is "GR" or "UGR" or "UGR_NV361")
+            if (observedValue?.Id is "GR" or "UGR" or "UGR_NV361")
             {
                ApplicationSettings.Instance.GetValue("GR_EvaluatedPointsGroupHeight", out Double height);
                evaluatedPointsGroup.Height = height;
             }
-            else if (observedValue.Id != "AntiPanicIllumination")
+            else if (observedValue?.Id != "AntiPanicIllumination")
             {
                evaluatedPointsGroup.Height = ApplicationSettings.Instance.GetValue<Double>(global::BuildingDesign.Helper.EvaluatedPointsGroupHeightProperty);
             }
@@ -195,7 +195,7 @@ public class Data : global::BuildingDesign.Node.Wizard.Data
          }
          // The group being created must not count its own value as used.
          epgs.Remove(group);
-         usedValues.Add(epgs.OfType<IEvaluatedPointsGroup>().Select(g => g.ObservedValue.Id));
+         usedValues.Add(epgs.OfType<IEvaluatedPointsGroup>().Select(g => g.ObservedValue?.Id));
       }
 
       // Select EPG.
