@@ -213,7 +213,11 @@ namespace BuildingDesign
                     
                     var node = CreateSurfaceNode(geometries, transformations, semantics, geometryIndex, Material);
 
-                    if (oldNode == null)
+                    if (oldNode != null && newNodes.Contains(oldNode))
+                    {
+                        node.Material = oldNode.Material.CloneOrDefault();
+                    }
+                    else if (oldNode == null)
                     {
                         // With no matching old node, the material comes from the first old node of
                         // the same semantic, so a new wall keeps the material the other walls use;
