@@ -462,7 +462,7 @@ namespace BuildingDesign.Geolocation
                 return;
             }
 
-            _mapLoadingCancellationTokenSource = new CancellationTokenSource();
+            var mapLoadingCancellationTokenSource = _mapLoadingCancellationTokenSource = new CancellationTokenSource();
             IsLoadingMapNodes = true;
 
             try
@@ -480,6 +480,11 @@ namespace BuildingDesign.Geolocation
             }
 
             var osm = await OSMDataProvider.GetOSMXml(Latitude, Longitude, RangeOfArea);
+
+            if (mapLoadingCancellationTokenSource.IsCancellationRequested)
+            {
+                return;
+            }
 
             if (string.IsNullOrEmpty(osm))
             {
