@@ -130,6 +130,10 @@ namespace BuildingDesign
 						Helper.ExplodedNodeIndex(n) == _surfaceNodeExplodedNodeIndex &&
 						n.Semantic() == _surfaceNodeSemantic) as IGeometryNode<Vector3>;
 				}
+				else
+				{
+					SurfaceNode = null;
+				}
 				// Name lookup is the fallback when the index match failed or no index was cached;
 				// both lookups also require the same semantic kind.
 				if (SurfaceNode == null && !string.IsNullOrEmpty(_surfaceNodeName))
