@@ -332,9 +332,9 @@ namespace BuildingDesign
                 // is left.
                 this.RemoveHeightExtrusionWorkingPlane();
 
-                // Stepping back from Height to Points drops the height. It also restores the
+                // Stepping back from Height to inner points drops the height. It also restores the
                 // rubber-band inner point that was removed on entering Height.
-                if (newState == "Points")
+                if (newState == InnerPointsState)
                 {
                     EditedGeometry.Height = 0;
                     if (EditedGeometry.InnerPoints.Count > 0)
@@ -352,7 +352,7 @@ namespace BuildingDesign
                     StateMachine.MoveStateForward();
                 }
             }
-            else if (newState == InnerPointsState)
+            else if (newState == InnerPointsState && oldState != "Height")
             {
                 // Switching to inner points removes the boundary rubber-band point and starts the
                 // inner list with one point at the cursor.
