@@ -39,13 +39,13 @@ namespace BuildingDesign
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
-            // Escape disables the enclosing popup instead of closing it; with no Popup parent,
+            // Escape closes the enclosing popup; with no Popup parent,
             // nothing happens.
             if (e.Key == Key.Escape)
             {
                 var popup = this.FindParent<Popup>();
                 if (popup != null)
-                    popup.IsEnabled = false;
+                    popup.IsOpen = false;
             }
         }
 
