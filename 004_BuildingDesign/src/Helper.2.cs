@@ -434,6 +434,10 @@ public static partial class Helper
             {
                angle -= Math.PI;
             }
+            else if (angle > -Math.PI && angle < -Math.PI / 2.0)
+            {
+               angle += Math.PI;
+            }
 
             // An axis-aligned polygon yields 0 here, because vertical edges count as the same
             // rotation as horizontal ones.
