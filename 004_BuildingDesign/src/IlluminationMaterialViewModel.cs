@@ -195,15 +195,15 @@ namespace BuildingDesign
 				try
 				{
 					// Opacity is 1 - transparency; luminescence is lowered in 0.05 steps until the
-					// reflectance is no more than the opacity plus 0.0001.
+					// reflectance is no more than the opacity plus 0.0001, or it reaches zero.
 					double num = (double)newValue;
 					double num2 = 1.0 - num;
 					double num3 = Luminescence;
-					// Ends only once the reflectance falls within the bound; a bound no
-					// luminescence can meet keeps the loop running.
-					while (IlluminationMaterial.ComputeReflectance(IlluminationMaterial.UpdateUsingLuminescence(num3, base.Model.Color).ToVector()) > num2 + 0.0001)
+					// Ends once the reflectance falls within the bound or luminescence reaches
+					// zero, whichever comes first.
+					while (num3 > 0.0 && IlluminationMaterial.ComputeReflectance(IlluminationMaterial.UpdateUsingLuminescence(num3, base.Model.Color).ToVector()) > num2 + 0.0001)
 					{
-						num3 -= 0.05;
+						num3 = Math.Max(0.0, num3 - 0.05);
 					}
 					base.Model = new IlluminationMaterial(base.Model.Mode, base.Model.Color, base.Model.MeshParameters, num3, num2, base.Model.Wire);
 					SetToAllSelectedNodes(base.Model);
