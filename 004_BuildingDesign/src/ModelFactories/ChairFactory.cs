@@ -121,10 +121,10 @@ namespace BuildingDesign.ModelFactories
             // repeated regenerations.
             chair.Children.Clear();
 
-            // Old materials are reused only when exactly five were collected. Any other count
+            // Old materials are reused only when exactly thirteen were collected. Any other count
             // discards them all, so no part gets a material meant for another. The kept list is
             // reversed before the parts below draw from it.
-            if(materials.Count is not 5)
+            if(materials.Count is not 13)
                 materials.Clear();
             else
                 materials.Reverse();
