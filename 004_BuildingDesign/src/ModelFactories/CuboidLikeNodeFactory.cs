@@ -106,6 +106,8 @@ namespace BuildingDesign.ModelFactories
 			{
 				nodeLocalTransformation.TransformPoint(ref changedPosition);
 				nodeLocalTransformation.TransformPoint(ref anchorPosition);
+				sceneNode.Transformation.TransformPoint(ref changedPosition);
+				sceneNode.Transformation.TransformPoint(ref anchorPosition);
 			}
 
 			var newTransformation = CuboidNodeFactory.UpdatePositionAndSizeFromManipulationNodes(sceneNode.Transformation, out var newSize,
@@ -420,8 +422,8 @@ namespace BuildingDesign.ModelFactories
 				{
 					var transformation = Helper.CreateTransformationFromPlaneNormal(_plane.Normal);
 					var widthAndDepth = Helper.GetSizeWidthDepth(EditorData, transformation, _first, _second, out var size, out var _);
-					var firstVectorInLocal = transformation.TransformPoint(_first);
-					var secondVectorInLocal = transformation.TransformPoint(_second);
+					var firstVectorInLocal = transformation.Inverse.TransformPoint(_first);
+					var secondVectorInLocal = transformation.Inverse.TransformPoint(_second);
 					// When the second point lies beyond the first along local X3, the frame is
 					// turned half a turn about E2 and the offset is taken from the opposite X1 and
 					// X3 bounds, so the box covers the picked rectangle.
