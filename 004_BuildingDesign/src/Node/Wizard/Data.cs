@@ -180,7 +180,7 @@ namespace BuildingDesign.Node.Wizard
 			{
 				return;
 			}
-			if (page.NodeFactory.IsInteractive)
+			if (page.NodeFactory != null && page.NodeFactory.IsInteractive)
 			{
 				CreateNode();
 				// False only when null thus cancelled
@@ -205,6 +205,11 @@ namespace BuildingDesign.Node.Wizard
 			{
 				return;
 			}
+			if (NodeParent == null)
+			{
+				UpdateNodeParentFromProject();
+			}
+
 			// Interactive factories are not activated here.
 			if (!generator.IsInteractive)
 			{
@@ -223,11 +228,6 @@ namespace BuildingDesign.Node.Wizard
 			else
 			{
 				newNode = generator.CreateObject();
-			}
-
-			if (NodeParent == null)
-			{
-				UpdateNodeParentFromProject();
 			}
 
 			// Match properties of the same wizard when returning and repeating Wizard operation
