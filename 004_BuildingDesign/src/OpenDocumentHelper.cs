@@ -164,7 +164,7 @@ namespace BuildingDesign
 				// first, so "Z1" stays ahead of "AA1" even though a plain string compare would put
 				// "AA1" first. The new cell goes before the first cell that sorts after it, which
 				// keeps the cells in the row in column order.
-				if ((c.CellReference.Value.Length < cellReference.Length) || (string.Compare(c.CellReference.Value, cellReference, true) <= 0))
+				if ((c.CellReference.Value.Length < cellReference.Length) || ((c.CellReference.Value.Length == cellReference.Length) && (string.Compare(c.CellReference.Value, cellReference, true) <= 0)))
 					continue;
 
 				cell = new Cell() { CellReference = cellReference };
