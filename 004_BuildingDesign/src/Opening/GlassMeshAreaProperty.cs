@@ -79,6 +79,7 @@ namespace BuildingDesign.Opening
             if(mesh is IArea area)
             {
                 value = area.Area;
+                return true;
             }
             else
             {
