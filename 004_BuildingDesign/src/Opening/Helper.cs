@@ -273,7 +273,7 @@ namespace BuildingDesign.Opening
                 {
                     // Inclined linings need their own cutting solid, because the plain extrusion
                     // would leave angled edges uncut.
-                    if (openingLiningInclination.Angles.Any(a => a != 0))
+                    if (opening.Geometry is ExtrudedGeometryVector && openingLiningInclination.Angles.Any(a => a != 0))
                     {
                         var intersectionGeometry = CreateOpeningIntersectionGeometry(opening, meshParameters);
                         
@@ -578,7 +578,7 @@ namespace BuildingDesign.Opening
             var glassOffset = MatrixD3.Translation(centerOffset);
             // Reversing the glass outline makes the glass face the opposite way from the frame's
             // front.
-            basePoints.Reverse();
+            Array.Reverse(basePoints);
             SimpleMesher.MeshPolygon(basePoints, glassOffset, openingGlassMesh, meshParameters.RequiredSurfaceChannels);
         }
 
@@ -1644,17 +1644,14 @@ namespace BuildingDesign.Opening
                 else
                 {
                     // A non-convex polygon's centroid may lie outside it, so the polygon is
-                    // removed only when every vertex is inside every solid.
-                    var removeChild = true;
-                    foreach (var p in buffer)
+                    // removed only when every vertex is inside one of the solids.
+                    var removeChild = false;
+                    foreach (var solid in solids)
                     {
-                        foreach (var solid in solids)
+                        if (buffer.All(p => solid.SolidContains(p, tolerance)))
                         {
-                            if (!solid.SolidContains(p, tolerance))
-                            {
-                                removeChild = false;
-                                break;
-                            }
+                            removeChild = true;
+                            break;
                         }
                     }
 
