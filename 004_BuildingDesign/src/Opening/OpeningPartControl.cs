@@ -356,6 +356,10 @@ namespace BuildingDesign.Opening
                 c.LeftThickness = c.TopThickness = c.RightThickness = c.BottomThickness = c.CommonThickness;
                 c._skip = false;
             }
+            else if (c._frame != null)
+            {
+                c._frame.SetFrameThickness(new FrameThickness(c.CommonThickness), c.Row, c.Column);
+            }
             c.Setup();
         }
 
