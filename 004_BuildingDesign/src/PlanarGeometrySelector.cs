@@ -217,9 +217,8 @@ namespace BuildingDesign
             node.InverseGlobalTransformation?.TransformLine(ref rayStart, ref rayNormalized);
             if (geometryWithTransformation?.Transformation != null)
             {
-                // The arguments here are passed in the reverse order from the line above; this is
-                // kept as written.
-                geometryWithTransformation.InverseTransformation.TransformLine(ref rayNormalized, ref rayStart);
+                // The arguments here are passed in the same order as in the line above.
+                geometryWithTransformation.InverseTransformation.TransformLine(ref rayStart, ref rayNormalized);
             } // if
             List<PointIntersection<Vector3>> intersections = new List<PointIntersection<Vector3>>();
             List<Tuple<PointIntersection<Vector3>[], IPlanarGeometry>> candidates = new List<Tuple<PointIntersection<Vector3>[], IPlanarGeometry>>();
@@ -277,7 +276,7 @@ namespace BuildingDesign
             } // if
             if (meshGeometry.Transformation != null)
             {
-                meshGeometry.InverseTransformation.TransformLine(ref rayNormalized, ref rayStart);
+                meshGeometry.InverseTransformation.TransformLine(ref rayStart, ref rayNormalized);
             } // if
 
             List<PointIntersection<Vector3>> intersections = new List<PointIntersection<Vector3>>();
