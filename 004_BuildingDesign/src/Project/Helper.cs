@@ -1083,7 +1083,7 @@ public static class Helper
 			string text = item.Value<string>(PositionProperty);
 			// Picks the highest existing position: a longer string wins first, so "10" beats "9"
 			// and "AA" beats "Z". Equal lengths are then compared by string order.
-			if (!string.IsNullOrEmpty(text) && (text.Length > position.Length || text.CompareTo(position) > 0))
+			if (!string.IsNullOrEmpty(text) && (text.Length > position.Length || (text.Length == position.Length && text.CompareTo(position) > 0)))
 			{
 				position = text;
 			}
