@@ -197,6 +197,8 @@ namespace BuildingDesign.Project
             }
         }
 
+        private readonly HashSet<ISceneNode<Vector3>> _nodesWithSelectionHandler = new HashSet<ISceneNode<Vector3>>();
+
         private void OnSelectedNodesChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (Model == null)
@@ -264,10 +266,18 @@ namespace BuildingDesign.Project
             {
                 // Unsubscribing before subscribing keeps exactly one handler per node, even when a
                 // reset repeats nodes that were already selected.
-                foreach (var node in sender as IList<ISceneNode<Vector3>>)
+                var currentNodes = sender as IList<ISceneNode<Vector3>>;
+                foreach (var node in _nodesWithSelectionHandler.Where(n => !currentNodes.Contains(n)).ToList())
+                {
+                    node.PropertyChanged -= OnSelectedSceneNodePropertyChanged;
+                    _nodesWithSelectionHandler.Remove(node);
+                    OnNodeSelectionChanged(sceneViewer, node);
+                }
+                foreach (var node in currentNodes)
                 {
                     node.PropertyChanged -= OnSelectedSceneNodePropertyChanged;
                     node.PropertyChanged += OnSelectedSceneNodePropertyChanged;
+                    _nodesWithSelectionHandler.Add(node);
                     OnNodeSelectionChanged(sceneViewer, node);
                 }
             }
@@ -278,6 +288,7 @@ namespace BuildingDesign.Project
                     foreach (var node in e.OldItems.OfType<ISceneNode<Vector3>>())
                     {
                         node.PropertyChanged -= OnSelectedSceneNodePropertyChanged;
+                        _nodesWithSelectionHandler.Remove(node);
                         OnNodeSelectionChanged(sceneViewer, node);
                     }
                 }
@@ -289,6 +300,7 @@ namespace BuildingDesign.Project
                         // property handler attached twice.
                         node.PropertyChanged -= OnSelectedSceneNodePropertyChanged;
                         node.PropertyChanged += OnSelectedSceneNodePropertyChanged;
+                        _nodesWithSelectionHandler.Add(node);
                         OnNodeSelectionChanged(sceneViewer, node);
                     }
                 }
