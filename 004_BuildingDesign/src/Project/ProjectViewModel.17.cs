@@ -118,7 +118,8 @@ namespace BuildingDesign.Project
       {
         // A node without geometry keeps only the offset. Rotation and scale are dropped, so the
         // working plane stays axis-aligned at the point.
-        planeTransformation = MatrixD3.Translation(planeTransformation.ToMatrixD3().Offset);
+        if (planeTransformation != null)
+          planeTransformation = MatrixD3.Translation(planeTransformation.ToMatrixD3().Offset);
       }
 
       return planeTransformation;
