@@ -262,7 +262,7 @@ namespace BuildingDesign.Project
             // A look direction opposite to view-up (dot product of -1) keeps the identity matrix.
             // A look direction equal to view-up needs a fixed half-turn about E2, because the
             // rotation from a vector onto itself gives no axis. Any other direction is rotated
-            // onto E2.
+            // onto the negative E2 axis.
             var directionsDP = lookDirection.DotProduct(viewUp);
             if (!DoubleHelper.Equal(directionsDP, -1))
             {
@@ -272,7 +272,7 @@ namespace BuildingDesign.Project
                 }
                 else
                 {
-                    cameraTrannsformation = MatrixD3.Rotation(lookDirection, Vector3.E2, Vector3.Zero);
+                    cameraTrannsformation = MatrixD3.Rotation(lookDirection, Vector3.E2Negated, Vector3.Zero);
                 }
             }
 
