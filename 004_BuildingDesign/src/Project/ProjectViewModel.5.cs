@@ -365,15 +365,14 @@ namespace BuildingDesign.Project
             if (room == null)
                 return;
 
-            // When LightCalculator or its method list is null, ids is null and the Any call below
-            // throws.
+            // When LightCalculator or its method list is null, ids is null.
             var ids = LightCalculator?.ComputationMethods?
                 .Where(c => c.ComputationType == ComputationType.ArtificialLighting)
                 .Select(c => c.Id)
                 .ToArray();
 
             // Nothing starts when no method of this computation type exists.
-            if (ids.Any())
+            if (ids != null && ids.Any())
             {
                 ComputeNode(room, ids);
             }
@@ -390,7 +389,7 @@ namespace BuildingDesign.Project
                 .Select(c => c.Id)
                 .ToArray();
 
-            if (ids.Any())
+            if (ids != null && ids.Any())
             {
                 ComputeNode(room, ids);
             }
@@ -407,7 +406,7 @@ namespace BuildingDesign.Project
                 .Select(c => c.Id)
                 .ToArray();
 
-            if (ids.Any())
+            if (ids != null && ids.Any())
             {
                 ComputeNode(room, ids);
             }
