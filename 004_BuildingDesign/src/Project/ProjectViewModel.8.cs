@@ -295,6 +295,12 @@ namespace BuildingDesign.Project
 
             var renderWindow = _sceneEditor.CurrentRenderWindow;
 
+            // With nothing pasted there is nothing to drag, so the transaction is closed below.
+            if (copyPasteData.Count == 0)
+            {
+                canBeTranslated = false;
+            }
+
             if (canBeTranslated)
             {
                 // The first pasted node sets the working plane that all dragged nodes share.
