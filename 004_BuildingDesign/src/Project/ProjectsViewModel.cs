@@ -228,6 +228,10 @@ public class ProjectsViewModel : LorsaRa.Data.Project.ProjectsViewModel
         {
             await BackupChangedDocuments();
         }
+        catch (Exception ex)
+        {
+            ApplicationLog.Instance.AddException(ex);
+        }
         finally
         {
             _projectBackupTimer?.Start();
