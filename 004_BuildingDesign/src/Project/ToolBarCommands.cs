@@ -129,6 +129,8 @@ namespace BuildingDesign.Project
         return false;
       // Comparison is by name and ignores order; duplicate names are not counted, so it only
       // checks that every name here also appears in other.
+      if (this.Commands == null || other.Commands == null)
+        return this.Commands == other.Commands;
       if (this.Commands.Length != other.Commands.Length)
         return false;
     var otherCommands = other.Commands.Select(c => c.Command).ToArray();
