@@ -111,8 +111,8 @@ namespace BuildingDesign.Project.Tree
                                     Add(item);
                             }
                         // Leftover positions left by the replace are dropped; these are indexes,
-                        // removed in their original order.
-                        foreach (var index in toMove)
+                        // removed from the highest down so earlier ones stay valid.
+                        foreach (var index in toMove.OrderByDescending(i => i))
                             RemoveAt(index);
                     }
                     break;
