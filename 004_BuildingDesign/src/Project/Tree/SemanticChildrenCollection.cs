@@ -167,7 +167,9 @@ public class SemanticChildrenCollection : LorsaRa.Common.WPF.Collections.Transla
                 {
                     // Otherwise the node sits inside a category node, so the move is applied among
                     // that category's children.
-                    var parentItem = this.First(item => item.Children.Any(i => (i.Tag == movedItem)));
+                    var parentItem = this.FirstOrDefault(item => item.Children.Any(i => (i.Tag == movedItem)));
+                    if (parentItem == null)
+                        break;
                     var oldIndex = Collections.Helper.IndexOf(parentItem.Children, i => (i.Tag == movedItem), true);
 
                     var movedNode = movedItem as ISceneNode<Vector3>;
