@@ -800,10 +800,11 @@ namespace BuildingDesign.Project.ViewMode {
 					viewMode3D.SetViewIllumination();
 				}
 
-				// The hidden items are not registered here, so changes to them do not trigger
-				// OnSubChanged on a deserialized instance.
+				// All item lists are registered, so changes to them trigger OnSubChanged on a
+				// deserialized instance.
 				viewMode3D.RegisterSubChanged(true, viewMode3D.ViewModeItems, "ViewModeItems");
 				viewMode3D.RegisterSubChanged(true, viewMode3D.AdditionalViewModeItems, "AdditionalViewModeItems");
+				viewMode3D.RegisterSubChanged(true, viewMode3D.HiddenViewModeItems, "HiddenViewModeItems");
 
 				viewMode3D.MinIllumination = (double) data.GetPropertyValue("MinIllumination");
 				viewMode3D.MaxIllumination = (double) data.GetPropertyValue("MaxIllumination");
