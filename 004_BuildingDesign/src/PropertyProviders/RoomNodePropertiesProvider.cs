@@ -62,8 +62,12 @@ namespace BuildingDesign.PropertyProviders
 		protected void AddGeometryProperties(ISceneNode<Vector3> node, ExtrudedGeometryVector geometry, List<IProperty> properties)
 		{
 			IExtrudable extrudable = (geometry as LorsaRa.Math.LinearAlgebra.Geometry.D3.ExtrudedGeometry)?.Base;
-			// Geometry that is not an extrusion, or has no base, contributes no fields at all.
-			if (extrudable == null) { return; }
+			// Geometry that is not an extrusion, or has no base, shows the full geometry group.
+			if (extrudable == null)
+			{
+				properties.AddRange(LorsaRa.Common.PropertyDefinitions.Helper.SubPropertiesToGroup(GeometryProperty, (IHaveAvailableProperties)geometry));
+				return;
+			}
 			if (extrudable is Rectangle)
 			{
 				properties.AddRange(_rectangleProperties);		// length, width, height
