@@ -403,7 +403,7 @@ namespace BuildingDesign.Report
 			{
 				// The cuboid's centre offset is applied before its own and the node's global
 				// transformation.
-				ITransformation<Vector3, double> transformation = cuboid.Transformation.AppendIfNotNull(MatrixD3.Translation(cuboid.NonTransformMiddle)).AppendIfNotNull(geometryNode.GlobalTransformation);
+				ITransformation<Vector3, double> transformation = MatrixD3.Translation(cuboid.NonTransformMiddle).AppendIfNotNull(cuboid.Transformation).AppendIfNotNull(geometryNode.GlobalTransformation);
 				dimensionData.Add(LorsaRa.Modelling.Dimensions.D3.Helper.CuboidDimensionsData(cuboid.HalfSize, FormatDimensionText, transformation, null, addWidth: true, addHeight: true, addDepth: true));
 				return;
 			}
