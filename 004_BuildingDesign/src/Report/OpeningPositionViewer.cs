@@ -35,6 +35,7 @@ public class OpeningPositionViewer : Table
 		}
 
 		var t = Transformation.ToTransformationD3();
+		RowGroups.Clear();
 		TableRowGroup tableRowGroup = new TableRowGroup();
 
 		var offset = t.Offset;
