@@ -54,8 +54,8 @@ public class OpeningRotationViewer : Table
         ))) { ColumnSpan = 3 });
         rowGroup.Rows.Add(row);
 
-        // Rows are appended without clearing first, so each non-identity change adds another row
-        // group.
+        // Existing rows are cleared first, so the table keeps a single row group.
+        this.RowGroups.Clear();
         this.RowGroups.Add(rowGroup);
     }
 
