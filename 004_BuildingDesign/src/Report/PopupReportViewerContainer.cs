@@ -64,14 +64,19 @@ public class PopupReportViewerContainer : Control, IWeakEventListener
 
     public bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)
     {
-        // Only the current item's model restarts the timer; events from other senders are
-        // acknowledged and ignored.
+        // Only the current item's model and the report settings restart the timer; events from
+        // other senders are acknowledged and ignored.
         if (sender == this.ItemViewModel?.Model)
         {
             var propertyName = LorsaRa.Common.Events.Helper.SinglePropertyName(e);
             // These two properties do not restart the timer, likely because the configuration
             // update below sets them itself.
             if (propertyName == nameof(this.ItemViewModel.Model.AvailableProperties) || propertyName == Helper.ViewerHeightProperty.Name) return true;
+            _timer.Stop();
+            _timer.Start();
+        }
+        else if (sender == this.Report?.ReportSettings && _timer != null)
+        {
             _timer.Stop();
             _timer.Start();
         }
@@ -129,13 +134,14 @@ public class PopupReportViewerContainer : Control, IWeakEventListener
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_timer == null) return;
         _timer.Stop();
         _timer.Start();
     }
 
     /// <summary>
-    /// Unloading tears the control down for good: the timer is disposed and a later Loaded would
-    /// throw on the null timer.
+    /// Unloading tears the control down for good: the timer is disposed and a later Loaded leaves
+    /// the control idle.
     /// </summary>
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
