@@ -328,6 +328,7 @@ namespace BuildingDesign.Report
             List<IDimensionData<Vector3>> dimensionData = new();
             foreach (string semantic in dimensionSemantics)
             {
+                paths.Clear();
                 Project.Helper.FindSemanticPath(scene, semantic, paths, false);
                 foreach (ISceneNode<Vector3> child in paths)
                 {
