@@ -65,7 +65,7 @@ public class RoomViewerContainer : SceneViewerContainer3D
 		var showDxf = ApplicationSettings.Instance.GetValue<bool>(Helper.ShowDxfDrawingsInReportProperty);
 
 		// Add the Dxf Drawing to the scene
-		if (showDxf)
+		if (showDxf && Item != null)
 			{
 			var dxfNodes = BuildingDesign.Project.Helper.FindSemanticPath(
 				BuildingDesign.Project.Helper.Scene(Item.Project), "Dxf", false);
