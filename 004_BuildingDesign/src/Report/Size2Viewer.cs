@@ -99,7 +99,8 @@ public class Size2Viewer : Table
 
 		rowGroup.Rows.Add(tr);
 
-		// Each call appends a new row group and leaves earlier ones in place.
+		// Each call replaces any earlier row groups with the new one.
+		RowGroups.Clear();
 		RowGroups.Add(rowGroup);
 		}
 	#endregion
