@@ -267,7 +267,7 @@ namespace BuildingDesign.Roof
 				halfSize = new Size2(cuboid.HalfSize.Width, cuboid.HalfSize.Depth);
 				// Cuboid middle is placed in the cuboid's local frame and then moved by its
 				// transformation, if any.
-				middle = new Vector3(halfSize.Width, halfSize.Height * 2.0, (0.0 - halfSize.Height) * 1.0);
+				middle = new Vector3(halfSize.Width, cuboid.HalfSize.Height * 2.0, (0.0 - halfSize.Height) * 1.0);
 				cuboid.Transformation?.TransformPoint(ref middle);
 				return true;
 			}
