@@ -996,20 +996,20 @@ namespace BuildingDesign.Roof
                 if (i == 0)
                 {
                     // Each raised end takes the larger eave of the two edges meeting there, so
-                    // neighboring strips share the corner point; this needs at least two edge
-                    // settings per segment count.
-                    height1 = Math.Max(edgesData[i].VerticalOffset, edgesData.Last().VerticalOffset);
-                    height2 = Math.Max(edgesData[i].VerticalOffset, edgesData[i + 1].VerticalOffset);
+                    // neighboring strips share the corner point; a segment without its own edge
+                    // setting uses the last one.
+                    height1 = Math.Max(VerticalOffsetAt(edgesData, i), edgesData.Last().VerticalOffset);
+                    height2 = Math.Max(VerticalOffsetAt(edgesData, i), VerticalOffsetAt(edgesData, i + 1));
                 }
                 else if (i < segments.Length - 1)
                 {
-                    height1 = Math.Max(edgesData[i - 1].VerticalOffset, edgesData[i].VerticalOffset);
-                    height2 = Math.Max(edgesData[i].VerticalOffset, edgesData[i + 1].VerticalOffset);
+                    height1 = Math.Max(VerticalOffsetAt(edgesData, i - 1), VerticalOffsetAt(edgesData, i));
+                    height2 = Math.Max(VerticalOffsetAt(edgesData, i), VerticalOffsetAt(edgesData, i + 1));
                 }
                 else
                 {
-                    height1 = Math.Max(edgesData[i - 1].VerticalOffset, edgesData[i].VerticalOffset);
-                    height2 = Math.Max(edgesData[i].VerticalOffset, edgesData[0].VerticalOffset);
+                    height1 = Math.Max(VerticalOffsetAt(edgesData, i - 1), VerticalOffsetAt(edgesData, i));
+                    height2 = Math.Max(VerticalOffsetAt(edgesData, i), edgesData[0].VerticalOffset);
                 }
 
                 Vector3 point1 = segments[i].Point1;
@@ -1020,6 +1020,11 @@ namespace BuildingDesign.Roof
                 segments[i] = new PointTuple<Vector3>(point1, point2);
             }
             return segments;
+        }
+
+        private static double VerticalOffsetAt(IList<EdgeData> edgesData, int i)
+        {
+            return i < edgesData.Count ? edgesData[i].VerticalOffset : edgesData.Last().VerticalOffset;
         }
 
         /// <summary>
