@@ -172,6 +172,10 @@ namespace BuildingDesign.Roof
 			// The cloned roof is a separate object, so the clone has to subscribe to it for its
 			// own geometry updates.
 			clone._roof.PropertyChanged += clone.OnRoofPropertyChanged;
+			if (clone._baseNode?.Geometry is IMeshable meshable)
+			{
+				meshable.MeshChanged += clone.OnBaseNodeMeshChanged;
+			}
 			return clone;
 		}
 
