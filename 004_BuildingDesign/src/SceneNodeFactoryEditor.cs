@@ -29,8 +29,8 @@ namespace BuildingDesign
 		public static RoutedUICommandEx FinishCommand = new RoutedUICommandEx(LorsaRa.UI.WPF.Properties.Resources.Finish, null, "Finish", typeof(SceneNodeFactoryEditor), new KeyGesture(Key.Enter, ModifierKeys.Shift));
 
 		/// <summary>
-		/// Set when the Enter command has already called OnEnter, so the following Enter key-up
-		/// does not call it a second time.
+		/// Set when the Enter or Shift+Enter command has already been handled, so the following
+		/// Enter key-up does not call OnEnter.
 		/// </summary>
 		private bool _factoryCalled;
 
@@ -201,6 +201,7 @@ namespace BuildingDesign
 		{
 			if (Factory != null)
 			{
+				_factoryCalled = true;
 				Factory.OnFinish();
 			}
 		}
