@@ -154,7 +154,7 @@ namespace BuildingDesign.Text
             {
                 string value = mc[ci];
 
-                if (ci == culture)
+                if (Equals(ci, culture))
                 {
                     addValue = true;
                     value = newValue;
