@@ -358,7 +358,7 @@ public static class CeilingTutorial
 
         chapter.AddUIStep(c =>
         {
-            c.Tutorial.MoveCursorTo("_limitRoofHeightComboBox");
+            c.Tutorial.MoveCursorTo("_limitRoofHeightCheckBox");
         });
 
         chapter.AddStep(c =>
