@@ -220,10 +220,10 @@ namespace BuildingDesign.Tutorials
         public IDisposable RecordViewModelEditation<T>(bool wasViewModelOpenedWithPreviousStep = true)
             where T : LorsaRa.Common.MVVM.IViewModel
         {
-            // A recording object is returned only when no WPF application is running; otherwise a
+            // A recording object is returned only when a WPF application is running; otherwise a
             // disposable that does nothing is returned, and steps added inside the using block
             // stay in place as ordinary steps.
-            if (WpfApplication.Current == null)
+            if (WpfApplication.Current != null)
             {
                 return new StepRecord(this, typeof(T), wasViewModelOpenedWithPreviousStep);
             }
