@@ -1152,9 +1152,9 @@ namespace BuildingDesign.Tutorials
         {
             chapter.AddStep(ch => ch.Tutorial.ProjectViewModel.ZoomCamera(BoundingBox.FromCorners(minCorner, maxCorner)));
 
-            // The wait step for the camera animation is added only when no WPF application is
+            // The wait step for the camera animation is added only when a WPF application is
             // running.
-            if (System.Windows.Application.Current == null)
+            if (System.Windows.Application.Current != null)
             {
                 // Wait for animation to be finnished
                 chapter.AddStep(ch =>
