@@ -61,10 +61,19 @@ namespace BuildingDesign.Tutorials
             // while this flag is set.
             IsLoading = true;
 
-            await _soundsDownloadService.DownloadSounds(Model.Id, Model.GetAllCommentary(neutralCulture), neutralCulture);
-            
-            // If the download throws, this line is skipped and Play stays disabled.
-            IsLoading = false;
+            try
+            {
+                await _soundsDownloadService.DownloadSounds(Model.Id, Model.GetAllCommentary(neutralCulture), neutralCulture);
+            }
+            catch (Exception)
+            {
+                // A failed download leaves the tutorial playable without narration.
+            }
+            finally
+            {
+                // The flag is cleared whether or not the download succeeds, so Play is re-enabled.
+                IsLoading = false;
+            }
         }
         
         private void OnStart()
