@@ -170,14 +170,18 @@ public class Tutorial : NotifyPropertyChangeSimple
 	}
 
 	/// <summary>
-	/// There is no lower bound here: stepping back from chapter 0, step 0 gives ChapterIndex -1 and
-	/// indexes the chapter list with it.
+	/// Stepping back from chapter 0, step 0 leaves the position on chapter 0, step 0.
 	/// </summary>
 	public void StepBackward()
 	{
 		StepIndex--;
 		if (StepIndex < 0)
 		{
+			if (ChapterIndex <= 0)
+			{
+				StepIndex = 0;
+				return;
+			}
 			ChapterIndex--;
 			// The step count of the chapter just entered puts the position on that chapter's last
 			// step.
