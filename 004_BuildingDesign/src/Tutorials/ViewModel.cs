@@ -648,7 +648,7 @@ namespace BuildingDesign.Tutorials
 		private void StartPlayingNextFile()
 		{
 			// An empty playlist ends the chain that OnPlaybackStopped starts after each file.
-			if( _playList.Count == 0 )
+			if( _playList.Count == 0 || _player == null )
 			{
 				return;
 			}
