@@ -153,7 +153,7 @@ namespace BuildingDesign.Viewers.D3D9
             usedVerticesLength = shapes.Sum(i => i.Item1.Length) * VertexDeclaration.Stride;
             // Every polyline of n points becomes n - 1 line segments of two indices each. For
             // example, a polyline of 5 points adds 8 indices.
-            var usedIndices = shapes.Sum(i => i.Item2.Sum(p => p.Data.Count - 1)) * 2;
+            var usedIndices = shapes.Sum(i => i.Item2.Sum(p => p.Data.IsNullOrEmpty() ? 0 : p.Data.Count - 1)) * 2;
 
             // Rented arrays can be longer than asked for, so only the first usedVerticesLength
             // bytes hold vertex data.
