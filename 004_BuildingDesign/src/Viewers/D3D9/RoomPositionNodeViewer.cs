@@ -134,11 +134,11 @@ public class RoomPositionNodeViewer : TextMeshNodeViewer<Vector3>
                     GetPositionAndSize(buffer2, out var position2dV, out var sizeV);
                     // The shorter of the two chords is used so the label sits along the narrow
                     // direction, but only when a vertical chord was actually found.
-                    if (sizeV < sizeH && sizeV > 0)
+                    if (sizeV > 0 && (sizeV < sizeH || sizeH <= 0))
                     {
                         middle = new Vector3(position2dV.X1, position2dV.X2, 0);
                     }
-                    else
+                    else if (sizeH > 0)
                     {
                         middle = new Vector3(position2dH.X1, position2dH.X2, 0);
                     }
@@ -193,7 +193,8 @@ public class RoomPositionNodeViewer : TextMeshNodeViewer<Vector3>
                 GetPositionAndSize(buffer2, out _, out var sizeV);
                 // Chord lengths are halved to match the half-size inputs taken in the convex
                 // branch.
-                fontSize = GetFontSize(sizeH / 2, sizeV / 2, value);
+                if (sizeH > 0)
+                    fontSize = GetFontSize(sizeH / 2, sizeV / 2, value);
             }
 
 
