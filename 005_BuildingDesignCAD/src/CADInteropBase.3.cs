@@ -42,6 +42,8 @@ public abstract partial class CADInteropBase : ICADInterop
             // The millisecond suffix keeps the set name distinct from recent sets, since adding an
             // existing name can fail.
             dynamic sset = ssets.Add("BD" + DateTime.Now.Millisecond);
+            try
+            {
             sset.SelectOnScreen();
 
             if (sset.Count > 0)
@@ -78,7 +80,11 @@ public abstract partial class CADInteropBase : ICADInterop
                 }
             }
 
-            sset.delete();
+            }
+            finally
+            {
+                sset.delete();
+            }
         }
         catch (Exception e)
         {
