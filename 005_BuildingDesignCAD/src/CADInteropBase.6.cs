@@ -136,7 +136,7 @@ public abstract partial class CADInteropBase : ICADInterop
     double rotatedAngle = (double)GetVariable("VIEWTWIST");
     // Twist angle of the current view, displayed in radians.
 
-    var mRot_E3 = MatrixD3.Rotation(Vector3.E2, rotatedAngle);
+    var mRot_E3 = MatrixD3.Rotation(Vector3.E3, rotatedAngle);
     // The points are rotated into the twisted view's frame before taking min and max, so the
     // rectangle follows the screen rather than the world axes. The inverse rotation afterwards
     // maps the corners back.
