@@ -176,6 +176,7 @@ public class EN17037 : DaylightPluginBase
     {
         base.OnDeactivated(projectViewModel, project);
         project.Address.PropertyChanged -= OnProjectAdressPropertyChanged;
+        project.PropertyChanged -= OnProjectPropertyChanged;
         projectViewModel.SceneEditor.RenderWindowAdded -= OnRenderWindowAdded;
         projectViewModel.SceneEditor.OverlayUpdated -= OnOverlayUpdated;
         // The interval read here must be the same instance that was subscribed on activation or on
