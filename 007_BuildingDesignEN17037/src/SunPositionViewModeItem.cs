@@ -82,7 +82,7 @@ public class SunPositionViewModeItem : ViewModeItem<Vector3>
     /// <summary>
     /// The clone must not share the view mode or the handlers of the source. The enable and disable
     /// handlers are rebound to the clone's own methods; otherwise toggling the clone would add or
-    /// remove the original's nodes. OnDisabled is not cleared before the rebind.
+    /// remove the original's nodes. Both handler lists are cleared before the rebind.
     /// </summary>
     public override object Clone()
     {
@@ -90,6 +90,7 @@ public class SunPositionViewModeItem : ViewModeItem<Vector3>
         clone._viewMode = null;
         clone.OnEnabled.Clear();
         clone.OnEnabled.Add(clone.AddSunPosition);
+        clone.OnDisabled.Clear();
         clone.OnDisabled.Add(clone.RemoveSunPosition);
         return clone;
     }
