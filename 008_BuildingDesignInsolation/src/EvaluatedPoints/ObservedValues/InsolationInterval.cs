@@ -493,7 +493,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 					Interval ic = intervals[ i ];
 					Interval ic2 = intervals[ i + 1 ];
 					if( ic.End != ic2.Start )
-						if( ic.End > newInterval.Start && ic2.Start < newInterval.End )
+						if( ic.End >= newInterval.Start && ic2.Start <= newInterval.End )
 							intervals.Insert( i + 1, new Interval( ic.End, ic2.Start ) );
 				}
 			}
