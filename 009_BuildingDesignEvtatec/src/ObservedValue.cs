@@ -296,6 +296,10 @@ namespace BuildingDesign.Evtatec
             // protection radius wins. Ties go to the later terminal.
             foreach (var easat in easats)
             {
+                // A terminal with no product has no advance time, so it protects nothing.
+                if (easat.Easat == null)
+                    continue;
+
                 bool isProtected = GetProtectionOverlap(easat, nodePoint, out protection, out realRadius, out overheight, out overlap);
 
                 if (!isProtected && bestIsProtected)

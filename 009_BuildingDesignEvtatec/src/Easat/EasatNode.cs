@@ -93,12 +93,12 @@ namespace BuildingDesign.Evtatec.Easat
                 return null;
             }
             ISceneNode<Vector3> area = this.FindSemanticParent("Area");
-            if (area.IsNull())
+            if (area.IsNull() || Easat == null)
             {
                 return null;
             }
             // The rolling-sphere radius is read from the area, while the reduction comes from this
-            // node and the advance time from the product; Easat must be set or this call fails.
+            // node and the advance time from the product; with no Easat set, no protected space exists.
             double rollingSphereRadiusProperty = area.Value(Helper.RollingSphereRadiusProperty);
             double height = Geometry.Height;
             Vector3 position = Vector3.Zero;

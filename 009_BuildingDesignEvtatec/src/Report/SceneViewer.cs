@@ -76,7 +76,8 @@ public class SceneViewer : ReportSceneViewerHostBase
 
         foreach (var easatNode in scene.AllChildren(n => n is EasatNode).OfType<EasatNode>())
         {
-            var protectedSpace = easatNode.GetProtectedSpace().BoundingBox;
+            var protectedSpace = easatNode.GetProtectedSpace()?.BoundingBox;
+            if (protectedSpace == null) { continue; }
             // The box is made a cube using the largest half extent. For example, half sizes 3, 5
             // and 2 give a cube with half size 5 in every axis.
             var bb = new BoundingBox(protectedSpace.Position, new Vector3(protectedSpace.HalfSize.AbsMaxComponent));
