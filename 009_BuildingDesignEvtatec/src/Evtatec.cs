@@ -554,10 +554,10 @@ namespace BuildingDesign.Evtatec
       else if (semantic == "EvaluatedPoint")
       {
         // A new evaluated point is expected to sit inside an evaluated points group whose observed
-        // value is this plugin's ObservedValue. If the parent is not such a group, the next line
-        // throws.
+        // value is this plugin's ObservedValue. If the parent is not such a group, the group
+        // update is skipped.
         var evaluatedPointsGroup = sceneNode.Parent as IEvaluatedPointsGroup;
-        (evaluatedPointsGroup.ObservedValue as ObservedValue).UpdateGroup(evaluatedPointsGroup);
+        (evaluatedPointsGroup?.ObservedValue as ObservedValue)?.UpdateGroup(evaluatedPointsGroup);
         sceneNode.DP.NotifyAvailablePropertiesChanged();
       }
       else if (semantic == Helper.EasatSemantic)

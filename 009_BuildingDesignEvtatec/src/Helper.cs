@@ -478,12 +478,12 @@ namespace BuildingDesign.Evtatec
             ValidationHelper.ValidateNonNullArgument(sceneNode, "scene");
 
             // Only nodes found under the "EvaluatedPointsGroup" semantic path that implement
-            // IEvaluatedPointsGroup are refreshed. Each group's observed value recomputes that
-            // group.
+            // IEvaluatedPointsGroup are refreshed. Each group whose observed value is this plugin's
+            // ObservedValue is recomputed by it; other groups are skipped.
             foreach (IEvaluatedPointsGroup group in BuildingDesign.Project.Helper.FindSemanticPath(sceneNode, "EvaluatedPointsGroup").OfType<IEvaluatedPointsGroup>())
             {
                 var observedValue = group.ObservedValue as ObservedValue;
-                observedValue.UpdateGroup(group);
+                observedValue?.UpdateGroup(group);
             }
         }
     }
