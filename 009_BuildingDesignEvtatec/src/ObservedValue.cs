@@ -305,7 +305,7 @@ namespace BuildingDesign.Evtatec
                 if (!isProtected && bestIsProtected)
                     continue;
 
-                if (isProtected && overlap < bestOverlap)
+                if (isProtected && bestIsProtected && overlap < bestOverlap)
                     continue;
 
                 if (overlap == 0.0 && protection < bestProtection)
@@ -314,9 +314,9 @@ namespace BuildingDesign.Evtatec
                 bestEasat = easat;
                 bestOverlap = overlap;
                 bestProtection = protection;
-                // Set to true for any chosen terminal, so it only records that a candidate was
-                // kept; the real flag is recomputed below.
-                bestIsProtected = true;
+                // Records whether the chosen terminal protects the point; the real flag is
+                // recomputed below.
+                bestIsProtected = isProtected;
             }
 
             if (bestEasat.IsNull())
