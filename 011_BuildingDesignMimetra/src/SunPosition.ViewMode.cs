@@ -94,6 +94,7 @@ namespace BuildingDesign.Mimetra
             result._viewMode = null;
             result.OnEnabled.Clear();
             result.OnEnabled.Add(result.AddSunPosition);
+            result.OnDisabled.Clear();
             result.OnDisabled.Add(result.RemoveSunPosition);
 
             return result;
