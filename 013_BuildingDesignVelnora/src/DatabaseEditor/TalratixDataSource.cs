@@ -660,8 +660,12 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
                 if (string.Equals(reader.Name, "url"))
                 {
-                    title = string.Intern(reader.GetAttribute("title"));
-                    type = string.Intern(reader.GetAttribute("typ"));
+                    title = reader.GetAttribute("title");
+                    if (title != null)
+                        title = string.Intern(title);
+                    type = reader.GetAttribute("typ");
+                    if (type != null)
+                        type = string.Intern(type);
 
                     reader.Read();
                     checkSum = reader.GetAttribute("checksum");
