@@ -46,7 +46,7 @@ public class TalratixImport
                               Task<List<Luminaire>> import = OnImportTalratix(_databaseInfo, _producerId);
                               import.Wait();
 
-                              if (CancelationPending)
+                              if (CancelationPending || import.Result == null)
                                   return new ComputationResult(false, null);
 
                               return new ComputationResult(true, import.Result);
@@ -153,6 +153,7 @@ public class TalratixImport
             catch (Exception e)
             {
                 ApplicationLog.Instance.AddException(e);
+                return null!;
             }
             return luminaires;
         }
