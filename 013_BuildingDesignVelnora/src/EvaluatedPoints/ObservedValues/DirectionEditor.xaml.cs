@@ -315,7 +315,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       // Angle1 is measured from the projection of the direction onto the XZ plane to E1. For a
       // direction parallel to E2 this projection is zero length.
       var vectorInXZPlane = new Vector3(normal.X1, 0, normal.X3);
-      this.Angle1 = LorsaRa.Math.LinearAlgebra.Helper.Angle<Vector3>(vectorInXZPlane, Vector3.E1);
+      this.Angle1 = (normal.X3 > 0 ? -1 : 1) * LorsaRa.Math.LinearAlgebra.Helper.Angle<Vector3>(vectorInXZPlane, Vector3.E1);
       this.Angle2 = LorsaRa.Math.LinearAlgebra.Helper.Angle<Vector3>(normal, Vector3.E2);
 
       return Directions.Custom;
