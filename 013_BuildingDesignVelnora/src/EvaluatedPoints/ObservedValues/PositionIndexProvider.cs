@@ -736,7 +736,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
             _positionTable.Add(new Key(1.1, 2.9), 10.20);
             _positionTable.Add(new Key(1.2, 2.9), 10.90);
             _positionTable.Add(new Key(1.3, 2.9), 11.65);
-            _positionTable.Add(new Key(1.4, 2.9), 13.35);
+            _positionTable.Add(new Key(1.4, 2.9), 12.35);
             _positionTable.Add(new Key(1.5, 2.9), 13);
             _positionTable.Add(new Key(1.6, 2.9), 13.8);
             _positionTable.Add(new Key(1.7, 2.9), 14.50);
@@ -756,7 +756,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
             _positionTable.Add(new Key(1.1, 3), 10.20);
             _positionTable.Add(new Key(1.2, 3), 10.90);
             _positionTable.Add(new Key(1.3, 3), 11.65);
-            _positionTable.Add(new Key(1.4, 3), 13.35);
+            _positionTable.Add(new Key(1.4, 3), 12.35);
             _positionTable.Add(new Key(1.5, 3), 13);
             _positionTable.Add(new Key(1.6, 3), 13.8);
             _positionTable.Add(new Key(1.7, 3), 14.50);
