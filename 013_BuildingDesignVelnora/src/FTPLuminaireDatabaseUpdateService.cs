@@ -45,6 +45,10 @@ namespace BuildingDesign.Velnora
                 // it contains only luminaires that are part of a project and containes the latest supplied data set. 
                 await Helper.StoreLocalLuminairesInfoSource(System.IO.Path.Combine(path, "LuminairesInfo.db"), databaseInfo);
             }
+            else
+            {
+                ApplicationLog.Instance.AddEntry(exception);
+            }
         }
 
         /// <summary>
