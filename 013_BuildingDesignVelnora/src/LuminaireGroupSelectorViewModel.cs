@@ -48,7 +48,7 @@ namespace BuildingDesign.Velnora
 		{
 			// The edited group is left out of the parent choices so it cannot become its own
 			// parent.
-			var newLuminaireGroupViewModel = new NewLuminaireGroupViewModel(group.Name as MultiCulture<string>, group.Parent, AvailableGroups.Except(Model).ToArray());
+			var newLuminaireGroupViewModel = new NewLuminaireGroupViewModel(group.Name as MultiCulture<string>, group.Parent, AvailableGroups?.Except(Model).ToArray());
 			if (NavigationService.Current.NavigateTo(newLuminaireGroupViewModel, false) == true)
 			{
 				group.Name = newLuminaireGroupViewModel.Model;
@@ -64,7 +64,7 @@ namespace BuildingDesign.Velnora
 			if (AvailableGroups != null)
 				group = AvailableGroups.FirstOrDefault();
 
-			NewLuminaireGroupViewModel newLuminaireGroupViewModel = new NewLuminaireGroupViewModel(null, group, AvailableGroups.ToArray());
+			NewLuminaireGroupViewModel newLuminaireGroupViewModel = new NewLuminaireGroupViewModel(null, group, AvailableGroups?.ToArray() ?? Array.Empty<Group>());
 				
 			if (NavigationService.Current.NavigateTo(newLuminaireGroupViewModel, false) == true)
 			{
