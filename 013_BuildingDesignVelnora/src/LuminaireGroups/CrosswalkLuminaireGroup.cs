@@ -444,6 +444,11 @@ namespace BuildingDesign.Velnora.LuminaireGroups
                     // group empty.
                     if (Parent != Crosswalk?.Parent)
                     {
+                        if (Crosswalk != null)
+                        {
+                            Crosswalk.PropertyChanged -= OnCrosswalkPropertyChanged;
+                        }
+
                         Crosswalk = Parent.FindSemanticChildren("Crosswalk", false).FirstOrDefault();
                         if (Crosswalk != null)
                         {
