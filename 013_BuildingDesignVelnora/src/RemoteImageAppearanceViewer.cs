@@ -250,7 +250,8 @@ namespace BuildingDesign.Velnora
             webClient.Dispose();
             // A newer request may already have replaced _webClient; only clear it when it is this
             // one.
-            if (webClient == _webClient)
+            var isCurrent = webClient == _webClient;
+            if (isCurrent)
             {
                 _webClient = null;
             }
@@ -262,9 +263,12 @@ namespace BuildingDesign.Velnora
             if (e.Error != null || e.Cancelled || (File.Exists(path) && new FileInfo(path).Length == 0))
             {
                 TryDelete(path);
-                this.Dispatcher.BeginInvoke(new Action(
-                        SetImageIsNotAvailable
-                    ));
+                if (isCurrent)
+                {
+                    this.Dispatcher.BeginInvoke(new Action(
+                            SetImageIsNotAvailable
+                        ));
+                }
                 return;
             }
             this.Dispatcher.BeginInvoke(new Action(
