@@ -252,6 +252,7 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
             }
 
             // Add still not existing luminaries to the new list.
+            string lastNewPosition = null;
             foreach (ILuminaireGroup newLuminaireGroup in newFoundLuminaireGroups)
             {
                 LuminaireData data = newLuminaires.FirstOrDefault(li => Helper.EqualsWithOther(newLuminaireGroup.Luminaire, li.Luminaire));
@@ -264,10 +265,14 @@ namespace BuildingDesign.Velnora.UsedLuminairesWizard
                 else
                 {
                     // Every type that gets a new position is stored as the project's last
-                    // position. The next type then continues from that one: "B", then "C", and so
-                    // on.
-                    string nextLuminairePosition = GetNextLuminairePosition(project, newLuminaires);
-                    project.SetValueFast(LastLuminairePositionProperty, nextLuminairePosition);
+                    // position when the list is cached. The next type then continues from that
+                    // one: "B", then "C", and so on.
+                    string nextLuminairePosition = TypeHelper.IsNull(lastNewPosition) ? GetNextLuminairePosition(project, newLuminaires) : GetNextLuminairePosition(lastNewPosition);
+                    lastNewPosition = nextLuminairePosition;
+                    if (!onlyFromEnabledLuminaireGroups)
+                    {
+                        project.SetValueFast(LastLuminairePositionProperty, nextLuminairePosition);
+                    }
                     // New types start with a null memo.
                     newLuminaires.Add(new LuminaireData(newLuminaireGroup.Luminaire, newLuminaireGroup.Children.Where(n => n.IsEnabled).Count(), nextLuminairePosition, null));
                 }
