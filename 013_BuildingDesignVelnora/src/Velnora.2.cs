@@ -217,6 +217,8 @@ namespace BuildingDesign.Velnora
                   // current project is a BuildingDesign project, so any other kind leaves project
                   // null here.
                   var project = ((LorsaRa.Data.Project.ProjectsViewModel)AppInitialization<BuildingDesignInitialization>.Instance.ProjectsViewModel).CurrentProjectViewModel as BuildingDesign.Project.ProjectViewModel;
+                  if (project == null)
+                     return null;
                   return new LuminaireEditorViewModel(project.ServiceProvider.GetService<IFactory<Luminaire>>(), project.ServiceProvider.GetService<IPositionIndexProvider>(), project.ServiceProvider.GetService<BuildingDesign.Velnora.UGRTable.IUGRTableFactory>())
                   {
                      Room = project.CurrentRoom
