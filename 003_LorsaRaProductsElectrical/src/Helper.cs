@@ -777,13 +777,13 @@ namespace LorsaRa.Products.Electrical
 			// WWxx+1
 			line = reader.ReadLine();
 
-			int nwwxx__1 = int.Parse(line = reader.ReadLine());
+			int lampSetCount = int.Parse(line = reader.ReadLine());
 
 			var lamps = new List<ItemQuantityWritable<Lamp, int>>();
 			List<LuminaireDriverItem> driver = null;
 
 			// Sources
-			for (int lampIndex = 0; lampIndex <= nwwxx__1 - 1; ++lampIndex)
+			for (int lampIndex = 0; lampIndex <= lampSetCount - 1; ++lampIndex)
 			{
 				int numberOfLampsInSource = int.Parse(line = reader.ReadLine());
 				if (numberOfLampsInSource < 0)
@@ -818,7 +818,7 @@ namespace LorsaRa.Products.Electrical
 				{
 					lamps.Add(new ItemQuantityWritable<Lamp, int>(lamp, numberOfLampsInSource));
 
-					if (lampsAsDriver && nwwxx__1 > 1)
+					if (lampsAsDriver && lampSetCount > 1)
 					{
 						driver = new List<LuminaireDriverItem>();
 						driver.Add(new LuminaireDriverItem(d / numberOfLampsInSource, luminousFlux, colorTemperature, lampName));
