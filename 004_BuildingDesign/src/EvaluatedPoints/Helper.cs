@@ -15,7 +15,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Data;
-using astraOut = LorsaRa.Common.ApplicationLog;
 using ExcelUI = LorsaRa.Common.WPF.Converters;
 
 namespace BuildingDesign.EvaluatedPoints
@@ -209,7 +208,7 @@ namespace BuildingDesign.EvaluatedPoints
             }
             catch (Exception ex)
             {
-                astraOut.Instance.AddException(ex);
+                ApplicationLog.Instance.AddException(ex);
                 return string.Empty;
             }
         }
