@@ -330,7 +330,7 @@ namespace BuildingDesign
             }
         }
 
-        internal class FooDisposable : IDisposable
+        internal class NoOpDisposable : IDisposable
         {
             /// <summary>
             /// Does nothing, so it can stand in wherever an IDisposable is required but nothing

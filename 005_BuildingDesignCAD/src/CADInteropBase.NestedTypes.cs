@@ -222,7 +222,7 @@ namespace BuildingDesign.CAD
             }
         }
 
-        private class FooDisposable : IDisposable
+        private class NoOpDisposable : IDisposable
         {
             public void Dispose()
             {

@@ -155,7 +155,7 @@ namespace BuildingDesign.CAD
                 return new FocusDisposable(this.App, CreateInfoText(), this);
             }
 
-            return new FooDisposable();
+            return new NoOpDisposable();
         }
 
         public void SwitchToCad()

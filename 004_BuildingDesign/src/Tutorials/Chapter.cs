@@ -229,7 +229,7 @@ namespace BuildingDesign.Tutorials
             }
             else
             {
-                return new BuildingDesignInitialization.FooDisposable();
+                return new BuildingDesignInitialization.NoOpDisposable();
             }
         }
 
