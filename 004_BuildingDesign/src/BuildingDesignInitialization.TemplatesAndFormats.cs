@@ -88,45 +88,45 @@ namespace BuildingDesign
       LorsaRa.Common.WPF.Metadata.AssigningEditorTemplate[Report.Helper.InverseRatioProperty.Metadata] = scaleTemplate;
 
       // Editor for selecting position dimension semantics.
-      DataTemplate rvDataTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<ListView>();
+      DataTemplate semanticsEditorTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<ListView>();
       // The room and area position editors share one template, so a change to it affects both
       // properties.
-      rvDataTemplate.VisualTree.SetValue(ItemsControl.ItemContainerStyleProperty, Application.Current.FindResource(Report.Helper.ListBoxItemContainerStyleKey));
+      semanticsEditorTemplate.VisualTree.SetValue(ItemsControl.ItemContainerStyleProperty, Application.Current.FindResource(Report.Helper.ListBoxItemContainerStyleKey));
       // The identity converter passes the bound value to the synchronizer so the list selection
       // follows the bound collection of semantics.
-      rvDataTemplate.VisualTree.SetBinding(SelectedItemsSynchronizer.SelectedItemsSynchronizedProperty, new Binding { Mode = BindingMode.OneWay, Converter = new DelegateConverter(o => o, null) });
+      semanticsEditorTemplate.VisualTree.SetBinding(SelectedItemsSynchronizer.SelectedItemsSynchronizedProperty, new Binding { Mode = BindingMode.OneWay, Converter = new DelegateConverter(o => o, null) });
       // Multiple selection lets several dimension semantics be picked at once.
-      rvDataTemplate.VisualTree.SetValue(ListBox.SelectionModeProperty, SelectionMode.Multiple);
-      rvDataTemplate.VisualTree.SetValue(Control.BorderBrushProperty, null);
-      rvDataTemplate.VisualTree.SetValue(Control.BorderThicknessProperty, new Thickness(0));
+      semanticsEditorTemplate.VisualTree.SetValue(ListBox.SelectionModeProperty, SelectionMode.Multiple);
+      semanticsEditorTemplate.VisualTree.SetValue(Control.BorderBrushProperty, null);
+      semanticsEditorTemplate.VisualTree.SetValue(Control.BorderThicknessProperty, new Thickness(0));
       // The list items come from the fixed position semantics, converted for display, not from the
       // bound value.
-      rvDataTemplate.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, new Binding { Source = Report.Helper.PositionDimensionSemantics, Converter = DimensionSemanticsConverter.Instance });
+      semanticsEditorTemplate.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, new Binding { Source = Report.Helper.PositionDimensionSemantics, Converter = DimensionSemanticsConverter.Instance });
       // Names are bound once, since a semantic's name is not expected to change while the editor
       // is open.
       DataTemplate itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = SemanticToNameConverter.Instance });
 
-      rvDataTemplate.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
+      semanticsEditorTemplate.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
 
-      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.RoomDimensionSemanticsProperty.Metadata] = rvDataTemplate;
-      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.AreaDimensionSemanticsProperty.Metadata] = rvDataTemplate;
+      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.RoomDimensionSemanticsProperty.Metadata] = semanticsEditorTemplate;
+      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.AreaDimensionSemanticsProperty.Metadata] = semanticsEditorTemplate;
 
       // Editor for selecting name dimension semantics.
-      rvDataTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<ListView>();
-      rvDataTemplate.VisualTree.SetValue(ItemsControl.ItemContainerStyleProperty, Application.Current.FindResource(Report.Helper.ListBoxItemContainerStyleKey));
-      rvDataTemplate.VisualTree.SetBinding(SelectedItemsSynchronizer.SelectedItemsSynchronizedProperty, new Binding { Mode = BindingMode.OneWay, Converter = new DelegateConverter(o => o, null) });
-      rvDataTemplate.VisualTree.SetValue(ListBox.SelectionModeProperty, SelectionMode.Multiple);
-      rvDataTemplate.VisualTree.SetValue(Control.BorderBrushProperty, null);
-      rvDataTemplate.VisualTree.SetValue(Control.BorderThicknessProperty, new Thickness(0));
+      semanticsEditorTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<ListView>();
+      semanticsEditorTemplate.VisualTree.SetValue(ItemsControl.ItemContainerStyleProperty, Application.Current.FindResource(Report.Helper.ListBoxItemContainerStyleKey));
+      semanticsEditorTemplate.VisualTree.SetBinding(SelectedItemsSynchronizer.SelectedItemsSynchronizedProperty, new Binding { Mode = BindingMode.OneWay, Converter = new DelegateConverter(o => o, null) });
+      semanticsEditorTemplate.VisualTree.SetValue(ListBox.SelectionModeProperty, SelectionMode.Multiple);
+      semanticsEditorTemplate.VisualTree.SetValue(Control.BorderBrushProperty, null);
+      semanticsEditorTemplate.VisualTree.SetValue(Control.BorderThicknessProperty, new Thickness(0));
       // This list is filled from the name semantics instead of the position semantics.
-      rvDataTemplate.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, new Binding { Source = Report.Helper.NameDimensionSemantics, Converter = DimensionSemanticsConverter.Instance });
+      semanticsEditorTemplate.VisualTree.SetValue(ItemsControl.ItemsSourceProperty, new Binding { Source = Report.Helper.NameDimensionSemantics, Converter = DimensionSemanticsConverter.Instance });
       itemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<TextBlock>(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneTime, Converter = SemanticToNameConverter.Instance });
 
-      rvDataTemplate.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
+      semanticsEditorTemplate.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itemTemplate);
 
       // The room and area name editors share this template.
-      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.RoomNameDimensionSemanticsProperty.Metadata] = rvDataTemplate;
-      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.AreaNameDimensionSemanticsProperty.Metadata] = rvDataTemplate;
+      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.RoomNameDimensionSemanticsProperty.Metadata] = semanticsEditorTemplate;
+      LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.AreaNameDimensionSemanticsProperty.Metadata] = semanticsEditorTemplate;
 
       // Vyber vrstiev, ktore sa vykreslia.
       DataTemplate dataTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<ItemsControl>(ItemsControl.ItemsSourceProperty, "");
@@ -135,11 +135,11 @@ namespace BuildingDesign
       // The height is capped at 200 so that a long layer list does not stretch the editor.
       dataTemplate.VisualTree.SetValue(FrameworkElement.MaxHeightProperty, 200d);
 
-      DataTemplate itbrTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<CheckBox>(ToggleButton.IsCheckedProperty, new Binding("IsVisible") { Mode = BindingMode.TwoWay });
+      DataTemplate layerItemTemplate = LorsaRa.UI.WPF.Helper.CreateTemplate<CheckBox>(ToggleButton.IsCheckedProperty, new Binding("IsVisible") { Mode = BindingMode.TwoWay });
       // Layer names are bound once.
-      itbrTemplate.VisualTree.SetBinding(ContentControl.ContentProperty, new Binding("Name") { Mode = BindingMode.OneTime });
+      layerItemTemplate.VisualTree.SetBinding(ContentControl.ContentProperty, new Binding("Name") { Mode = BindingMode.OneTime });
 
-      dataTemplate.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, itbrTemplate);
+      dataTemplate.VisualTree.SetValue(ItemsControl.ItemTemplateProperty, layerItemTemplate);
       LorsaRa.Common.WPF.Metadata.EditorTemplate[Report.Helper.VisibleLayersProperty.Metadata] = dataTemplate;
     }
 
