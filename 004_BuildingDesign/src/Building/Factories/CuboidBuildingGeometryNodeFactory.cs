@@ -10,7 +10,7 @@ using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Modelling.Scene.Nodes;
 
 using Metadata = LorsaRa.Common.Metadata;
-using Properties3 = LorsaRa.Math.Properties.Resources;
+using MathResources = LorsaRa.Math.Properties.Resources;
 
 namespace BuildingDesign.Building.Factories
 {
@@ -38,12 +38,12 @@ namespace BuildingDesign.Building.Factories
 			// The property named BuildingWidth is shown as "Length" and BuildingDepth is shown as
 			// "Width". The two labels are swapped relative to the member names.
 			var v = Metadata.Name[BuildingWidthProperty.Metadata] = LorsaRa.Common.Properties.Resources.Length;
-			Metadata.Group[BuildingWidthProperty.Metadata] = Properties3.Geometry;
+			Metadata.Group[BuildingWidthProperty.Metadata] = MathResources.Geometry;
 			Metadata.Quality[BuildingWidthProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
 			LorsaRa.Common.WPF.Metadata.ValidationRule[BuildingWidthProperty.Metadata] = Helper.GreaterThanZeroValidationRule;
 			Metadata.NumberFormat[BuildingWidthProperty.Metadata] = "F1";
 			v = Metadata.Name[BuildingDepthProperty.Metadata] = LorsaRa.Common.Properties.Resources.Width;
-			Metadata.Group[BuildingDepthProperty.Metadata] = Properties3.Geometry;
+			Metadata.Group[BuildingDepthProperty.Metadata] = MathResources.Geometry;
 			Metadata.Quality[BuildingDepthProperty.Metadata] = LorsaRa.Common.Qualities.SI.Base.Meter;
 			LorsaRa.Common.WPF.Metadata.ValidationRule[BuildingDepthProperty.Metadata] = Helper.GreaterThanZeroValidationRule;
 			Metadata.NumberFormat[BuildingDepthProperty.Metadata] = "F1";

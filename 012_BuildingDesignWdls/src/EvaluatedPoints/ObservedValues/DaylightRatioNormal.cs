@@ -15,7 +15,7 @@ using BuildingDesign.EvaluatedPointsGroups;
 using BuildingDesign.Properties;
 using BuildingDesign.Report;
 using BuildingDesign.Wdls.EvaluatedPointsGroups;
-using ResourceResources = BuildingDesign.Daylight.Properties.Resources;
+using DaylightResources = BuildingDesign.Daylight.Properties.Resources;
 
 namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
 {
@@ -79,7 +79,7 @@ namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
 		{
 			// The value starts as NaN, so a point that has not been computed can be told apart
 			// from a computed zero.
-			var property = DaylightRatioNormalValueProperty = LorsaRa.Common.Collections.DynamicProperty.RegisterInitilized<double>("DaylightRatioNormalValue", double.NaN, true, new ResourceValue<string>(nameof(ResourceResources.DaylightRatio)), BuildingDesign.Helper.ComputationGroup, LorsaRa.Common.Qualities.SI.Derived.Effectivity, null);
+			var property = DaylightRatioNormalValueProperty = LorsaRa.Common.Collections.DynamicProperty.RegisterInitilized<double>("DaylightRatioNormalValue", double.NaN, true, new ResourceValue<string>(nameof(DaylightResources.DaylightRatio)), BuildingDesign.Helper.ComputationGroup, LorsaRa.Common.Qualities.SI.Derived.Effectivity, null);
 			property = DaylightRatioNormalDesiredValueProperty = LorsaRa.Common.Collections.DynamicProperty.RegisterInitilized("DaylightRatioNormalDesiredValue", 0.0, false, new ResourceValue<string>(nameof(Resources.DesiredMinimalValue)), Resources.Group_Design, LorsaRa.Common.Qualities.SI.Derived.Effectivity, null);
 			// Registered without the initializing helper, so the name, group, quality and
 			// writability are set through metadata below.
@@ -458,7 +458,7 @@ namespace BuildingDesign.Wdls.EvaluatedPoints.ObservedValues
 			public override object CreateObject(IDeserializationData data)
 			{
 				// Files without a Name attribute fall back to the resource display name.
-				return new DaylightRatioNormal(data.GetPropertyValue<string>("Name") ?? ResourceResources.DaylightRatio);
+				return new DaylightRatioNormal(data.GetPropertyValue<string>("Name") ?? DaylightResources.DaylightRatio);
 			}
 
 			/// <summary>
