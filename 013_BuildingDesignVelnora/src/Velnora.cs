@@ -37,10 +37,10 @@ public partial class Velnora : PluginBase {
   public override void AddContextMenuCommands(HashSet<ContextMenuCommandItemData> contextMenuCommands, Project.Project project) {
     base.AddContextMenuCommands(contextMenuCommands, project);
 
-    var cg1 = "EvaluatedPointsGroup";
-    var cg2 = "LuminaireGroup";
+    var evaluatedPointsGroupMenuGroup = "EvaluatedPointsGroup";
+    var luminaireGroupMenuGroup = "LuminaireGroup";
 
-    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.IsRoomOrArea(), "AddLuminaireGroup", cg2, false));
+    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.IsRoomOrArea(), "AddLuminaireGroup", luminaireGroupMenuGroup, false));
     contextMenuCommands.Add(ProjectViewModel.AddEvaluatedPointsGroupCommandItem);
     contextMenuCommands.Add(ProjectViewModel.FindEvaluatedPointsWithLowValuesCommandItem);
     contextMenuCommands.Add(ProjectViewModel.FindEvaluatedPointsWithHighValuesCommandItem);
@@ -66,14 +66,14 @@ public partial class Velnora : PluginBase {
     // cost scales with the size of the subtree.
     contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(
       (node) => node != null && FindRoomsForReplenishMissingEvaluatedPointsGroups([node]) is ISceneNode<Vector3>[] rooms && rooms.Any(),
-      "ReplenishMissingEvaluatedPointsGroups", cg1, true));
+      "ReplenishMissingEvaluatedPointsGroups", evaluatedPointsGroupMenuGroup, true));
 
     // Conversions apply only to luminaire groups the user created. Generated groups are excluded.
-    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() == "LuminaireGroup" && node is CustomLuminaireGroup && !node.IsGenerated(), "ToGridLuminaireGroup", cg2, false));
-    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() == "LuminaireGroup" && node is GridLuminaireGroupInRoom && !node.IsGenerated(), "ToCustomLuminaireGroup", cg2, false));
-    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() == "LuminaireGroup" && node is CustomLuminaireGroup && !node.IsGenerated(), "ToBindingLuminaireGroup", cg2, false));
-    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() is "LuminaireGroup" or "Area" or "Room", "ExportLuminairesToCAD", cg2, true));
-    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() is "Area" or "Room", "ImportLuminairesFromCAD", cg2, false));
+    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() == "LuminaireGroup" && node is CustomLuminaireGroup && !node.IsGenerated(), "ToGridLuminaireGroup", luminaireGroupMenuGroup, false));
+    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() == "LuminaireGroup" && node is GridLuminaireGroupInRoom && !node.IsGenerated(), "ToCustomLuminaireGroup", luminaireGroupMenuGroup, false));
+    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() == "LuminaireGroup" && node is CustomLuminaireGroup && !node.IsGenerated(), "ToBindingLuminaireGroup", luminaireGroupMenuGroup, false));
+    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() is "LuminaireGroup" or "Area" or "Room", "ExportLuminairesToCAD", luminaireGroupMenuGroup, true));
+    contextMenuCommands.Add(ContextMenuCommandItemData.CreateForNode(node => node.Semantic() is "Area" or "Room", "ImportLuminairesFromCAD", luminaireGroupMenuGroup, false));
 
     contextMenuCommands.Add(ProjectViewModel.ExportEvaluatedPointsToCADCommandItem);
     contextMenuCommands.Add(ProjectViewModel.ExportEvaluatedPointsToDXFCommandItem);
