@@ -23,19 +23,19 @@ namespace BuildingDesign.Velnora
         /// </summary>
         private static Tuple<bool, List<Tuple<ITransformation<Vector3, double>, string[]>>> GetLuminairesDataFromCAD(IBoundingBox<Vector3> boundingBox, CancellationTokenSource cancelationTokenSource)
         {
-            List<Tuple<ITransformation<Vector3, double>, string[]>> la = [];
+            List<Tuple<ITransformation<Vector3, double>, string[]>> luminairesData = [];
 
             // get cad interop
             var cad = CADProvider.Instance.ActiveInterop;
             if (cad is null)
-                return Tuple.Create(false, la);
+                return Tuple.Create(false, luminairesData);
 
             char[] luminairesSeparator = [' '];
             try
             {
-                bool coIsOrthoCameraRotated = cad.IsOrthoCameraRotated();
+                bool isOrthoCameraRotated = cad.IsOrthoCameraRotated();
 
-                if (coIsOrthoCameraRotated)
+                if (isOrthoCameraRotated)
                 {
                     // The view change is wrapped in one undo mark so the single Undo after the
                     // scan reverts it.
@@ -59,18 +59,18 @@ namespace BuildingDesign.Velnora
                 var ss = cad.Document.SelectionSets;
                 // The millisecond suffix keeps the set name distinct from an earlier set that was
                 // not deleted.
-                var ss1 = ss.Add(VelnoraId + DateTime.Now.Millisecond.ToString());
-                ss1.Select(AcSelect.acSelectionSetCrossing, p1, p2);
+                var selectionSet = ss.Add(VelnoraId + DateTime.Now.Millisecond.ToString());
+                selectionSet.Select(AcSelect.acSelectionSetCrossing, p1, p2);
 
                 try
                 {
-                    foreach (var o in ss1)
+                    foreach (var o in selectionSet)
                     {
                         // Cancelling discards everything gathered so far rather than returning a
                         // partial list.
                         if (cancelationTokenSource.IsCancellationRequested)
                         {
-                            la.Clear();
+                            luminairesData.Clear();
                             break;
                         }
 
@@ -122,18 +122,18 @@ namespace BuildingDesign.Velnora
                             transform = MatrixD3.Translation(rotation);
                         }
 
-                        la.Add(Tuple.Create(transform, tokens));
+                        luminairesData.Add(Tuple.Create(transform, tokens));
                     }
                 }
                 finally
                 {
                     // The selection set is cleared and deleted even when the scan throws, so no
                     // named set is left in the drawing.
-                    ss1.Clear();
-                    ss1.Delete();
+                    selectionSet.Clear();
+                    selectionSet.Delete();
                 }
 
-                if(coIsOrthoCameraRotated)
+                if(isOrthoCameraRotated)
                 {
                     cad.Undo();
                 }
@@ -141,9 +141,9 @@ namespace BuildingDesign.Velnora
             catch (Exception ex)
             {
                 ApplicationLog.Instance.AddException(ex);
-                return Tuple.Create(false, la);
+                return Tuple.Create(false, luminairesData);
             }
-            return Tuple.Create(true, la);
+            return Tuple.Create(true, luminairesData);
         }
     }
 }
