@@ -564,33 +564,33 @@ namespace BuildingDesign.Velnora.DatabaseEditor
             {
                 // UnitRatio throws for a missing or unknown unit attribute, before the value is
                 // read. The exception drops the whole article.
-                double unitRatao = UnitRatio(reader);
+                double unitRatio = UnitRatio(reader);
                 reader.Read(); // [text]
                 reader.Read(); // value
 
                 if (!product.Contains(LorsaRa.Products.Helper.WidthProperty))
-                    product.SetValueFast(LorsaRa.Products.Helper.WidthProperty, ParseDimension(reader.Value, unitRatao));
+                    product.SetValueFast(LorsaRa.Products.Helper.WidthProperty, ParseDimension(reader.Value, unitRatio));
 
                 return;
             }
             else if (uid == "184") // Höhe
             {
-                double unitRatao = UnitRatio(reader);
+                double unitRatio = UnitRatio(reader);
                 reader.Read(); // [text]
                 reader.Read(); // value
 
                 if (!product.Contains(LorsaRa.Products.Helper.HeightProperty))
-                    product.SetValueFast(LorsaRa.Products.Helper.HeightProperty, ParseDimension(reader.Value, unitRatao));
+                    product.SetValueFast(LorsaRa.Products.Helper.HeightProperty, ParseDimension(reader.Value, unitRatio));
                 return;
             }
             else if (string.Equals(uid, "211")) // Durchmesser (Nutzquerschnitt)
             {
-                double unitRatao = UnitRatio(reader);
+                double unitRatio = UnitRatio(reader);
                 reader.Read(); // [text]
                 reader.Read(); // value
 
                 if (!product.Contains(LorsaRa.Products.Helper.WidthProperty))
-                    product.SetValueFast(LorsaRa.Products.Helper.WidthProperty, ParseDimension(reader.Value, unitRatao));
+                    product.SetValueFast(LorsaRa.Products.Helper.WidthProperty, ParseDimension(reader.Value, unitRatio));
                 return;
             }
             else if (string.Equals(uid, "256")) // Bemessungsspannung
@@ -619,11 +619,11 @@ namespace BuildingDesign.Velnora.DatabaseEditor
             }
             else if (uid == "312") // Maximale Leiterquerschnitt pro Pol
             {
-                double unitRatao = UnitRatio(reader);
+                double unitRatio = UnitRatio(reader);
                 reader.Read(); // [text]
                 reader.Read(); // value
                 if (!product.Contains(LorsaRa.Products.Helper.DepthProperty))
-                    product.SetValueFast(LorsaRa.Products.Helper.DepthProperty, ParseDimension(reader.Value, unitRatao));
+                    product.SetValueFast(LorsaRa.Products.Helper.DepthProperty, ParseDimension(reader.Value, unitRatio));
                 return;
             }
             else
