@@ -20,12 +20,12 @@ public abstract partial class CADInteropBase : ICADInterop
     // The index must be valid for the insert's attribute collection. Only a null element is
     // skipped.
     object attr = ((dynamic)insert).GetAttributes();
-    dynamic attrone = ((dynamic)attr)[attributeIndex];
-    if (attrone != null)
+    dynamic attribute = ((dynamic)attr)[attributeIndex];
+    if (attribute != null)
     {
-      attrone.TextString = value;
-      attrone.Height = height;
-      attrone.ScaleFactor = scaleFactor;
+      attribute.TextString = value;
+      attribute.Height = height;
+      attribute.ScaleFactor = scaleFactor;
     }
   }
 
