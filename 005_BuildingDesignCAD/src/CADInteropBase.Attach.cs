@@ -47,12 +47,11 @@ public abstract partial class CADInteropBase : ICADInterop
   /// </summary>
   private void OnAttached()
   {
-    int Int_insUnits = (int)GetVariable("INSUNITS");
-    InsUnits = (CADUnits)Int_insUnits;
+    InsUnits = (CADUnits)(int)GetVariable("INSUNITS");
     _ucsTransformation = null;
     _fenretorCADScale = ApplicationSettings.Instance.GetValue<double>(
       Helper.CadExportRatioProperty);
-    _activeLayer = ((dynamic)Document).ActiveLayer;
+    _activeLayer = Document.ActiveLayer;
     _ceColor = GetVariable("CECOLOR");
     _fixWasApplied = false;
   }
