@@ -25,10 +25,10 @@ namespace BuildingDesign
 
 		public static double GetCeilignFactor(Room.Cleanness cleanness, double period)
 		{
-			int num = (int)cleanness;
-			double num2 = _ceilingData[(int)cleanness];
+			int index = (int)cleanness;
+			double limitFactor = _ceilingData[(int)cleanness];
 			// Cleanness 0, period 6: 0.96 + 0.04·exp(-1) ≈ 0.975.
-			return num2 + (1.0 - num2) * Math.Exp(0.0 - period / _tauData[num]);
+			return limitFactor + (1.0 - limitFactor) * Math.Exp(0.0 - period / _tauData[index]);
 		}
 
 		public static double GetCeilingFactor(SceneNode<Vector3> areaNode)
@@ -47,9 +47,9 @@ namespace BuildingDesign
 
 		public static double GetWallFactor(Room.Cleanness cleanness, double period)
 		{
-			int num = (int)cleanness;
-			double num2 = _wallData[num];
-			return num2 + (1.0 - num2) * Math.Exp(0.0 - period / _tauData[num]);
+			int index = (int)cleanness;
+			double limitFactor = _wallData[index];
+			return limitFactor + (1.0 - limitFactor) * Math.Exp(0.0 - period / _tauData[index]);
 		}
 
 		public static double GetWallFactor(SceneNode<Vector3> areaNode)
@@ -67,9 +67,9 @@ namespace BuildingDesign
 
 		public static double GetFloorFactor(Room.Cleanness cleanness, double period)
 		{
-			int num = (int)cleanness;
-			double num2 = _floorData[num];
-			return num2 + (1.0 - num2) * Math.Exp(0.0 - period / _tauData[num]);
+			int index = (int)cleanness;
+			double limitFactor = _floorData[index];
+			return limitFactor + (1.0 - limitFactor) * Math.Exp(0.0 - period / _tauData[index]);
 		}
 
 		public static double GetFloorFactor(SceneNode<Vector3> areaNode)
