@@ -26,9 +26,9 @@ namespace BuildingDesign
 		public static double GetCeilignFactor(Room.Cleanness cleanness, double period)
 		{
 			int index = (int)cleanness;
-			double limitFactor = _ceilingData[(int)cleanness];
+			double limitFactor = _ceilingData[index];
 			// Cleanness 0, period 6: 0.96 + 0.04·exp(-1) ≈ 0.975.
-			return limitFactor + (1.0 - limitFactor) * Math.Exp(0.0 - period / _tauData[index]);
+			return limitFactor + (1.0 - limitFactor) * Math.Exp(-period / _tauData[index]);
 		}
 
 		public static double GetCeilingFactor(SceneNode<Vector3> areaNode)
@@ -49,7 +49,7 @@ namespace BuildingDesign
 		{
 			int index = (int)cleanness;
 			double limitFactor = _wallData[index];
-			return limitFactor + (1.0 - limitFactor) * Math.Exp(0.0 - period / _tauData[index]);
+			return limitFactor + (1.0 - limitFactor) * Math.Exp(-period / _tauData[index]);
 		}
 
 		public static double GetWallFactor(SceneNode<Vector3> areaNode)
@@ -69,7 +69,7 @@ namespace BuildingDesign
 		{
 			int index = (int)cleanness;
 			double limitFactor = _floorData[index];
-			return limitFactor + (1.0 - limitFactor) * Math.Exp(0.0 - period / _tauData[index]);
+			return limitFactor + (1.0 - limitFactor) * Math.Exp(-period / _tauData[index]);
 		}
 
 		public static double GetFloorFactor(SceneNode<Vector3> areaNode)
