@@ -21,10 +21,10 @@ namespace BuildingDesign
 		{
 			public int Compare(ISceneNodeLayer x, ISceneNodeLayer y)
 			{
-				int num = TagSortValue(x.Tag).CompareTo(TagSortValue(y.Tag));
-				if (num != 0)
+				int comparison = TagSortValue(x.Tag).CompareTo(TagSortValue(y.Tag));
+				if (comparison != 0)
 				{
-					return num;
+					return comparison;
 				}
 				return string.Compare(x.Name, y.Name);
 			}

@@ -210,7 +210,7 @@ namespace BuildingDesign.Wdls.EvaluatedPointsGroups
 
             // Names are numbered across all pairs. Point1 of a pair gets an odd number and Point2
             // gets the next even one.
-            int num = 1;
+            int pointNumber = 1;
             SceneNodeCloningContext context = new SceneNodeCloningContext();
             foreach (PointTuple<Vector3> point in points)
             {
@@ -218,12 +218,12 @@ namespace BuildingDesign.Wdls.EvaluatedPointsGroups
                 // prepared the node list.
                 ISceneNode<Vector3> child = CloneTemplate(context);
                 child.Transform(MatrixD3.Translation(point.Point1));
-                child.Name = BuildingDesign.Properties.Resources.Point + " " + num++;
+                child.Name = BuildingDesign.Properties.Resources.Point + " " + pointNumber++;
                 Children.Add(child);
 
                 child = CloneTemplate(context);
                 child.Transform(MatrixD3.Translation(point.Point2));
-                child.Name = BuildingDesign.Properties.Resources.Point + " " + num++;
+                child.Name = BuildingDesign.Properties.Resources.Point + " " + pointNumber++;
                 Children.Add(child);
             }
         }

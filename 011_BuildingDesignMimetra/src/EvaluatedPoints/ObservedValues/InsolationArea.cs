@@ -359,15 +359,15 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
         {
             public void AddValues(Item item, IList<IProperty> properties, IEvaluatedPointsGroup group)
             {
-                double num = group.Value<double>(AreaProperty);
+                double area = group.Value<double>(AreaProperty);
                 // Groups with no area get no summary value, though the property is still added to
                 // the column list.
-                if (num > 0.0)
+                if (area > 0.0)
                 {
-                    double num2 = group.Value<double>(InsolatedAreaProperty);
+                    double insolatedArea = group.Value<double>(InsolatedAreaProperty);
                     double areaRatio = InsolationArea.GetRequiredInsolationAreaRatio(group);
                     MetadataCollection metadataCollection = InsolatedAreaProperty.Metadata;
-                    ((DynamicProperties)item).SetValue(SumaryItemInsolationAreaItemProperty, ItemValueWithLimit.Create(num2, num, Metadata.Quality[metadataCollection], metadataCollection, metadataCollection, group, (double a, double b) => a >= b * areaRatio));
+                    ((DynamicProperties)item).SetValue(SumaryItemInsolationAreaItemProperty, ItemValueWithLimit.Create(insolatedArea, area, Metadata.Quality[metadataCollection], metadataCollection, metadataCollection, group, (double a, double b) => a >= b * areaRatio));
                 }
                 properties.AddNotContained(SumaryItemInsolationAreaItemProperty.Property);
             }
