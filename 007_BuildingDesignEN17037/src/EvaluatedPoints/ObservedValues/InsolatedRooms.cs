@@ -144,7 +144,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
         if (insolationInterval != null)
         {
           // A length equal to 5400 still counts.
-          if (insolationInterval.InsolationLength >= 5400)
+          if (insolationInterval.InsolationLength >= BuildingDesign.Insolation.Helper.RoomInsolationLimit)
             insolatedArea += 1;
         }
       }

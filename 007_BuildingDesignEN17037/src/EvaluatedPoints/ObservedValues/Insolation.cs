@@ -181,7 +181,7 @@ namespace BuildingDesign.EN17037.EvaluatedPoints.ObservedValues
 			{
 				// 5400 is in the same unit as the per-point durations; with 60 used as the step
 				// below, this equals 90 of those steps.
-				group.DP.SetValueFast(DesiredInsolationProperty, 5400d);
+				group.DP.SetValueFast(DesiredInsolationProperty, BuildingDesign.Insolation.Helper.MinimalRoomInsolation);
 			}
 		}
 

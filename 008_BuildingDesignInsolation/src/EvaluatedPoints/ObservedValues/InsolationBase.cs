@@ -455,10 +455,10 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 
 			if (group is RoomInsolationGroupBase)
 			{
-				return 5400d;
+				return Insolation.Helper.MinimalRoomInsolation;
 			}
 
-			return 10800d;
+			return Insolation.Helper.MinimalSurfaceInsolation;
 		}
 
 		/// <summary>
@@ -833,7 +833,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 			var optimal = group.Value<double>(desiredInsolationProperty);
 			if (optimal == 0d)
 			{
-				optimal = 10800d;
+				optimal = Insolation.Helper.MinimalSurfaceInsolation;
 			}
 
 			for (int i = 0; i < points.Length; i++)

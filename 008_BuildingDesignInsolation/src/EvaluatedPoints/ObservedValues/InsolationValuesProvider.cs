@@ -36,7 +36,7 @@ namespace BuildingDesign.Insolation.EvaluatedPoints.ObservedValues
 					if( group.DP.Contains( InsolationBase.DesiredInsolationProperty ) )
 						actualInsolation = group.Value<double>( InsolationBase.DesiredInsolationProperty );
 					else
-						actualInsolation = 5400;
+						actualInsolation = Helper.MinimalRoomInsolation;
 
 					// A requirement of zero or below means there is no requirement, so the value
 					// is always reported as successful.

@@ -230,9 +230,9 @@ public class Insolation : InsolationBase, IEvaluatedPointValue, INotifyPropertyC
     {
         double desiredInsolation;
         if (group is RoomInsolationGroup)
-            desiredInsolation = 5400.0;
+            desiredInsolation = BuildingDesign.Insolation.Helper.MinimalRoomInsolation;
         else
-            desiredInsolation = 10800.0;
+            desiredInsolation = BuildingDesign.Insolation.Helper.MinimalSurfaceInsolation;
 
         if (!group.DP.Contains(DesiredInsolationProperty))
             group.DP.SetValueFast(DesiredInsolationProperty, desiredInsolation);

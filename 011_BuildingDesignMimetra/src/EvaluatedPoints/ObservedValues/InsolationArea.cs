@@ -216,7 +216,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
                 // A room counts as insolated when its balance value reaches 216000; anything
                 // below, including an unset value read as zero, adds the room to the non-insolated
                 // area.
-                if (group.Value<double>(insolationBalance.Property) < 216000.0)
+                if (group.Value<double>(insolationBalance.Property) < BuildingDesign.Insolation.Helper.MinimalRoomInsolationBalance)
                 {
                     notInsolatedArea += GetRoomArea(room);
                     return;
@@ -233,7 +233,7 @@ namespace BuildingDesign.Mimetra.EvaluatedPoints.ObservedValues
                 InsolationInterval insolationInterval = group.Value<InsolationInterval>(InsolationBase.InsolationProperty);
                 // A missing interval and any interval shorter than 5400 both count the room as not
                 // insolated; only the first Insolation group of the room is looked at.
-                if (insolationInterval == null || insolationInterval.InsolationLength < 5400.0)
+                if (insolationInterval == null || insolationInterval.InsolationLength < BuildingDesign.Insolation.Helper.RoomInsolationLimit)
                 {
                     notInsolatedArea += GetRoomArea(room);
                     return;
