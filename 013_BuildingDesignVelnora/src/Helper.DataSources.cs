@@ -33,10 +33,10 @@ namespace BuildingDesign.Velnora
         {
             // The root group always has the same identity: the Guid made from 999 and the Velnora id
             // 999. Loading and saving depend on this, so both values must stay in step.
-            var result = new Group(new ResourceValue<string>("All"), null, BuildingDesign.Helper.ToGuid(999));
+            var result = new Group(new ResourceValue<string>("All"), null, BuildingDesign.Helper.ToGuid(RootLuminaireGroupId));
             // SetValueFast marks this group as the general group that holds every luminaire.
             result.SetValueFast(IsGeneralLuminaireGroupProperty, true);
-            SetVelnoraIdFast(result, 999);
+            SetVelnoraIdFast(result, RootLuminaireGroupId);
 
             return result;
         }
