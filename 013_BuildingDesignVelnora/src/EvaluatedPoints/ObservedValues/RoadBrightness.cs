@@ -207,7 +207,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       Radiosity radiosity = (argument as Tuple<Radiosity, IEvaluatedPointsGroup>).Item1;
       IEvaluatedPointsGroup item2 = (argument as Tuple<Radiosity, IEvaluatedPointsGroup>).Item2;
       List<EvaluatedPoint> list = item2.EvaluatedPoints.ToList<EvaluatedPoint>();
-      double num1 = (double) list.Count;
+      double num1 = list.Count;
       double num2 = 0.0;
       double[] numArray1 = new double[list.Count];
       double[] numArray2 = new double[list.Count];
@@ -372,7 +372,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       if (list.Count > 0)
       {
         this.SetMinValue(group, num1);
-        this.SetMidValue(group, num3 / (double) list.Count);
+        this.SetMidValue(group, num3 / list.Count);
         this.SetMaxValue(group, num2);
         DynamicProperties dynamicProperties = group as DynamicProperties;
         if (dynamicProperties != null)
