@@ -1529,13 +1529,10 @@ namespace BuildingDesign.Project
 		{
 			if (camera is PerspectiveCameraNode perspective)
 			{
-				Vector3 temp_pos = perspective.Position;
-				Vector3 temp_look = perspective.LookDirection;
-				Vector3 temp_up = perspective.UpDirection;
 				// The view is set again from its own position and directions so the camera's
 				// transformation is rebuilt. User views are also zoomed to the scene's XY extent
 				// when a bounding box is given.
-				perspective.SetView(temp_pos, temp_look, temp_up);
+				perspective.SetView(perspective.Position, perspective.LookDirection, perspective.UpDirection);
 				if (boundingBox != null)
 				{
 					perspective.Zoom(boundingBox, Vector3.Zero, SizeModes3D.XY, 1);
