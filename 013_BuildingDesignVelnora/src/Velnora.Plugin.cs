@@ -134,7 +134,7 @@ namespace BuildingDesign.Velnora
 			Project.Helper.AddSemanticPath(Helper.LuminairePoleSemantic, Helper.LuminaireSemantic);
 			Project.Helper.AddSemanticPath(Helper.LuminaireSemantic, Project.Helper.LuminescentGeometrySemantic);
 
-			// Projects of VELNORA 6 open as imports; the first commit names no extension for them.
+			// Projects of VELNORA 6 open as imports, with the extension .velnora6.
 			var velnora6 = new LorsaRa.Common.Documents.DocumentType(Properties.Resources.ImportFromVelnora6x, ".velnora6");
 			ImportDocumentTypes.Add(velnora6, Velnora6Import.Import);
 			DocumentFactory.Instance.ImportTypes.Add(velnora6);
