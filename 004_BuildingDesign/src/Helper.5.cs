@@ -1,8 +1,0 @@
-using System.Windows.Controls;
-
-namespace BuildingDesign
-{
-    public static partial class Helper
-    {
-    }
-}
