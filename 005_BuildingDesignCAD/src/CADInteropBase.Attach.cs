@@ -135,11 +135,11 @@ public abstract partial class CADInteropBase : ICADInterop
     double rotatedAngle = (double)GetVariable("VIEWTWIST");
     // Twist angle of the current view, displayed in radians.
 
-    var mRot_E3 = MatrixD3.Rotation(Vector3.E3, rotatedAngle);
+    var rotationAboutE3 = MatrixD3.Rotation(Vector3.E3, rotatedAngle);
     // The points are rotated into the twisted view's frame before taking min and max, so the
     // rectangle follows the screen rather than the world axes. The inverse rotation afterwards
     // maps the corners back.
-    mRot_E3.TransformPoints(pt);
+    rotationAboutE3.TransformPoints(pt);
 
     // find the two points of a 2D rectangle
     Vector3 min, max;
@@ -153,7 +153,7 @@ public abstract partial class CADInteropBase : ICADInterop
     pt.Add(min);
 
     // transform back
-    mRot_E3.Inverse.TransformPoints(pt);
+    rotationAboutE3.Inverse.TransformPoints(pt);
     return pt.ToArray();
   }
 

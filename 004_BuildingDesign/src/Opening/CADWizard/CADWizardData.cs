@@ -295,14 +295,14 @@ namespace BuildingDesign.Opening.CADWizard
             // Only wall openings are resized. A ceiling opening keeps its picked shape.
             if(!data._openingNode.IsNull() && data._openingNode.Parent.Semantic() != "Ceiling")
             {
-                var l_box = data._openingNode.Geometry.Base as LorsaRa.Math.LinearAlgebra.Geometry.D3.Rectangle;
+                var rectangle = data._openingNode.Geometry.Base as LorsaRa.Math.LinearAlgebra.Geometry.D3.Rectangle;
                 // The base rectangle stores half sizes. For example, a height of 1.5 gives a half
                 // height of 0.75, and the width is kept.
-                var l_oldHalfHeight = l_box.HalfSize.Height;
-                l_box.HalfSize = new Size2(l_box.HalfSize.Width, data.OpeningInWallHeight / 2);
+                var oldHalfHeight = rectangle.HalfSize.Height;
+                rectangle.HalfSize = new Size2(rectangle.HalfSize.Width, data.OpeningInWallHeight / 2);
                 // The flipped rectangle keeps its top where it was, so the node is moved up by the
                 // change in height to keep its bottom at the sill height.
-                data._openingNode.Transform(MatrixD3.Translation(0, data.OpeningInWallHeight - 2 * l_oldHalfHeight, 0));
+                data._openingNode.Transform(MatrixD3.Translation(0, data.OpeningInWallHeight - 2 * oldHalfHeight, 0));
                 data._projectViewModel.RegenerateBuildingsToRegenerate();
             }
         }
