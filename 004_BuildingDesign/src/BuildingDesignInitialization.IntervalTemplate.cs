@@ -3,8 +3,7 @@ using LorsaRa.Common.Containments;
 using LorsaRa.UI.WPF;
 using System.Windows;
 using System.Windows.Data;
-using AenV = BuildingDesign.UI.WPF.Condition.AenViewModel;
-using BDC = BuildingDesign.UI.WPF.Condition.ConditionViewModel;
+using BuildingDesign.UI.WPF.Condition;
 
 
 namespace BuildingDesign
@@ -17,13 +16,13 @@ namespace BuildingDesign
             // once for range conditions.
             var viewhost = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IIntervalWritable<T>>(view,
                 ValueControl.CreateAssigningEditorBinding(null, null),
-                (viewhost, bdc) => new AenV(bdc));
+                (viewhost, interval) => new IntervalEditorViewModel(interval));
             LorsaRa.UI.WPF.Helper.Add(resources, viewhost, ValueControl.AssigningEditorContext, typeof(LorsaRa.Common.Containments.Interval<T>));
             
             // TwoWay writes edits made in the view back to Containment.
             viewhost = LorsaRa.UI.WPF.MVVM.Helper.CreateViewHostTemplate<IIntervalWritable<T>>(view,
                 new Binding("Containment") { Mode = BindingMode.TwoWay },
-                (viewhost, bdc) => new BDC(bdc));
+                (viewhost, interval) => new ConditionViewModel(interval));
             // DataType is set here rather than passed to Helper.Add, so this template is applied
             // implicitly to any ContainmentCondition<T> and shows the interval through its
             // Containment property.

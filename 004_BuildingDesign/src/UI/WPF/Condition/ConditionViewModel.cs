@@ -68,9 +68,9 @@ namespace BuildingDesign.UI.WPF.Condition
 	/// <summary>
 	/// Edits an interval value of a property; the new bounds are assigned through the editor's binding.
 	/// </summary>
-	public class AenViewModel : ConditionViewModel
+	public class IntervalEditorViewModel : ConditionViewModel
 	{
-		public AenViewModel(object interval)
+		public IntervalEditorViewModel(object interval)
 			: base(interval)
 		{
 		}
