@@ -196,16 +196,16 @@ namespace BuildingDesign
 				{
 					// Opacity is 1 - transparency; luminescence is lowered in 0.05 steps until the
 					// reflectance is no more than the opacity plus 0.0001, or it reaches zero.
-					double num = (double)newValue;
-					double num2 = 1.0 - num;
-					double num3 = Luminescence;
+					double transparency = (double)newValue;
+					double opacity = 1.0 - transparency;
+					double luminescence = Luminescence;
 					// Ends once the reflectance falls within the bound or luminescence reaches
 					// zero, whichever comes first.
-					while (num3 > 0.0 && IlluminationMaterial.ComputeReflectance(IlluminationMaterial.UpdateUsingLuminescence(num3, base.Model.Color).ToVector()) > num2 + 0.0001)
+					while (luminescence > 0.0 && IlluminationMaterial.ComputeReflectance(IlluminationMaterial.UpdateUsingLuminescence(luminescence, base.Model.Color).ToVector()) > opacity + 0.0001)
 					{
-						num3 = Math.Max(0.0, num3 - 0.05);
+						luminescence = Math.Max(0.0, luminescence - 0.05);
 					}
-					base.Model = new IlluminationMaterial(base.Model.Mode, base.Model.Color, base.Model.MeshParameters, num3, num2, base.Model.Wire);
+					base.Model = new IlluminationMaterial(base.Model.Mode, base.Model.Color, base.Model.MeshParameters, luminescence, opacity, base.Model.Wire);
 					SetToAllSelectedNodes(base.Model);
 				}
 				finally
@@ -225,16 +225,16 @@ namespace BuildingDesign
 					// A null colour counts as black here, yet the new material keeps the model's
 					// own colour.
 					IColor color = Color ?? Colors.Black;
-					double num4 = Transparency;
-					double num5 = IlluminationMaterial.ComputeReflectance(IlluminationMaterial.UpdateUsingLuminescence(Luminescence, color.ToScRGB()).ToVector());
+					double transparency = Transparency;
+					double reflectance = IlluminationMaterial.ComputeReflectance(IlluminationMaterial.UpdateUsingLuminescence(Luminescence, color.ToScRGB()).ToVector());
 					// Caps transparency so transparency plus reflectance stays at or below 1; with
 					// reflectance 0.7 and transparency 0.5, transparency becomes 0.3.
-					if (num4 > 1.0 - num5)
+					if (transparency > 1.0 - reflectance)
 					{
-						num4 = 1.0 - num5;
+						transparency = 1.0 - reflectance;
 					}
-					double num6 = 1.0 - num4;
-					base.Model = new IlluminationMaterial(base.Model.Mode, base.Model.Color, base.Model.MeshParameters, Luminescence, num6, base.Model.Wire);
+					double opacity = 1.0 - transparency;
+					base.Model = new IlluminationMaterial(base.Model.Mode, base.Model.Color, base.Model.MeshParameters, Luminescence, opacity, base.Model.Wire);
 					SetToAllSelectedNodes(base.Model);
 				}
 				finally
@@ -259,15 +259,15 @@ namespace BuildingDesign
 					disposable = BuildingDesignInitialization.BeginTransactionOnCurrentActionStack(ActionStack.FormatPropertyChangedActionName(LorsaRa.Common.Properties.Resources.Color));
 					try
 					{
-						double num7 = 1.0 - Transparency;
+						double opacity = 1.0 - Transparency;
 						// HSL lightness of the new colour stands in as luminescence, capped so it
 						// plus transparency stays at or below 1.
-						double num8 = new ColorHSL(colorScRGB).L;
-						if (num8 + Transparency > 1.0)
+						double luminescence = new ColorHSL(colorScRGB).L;
+						if (luminescence + Transparency > 1.0)
 						{
-							num8 = 1.0 - Transparency;
+							luminescence = 1.0 - Transparency;
 						}
-						base.Model = new IlluminationMaterial(base.Model.Mode, colorScRGB, base.Model.MeshParameters, num8, num7, base.Model.Wire);
+						base.Model = new IlluminationMaterial(base.Model.Mode, colorScRGB, base.Model.MeshParameters, luminescence, opacity, base.Model.Wire);
 						SetToAllSelectedNodes(base.Model);
 					}
 					finally
@@ -303,10 +303,10 @@ namespace BuildingDesign
 			{
 				LuminescenceViewModel.Model = l;
 			}
-			double num = 1.0 - material.Opacity;
-			if (!DoubleHelper.Equal(num, TransparencyViewModel.Model, 1E-06))
+			double transparency = 1.0 - material.Opacity;
+			if (!DoubleHelper.Equal(transparency, TransparencyViewModel.Model, 1E-06))
 			{
-				TransparencyViewModel.Model = num;
+				TransparencyViewModel.Model = transparency;
 			}
 			_skipPropertyChange = skipPropertyChange;
 		}
