@@ -207,11 +207,11 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
       Radiosity radiosity = (argument as Tuple<Radiosity, IEvaluatedPointsGroup>).Item1;
       IEvaluatedPointsGroup item2 = (argument as Tuple<Radiosity, IEvaluatedPointsGroup>).Item2;
       List<EvaluatedPoint> list = item2.EvaluatedPoints.ToList<EvaluatedPoint>();
-      double num1 = list.Count;
-      double num2 = 0.0;
+      double pointCount = list.Count;
+      double processedCount = 0.0;
       double[] numArray1 = new double[list.Count];
       double[] numArray2 = new double[list.Count];
-      int num3 = 0;
+      int pointIndex = 0;
       // The observer is set in group coordinates and is moved into global space here so it can be
       // compared with global point positions.
       Vector3 globalObserverPosition = this.ObserverPosition;
@@ -226,10 +226,10 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
           evaluatedPoint.GlobalTransformation.TransformPoint(ref position);
         // numArray2 holds values before reduction and feeds only the threshold increment;
         // numArray1 holds reduced values that are stored on the points.
-        this.ComputeBrightness(radiosity, position, globalObserverPosition, out numArray2[num3], out numArray1[num3]);
-        ++num3;
+        this.ComputeBrightness(radiosity, position, globalObserverPosition, out numArray2[pointIndex], out numArray1[pointIndex]);
+        ++pointIndex;
         if (this._progressReporter != null)
-          this._progressReporter((num2 += 1.0) / num1 * 100.0, string.Empty);
+          this._progressReporter((processedCount += 1.0) / pointCount * 100.0, string.Empty);
       }
       double itemIncrement = this.ComputeThresholdIncrement(radiosity, numArray2);
       return new Tuple<bool, object>(true, (object) Tuple.Create<IEvaluatedPointsGroup, double[], double>(item2, numArray1, itemIncrement));
@@ -243,7 +243,7 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
     /// </summary>
     private double ComputeThresholdIncrement(Radiosity radiosity, double[] cleanValues)
     {
-      double num1 = 0.0;
+      double weightedIlluminanceSum = 0.0;
       foreach (LuminescentGeometry luminescentGeometry in radiosity.LuminescentGeometries)
       {
         // Surface detail is picked by squared distance from the geometry's bounding-box position
@@ -253,13 +253,13 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
         {
           Vector3F illuminance = Vector3F.Zero;
           radiosity.CleanLightIlluminance(luminescentGeometry, surfaceLevel.GetPosition(i), surfaceLevel.AreaFractions[i], (Vector3F)this.ObserverPosition, (Vector3F)this.ObserverDirection, ref illuminance);
-          double num2 = ((Vector3)illuminance).SumComponent() / 3;
+          double meanIlluminance = ((Vector3)illuminance).SumComponent() / 3;
           double radian = AngleHelper.RadianToDegree(LorsaRa.Math.LinearAlgebra.Helper.Angle<Vector3>(this.ObserverDirection, (Vector3)surfaceLevel.GetPosition(i) - this.ObserverPosition));
-          num1 += num2 / (radian * radian);
+          weightedIlluminanceSum += meanIlluminance / (radian * radian);
         }
       }
       // E.g. sum 0.5 with mean 10: 650 * 0.5 / 10^0.8 ≈ 51.8.
-      return 650.0 * num1 / Math.Pow(cleanValues.Average(), 0.8);
+      return 650.0 * weightedIlluminanceSum / Math.Pow(cleanValues.Average(), 0.8);
     }
 
     private void ComputeBrightness(Radiosity radiosity, Vector3 position, Vector3 globalObserverPosition, out double cleanValue, out double value)
@@ -275,14 +275,14 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
           Vector3 elementPosition = (Vector3)surfaceLevel.GetPosition(i);
           Vector3 lightDirection = elementPosition - position;
           Vector3 observerDirection = globalObserverPosition - position;
-          double num1 = this.RFactor(Math.Tan(this.Eps(lightDirection)), this.Beta(lightDirection, observerDirection));
+          double rFactor = this.RFactor(Math.Tan(this.Eps(lightDirection)), this.Beta(lightDirection, observerDirection));
           // Divides by the square of the element's X2 coordinate, not by the distance to the
           // point.
-          double num2 = elementPosition.X2 * elementPosition.X2;
-          double num3 = luminescentGeometry.CleanLuminousIntensity(-lightDirection.Normalized) * surfaceLevel.AreaFractions[i] * num1 / num2;
-          cleanValue += num3;
+          double x2Squared = elementPosition.X2 * elementPosition.X2;
+          double contribution = luminescentGeometry.CleanLuminousIntensity(-lightDirection.Normalized) * surfaceLevel.AreaFractions[i] * rFactor / x2Squared;
+          cleanValue += contribution;
           // The reduced value scales each contribution by its geometry's ReductionFactor.
-          value += num3 * luminescentGeometry.ReductionFactor;
+          value += contribution * luminescentGeometry.ReductionFactor;
         }
       }
     }
@@ -346,34 +346,34 @@ namespace BuildingDesign.Velnora.EvaluatedPoints.ObservedValues
         evaluatedPoint.DP[group.ObservedValue.Property] = (object) values[index];
         ++index;
       }
-      double num1 = double.MaxValue;
-      double num2 = double.MinValue;
-      double num3 = 0.0;
+      double minValue = double.MaxValue;
+      double maxValue = double.MinValue;
+      double sum = 0.0;
       foreach (EvaluatedPoint evaluatedPoint in list)
       {
         object obj = evaluatedPoint.DP[group.ObservedValue.Property];
-        double num4;
+        double pointValue;
         try
         {
-          num4 = Convert.ToDouble(obj);
+          pointValue = Convert.ToDouble(obj);
         }
         catch
         {
           continue;
         }
-        num3 += num4;
-        if (num4 > num2)
-          num2 = num4;
-        if (num4 < num1)
-          num1 = num4;
+        sum += pointValue;
+        if (pointValue > maxValue)
+          maxValue = pointValue;
+        if (pointValue < minValue)
+          minValue = pointValue;
       }
       // With no points, min, mid and max keep their previous values, but NeedsUpdate is still
       // cleared.
       if (list.Count > 0)
       {
-        this.SetMinValue(group, num1);
-        this.SetMidValue(group, num3 / list.Count);
-        this.SetMaxValue(group, num2);
+        this.SetMinValue(group, minValue);
+        this.SetMidValue(group, sum / list.Count);
+        this.SetMaxValue(group, maxValue);
         DynamicProperties dynamicProperties = group as DynamicProperties;
         if (dynamicProperties != null)
           dynamicProperties.NotifyAvailablePropertiesChanged();
