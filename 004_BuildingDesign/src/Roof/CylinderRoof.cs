@@ -99,19 +99,19 @@ namespace BuildingDesign.Roof
 			double roofHeight = RoofHeight;
 			// Height left between the base middle and the roof limit; the arc is clipped where it
 			// would rise above this.
-			double num = base.MaxHeight - middle.X2;
-			if (num < 1E-12)
+			double heightLimit = base.MaxHeight - middle.X2;
+			if (heightLimit < 1E-12)
 			{
 				return false;
 			}
 			int count = mesh.Points.Count;
 			double value = ApplicationSettings.Instance.GetValue<double>(Helper.MeshStepProperty);
 			int count2 = mesh.Points.Count;
-			double num2 = Math.Pow(halfSize.Height, 2.0) + Math.Pow(roofHeight, 2.0);
+			double quarterChordSquared = Math.Pow(halfSize.Height, 2.0) + Math.Pow(roofHeight, 2.0);
 			// Each quarter arc is split into floor(sqrt(halfSize.Height² + roofHeight²) / mesh
 			// step) segments; e.g. 5 / 0.5 gives 10, so step = π/20. A quotient under 1 truncates
 			// to 0 and makes step infinite, leaving one point per quarter.
-			double step = Math.PI / (2.0 * (int)(Math.Sqrt(num2) / value));
+			double step = Math.PI / (2.0 * (int)(Math.Sqrt(quarterChordSquared) / value));
 			Vector3 offset;
 			double roofWidth;
 			if (SwapArcDirection)
@@ -126,12 +126,12 @@ namespace BuildingDesign.Roof
 			}
 			// Right gable outline: angles 0 to π/2 then π/2 to π, clipped at the limit, so both
 			// halves share the break state.
-			GenerateFirstQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, num, step, out var breaked);
-			GenerateSecondQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, num, step, breaked);
+			GenerateFirstQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, heightLimit, step, out var breaked);
+			GenerateSecondQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, heightLimit, step, breaked);
 			// Points in one gable outline; the left outline must produce the same count, since the
 			// side faces pair point i of each.
-			int num3 = mesh.Points.Count - count;
-			int num4 = mesh.Points.Count;
+			int outlinePointCount = mesh.Points.Count - count;
+			int leftOutlineStart = mesh.Points.Count;
 			if (SwapArcDirection)
 			{
 				// Left gable is the same arc shifted to the opposite side of the middle.
@@ -141,8 +141,8 @@ namespace BuildingDesign.Roof
 			{
 				offset = new Vector3(0.0 - halfSize.Width, 0.0, 0.0) + middle;
 			}
-			GenerateFirstQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, num, step, out breaked);
-			GenerateSecondQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, num, step, breaked);
+			GenerateFirstQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, heightLimit, step, out breaked);
+			GenerateSecondQuarterPoints(mesh.Points, offset, roofWidth, roofHeight, heightLimit, step, breaked);
 			if (SwapArcDirection)
 			{
 				// Swapped arcs are built along the other axis and then turned a quarter turn about
@@ -153,23 +153,23 @@ namespace BuildingDesign.Roof
 			// Ceiling faces are wound opposite to roof faces so their normals point the other way.
 			if (isCeiling)
 			{
-				for (int i = 0; i < num3 - 1; i++)
+				for (int i = 0; i < outlinePointCount - 1; i++)
 				{
-					mesh.ChildrenIndexes.Add(new IndexPolygon(count2 + i, num4 + i, num4 + i + 1, count2 + i + 1));
+					mesh.ChildrenIndexes.Add(new IndexPolygon(count2 + i, leftOutlineStart + i, leftOutlineStart + i + 1, count2 + i + 1));
 				}
 				// Gable caps are the whole outline of each side, reversed on one side so both face
 				// outwards.
-				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(count2, num4 - count2).ToArray()));
-				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(num4, mesh.Points.Count - num4).Reverse().ToArray()));
+				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(count2, leftOutlineStart - count2).ToArray()));
+				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(leftOutlineStart, mesh.Points.Count - leftOutlineStart).Reverse().ToArray()));
 			}
 			else
 			{
-				for (int j = 0; j < num3 - 1; j++)
+				for (int j = 0; j < outlinePointCount - 1; j++)
 				{
-					mesh.ChildrenIndexes.Add(new IndexPolygon(count2 + j, count2 + j + 1, num4 + j + 1, num4 + j));
+					mesh.ChildrenIndexes.Add(new IndexPolygon(count2 + j, count2 + j + 1, leftOutlineStart + j + 1, leftOutlineStart + j));
 				}
-				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(count2, num4 - count2).Reverse().ToArray()));
-				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(num4, mesh.Points.Count - num4).ToArray()));
+				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(count2, leftOutlineStart - count2).Reverse().ToArray()));
+				mesh.ChildrenIndexes.Add(new IndexPolygon(Enumerable.Range(leftOutlineStart, mesh.Points.Count - leftOutlineStart).ToArray()));
 			}
 			mesh.RemoveInvalidParts(0.0);
 			Roof.TransformAndPrepareMesh(mesh, baseNode, isCeiling, new Vector3(0.0, heightOffset, 0.0));
@@ -187,16 +187,16 @@ namespace BuildingDesign.Roof
 		{
 			breaked = false;
 			// Stops before π/2; the apex point is added by the second quarter, which starts there.
-			for (double num = 0.0; num < Math.PI / 2.0; num += step)
+			for (double angle = 0.0; angle < Math.PI / 2.0; angle += step)
 			{
-				double num2 = Ellipse<Vector3>.PositionX2(roofHeight, Math.Sin(num));
-				double v = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(num));
-				if (num2 > heightLimit)
+				double height = Ellipse<Vector3>.PositionX2(roofHeight, Math.Sin(angle));
+				double v = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(angle));
+				if (height > heightLimit)
 				{
 					breaked = true;
 					break;
 				}
-				points.Add(offset + new Vector3(0.0, num2, v));
+				points.Add(offset + new Vector3(0.0, height, v));
 			}
 			// Only a finite, positive limit that cut the arc adds an exact point on the limit
 			// line.
@@ -205,39 +205,39 @@ namespace BuildingDesign.Roof
 				return;
 			}
 			// NaN when the limit exceeds roofHeight; then no clip point is added.
-			double num3 = Math.Asin(heightLimit / roofHeight);
-			if (!double.IsNaN(num3))
+			double clipAngle = Math.Asin(heightLimit / roofHeight);
+			if (!double.IsNaN(clipAngle))
 			{
-				double v2 = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(num3));
+				double v2 = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(clipAngle));
 				points.Add(offset + new Vector3(0.0, heightLimit, v2));
 			}
 		}
 
 		private static void GenerateSecondQuarterPoints(IList<Vector3> points, Vector3 offset, double roofWidth, double roofHeight, double heightLimit, double step, bool breaked)
 		{
-			double num = 0.0;
+			double clipAngle = 0.0;
 			// The mirrored clip point goes first so the outline runs along the flat top before
 			// coming down.
 			if (breaked && heightLimit > 0.0 && heightLimit < double.PositiveInfinity)
 			{
-				num = Math.Asin(heightLimit / roofHeight);
-				if (!double.IsNaN(num))
+				clipAngle = Math.Asin(heightLimit / roofHeight);
+				if (!double.IsNaN(clipAngle))
 				{
-					double v = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(Math.PI - num));
+					double v = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(Math.PI - clipAngle));
 					points.Add(offset + new Vector3(0.0, heightLimit, v));
 				}
 			}
 			// The bound is slightly above π so accumulated step rounding still reaches the last
 			// point.
-			for (double num2 = Math.PI / 2.0; num2 <= 3.141592653590793; num2 += step)
+			for (double angle = Math.PI / 2.0; angle <= 3.141592653590793; angle += step)
 			{
-				double num3 = Ellipse<Vector3>.PositionX2(roofHeight, Math.Sin(num2));
-				double v2 = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(num2));
+				double height = Ellipse<Vector3>.PositionX2(roofHeight, Math.Sin(angle));
+				double v2 = Ellipse<Vector3>.PositionX1(roofWidth, Math.Cos(angle));
 				// Points above the limit are skipped rather than stopping the loop, because the
 				// arc comes back down in this quarter.
-				if (!(num3 > heightLimit))
+				if (!(height > heightLimit))
 				{
-					points.Add(offset + new Vector3(0.0, num3, v2));
+					points.Add(offset + new Vector3(0.0, height, v2));
 				}
 			}
 		}
