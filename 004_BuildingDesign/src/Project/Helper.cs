@@ -323,7 +323,7 @@ public static class Helper
 			_semanticPaths[semantic] = list;
 		}
 		int i = 0;
-		for (int num = value.Count; i < num; i++)
+		for (int pathCount = value.Count; i < pathCount; i++)
 		{
 			// Example: with Area stored as [null, Area], adding Building gives [null, Area,
 			// Building].
@@ -427,12 +427,12 @@ public static class Helper
 		{
 			foreach (string[] item in value)
 			{
-				int num = Array.IndexOf(item, semantic);
+				int semanticIndex = Array.IndexOf(item, semantic);
 				// An index above 0 skips the root entry, which has no parent. A value of -1 means
 				// the semantic is absent from this path.
-				if (num > 0)
+				if (semanticIndex > 0)
 				{
-					list.AddNotContained(new Tuple<string, int>(item[num - 1], num - 1), equalityComparer);
+					list.AddNotContained(new Tuple<string, int>(item[semanticIndex - 1], semanticIndex - 1), equalityComparer);
 				}
 			}
 		}
@@ -556,12 +556,12 @@ public static class Helper
 		}
 		foreach (string[] array in value)
 		{
-			int num = Array.IndexOf(array, root.Semantic());
-			if (num < 0)
+			int rootIndex = Array.IndexOf(array, root.Semantic());
+			if (rootIndex < 0)
 			{
 				continue;
 			}
-			foreach (ISceneNode<Vector3> item in root.FindSemanticPath(num, array))
+			foreach (ISceneNode<Vector3> item in root.FindSemanticPath(rootIndex, array))
 			{
 				if (!onlyEnabled || item.IsEnabledInStructure)
 				{
@@ -586,12 +586,12 @@ public static class Helper
 		{
 			if (forbinedPart == null || !array.Contains(forbinedPart))
 			{
-				int num = Array.IndexOf(array, root.Semantic());
-				if (num < 0)
+				int rootIndex = Array.IndexOf(array, root.Semantic());
+				if (rootIndex < 0)
 				{
 					continue;
 				}
-				foreach (ISceneNode<Vector3> item in root.FindSemanticPath(num, array))
+				foreach (ISceneNode<Vector3> item in root.FindSemanticPath(rootIndex, array))
 				{
 					if (!onlyEnabled || item.IsEnabledInStructure)
 					{
@@ -624,12 +624,12 @@ public static class Helper
 			{
 				continue;
 			}
-			int num = Array.IndexOf(array, root.Semantic());
-			if (num < 0)
+			int rootIndex = Array.IndexOf(array, root.Semantic());
+			if (rootIndex < 0)
 			{
 				continue;
 			}
-			foreach (ISceneNode<Vector3> item in root.FindSemanticPath(num, array))
+			foreach (ISceneNode<Vector3> item in root.FindSemanticPath(rootIndex, array))
 			{
 				if (onlyEnabled && !item.IsEnabledInStructure)
 				{
@@ -663,16 +663,16 @@ public static class Helper
 	public static IGeometryNode<Vector3> FindSemanticNodeAtIndex(this IList<IGeometryNode<Vector3>> sceneNodes, int index, string semantic)
 	{
 		ValidationHelper.ValidateNonNullArgument(sceneNodes, "sceneNodes");
-		int num = 0;
+		int matchCount = 0;
 		for (int i = 0; i < sceneNodes.Count; i++)
 		{
 			if (sceneNodes[i].Semantic() == semantic)
 			{
-				if (num == index)
+				if (matchCount == index)
 				{
 					return sceneNodes[i];
 				}
-				num++;
+				matchCount++;
 			}
 		}
 		return null;
@@ -686,10 +686,10 @@ public static class Helper
 	{
 		ValidationHelper.ValidateNonNullArgument(node, "node");
 		IEnumerable<ISceneNode<Vector3>> enumerable = node.ToEnumerable();
-		int num = startIndex;
-		while (num < semanticPath.Length - 1)
+		int pathIndex = startIndex;
+		while (pathIndex < semanticPath.Length - 1)
 		{
-			string semantic = semanticPath[++num];
+			string semantic = semanticPath[++pathIndex];
 			enumerable = enumerable.SelectMany((ISceneNode<Vector3> n) => n.FindDirectSemanticChildren(semantic));
 		}
 		return enumerable;
@@ -1282,16 +1282,16 @@ public static class Helper
 		{
 			return MatrixD3.Identity;
 		}
-		double num = 0.0;
+		double nodeStart = 0.0;
 		if (node.GlobalBoundingBox is IBoundingBox<Vector3> boundingBox)
 		{
-			// num is the node's own extent start along direction: the lowest projection of its box
+			// nodeStart is the node's own extent start along direction: the lowest projection of its box
 			// corners. It stays 0 when the node has no global bounding box.
-			num = boundingBox.Corners.Select((Vector3 v) => v.DotProduct(direction)).Min();
+			nodeStart = boundingBox.Corners.Select((Vector3 v) => v.DotProduct(direction)).Min();
 		}
 		// Starts at double.MinValue so that the first peer with a bounding box always wins the
 		// comparison below.
-		double num2 = double.MinValue;
+		double requiredShift = double.MinValue;
 		bool flag = false;
 		foreach (ISceneNode<Vector3> item in hashSet)
 		{
@@ -1303,24 +1303,24 @@ public static class Helper
 			}
 			// Distance from this node's start to the far side of the peer along direction. The
 			// largest such distance over all peers is the shift needed to clear them.
-			double num3 = boundingBox2.Corners.Select((Vector3 v) => v.DotProduct(direction)).Max() - num;
-			if (num3 > num2)
+			double peerDistance = boundingBox2.Corners.Select((Vector3 v) => v.DotProduct(direction)).Max() - nodeStart;
+			if (peerDistance > requiredShift)
 			{
-				num2 = num3;
+				requiredShift = peerDistance;
 				flag = true;
 			}
 		}
 		// Only reachable when no peer had a box. In that case flag is also false, so Identity is
 		// returned below anyway.
-		if (double.MinValue == num2)
+		if (double.MinValue == requiredShift)
 		{
-			num2 = 0.0;
+			requiredShift = 0.0;
 		}
 		if (flag)
 		{
 			// Example: the node starts at 2 along direction and the farthest peer ends at 7, with
 			// spacing 0.5. The translation is 5.5, leaving the node 0.5 beyond that peer.
-			return MatrixD3.Translation(direction * (num2 + spacing));
+			return MatrixD3.Translation(direction * (requiredShift + spacing));
 		}
 		return MatrixD3.Identity;
 	}
@@ -1372,11 +1372,11 @@ public static class Helper
 		double epsilon = 0.001;
 		// Walks backwards so RemoveAt never shifts an index the loop has yet to visit. A run of
 		// equal points collapses to one: (A,A,A,B) becomes (A,B).
-		for (int num = polygonPoints.Count - 1; num >= 1; num--)
+		for (int pointIndex = polygonPoints.Count - 1; pointIndex >= 1; pointIndex--)
 		{
-			if (polygonPoints[num].VectorEqual(polygonPoints[num - 1], epsilon))
+			if (polygonPoints[pointIndex].VectorEqual(polygonPoints[pointIndex - 1], epsilon))
 			{
-				polygonPoints.RemoveAt(num);
+				polygonPoints.RemoveAt(pointIndex);
 			}
 		}
 		if (polygonPoints[0].VectorEqual(polygonPoints[polygonPoints.Count - 1], epsilon))
@@ -1392,13 +1392,13 @@ public static class Helper
 	public static void FixCameraTransformation(this ICameraNode<Vector3> camera)
 	{
 		MatrixD3 matrixD = camera.View.ToMatrixD3();
-		double num = matrixD.Determinant;
+		double determinant = matrixD.Determinant;
 		// A view matrix whose determinant has drifted below 1e-12 or above 1e12 is rescaled by the
 		// square root of that determinant. For example, a determinant of 1e-14 gives a scale
 		// factor of 1e-7.
-		if (num < 1E-12 || num > 1000000000000.0)
+		if (determinant < 1E-12 || determinant > 1000000000000.0)
 		{
-			camera.Transform(MatrixD3.Scaling(Math.Sqrt(num)));
+			camera.Transform(MatrixD3.Scaling(Math.Sqrt(determinant)));
 		}
 	}
 
