@@ -91,7 +91,7 @@ public class Velnora6Import
 
     private void ImportProject(BuildingDesign.Project.Project project)
     {
-        int num = 0;
+        int count = 0;
         char[] separator =['.', '/'];
         _velnoraDocVersion = _reader.ReadInt32();
         if (_velnoraDocVersion < 1000)
@@ -195,8 +195,8 @@ public class Velnora6Import
         if (_velnoraDocVersion >= 1016)
         {
             _ = _reader.ReadBytes(4);
-            num = _reader.ReadInt32();
-            for (int i = 0; i <= num - 1; i++)
+            count = _reader.ReadInt32();
+            for (int i = 0; i <= count - 1; i++)
             {
                 ReadImportLuminaireLamp();
             }
@@ -235,10 +235,10 @@ public class Velnora6Import
         sceneNode2.Children.Add(sceneNode3);
         LorsaRa.Modelling.Scene.Nodes.ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3> sceneNode4 = BuildingDesign.Project.Helper.CreateLevelNode(sceneNode3);
         sceneNode3.Children.Add(sceneNode4);
-        num = _reader.ReadInt32();
+        count = _reader.ReadInt32();
 #nullable disable
         IFactory<IEvaluatedPointValue>[] observedValueFactories = project.FactoryProvider.Factories.OfType<IFactory<IEvaluatedPointValue>>().ToArray();
-        for (int j = 0; j <= num - 1; j++)
+        for (int j = 0; j <= count - 1; j++)
         {
             BuildingDesign.Project.Helper.AddAndMoveByOthers(CreateImportRoom(observedValueFactories, project, list, list2), sceneNode4, sceneNode4, BuildingDesign.Helper.InitialWallThickness, LorsaRa.Math.LinearAlgebra.Vector3.E1, -1, new string[] { "Room", "Area" });
         }
@@ -248,18 +248,18 @@ public class Velnora6Import
     private BuildingDesign.Room.Room CreateImportRoom(IEnumerable<IFactory<IEvaluatedPointValue>> observedValueFactories, BuildingDesign.Project.Project project, System.Collections.Generic.List<LorsaRa.Data.Company> usableLuminaireSuppliers, System.Collections.Generic.List<LorsaRa.Data.Company> usableLampSuppliers)
     {
         ISceneNodeLayer layer = project.GetLayer(BuildingDesign.Project.Project.EvaluatedPointsLayerId);
-        int num = 0;
+        int count = 0;
         double height = 0.0;
-        double num2 = 0.0;
+        double extrusionHeight = 0.0;
         string name = string.Empty;
         name = LorsaRa.Common.Helper.ReadCString(_reader);
         int planeCalculation = _reader.ReadInt32();
         double length = _reader.ReadDouble();
         height = _reader.ReadDouble();
-        num2 = _reader.ReadDouble();
+        extrusionHeight = _reader.ReadDouble();
         LorsaRa.Math.LinearAlgebra.Geometry.D3.Rectangle rectangle =(new LorsaRa.Math.LinearAlgebra.Geometry.D3.Rectangle(new LorsaRa.Math.LinearAlgebra.Size2(length, height)));
         rectangle.Transform(MatrixD3.Rotation(new Vector3(1.0, 0.0, 0.0), -System.Math.PI / 2.0));
-        LorsaRa.Math.LinearAlgebra.Geometry.D3.ExtrudedGeometryVector extruded = new LorsaRa.Math.LinearAlgebra.Geometry.D3.ExtrudedGeometryVector(rectangle, num2);
+        LorsaRa.Math.LinearAlgebra.Geometry.D3.ExtrudedGeometryVector extruded = new LorsaRa.Math.LinearAlgebra.Geometry.D3.ExtrudedGeometryVector(rectangle, extrusionHeight);
         extruded.Flip();
         IRoomTypeService roomTypeService = BuildingDesignInitialization.Instance.ServiceProvider.GetService<IRoomTypeService>();
         BuildingDesign.Room.Room room = new BuildingDesign.Room.Room(extruded, BuildingDesign.Project.Helper.CreateGeneralObjectIlluminationMaterial());
@@ -316,18 +316,18 @@ public class Velnora6Import
             byte[] bytes3 = BitConverter.GetBytes(_reader.ReadInt32());
             xRgb = BitConverter.GetBytes(_reader.ReadInt32());
             LorsaRa.Common.Helper.SkipInt32(_reader);
-            int num3 = 0;
+            int nodeIndex = 0;
             IGeometryNode<LorsaRa.Math.LinearAlgebra.Vector3>[] array = room.ExplodedNodes.ToArray();
             foreach (LorsaRa.Modelling.Scene.Nodes.IGeometryNode<LorsaRa.Math.LinearAlgebra.Vector3> geometryNode in array)
             {
                 if (geometryNode.Material is LorsaRa.Lighting.Materials.IlluminationMaterial illuminationMaterial)
                 {
                     RgbColor color;
-                    if (num3 == 0)
+                    if (nodeIndex == 0)
                     {
                         color = new RgbColor(bytes[0], bytes[1], bytes[2]);
                     }
-                    else if (num3 == array.Length - 1)
+                    else if (nodeIndex == array.Length - 1)
                     {
                         color = new RgbColor(bytes3[0], bytes3[1], bytes3[2]);
                     }
@@ -339,7 +339,7 @@ public class Velnora6Import
                     geometryNode.Material = new LorsaRa.Lighting.Materials.IlluminationMaterial(illuminationMaterial.Mode, color, illuminationMaterial.MeshParameters, illuminationMaterial.Reflectance, illuminationMaterial.Opacity, illuminationMaterial.Wire);
                 }
 
-                num3++;
+                nodeIndex++;
             }
         }
 
@@ -375,8 +375,8 @@ public class Velnora6Import
         BuildingDesign.Computations.Helper.SetComputationMeshStep(room, rasterValue);
         rasterValue = _reader.ReadDouble();
         BuildingDesign.Velnora.Computations.Helper.SetDivisionFactor(room, rasterValue);
-        num = _reader.ReadInt32();
-        BuildingDesign.Computations.Helper.SetIterationsCount(room, (uint)num);
+        count = _reader.ReadInt32();
+        BuildingDesign.Computations.Helper.SetIterationsCount(room, (uint)count);
         LorsaRa.Common.Helper.SkipInt32(_reader);
         LorsaRa.Common.Helper.SkipInt32(_reader);
         LorsaRa.Common.Helper.SkipInt32(_reader);
@@ -412,51 +412,51 @@ public class Velnora6Import
             _ = _reader.ReadDouble();
             _ = _reader.ReadDouble();
             _ = _reader.ReadDouble();
-            int num4 = room.ExplodedNodes.Count();
-            int num5 = 0;
+            int explodedNodeCount = room.ExplodedNodes.Count();
+            int visitedNodeCount = 0;
             foreach (LorsaRa.Modelling.Scene.Nodes.IGeometryNode<LorsaRa.Math.LinearAlgebra.Vector3> item in room.ExplodedNodes)
             {
                 if (!(item.Material is LorsaRa.Lighting.Materials.IlluminationMaterial))
                 {
-                    num5++;
+                    visitedNodeCount++;
                 }
                 else
                 {
-                    num5++;
+                    visitedNodeCount++;
                 }
             }
 
-            int num6 = _reader.ReadInt32();
-            int num7 = _reader.ReadInt32();
-            int num8 = _reader.ReadInt32();
-            double num9 = _reader.ReadDouble();
-            double num10 = _reader.ReadDouble();
+            int lampsChangingInterval = _reader.ReadInt32();
+            int luminairesCleaningInterval = _reader.ReadInt32();
+            int maintenanceInterval = _reader.ReadInt32();
+            double functionalReliability = _reader.ReadDouble();
+            double roomMaintenanceFactor = _reader.ReadDouble();
             LorsaRa.Common.Helper.SkipDouble(_reader);
-            int num11 = _reader.ReadInt32();
-            int num12 = _reader.ReadInt32();
-            int num13 = _reader.ReadInt32();
-            room.SetIsMaintenanceCalculated(num11 == 1);
-            if (num11 == 1)
+            int maintenanceCalculated = _reader.ReadInt32();
+            int lampsChangingType = _reader.ReadInt32();
+            int cleanness = _reader.ReadInt32();
+            room.SetIsMaintenanceCalculated(maintenanceCalculated == 1);
+            if (maintenanceCalculated == 1)
             {
-                if (num12 != 1)
+                if (lampsChangingType != 1)
                 {
-                    room.SetLampsChangingInterval(num6);
+                    room.SetLampsChangingInterval(lampsChangingInterval);
                 }
 
-                room.SetLuminairesCleaningInterval(num7);
-                room.SetMaintenanceInterval(num8);
-                room.SetFunctionalReliability(num9 * 100.0);
-                room.SetLampsChangingType((LampsChanging)(byte)(num12 - 1));
-                if (num13 == 5)
+                room.SetLuminairesCleaningInterval(luminairesCleaningInterval);
+                room.SetMaintenanceInterval(maintenanceInterval);
+                room.SetFunctionalReliability(functionalReliability * 100.0);
+                room.SetLampsChangingType((LampsChanging)(byte)(lampsChangingType - 1));
+                if (cleanness == 5)
                 {
-                    num13--;
+                    cleanness--;
                 }
 
-                room.SetCleanness((Cleanness)(byte)(num13 - 1));
+                room.SetCleanness((Cleanness)(byte)(cleanness - 1));
             }
             else
             {
-                room.SetRoomMaintenanceFactor(num10);
+                room.SetRoomMaintenanceFactor(roomMaintenanceFactor);
             }
         }
 
@@ -488,16 +488,16 @@ public class Velnora6Import
             else
             {
                 LorsaRa.Common.Helper.SkipInt32(_reader);
-                num = _reader.ReadInt32();
-                for (int j = 0; j <= num - 1; j++)
+                count = _reader.ReadInt32();
+                for (int j = 0; j <= count - 1; j++)
                 {
                     ReadViewSettings();
                 }
             }
         }
 
-        num = _reader.ReadInt32();
-        for (int k = 0; k <= num - 1; k++)
+        count = _reader.ReadInt32();
+        for (int k = 0; k <= count - 1; k++)
         {
             BuildingDesign.Velnora.LuminaireGroups.ILuminaireGroup luminaireGroup = ReadLuminaireGroup(room, k, project, usableLuminaireSuppliers, usableLampSuppliers);
             if (luminaireGroup != null)
@@ -506,8 +506,8 @@ public class Velnora6Import
             }
         }
 
-        num = _reader.ReadInt32();
-        for (int l = 0; l <= num - 1; l++)
+        count = _reader.ReadInt32();
+        for (int l = 0; l <= count - 1; l++)
         {
             BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom child = ReadEvaluatePointsGroup(layer, room, observedValueFactories, onWall: false);
             room.Children.Add(child);
@@ -515,23 +515,23 @@ public class Velnora6Import
 
         if (_velnoraDocVersion >= 1016)
         {
-            num = _reader.ReadInt32();
-            for (int m = 0; m <= num - 1; m++)
+            count = _reader.ReadInt32();
+            for (int m = 0; m <= count - 1; m++)
             {
                 ReadLampState(layer, room, observedValueFactories);
             }
         }
         else
         {
-            num = _reader.ReadInt32();
-            for (int n = 0; n <= num - 1; n++)
+            count = _reader.ReadInt32();
+            for (int n = 0; n <= count - 1; n++)
             {
                 ReadEvaluatePointsGroup(layer, room, observedValueFactories, onWall: true);
             }
         }
 
-        num = _reader.ReadInt32();
-        for (int num14 = 0; num14 <= num - 1; num14++)
+        count = _reader.ReadInt32();
+        for (int objectIndex = 0; objectIndex <= count - 1; objectIndex++)
         {
             LorsaRa.Modelling.Scene.Nodes.ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3> sceneNode = ReadGridNodeObjects(xRgb, project);
             if (sceneNode != null)
@@ -560,16 +560,16 @@ public class Velnora6Import
     private LorsaRa.Modelling.Scene.Nodes.ISceneNode<LorsaRa.Math.LinearAlgebra.Vector3> ReadGridNodeObjects(byte[] xRgb, BuildingDesign.Project.Project project)
     {
         string text = LorsaRa.Common.Helper.ReadCString(_reader);
-        int num = _reader.ReadInt32();
-        int num2 = _reader.ReadInt32();
+        int firstDirectionCount = _reader.ReadInt32();
+        int secondDirectionCount = _reader.ReadInt32();
         double reflectance = _reader.ReadDouble();
         double gridPointsSpacing = _reader.ReadDouble();
         _ = _reader.ReadInt32();
         _ = _reader.ReadInt32();
-        int num3 = 0;
+        int disabledFlag = 0;
         if (_velnoraDocVersion >= 1010)
         {
-            num3 = _reader.ReadInt32();
+            disabledFlag = _reader.ReadInt32();
         }
 
         byte[] array = ((_velnoraDocVersion < 1013) ? xRgb : BitConverter.GetBytes(_reader.ReadInt32()));
@@ -614,7 +614,7 @@ public class Velnora6Import
         double y7 = 0.0;
         double z7 = 0.0;
         LorsaRa.Common.Helper.Deserialize3DVector(_reader, ref x7, ref y7, ref z7);
-        if (num == 0 || num2 == 0)
+        if (firstDirectionCount == 0 || secondDirectionCount == 0)
         {
             return null;
         }
@@ -625,8 +625,8 @@ public class Velnora6Import
         Vector3 point = new Vector3(x2, z2, 0.0 - y2);
         Vector3 vector4 = new Vector3(x6, z6, 0.0 - y6);
         Vector3 r = new Vector3(x7, z7, 0.0 - y7);
-        ISceneNode<Vector3> parentNode = CreateObjectsNode(project, point, vector, vector2, vector3, vector4, r, num, num2, text, array, reflectance, gridPointsSpacing);
-        if (num3 == 1)
+        ISceneNode<Vector3> parentNode = CreateObjectsNode(project, point, vector, vector2, vector3, vector4, r, firstDirectionCount, secondDirectionCount, text, array, reflectance, gridPointsSpacing);
+        if (disabledFlag == 1)
         {
             parentNode.IsEnabled = false;
         }
@@ -637,8 +637,8 @@ public class Velnora6Import
     private void ReadLampState(LorsaRa.Modelling.Scene.ISceneNodeLayer evaluatedPointsLayer, BuildingDesign.Room.Room room, IEnumerable<IFactory<IEvaluatedPointValue>> observedValueFactories)
     {
         LorsaRa.Common.Helper.ReadCString(_reader);
-        int num = _reader.ReadInt32();
-        for (long num2 = 0L; num2 <= num - 1; num2++)
+        int groupCount = _reader.ReadInt32();
+        for (long groupIndex = 0L; groupIndex <= groupCount - 1; groupIndex++)
         {
             ReadEvaluatePointsGroup(evaluatedPointsLayer, room, observedValueFactories);
         }
@@ -646,7 +646,7 @@ public class Velnora6Import
 
     private BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom ReadEvaluatePointsGroup(LorsaRa.Modelling.Scene.ISceneNodeLayer sceneNodeLayer, BuildingDesign.Room.Room room, IEnumerable<IFactory<IEvaluatedPointValue>> observedValueFactories, bool onWall = true)
     {
-        int num = 0;
+        int pointCount = 0;
         BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom gridEvaluatedPointsGroup = BuildingDesign.EvaluatedPointsGroups.GridEvaluatedPointsGroupInRoom.CreateInitialized(BuildingDesign.Velnora.EvaluatedPoints.ObservedValues.IlluminationNormal.CreateInitialized(), sceneNodeLayer, false);
         gridEvaluatedPointsGroup.SurfaceNode = room.GetFirstFloorNode();
         gridEvaluatedPointsGroup.Name = LorsaRa.Common.Helper.ReadCString(_reader);
@@ -817,7 +817,7 @@ public class Velnora6Import
             ReadViewSettings();
         }
 
-        num = _reader.ReadInt32();
+        pointCount = _reader.ReadInt32();
         double x2 = 0.0;
         double y2 = 0.0;
         double z2 = 0.0;
@@ -827,7 +827,7 @@ public class Velnora6Import
         double x4 = 0.0;
         double y4 = 0.0;
         double z4 = 0.0;
-        for (long num2 = 0L; num2 <= num - 1; num2++)
+        for (long pointIndex = 0L; pointIndex <= pointCount - 1; pointIndex++)
         {
             ReadEvaluatePoint();
         }
@@ -852,7 +852,7 @@ public class Velnora6Import
 
     private EvaluatedPoint ReadEvaluatePoint()
     {
-        int num = 0;
+        int valueCount = 0;
         LorsaRa.Common.Helper.SkipInt32(_reader);
         LorsaRa.Common.Helper.SkipDouble(_reader);
         LorsaRa.Common.Helper.SkipDouble(_reader);
@@ -903,20 +903,20 @@ public class Velnora6Import
 
         if (_velnoraDocVersion >= 1015)
         {
-            num = _reader.ReadInt32();
-            for (int i = 0; i <= num - 1; i++)
+            valueCount = _reader.ReadInt32();
+            for (int i = 0; i <= valueCount - 1; i++)
             {
                 LorsaRa.Common.Helper.SkipDouble(_reader);
             }
 
-            num = _reader.ReadInt32();
-            for (int j = 0; j <= num - 1; j++)
+            valueCount = _reader.ReadInt32();
+            for (int j = 0; j <= valueCount - 1; j++)
             {
                 LorsaRa.Common.Helper.SkipDouble(_reader);
             }
 
-            num = _reader.ReadInt32();
-            for (int k = 0; k <= num - 1; k++)
+            valueCount = _reader.ReadInt32();
+            for (int k = 0; k <= valueCount - 1; k++)
             {
                 LorsaRa.Common.Helper.SkipDouble(_reader);
             }
@@ -927,7 +927,7 @@ public class Velnora6Import
 
     private BuildingDesign.Velnora.LuminaireGroups.ILuminaireGroup ReadLuminaireGroup(BuildingDesign.Room.Room room, int item, BuildingDesign.Project.Project project, System.Collections.Generic.List<LorsaRa.Data.Company> usableLuminaireProducers, System.Collections.Generic.List<LorsaRa.Data.Company> usableLampProducers)
     {
-        int num = 0;
+        int lampCount = 0;
         string text = LorsaRa.Common.Helper.ReadCString(_reader);
         int luminaireId = _reader.ReadInt32();
         int luminaireProducerId = _reader.ReadInt32();
@@ -1041,12 +1041,12 @@ public class Velnora6Import
         bool rotateByYAxis = _reader.ReadInt32() != 0;
         bool isMainLuminairesExists = _reader.ReadInt32() != 0;
         LorsaRa.Common.Helper.SkipInt32(_reader);
-        int num2 = _reader.ReadInt32();
+        int disabledFlag = _reader.ReadInt32();
         int numX = _reader.ReadInt32();
         int numY = _reader.ReadInt32();
-        double num3 = _reader.ReadDouble();
-        double num4 = _reader.ReadDouble();
-        double num5 = _reader.ReadDouble();
+        double angleAboutE1 = _reader.ReadDouble();
+        double angleAboutE2 = _reader.ReadDouble();
+        double secondAngleAboutE2 = _reader.ReadDouble();
         LorsaRa.Common.Helper.SkipInt32(_reader);
         LorsaRa.Common.Helper.SkipDouble(_reader);
         LorsaRa.Common.Helper.SkipDouble(_reader);
@@ -1064,13 +1064,13 @@ public class Velnora6Import
 
         BuildingDesign.Velnora.LuminaireGroups.ILuminaireGroup luminaireGroup = new BuildingDesign.Velnora.LuminaireGroups.CustomLuminaireGroup(text, project.GetLayer(Helper.LuminaireLayerId));
         luminaireGroup.Luminaire = luminaire;
-        if (num2 == 1)
+        if (disabledFlag == 1)
         {
             luminaireGroup.IsEnabled = false;
         }
 
-        num = _reader.ReadInt32();
-        for (long num6 = 0L; num6 <= num - 1; num6++)
+        lampCount = _reader.ReadInt32();
+        for (long lampIndex = 0L; lampIndex <= lampCount - 1; lampIndex++)
         {
             ISceneNode<Vector3> sceneNode = ReadOneLamp(luminaireGroup);
             if (sceneNode != null && luminaireGroup is BuildingDesign.Velnora.LuminaireGroups.CustomLuminaireGroup customLuminaireGroup)
@@ -1134,7 +1134,7 @@ public class Velnora6Import
             luminaireGroup = BuildingDesign.Velnora.LuminaireGroups.GridLuminaireGroupInRoom.CreateInitialized(project.GetLayer(Helper.LuminaireLayerId));
             luminaireGroup.Name = text;
             luminaireGroup.Luminaire = luminaire;
-            if (num2 == 1)
+            if (disabledFlag == 1)
             {
                 luminaireGroup.IsEnabled = false;
             }
@@ -1160,16 +1160,16 @@ public class Velnora6Import
             gridLuminaireGroupInRoom.SetRequiredIlluminance(0.0);
             if (rotateByYAxis)
             {
-                MatrixD3 matrixD = MatrixD3.Rotation(Vector3.E2, AngleHelper.DegreeToRadian(num4 - 90.0));
-                MatrixD3 target = MatrixD3.Rotation(Vector3.E1, AngleHelper.DegreeToRadian(num3));
-                MatrixD3 source = MatrixD3.Rotation(Vector3.E2, AngleHelper.DegreeToRadian(num5 - 90.0));
+                MatrixD3 matrixD = MatrixD3.Rotation(Vector3.E2, AngleHelper.DegreeToRadian(angleAboutE2 - 90.0));
+                MatrixD3 target = MatrixD3.Rotation(Vector3.E1, AngleHelper.DegreeToRadian(angleAboutE1));
+                MatrixD3 source = MatrixD3.Rotation(Vector3.E2, AngleHelper.DegreeToRadian(secondAngleAboutE2 - 90.0));
                 matrixD.Append(target);
                 matrixD.Append(source);
                 gridLuminaireGroupInRoom.ItemRotation = matrixD;
             }
             else
             {
-                gridLuminaireGroupInRoom.ItemRotation = MatrixD3.Rotation(Vector3.E2, AngleHelper.DegreeToRadian(num5 + 90.0));
+                gridLuminaireGroupInRoom.ItemRotation = MatrixD3.Rotation(Vector3.E2, AngleHelper.DegreeToRadian(secondAngleAboutE2 + 90.0));
             }
         }
 
@@ -1179,7 +1179,7 @@ public class Velnora6Import
     private ISceneNode<Vector3> ReadOneLamp(BuildingDesign.Velnora.LuminaireGroups.ILuminaireGroup luminaireGroup)
     {
         double[] arr = null;
-        int num = _reader.ReadInt32();
+        int disabledFlag = _reader.ReadInt32();
         if (_velnoraDocVersion >= 1016)
         {
             LorsaRa.Common.Helper.DeserializeDoubleArray(_reader, ref arr);
@@ -1209,7 +1209,7 @@ public class Velnora6Import
 #nullable disable
         ISceneNode<Vector3> sceneNode = customLuminaireGroup.Template.Clone() as ISceneNode<Vector3>;
         sceneNode.Name = LorsaRa.Products.Electrical.Properties.Resources.Luminaire + " " + ((customLuminaireGroup.Children).Count + 1);
-        if (num == 1)
+        if (disabledFlag == 1)
         {
             sceneNode.IsEnabled = false;
         }
