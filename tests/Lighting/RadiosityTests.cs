@@ -53,15 +53,15 @@ namespace BuildingDesign.Tests.Lighting
 			}
 		}
 
-		/// <summary>A square lamp facing down with a Lambertian distribution of 1000 cd straight down.</summary>
-		static LuminescentGeometry Lamp(Vector3 centre, double size)
+		/// <summary>A square lamp facing down with a Lambertian distribution of 1000 cd straight down (a solar tube where a normal is given).</summary>
+		static LuminescentGeometry Lamp(Vector3 centre, double size, Vector3? normal = null, MatrixD3? transformation = null)
 		{
 			var characteristic = new LuminousCharacteristic(LuminousCharacteristic.Symetries.Rotationally) { LuminousIntensities = new LuminousCharacteristic.CPlanesList() };
 			characteristic.LuminousIntensities.Add(new LuminousCharacteristic.CPlane(0, Enumerable.Range(0, 181)
 				.Select(a => new LuminousCharacteristic.CPlane.Item(a * System.Math.PI / 180, System.Math.Max(0, System.Math.Cos(a * System.Math.PI / 180)))).ToArray()));
 			Polygon face = Face(centre - new Vector3(size / 2, 0, size / 2), size * Vector3.E1, size * Vector3.E3);
 			LightingHelper.CreateSurfaceLevels(DistanceSteps, 8, face, MatrixD3.Identity, out float[] distances, out LuminescentSurface[] levels);
-			return new LuminescentGeometry(centre, Vector3.NaN, null, characteristic, 1000, 1, distances, levels);
+			return new LuminescentGeometry(centre, normal ?? Vector3.NaN, transformation, characteristic, 1000, 1, distances, levels);
 		}
 
 		static Radiosity Artificial(double reflectance, double lampSize, params OccludingGeometry[] occluders)
@@ -265,6 +265,15 @@ namespace BuildingDesign.Tests.Lighting
 			Assert.Equal(points[0].Illumination.X1, points[2].Illumination.X1, tolerance: points[0].Illumination.X1 * 0.01);
 			Assert.Equal(points[1].DaylightRatio.X1, points[2].DaylightRatio.X1, tolerance: points[1].DaylightRatio.X1 * 0.01);
 			Assert.Equal(points[2].Illumination.X1 + points[2].DaylightRatio.X1 * 10000, points[2].CompoundIllumination(10000).X1, tolerance: 0.01);
+		}
+
+		/// <summary>A solar tube's axis is its transformed normal made unit length, so a scaled tube keeps the angles of its light.</summary>
+		[Fact]
+		public void AScaledSolarTubeGivesTheIntensityOfTheAngleToItsAxis()
+		{
+			LuminescentGeometry tube = Lamp(new Vector3(2, 2.99, 2), 0.5, Vector3.E2Negated, MatrixD3.Scaling(2));
+
+			Assert.Equal(500, tube.CleanLuminousIntensity(new Vector3(System.Math.Sqrt(3) / 2, -0.5, 0)), 1);
 		}
 
 		/// <summary>A material made of a colour reflects as much as the colour is light: a mid grey reflects half.</summary>
