@@ -56,10 +56,10 @@ namespace BuildingDesign
                 }
                 else
                 {
-                    var name = Path.GetFileName(localPath);
-                    // The temporary file is named by the local file name alone. The completion
-                    // handler rebuilds the same path, so both places must build it the same way.
-                    var temp = Path.Combine(DeploymentManager.Instance.TempDirectory, name);
+                    // The temporary file is named after the remote path as well, so downloads into
+                    // files of the same name do not share it. The completion handler rebuilds the
+                    // same path, so both places must build it through TempPath.
+                    var temp = TempPath(remotePath, localPath);
                     var dir = Path.GetDirectoryName(temp);
                     if (!Directory.Exists(dir))
                     {
@@ -158,6 +158,16 @@ namespace BuildingDesign
             return Path.Combine(Properties.Settings.Default.ImagesUrl, appName, pluginId, "Data", originalString);
         }
 
+        /// <summary>
+        /// The temporary file of a download: the local file name behind a hash of the remote path,
+        /// which only one download in flight has.
+        /// </summary>
+        private static string TempPath(string remotePath, string localPath)
+        {
+            var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(remotePath)));
+            return Path.Combine(DeploymentManager.Instance.TempDirectory, hash + "_" + Path.GetFileName(localPath));
+        }
+
         private void OnFileDownloadCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
             lock (_fileDownloadItems)
@@ -186,8 +196,7 @@ namespace BuildingDesign
                     try
                     {
                         var localPath = item.Item1;
-                        var name = Path.GetFileName(localPath);
-                        var temp = Path.Combine(DeploymentManager.Instance.TempDirectory, name);
+                        var temp = TempPath(remotePath, localPath);
                         var dir = Path.GetDirectoryName(localPath);
                         if (!Directory.Exists(dir))
                         {
@@ -216,7 +225,7 @@ namespace BuildingDesign
                         var name = Path.GetFileName(item.Item1);
                         if (!String.IsNullOrEmpty(name))
                         {
-                            File.Delete(Path.Combine(DeploymentManager.Instance.TempDirectory, name));
+                            File.Delete(TempPath(remotePath, item.Item1));
                         }
                     }
                     catch (Exception ex)
