@@ -82,24 +82,29 @@ public class CatalogViewModel : WindowViewModelBase<NotifyChangeList<ModelCatalo
         {
             IsLoading = true;
             // Item list is uploaded before model files are added or removed.
-            await _dataSource.UploadItems(base.Model.ToArray());
+            bool saved = await _dataSource.UploadItems(base.Model.ToArray());
 
             foreach (String file in _filesToAdd)
             {
-                await _dataSource.UploadModel(file);
+                saved &= await _dataSource.UploadModel(file);
             }
 
             foreach (String file in _filesToRemove)
             {
-                await _dataSource.RemoveModel(file);
+                saved &= await _dataSource.RemoveModel(file);
             }
 
-            _filesToAdd.Clear();
-            _filesToRemove.Clear();
+            // A failure keeps the files pending and HasChanges set, so the save can be repeated
+            // (uploads overwrite, and removing a missing file succeeds).
+            if (saved)
+            {
+                _filesToAdd.Clear();
+                _filesToRemove.Clear();
 
-            // HasChanges is cleared before IsLoading so a close handler reacting to IsLoading sees
-            // no unsaved changes.
-            HasChanges = false;
+                // HasChanges is cleared before IsLoading so a close handler reacting to IsLoading
+                // sees no unsaved changes.
+                HasChanges = false;
+            }
             IsLoading = false;
         }
     }
