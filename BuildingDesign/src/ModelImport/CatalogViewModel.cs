@@ -197,10 +197,11 @@ public class CatalogViewModel : WindowViewModelBase<NotifyChangeList<ModelCatalo
             else if (r == BradazaMessageBoxResult.Yes)
             {
                 // The window is closed only after saving ends, via the IsLoading change; this
-                // close is cancelled so it does not happen while the save runs.
+                // close is cancelled before the first await, while the window still reads it, so
+                // it does not happen while the save runs.
+                args.Cancel = true;
                 PropertyChanged += CloseOnSavingDone;
                 await OnSave();
-                args.Cancel = true;
                 return;
             }
         }
