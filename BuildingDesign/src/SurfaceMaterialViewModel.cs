@@ -204,8 +204,8 @@ namespace BuildingDesign
             // Non-colour fills give a null colour.
             Color = material.Fill is ColorBrush ? (IColor)(material.Fill as ColorBrush).Color.ToScRGB() : null;
 
-            // Assumes the fill is a ColorBrush; other fills fail here.
-            double trans = 1 - (material.Fill as ColorBrush).Opacity;
+            // Any brush gives its own opacity; a material without a fill counts as opaque.
+            double trans = 1 - (material.Fill?.Opacity ?? 1);
             // The editor is only updated when the value differs beyond the relaxed tolerance, so
             // rounding does not raise needless changes.
             if (!DoubleHelper.Equal(trans, TransparencyViewModel.Model, DoubleHelper.MoreRelaxedTolerance))
