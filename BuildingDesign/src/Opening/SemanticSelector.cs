@@ -52,9 +52,13 @@ namespace BuildingDesign.Opening
             {
                 if (IsEnabled)
                 {
-                    // If the current selection already fits when enabled, the selector turns
-                    // straight off and the predicates are never pushed. This keeps the push in
-                    // SetPredicates and the pop in RestorePredicates paired.
+                    // The predicates are pushed first, also when the current selection already
+                    // fits and the selector turns straight off, because turning off pops them.
+                    // This keeps the push in SetPredicates and the pop in RestorePredicates paired.
+                    if (Observable is SceneEditorHost host)
+                    {
+                        SetPredicates(host, HitTestPredicate);
+                    }
                     if (CheckSelectedNodes(Observable.SceneManager.SelectedNodes))
                     {
                         IsEnabled = false;
@@ -62,10 +66,6 @@ namespace BuildingDesign.Opening
                     else
                     {
                         Message = string.Format(Resources.SemanticSelectorDefaultMessage, SemanticsToText());
-                        if (Observable is SceneEditorHost host)
-                        {
-                            SetPredicates(host, HitTestPredicate);
-                        }
                     }
                 }
                 else
