@@ -171,9 +171,9 @@ namespace BuildingDesign
 
         #region ISceneNode<Vector3>
 
-        public static bool DirectionRotatorPoint(
+        public static Vector3 DirectionRotatorPoint(
             this ISceneNode<Vector3> node) => 
-            node.DP.Value<bool>(DirectionRotatorPointProperty);
+            node.DP.Value<Vector3>(DirectionRotatorPointProperty);
 
         public static void SetDirectionRotatorPoint(
             this ISceneNode<Vector3> node, Vector3 position) => 
