@@ -282,9 +282,18 @@ namespace BuildingDesign.Velnora.DatabaseEditor
     {
       // The chosen folder is created when missing; the culture subfolders are created per file
       // during export.
-      if (!System.IO.Directory.Exists(UriViewModel.Model.LocalPath))
+      try
       {
-        System.IO.Directory.CreateDirectory(UriViewModel.Model.LocalPath);
+        if (!System.IO.Directory.Exists(UriViewModel.Model.LocalPath))
+        {
+          System.IO.Directory.CreateDirectory(UriViewModel.Model.LocalPath);
+        }
+      }
+      catch (Exception ex)
+      {
+        ApplicationLog.Instance.AddException(ex);
+        NavigationService.Current.ShowErrorMessageBox(Resources.LuminaireExportFailed);
+        return;
       }
       string fileFormat = PrepareFileNameFormat(ExportFileFormat);
 
@@ -320,20 +329,20 @@ namespace BuildingDesign.Velnora.DatabaseEditor
 
             foreach (var culture in param.Item4)
             {
-              // Add culture folder
-              string culturePath = System.IO.Path.Combine(param.Item3, culture.TwoLetterISOLanguageName);
-
-              if (!System.IO.Directory.Exists(culturePath))
-              {
-                System.IO.Directory.CreateDirectory(culturePath);
-              }
-
               string type = luminaire.Type?[culture, null];
               string name = luminaire.Name?[culture, null];
               string productLine = luminaire.Value(BuildingDesign.Velnora.Helper.ProductLineProperty)?[culture, null];
 
               try
               {
+                // Add culture folder; a folder that cannot be created fails the export like a file.
+                string culturePath = System.IO.Path.Combine(param.Item3, culture.TwoLetterISOLanguageName);
+
+                if (!System.IO.Directory.Exists(culturePath))
+                {
+                  System.IO.Directory.CreateDirectory(culturePath);
+                }
+
                 string fileName = PrepareFileName(fileFormat, type, name, productLine, maxLength);
                 string basePath = System.IO.Path.Combine(culturePath, fileName);
 
