@@ -79,10 +79,9 @@ namespace BuildingDesign.Velnora
                 return null;
             }
 
-            // Always reads the local info from the free database path (true), whatever database
-            // DownloadDatabase wrote to.
-            string path = Helper.GetDataPath(supplierId, true);
-            string filename = System.IO.Path.Combine(path, "LuminairesInfo.db");
+            // The local info is read where DownloadDatabase wrote it: the free database path when
+            // it is there, else the one of VelnoraDB.
+            string filename = Helper.FindDataFile(supplierId, "LuminairesInfo.db");
 
             // Put both databases together into a tuple.
             return new System.Tuple<DatabaseInfo, DatabaseInfo>(await Helper.ReadLocalLuminairesInfoSource(filename), remoteInfo);

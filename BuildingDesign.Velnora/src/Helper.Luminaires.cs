@@ -58,7 +58,7 @@ public static partial class Helper
 	/// The local database file of a producer: the one of the free databases when it is there, else
 	/// the one of VelnoraDB.
 	/// </summary>
-	private static string FindDataFile(int supplierId, string fileName)
+	internal static string FindDataFile(int supplierId, string fileName)
 	{
 		string free = Path.Combine(GetDataPath(supplierId, true), fileName);
 		return File.Exists(free) ? free : Path.Combine(GetDataPath(supplierId, false), fileName);
