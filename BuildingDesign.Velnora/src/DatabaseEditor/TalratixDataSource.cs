@@ -94,6 +94,9 @@ namespace BuildingDesign.Velnora.DatabaseEditor
                             DoRead(reader);
                         }
                     }
+
+                    // User groups added before this first load join the groups read from the file.
+                    _groups.AddRange(_userGroups);
                 }
 
                 // The order matters: any T that Product can be assigned to, including object, gets
@@ -139,7 +142,7 @@ namespace BuildingDesign.Velnora.DatabaseEditor
             lock (_syncLock)
             {
                 // Adding the same group twice has no effect. Before the first Query call the group
-                // is only stored in _userGroups.
+                // is only stored in _userGroups, and Query adds it to the groups on loading.
                 if (_userGroups.Contains(group))
                     return;
 
