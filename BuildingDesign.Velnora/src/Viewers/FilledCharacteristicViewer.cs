@@ -20,7 +20,8 @@ namespace BuildingDesign.Velnora.Viewers
 {
     /// <summary>
     /// Draws the light distribution of a luminaire as a filled mesh with positions and normals,
-    /// sharing vertex data through a cache per device and luminaire.
+    /// sharing vertex data through a cache per device and luminaire with its characteristic, flux
+    /// and ratio.
     /// </summary>
     public class FilledCharacteristicViewer : FilledGeometryViewer, ICharacteristicViewer, INotifyPropertyChanged
     {
@@ -37,11 +38,17 @@ namespace BuildingDesign.Velnora.Viewers
         {
             private Device _device;
             private Luminaire _luminaire;
+            private LuminousCharacteristic _luminousCharacteristic;
+            private double _totalFlux;
+            private double _ratio;
 
             public CacheKey(Device device, Luminaire luminaire)
             {
                 _device = device;
                 _luminaire = luminaire;
+                _luminousCharacteristic = luminaire.LuminousCharacteristic;
+                _totalFlux = luminaire.TotalFlux;
+                _ratio = luminaire.Ratio;
             }
 
             public Device Device
@@ -51,13 +58,16 @@ namespace BuildingDesign.Velnora.Viewers
 
             /// <summary>
             /// Keys match only for the same device and luminaire instances, so a mesh built on one
-            /// device is never reused on another. Comparing with an object that is not a CacheKey
-            /// throws on the cast.
+            /// device is never reused on another, and only while the luminaire's characteristic,
+            /// flux and ratio are those the mesh was built from. Comparing with an object that is
+            /// not a CacheKey throws on the cast.
             /// </summary>
             public override bool Equals(object obj)
             {
                 CacheKey obj1 = (CacheKey)obj;
-                return object.ReferenceEquals(_device, obj1._device) && object.ReferenceEquals(_luminaire, obj1._luminaire);
+                return object.ReferenceEquals(_device, obj1._device) && object.ReferenceEquals(_luminaire, obj1._luminaire)
+                    && object.ReferenceEquals(_luminousCharacteristic, obj1._luminousCharacteristic)
+                    && _totalFlux == obj1._totalFlux && _ratio == obj1._ratio;
             }
         }
 
@@ -148,8 +158,8 @@ namespace BuildingDesign.Velnora.Viewers
 
             //извлечение кэшированного в кэше меша
             VerticesStorage vStorage = LorsaRa.Modelling.Sharpdx.Scene.MeshCache<CacheKey, Luminaire>.GetCachedMesh(luminaireGroup.Luminaire, key);
-            // A cached storage is reused even if the luminaire's flux or ratio has changed since
-            // it was cached.
+            // A cached storage is reused only while the luminaire's flux and ratio are those it
+            // was built from.
             if (vStorage == null)
             {
                 //Если меша нет в кэше, то создаётся

@@ -20,8 +20,8 @@ namespace BuildingDesign.Velnora.Viewers
 {
   /// <summary>
   /// Draws a luminaire's light-distribution solid as a wireframe. The mesh is cached per Direct3D
-  /// device and luminaire, and Scale is applied later as a transform, so changing it never rebuilds
-  /// vertices.
+  /// device and luminaire with its characteristic, flux and ratio, and Scale is applied later as a
+  /// transform, so changing it never rebuilds vertices.
   /// </summary>
   public class WireCharacteristicViewer : SimpleWireGeometryViewer, ICharacteristicViewer
   {
@@ -151,8 +151,8 @@ namespace BuildingDesign.Velnora.Viewers
 
       (parameters.SurfaceMesher as IParametricSurfaceMesher<Vector3>).Mesh(luminaire.LuminousCharacteristic, mesh, parameters);
 
-      // The cached mesh depends on flux and ratio, but the key holds only device and luminaire
-      // reference. A change to those values on the same instance keeps the old vertices.
+      // The cached mesh depends on flux and ratio, so the cache key holds them too; a change to
+      // those values on the same instance builds new vertices.
       for (int i = 0; i < mesh.Points.Count; i++)
         mesh.Points[i] = mesh.Points[i] * luminaire.TotalFlux * luminaire.Ratio;
 
@@ -174,17 +174,24 @@ namespace BuildingDesign.Velnora.Viewers
 
     /// <summary>
     /// Equality compares the luminaire by reference, so two equal-valued luminaire instances get
-    /// separate cache entries.
+    /// separate cache entries. The characteristic, flux and ratio the mesh is built from are taken
+    /// when the key is made, so a change to them on the same luminaire misses the old entry.
     /// </summary>
     private struct CacheKey : IMeshCacheKey
     {
       private Device _device;
       private LorsaRa.Products.Electrical.Luminaire _luminaire;
+      private LorsaRa.Products.Electrical.LuminousCharacteristic _luminousCharacteristic;
+      private double _totalFlux;
+      private double _ratio;
 
       public CacheKey(Device device, LorsaRa.Products.Electrical.Luminaire luminaire)
       {
         _device = device;
         _luminaire = luminaire;
+        _luminousCharacteristic = luminaire.LuminousCharacteristic;
+        _totalFlux = luminaire.TotalFlux;
+        _ratio = luminaire.Ratio;
       }
 
       public Device Device
@@ -197,7 +204,9 @@ namespace BuildingDesign.Velnora.Viewers
         // The unboxing cast throws if obj is not a CacheKey.
         CacheKey cacheKey = (CacheKey)obj;
 
-        return _device == cacheKey._device && object.ReferenceEquals(_luminaire, cacheKey._luminaire);
+        return _device == cacheKey._device && object.ReferenceEquals(_luminaire, cacheKey._luminaire)
+          && object.ReferenceEquals(_luminousCharacteristic, cacheKey._luminousCharacteristic)
+          && _totalFlux == cacheKey._totalFlux && _ratio == cacheKey._ratio;
       }
     }
   }
