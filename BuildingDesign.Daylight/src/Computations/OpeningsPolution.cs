@@ -24,8 +24,10 @@ public static class OpeningsPolution
     private static double[] _outerSlantPolution = [0.8, 0.8, 0.7, 0.6];
     
     /// <summary>
-    /// Indoor tables: factors never fall below those of the matching outdoor table, and the first
-    /// two entries are always equal.
+    /// Indoor tables: the first two entries are always equal. The horizontal and slant factors never
+    /// fall below those of the matching outdoor table; the vertical ones for Standard and Dirty do.
+    /// The two are multiplied together (OpeningSide.ComputePolutionFactor), so neither has to be the
+    /// larger.
     /// </summary>
     private static double[] _innerHorizontalPolution = [0.95, 0.95, 0.9, 0.8];
     private static double[] _innerVerticalPolution = [0.95, 0.95, 0.85, 0.65];
