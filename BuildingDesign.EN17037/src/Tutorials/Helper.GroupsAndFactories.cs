@@ -41,7 +41,7 @@ public static class Helper
 		// The country code is reached through a property chain on the address rather than
 		// directly, so the chain array must keep its order.
 		chapter.AddStep(new Action<Chapter>(ch =>
-			ch.Tutorial.MoveCursorToPropertyChain(new IProperty[] { AddressWithCountry.CountryCodeProperty })));
+			ch.Tutorial.MoveCursorToPropertyChain(new IProperty[] { BuildingDesign.Project.Project.AddressProperty, AddressWithCountry.CountryCodeProperty })));
 		chapter.AddEmptyStep();
 		chapter.AddStep(new Action<Chapter>(ch =>
 			ch.Tutorial.MoveCursorToProperty(InsolationHelper.GPSCoordinatesProperty.Property)));
