@@ -588,7 +588,12 @@ namespace BuildingDesign.Project
                 _renderWindowContainer.EnableMouseEvents();
                 return;
             }
-            // The handler assumes DataContext is a ProjectViewModel with a model.
+            // Without a view model with a model there is nothing to offer, so no menu is shown.
+            if (viewModel?.Model == null)
+            {
+                e.Handled = true;
+                return;
+            }
             UpdateContextMenuItems(viewModel, viewModel.Model.SelectedItems);
         }
 
