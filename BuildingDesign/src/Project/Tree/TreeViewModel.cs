@@ -1098,11 +1098,11 @@ namespace BuildingDesign.Project.Tree
             QueryResult.Clear();
             if (string.IsNullOrEmpty(Query) || Model == null)
             {
-                object[] selected = SelectedItems.ToArray();
+                object[] selected = SelectedItems?.ToArray();
                 var model = Model; //causes refresh of items in tree view
                 Model = null;
                 Model = model;
-                SelectedItems.SetFrom(selected, 50);
+                SelectedItems?.SetFrom(selected, 50);
             }
             else
             {
