@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using LorsaRa.Common.XML;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.UI;
@@ -412,6 +413,17 @@ namespace BuildingDesign.Project.Tree
             {
             // Default empty list that links children to this parent.
             return new ParentChildrenList<Item>(this);
+            }
+
+        /// <summary>
+        /// The position in <paramref name="items"/> of the node at <paramref name="nodeIndex"/> of
+        /// <paramref name="nodes"/>, the list the items stand for in order. A node translated to no
+        /// item takes no place, so only the earlier nodes that have an item are counted.
+        /// </summary>
+        internal static int ItemIndex(IEnumerable<Item> items, System.Collections.IEnumerable nodes, int nodeIndex)
+            {
+            var shown = new HashSet<object>(items.Select(item => item.Tag), ReferenceEqualityComparer.Instance);
+            return nodes.Cast<object>().Take(nodeIndex).Count(shown.Contains);
             }
 
         protected void InitName(string name)

@@ -86,9 +86,9 @@ namespace BuildingDesign.Project.Tree
                 {
                 case NotifyCollectionChangedAction.Add:
                     {
-                    // Items are inserted from the node's starting index; a child that cannot be
-                    // translated is skipped, which shifts later positions against the node's list.
-                    int index = e.NewStartingIndex;
+                    // Items are inserted after those of the children before the starting index; a
+                    // child that cannot be translated is skipped and takes no place.
+                    int index = Item.ItemIndex(this, Items, e.NewStartingIndex);
                     foreach (ISceneNode<Vector3> child in e.NewItems)
                         {
                         var item = TranslateItem(child);
@@ -101,19 +101,23 @@ namespace BuildingDesign.Project.Tree
 
                 case NotifyCollectionChangedAction.Move:
                     {
-                    // Moves only one element, so the action assumes a single moved item.
-                    this.Move(e.OldStartingIndex, e.NewStartingIndex);
+                    // Moves only one element, so the action assumes a single moved item; a child
+                    // without an item here moves nothing.
+                    var moved = this.FirstOrDefault(item => item.Tag == e.NewItems[0]);
+                    if (moved is not null)
+                        this.Move(this.IndexOf(moved), Item.ItemIndex(this, Items, e.NewStartingIndex));
                     break;
                     }
 
                 case NotifyCollectionChangedAction.Remove:
                     {
-                    // Removes from the last index down so earlier indices stay valid; e.g. start
-                    // 2, count 3 removes 4, 3, 2.
-                    int index = e.OldStartingIndex + e.OldItems.Count - 1;
-                    while (index >= e.OldStartingIndex)
+                    // The removed children's items follow those of the children before them; a
+                    // child without an item here is passed over.
+                    int index = Item.ItemIndex(this, Items, e.OldStartingIndex);
+                    foreach (var child in e.OldItems)
                         {
-                        this.RemoveAt(index--);
+                        if (index < Count && this[index].Tag == child)
+                            this.RemoveAt(index);
                         }
 
                     break;
@@ -121,12 +125,16 @@ namespace BuildingDesign.Project.Tree
 
                 case NotifyCollectionChangedAction.Replace:
                     {
-                    int index = e.NewStartingIndex;
-                    foreach (ISceneNode<Vector3> child in e.NewItems)
+                    // Each old child's item, where it has one, gives way to the new child's item,
+                    // where that has one.
+                    int index = Item.ItemIndex(this, Items, e.NewStartingIndex);
+                    for (int i = 0; i < e.NewItems.Count; i++)
                         {
-                        var item = TranslateItem(child);
+                        if (index < Count && this[index].Tag == e.OldItems[i])
+                            this.RemoveAt(index);
+                        var item = TranslateItem((ISceneNode<Vector3>)e.NewItems[i]);
                         if (item is not null)
-                            this[index++] = item;
+                            this.Insert(index++, item);
                         }
 
                     break;

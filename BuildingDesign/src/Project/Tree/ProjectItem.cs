@@ -26,7 +26,8 @@ namespace BuildingDesign.Project.Tree
 
 		/// <summary>
 		/// Keeps one tree item per scene child, in scene order; scene children that translate to
-		/// null get no item, so indexes can differ from the scene's.
+		/// null get no item, so indexes can differ from the scene's and are worked out from the
+		/// children that have one.
 		/// </summary>
 		public class ChildrenCollection : TranslatingObservableCollection<object, Item>, ISerializable
         {
@@ -84,9 +85,9 @@ namespace BuildingDesign.Project.Tree
                 switch (e.Action)
                 {
                     case NotifyCollectionChangedAction.Add:
-                        // Indexes are taken straight from the scene event, so they only line up
-                        // while no earlier scene child was skipped as untranslatable.
-                        i = e.NewStartingIndex;
+                        // Items go after those of the scene children before the starting index;
+                        // an untranslatable child is skipped and takes no place.
+                        i = Item.ItemIndex(this, Items, e.NewStartingIndex);
                         foreach (var item in e.NewItems)
                         {
                             var translatedItem = TranslateItem(item);
@@ -95,21 +96,30 @@ namespace BuildingDesign.Project.Tree
                         }
                         break;
                     case NotifyCollectionChangedAction.Move:
-                        Move(e.OldStartingIndex, e.NewStartingIndex);
+                        // A scene child without an item here moves nothing.
+                        i = this.IndexOf(item => item.Tag == e.NewItems[0]);
+                        if (i >= 0)
+                            Move(i, Item.ItemIndex(this, Items, e.NewStartingIndex));
                         break;
                     case NotifyCollectionChangedAction.Remove:
-                        // Removes from the highest index down so the lower indexes still to be
-                        // removed do not shift.
-                        for (i = e.OldStartingIndex + e.OldItems.Count - 1; i >= e.OldStartingIndex; i--)
-                            RemoveAt(i);
+                        // The removed children's items follow those of the children before them;
+                        // a child without an item here is passed over.
+                        i = Item.ItemIndex(this, Items, e.OldStartingIndex);
+                        foreach (var item in e.OldItems)
+                            if (i < Count && this[i].Tag == item)
+                                RemoveAt(i);
                         break;
                     case NotifyCollectionChangedAction.Replace:
-                        i = e.NewStartingIndex;
-                        foreach (var item in e.NewItems)
+                        // Each old child's item, where it has one, gives way to the new child's
+                        // item, where that has one.
+                        i = Item.ItemIndex(this, Items, e.NewStartingIndex);
+                        for (var n = 0; n < e.NewItems.Count; n++)
                         {
-                            var translatedItem = TranslateItem(item);
+                            if (i < Count && this[i].Tag == e.OldItems[n])
+                                RemoveAt(i);
+                            var translatedItem = TranslateItem(e.NewItems[n]);
                             if (translatedItem != null)
-                                this[i++] = translatedItem;
+                                Insert(i++, translatedItem);
                         }
                         break;
                     case NotifyCollectionChangedAction.Reset:
