@@ -230,12 +230,12 @@ public class SemanticChildrenCollection : LorsaRa.Common.WPF.Collections.Transla
         HashSet<string> groupedSemanticsToAdd = new HashSet<string>();
         if (changed && items != null)
         {
-            var isGray = _item.ProjectItem.IsGray;
+            var isGray = _item.IsGray;
             var filtering = _treeViewModel.IsSearchFilterActive();
             foreach (ISceneNode<Vector3> si in items)
             {
-                // While a search filter is active under a grayed project item, nodes outside the
-                // filter are left out.
+                // While a search filter is active under a gray item, i.e. not a hit, nodes outside
+                // the filter are left out.
                 if (filtering && isGray && !_treeViewModel.ItemsFilter.Contains(si))
                     continue;
 
@@ -277,8 +277,10 @@ public class SemanticChildrenCollection : LorsaRa.Common.WPF.Collections.Transla
                 if (!this.Any(i => string.Equals(i.Semantic, semantic)))
                 {
                     var gn = new SemanticNodeItem(_item, project.GetSemanticName(semantic), semantic, false);
+                    // While searching, a category is gray like the item it groups, so under a hit
+                    // it shows all its nodes.
                     if (filtering)
-                        gn.IsGray = true;
+                        gn.IsGray = isGray;
 
                     AddSemanticNodeItem(project, semantic, gn);
                 }

@@ -243,7 +243,7 @@ namespace BuildingDesign.Project.Tree
             {
                 if (!ItemsFilter.Contains(sceneNode))
                 {
-                    if (parentTreeViewItem.ProjectItem.IsGray)
+                    if (parentTreeViewItem.IsGray)
                     {
                         return null;
                     }
