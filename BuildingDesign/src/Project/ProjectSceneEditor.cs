@@ -205,15 +205,15 @@ namespace BuildingDesign.Project
 				_projectViewModel = projectViewModel;
 
 				// The render window is added before the scene and axis node are set up;
-				// DoAddRenderWindow relies on _projectViewModel, so that field must be assigned
-				// first.
+				// DoAddRenderWindow relies on _projectViewModel and hands the window the visibility
+				// predicate, so both fields must be assigned first.
+				_visibleNodePredicate = node => Helper.Semantic(node) != "EvaluatedPoint";
+
 				AddRenderWindow(CreateRenderWindow());
 
 				Scene = Helper.Scene(_projectViewModel.Model);
 				_projectViewModel._axisNode = _projectViewModel.CreateAxisNode();
 				SceneManager.Root.Children.Add(_projectViewModel._axisNode);
-
-				_visibleNodePredicate = node => Helper.Semantic(node) != "EvaluatedPoint";
 
 				// Returning true makes a child follow its parent's traversal decision, which hides
 				// generated children of non-generated parents and lets luminaires inside a
