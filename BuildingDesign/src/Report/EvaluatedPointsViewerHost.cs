@@ -92,10 +92,10 @@ namespace BuildingDesign.Report
             {
                 shouldZoomToGroup = true;
             }
-            else
+            else if (surfaceNodeViewMode == SurfaceNodeViewModes.Auto)
             {
-                // Outside ViewGroup mode, whether to zoom is decided from the grid and room; a
-                // group that is not a grid passes null.
+                // In Auto mode, whether to zoom is decided from the grid and room; a group that
+                // is not a grid passes null. ViewAll keeps the base boxes, showing the whole scene.
                 shouldZoomToGroup = EvaluatedPointsGroupViewerContainer.ShouldZoomToGroup(PointsGroup as GridNodeOnSurfaceFactory, Scene as Room.Room);
             }
             if (shouldZoomToGroup)
